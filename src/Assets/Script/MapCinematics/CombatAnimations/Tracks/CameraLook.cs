@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+
+namespace Peltetix.SRRW.CombatAnimations
+{
+  public class CameraLook : CombatAnimationClip<CameraLookBehaviour>
+  {
+  }
+}

@@ -1,0 +1,16 @@
+using DG.Tweening;
+using Doozy.Engine.UI;
+using Peltetix.SRRW.Data;
+using Peltetix.SRRW.Graphics;
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+using UnityEngine.UI;
+using Image = UnityEngine.UI.Image;
+
+namespace Peltetix.SRRW.MapCinematics
+{
+  public class SpriteAnimation : MapCinematicClip<SpriteAnimationBehaviour>
+  {
+  }
+}

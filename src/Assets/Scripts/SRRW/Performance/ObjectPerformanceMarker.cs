@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Peltetix.SRRW
+{
+    public class ObjectPerformanceMarker : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peltetix.SRRW.UI
+{
+    public class TutorialTakeoverPage : AnimatingPanel
+    {
+    }
+}

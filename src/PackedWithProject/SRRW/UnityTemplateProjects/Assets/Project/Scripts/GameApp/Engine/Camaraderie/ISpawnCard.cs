@@ -1,0 +1,8 @@
+namespace Peltetix.SRRW.Engine.Camaraderie
+{
+  public interface ISpawnCard
+  {
+    IHand Hand { get; }
+    ICard Card { get; }
+  }
+}

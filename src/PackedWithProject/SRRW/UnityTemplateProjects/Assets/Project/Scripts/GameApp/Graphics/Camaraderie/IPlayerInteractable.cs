@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Peltetix.SRRW.Graphics
+{
+  public interface IPlayerInteractable
+  {
+    event MapInteractor.InteractableDestroyedHandler OnInteractableDestroyed;
+    Vector3 ColliderPosition { get; }
+    int Priority { get; }
+  }
+}

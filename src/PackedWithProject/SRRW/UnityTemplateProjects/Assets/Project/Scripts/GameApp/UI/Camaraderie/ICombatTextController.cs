@@ -1,0 +1,9 @@
+namespace Peltetix.SRRW.UI
+{
+  public interface ICombatTextController
+  {
+    int CurrentTextCount { get; }
+
+    void ReleaseTextInstance();
+  }
+}

@@ -1,0 +1,7 @@
+namespace Peltetix.SRRW.UI
+{
+  public interface IMetaPurchaseUnlockPanelCellController
+  {
+    void TriggerCellUnlockButtonSelected(MetaPurchaseUnlockPanelCell cell);
+  }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+using Peltetix.SRRW.Graphics;
+using Peltetix.SRRW.UI;
+using UnityEngine.Timeline;
+
+namespace Peltetix.SRRW.MapCinematics
+{
+    public class ScreenFlash : MapCinematicClip<ScreenFlashBehaviour>
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Peltetix.SRRW.GameModes;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+
+namespace Peltetix.SRRW.Graphics
+{
+    public class MapSpawnPoint : MonoBehaviour
+    {
+        public MapComposition map;
+        public MapArea area;
+        public bool isObjectPoint;
+    }
+}

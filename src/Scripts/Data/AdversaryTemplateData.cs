@@ -1,0 +1,16 @@
+using System;
+using Peltetix.SRRW.Engine.Eras;
+using Peltetix.SRRW.Engine.Gizmos;
+
+namespace Peltetix.SRRW.Data
+{
+	[Serializable]
+	public class AdversaryTemplateData : GameElementData
+	{
+		public string sound;
+		public string font;
+		public string[] badges;
+		public string[] generatedBadges;
+		public int generatedBadgeCount;
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using Peltetix.SRRW.Engine.Eras;
+
+namespace Peltetix.SRRW.Data
+{
+	[Serializable]
+	public class CamaraderieCardTypeData : GameElementData
+	{
+		public string name;
+		public string frame;
+		public float priority;
+	}
+}

@@ -1,0 +1,16 @@
+using System;
+using Peltetix.SRRW.Engine.Eras;
+
+namespace Peltetix.SRRW.Data
+{
+	[Serializable]
+	public class ComboData : GameElementData
+	{
+		public string primaryUnitClassID;
+		public string primaryPower;
+		public string secondaryUnitClassID;
+		public string secondaryPower;
+		public string comboPower;
+		public float animationOffset;
+	}
+}

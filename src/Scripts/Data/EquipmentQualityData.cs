@@ -1,0 +1,14 @@
+using System;
+using Peltetix.SRRW.Engine.Eras;
+using UnityEngine;
+
+namespace Peltetix.SRRW.Data
+{
+	[Serializable]
+	public class EquipmentQualityData : GameElementData
+	{
+		public string name;
+		public string color;
+		public string icon;
+	}
+}

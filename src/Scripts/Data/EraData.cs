@@ -1,0 +1,12 @@
+using System;
+using Peltetix.SRRW.Engine.Eras;
+
+namespace Peltetix.SRRW.Data
+{
+	[Serializable]
+	public class EraData : GameElementData
+	{
+		public string name;
+		public string description;
+	}
+}

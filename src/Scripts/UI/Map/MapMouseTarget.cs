@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Peltetix.SRRW.UI
+{
+    public class MapMouseTarget : AnimatingPanel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peltetix.SRRW.UI
+{
+    public class MissionCompleteInputListener : BasicUIInputListener
+    {
+        
+    }
+}
