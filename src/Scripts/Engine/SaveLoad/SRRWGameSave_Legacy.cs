@@ -957,20 +957,6 @@ namespace Peltetix.SRRW.Engine
         }
 
         [Serializable]
-        public class SavedQuestCollection : SavedGameElementCollection<Quest, QuestSave>
-        {
-            public SavedQuestCollection(SRRWGameSave save)
-            {
-                Initialize(save);
-            }
-
-            public void Initialize(SRRWGameSave save)
-            {
-                Initialize(save, () => new Quest(save.context), () => new QuestSave(save));
-            }
-        }
-
-        [Serializable]
         public class QuestGeneratorSave : GameElementSave
         {
             [SerializeField]

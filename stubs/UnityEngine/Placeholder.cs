@@ -1,0 +1,2 @@
+// Stand-in for Unity's UnityEngine (placeholder until the engine stand-in lands).
+namespace UnityEngine { }
