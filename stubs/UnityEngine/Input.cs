@@ -1,0 +1,16 @@
+// Stand-in for Unity's UnityEngine.Input: keys, mouse buttons and mouse position as the host feeds them (Engine.PressKey...).
+namespace UnityEngine
+{
+    public static class Input
+    {
+        public static bool GetKey(KeyCode key) => Engine.KeyHeld(key);
+        public static bool GetKeyDown(KeyCode key) => Engine.KeyDown(key);
+        public static bool GetKeyUp(KeyCode key) => Engine.KeyUp(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static Vector3 mousePosition => Engine.MousePosition;
+        public static bool anyKey => Engine.AnyKeyHeld;
+        public static bool anyKeyDown => Engine.AnyKeyDown;
+    }
+}

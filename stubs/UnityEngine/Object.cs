@@ -1,0 +1,56 @@
+// Stand-in for Unity's UnityEngine.Object: name, instance id, "== null" once destroyed, Instantiate/Destroy/Find.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public class Object
+    {
+        static int nextId;
+        int id = ++nextId;
+        string objectName = "";
+        internal bool destroyed;
+
+        public virtual string name { get => objectName; set => objectName = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => id;
+
+        static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
+        public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
+        public override int GetHashCode() => id;
+        public override string ToString() => $"{name} ({GetType().FullName})";
+
+        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null);
+        public static Object Instantiate(Object original, Transform parent) => Engine.Clone(original, parent, false, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Engine.Clone(original, parent, instantiateInWorldSpace, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, false, (position, rotation));
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Engine.Clone(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Engine.Clone(original, parent, instantiateInWorldSpace, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, (position, rotation));
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) Engine.DestroyLater(obj, t); }
+        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Engine.DestroyNow(obj); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
+        public static void DontDestroyOnLoad(Object target) => Engine.KeepOnLoad(target);
+
+        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Engine.FindObjects(typeof(T), includeInactive).FirstOrDefault();
+        public static Object FindObjectOfType(Type type) => Engine.FindObjects(type, false).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindObjects(typeof(T), false).Cast<T>().ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.FindObjects(typeof(T), includeInactive).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfType(Type type) => Engine.FindObjects(type, false).ToArray();
+
+        internal void NewIdentity() { id = ++nextId; destroyed = false; }
+    }
+}

@@ -1,0 +1,78 @@
+// Stand-in for Unity's UnityEngine.Resources, and the engine's asset loading from the shipped resources folder
+// (Engine.LoadAsset, also used by the Addressables stand-in).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object => (T)Engine.LoadAsset(path, typeof(T));
+        public static Object Load(string path) => Engine.LoadAsset(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance) => Engine.LoadAsset(path, systemTypeInstance);
+        public static void UnloadAsset(Object assetToUnload) => Engine.UnloadAsset(assetToUnload);
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
+    }
+
+    public static partial class Engine
+    {
+        static readonly Dictionary<(string, Type), Object> loadedAssets = new Dictionary<(string, Type), Object>();
+
+        static string FindResourceFile(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return null;
+            var full = Path.Combine(ResourcesRoot, path.Replace('\\', '/'));
+            if (File.Exists(full)) return full;
+            var dir = Path.GetDirectoryName(full);
+            if (!Directory.Exists(dir)) return null;
+            var name = Path.GetFileName(full);
+            return Directory.EnumerateFiles(dir).Where(f => Path.GetFileNameWithoutExtension(f) == name && !f.EndsWith(".meta")).OrderBy(f => f).FirstOrDefault();
+        }
+
+        // A TextAsset from any text file; a ScriptableObject from a JSON file of its serialized fields; a prefab (GameObject
+        // or component) as a wired scene-less object; any other asset type as a blank placeholder. Null without a file.
+        public static Object LoadAsset(string path, Type type)
+        {
+            var file = FindResourceFile(path);
+            if (file == null) return null;
+            var key = (Path.GetFullPath(file), type);
+            if (loadedAssets.TryGetValue(key, out var cached) && cached) return cached;
+            string name = Path.GetFileNameWithoutExtension(file);
+            Object asset;
+            if (type == typeof(Object) || type == typeof(TextAsset))
+                asset = new TextAsset(File.ReadAllText(file)) { name = name };
+            else if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                if (type.IsAbstract) return null;
+                var so = Create<ScriptableObject>(type, null);
+                so.name = name;
+                loadedAssets[key] = so;
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+                AwakeAsset(so);
+                asset = so;
+            }
+            else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            {
+                if (type.IsAbstract || type.IsInterface) return null;
+                var go = new GameObject(name);
+                SetScene(go, null);
+                asset = type == typeof(GameObject) ? go : (Object)go.AddComponent(type);
+                Wire(new[] { go });
+            }
+            else
+            {
+                if (type.IsAbstract) return null;
+                asset = Create<Object>(type, null);
+                asset.name = name;
+            }
+            return loadedAssets[key] = asset;
+        }
+
+        internal static void UnloadAsset(Object asset)
+        {
+            foreach (var key in loadedAssets.Where(kv => kv.Value == asset).Select(kv => kv.Key).ToList()) loadedAssets.Remove(key);
+        }
+    }
+}

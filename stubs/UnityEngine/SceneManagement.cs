@@ -1,0 +1,39 @@
+// Stand-in for Unity's UnityEngine.SceneManagement: scenes by name, loaded through the host's scene table (Engine.SceneBuilder).
+using System;
+using System.Linq;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+    public struct Scene
+    {
+        readonly string sceneName;
+
+        internal Scene(string name) { sceneName = name; }
+
+        public string name => sceneName;
+        public string path => sceneName == null ? "" : $"Assets/Scenes/{sceneName}.unity";
+        public bool IsValid() => sceneName != null;
+        public bool isLoaded => sceneName != null && Engine.SceneLoaded(sceneName);
+        public int rootCount => GetRootGameObjects().Length;
+        public GameObject[] GetRootGameObjects() { var n = sceneName; return n == null ? new GameObject[0] : Engine.AllRootObjects().Where(g => g.sceneName == n).ToArray(); }
+        public override string ToString() => sceneName;
+    }
+
+    public static class SceneManager
+    {
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+
+        public static Scene GetActiveScene() => new Scene(Engine.ActiveSceneName);
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.LoadScene(sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Engine.LoadSceneAsync(sceneName, mode);
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => Engine.UnloadSceneAsync(sceneName);
+
+        internal static void RaiseLoaded(string name, LoadSceneMode mode) => sceneLoaded?.Invoke(new Scene(name), mode);
+        internal static void RaiseUnloaded(string name) => sceneUnloaded?.Invoke(new Scene(name));
+    }
+}
