@@ -22,7 +22,7 @@ namespace UnityEngine
 
         internal static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
         internal const string DontDestroyScene = "DontDestroyOnLoad";
-        internal static string ActiveSceneName { get; private set; }
+        internal static string ActiveSceneName { get; private set; } = "";
         internal static float LevelLoadTime { get; private set; }
         static readonly HashSet<string> loadedScenes = new HashSet<string>();
         static readonly List<(string name, LoadSceneMode mode, bool unload, AsyncOperation op)> sceneOps = new List<(string, LoadSceneMode, bool, AsyncOperation)>();
@@ -155,7 +155,7 @@ namespace UnityEngine
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear(); loadedScenes.Clear();
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
             queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
-            ActiveSceneName = null; QuitRequested = false; suspended = 0; LevelLoadTime = 0f;
+            ActiveSceneName = ""; QuitRequested = false; suspended = 0; LevelLoadTime = 0f;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f;
         }

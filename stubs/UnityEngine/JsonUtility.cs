@@ -59,6 +59,7 @@ namespace UnityEngine
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 var contract = base.CreateObjectContract(objectType);
+                contract.OnDeserializedCallbacks.Add((o, _) => Serialization.FillDefaults(o, 0));
                 if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
                 {
                     contract.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());

@@ -41,15 +41,17 @@ namespace UnityEngine
                 if (fieldCache.TryGetValue(type, out var cached)) return cached;
                 var list = new List<FieldInfo>();
                 for (var t = type; t != null && t != typeof(object) && !engineBases.Contains(t); t = t.BaseType)
+                {
+                    int at = 0;
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         bool standIn = IsStandIn(t);
                         if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly && !standIn) continue;
                         if (!standIn && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                         if (standIn ? typeof(Delegate).IsAssignableFrom(f.FieldType) : !IsSerializable(f.FieldType)) continue;
-                        list.Add(f);
+                        list.Insert(at++, f);
                     }
-                list.Reverse();
+                }
                 return fieldCache[type] = list.ToArray();
             }
         }
@@ -88,6 +90,23 @@ namespace UnityEngine
             var result = New(t);
             CopyFields(value, result, map, depth + 1);
             return result;
+        }
+
+        // Unity's serialized data has no nulls: a missing string is "", a list or array is empty, a serializable class is a
+        // fresh instance (down to a depth bound).
+        public static void FillDefaults(object obj, int depth)
+        {
+            if (depth > 7 || IsStandIn(obj.GetType())) return;
+            foreach (var f in Fields(obj.GetType()))
+            {
+                var t = f.FieldType;
+                var value = f.GetValue(obj);
+                if (value != null || typeof(Object).IsAssignableFrom(t)) { if (value != null && !t.IsValueType && t != typeof(string) && !(value is Object) && ElementType(t) == null) FillDefaults(value, depth + 1); continue; }
+                if (t == typeof(string)) f.SetValue(obj, "");
+                else if (t.IsArray) f.SetValue(obj, Array.CreateInstance(t.GetElementType(), 0));
+                else if (ElementType(t) != null) f.SetValue(obj, Activator.CreateInstance(t));
+                else if (!t.IsValueType && depth < 7) { var fresh = New(t); FillDefaults(fresh, depth + 1); f.SetValue(obj, fresh); }
+            }
         }
     }
 }

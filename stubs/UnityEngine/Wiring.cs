@@ -1,10 +1,87 @@
 // The scene wiring: fills the serialized references that Unity would read from scene and prefab files (see DESIGN.md).
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
     public static partial class Engine
     {
-        public static void Wire(IEnumerable<GameObject> roots) { }
+        const int WireDepth = 6;
+
+        // Called by the host's scene builder with the scene's root objects, before any Awake. The game MonoBehaviour fields
+        // of the roots' components are the scene's controllers: the host sets the ones the scene holds, a null one means the
+        // scene has none, and any other field asking for that type gets the same instance (or stays null). Every other null
+        // Component/GameObject field gets a new child object (a "template" one inactive, a "prefab" one a scene-less asset),
+        // itself wired, down to a depth bound; data assets come from the resources folder; lists stay empty.
+        public static void Wire(IEnumerable<GameObject> roots)
+        {
+            var rootList = roots.Where(r => r).ToList();
+            var controllers = new Dictionary<Type, Component>();
+            foreach (var c in rootList.SelectMany(r => r.components))
+                foreach (var f in Serialization.Fields(c.GetType()))
+                    if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
+                        controllers[f.FieldType] = f.GetValue(c) as Component;
+            var wired = new HashSet<Component>();
+            suspended++;
+            try
+            {
+                foreach (var root in rootList.Concat(controllers.Values.Where(v => v).Select(v => v.gameObject)).ToList())
+                    foreach (var go in root.SelfAndDescendants(true).ToList())
+                        foreach (var c in go.components.ToList()) WireComponent(c, 0, controllers, wired);
+            }
+            finally { suspended--; }
+            if (suspended == 0) foreach (var root in rootList) if (root.activeInHierarchy) Activate(root);
+        }
+
+        static bool IsController(Type t) => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Assembly != typeof(Object).Assembly;
+
+        static void WireComponent(Component c, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
+        {
+            if (!wired.Add(c)) return;
+            if (c.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(c, 0);
+            foreach (var f in Serialization.Fields(c.GetType()))
+            {
+                var type = f.FieldType;
+                if (!typeof(Object).IsAssignableFrom(type) || f.GetValue(c) is Object set && set) continue;
+                Object value = null;
+                if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(TextAsset))
+                    value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type);
+                else if (controllers.TryGetValue(type, out var controller))
+                    value = controller;
+                else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+                    value = Existing(c, type) ?? (depth < WireDepth ? NewPart(c, f.Name, type, depth, controllers, wired) : null);
+                if (value) f.SetValue(c, value);
+            }
+        }
+
+        // A component this one most likely points at: another of that type on its own object or on an ancestor.
+        static Component Existing(Component c, Type type)
+        {
+            if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
+            for (var t = c.transform; t != null; t = t.parent)
+            {
+                var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+                if (found) return found;
+            }
+            return null;
+        }
+
+        static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
+        {
+            if (type.IsAbstract || type.IsInterface) return null;
+            var go = new GameObject(fieldName);
+            string lower = fieldName.ToLowerInvariant();
+            if (lower.Contains("prefab")) SetScene(go, null);
+            else
+            {
+                go.transform.SetParent(owner.transform, false);
+                if (lower.Contains("template")) go.SetActiveRaw(false);
+            }
+            Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
+            foreach (var c in go.components.ToList()) WireComponent(c, depth + 1, controllers, wired);
+            return part;
+        }
     }
 }
