@@ -39,7 +39,8 @@ namespace UnityEngine
             RunStarts();
             RunMessage("FixedUpdate");
             RunMessage("Update");
-            try { FrameUpdate?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            foreach (var handler in FrameUpdate?.GetInvocationList() ?? Array.Empty<Delegate>())
+                try { ((Action)handler)(); } catch (Exception e) { Debug.LogException(e); }
             RunCoroutines(false);
             RunMessage("LateUpdate");
             RunCoroutines(true);

@@ -60,6 +60,8 @@ namespace UnityEngine
             {
                 var contract = base.CreateObjectContract(objectType);
                 contract.OnDeserializedCallbacks.Add((o, _) => Serialization.FillDefaults(o, 0));
+                if (!objectType.IsAbstract && !objectType.IsValueType && objectType.GetConstructor(Type.EmptyTypes) == null)
+                    contract.DefaultCreator = () => Serialization.New(objectType);
                 if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
                 {
                     contract.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());
@@ -77,7 +79,11 @@ namespace UnityEngine
             public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-                => reader.TokenType == JsonToken.String ? Engine.LoadAsset((string)reader.Value, objectType) : null;
+            {
+                if (reader.TokenType == JsonToken.String) return Engine.LoadAsset((string)reader.Value, objectType);
+                reader.Skip();
+                return null;
+            }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {

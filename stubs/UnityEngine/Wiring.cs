@@ -45,6 +45,7 @@ namespace UnityEngine
             {
                 var type = f.FieldType;
                 if (!typeof(Object).IsAssignableFrom(type) || f.GetValue(c) is Object set && set) continue;
+                if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                 Object value = null;
                 if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(TextAsset))
                     value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type);
@@ -56,7 +57,8 @@ namespace UnityEngine
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object or on an ancestor.
+        // A component this one most likely points at: another of that type on its own object, or a game behaviour of that
+        // type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
@@ -64,6 +66,7 @@ namespace UnityEngine
             {
                 var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
                 if (found) return found;
+                if (!IsController(type)) return null;
             }
             return null;
         }
