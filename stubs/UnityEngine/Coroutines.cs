@@ -62,8 +62,6 @@ namespace UnityEngine
         bool isDoneValue;
         public bool isDone => isDoneValue;
         public float progress => isDoneValue ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
 
         internal void Complete() { isDoneValue = true; completed?.Invoke(this); }

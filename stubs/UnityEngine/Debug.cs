@@ -27,8 +27,6 @@ namespace UnityEngine
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write("Assert", message); }
 
         public static void Break() => Write("Break", "Debug.Break");
-        public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
     }
 }

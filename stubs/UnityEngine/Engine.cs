@@ -23,8 +23,6 @@ namespace UnityEngine
         internal static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
         internal const string DontDestroyScene = "DontDestroyOnLoad";
         internal static string ActiveSceneName { get; private set; } = "";
-        internal static float LevelLoadTime { get; private set; }
-        static readonly HashSet<string> loadedScenes = new HashSet<string>();
         static readonly List<(string name, LoadSceneMode mode, bool unload, AsyncOperation op)> sceneOps = new List<(string, LoadSceneMode, bool, AsyncOperation)>();
 
         public static void Frame(float deltaTime = 1f / 60f)
@@ -54,15 +52,9 @@ namespace UnityEngine
         static void DoLoadScene(string name, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single)
-            {
                 foreach (var root in roots.ToArray())
                     if (root.sceneName != null && root.sceneName != DontDestroyScene) DestroyNow(root);
-                foreach (var s in loadedScenes) SceneManager.RaiseUnloaded(s);
-                loadedScenes.Clear();
-            }
             ActiveSceneName = name;
-            loadedScenes.Add(name);
-            LevelLoadTime = Time.time;
             List<GameObject> built;
             suspended++;
             try { built = SceneBuilder?.Invoke(name)?.ToList(); }
@@ -71,8 +63,6 @@ namespace UnityEngine
             foreach (var root in built) if (root && root.activeInHierarchy) Activate(root);
             SceneManager.RaiseLoaded(name, mode);
         }
-
-        internal static bool SceneLoaded(string name) => loadedScenes.Contains(name) || name == DontDestroyScene;
 
         internal static void LoadScene(string name, LoadSceneMode mode) => sceneOps.Add((name, mode, false, null));
 
@@ -99,8 +89,6 @@ namespace UnityEngine
                 if (unload)
                 {
                     foreach (var root in roots.ToArray()) if (root.sceneName == name) DestroyNow(root);
-                    loadedScenes.Remove(name);
-                    SceneManager.RaiseUnloaded(name);
                 }
                 else DoLoadScene(name, mode);
                 op?.Complete();
@@ -124,8 +112,6 @@ namespace UnityEngine
         internal static bool KeyHeld(KeyCode key) => keysNow.Contains(key);
         internal static bool KeyDown(KeyCode key) => keysDown.Contains(key);
         internal static bool KeyUp(KeyCode key) => keysBefore.Contains(key) && !keysNow.Contains(key);
-        internal static bool AnyKeyHeld => keysNow.Count > 0;
-        internal static bool AnyKeyDown => keysDown.Count > 0;
 
         static void BeginInput()
         {
@@ -153,10 +139,10 @@ namespace UnityEngine
             foreach (var go in objects.ToArray()) go.destroyed = true;
             foreach (var c in behaviours) c.destroyed = true;
             objects.Clear(); roots.Clear(); behaviours.Clear(); coroutines.Clear(); pendingDestroys.Clear();
-            assets.Clear(); loadedAssets.Clear(); sceneOps.Clear(); loadedScenes.Clear();
+            assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
             queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
-            ActiveSceneName = ""; QuitRequested = false; suspended = 0; LevelLoadTime = 0f;
+            ActiveSceneName = ""; QuitRequested = false; suspended = 0;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f;
         }

@@ -5,12 +5,9 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Engine.KeyHeld(key);
         public static bool GetKeyDown(KeyCode key) => Engine.KeyDown(key);
-        public static bool GetKeyUp(KeyCode key) => Engine.KeyUp(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => Engine.KeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => Engine.MousePosition;
-        public static bool anyKey => Engine.AnyKeyHeld;
-        public static bool anyKeyDown => Engine.AnyKeyDown;
     }
 }

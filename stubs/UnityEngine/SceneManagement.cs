@@ -14,8 +14,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => sceneName;
         public string path => sceneName == null ? "" : $"Assets/Scenes/{sceneName}.unity";
-        public bool IsValid() => sceneName != null;
-        public bool isLoaded => sceneName != null && Engine.SceneLoaded(sceneName);
         public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { var n = sceneName; return n == null ? new GameObject[0] : Engine.AllRootObjects().Where(g => g.sceneName == n).ToArray(); }
         public override string ToString() => sceneName;
@@ -24,7 +22,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         public static Scene GetActiveScene() => new Scene(Engine.ActiveSceneName);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -34,6 +31,5 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation UnloadSceneAsync(string sceneName) => Engine.UnloadSceneAsync(sceneName);
 
         internal static void RaiseLoaded(string name, LoadSceneMode mode) => sceneLoaded?.Invoke(new Scene(name), mode);
-        internal static void RaiseUnloaded(string name) => sceneUnloaded?.Invoke(new Scene(name));
     }
 }

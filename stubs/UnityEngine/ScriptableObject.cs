@@ -22,7 +22,6 @@ namespace UnityEngine
         public TextAsset(string text) { content = text ?? ""; }
 
         public string text => content;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(content);
         public override string ToString() => content;
     }
 }

@@ -35,9 +35,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -59,13 +56,8 @@ namespace UnityEngine
             if (parentTransform != null) v = parentTransform.InverseTransformVector(v);
             return Vector3.Scale(Inverse(localScl), Quaternion.Inverse(localRot) * v);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         static Vector3 Inverse(Vector3 s) => new Vector3(s.x == 0f ? 0f : 1f / s.x, s.y == 0f ? 0f : 1f / s.y, s.z == 0f ? 0f : 1f / s.z);
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => localRot = localRot * Quaternion.Euler(eulers);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -84,7 +76,6 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -127,7 +118,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
     }
 
     public class RectTransform : Transform
@@ -145,7 +135,7 @@ namespace UnityEngine
             get
             {
                 Rect pr = ParentRect;
-                return pr.min + Vector2.Scale(pr.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
+                return pr.position + Vector2.Scale(pr.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
             }
         }
 
@@ -153,11 +143,6 @@ namespace UnityEngine
         {
             get => (Vector2)localPosition - AnchorReference;
             set { Vector2 p = AnchorReference + value; localPosition = new Vector3(p.x, p.y, localPosition.z); }
-        }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); }
         }
 
         public Rect rect
@@ -176,11 +161,11 @@ namespace UnityEngine
         }
         public Vector2 offsetMax
         {
-            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            get => anchoredPosition + Vector2.Scale(sizeDelta, new Vector2(1f, 1f) - pivot);
             set { Vector2 min = offsetMin; sizeDelta = value - min; anchoredPosition = min + Vector2.Scale(sizeDelta, pivot); }
         }
 
-        public void GetLocalCorners(Vector3[] corners)
+        void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
@@ -190,14 +175,6 @@ namespace UnityEngine
         {
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
-        }
-
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 s = sizeDelta, parentSize = Vector2.Scale(anchorMax - anchorMin, ParentRect.size);
-            s[(int)axis] = size - parentSize[(int)axis];
-            sizeDelta = s;
         }
     }
 }
