@@ -50,6 +50,7 @@ namespace UnityEngine
                 so.name = name;
                 loadedAssets[key] = so;
                 JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+                WireAsset(so);
                 AwakeAsset(so);
                 asset = so;
             }

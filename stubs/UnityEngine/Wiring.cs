@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -23,37 +22,54 @@ namespace UnityEngine
                 foreach (var f in Serialization.Fields(c.GetType()))
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
                         controllers[f.FieldType] = f.GetValue(c) as Component;
-            var wired = new HashSet<Component>();
+            var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
             suspended++;
             try
             {
                 foreach (var root in rootList.Concat(controllers.Values.Where(v => v).Select(v => v.gameObject)).ToList())
                     foreach (var go in root.SelfAndDescendants(true).ToList())
-                        foreach (var c in go.components.ToList()) WireComponent(c, 0, controllers, wired);
+                        foreach (var c in go.components.ToList()) WireFields(c, c, 0, controllers, wired);
             }
             finally { suspended--; }
             if (suspended == 0) foreach (var root in rootList) if (root.activeInHierarchy) Activate(root);
         }
 
+        // A data asset's references to prefabs are made the same way, as scene-less objects.
+        static void WireAsset(ScriptableObject asset)
+        {
+            suspended++;
+            try { WireFields(asset, null, 0, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance)); }
+            finally { suspended--; }
+        }
+
         static bool IsController(Type t) => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Assembly != typeof(Object).Assembly;
 
-        static void WireComponent(Component c, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
+        // The serialized references of target (a component, an asset, or a serializable object inside one; anchor is the
+        // component it belongs to, null in an asset).
+        static void WireFields(object target, Component anchor, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
-            if (!wired.Add(c)) return;
-            if (c.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(c, 0);
-            foreach (var f in Serialization.Fields(c.GetType()))
+            if (!wired.Add(target)) return;
+            if (target == anchor && anchor.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(target, 0);
+            foreach (var f in Serialization.Fields(target.GetType()))
             {
-                var type = f.FieldType;
-                if (!typeof(Object).IsAssignableFrom(type) || f.GetValue(c) is Object set && set) continue;
                 if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
+                var type = f.FieldType;
+                var current = f.GetValue(target);
+                if (!typeof(Object).IsAssignableFrom(type))
+                {
+                    if (current != null && !type.IsValueType && type != typeof(string) && Serialization.ElementType(type) == null && depth < WireDepth)
+                        WireFields(current, anchor, depth + 1, controllers, wired);
+                    continue;
+                }
+                if (current is Object set && set) continue;
                 Object value = null;
                 if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(TextAsset))
                     value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type);
                 else if (controllers.TryGetValue(type, out var controller))
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-                    value = Existing(c, type) ?? (depth < WireDepth ? NewPart(c, f.Name, type, depth, controllers, wired) : null);
-                if (value) f.SetValue(c, value);
+                    value = (anchor != null ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
+                if (value) f.SetValue(target, value);
             }
         }
 
@@ -71,19 +87,19 @@ namespace UnityEngine
             return null;
         }
 
-        static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
+        static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
             if (type.IsAbstract || type.IsInterface) return null;
             var go = new GameObject(fieldName);
             string lower = fieldName.ToLowerInvariant();
-            if (lower.Contains("prefab")) SetScene(go, null);
+            if (owner == null || lower.Contains("prefab")) SetScene(go, null);
             else
             {
                 go.transform.SetParent(owner.transform, false);
                 if (lower.Contains("template")) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
-            foreach (var c in go.components.ToList()) WireComponent(c, depth + 1, controllers, wired);
+            foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
             return part;
         }
     }
