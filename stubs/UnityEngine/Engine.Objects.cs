@@ -257,7 +257,7 @@ namespace UnityEngine
             {
                 var copy = Create<Object>(original.GetType(), null);
                 map[original] = copy;
-                Serialization.CopyFields(original, copy, map);
+                SerializedFields.CopyFields(original, copy, map);
                 copy.name = original.name + "(Clone)";
                 if (copy is ScriptableObject so) AwakeAsset(so);
                 return copy;
@@ -269,7 +269,7 @@ namespace UnityEngine
             {
                 root = CopyTree(source, map);
                 foreach (var pair in map.ToList())
-                    if (pair.Key is Component src && !(src is Transform)) Serialization.CopyFields(src, pair.Value, map);
+                    if (pair.Key is Component src && !(src is Transform)) SerializedFields.CopyFields(src, pair.Value, map);
                 root.name = source.name + "(Clone)";
                 if (parent != null) root.transform.SetParent(parent, worldSpace);
                 if (placement != null) { root.transform.position = placement.Value.position; root.transform.rotation = placement.Value.rotation; }

@@ -44,13 +44,13 @@ namespace UnityEngine
         sealed class UnityContractResolver : DefaultContractResolver
         {
             protected override System.Collections.Generic.List<MemberInfo> GetSerializableMembers(Type objectType)
-                => Serialization.Fields(objectType).Cast<MemberInfo>().ToList();
+                => SerializedFields.Fields(objectType).Cast<MemberInfo>().ToList();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var p = base.CreateProperty(member, memberSerialization);
                 p.Readable = p.Writable = true;
-                var element = Serialization.ElementType(p.PropertyType);
+                var element = SerializedFields.ElementType(p.PropertyType);
                 if (typeof(Object).IsAssignableFrom(p.PropertyType)) p.Converter = AssetReference;
                 else if (element != null && typeof(Object).IsAssignableFrom(element)) p.ItemConverter = AssetReference;
                 return p;
@@ -59,9 +59,9 @@ namespace UnityEngine
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 var contract = base.CreateObjectContract(objectType);
-                contract.OnDeserializedCallbacks.Add((o, _) => Serialization.FillDefaults(o, 0));
+                contract.OnDeserializedCallbacks.Add((o, _) => SerializedFields.FillDefaults(o, 0));
                 if (!objectType.IsAbstract && !objectType.IsValueType && objectType.GetConstructor(Type.EmptyTypes) == null)
-                    contract.DefaultCreator = () => Serialization.New(objectType);
+                    contract.DefaultCreator = () => SerializedFields.New(objectType);
                 if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
                 {
                     contract.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());

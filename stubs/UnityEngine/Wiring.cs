@@ -19,7 +19,7 @@ namespace UnityEngine
             var rootList = roots.Where(r => r).ToList();
             var controllers = new Dictionary<Type, Component>();
             foreach (var c in rootList.SelectMany(r => r.components))
-                foreach (var f in Serialization.Fields(c.GetType()))
+                foreach (var f in SerializedFields.Fields(c.GetType()))
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
                         controllers[f.FieldType] = f.GetValue(c) as Component;
             var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
@@ -49,15 +49,15 @@ namespace UnityEngine
         static void WireFields(object target, Component anchor, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
             if (!wired.Add(target)) return;
-            if (target == anchor && anchor.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(target, 0);
-            foreach (var f in Serialization.Fields(target.GetType()))
+            if (target == anchor && anchor.GetType().Assembly != typeof(Object).Assembly) SerializedFields.FillDefaults(target, 0);
+            foreach (var f in SerializedFields.Fields(target.GetType()))
             {
                 if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                 var type = f.FieldType;
                 var current = f.GetValue(target);
                 if (!typeof(Object).IsAssignableFrom(type))
                 {
-                    if (current != null && !type.IsValueType && type != typeof(string) && Serialization.ElementType(type) == null && depth < WireDepth)
+                    if (current != null && !type.IsValueType && type != typeof(string) && SerializedFields.ElementType(type) == null && depth < WireDepth)
                         WireFields(current, anchor, depth + 1, controllers, wired);
                     continue;
                 }
