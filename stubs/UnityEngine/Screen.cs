@@ -1,0 +1,81 @@
+// Stand-in for Unity's display and platform settings (Screen, Resolution, FullScreenMode, Cursor, QualitySettings,
+// TouchScreenKeyboard, TextEditor): they keep the values set on them; the screen is a 1920x1080 window by default.
+namespace UnityEngine
+{
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+
+        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
+    }
+
+    public static class Screen
+    {
+        static Resolution current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+
+        public static int width => current.width;
+        public static int height => current.height;
+        public static Resolution currentResolution => current;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+
+        public static Resolution[] resolutions => new[]
+        {
+            new Resolution { width = 1280, height = 720, refreshRate = 60 },
+            new Resolution { width = 1600, height = 900, refreshRate = 60 },
+            new Resolution { width = 1920, height = 1080, refreshRate = 60 },
+        };
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, int preferredRefreshRate)
+        {
+            current = new Resolution { width = width, height = height, refreshRate = preferredRefreshRate };
+            fullScreenMode = fullscreenMode;
+        }
+    }
+
+    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
+
+    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static int asyncUploadTimeSlice { get; set; } = 2;
+        public static int asyncUploadBufferSize { get; set; } = 16;
+    }
+
+    // There is no on-screen keyboard: an opened one stays visible, with no text, until it is closed.
+    public sealed class TouchScreenKeyboard
+    {
+        public enum Status { Visible = 0, Done = 1, Canceled = 2, LostFocus = 3 }
+
+        bool open = true;
+
+        public static TouchScreenKeyboard Open(string text) => new TouchScreenKeyboard { text = text };
+
+        public string text { get; set; }
+        public bool active { get => open; set => open = value; }
+        public Status status => open ? Status.Visible : Status.Canceled;
+    }
+
+    public class TextEditor
+    {
+        internal static string clipboard = "";
+
+        public string text { get; set; } = "";
+
+        public void SelectAll() { }
+        public void Copy() => clipboard = text;
+    }
+}
