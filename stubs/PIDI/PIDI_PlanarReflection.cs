@@ -1,0 +1,4 @@
+// Stand-in for PIDI Planar Reflections' PIDI_PlanarReflection: a component that renders nothing.
+using UnityEngine;
+
+public class PIDI_PlanarReflection : MonoBehaviour { }
