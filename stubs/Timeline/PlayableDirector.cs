@@ -36,7 +36,7 @@ namespace UnityEngine.Playables
         public PlayableAsset playableAsset
         {
             get => asset;
-            set { if (asset != value) { DestroyGraph(); asset = value; } }
+            set { if (asset != value) { DestroyGraph(); asset = value; time = initialTime; } }
         }
 
         public void SetGenericBinding(Object key, Object value) { if (key != null) bindings[key] = value; }
@@ -89,9 +89,6 @@ namespace UnityEngine.Playables
             Process(time, 0f);
         }
 
-        void OnDisable() => Stop();
-        void OnDestroy() => Stop();
-
         void SetTicking(bool on)
         {
             if (on == ticking) return;
@@ -101,7 +98,8 @@ namespace UnityEngine.Playables
 
         void Tick()
         {
-            if (this == null) { SetTicking(false); return; }
+            // Disabling or destroying the director stops it, as in Unity.
+            if (this == null || !isActiveAndEnabled) { Stop(); return; }
             if (state != PlayState.Playing || !built) return;
             float dt = timeUpdateMode == DirectorUpdateMode.UnscaledGameTime ? Time.unscaledDeltaTime : Time.deltaTime;
             double previous = time;

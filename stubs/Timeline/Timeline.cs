@@ -47,9 +47,13 @@ namespace UnityEngine.Timeline
         public string displayName { get => m_DisplayName; set => m_DisplayName = value; }
     }
 
-    public abstract class TrackAsset : PlayableAsset
+    public abstract class TrackAsset : PlayableAsset, ISerializationCallbackReceiver
     {
         [SerializeField] List<TimelineClip> m_Clips = new List<TimelineClip>();
+
+        // A clip whose asset did not load (no file, or a type the loader can't make) is left out.
+        void ISerializationCallbackReceiver.OnBeforeSerialize() { }
+        void ISerializationCallbackReceiver.OnAfterDeserialize() => m_Clips.RemoveAll(c => c == null || c.asset == null);
 
         public IEnumerable<TimelineClip> GetClips() => m_Clips;
 
@@ -74,9 +78,13 @@ namespace UnityEngine.Timeline
         }
     }
 
-    public class TimelineAsset : PlayableAsset
+    public class TimelineAsset : PlayableAsset, ISerializationCallbackReceiver
     {
         [SerializeField] List<TrackAsset> m_Tracks = new List<TrackAsset>();
+
+        // A track that did not load (no file, or a type the loader can't make) is left out.
+        void ISerializationCallbackReceiver.OnBeforeSerialize() { }
+        void ISerializationCallbackReceiver.OnAfterDeserialize() => m_Tracks.RemoveAll(t => t == null);
 
         public int outputTrackCount => m_Tracks.Count;
         public TrackAsset GetOutputTrack(int index) => m_Tracks[index];
