@@ -1,6 +1,8 @@
 // Stand-in for Unity's UnityEngine.AddressableAssets (Addressables, AssetReference, AssetReferenceT<T>): loads by key from the shipped resources through Engine.LoadAsset; a missing asset gives a failed handle.
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
 
@@ -42,8 +44,8 @@ namespace UnityEngine.AddressableAssets
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { if (handle.op != null) handle.op.released = true; }
     }
 
-    /// <summary>A reference to an addressable asset; its key (m_AssetGUID) is the asset's resources path.</summary>
-    [Serializable]
+    /// <summary>A reference to an addressable asset; its key (m_AssetGUID) is the asset's resources path. In data it is that path as a string (or {"m_AssetGUID": path}).</summary>
+    [Serializable, JsonConverter(typeof(AssetReferenceConverter))]
     public class AssetReference
     {
         [SerializeField] string m_AssetGUID = "";
@@ -63,5 +65,19 @@ namespace UnityEngine.AddressableAssets
     {
         public AssetReferenceT(string guid) : base(guid) { }
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
+    }
+
+    sealed class AssetReferenceConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType) => typeof(AssetReference).IsAssignableFrom(objectType);
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            var token = JToken.Load(reader);
+            string guid = token.Type == JTokenType.Object ? (string)token["m_AssetGUID"] : token.Type == JTokenType.String ? (string)token : null;
+            return Activator.CreateInstance(objectType, guid ?? "");
+        }
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(((AssetReference)value).AssetGUID);
     }
 }
