@@ -48,8 +48,9 @@ namespace UnityEngine.Playables
         public void Play()
         {
             if (asset == null) return;
+            // Played again from its end: a fresh graph, as Unity gives after the director was stopped or disabled.
+            if (time >= duration) { DestroyGraph(); time = initialTime; }
             if (!built) Build();
-            if (time >= duration) time = initialTime;
             state = PlayState.Playing;
             stopRaised = false;
             SetTicking(true);
