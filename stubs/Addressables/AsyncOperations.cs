@@ -55,21 +55,28 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             foreach (var op in now) op.Complete();
         }
 
-        public void Complete()
+        void Complete()
         {
-            if (done) return;
-            pending.Remove(this);
-            try { result = work(); }
-            catch (Exception e) { exception = e; }
-            if (result == null && exception == null) exception = new Exception("Addressables: no asset at key " + key);
-            status = exception == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-            done = true;
-            if (status == AsyncOperationStatus.Failed) Debug.LogError(exception.Message);
-            foreach (var c in callbacks.ToArray()) c.Value();
+            if (!done)
+            {
+                try { result = work(); }
+                catch (Exception e) { exception = e; }
+                if (result == null && exception == null) exception = new Exception("Addressables: no asset at key " + key);
+                status = exception == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
+                done = true;
+                if (status == AsyncOperationStatus.Failed) Debug.LogError(exception.Message);
+            }
+            var now = callbacks.ToArray();
             callbacks.Clear();
+            foreach (var c in now) c.Value();
         }
 
-        public void AddCallback(Delegate key, Action call) { if (done) call(); else callbacks.Add(new KeyValuePair<Delegate, Action>(key, call)); }
+        // As in Addressables, a callback added to a finished operation runs on the next frame.
+        public void AddCallback(Delegate key, Action call)
+        {
+            callbacks.Add(new KeyValuePair<Delegate, Action>(key, call));
+            if (done && !pending.Contains(this)) pending.Add(this);
+        }
         public void RemoveCallback(Delegate key) => callbacks.RemoveAll(c => c.Key == key);
     }
 
