@@ -5,9 +5,9 @@ namespace cakeslice
 {
     public class OutlineEffect : MonoBehaviour
     {
-        public Color lineColor0 = Color.red;
-        public Color lineColor1 = Color.green;
-        public Color lineColor2 = Color.blue;
+        public Color lineColor0;
+        public Color lineColor1;
+        public Color lineColor2;
     }
 
     public class Outline : MonoBehaviour
