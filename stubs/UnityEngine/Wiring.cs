@@ -20,7 +20,7 @@ namespace UnityEngine
             var rootList = roots.Where(r => r).ToList();
             var controllers = new Dictionary<Type, Component>();
             foreach (var c in rootList.SelectMany(r => r.components))
-                foreach (var f in Serialization.Fields(c.GetType()))
+                foreach (var f in SerializedFields.Fields(c.GetType()))
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
                         controllers[f.FieldType] = f.GetValue(c) as Component;
             var wired = new HashSet<Component>();
@@ -40,8 +40,8 @@ namespace UnityEngine
         static void WireComponent(Component c, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
         {
             if (!wired.Add(c)) return;
-            if (c.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(c, 0);
-            foreach (var f in Serialization.Fields(c.GetType()))
+            if (c.GetType().Assembly != typeof(Object).Assembly) SerializedFields.FillDefaults(c, 0);
+            foreach (var f in SerializedFields.Fields(c.GetType()))
             {
                 var type = f.FieldType;
                 if (!typeof(Object).IsAssignableFrom(type) || f.GetValue(c) is Object set && set) continue;
