@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using DG.Tweening;
-using DG.Tweening.Plugins.Options;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine

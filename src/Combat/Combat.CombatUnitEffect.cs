@@ -1,6 +1,5 @@
 using Peltetix.SRRW.Data;
 using DG.Tweening;
-using DG.Tweening.Plugins.Options;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine

@@ -1,4 +1,3 @@
-using Peltetix.SRRW.Graphics.MissionsYAML;
 using System;
 
 namespace Peltetix.SRRW.Data

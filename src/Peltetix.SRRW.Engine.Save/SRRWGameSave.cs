@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Tactical;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Missions;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Rebel;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine {

@@ -5,14 +5,10 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 
-using Peltetix.SRRW.Utility;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Donuts;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Inventory;
-using Peltetix.SRRW.Engine.CombatRealization;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.GameSystems.Tasks;
 using UnityEngine;
-using Location = Peltetix.SRRW.GameSystems.Tasks.Location;
 
 namespace Peltetix.SRRW.Engine
 {

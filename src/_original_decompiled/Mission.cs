@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine

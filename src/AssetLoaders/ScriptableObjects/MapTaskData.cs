@@ -1,6 +1,6 @@
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.SRRWGame;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.SRRWGame;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using Peltetix.SRRW.Engine.Mission;
+using static Peltetix.SRRW.Engine.Mission;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

@@ -1,4 +1,4 @@
-using Peltetix.SRRW.Engine.SRRWGame;
+using static Peltetix.SRRW.Engine.SRRWGame;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

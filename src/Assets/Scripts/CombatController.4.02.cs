@@ -1,10 +1,6 @@
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Content;
-using Peltetix.SRRW.Engine.Content.Additives;
-using Peltetix.SRRW.Engine.Event;
-using Peltetix.SRRW.Engine.World;
+using static Peltetix.SRRW.Engine.Combat;
 using System;
 using System.Collections;
 using System.Collections.Generic;

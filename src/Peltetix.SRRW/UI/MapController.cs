@@ -1,13 +1,8 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Persistence;
-using Peltetix.SRRW.Engine.Unit;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Unit;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Sensors;
-using Peltetix.SRRW.Views;
-using Peltetix.Utilities;
-using MoonSharp.Interpreter;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ namespace Peltetix.SRRW.UI {
  using Peltetix.SRRW.Engine;
  using Peltetix.SRRW.Engine.Camaraderie;
  using static Peltetix.SRRW.Engine.Combat;
- using Peltetix.SRRW.Engine.Events;
  using static Peltetix.SRRW.Engine.SRRWGame;
  using Peltetix.SRRW.Graphics;
  using System.Collections;

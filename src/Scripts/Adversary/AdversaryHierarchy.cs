@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Adversary;
 using Peltetix.SRRW.Data;
 using UnityEngine;
 

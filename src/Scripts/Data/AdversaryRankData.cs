@@ -1,6 +1,5 @@
 using System;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Eras;
 
 namespace Peltetix.SRRW.Data
 {

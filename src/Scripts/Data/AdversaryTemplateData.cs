@@ -1,6 +1,4 @@
 using System;
-using Peltetix.SRRW.Engine.Eras;
-using Peltetix.SRRW.Engine.Gizmos;
 
 namespace Peltetix.SRRW.Data
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Eras;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 

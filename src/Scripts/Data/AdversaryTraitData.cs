@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Peltetix.SRRW.Engine.Eras;
-using Peltetix.SRRW.UI.Dialogs.Traits;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

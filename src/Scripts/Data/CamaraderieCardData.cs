@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Eras;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

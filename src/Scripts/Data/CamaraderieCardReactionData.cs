@@ -1,7 +1,6 @@
 using System;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Eras;
 
 namespace Peltetix.SRRW.Data
 {

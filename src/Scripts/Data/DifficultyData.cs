@@ -1,6 +1,5 @@
 using System;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Eras;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

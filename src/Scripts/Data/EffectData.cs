@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Peltetix.SRRW.Engine.Eras;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

@@ -1,5 +1,4 @@
 using System;
-using Peltetix.SRRW.Engine.Eras;
 
 namespace Peltetix.SRRW.Data
 {

@@ -1,5 +1,4 @@
 using System;
-using Peltetix.SRRW.Engine.Eras;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data

@@ -1,5 +1,5 @@
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Mission;
+using static Peltetix.SRRW.Engine.Mission;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -5,25 +5,12 @@ using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using DG.Tweening;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.Input;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Merchants;
-using Peltetix.SRRW.Events;
-using ControllerSupport.Platform;
-using ControllerSupport.ControllerState;
-using ControllerSupport;
-using Peltetix.ThreeUI;
-using Peltetix.RandomTools.Collections;
-using Peltetix.Unity;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using TMPro;
-using Peltetix.SRRW.UI.BattleHistory;
-using Peltetix.SRRW.UI.MerchantShop.Belongings;
 using Peltetix.SRRW.Graphics;
-using MX.SRAAi.UI;
-using Peltetix.SRRW.Data.AdversaryUnitInfo;
-using Peltetix.SRRW.Paths;
 using Vectrosity;
 
 namespace Peltetix.SRRW.UI {

@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
-using Protoconch.Debug;
 
 namespace Peltetix.SRRW.UI
 {

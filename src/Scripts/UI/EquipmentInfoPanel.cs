@@ -1,4 +1,3 @@
-using Peltetix.SRRW.Combat;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using System.Collections.Generic;

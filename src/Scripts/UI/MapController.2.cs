@@ -1,9 +1,7 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Fight;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Squad;
-using Peltetix.SRRW.SaveGame.Data;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Squad;
 using Rewired;
 using SuperTiled2Unity;
 using UnityEngine;

@@ -5,7 +5,7 @@ using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Data;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Random = UnityEngine.Random;
 
 namespace Peltetix.SRRW.UI

@@ -9,7 +9,7 @@ using Cinemachine;
 using UnityEngine.Events;
 using TMPro;
 using UnityEngine.UI;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Data;

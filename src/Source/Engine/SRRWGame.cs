@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Components;
 using UnityEngine;
 using UnityEngine.Assertions;
 using Random = UnityEngine.Random;

@@ -1,11 +1,9 @@
 using System.Collections;
 using UnityEngine;
 using Rewired;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Presentation;
-using Peltetix.SRRW.Browser;
 using Peltetix.SRRW.Engine;
 
 namespace Peltetix.SRRW.UI

@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 
 namespace Peltetix.SRRW.UI

@@ -1,8 +1,7 @@
 using Cinemachine;
 using DG.Tweening;
-using Peltetix.UI.Quick;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using System.Collections;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Peltetix.SRRW.Graphics.MissionsYAML;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Data

@@ -1,4 +1,4 @@
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,13 +1,11 @@
-using Cinemachine.Utility;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using VolumetricFogAndMist2;
 using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 
 namespace Peltetix.SRRW.UI

@@ -1,5 +1,5 @@
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Peltetix.SRRW.Engine;
 using Rewired;
-using Rewired.UI.ControlMapper;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 
 namespace Peltetix.SRRW.Engine {
     /// <summary>

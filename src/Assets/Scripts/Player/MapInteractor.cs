@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.UI;
 
 using UnityEngine;

@@ -2,12 +2,11 @@ namespace Peltetix.SRRW.UI
 {
     using System.Collections.Generic;
     using System.Linq;
-    using ControllerSupport;
+    using static ControllerSupport;
     using Peltetix.SRRW.Data;
     using Peltetix.SRRW.Engine;
-    using Peltetix.SRRW.Engine.Combat;
-    using Peltetix.SRRW.Engine.Gameplay;
-    using Peltetix.SRRW.Engine.Power;
+    using static Peltetix.SRRW.Engine.Combat;
+    using static Peltetix.SRRW.Engine.Power;
     using Peltetix.SRRW.Graphics;
     using UnityEngine;
 

@@ -1,7 +1,7 @@
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,6 @@
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

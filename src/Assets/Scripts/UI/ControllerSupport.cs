@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DG.Tweening.Core;
 using Peltetix.SRRW.Engine;
 using Rewired;
 using Rewired.Data.Mapping;

@@ -1,7 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Peltetix.Extensions;
-using Ext = Peltetix.Extensions.Extensions;
 using Peltetix.SRRW.Engine;
 using System.Dynamic;
 using static Peltetix.SRRW.UI.GameMenuController;
@@ -10,7 +8,6 @@ using Rewired;
 using DG.Tweening;
 using System.Linq;
 using UnityEngine.UI;
-using EnhancedUI.EnhancedScroller;
 
 namespace Peltetix.SRRW.UI
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 
 namespace Peltetix.SRRW.UI
 {

@@ -1,18 +1,14 @@
 using System.Collections;
 using System.Collections.Generic;
-using Peltetix.SRRW.Audio;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Utility;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
 using static Peltetix.SRRW.Data.GameData;
-using EventQueue = Peltetix.SRRW.UI.EventQueueModule.EventQueue;
-using UIBackgroundType = Peltetix.SRRW.UI.MapFightBackgroundPanel.UIBackgroundType;
 
 namespace Peltetix.SRRW.UI
 {

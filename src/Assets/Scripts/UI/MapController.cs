@@ -1,22 +1,14 @@
 #define ASSERTIONS
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Cinemachine;
 using DG.Tweening;
-using Peltetix.Audio;
-using Peltetix.Data;
-using Peltetix.Engine;
-using Peltetix.SRRW.CampaignManagement;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.Map;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Squad;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Squad;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Scenery;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.UI.Tooltips;
-using Peltetix.UI;
 using Rewired;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,8 +22,6 @@ using UnityEngine.Rendering;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Rewired.UI.ControlMapper;
-using DG.Tweening.Plugins.Options;
 using UnityEngine.Assertions;
 
 namespace Peltetix.SRRW.UI

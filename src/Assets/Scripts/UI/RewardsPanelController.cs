@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using NaughtyAttributes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

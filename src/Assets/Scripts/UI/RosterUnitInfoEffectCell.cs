@@ -1,6 +1,5 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using NaughtyAttributes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

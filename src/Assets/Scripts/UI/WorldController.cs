@@ -13,7 +13,7 @@ using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using DG.Tweening;
 
 namespace Peltetix.SRRW.UI

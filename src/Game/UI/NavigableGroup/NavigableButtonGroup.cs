@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -3,30 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-using Peltetix.RewiredExtension;
-using Peltetix.Localization;
-using Peltetix.UnityExtension;
-using Peltetix.SRRW.Architecture;
 using Peltetix.SRRW.Engine.Adversary;
 
 using AdversaryData = Peltetix.SRRW.Data.AdversaryData;
-using AdversaryHierarchyData = Peltetix.SRRW.Data.AdversaryHierarchyData;
 using AdversaryRankData = Peltetix.SRRW.Data.AdversaryRankData;
 using AdversaryChatterData = Peltetix.SRRW.Data.AdversaryChatterData;
-using BuildingData = Peltetix.SRRW.Data.BuildingData;
-using CutsceneSetToSpawnData = Peltetix.SRRW.Data.CutsceneSetToSpawnData;
 using EquipmentData = Peltetix.SRRW.Data.EquipmentData;
 using EraData = Peltetix.SRRW.Data.EraData;
 using EventOptionData = Peltetix.SRRW.Data.EventOptionData;
 using EventStageData = Peltetix.SRRW.Data.EventStageData;
 using GameRulesData = Peltetix.SRRW.Data.GameRulesData;
-using HealerData = Peltetix.SRRW.Data.HealerData;
-using HeroBaseData = Peltetix.SRRW.Data.HeroBaseData;
 using HeroChatterData = Peltetix.SRRW.Data.HeroChatterData;
 using MerchantData = Peltetix.SRRW.Data.MerchantData;
 using PlanetData = Peltetix.SRRW.Data.PlanetData;
 using PlanetSetData = Peltetix.SRRW.Data.PlanetSetData;
-using RewardsBlockData = Peltetix.SRRW.Data.RewardsBlockData;
 using SquadData = Peltetix.SRRW.Data.SquadData;
 using MetaProgressionUnlockData = Peltetix.SRRW.Data.MetaProgressionUnlockData;
 using MetaUnlockData = Peltetix.SRRW.Data.MetaUnlockData;
@@ -38,11 +28,7 @@ using TargetingLogicData = Peltetix.SRRW.Data.TargetingLogicData;
 using MapSquadBehaviourData = Peltetix.SRRW.Data.MapSquadBehaviourData;
 using MetaPurchasedUnlockData = Peltetix.SRRW.Data.MetaPurchasedUnlockData;
 using ResourceTypeData = Peltetix.SRRW.Data.ResourceTypeData;
-using ShopBlockData = Peltetix.SRRW.Data.ShopBlockData;
-using UiController = Peltetix.SRRW.Interface.UiController;
 using UnitData = Peltetix.SRRW.Data.UnitData;
-using Utils = Peltetix.SRRW.Data.Utils;
-using MissionCategoryData = Peltetix.SRRW.Data.MissionCategoryData;
 using AnalyticsManager = Peltetix.SRRW.Data.AnalyticsManager;
 
 namespace Peltetix.SRRW.Engine {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Peltetix.SRRW.Resources;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.UnityUtilities;
-using Peltetix.SRRW.Rewired;
 using DG.Tweening;
 using TMPro;
 

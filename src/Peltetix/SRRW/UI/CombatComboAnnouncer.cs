@@ -1,8 +1,6 @@
 using UnityEngine;
-using Peltetix.SRRW.Resources;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Messaging;
 using TMPro;
 
 namespace Peltetix.SRRW.UI

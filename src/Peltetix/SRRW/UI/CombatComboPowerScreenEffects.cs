@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
-using Peltetix.SRRW.Resources;
 using Peltetix.SRRW.Engine;
 using DG.Tweening;
 using TMPro;

@@ -1,4 +1,4 @@
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using UnityEngine;
 using UnityEngine.UI;
 

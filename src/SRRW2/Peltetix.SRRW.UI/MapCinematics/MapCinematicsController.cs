@@ -6,7 +6,7 @@ using UnityEngine.Playables;
 using UnityEngine.Timeline;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Data;
 using DG.Tweening;
 

@@ -1,4 +1,3 @@
-using Game;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using TMPro;

@@ -1,15 +1,7 @@
-using Peltetix.SRRW.Behaviours;
 using Peltetix.SRRW.Data;
 using static Peltetix.SRRW.Data.AnalyticsManager;
-using Peltetix.SRRW.Engine.Bases;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Quests;
-using Peltetix.SRRW.LevelUp;
-using Peltetix.SRRW.Master;
-using Peltetix.SRRW.Shop;
-using Peltetix.SRRW.Visualization.Core;
-using Map;
-using Sirenix.OdinInspector;
+using static Peltetix.SRRW.Engine.Map;
 using System;
 using System.Collections;
 using System.Collections.Generic;

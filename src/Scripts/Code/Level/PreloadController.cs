@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.UI

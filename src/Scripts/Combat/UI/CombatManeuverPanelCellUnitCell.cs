@@ -2,11 +2,11 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Rewired;
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.UI

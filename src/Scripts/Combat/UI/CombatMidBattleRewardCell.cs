@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Rewired;
 using DG.Tweening;
 using Peltetix.SRRW.Engine;

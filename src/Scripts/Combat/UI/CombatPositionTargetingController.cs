@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

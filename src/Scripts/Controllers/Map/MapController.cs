@@ -1,9 +1,6 @@
-using Peltetix.ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.StatsTracking;
-using Peltetix.SRRW.UI.Spatial;
-using Peltetix.SRRW.VFX;
 using System;
 using System.Collections;
 using System.Collections.Generic;

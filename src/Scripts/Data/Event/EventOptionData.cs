@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Peltetix.SRRW.Engine.EventStage;
+using static Peltetix.SRRW.Engine.EventStage;
 
 namespace Peltetix.SRRW.Data
 {

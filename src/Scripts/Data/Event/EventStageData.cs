@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Peltetix.SRRW.Engine.EventStage;
+using static Peltetix.SRRW.Engine.EventStage;
 
 namespace Peltetix.SRRW.Data
 {

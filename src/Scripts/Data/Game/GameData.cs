@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-using Peltetix.SRRW.Engine.Unit;
+using static Peltetix.SRRW.Engine.Unit;
 
 namespace Peltetix.SRRW.Data
 {

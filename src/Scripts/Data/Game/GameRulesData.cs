@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Peltetix.SRRW.Engine.ResourceCollection;
+using static Peltetix.SRRW.Engine.ResourceCollection;
 
 namespace Peltetix.SRRW.Data
 {

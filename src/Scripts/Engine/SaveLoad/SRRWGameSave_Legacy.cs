@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.Battle;
 using Peltetix.SRRW.Engine.Adversary;
 using UnityEngine;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;

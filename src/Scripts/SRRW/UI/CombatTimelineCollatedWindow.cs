@@ -1,4 +1,4 @@
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using System.Collections.Generic;
 using UnityEngine;
 

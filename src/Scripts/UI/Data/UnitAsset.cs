@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Mission;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;

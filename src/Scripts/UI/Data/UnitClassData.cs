@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Data {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using Peltetix.Maths;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Combat.Effect;
-using Peltetix.SRRW.UI.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Serialization;

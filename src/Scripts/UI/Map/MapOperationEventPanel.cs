@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using static Peltetix.SRRW.Engine.Combat.CombatUnitPower;
 
 namespace Peltetix.SRRW.UI

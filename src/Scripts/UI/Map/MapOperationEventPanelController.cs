@@ -1,5 +1,5 @@
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Engine;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using TMPro;
 using UnityEngine;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.UI.Widgets;
 
 namespace Peltetix.SRRW.UI
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using System;
 
 namespace Peltetix.SRRW.UI

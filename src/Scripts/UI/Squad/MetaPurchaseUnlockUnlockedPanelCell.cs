@@ -2,7 +2,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Peltetix.SRRW.Engine;
-using Peltetix.Utilities;
 
 namespace Peltetix.SRRW.UI {
     public class MetaPurchaseUnlockUnlockedPanelCell : AnimatingPanel {

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.Utilities;
 using System;
 
 namespace Peltetix.SRRW.UI {

@@ -5,10 +5,9 @@ using System.Collections;
 using DG.Tweening;
 using cakeslice;
 using JulienFoucher;
-using Peltetix.Logging;
 using Peltetix.SRRW.UI;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Graphics

@@ -4,14 +4,9 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
-using Peltetix.SRRW.Animation;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Input;
-using Peltetix.Utility;
-using Peltetix.Fx3D;
-using Peltetix.Upgrade;
 
 namespace Peltetix.SRRW.UI
 {

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.View;
-using SRRWGameSave = Peltetix.SRRW.Save.SRRWGameSave;
+using SRRWGameSave = Peltetix.SRRW.Engine.SRRWGameSave;
 
 namespace Peltetix.SRRW.Engine {
 

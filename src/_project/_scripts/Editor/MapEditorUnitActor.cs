@@ -5,9 +5,8 @@ using DG.Tweening;
 using SuperTiled2Unity;
 
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.StarRenegades;
 
 namespace Peltetix.SRRW.Editor
 {

@@ -4,9 +4,8 @@ using System;
 
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.StarRenegades;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 
 namespace Peltetix.SRRW.Editor
 {

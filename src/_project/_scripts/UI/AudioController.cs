@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 
-using Peltetix.SRRW.StarRenegades;
 
 namespace Peltetix.SRRW.UI
 {

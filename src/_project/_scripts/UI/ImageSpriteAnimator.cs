@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.StarRenegades;
 
 namespace Peltetix.SRRW.UI
 {

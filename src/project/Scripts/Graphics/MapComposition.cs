@@ -2,8 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Squad;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Squad;
 using Peltetix.SRRW.Data;
 using UnityEngine;
 

@@ -6,11 +6,11 @@ using UnityEngine.UI;
 using TMPro;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using static Peltetix.SRRW.Engine.EventStage;
 using static Peltetix.SRRW.UI.AudioController;
 using static Peltetix.SRRW.UI.MapController;
-using static AnimatingPanel;
+using static Peltetix.SRRW.UI.AnimatingPanel;
 
 namespace Peltetix.SRRW.UI
 {

@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 
 namespace Peltetix.SRRW.UI
 {

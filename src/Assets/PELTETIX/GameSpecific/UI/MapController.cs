@@ -10,14 +10,10 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Equip;
-using Peltetix.SRRW.Engine.EventStage;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Rewards;
-using Peltetix.SRRW.Engine.Traits;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.EventStage;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
-using RSG;
 using TMPro;
 
 namespace Peltetix.SRRW.UI {

@@ -6,19 +6,9 @@ using Rewired;
 using DG.Tweening;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Unity.Profiling;
-using Unity.Collections;
-using Tilemaps;
-using Peltetix.SRRW.Engine.Status;
-using Peltetix.SRRW.Engine.Hero;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine.SceneManagement;
-using Peltetix.SRRW.SceneMgmt;
-using DG.Tweening.Core;
-using DG.Tweening.Plugins.Options;
-using Peltetix.SRRW.Engine.Power;
-using Peltetix.SRRW.AdditiveScenes;
-using Peltetix.SRRW.Engine.Spectacles;
+using static Peltetix.SRRW.Engine.Power;
 
 namespace Peltetix.SRRW.UI {
     public partial class CombatController : GameMonoBehaviour {

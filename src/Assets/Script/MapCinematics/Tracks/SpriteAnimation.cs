@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Doozy.Engine.UI;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
 using UnityEngine;

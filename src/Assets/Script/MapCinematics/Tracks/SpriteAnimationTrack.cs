@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using DG.Tweening;
-using Doozy.Engine.UI;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Storage;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine.Camaraderie

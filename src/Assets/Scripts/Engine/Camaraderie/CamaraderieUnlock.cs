@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Storage;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine.Camaraderie

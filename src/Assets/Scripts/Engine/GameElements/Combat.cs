@@ -2,8 +2,7 @@ using System.Xml.Serialization;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Exceptions;
-using SRRWGameSave;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine

@@ -1,7 +1,7 @@
 using System;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using SRRWGameSave;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 
 namespace Peltetix.SRRW.Engine
 {

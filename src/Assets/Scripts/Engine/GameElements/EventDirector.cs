@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Peltetix.SRRW.Clients.Server.ClientSave;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using SRRWGameSave;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine

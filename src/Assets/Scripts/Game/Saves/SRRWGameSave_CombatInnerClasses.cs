@@ -1,11 +1,9 @@
-using Peltetix.Extensions;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine
 {
-	using Combat = Peltetix.SRRW.GameLogic.Combat;
 
 	public partial class SRRWGameSave
 	{

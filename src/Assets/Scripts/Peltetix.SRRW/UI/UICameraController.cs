@@ -1,11 +1,4 @@
 using DG.Tweening;
-using Peltetix.Audio;
-using Peltetix.SRRW.AI;
-using Peltetix.SRRW.Character.Enum;
-using Peltetix.SRRW.Engine.Battle;
-using Peltetix.SRRW.Engine.Interactions;
-using Peltetix.SRRW.Input;
-using Peltetix.SRRW.Utilities;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

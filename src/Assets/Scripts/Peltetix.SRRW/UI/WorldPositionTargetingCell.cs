@@ -1,7 +1,4 @@
 using DG.Tweening;
-using Peltetix.Audio;
-using Peltetix.SRRW.Debugging;
-using Peltetix.SRRW.Utilities;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

@@ -5,7 +5,6 @@ using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Graphics;
 using UnityEngine;
 using UnityEngine.Timeline;
-using static Peltetix.SRRW.Graphics.AdversaryTraitTextController;
 
 namespace Peltetix.SRRW.UI
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Graphics;

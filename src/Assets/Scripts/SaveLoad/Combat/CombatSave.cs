@@ -1,14 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Combat;
-using Combat.UI;
-using Combat.Manipulator;
-using ResourceCollection;
-using MailboxProcessor = Combat.UI.MailboxProcessor;
-using TargetInfo = Combat.UI.TargetInfo;
-using RewiredConsts;
-using DA;
-using DA.UI;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.ResourceCollection;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Camaraderie;
 

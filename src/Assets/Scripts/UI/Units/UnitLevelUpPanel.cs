@@ -8,7 +8,6 @@ using UnityEngine.UI;
 
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.GameGlobal.PreLoadObjects;
 
 namespace Peltetix.SRRW.UI
 {

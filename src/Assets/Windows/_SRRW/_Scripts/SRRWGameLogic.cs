@@ -9,10 +9,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.Utility;
-using Pathfinding.Util;
-using Remaster.MapEditor;
-using Steamworks;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -1,6 +1,6 @@
 using DG.Tweening;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

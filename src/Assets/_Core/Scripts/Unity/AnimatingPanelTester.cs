@@ -1,4 +1,3 @@
-using Peltetix.SRRW.UI.Tutorial;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-using Peltetix.Engine.Serialization;
-using Peltetix.Extensions;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.GameSave;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using Peltetix.SRRW.Data;

@@ -1,11 +1,8 @@
 namespace Peltetix.SRRW.Engine
 {
     using Data;
-    using Unit;
-    using Power;
-    using Effect;
-    using Arena;
-    using Currency;
+    using static Power;
+    using static Effect;
     using Camaraderie;
     using System;
     using System.Collections.Generic;

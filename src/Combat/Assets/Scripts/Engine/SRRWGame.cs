@@ -1,8 +1,6 @@
 namespace Peltetix.SRRW.Engine {
     using Peltetix.SRRW.Data;
-    using Peltetix.SRRW.Devkit;
     using Peltetix.SRRW.Engine.Adversary;
-    using Peltetix.SRRW.Engine.Core;
     using System;
     using System.Collections;
     using System.Collections.Generic;

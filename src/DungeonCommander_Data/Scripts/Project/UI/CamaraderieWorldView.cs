@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
 using UnityEngine;
 

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Mission;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Mission;
 using TMPro;
 using UnityEngine;
 

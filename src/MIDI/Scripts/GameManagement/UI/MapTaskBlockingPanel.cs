@@ -1,5 +1,5 @@
 using DG.Tweening;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

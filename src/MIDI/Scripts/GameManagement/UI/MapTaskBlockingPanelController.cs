@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

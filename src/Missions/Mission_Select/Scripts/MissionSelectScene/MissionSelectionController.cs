@@ -1,7 +1,6 @@
 using System.Collections;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Utility;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

@@ -1,9 +1,7 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Math;
-using Peltetix.SRRW.Engine.Power;
-using Peltetix.SRRW.Engine.UI;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Power;
 using Peltetix.SRRW.Graphics;
 using System;
 using System.Collections.Generic;

@@ -4,11 +4,11 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.EventSystems;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Graphics;
 

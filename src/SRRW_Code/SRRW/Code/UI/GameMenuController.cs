@@ -2,12 +2,9 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using System;
 using System.Linq;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Engine;
 using Vectrosity;
-using Peltetix.Steamworks.Client;
-using Peltetix.Unity.Platforms.Switch.Client;
-using Peltetix.Unity.Platforms.XboxOne.Client;
 
 namespace Peltetix.SRRW.UI
 {

@@ -1,15 +1,10 @@
 using DG.Tweening;
-using Peltetix.SRRW.Audio;
-using Peltetix.SRRW.Battle;
-using Peltetix.SRRW.ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Event;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Meta;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.UI.Impl;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using UnityEngine;
 using DG.Tweening;
 using System.Collections.Generic;

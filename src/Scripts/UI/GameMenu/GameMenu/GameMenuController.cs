@@ -1,8 +1,5 @@
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Difficulty;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Effects;
-using Peltetix.SRRW.Rewired;
 using Rewired;
 using System;
 using System.Collections;

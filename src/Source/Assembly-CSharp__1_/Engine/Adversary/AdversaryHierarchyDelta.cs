@@ -1,6 +1,4 @@
-using DG.Serialization;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.SoundEffects;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine.Adversary

@@ -1,4 +1,3 @@
-using DG.Serialization;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine.Adversary

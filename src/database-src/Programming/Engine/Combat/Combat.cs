@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Utilities.IO;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Combat;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.UI;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine.Camaraderie

@@ -1,13 +1,8 @@
-using Peltetix.SRRW.CustomNPant;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Dialogue;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Menu;
-using Peltetix.SRRW.Utility;
-using NPant;
+using static Peltetix.SRRW.Engine.Map;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

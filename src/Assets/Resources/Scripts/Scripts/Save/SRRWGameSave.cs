@@ -5,18 +5,12 @@ using UnityEngine.AddressableAssets;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
-using Peltetix.Utils;
 using Rewired;
 using Cinemachine;
 using TMPro;
 using DG.Tweening;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Utils;
 using static Peltetix.SRRW.Engine.SRRWGame;
-using static Peltetix.SRRW.Data.DataUtils;
-using static Peltetix.SRRW.Data.NarrativeData;
-using AssetLoader = Peltetix.SRRW.Utils.AssetLoader;
-using static Peltetix.SRRW.Utils.AssetLoader;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -1,6 +1,5 @@
 using Cinemachine;
 using Peltetix.SRRW.Data;
-using Rewired.UI.ControlMapper;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +7,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using static SRRWGameSave;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 
 namespace Peltetix.SRRW.Engine
 {

@@ -3,7 +3,6 @@ namespace Peltetix.SRRW.Engine {
     using System.Collections.Generic;
     using UnityEngine;
     using UnityEngine.Assertions;
-    using Peltetix.Serialization;
     public partial class SRRWGameSave
     {
         #region Maps

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
 
 namespace Peltetix.SRRW.UI

@@ -1,6 +1,6 @@
 using System.Collections;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 

@@ -1,5 +1,5 @@
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 

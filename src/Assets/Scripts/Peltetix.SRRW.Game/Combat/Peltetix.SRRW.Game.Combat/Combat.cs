@@ -1,5 +1,4 @@
 using Peltetix.SRRW.Data;
-using Peltetix.XEvents;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Peltetix.SRRW.Utilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
 using DG.Tweening;
-using Peltetix.SRRW.Engine.Mission;
+using static Peltetix.SRRW.Engine.Mission;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

@@ -1,9 +1,8 @@
 using DG.Tweening;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.UI.Combat;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Peltetix.UnityUtilities.Debug;
 using System.Collections.Generic;
 using TMPro;
 using Peltetix.SRRW.Data;

@@ -2,7 +2,6 @@ using UnityEngine;
 using TMPro;
 using Peltetix.SRRW.Engine;
 using UnityEngine.UI;
-using Rewired.ComponentControls;
 
 namespace Peltetix.SRRW.UI
 {

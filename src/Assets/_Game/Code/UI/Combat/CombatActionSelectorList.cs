@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Cinemachine;
 
 namespace Peltetix.SRRW.UI

@@ -6,7 +6,7 @@ using TMPro;
 
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine.EventSystems;
 
 namespace Peltetix.SRRW.UI

@@ -5,7 +5,7 @@ using DG.Tweening;
 using UnityEngine.EventSystems;
 
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 
 namespace Peltetix.SRRW.UI
 {

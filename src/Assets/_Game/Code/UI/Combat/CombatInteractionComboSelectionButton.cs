@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Rewired;
 
 namespace Peltetix.SRRW.UI

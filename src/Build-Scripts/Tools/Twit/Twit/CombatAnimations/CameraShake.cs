@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.UI.WorldController;
+using static Peltetix.SRRW.UI.WorldController;
 using Cinemachine;
 
 namespace Peltetix.SRRW.CombatAnimations

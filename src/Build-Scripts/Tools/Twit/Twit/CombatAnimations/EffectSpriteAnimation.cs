@@ -4,7 +4,7 @@ using UnityEngine.Timeline;
 using System.Collections.Generic;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.UI.WorldController;
+using static Peltetix.SRRW.UI.WorldController;
 using Peltetix.SRRW.Data;
 
 using Math = System.Math;

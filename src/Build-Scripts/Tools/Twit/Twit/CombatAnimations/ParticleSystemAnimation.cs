@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Timeline;
 using UnityEngine.Playables;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.UI.WorldController;
+using static Peltetix.SRRW.UI.WorldController;
 using Peltetix.SRRW.Graphics;
 
 namespace Peltetix.SRRW.CombatAnimations

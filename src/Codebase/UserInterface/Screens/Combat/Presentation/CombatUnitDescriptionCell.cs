@@ -2,16 +2,15 @@ using System;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Extensions;
 using UnityEngine.UI;
 
 namespace Peltetix.SRRW.UI
 {
-    using ControllerSupport;
+    using static ControllerSupport;
 
     public class CombatUnitDescriptionCell : AnimatingPanel, 
         ICombatHUDTraitCellController, ICombatHUDBuffCellController

@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Peltetix.SRRW.Graphics;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 

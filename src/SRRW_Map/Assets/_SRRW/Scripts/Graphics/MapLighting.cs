@@ -1,6 +1,5 @@
 using DG.Tweening;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Input;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

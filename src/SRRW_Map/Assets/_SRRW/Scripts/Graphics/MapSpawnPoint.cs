@@ -1,4 +1,3 @@
-using Peltetix.SRRW.GameModes;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 

@@ -1,9 +1,7 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.GameModes.Gauntlet;
-using Peltetix.SRRW.Networking;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.UI;
 using System.Collections.Generic;
 using UnityEngine;

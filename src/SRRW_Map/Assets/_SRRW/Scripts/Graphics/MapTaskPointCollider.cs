@@ -1,5 +1,4 @@
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Input;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,7 +1,5 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.GameModes;
-using Peltetix.SRRW.Input;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 

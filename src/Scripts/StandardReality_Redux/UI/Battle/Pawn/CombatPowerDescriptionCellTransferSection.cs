@@ -1,9 +1,7 @@
 using System;
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Combat.Board.Pawn;
-using Peltetix.SRRW.Engine.Combat.CombatState;
+using static Peltetix.SRRW.Engine.Combat;
 using Rewired.Integration.UnityUI;
 using TMPro;
 using UnityEngine;

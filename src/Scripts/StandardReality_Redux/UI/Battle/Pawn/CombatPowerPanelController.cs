@@ -1,10 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Combat.Board;
-using Peltetix.SRRW.Engine.Combat.CombatState;
-using Peltetix.SRRW.Random;
+using static Peltetix.SRRW.Engine.Combat;
 
 namespace Peltetix.SRRW.UI
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
 using UnityEngine.Events;
-using Peltetix.SRRW.Graphics.MapCinematics;
 using Peltetix.SRRW.UI;
 
 namespace Peltetix.SRRW.MapCinematics

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using ScriptableObjectArchitecture;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

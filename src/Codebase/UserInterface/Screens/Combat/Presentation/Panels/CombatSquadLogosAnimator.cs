@@ -1,6 +1,5 @@
 using System;
 using DG.Tweening;
-using ScriptableObjectArchitecture;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI

@@ -3,7 +3,6 @@ namespace Peltetix.SRRW.Engine.Camaraderie
     using System;
     using Peltetix.SRRW.Data;
     using UI;
-    using UI.Data;
     using UnityEngine;
 
     public class CamaraderieCard : GameElement, ICard

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Peltetix.SRRW.Combat;
 
 namespace Peltetix.SRRW.Engine
 {

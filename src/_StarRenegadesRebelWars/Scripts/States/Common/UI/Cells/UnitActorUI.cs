@@ -1,7 +1,6 @@
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Managers;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,22 +1,10 @@
-using MapMeta.Data.EventTriggers;
-using MapMeta.Data.Interactables;
-using MapMeta.Data.Tags;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.Adversary;
-using Peltetix.SRRW.Data.Atlas;
-using Peltetix.SRRW.Data.Camaraderie;
-using Peltetix.SRRW.Data.Skills;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Generation;
-using Mission;
-using Mission.Triggers;
-using Mission.Data;
 using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using Peltetix.SRRW.Engine.Data.UI;
 
 namespace Peltetix.SRRW.Engine
 {

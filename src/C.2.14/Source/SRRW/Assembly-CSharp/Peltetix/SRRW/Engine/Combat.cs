@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Peltetix.Audio;
 using Peltetix.SRRW.Data;
 using UnityEngine;
 
