@@ -575,7 +575,7 @@ namespace Peltetix.SRRW.Engine {
             return isPrologue;
         }
 
-        public GameElementCollection<Map.Map> LoadActiveMaps() {
+        public GameElementCollection<Map> LoadActiveMaps() {
             return maps.Load(activeMaps);
         }
 
@@ -619,7 +619,7 @@ namespace Peltetix.SRRW.Engine {
             return missionHoursElapsed;
         }
 
-        public Combat.Combat LoadActiveCombat() {
+        public Combat LoadActiveCombat() {
             return combats.Load(activeCombat);
         }
 
@@ -675,7 +675,7 @@ namespace Peltetix.SRRW.Engine {
             return dialogueTexts.Load(currentDialogueText);
         }
 
-        public Map.Map LoadPlayerMapOverride() {
+        public Map LoadPlayerMapOverride() {
             return maps.Load(playerMapOverride);
         }
 

@@ -7,7 +7,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
 	public class CamaraderieManeuverTracker : GameElement
 	{
 		private CamaraderieManeuver maneuver;
-		private Combat.Combat combat;
+		private Combat combat;
 		private Combat.CombatUnit enemyUnit;
 		private Combat.CombatUnit playerUnit1;
 		private Combat.CombatUnit playerUnit2;
@@ -33,7 +33,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
 		/// <summary>
 		/// The combat.
 		/// </summary>
-		public Combat.Combat Combat
+		public Combat Combat
 		{
 			get { return combat; }
 		}
@@ -73,7 +73,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
 		/// <summary>
 		/// Constructs a new maneuver tracker for the specified maneuver.
 		/// </summary>
-		public CamaraderieManeuverTracker(CamaraderieManeuver maneuver, Combat.Combat combat, Combat.CombatUnit enemyUnit)
+		public CamaraderieManeuverTracker(CamaraderieManeuver maneuver, Combat combat, Combat.CombatUnit enemyUnit)
 			: base(maneuver)
 		{
 			this.maneuver = maneuver;

@@ -38,7 +38,7 @@ namespace Peltetix.SRRW.Engine
 					return dict;
 				}
 
-				public void SaveCombat(Combat.Combat combat)
+				public void SaveCombat(Combat combat)
 				{
 					this.combat = save.combats.Save(combat);
 				}
@@ -354,7 +354,7 @@ namespace Peltetix.SRRW.Engine
 					combatEvent.Save(this);
 				}
 
-				public Combat.Combat LoadCombat()
+				public Combat LoadCombat()
 				{
 					return save.combats.Load(combat);
 				}
@@ -522,7 +522,7 @@ namespace Peltetix.SRRW.Engine
 					return dict;
 				}
 
-				public void SaveCombat(Combat.Combat combat)
+				public void SaveCombat(Combat combat)
 				{
 					this.combat = save.combats.Save(combat);
 				}
@@ -722,7 +722,7 @@ namespace Peltetix.SRRW.Engine
 
 				private CombatSave Combat { get { return save.combats[combat]; } }
 
-				public Combat.Combat LoadCombat()
+				public Combat LoadCombat()
 				{
 					return save.combats.Load(combat);
 				}

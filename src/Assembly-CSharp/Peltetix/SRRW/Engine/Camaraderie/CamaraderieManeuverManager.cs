@@ -350,7 +350,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
         
-        private void CompleteManeuver(Combat.Combat combat, CamaraderieManeuver maneuver)
+        private void CompleteManeuver(Combat combat, CamaraderieManeuver maneuver)
         {
             if (!maneuver.ManeuverData.beginsRevealed)
             {
@@ -393,7 +393,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatConnected(Combat.Combat combat)
+        private void OnCombatConnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled += OnPowerExecutionScheduled;
             combat.OnPowerExecuting += OnPowerExecuted;
@@ -406,7 +406,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatDisconnected(Combat.Combat combat)
+        private void OnCombatDisconnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled -= OnPowerExecutionScheduled;
             combat.OnPowerExecuting -= OnPowerExecuted;

@@ -582,7 +582,7 @@ namespace Peltetix.SRRW.Engine
             this.isPrologue = isPrologue;
         }
 
-        public void SaveActiveMaps(GameElementCollection<Map.Map> activeMaps)
+        public void SaveActiveMaps(GameElementCollection<Map> activeMaps)
         {
             this.activeMaps = maps.Save(activeMaps);
         }
@@ -720,7 +720,7 @@ namespace Peltetix.SRRW.Engine
             this.currentDialogueText = dialogueTexts.Save(currentDialogueText);
         }
 
-        public void SavePlayerMapOverride(Map.Map playerMapOverride)
+        public void SavePlayerMapOverride(Map playerMapOverride)
         {
             this.playerMapOverride = maps.Save(playerMapOverride);
         }

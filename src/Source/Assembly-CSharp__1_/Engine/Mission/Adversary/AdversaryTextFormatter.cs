@@ -60,7 +60,7 @@ namespace Peltetix.SRRW.Engine.Adversary
         /// <returns>
         /// The formatted text.
         /// </returns>
-        public static string Format(string text, Mission.Mission activeMission,
+        public static string Format(string text, Mission activeMission,
             Adversary replyTarget, Adversary dialogueTarget)
         {
             while (true)

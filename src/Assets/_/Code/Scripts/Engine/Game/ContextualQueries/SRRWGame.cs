@@ -105,8 +105,8 @@ namespace Peltetix.SRRW.Engine
         private EquipmentInventory playerInventory;
         private PlanetSet currentPlanetSet;
         private PlanetSet rootPlanetSet;
-        private Mission.Mission activeMission;
-        private Mission.Mission lastMission;
+        private Mission activeMission;
+        private Mission lastMission;
         private int missionHoursElapsed;
         private List<MissionTrigger.CarryoverData> carryoverMissionTriggers;
         private Combat activeCombat;
@@ -179,8 +179,8 @@ namespace Peltetix.SRRW.Engine
         public event Action<Map.MapTask> OnPlayerPerformingTask = (a) => { };
         public event Action<Map.MapTask> OnPlayerPerformedTask = (a) => { };
         public event Action<DialogueText> OnDialogueTextTriggered = (a) => { };
-        public event Action<Mission.Mission> OnMissionConnected = (a) => { };
-        public event Action<Mission.Mission> OnMissionDisconnected = (a) => { };
+        public event Action<Mission> OnMissionConnected = (a) => { };
+        public event Action<Mission> OnMissionDisconnected = (a) => { };
         public event Action<Merchant> OnMerchantEncounter = (a) => { };
         public event Action<Merchant> OnLeaveMerchantEncounter = (a) => { };
         public event Action<Map> OnChangeMap = (a) => { };
