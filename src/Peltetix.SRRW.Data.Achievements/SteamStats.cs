@@ -1,0 +1,18 @@
+using UnityEngine;
+
+namespace Peltetix.SRRW.Data.Achievements
+{
+    /// <summary>
+    /// The Steam achievements and stats. The platform's service is not available here: nothing is reported.
+    /// </summary>
+    public class SteamStats : MonoBehaviour, IAchievementListener
+    {
+        public void UnlockAchievement(AchievementData achievement)
+        {
+        }
+
+        public void SetStat(string name, int value)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peltetix.SRRW.Engine.Adversary
+{
+    public interface IAdversaryHierarchyRank
+    {
+    }
+}

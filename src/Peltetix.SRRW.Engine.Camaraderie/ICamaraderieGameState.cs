@@ -1,0 +1,6 @@
+namespace Peltetix.SRRW.Engine.Camaraderie
+{
+  public interface ICamaraderieGameState
+  {
+  }
+}
