@@ -662,7 +662,7 @@ namespace Peltetix.SRRW.UI
 
                 if (doorTask != null && mapController.Game.CanPlayerPerformTask(doorTask))
                 {
-                    if (doorTask.State == Map.MapTask.TaskState.Unassigned && doorTask.BlockingSource != null &&
+                    if (doorTask.State == Map.MapTask.TaskState.Activated && doorTask.BlockingSource != null &&
                         doorTask.BlockingSource.State == Map.MapTask.TaskState.Deactivated)
                     {
                         isPlayerAtBlockade = true;

@@ -121,7 +121,7 @@ namespace Peltetix.SRRW.UI {
                             mapController.CursorController.SetState(CursorController.State.CanEnterDoor);
                         }
                         else {
-                            if (task.State == MapTask.TaskState.Active && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
+                            if (task.State == MapTask.TaskState.Activated && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
                                 mapController.CursorController.SetState(CursorController.State.CanInteract);
                             }
                             else {
@@ -139,7 +139,7 @@ namespace Peltetix.SRRW.UI {
                     if (mapController.Game.InRebelBase) {
                         var buildingType = taskPointCollider.taskPoint.BuildingType;
                         var isBuildingUnlocked = mapController.Game.IsRebelBuildingUnlocked(buildingType.ToString().ToLower());
-                        mapController.CursorController.SetState(buildingType == RebelBuildingData.UIBuildingType.DialogueComplete ? CursorController.State.CanTravel : buildingType == RebelBuildingData.UIBuildingType.Empty ? CursorController.State.CanTravel : !isBuildingUnlocked ? CursorController.State.CanTravel : CursorController.State.CanInteract);
+                        mapController.CursorController.SetState(buildingType == RebelBuildingData.UIBuildingType.DialogueComplete ? CursorController.State.CanTravel : buildingType == RebelBuildingData.UIBuildingType.None ? CursorController.State.CanTravel : !isBuildingUnlocked ? CursorController.State.CanTravel : CursorController.State.CanInteract);
                     }
                     else if (mapController.state is AdversaryHierarchyState) {
                         var rank = mapController.Game.AdversaryHierarchy.GetRank(taskPointCollider.taskPoint.taskPointID);
@@ -604,7 +604,7 @@ namespace Peltetix.SRRW.UI {
                     var task = doorCollider.Door.GetTaskToPerform();
 
                     if (task != null && mapController.Game.CanPlayerPerformTask(task)) {
-                        if (task.State == MapTask.TaskState.Active && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
+                        if (task.State == MapTask.TaskState.Activated && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
                             mapController.ShowPlayerEntersAreaPreview(0, destArea, doorCollider.Door);
                             mapController.AudioController.Play(mapController.enterInteractableAudio, 1, false, AudioController.MixerGroup.UI);
                         }

@@ -529,7 +529,7 @@ namespace Peltetix.SRRW.UI
 
             IEnumerator DoEnterRebelBaseMap()
             {
-                if (mapController.Game.AdversaryHierarchy.PendingCascade != HierarchyCascadeData.HierarchyCascadeType.None)
+                if (mapController.Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.None)
                 { //If there is a hierarchy cascade, do it first before entering the rebel base
                     yield return mapController.ShowHierarchyCascade(true, false);
 

@@ -133,7 +133,7 @@ namespace Peltetix.SRRW.UI
                         // Load all active area tasks as map actors:
                         foreach (MapTask mapTask in mapArea.Tasks)
                         {
-                            if (mapTask.MapTaskData.Type == TaskTypes.CORE)
+                            if (mapTask.MapTaskData.Type == MapTask.TaskType.Core)
                             {
                                 area.corePoint.AddCoreTask(mapTask);
                             }
@@ -412,7 +412,7 @@ namespace Peltetix.SRRW.UI
                     Graphics.MapArea mapArea = currentMapComposition.GetArea(area.ID);
 
                     // Check task placement by type:
-                    if (taskData.Type == TaskTypes.CORE)
+                    if (taskData.Type == MapTask.TaskType.Core)
                     {
                         // Skip this area if it has no core point for core tasks:
                         if(mapArea.corePoint != null)
@@ -480,7 +480,7 @@ namespace Peltetix.SRRW.UI
             bool taskPlaced = false;
 
             // Check task placement by type:
-            if (taskData.Type == TaskTypes.CORE)
+            if (taskData.Type == MapTask.TaskType.Core)
             {
                 // Skip this area if it has no core point for core tasks:
                 if (mapArea.corePoint != null)
@@ -566,7 +566,7 @@ namespace Peltetix.SRRW.UI
         {
             Graphics.MapArea mapArea = currentMapComposition.GetArea(task.MapArea.ID);
 
-            if (task.MapTaskData.Type == TaskTypes.CORE)
+            if (task.MapTaskData.Type == MapTask.TaskType.Core)
             {
                 mapArea.corePoint.RemoveCoreTask(task);
             }

@@ -140,7 +140,7 @@ namespace Peltetix.SRRW.Engine
             adversaryCombatEndTriggered = combatSave.LoadAdversaryCombatEndTriggered();
             
             unitsByPosition = new List<string>();
-            for (var position = Position.A1; position<=Position.C4; position++) unitsByPosition.Add(null); // init list
+            for (var position = Position.A1; position<=Position.Y3; position++) unitsByPosition.Add(null); // init list
             for (int i=0,count=units.Count;i<count;++i) unitsByPosition[(int)units[i].Position] = units[i].ID; // set units
             
             OnTeamKilled += OnCombatTeamKilled;

@@ -74,7 +74,7 @@ namespace Peltetix.SRRW.UI
                                 UnitActor targetActor = combatController.WorldController.GetUnitActor(target.Unit.ID, false);
                                 if (targetActor != null)
                                 {
-                                    targetActor.EnableOutline(true, (isFriendlyFire ? UnitActor.OutlineType.FriendlyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
+                                    targetActor.EnableOutline(true, (isFriendlyFire ? UnitActor.OutlineType.AllyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
                                     targetActor.UI.SetIsHighSortingPriority(true);
                                 }
 
@@ -190,7 +190,7 @@ namespace Peltetix.SRRW.UI
                         }
 
                         targetUnit = combatController.Combat.GetUnitAtPosition(target);
-                        lineStyle = (source.IsPlayerUnit && targetUnit.IsPlayerUnit) || (source.IsEnemyUnit && targetUnit.IsEnemyUnit) ? WorldPositionTargetingController.LineStyle.FriendlyFire : WorldPositionTargetingController.LineStyle.Power;
+                        lineStyle = (source.IsPlayerUnit && targetUnit.IsPlayerUnit) || (source.IsEnemyUnit && targetUnit.IsEnemyUnit) ? WorldPositionTargetingController.LineStyle.ContributingToAlly : WorldPositionTargetingController.LineStyle.ContributingAgainstEnemy;
                         combatController.WorldController.TargetingController.DrawLines(lineStyle, source.Position, new Position[] { targetUnit.Position });
 
                         if (powerScenario.contributingPowerCriticalHits[contributingPowerExecution])
@@ -583,7 +583,7 @@ namespace Peltetix.SRRW.UI
 
                 private void OnPlayerUnitSelected(Position position, bool isSelected)
                 {
-                    if (position >= Position.Back1 || position == this.CurrentCombatUnit.Position)
+                    if (position >= Position.Z1 || position == this.CurrentCombatUnit.Position)
                     {
                         return;
                     }

@@ -39,7 +39,7 @@ namespace Peltetix.SRRW.UI
 			// Configure Shown Cells
 			foreach (ResourceType resourceType in allGameResourceTypes)
 			{
-				if (resourceType.GetUIType() == ResourceUIType.HiddenResource)
+				if (resourceType.GetUIType() == ResourceType.UIType.None)
 				{
 					continue;
 				}

@@ -25,7 +25,7 @@ namespace Peltetix.SRRW.Engine
 
         private void OnEventTriggered(EventStage eventStage)
         {
-            if (eventStage.Type == EventStage.EventType.Dialogue ||
+            if (eventStage.Type == EventStage.EventType.Default ||
                 eventStage.Type == EventStage.EventType.Cutscene ||
                 eventStage.Type == EventStage.EventType.Passthrough)
             {
@@ -300,7 +300,7 @@ namespace Peltetix.SRRW.Engine
             } else if (Game.HasEvent(enemySquad.SquadData.encounterEvent)) {
                 Game.EventDirector.TriggerEvent(Game.GenerateEvent(enemySquad.SquadData.encounterEvent, EventStage.EventPriority.SquadEncounter));
             } else if (enemySquad.CurrentMapSquadBehaviour.attackPlayer) {
-                Game.StartCombatAgainst(enemySquad);
+                Game.StartCombatAgainst(enemySquad, null, null);
             }
         }
 

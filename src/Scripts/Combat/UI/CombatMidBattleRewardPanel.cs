@@ -40,7 +40,7 @@ namespace Peltetix.SRRW.UI
 
       foreach (var resourceType in Game.GetAllResourceTypes())
       {
-        if (resourceType.GetUIType() == ResourceType.UIType.Text)
+        if (resourceType.GetUIType() == ResourceType.UIType.None)
         {
           continue;
         }

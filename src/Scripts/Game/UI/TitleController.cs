@@ -1398,7 +1398,7 @@ namespace Peltetix.SRRW.UI
 					string name = controller.GetSlotGameName(slotIndex);
 					string filename = GameController.GetSlotFilename(slotIndex);
 
-					controller.GoToState(new TitleScreenStartNewGameState(controller, controller.GameController.GameData, controller.mapMetaData, isTutorialToggleOn ? GameController.NewGameType.Tutorial : GameController.NewGameType.New, name, filename));
+					controller.GoToState(new TitleScreenStartNewGameState(controller, controller.GameController.GameData, controller.mapMetaData, isTutorialToggleOn ? GameController.NewGameType.Tutorial : GameController.NewGameType.NonTutorial, name, filename));
 				}
 			}
 

@@ -85,7 +85,7 @@ namespace Peltetix.SRRW.UI
                     {
                         var panel = GetPooledPanel();
                         // Areas with only corePoint tasks won't have registered in the taskPointsByReferenceID Dictionary
-                        if(task.MapTaskData.Type == MapTaskType.corePoint)
+                        if(task.MapTaskData.Type == MapTask.TaskType.Core)
                             panel.Configure(EventOption, MapOperationEventPanel.LabelType.TaskStateChangeLabel, areaGraphicComponent.corePoint.CachedTransform.position +
                         taskPanelOffset, null, areaGraphicComponent.corePoint.AreaTask, EventOption.EventOptionData.operationTaskEffectState);
                         else

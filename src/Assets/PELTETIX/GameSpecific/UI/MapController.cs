@@ -329,7 +329,7 @@ namespace Peltetix.SRRW.UI {
                 for(int i = taskPointCount - 1; i >= 0; i--) {
                     MapTaskPoint curTaskPoint = mapController.CurrentMapComposition.taskPoints[i];
                     // If whole tag subset then spawn on map
-                    if(curTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.Default &&
+                    if(curTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.None &&
                         baseDialogue.PlacementTags.IsSubsetOf(curTaskPoint.placementTags)) {
                         // Check if we're looking for a second task point
                         if(!string.IsNullOrEmpty(baseDialogue.secondUnitID)) {
@@ -341,7 +341,7 @@ namespace Peltetix.SRRW.UI {
                             for(int j = taskPointCount - 1; j >= 0; j--) {
                                 if(i != j) {
                                     MapTaskPoint curSecondTaskPoint = mapController.CurrentMapComposition.taskPoints[j];
-                                    if(curSecondTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.Default &&
+                                    if(curSecondTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.None &&
                                         baseDialogue.SecondPlacementTags.IsSubsetOf(curSecondTaskPoint.placementTags)) {
                                         taskPoint = curTaskPoint;
                                         secondTaskPoint = curSecondTaskPoint;

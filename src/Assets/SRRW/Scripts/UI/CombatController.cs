@@ -105,7 +105,7 @@ namespace Peltetix.SRRW.UI {
                         bool isFriendly = ((dummyTargetExecution.power.Power.Hostility == PowerHostility.Friendly) || (dummyTargetExecution.power.Power.Hostility == PowerHostility.Any));
                         UnitActor unitActor = combatController.WorldController.GetUnitActor(targetGroup[i], PositionContext.Combat);
                         if (unitActor != null) {
-                            unitActor.EnableOutline(true, (isFriendly ? UnitActor.OutlineType.FriendlyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
+                            unitActor.EnableOutline(true, (isFriendly ? UnitActor.OutlineType.AllyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
                         }
                     }
                 }

@@ -947,13 +947,13 @@ namespace Peltetix.SRRW.UI
             else if (SceneManager.GetActiveScene().name == "Game")
             {
                 // editor
-                Game = new SRRWGame(GameData, mapMetaData, "Editor", AUTOSAVE_FILENAME);
+                Game = new SRRWGame(GameData, mapMetaData, "Editor", AUTOSAVE_FILENAME, false, false, false, false);
                 Game.SelectPlanet(Game.CurrentPlanetSet.Planets[0], false);
             }
             else if (SceneManager.GetActiveScene().name == "MissionSelection")
             {
                 // editor
-                Game = new SRRWGame(GameData, mapMetaData, "Editor", AUTOSAVE_FILENAME, true);
+                Game = new SRRWGame(GameData, mapMetaData, "Editor", AUTOSAVE_FILENAME, true, false, false, false);
                 Game.LeaveRebelBase();
             }
         }

@@ -696,7 +696,7 @@ namespace Peltetix.SRRW.Engine
             {
                 if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.MissionBlocker)
                 {
-                    if(Game.AdversaryHierarchy.PendingCascade == HierarchyCascadeType.None)
+                    if(Game.AdversaryHierarchy.PendingCascade == CascadeType.None)
                     {
                         EventStage eventStage = eventQueue.Dequeue();
                         ActiveEvent = eventStage;

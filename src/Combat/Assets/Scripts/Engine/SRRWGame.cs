@@ -309,7 +309,7 @@ namespace Peltetix.SRRW.Engine {
         }
         public bool CanEndMission() {
             // Failed missions don't require track conditions to be met.
-            return !IsOnMission() || ActiveMission.State != Mission.MissionState.InProgress;
+            return !IsOnMission() || ActiveMission.State != Mission.MissionState.Ongoing;
         }
         public void EndMission() {
             if (lastMission != null && lastMission.State == Mission.MissionState.GameSuccess) {
@@ -491,7 +491,7 @@ namespace Peltetix.SRRW.Engine {
 
         #region Mission end management
         private void CheckMissionEnd() {
-            if (ActiveMission != null && ActiveMission.State != Mission.MissionState.InProgress) {
+            if (ActiveMission != null && ActiveMission.State != Mission.MissionState.Ongoing) {
                 Mission.MissionState state = ActiveMission.State;
 
                 if (state == Mission.MissionState.MissionSuccess) {
@@ -762,7 +762,7 @@ namespace Peltetix.SRRW.Engine {
             IsLoading = true;
             ActiveCombat = null;
 
-            if (AdversaryHierarchy.PendingCascade == Adversary.AdversaryHierarchy.PendingCascadeType.None) {
+            if (AdversaryHierarchy.PendingCascade == Adversary.CascadeType.None) {
                 eventDirector.ProcessEventQueue();
             }
 

@@ -115,7 +115,7 @@ namespace Peltetix.SRRW.UI
 					continue;
 				}
 				MapTaskBlockingPanel pooledPanel = GetPooledPanel();
-				if (task.MapTaskData.Type == MapTaskDataType.ExitCorePoint) {
+				if (task.MapTaskData.Type == MapTask.TaskType.Core) {
 					pooledPanel.Configure(task, mapArea2.corePoint.CachedTransform.position);
 				} else {
 					pooledPanel.Configure(task, mapArea2.taskPointsByReferenceID[task.ReferenceID].CachedTransform.position);

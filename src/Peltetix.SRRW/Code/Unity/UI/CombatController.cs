@@ -221,7 +221,7 @@ namespace Peltetix.SRRW.UI
                                 var destinationUnit = combatController.Combat.GetUnitAtPosition((Position)destPos);
 
                                 WorldPositionTargetingController.LineStyle line = (sourceUnit.IsPlayerUnit && destinationUnit.IsPlayerUnit) || (sourceUnit.IsEnemyUnit && destinationUnit.IsEnemyUnit) ?
-                                                                                  WorldPositionTargetingController.LineStyle.SupportEffect : WorldPositionTargetingController.LineStyle.HarmEffect;
+                                                                                  WorldPositionTargetingController.LineStyle.ContributingToAlly : WorldPositionTargetingController.LineStyle.ContributingAgainstEnemy;
                                 combatController.WorldController.TargetingController.DrawLines(line, sourceUnit.Position, new Position[] { destinationUnit.Position });
 
                                 // portraits

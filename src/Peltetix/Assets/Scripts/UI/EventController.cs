@@ -396,7 +396,7 @@ namespace Peltetix.SRRW.UI
                     {
                         yield return panel.AnimateAllCurrentToPreview(0.7f, context);
                     }
-                    else if (healingOption == EventStage.HealingOption.Individual)
+                    else if (healingOption == EventStage.HealingOption.Unit)
                     {
                         yield return panel.AnimateCurrentToPreview(unit, 0.7f, context);
                     }
@@ -820,7 +820,7 @@ namespace Peltetix.SRRW.UI
 
                 controller.MapController.Close();
                 controller.WorldController.ResetUnits();
-                for (Position position = Position.A1; position <= Position.A6; position++)
+                for (Position position = Position.A1; position <= Position.B3; position++)
                 {
                     controller.WorldController.RemoveUnit(position, false);
                     Unit unit = eventStage.LeftCutsceneUnits[(int)position];
@@ -828,7 +828,7 @@ namespace Peltetix.SRRW.UI
                     StartCoroutine(PlayTimelineAnimation(unit, eventStage.EventStageData.leftCutsceneTimeline));
                 }
 
-                for (Position position = Position.Z1; position <= Position.Z6; position++)
+                for (Position position = Position.Z1; position <= Position.Y3; position++)
                 {
                     controller.WorldController.RemoveUnit(position, false);
                     Unit unit = eventStage.RightCutsceneUnits[(int)position - 6];

@@ -213,7 +213,7 @@ namespace Peltetix.SRRW.UI
 
                     bool showPriceFlag = !cell.IsEmpty && isHighlighted;
                     cell.ShowHoldToSellButton(showPriceFlag);
-                    cell.ShowPriceFlag(showPriceFlag ? EquipmentCell.PriceFlag.Sell : EquipmentCell.PriceFlag.None);
+                    cell.ShowPriceFlag(showPriceFlag ? EquipmentCell.PriceFlag.ResalePrice : EquipmentCell.PriceFlag.None);
                 }
 
                 private void InventoryView_OnEquipmentCellSellButtonSelected(EquipmentCell cell, bool isSelected)

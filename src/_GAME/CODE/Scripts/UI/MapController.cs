@@ -116,7 +116,7 @@ namespace Peltetix.SRRW.UI
             {
                 var mapArea = currentMapComposition.GetArea(merchant.CurrentArea.ID);
 
-                if (merchant.CurrentTask.MapTaskData.Type == MapTaskType.Core)
+                if (merchant.CurrentTask.MapTaskData.Type == MapTask.TaskType.Core)
                     merchantActors[merchant].Position = mapArea.corePoint.transform.position;
                 else
                 {
@@ -176,7 +176,7 @@ namespace Peltetix.SRRW.UI
         {
             var mapArea = GetMapAreaForActor(task);
 
-            if (task.MapTaskData.Type == MapTaskType.Core)
+            if (task.MapTaskData.Type == MapTask.TaskType.Core)
                 return mapArea.corePoint.transform.position;
             else
                 return mapArea.taskPointsByReferenceID[task.ReferenceID].transform.position;

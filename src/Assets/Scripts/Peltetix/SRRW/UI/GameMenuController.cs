@@ -270,14 +270,14 @@ namespace Peltetix.SRRW.UI
 
                 // Setup inventories
                 controller.view.EquipmentPanel.InventoryView.ShowInventory(controller.Game.PlayerInventory);
-                controller.view.EquipmentPanel.InventoryView.SetAllEquipmentPriceFlags(isMerchantMode ? EquipmentCell.PriceFlag.Sell : EquipmentCell.PriceFlag.None);
+                controller.view.EquipmentPanel.InventoryView.SetAllEquipmentPriceFlags(isMerchantMode ? EquipmentCell.PriceFlag.ResalePrice : EquipmentCell.PriceFlag.None);
                 if (isMerchantMode)
                 {
                     controller.view.EquipmentPanel.MerchantInventoryView.ShowInventory(controller.view.EquipmentPanel.Merchant.Inventory);
                 }
                 if (isMerchantMode)
                 {
-                    controller.view.EquipmentPanel.MerchantInventoryView.SetAllEquipmentPriceFlags(isMerchantMode ? EquipmentCell.PriceFlag.Buy : EquipmentCell.PriceFlag.None);
+                    controller.view.EquipmentPanel.MerchantInventoryView.SetAllEquipmentPriceFlags(isMerchantMode ? EquipmentCell.PriceFlag.NewSalePrice : EquipmentCell.PriceFlag.None);
                 }
                 if (isMerchantMode)
                 {

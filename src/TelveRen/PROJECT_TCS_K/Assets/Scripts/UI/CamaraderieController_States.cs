@@ -1175,7 +1175,7 @@ namespace Peltetix.SRRW.UI
 					CamaraderieCard card = button as CamaraderieCard;
 					if (card != null)
 					{
-						if (gameState.CanSelectCard(card.Card) == ValidationResult.Success)
+						if (gameState.CanSelectCard(card.Card) == CanSelectCardReason.CanSelect)
 						{
 							gameState.SelectCard(card.Card);
 							controller.GoToState(new CamaraderieSelectTargetState(controller, controller.CamaraderieGame.CurrentState as ISelectingTargetState, card));

@@ -442,7 +442,7 @@ namespace Peltetix.SRRW.Engine
 
             public Position Position => position;
 
-            public bool IsInFrontPosition => position <= Position.Front2 || position >= Position.Back1_1 && position <= Position.Back2_2;
+            public bool IsInFrontPosition => position <= Position.A3 || position >= Position.Z1 && position <= Position.Z3;
 
             public UnitState State
             {

@@ -189,8 +189,8 @@ namespace Peltetix.SRRW.UI
 
         IEnumerator SkippedEndSequence()
         {
-            if (Game.AdversaryHierarchy.PendingCascade != Adversary.CascadeType.None &&
-                Game.AdversaryHierarchy.PendingCascade != Adversary.CascadeType.Victory)
+            if (Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.None &&
+                Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.Victory)
             {
                 yield return MapController.ShowHierarchyCascade(showPopup:true);
             }
@@ -365,8 +365,8 @@ namespace Peltetix.SRRW.UI
 
             IEnumerator ExitPlanetSequence()
             {
-                if (controller.Game.AdversaryHierarchy.PendingCascade != Adversary.CascadeType.None &&
-                    controller.Game.AdversaryHierarchy.PendingCascade != Adversary.CascadeType.Victory)
+                if (controller.Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.None &&
+                    controller.Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.Victory)
                 {
                     controller.Toggle(false);
                     yield return controller.MapController.ShowHierarchyCascade(showPopup:true);
