@@ -93,7 +93,7 @@ namespace Peltetix.SRRW.UI
                 timeSinceLastInput += deltaTime;
                 if (timeSinceLastInput > 2f)
                 {
-                    if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard)
+                    if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         mapController.buttonInfoBar.SetVisible(true);
                     }
@@ -187,7 +187,7 @@ namespace Peltetix.SRRW.UI
                 }
 
                 // handle movement in free look mode for mouse and keyboard.
-                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.MouseKeyboard &&
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse &&
                     isConnectedToFreeLookMouseControl)
                 {
                     Vector3 newCameraLocation = mapController.GetCameraFocalPoint();
@@ -221,7 +221,7 @@ namespace Peltetix.SRRW.UI
                     ResetTimedUIPanels();
                 }
 
-                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard &&
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse &&
                     direction != Vector2.zero && lastMovementDirection == Vector2.zero)
                 {
                     mapController.EnterFreeLook();
@@ -235,7 +235,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnBack()
             {
-                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.MouseKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     OnCenterCamera();
                 }
@@ -248,7 +248,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnShowNodeDetails()
             {
-                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.MouseKeyboard ||
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse ||
                    (!isPlayerAtBlockade))
                 {
                     return;
@@ -302,12 +302,12 @@ namespace Peltetix.SRRW.UI
 
             private void OnResetPlayerPositionButtonDown()
             {
-                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard &&
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse &&
                     !mapController.squadInfoPanel.IsVisible && !mapController.Game.CanStartCamaraderieGame()) 
                 {
                     mapController.notificationPanel.ResetPlayerPositionButton.StartFillToSelect();
                 }
-                else if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.MouseKeyboard)
+                else if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.PlacePlayerAtAreaSpawnPosition();
                     ResetMouseMapActorTarget();
@@ -435,7 +435,7 @@ namespace Peltetix.SRRW.UI
 
             public void InputListener_OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme)
             {
-                if (inputScheme == ControllerSupport.GameInputScheme.MouseKeyboard)
+                if (inputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     ConnectToFreeLookMouseControls();
                     ConnectToFreeLookInteractorEvents();
@@ -674,13 +674,13 @@ namespace Peltetix.SRRW.UI
                 }
                 else
                 {
-                    if (doorTask == null && mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard)
+                    if (doorTask == null && mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         mapController.doorInfoPanel.Configure(doorCollider.Door, doorCollider.transform.position, doorDestinationMapArea, otherDoor);
                         mapController.doorInfoPanel.Show();
                     }
 
-                    if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.MouseKeyboard && lastClickedInteractable == lastPlayerEnteredInteractable)
+                    if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && lastClickedInteractable == lastPlayerEnteredInteractable)
                     {
                         if (doorTask != null)
                         {

@@ -81,7 +81,7 @@ namespace Peltetix.SRRW.UI
                 areaTask.OnAssignedLayerTask += OnAssignedLayerTaskToCurrentAreaTask;
                 areaTask.OnResolvedLayerTask += OnResolvedLayerTaskOnCurrentAreaTask;
 
-                if (!areaTask.Hidden && mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (!areaTask.Hidden && mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.taskInfoPanel.Configure(areaTask, mapController.playerMapActor.Interactor.CurrentInteractable.ColliderPosition);
                     mapController.taskInfoPanel.Show();
@@ -89,7 +89,7 @@ namespace Peltetix.SRRW.UI
                 {
                     mapController.taskInfoPanel.Hide();
                 }
-                if (mapController.inputListener.CurrentInputScheme == InputScheme.Mouse && areaTask != null && lastClickedInteractable == lastPlayerEnteredInteractable && canPlayerPerformTaskAtLastClickedInteractable && !mapController.Game.IsInCombat())
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && areaTask != null && lastClickedInteractable == lastPlayerEnteredInteractable && canPlayerPerformTaskAtLastClickedInteractable && !mapController.Game.IsInCombat())
                 {
                     lastClickedInteractable = null; //resets the lastClickedInteractable to make sure a task doesnt get resolved twice(once by a mouse input, another through this)
                     if (areaTask.LayerTask != null)
@@ -122,7 +122,7 @@ namespace Peltetix.SRRW.UI
 
             private void RefreshCoreTask(IEnumerable<MapTask> coreTasks)
             {
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     foreach (MapTask coreTask in coreTasks)
                     {
@@ -195,7 +195,7 @@ namespace Peltetix.SRRW.UI
             private void OnPlayerEnterMerchant(MerchantActor merchantActor)
             {
                 currentMerchant = merchantActor?.Merchant;
-                if (mapController.inputListener.CurrentInputScheme == InputScheme.Mouse && lastClickedInteractable == merchantActor)
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && lastClickedInteractable == merchantActor)
                 {
                     mapController.GameMenuController.SetMerchant(currentMerchant);
                     OnShowMerchantScreen();
@@ -606,7 +606,7 @@ namespace Peltetix.SRRW.UI
                 mapController.simpleDialogPopup.ConfigureAndShow(mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupTitle"), mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupMessage"),
                     mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupConfirmButton"), mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupCancelButton"));
                 mapController.simpleDialogPopup.ButtonGroup.UnhighlightAllButtons();
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.simpleDialogPopup.HighlightRightButton();
                 }
@@ -680,7 +680,7 @@ namespace Peltetix.SRRW.UI
 
                 mapController.metaPurchaseUnlockUnlockedPanel.SetMetaPurchasedUnlockData(furtherUnlocks);
                 mapController.metaPurchaseUnlockUnlockedPanel.UpdateView();
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.metaPurchaseUnlockUnlockedPanel.ButtonGroup.NavigateToDefaultButton();
                 }

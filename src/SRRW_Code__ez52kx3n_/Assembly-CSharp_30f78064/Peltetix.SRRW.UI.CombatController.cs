@@ -16,7 +16,7 @@ namespace Peltetix.SRRW.UI {
    private partial class EndingRetreatSubstate : CombatController.EndingState.EndingSubstate
    {
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme scheme) {
-     if (scheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (scheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.combatRetreatPanel.ButtonGroup.NavigateToDefaultButton();
      }
     }
@@ -121,7 +121,7 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-     if (inputScheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.cardRewardPanel.ButtonGroup.NavigateToDefaultButton();
      } else {
       combatController.cardRewardPanel.ButtonGroup.UnhighlightAllButtons(false);
@@ -219,8 +219,8 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-     combatController.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Keyboard);
-     combatController.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Keyboard);
+     combatController.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+     combatController.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
     }
 
     private void EquipmentRewardPanel_OnHideAnimationComplete() { this.GoToNextQueuedRewardState(this.rewardQueue); }
@@ -292,7 +292,7 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme scheme) {
-     if (scheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (scheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.combatVictoryPanel.ButtonGroup.NavigateToDefaultButton();
      }
     }

@@ -140,7 +140,7 @@ namespace Peltetix.SRRW.UI
                     direction = Vector2.zero;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && isConnectedToFreeLookMouseControl)
                 {
                     Vector3 focalPoint = mapController.GetCameraFocalPoint();
@@ -174,7 +174,7 @@ namespace Peltetix.SRRW.UI
 
             void OnBack()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     OnCenterCamera();
                 }
@@ -209,14 +209,14 @@ namespace Peltetix.SRRW.UI
 
             void OnEnterMapTaskPoint(MapTaskPointCollider taskPointCollider)
             {
-                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 { //Mouse deals with this different.
                     mapController.mapBuildingPanel.Configure(taskPointCollider.taskPoint, taskPointCollider.ColliderPosition);
                     mapController.mapBuildingPanel.UpdateView();
                     mapController.mapBuildingPanel.Show();
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && lastClickedInteractable == taskPointCollider)
                 {
                     if (mapController.Game.IsRebelBuildingUnlocked(taskPointCollider.taskPoint.BuildingType.ToString().ToLower()))
@@ -275,7 +275,7 @@ namespace Peltetix.SRRW.UI
 
             void InputListener_OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme == GameInputScheme.MouseAndKeyboard)
+                if (inputScheme == GameInputScheme.KeyboardMouse)
                 {
                     ConnectToFreeLookMouseControls();
                     ConnectToMouseInteractorEvents();
@@ -301,7 +301,7 @@ namespace Peltetix.SRRW.UI
                     yield return null;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     ConnectToFreeLookMouseControls();
                 }
@@ -421,7 +421,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (!isConnectedToFreeLookMouseControl
                     || forceCameraToFollowPlayer
-                    || mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                    || mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
                     mapController.SetCameraFocalPoint(mapController.CurrentMapActor.Position);
                 }
@@ -728,7 +728,7 @@ namespace Peltetix.SRRW.UI
                     direction = Vector2.zero;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && isConnectedToFreeLookMouseControl)
                 {
                     Vector3 cameraFocus = mapController.GetCameraFocalPoint();
@@ -751,7 +751,7 @@ namespace Peltetix.SRRW.UI
 
             void OnBack()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     OnCenterCamera();
                 }

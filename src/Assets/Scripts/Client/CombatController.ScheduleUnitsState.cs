@@ -13,7 +13,7 @@ namespace Peltetix.SRRW.UI
             {
                 private void OnCyclePrevious()
                 {
-                    if (combatController.inputListener.CurrentInputScheme != InputListener.InputScheme.Mouse)
+                    if (combatController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         combatController.combatPositionTargetingController.HighlightPreviousPosition();
                     }
@@ -53,13 +53,13 @@ namespace Peltetix.SRRW.UI
 
                 private void OnTargetHighlighted(int targetGroupIndex, bool isHighlighted)
                 {
-                    if (isHighlighted && combatController.inputListener.CurrentInputScheme != InputListener.InputScheme.Mouse)
+                    if (isHighlighted && combatController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         Position position = targetGroupList[targetGroupIndex][0];
                         CombatUnit unit = combatController.Combat.GetUnitAtPosition(position);
                         SetNewUnit(unit);
                     }
-                    else if (combatController.inputListener.CurrentInputScheme == InputListener.InputScheme.Mouse)
+                    else if (combatController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         Position position = targetGroupList[targetGroupIndex][0];
                         if (position == unit.Position)
@@ -100,7 +100,7 @@ namespace Peltetix.SRRW.UI
 
                 private void OnTargetSelected(int targetGroupIndex, bool isSelected)
                 {
-                    if (isSelected && combatController.inputListener.CurrentInputScheme == InputListener.InputScheme.Mouse)
+                    if (isSelected && combatController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         Position position = targetGroupList[targetGroupIndex][0];
                         CombatUnit unit = combatController.Combat.GetUnitAtPosition(position);

@@ -195,7 +195,7 @@ namespace Peltetix.SRRW.UI
 
             protected override void OnBack()
             {
-                if(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Touchscreen)
+                if(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     TutorialTakeoverPanel_OnCloseButtonSelected();
                 }
@@ -226,7 +226,7 @@ namespace Peltetix.SRRW.UI
 
             protected override void ConfigureButtonInfoBar()
             {
-                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Touchscreen);
+                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
                 controller.view.ButtonInfoBar.RemoveAllCells();
                 controller.view.ButtonInfoBar.AddCell("UICyclePrevious", null, ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UICycleNext", controller.Game.GetUIString("bibTutorialTakeoverCyclePages"), ButtonInfoBar.AnchorPosition.Left);

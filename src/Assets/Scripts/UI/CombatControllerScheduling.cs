@@ -423,7 +423,7 @@ namespace Peltetix.SRRW.UI
                 override protected void ConfigureButtonInfoBar()
                 {
                     combatController.buttonInfoBar.RemoveAllCells();
-                    if (combatController.inputListener.CurrentInputScheme == GameInputScheme.Scheme.KeyboardAndMouse)
+                    if (combatController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                     {
                         combatController.buttonInfoBar.AddMouseScrollWheelCell(null, ButtonInfoBar.AnchorPosition.Left);
                     }

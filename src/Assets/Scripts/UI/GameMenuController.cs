@@ -399,7 +399,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.TutorialsPanel.TutorialList.ButtonGroup.DeselectAllButtons(false);
                 controller.view.TutorialsPanel.TutorialTakeoverPanel.SetInputIcons(controller.inputListener, "UICyclePrevious", "UICycleNext", "UIBack");
 
-                if (controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     OnDirectionalInput(Vector2.left);
                 }
@@ -420,7 +420,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.ButtonInfoBar.AddCell("UICyclePrevious", null, ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UICycleNext", controller.Game.GetUIString("bibTutorialTakeoverCyclePages"), ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UIBack", controller.Game.GetUIString("bibBack"), ButtonInfoBar.AnchorPosition.Right);
-                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard);
+                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             protected override void OnConfirm()
@@ -533,7 +533,7 @@ namespace Peltetix.SRRW.UI
                 controller.AudioController.Play(controller.AudioController.DefaultBackOrCancelClip);
                 var buttonHighlighted = controller.view.UnitDetailsPanel.ButtonCollection.GetHighlightedButton();
 
-                if (!(controller.inputListener.CurrentInputScheme == Strings.Input.InputScheme.Keyboard
+                if (!(controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse
                     && (controller.view.UnitDetailsPanel.EquipmentInfoPanel1.IsHoveredByMouse
                         || controller.view.UnitDetailsPanel.EquipmentInfoPanel2.IsHoveredByMouse
                         || (buttonHighlighted != null && buttonHighlighted is EquipmentCell && buttonHighlighted.IsHoveredByMouse))
@@ -705,7 +705,7 @@ namespace Peltetix.SRRW.UI
                     controller.view.UnitDetailsPanel.InventoryView.SetVisible(true);
                     controller.view.UnitDetailsPanel.EquipmentInfoPanel2.SetVisible(false);
 
-                    if (controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         var compatableEquipmentCell = controller.view.UnitDetailsPanel.InventoryView.GetFirstEquipmentCellCompatibleWithUnit(selectedCell.EquipmentSlot, Unit);
                         if (compatableEquipmentCell != null)

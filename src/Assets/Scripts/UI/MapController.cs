@@ -207,7 +207,7 @@ namespace Peltetix.SRRW.UI
                 UpdateHoveredArea();
 
                 //don't auto open squad details if using mouse, user must manually click on squad
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard && mapController.squadInfoPanel.IsVisible)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse && mapController.squadInfoPanel.IsVisible)
                 {
                     if (Input.GetMouseButtonDown(0))
                     {
@@ -227,7 +227,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                mapController.freeLookDisplay.SetVisible(inputScheme != GameInputScheme.MouseKeyboard);
+                mapController.freeLookDisplay.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
             }
 
             protected override void InputListener_OnDirectionalInput(Vector2 direction)
@@ -373,7 +373,7 @@ namespace Peltetix.SRRW.UI
             private RaycastHit lastHoverRaycastHit;
             private void UpdateHoveredArea()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard || ((Time.time - lastHoverRaycastTime) < mapController.mouseRaycastFrequency))
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse || ((Time.time - lastHoverRaycastTime) < mapController.mouseRaycastFrequency))
                 {
                     return;
                 }
@@ -539,7 +539,7 @@ namespace Peltetix.SRRW.UI
             private void OnInputSchemeChanged(GameInputScheme scheme)
             {
 
-                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.MouseKeyboard);
+                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.KeyboardMouse);
                 mapController.buttonInfoBar.RemoveAllCells();
                 mapController.buttonInfoBar.AddCell("UICyclePrevious", null, ButtonInfoBar.AnchorPosition.Left);
                 mapController.buttonInfoBar.AddCell("UICycleNext", mapController.Game.GetUIString("bibCycleTabs"), ButtonInfoBar.AnchorPosition.Left);
@@ -708,7 +708,7 @@ namespace Peltetix.SRRW.UI
 
                     if (this.enableSquadMovement)
                     {
-                        if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard){
+                        if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse){
                             UpdateMouseMapActorMovement();
                         }
                         else

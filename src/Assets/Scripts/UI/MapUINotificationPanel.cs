@@ -73,7 +73,7 @@ namespace Peltetix.SRRW.UI
                 Init();
             }
 
-            levelUpButton.SetVisible(Game.IsUnitLevelUpPending() && MapController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseAndKeyboard);
+            levelUpButton.SetVisible(Game.IsUnitLevelUpPending() && MapController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             campButton.SetVisible(Game.CanStartCamaraderieGame());
             missionCompletePanel.SetVisible(Game.IsMissionSuccessAllowed());
             resetPlayerPositionButton.SetVisible(!Game.CanStartCamaraderieGame() && !Game.IsMissionSuccessAllowed());

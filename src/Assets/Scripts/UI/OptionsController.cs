@@ -97,7 +97,7 @@ namespace Peltetix.SRRW.UI
                 string option1Text = controller.Game.GetUIString("abandonRebellionPopupOptionYes");
                 string option2Text = controller.Game.GetUIString("abandonRebellionPopupOptionNo");
                 controller.view.SystemDialog.ConfigureAndShow(title, message, option1Text, option2Text);
-                if (controller.inputListener.CurrentInputScheme != InputScheme.MOUSE)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.SystemDialog.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -248,7 +248,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.LanguageOptionsController.OnBackButtonSelected += OnBackButtonPressed;
                 controller.view.LanguageOptionsController.OnLanguageButtonSelected += OnLanguageButtonSelected;
                 controller.view.LanguageOptionsController.SetVisible(true, 0.3f);
-                if (controller.inputListener.CurrentInputScheme != InputScheme.MOUSE)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.LanguageOptionsController.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -308,7 +308,7 @@ namespace Peltetix.SRRW.UI
                 base.Enter();
                 controller.view.OnShowAnimationComplete += OnOpenAnimationComplete;
                 controller.view.TabButtonGroup.UnhighlightAllButtons(false);
-                if (controller.inputListener.CurrentInputScheme != InputScheme.MOUSE)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.TabButtonGroup.NavigateToDefaultButton();
                 }

@@ -63,10 +63,10 @@ namespace Peltetix.SRRW.UI
         private void OnInputSchemeChanged(GameInputScheme inputScheme)
         {
             inputIcon.sprite = inputListener.GetPlatformSpriteForInputAction(actionName, true);
-            inputIcon.gameObject.SetActive(inputScheme != GameInputScheme.KeyboardAndMouse);
+            inputIcon.gameObject.SetActive(inputScheme != GameInputScheme.KeyboardMouse);
 
             promptActivatedAnimationInputIcon.sprite = inputListener.GetPlatformSpriteForInputAction(actionName, true);
-            promptActivatedAnimationInputIcon.gameObject.SetActive(inputScheme != GameInputScheme.KeyboardAndMouse);
+            promptActivatedAnimationInputIcon.gameObject.SetActive(inputScheme != GameInputScheme.KeyboardMouse);
         }
     }
 }

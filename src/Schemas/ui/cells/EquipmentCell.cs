@@ -580,7 +580,7 @@ namespace Peltetix.SRRW.UI {
             buyAndEquipLabel.SetActive(label == buyAndEquipLabel);
             sellAndEquipLabel.SetActive(label == sellAndEquipLabel);
 
-            if (GameMenuController.InputListener.CurrentInputScheme != InputListener.InputScheme.Keyboard) {
+            if (GameMenuController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
 
                 Sprite buttonSprite = GameMenuController.InputListener.GetPlatformSpriteForInputAction("UIConfirm", false);
 

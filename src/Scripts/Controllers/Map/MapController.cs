@@ -193,8 +193,8 @@ namespace Peltetix.SRRW.UI
 
 			void OnInputSchemeChanged(GameInputScheme inputScheme)
 			{
-				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.MouseKeyboard);
-				if (inputScheme != GameInputScheme.MouseKeyboard)
+				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
+				if (inputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.buttonInfoBar.Configure(mapController.InputListener);
 					mapController.buttonInfoBar.RemoveAllCells();
@@ -229,7 +229,7 @@ namespace Peltetix.SRRW.UI
 					}
 				}
 
-				if (inputScheme == GameInputScheme.MouseKeyboard && mapController.squadSelectView.UnitInfoPanel.IsShowingPowers)
+				if (inputScheme == GameInputScheme.KeyboardMouse && mapController.squadSelectView.UnitInfoPanel.IsShowingPowers)
 				{
 					mapController.squadSelectView.MousePowerAndCardInfoBG.SetVisible(true);
 				}
@@ -264,7 +264,7 @@ namespace Peltetix.SRRW.UI
 			{
 				mapController.AudioController.Play(mapController.AudioController.DefaultBackOrCancelClip, 1f, false, AudioController.MixerGroup.UI);
 
-				if (isSelectingDifficulty && mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseKeyboard && mapController.squadSelectView.DifficultySelectPanel.ConfirmButton.IsHighlighted)
+				if (isSelectingDifficulty && mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse && mapController.squadSelectView.DifficultySelectPanel.ConfirmButton.IsHighlighted)
 				{
 					mapController.squadSelectView.DifficultySelectPanel.ConfirmButton.Highlight(false);
 					mapController.squadSelectView.DifficultySelectPanel.HighlightSelectedDifficultyButton();
@@ -291,7 +291,7 @@ namespace Peltetix.SRRW.UI
 				{
 					mapController.squadSelectView.UnitInfoPanel.PowersAndCardsButtonGroup.UnhighlightAllButtons(false);
 				}
-				else if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard && mapController.squadSelectView.UnitSelector.IsACellHoveredByMouse())
+				else if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse && mapController.squadSelectView.UnitSelector.IsACellHoveredByMouse())
 				{
 					InputListener_OnToggleShowPowers();
 				}
@@ -359,7 +359,7 @@ namespace Peltetix.SRRW.UI
 				OnInputSchemeChanged(mapController.inputListener.CurrentInputScheme);
 				UpdateUnitInfoPanelCycleButtons();
 
-				if(mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard)
+				if(mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
 				{
 					mapController.WorldController.SquadSelectWorldController.RemoveAllUnselectedUnits();
 				}
@@ -398,7 +398,7 @@ namespace Peltetix.SRRW.UI
 
 				ConnectToEvents();
 
-				if (mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseKeyboard)
+				if (mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.squadSelectView.UnitSelector.ButtonGroup.NavigateToDefaultButton();
 				}
@@ -617,11 +617,11 @@ namespace Peltetix.SRRW.UI
 				{
 					ShowHeroPerkSelection();
 				}
-				else if (isSelected && mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseKeyboard)
+				else if (isSelected && mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.squadSelectView.UnitSelector.HighlightNextSelectableCell(cell);
 				}
-				else if (!isSelected && mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseKeyboard)
+				else if (!isSelected && mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					button.Highlight(true);
 				}

@@ -41,7 +41,7 @@ namespace Peltetix.SRRW.UI
             merchantLabelText.text = merchant.Name;
 
             button.SetEnabled(!isFreeLookMode);
-            button.SetVisible(MapController.InputListener.CurrentInputScheme != GameInputListener.InputScheme.MouseAndKeyboard);
+            button.SetVisible(MapController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
         }
 
         protected override void ShowInternal()

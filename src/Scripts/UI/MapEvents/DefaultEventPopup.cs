@@ -265,7 +265,7 @@ namespace Peltetix.SRRW.UI
 			{
 				singleTextlessOption.SetActive(true);
 
-				if (EventController.InputListener.CurrentInputScheme != GameInputScheme.Mouse)
+				if (EventController.InputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
 					singleTextlessInputIcon.sprite = EventController.InputListener.GetPlatformSpriteForInputAction("UIConfirm");
                 }

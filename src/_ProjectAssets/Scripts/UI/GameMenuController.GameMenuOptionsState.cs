@@ -73,7 +73,7 @@ namespace Peltetix.SRRW.UI
                     controller.GameController.GetUIString("gameMenuChangeUserPopupOptionNo"), 
                     null);
                     controller.view.SystemDialog.ButtonGroup.UnhighlightAllButtons(false);
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.SystemDialog.HighlightRightButton();
                     }
@@ -282,7 +282,7 @@ namespace Peltetix.SRRW.UI
                         toggleFastForwardEffectButton.Select(PlayerProfile.GetToggleFastForwardEffect());
                     }
                     
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.GraphicsOptionsController.DisplaySettingsButtonGroup);
                     }
@@ -319,7 +319,7 @@ namespace Peltetix.SRRW.UI
                 {
                     controller.view.OptionsPanel.GraphicsOptionsController.CurrentResolution = resolution;
                     controller.view.OptionsPanel.GraphicsOptionsController.RefreshScreenModeAndResolutionView(false);
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.GraphicsOptionsController.DisplaySettingsButtonGroup,
                             controller.view.OptionsPanel.GraphicsOptionsController.CurrentResolutionButton);
@@ -331,7 +331,7 @@ namespace Peltetix.SRRW.UI
                 {
                     controller.view.OptionsPanel.GraphicsOptionsController.CurrentFullScreenMode = fullScreenMode;
                     controller.view.OptionsPanel.GraphicsOptionsController.RefreshScreenModeAndResolutionView(false);
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.GraphicsOptionsController.DisplaySettingsButtonGroup,
                             controller.view.OptionsPanel.GraphicsOptionsController.CurrentDisplayModeButton);
@@ -486,7 +486,7 @@ namespace Peltetix.SRRW.UI
                     Screen.SetResolution(targetResolution.width, targetResolution.height, targetFullScreenMode, targetResolution.refreshRate);
                     countdownCoroutine = controller.StartCoroutine(DoRevertTimer());
 
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.SystemDialog.HighlightRightButton();
                     }
@@ -571,7 +571,7 @@ namespace Peltetix.SRRW.UI
                                                                   null);
                     controller.view.SystemDialog.ButtonGroup.UnhighlightAllButtons(false);
 
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.SystemDialog.HighlightRightButton();
                     }
@@ -677,7 +677,7 @@ namespace Peltetix.SRRW.UI
                         }
                     }
 
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.GameplayOptionsController.ButtonGroup);
                     }
@@ -760,7 +760,7 @@ namespace Peltetix.SRRW.UI
                     base.Enter();
                     controller.view.OptionsPanel.LanguageOptionsController.OnLanguageButtonSelected += LanguageOptionsController_OnLanguageButtonSelected;
                     controller.view.OptionsPanel.LanguageOptionsController.SetVisible(true);
-                    if (controller.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.LanguageOptionsController.ButtonGroup);
                     }

@@ -156,9 +156,9 @@ namespace Peltetix.SRRW.UI
                 basicPanelButtonInputIcon.sprite = inputListener.GetPlatformSpriteForInputAction(executeAction);
                 basicPanelButtonInputIcon.gameObject.SetActive(basicPanelButtonInputIcon.sprite != null && !isFreeLookMode);
 
-                eventOptionButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard);
-                mapLinkOnlyButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard);
-                basicPanelButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard);
+                eventOptionButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+                mapLinkOnlyButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+                basicPanelButton.SetVisible(inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             if (areaTask != null && areaTask.DoActiveTriggersContainUITag(UITags.REINFORCEMENTS))
@@ -297,7 +297,7 @@ namespace Peltetix.SRRW.UI
                 eventDescription.text = Game.GetEventString(eventStageData.eventText);
                 if (eventOptions != null)
                 {
-                    eventOptionDetailsRoot.SetActive(inputListener != null ? inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseKeyboard : true);
+                    eventOptionDetailsRoot.SetActive(inputListener != null ? inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse : true);
                     if (eventOptions.Count > 1)
                     {
                         eventOptionText.text = Game.GetUIString("mapTaskInfoPanelExamine");

@@ -28,7 +28,7 @@ namespace Peltetix.SRRW.UI {
                     if(!taskPointCollider.taskPoint.AreaTask.Hidden) {
                         bool isTaskPointAtSquadSide =
                             (mapController.State is FreeLookMapState) ||
-                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && taskPointCollider.taskPoint.AreaTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
+                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && taskPointCollider.taskPoint.AreaTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
                         // If blocking panel is hovered, skip the hovering process
                         if(isTaskPointAtSquadSide && mapController.taskBlockingPanelController.IsShowingPanelForMapTask(taskPointCollider.taskPoint.AreaTask)) {
                             return;
@@ -45,7 +45,7 @@ namespace Peltetix.SRRW.UI {
                         if(!coreTask.Hidden) {
                             bool isTaskPointAtSquadSide =
                                 (mapController.State is FreeLookMapState) ||
-                                (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && coreTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
+                                (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && coreTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
                             // If blocking panel is hovered, skip the hovering process
                             if(isTaskPointAtSquadSide && mapController.taskBlockingPanelController.IsShowingPanelForMapTask(coreTask)) {
                                 return;
@@ -132,7 +132,7 @@ namespace Peltetix.SRRW.UI {
                     // Default to true unless you are an enemy squad and are not obscured by a blockade
                     bool isSquadAtRebelSide =
                             (mapController.State is FreeLookMapState) ||
-                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && squadMapActor.Squad.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
+                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && squadMapActor.Squad.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
 
                     // Update info panel values and show the panel
                     mapController.squadInfoPanel.Configure(squadMapActor.Squad, squadMapActor.Position, isSquadAtRebelSide);
@@ -153,7 +153,7 @@ namespace Peltetix.SRRW.UI {
                 // Default to true unless you are an enemy merchant and are not obscured by a blockade
                 bool isMerchantAtRebelSide =
                         (mapController.State is FreeLookMapState) ||
-                        (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && merchantActor.Merchant.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
+                        (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && merchantActor.Merchant.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
 
                 mapController.merchantInfoPanel.Configure(merchantActor.Merchant, merchantActor.Position, isMerchantAtRebelSide);
                 mapController.merchantInfoPanel.Show();
@@ -507,7 +507,7 @@ namespace Peltetix.SRRW.UI {
             }
 
             void OnBack() {
-                if(!(mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && mapController.merchantMultiChoicePanel.ButtonGroup.IsAButtonHoveredByMouse())) {
+                if(!(mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && mapController.merchantMultiChoicePanel.ButtonGroup.IsAButtonHoveredByMouse())) {
                     CloseButton_OnSelected(null, true);
                 }
             }
@@ -589,8 +589,8 @@ namespace Peltetix.SRRW.UI {
             }
 
             void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-                mapController.merchantMultiChoicePanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Mouse);
-                mapController.merchantMultiChoicePanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Mouse);
+                mapController.merchantMultiChoicePanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+                mapController.merchantMultiChoicePanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             // The use case is that if the same sort of equipment item in the same slot is highlighted

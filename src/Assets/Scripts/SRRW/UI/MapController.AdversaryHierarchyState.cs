@@ -331,8 +331,8 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                mapController.freeLookDisplay.SetVisible(IsIdle && inputScheme != GameInputScheme.Mouse);
-                if (IsIdle && inputScheme == GameInputScheme.Mouse)
+                mapController.freeLookDisplay.SetVisible(IsIdle && inputScheme != GameInputScheme.KeyboardMouse);
+                if (IsIdle && inputScheme == GameInputScheme.KeyboardMouse)
                 {
                     ConnectToHierarchyMouseControl();
                 }
@@ -367,7 +367,7 @@ namespace Peltetix.SRRW.UI
 
                 position = ClampPositionToMapBounds(position);
 
-                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
                     if (direction != Vector2.zero)
                     {

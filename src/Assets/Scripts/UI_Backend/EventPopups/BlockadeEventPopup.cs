@@ -166,7 +166,7 @@ namespace Peltetix.SRRW.UI
 
         private void InputListener_OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme)
         {
-            inputIcon.enabled = inputScheme != ControllerSupport.GameInputScheme.Touch;
+            inputIcon.enabled = inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse;
             UpdateBreachInputIcons(inputScheme);
             UpdateTacticsInputIcon();
             this.tacticsMouseBackButton.SetVisible(inputScheme == ControllerSupport.GameInputScheme.KeyboardMouse);
@@ -175,7 +175,7 @@ namespace Peltetix.SRRW.UI
 
         private void UpdateBreachInputIcons(ControllerSupport.GameInputScheme inputScheme)
         {
-            if (inputScheme == ControllerSupport.GameInputScheme.Touch)
+            if (inputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 breachButtonInputIcon.sprite = this.MapController.InputListener.GetPlatformSpriteForInputAction(ControllerSupport.CustomActionInput.UIConfirm.ToString(), false);
                 tacticsButtonInputIcon.sprite = this.MapController.InputListener.GetPlatformSpriteForInputAction(ControllerSupport.CustomActionInput.UIConfirm.ToString(), false);
@@ -197,7 +197,7 @@ namespace Peltetix.SRRW.UI
             else
             {
                 this.inputIcon.gameObject.SetActive(true);
-                if (this.EventController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Touch)
+                if (this.EventController.InputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     this.inputIcon.sprite = this.EventController.InputListener.GetPlatformSpriteForBasicNavigation(false);
                 }

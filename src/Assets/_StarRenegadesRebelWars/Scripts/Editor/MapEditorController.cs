@@ -231,7 +231,7 @@ namespace Peltetix.SRRW.Editor
 
         private void Update()
         {
-            if (this.mapInputListener.CurrentInputScheme == UI.InputScheme.Mouse)
+            if (this.mapInputListener.CurrentInputScheme == UI.ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 this.UpdateMouseControl();
             }
@@ -315,7 +315,7 @@ namespace Peltetix.SRRW.Editor
         
         private void OnDirectionalInput(Vector2 direction)
         {
-            if (this.mapInputListener.CurrentInputScheme != UI.InputScheme.Mouse)
+            if (this.mapInputListener.CurrentInputScheme != UI.ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 this.unitActor.UpdateMovement(direction);
             }
@@ -323,7 +323,7 @@ namespace Peltetix.SRRW.Editor
 
         private void OnAltDirectionalInput(Vector2 direction)
         {
-            if (this.mapInputListener.CurrentInputScheme != UI.InputScheme.Mouse)
+            if (this.mapInputListener.CurrentInputScheme != UI.ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 this.unitActor.UpdateFreeLook(direction);
             }

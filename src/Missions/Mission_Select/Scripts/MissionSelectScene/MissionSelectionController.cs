@@ -277,7 +277,7 @@ namespace Peltetix.SRRW.UI
 
         controller.view.ButtonInfoBar.AddCell("UIConfirm", controller.Game.GetUIString("bibSelect"), ButtonInfoBar.AnchorPosition.Left);
 
-        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Menu);
+        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
       }
 
       private IEnumerator DoEnterSetup()
@@ -393,7 +393,7 @@ namespace Peltetix.SRRW.UI
         controller.view.ButtonInfoBar.AddCell("UIConfirm", controller.Game.GetUIString("bibSelect"), ButtonInfoBar.AnchorPosition.Left);
         controller.view.ButtonInfoBar.AddCell("UIBack", controller.Game.GetUIString("bibExit"), ButtonInfoBar.AnchorPosition.Right);
 
-        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Menu);
+        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
       }
 
       private IEnumerator DoOpeningAnimation()
@@ -452,7 +452,7 @@ namespace Peltetix.SRRW.UI
 
         controller.view.ButtonInfoBar.AddCell("UIConfirm", controller.Game.GetUIString("bibSelect"), ButtonInfoBar.AnchorPosition.Left);
 
-        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Menu);
+        controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
       }
 
       private IEnumerator DoEnter()

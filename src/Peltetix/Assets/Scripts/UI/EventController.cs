@@ -315,7 +315,7 @@ namespace Peltetix.SRRW.UI
             {
                 controller.CurrentEventPopup.OnInputSchemeChanged(scheme);
 
-                if (scheme != GameInputScheme.Mouse)
+                if (scheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.CurrentEventPopup.HighlightDefaultButton();
                 }
@@ -634,7 +634,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme scheme)
             {
-                if (scheme != GameInputScheme.Mouse)
+                if (scheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.blockadeEventPopup.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -926,7 +926,7 @@ namespace Peltetix.SRRW.UI
                 {
                     eventPopup.OnInputSchemeChanged(scheme);
 
-                    if (scheme != GameInputScheme.Mouse)
+                    if (scheme != GameInputScheme.KeyboardMouse)
                     {
                         eventPopup.HighlightDefaultButton();
                     }
@@ -1269,7 +1269,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme != GameInputScheme.Mouse)
+                if (inputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.rewardsPanelController.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1351,7 +1351,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme != GameInputScheme.Mouse)
+                if (inputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.cardRewardPanel.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1451,7 +1451,7 @@ namespace Peltetix.SRRW.UI
 
                 controller.GameController.ToggleEventInputListener(true);
 
-                if (controller.inputListener.CurrentInputScheme != GameInputScheme.Mouse)
+                if (controller.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.equipmentRewardPanel.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1644,8 +1644,8 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                controller.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != GameInputScheme.Mouse);
-                controller.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != GameInputScheme.Mouse);
+                controller.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
+                controller.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
             }
 
             private void EquipmentRewardPanel_OnHideAnimationComplete()
@@ -1760,7 +1760,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                controller.unitMetaUnlockRewardPanel.CloseButton.Highlight(inputScheme != GameInputScheme.Mouse);
+                controller.unitMetaUnlockRewardPanel.CloseButton.Highlight(inputScheme != GameInputScheme.KeyboardMouse);
             }
         }
 

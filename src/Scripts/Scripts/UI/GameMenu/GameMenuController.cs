@@ -41,7 +41,7 @@ namespace Peltetix.SRRW.UI
 
                     controller.view.UnitDetailsPanel.EquipmentInfoPanel2.SetVisible(false);
 
-                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseAndKeyboard)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         var cellWithCompatibleEquipment = controller.view.UnitDetailsPanel.InventoryView.GetFirstEquipmentCellCompatibleWithUnit(selectedCell.EquipmentSlot, this.Unit);
                         if (cellWithCompatibleEquipment != null)
@@ -439,7 +439,7 @@ namespace Peltetix.SRRW.UI
 
                     controller.view.UnitDetailsPanel.EnableUnitNameEditing(masterState.isPC);
 
-                    if (controller.view.UnitDetailsPanel.UnitEquipmentSlotsButtonGroup.HighlightedButton == null && controller.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                    if (controller.view.UnitDetailsPanel.UnitEquipmentSlotsButtonGroup.HighlightedButton == null && controller.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                     {
                         if (targetHighlight != null)
                         {

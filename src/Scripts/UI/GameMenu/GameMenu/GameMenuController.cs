@@ -38,7 +38,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.ButtonInfoBar.AddCell("UIConfirm", controller.GameController.GetUIString("bibSelect"), ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UIBack", controller.GameController.GetUIString("bibExit"), ButtonInfoBar.AnchorPosition.Right);
 
-                controller.view.ButtonInfoBar.SetVisible((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None);
+                controller.view.ButtonInfoBar.SetVisible((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             /// <summary>
@@ -162,7 +162,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.OptionsPanel.GraphicsOptionsController.DisableNonSwitchControls(isSwitch);
                 controller.view.OptionsPanel.GameplayOptionsController.EnablePCOnlyControls(isPC, controller.CurrentPauseContext);
 
-                if ((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None)
+                if ((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     ConfigureButtonInfoBar();
                 }
@@ -370,7 +370,7 @@ namespace Peltetix.SRRW.UI
                         sfxSliderBar.SetSliderValue((int)controller.AudioController.GetMasterSFXLevel());
                     }
 
-                    if ((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None)
+                    if ((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         controller.view.OptionsPanel.ButtonCollection.NavigateTo(controller.view.OptionsPanel.AudioOptionsController.ButtonGroup, masterSliderBar);
                     }
@@ -575,7 +575,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.FormationPanel.UpdateView(RosterUnitSelectPanel.Mode.RepositionUnits, null, null, null);
                 controller.view.FormationPanel.SetVisible(true);
 
-                if ((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None)
+                if ((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     // For whatever reason, the roster unit selection panel doesn't automatically enable
                     // the default button, so we emulate a navigation action to get it to work.
@@ -597,7 +597,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.ButtonInfoBar.AddCell("UIConfirm", controller.Game.GetUIString("bibSelect"), ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UIBack", controller.Game.GetUIString("bibBack"), ButtonInfoBar.AnchorPosition.Right);
 
-                controller.view.ButtonInfoBar.SetVisible((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None);
+                controller.view.ButtonInfoBar.SetVisible((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             protected override void OnConfirm()
@@ -658,7 +658,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.SystemDialog.ConfigureAndShow(title, message, option1, option2, null);
 
                 // If we're not using a mouse point, the default option will be the second option
-                if ((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None)
+                if ((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.SystemDialog.HighlightRightButton();
                 }
@@ -718,7 +718,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.SystemDialog.ConfigureAndShow(title, message, option1, option2, null);
 
                 // If we're not using a mouse pointer, the default option will be the second option
-                if ((InputScheme)controller.inputListener.CurrentInputScheme != InputScheme.None)
+                if ((ControllerSupport.GameInputScheme)controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.SystemDialog.HighlightRightButton();
                 }

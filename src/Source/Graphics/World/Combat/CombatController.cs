@@ -446,7 +446,7 @@ namespace Peltetix.SRRW.UI
 				private void OnDirectionalInput(Vector2 input) { combatController.combatDefeatPanel.ButtonGroup.NavigateTowards(input); }
 				private void OnInputSchemeChanged(GameInputScheme scheme)
 				{
-					if (scheme != GameInputScheme.Mouse)
+					if (scheme != GameInputScheme.KeyboardMouse)
 					{
 						combatController.combatDefeatPanel.ButtonGroup.NavigateToDefaultButton();
 					}

@@ -84,10 +84,10 @@ namespace Peltetix.SRRW.UI
 
 			private void OnInputSchemeChanged(GameInputScheme inputScheme)
 			{
-				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.Mouse);
+				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
 				mapController.squadPerkActivatePanel.MouseBackButton.SetVisible(inputScheme == GameInputScheme.KeyboardMouse);
 
-				if (inputScheme != GameInputScheme.Mouse)
+				if (inputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.buttonInfoBar.Configure(mapController.InputListener);
 					mapController.buttonInfoBar.RemoveAllCells();
@@ -308,7 +308,7 @@ namespace Peltetix.SRRW.UI
 
 				OnInputSchemeChanged(mapController.InputListener.CurrentInputScheme);
 
-				if (mapController.InputListener.CurrentInputScheme != GameInputScheme.Mouse)
+				if (mapController.InputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.armoryPanel.ButtonGroup.NavigateToDefaultButton();
 				}
@@ -360,9 +360,9 @@ namespace Peltetix.SRRW.UI
 			{
 				var inputScheme = mapController.inputListener.CurrentInputScheme;
 
-				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.Mouse);
+				mapController.buttonInfoBar.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
 
-				if (inputScheme != GameInputScheme.Mouse)
+				if (inputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.buttonInfoBar.Configure(mapController.InputListener);
 					mapController.buttonInfoBar.RemoveAllCells();
@@ -598,7 +598,7 @@ namespace Peltetix.SRRW.UI
 						break;
 				}
 
-				if (mapController.InputListener.CurrentInputScheme != GameInputScheme.Mouse)
+				if (mapController.InputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.armoryPanel.ButtonGroup.NavigateToDefaultButton();
 				}
@@ -649,7 +649,7 @@ namespace Peltetix.SRRW.UI
 			public override void FixedUpdate(
 				float deltaTime)
 			{
-				if (!isConnectedToFreeLookMouseControl || forceCameraToFollowPlayer || mapController.inputListener.CurrentInputScheme != GameInputScheme.Mouse)
+				if (!isConnectedToFreeLookMouseControl || forceCameraToFollowPlayer || mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
 				{
 					mapController.SetCameraFocalPoint(mapController.CurrentMapActor.Position);
 				}

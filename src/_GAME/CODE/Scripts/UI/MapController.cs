@@ -557,7 +557,7 @@ namespace Peltetix.SRRW.UI
         {
             var camPoint = GetCameraFocalPoint() + terrainCamera.transform.localPosition.z * Mathf.Tan(terrainCamera.transform.localEulerAngles.x * Mathf.Deg2Rad) * Vector3.down;
 
-            var smoothTime = (state is FreeLookMapState || state is AdversaryHierarchyState || inputListener.CurrentInputScheme == InputScheme.MouseKeyboard) ? freeLookSmoothTime : cameraFollowSmoothTime;
+            var smoothTime = (state is FreeLookMapState || state is AdversaryHierarchyState || inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse) ? freeLookSmoothTime : cameraFollowSmoothTime;
 
             if (useSmoothing)
                 terrainCamera.Position = Vector3.SmoothDamp(terrainCamera.Position, camPoint, ref camCurrentVelocity, smoothTime: smoothTime, maxSpeed: float.MaxValue, deltaTime: Time.deltaTime);

@@ -164,7 +164,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.SystemDialog.ConfigureAndShow(title, message, option1, option2);
 
 
-                if (controller.inputListener.CurrentInputScheme != GameMenuInputListener.InputScheme.Gamepad)
+                if (controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.SystemDialog.HighlightRightButton(); // NOTE: This is the button that we use for yes/no confirm type interfaces
                 }
@@ -459,7 +459,7 @@ namespace Peltetix.SRRW.UI
                     }
                     else
                     {
-                        if (controller.inputListener.CurrentInputScheme != GameMenuInputListener.InputScheme.Gamepad)
+                        if (controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                         {
                             cell.Select(true);
                         }
@@ -478,7 +478,7 @@ namespace Peltetix.SRRW.UI
                     }
                     else
                     {
-                        if (controller.inputListener.CurrentInputScheme != GameMenuInputListener.InputScheme.Gamepad)
+                        if (controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                         {
                             cell.Select(true);
                         }
@@ -740,7 +740,7 @@ namespace Peltetix.SRRW.UI
                 yield return Tools.GetPooledWaitForSeconds(controller.view.EquipmentPanel.InventoryView.DefaultAnimateInTime);
 
                 ConnectToEvents();
-                if (controller.inputListener.CurrentInputScheme != GameMenuInputListener.InputScheme.Gamepad)
+                if (controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.view.EquipmentPanel.InventoryView.ButtonGroup.NavigateToDefaultButton();
                 }

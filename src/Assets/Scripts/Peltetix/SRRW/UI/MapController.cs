@@ -159,7 +159,7 @@ namespace Peltetix.SRRW.UI
 
             void OnInputSchemeChanged(GameInputScheme scheme)
             {
-                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.MouseKeyboard);
+                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.KeyboardMouse);
                 mapController.buttonInfoBar.RemoveAllCells();
                 mapController.buttonInfoBar.AddCell(
                     "UICyclePrevious",

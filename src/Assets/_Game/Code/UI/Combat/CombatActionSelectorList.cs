@@ -50,7 +50,7 @@ namespace Peltetix.SRRW.UI
 
 		protected override void OnUpdateInputScheme(GameInputScheme inputScheme)
 		{
-			joystickLabelsRoot.SetActive(inputScheme != GameInputScheme.Mouse);
+			joystickLabelsRoot.SetActive(inputScheme != GameInputScheme.KeyboardMouse);
 			cycleLeftJoystickImage.sprite = CombatController.InputListener.GetPlatformSpriteForInputAction("UICyclePrevious");
 			cycleRightJoystickImage.sprite = CombatController.InputListener.GetPlatformSpriteForInputAction("UICycleNext");
 		}

@@ -322,7 +322,7 @@ namespace Peltetix.SRRW.UI
 
 		private void UpdateInspectTraitsAndEffectsIcon()
 		{
-			showPopupInputIcon.gameObject.SetActive(inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard
+			showPopupInputIcon.gameObject.SetActive(inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse
                 && IsATraitOrEffectShowing());
 		}
 

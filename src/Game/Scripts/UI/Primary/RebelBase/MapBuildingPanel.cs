@@ -104,11 +104,11 @@ namespace Peltetix.SRRW.UI
         {
             if (MapTaskPoint != null)
             {
-                enterBuildingButton.SetVisible(inputListener.CurrentInputScheme != GameInputScheme.Mouse && MapTaskPoint.BuildingType != RebelBuildingData.UIBuildingType.DialogueComplete);
+                enterBuildingButton.SetVisible(inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse && MapTaskPoint.BuildingType != RebelBuildingData.UIBuildingType.DialogueComplete);
             }
             else
             {
-                enterBuildingButton.SetVisible(inputListener.CurrentInputScheme != GameInputScheme.Mouse);
+                enterBuildingButton.SetVisible(inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse);
             }
         }
     }

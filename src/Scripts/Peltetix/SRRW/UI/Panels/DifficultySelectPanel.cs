@@ -87,7 +87,7 @@ namespace Peltetix.SRRW.UI
             buttonGroup.RefreshButtonList();
             selectedButton.Highlight(true);
 
-            if (currentInputScheme == ControllerSupport.GameInputScheme.Gamepad)
+            if (currentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 selectedButton.Select(true);
             }

@@ -109,7 +109,7 @@ namespace Peltetix.SRRW.UI
 				string buttonText1 = controller.Game.GetUIString("camaraderieCampingEnterWarningButtonBegin");
 				string buttonText2 = controller.Game.GetUIString("camaraderieCampingEnterWarningButtonCancel");
 				controller.view.DialogPopup.ConfigureAndShow(title, message, buttonText1, buttonText2);
-				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse)
+				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
 				{
 					controller.view.DialogPopup.HighlightRightButton();
 				}
@@ -335,7 +335,7 @@ namespace Peltetix.SRRW.UI
 				controller.view.UnlockPanel.MouseCloseButton.OnSelected += MouseCloseButton_OnSelected;
 				controller.view.UnlockPanel.ButtonGroup.OnHighlightedButtonChanged += ButtonGroup_OnHighlightedButtonChanged;
 				controller.view.UnlockPanel.ButtonGroup.OnFirstSelectedButtonChanged += ButtonGroup_OnFirstSelectedButtonChanged;
-				if (isWaitingForUnlockSelection && controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse)
+				if (isWaitingForUnlockSelection && controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
 				{
 					controller.view.UnlockPanel.ButtonGroup.NavigateToDefaultButton();
 				}
@@ -418,7 +418,7 @@ namespace Peltetix.SRRW.UI
 				string buttonText1 = controller.Game.GetUIString("camaraderieCampingExitWarningButtonLeave");
 				string buttonText2 = controller.Game.GetUIString("camaraderieCampingExitWarningButtonStay");
 				controller.view.DialogPopup.ConfigureAndShow(title, message, buttonText1, buttonText2);
-				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse)
+				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
 				{
 					controller.view.DialogPopup.HighlightRightButton();
 				}
@@ -529,7 +529,7 @@ namespace Peltetix.SRRW.UI
 					string buttonText1 = controller.Game.GetUIString("camaraderieCampingExitWarningButtonLeave");
 					string buttonText2 = controller.Game.GetUIString("camaraderieCampingExitWarningButtonStay");
 					controller.view.DialogPopup.ConfigureAndShow(title, message, buttonText1, buttonText2);
-					if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse)
+					if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
 					{
 						controller.view.DialogPopup.HighlightRightButton();
 					}
@@ -1070,7 +1070,7 @@ namespace Peltetix.SRRW.UI
 				controller.view.UnitHandPanel.ButtonGroup.OnSelectedButtonsChanged += OnCardSelected;
 				controller.worldView.TargetingController.ButtonGroup.OnHighlightedButtonChanged += OnTargetHighlighted;
 				controller.worldView.TargetingController.ButtonGroup.OnFirstSelectedButtonChanged += OnTargetSelected;
-				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse && controller.view.UnitHandPanel.ButtonGroup.HighlightedButton == null)
+				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse && controller.view.UnitHandPanel.ButtonGroup.HighlightedButton == null)
 				{
 					if (controller.view.UnitHandPanel.CurrentCards.Count > 0)
 					{
@@ -1190,7 +1190,7 @@ namespace Peltetix.SRRW.UI
 
 			private void OnTargetHighlighted(NavigableButtonGroup group, NavigableButton oldHighlight, NavigableButton currentHighlight)
 			{
-				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.Mouse)
+				if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
 				{
 					return; // we only want to highlight them when selecting with the mouse
 				}

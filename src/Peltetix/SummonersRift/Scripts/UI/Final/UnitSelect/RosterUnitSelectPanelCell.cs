@@ -273,7 +273,7 @@ namespace Peltetix.SRRW.UI
 
                 swapLabel.SetActive(unit != null && unitToReposition != null && unit != unitToReposition);
 
-                if (myInputListener != null && myInputListener.CurrentInputScheme != InputScheme.KeyboardAndMouse)
+                if (myInputListener != null && myInputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     Sprite sprite = myInputListener.GetPlatformSpriteForInputAction("UIConfirm", false);
 
@@ -300,7 +300,7 @@ namespace Peltetix.SRRW.UI
 
                     recruitLabel.SetActive(true);
 
-                    if (myInputListener != null && myInputListener.CurrentInputScheme != InputScheme.KeyboardAndMouse)
+                    if (myInputListener != null && myInputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         Sprite sprite = myInputListener.GetPlatformSpriteForInputAction("UIConfirm", false);
 

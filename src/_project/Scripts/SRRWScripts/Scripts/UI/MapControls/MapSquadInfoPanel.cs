@@ -138,7 +138,7 @@ namespace Peltetix.SRRW.UI
 
             if (engageSquadButton != null)
             {
-                engageSquadButton.SetVisible(!hideAllButtons && !isFreeLookMode && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.None);
+                engageSquadButton.SetVisible(!hideAllButtons && !isFreeLookMode && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             if(engageSquadText != null)
@@ -148,7 +148,7 @@ namespace Peltetix.SRRW.UI
 
             if (inspectSquadButton != null)
             {
-                inspectSquadButton.SetVisible(!hideAllButtons && (Squad.Adversary != null) && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.None);
+                inspectSquadButton.SetVisible(!hideAllButtons && (Squad.Adversary != null) && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
         }
 
@@ -268,12 +268,12 @@ namespace Peltetix.SRRW.UI
 
             if (engageSquadButton != null)
             {
-                engageSquadButton.SetVisible(!hideAllButtons && !isFreeLookMode && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.None);
+                engageSquadButton.SetVisible(!hideAllButtons && !isFreeLookMode && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             if (inspectSquadButton != null)
             {
-                inspectSquadButton.SetVisible(!hideAllButtons && (Squad?.Adversary != null) && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.None);
+                inspectSquadButton.SetVisible(!hideAllButtons && (Squad?.Adversary != null) && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
         }
     }

@@ -667,7 +667,7 @@ namespace Peltetix.SRRW.UI
             {
                 controller.inputListener.OnConfirm += OnConfirmButtonPressed;
 
-                if (controller.inputListener.CurrentInputScheme != BasicUIInputListener.InputScheme.KeyboardMouse)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     controller.oldView.ButtonCollection.NavigateToDefaultGroup();
                 }
