@@ -6,6 +6,7 @@ using DG.Tweening;
 using UnityEngine;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Power;
 using Peltetix.SRRW.Graphics;
 
 namespace Peltetix.SRRW.UI

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Peltetix.SRRW.UI;
+using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Map;
 using static Peltetix.SRRW.Engine.Squad;
 using Peltetix.SRRW.Data;

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 
 using Peltetix.SRRW.Data;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 
 namespace Peltetix.SRRW.Engine
 {

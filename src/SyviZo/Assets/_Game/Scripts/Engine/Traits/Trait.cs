@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine
