@@ -224,7 +224,7 @@ namespace Peltetix.SRRW.Engine
             var squadFocus = 0;
             foreach (var execution in schedule.ScheduledActions)
             {
-                if (execution.type == ScheduledAction.Type.Power)
+                if (execution.type == ScheduledAction.Type.PowerExecution)
                 {
                     squadFocus += execution.powerExecution.power.Power.SquadFocusCost;
                 }

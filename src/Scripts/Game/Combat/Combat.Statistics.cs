@@ -63,7 +63,7 @@ namespace Peltetix.SRRW.Engine
 
                 if (isGuarded)
                 {
-                    if (powerExecution.power.Power.Hostility != Power.PowerHostility.Friendly)
+                    if (powerExecution.power.Power.Hostility != Power.PowerHostility.Ally)
                     {
                         target = redirects.RandomElement();
                     }
@@ -508,7 +508,7 @@ namespace Peltetix.SRRW.Engine
 
                     for (int i = 0, max = effects.Count; i < max; i++)
                     {
-                        if (power.Hostility == Power.PowerHostility.Friendly || ((effects[i].EffectData.ignoreShield || powerShieldMitigation > 0f) && (effects[i].EffectData.ignoreArmor || powerArmorMitigation > 0f)))
+                        if (power.Hostility == Power.PowerHostility.Ally || ((effects[i].EffectData.ignoreShield || powerShieldMitigation > 0f) && (effects[i].EffectData.ignoreArmor || powerArmorMitigation > 0f)))
                         {
                             if (!preventEffectsWithRecovery || !effects[i].EffectData.preventsRecovery)
                             {

@@ -102,7 +102,7 @@ namespace Peltetix.SRRW.UI {
 
                     CombatUnitPower.TargetGroup targetGroup = dummyTargetExecution.GetTargetGroup();
                     for (int i = 0, imax = targetGroup.Count; i < imax; i++) {
-                        bool isFriendly = ((dummyTargetExecution.power.Power.Hostility == PowerHostility.Friendly) || (dummyTargetExecution.power.Power.Hostility == PowerHostility.Any));
+                        bool isFriendly = ((dummyTargetExecution.power.Power.Hostility == PowerHostility.Ally) || (dummyTargetExecution.power.Power.Hostility == PowerHostility.Any));
                         UnitActor unitActor = combatController.WorldController.GetUnitActor(targetGroup[i], PositionContext.Combat);
                         if (unitActor != null) {
                             unitActor.EnableOutline(true, (isFriendly ? UnitActor.OutlineType.AllyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
@@ -455,7 +455,7 @@ namespace Peltetix.SRRW.UI {
                     interstitialUnits.Add(combatUnit.ID);
                 }
                 if ((unitPower.Target == PowerTarget.AOE) || (unitPower.Target == PowerTarget.OtherAOE)) {
-                    if ((unitPower.Hostility == PowerHostility.Friendly) || (unitPower.Hostility == PowerHostility.Any)) {
+                    if ((unitPower.Hostility == PowerHostility.Ally) || (unitPower.Hostility == PowerHostility.Any)) {
                         CombatTeam allies = powerExecution.power.Unit.Allies;
                         for (int i = 0, imax = allies.Units.Count; i < imax; i++) {
                             if (!((allies.Units[i] == powerExecution.power.Unit) && (unitPower.Target == PowerTarget.OtherAOE))) {

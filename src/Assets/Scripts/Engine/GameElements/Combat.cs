@@ -30,6 +30,7 @@ namespace Peltetix.SRRW.Engine
             Defeat,
             Retreat,
             Victory,
+            Tie,
         }
 
         public struct SuccessfulManeuver

@@ -694,7 +694,7 @@ namespace Peltetix.SRRW.Engine
         {
             if (ActiveEvent == null && activeCinematic == null && eventQueue.Count > 0)
             {
-                if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.MissionBlocker)
+                if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.EventOption)
                 {
                     if(Game.AdversaryHierarchy.PendingCascade == CascadeType.None)
                     {

@@ -449,7 +449,7 @@ namespace Peltetix.SRRW.UI
             {
                 switch (sa.type)
                 {
-                    case Combat.ScheduledAction.Type.CombatPower:
+                    case Combat.ScheduledAction.Type.PowerExecution:
                         {
                             Combat.CombatPowerExecution powerExecution = sa.powerExecution;
 
@@ -570,7 +570,7 @@ namespace Peltetix.SRRW.UI
             {
                 switch(sa.type)
                 {
-                    case Combat.ScheduledAction.Type.CombatPower:
+                    case Combat.ScheduledAction.Type.PowerExecution:
                         {
                             Combat.CombatPowerExecution powerExecution = sa.powerExecution;
 

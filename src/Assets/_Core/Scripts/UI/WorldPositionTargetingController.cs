@@ -206,7 +206,7 @@ namespace Peltetix.SRRW.UI
 
             CombatUnitPower.TargetGroup targetGroup = powerExecution.GetTargetGroup();
 
-            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Unknown ||
+            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Ally ||
                 powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Any;
 
             bool isEnemy = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Enemy ||
@@ -309,7 +309,7 @@ namespace Peltetix.SRRW.UI
 
             CombatUnitPower.TargetGroup targetGroup = powerExecution.GetTargetGroup();
 
-            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Unknown ||
+            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Ally ||
                 powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Any;
 
             bool isEnemy = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Enemy ||

@@ -422,7 +422,7 @@ namespace Peltetix.SRRW.Engine
 
 							if (!TargetsDeadEnemies)
 							{
-								if (power.Hostility == Engine.Power.PowerHostility.Friendly || power.Hostility == Engine.Power.PowerHostility.Any)
+								if (power.Hostility == Engine.Power.PowerHostility.Ally || power.Hostility == Engine.Power.PowerHostility.Any)
 								{
 									for (int i = 0, iend = sourceUnit.Allies.Units.Count; i < iend; ++i)
 									{
@@ -470,7 +470,7 @@ namespace Peltetix.SRRW.Engine
 						{
 							if (!TargetsDeadEnemies)
 							{
-								if (power.Hostility == Engine.Power.PowerHostility.Friendly || power.Hostility == Engine.Power.PowerHostility.Any)
+								if (power.Hostility == Engine.Power.PowerHostility.Ally || power.Hostility == Engine.Power.PowerHostility.Any)
 								{
 									for (int i = 0, iend = sourceUnit.Allies.Units.Count; i < iend; ++i)
 									{

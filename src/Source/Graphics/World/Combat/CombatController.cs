@@ -105,7 +105,7 @@ namespace Peltetix.SRRW.UI
 					foreach (ScheduledAction scheduledAction in combatController.combat.GetScheduledActions())
 					{
 						ScheduledAction.Type type = scheduledAction.type;
-						if (type == ScheduledAction.Type.Power)
+						if (type == ScheduledAction.Type.PowerExecution)
 						{
 							CombatPowerExecution powerExecution = scheduledAction.powerExecution;
 							if (!powerExecution.power.Power.Power.PowerData.blockUITimelineEntry)

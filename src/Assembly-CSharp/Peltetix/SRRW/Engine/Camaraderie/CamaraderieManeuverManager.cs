@@ -193,7 +193,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
                     }
                     break;
                 case ManeuverTargetType.EnemyUnit:
-                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Friendly)
+                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Ally)
                         result = true;
                     break;
                 case ManeuverTargetType.EnemyTarget:

@@ -810,7 +810,7 @@ namespace Peltetix.SRRW.UI
             if (enemyTransferTargetIcon != null)
             {
                 enemyTransferTargetIcon.sprite = UIAtlasController.GetCombatTargetSprite(Power);
-                enemyTransferTargetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Friendly ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
+                enemyTransferTargetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Ally ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
             }
             enemyTransferSelfTargetSection.SetActive(Power.Target == Engine.Power.PowerTarget.Self);
             enemyTransferRandomTargetSection.SetActive((Power.Target == Engine.Power.PowerTarget.Random || Power.Target == Engine.Power.PowerTarget.OtherRandom));
@@ -1128,7 +1128,7 @@ namespace Peltetix.SRRW.UI
             if (targetIcon != null)
             {
                 targetIcon.sprite = UIAtlasController.GetCombatTargetSprite(Power);
-                targetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Friendly ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
+                targetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Ally ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
             }
 
             GameObject selfSection = CurrentConfiguration == Configuration.HeroAttack ?
@@ -1162,7 +1162,7 @@ namespace Peltetix.SRRW.UI
             if (heroTransferTargetIcon != null)
             {
                 heroTransferTargetIcon.sprite = UIAtlasController.GetCombatTargetSprite(Power);
-                heroTransferTargetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Friendly ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
+                heroTransferTargetIcon.color = Power.Hostility == Engine.Power.PowerHostility.Ally ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR;
             }
             heroTransferSelfTargetSection.SetActive(Power.Target == Engine.Power.PowerTarget.Self);
             heroTransferRandomTargetSection.SetActive((Power.Target == Engine.Power.PowerTarget.Random || Power.Target == Engine.Power.PowerTarget.OtherRandom));

@@ -61,7 +61,7 @@ namespace Peltetix.SRRW.UI
 			if ( transferTargetIcon != null )
 			{
 				transferTargetIcon.sprite = targetSprite;
-				transferTargetIcon.color  = ( ( hostility == Power.PowerHostility.Beneficial ) ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR );
+				transferTargetIcon.color  = ( ( hostility == Power.PowerHostility.Ally ) ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR );
 			}
 
 			transferSelfTargetSection.SetActive( target == Power.PowerTarget.Self );
