@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Tactical;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Missions;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Rebel;
 using Peltetix.SRRW.Data;
 
 namespace Peltetix.SRRW.Engine {
@@ -578,7 +575,7 @@ namespace Peltetix.SRRW.Engine {
             return isPrologue;
         }
 
-        public GameElementCollection<Map.Map> LoadActiveMaps() {
+        public GameElementCollection<Map> LoadActiveMaps() {
             return maps.Load(activeMaps);
         }
 
@@ -622,7 +619,7 @@ namespace Peltetix.SRRW.Engine {
             return missionHoursElapsed;
         }
 
-        public Combat.Combat LoadActiveCombat() {
+        public Combat LoadActiveCombat() {
             return combats.Load(activeCombat);
         }
 
@@ -678,7 +675,7 @@ namespace Peltetix.SRRW.Engine {
             return dialogueTexts.Load(currentDialogueText);
         }
 
-        public Map.Map LoadPlayerMapOverride() {
+        public Map LoadPlayerMapOverride() {
             return maps.Load(playerMapOverride);
         }
 

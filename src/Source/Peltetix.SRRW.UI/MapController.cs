@@ -1,11 +1,9 @@
 using System.Collections;
 using UnityEngine;
 using Rewired;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Presentation;
-using Peltetix.SRRW.Browser;
 using Peltetix.SRRW.Engine;
 
 namespace Peltetix.SRRW.UI
@@ -142,7 +140,7 @@ namespace Peltetix.SRRW.UI
                     direction = Vector2.zero;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && isConnectedToFreeLookMouseControl)
                 {
                     Vector3 focalPoint = mapController.GetCameraFocalPoint();
@@ -176,7 +174,7 @@ namespace Peltetix.SRRW.UI
 
             void OnBack()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     OnCenterCamera();
                 }
@@ -211,14 +209,14 @@ namespace Peltetix.SRRW.UI
 
             void OnEnterMapTaskPoint(MapTaskPointCollider taskPointCollider)
             {
-                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 { //Mouse deals with this different.
                     mapController.mapBuildingPanel.Configure(taskPointCollider.taskPoint, taskPointCollider.ColliderPosition);
                     mapController.mapBuildingPanel.UpdateView();
                     mapController.mapBuildingPanel.Show();
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && lastClickedInteractable == taskPointCollider)
                 {
                     if (mapController.Game.IsRebelBuildingUnlocked(taskPointCollider.taskPoint.BuildingType.ToString().ToLower()))
@@ -277,7 +275,7 @@ namespace Peltetix.SRRW.UI
 
             void InputListener_OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme == GameInputScheme.MouseAndKeyboard)
+                if (inputScheme == GameInputScheme.KeyboardMouse)
                 {
                     ConnectToFreeLookMouseControls();
                     ConnectToMouseInteractorEvents();
@@ -303,7 +301,7 @@ namespace Peltetix.SRRW.UI
                     yield return null;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     ConnectToFreeLookMouseControls();
                 }
@@ -423,7 +421,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (!isConnectedToFreeLookMouseControl
                     || forceCameraToFollowPlayer
-                    || mapController.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                    || mapController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
                     mapController.SetCameraFocalPoint(mapController.CurrentMapActor.Position);
                 }
@@ -531,7 +529,7 @@ namespace Peltetix.SRRW.UI
 
             IEnumerator DoEnterRebelBaseMap()
             {
-                if (mapController.Game.AdversaryHierarchy.PendingCascade != HierarchyCascadeData.HierarchyCascadeType.None)
+                if (mapController.Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.None)
                 { //If there is a hierarchy cascade, do it first before entering the rebel base
                     yield return mapController.ShowHierarchyCascade(true, false);
 
@@ -730,7 +728,7 @@ namespace Peltetix.SRRW.UI
                     direction = Vector2.zero;
                 }
 
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse
                     && isConnectedToFreeLookMouseControl)
                 {
                     Vector3 cameraFocus = mapController.GetCameraFocalPoint();
@@ -753,7 +751,7 @@ namespace Peltetix.SRRW.UI
 
             void OnBack()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseAndKeyboard)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                 {
                     OnCenterCamera();
                 }

@@ -1,13 +1,11 @@
-using Cinemachine.Utility;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using VolumetricFogAndMist2;
 using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 
 namespace Peltetix.SRRW.UI
@@ -135,7 +133,7 @@ namespace Peltetix.SRRW.UI
                         // Load all active area tasks as map actors:
                         foreach (MapTask mapTask in mapArea.Tasks)
                         {
-                            if (mapTask.MapTaskData.Type == TaskTypes.CORE)
+                            if (mapTask.MapTaskData.Type == MapTask.TaskType.Core)
                             {
                                 area.corePoint.AddCoreTask(mapTask);
                             }
@@ -414,7 +412,7 @@ namespace Peltetix.SRRW.UI
                     Graphics.MapArea mapArea = currentMapComposition.GetArea(area.ID);
 
                     // Check task placement by type:
-                    if (taskData.Type == TaskTypes.CORE)
+                    if (taskData.Type == MapTask.TaskType.Core)
                     {
                         // Skip this area if it has no core point for core tasks:
                         if(mapArea.corePoint != null)
@@ -482,7 +480,7 @@ namespace Peltetix.SRRW.UI
             bool taskPlaced = false;
 
             // Check task placement by type:
-            if (taskData.Type == TaskTypes.CORE)
+            if (taskData.Type == MapTask.TaskType.Core)
             {
                 // Skip this area if it has no core point for core tasks:
                 if (mapArea.corePoint != null)
@@ -568,7 +566,7 @@ namespace Peltetix.SRRW.UI
         {
             Graphics.MapArea mapArea = currentMapComposition.GetArea(task.MapArea.ID);
 
-            if (task.MapTaskData.Type == TaskTypes.CORE)
+            if (task.MapTaskData.Type == MapTask.TaskType.Core)
             {
                 mapArea.corePoint.RemoveCoreTask(task);
             }
