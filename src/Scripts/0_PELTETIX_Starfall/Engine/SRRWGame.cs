@@ -1,15 +1,7 @@
-using Peltetix.SRRW.Behaviours;
 using Peltetix.SRRW.Data;
 using static Peltetix.SRRW.Data.AnalyticsManager;
-using Peltetix.SRRW.Engine.Bases;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Quests;
-using Peltetix.SRRW.LevelUp;
-using Peltetix.SRRW.Master;
-using Peltetix.SRRW.Shop;
-using Peltetix.SRRW.Visualization.Core;
-using Map;
-using Sirenix.OdinInspector;
+using static Peltetix.SRRW.Engine.Map;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,7 +25,7 @@ namespace Peltetix.SRRW.Engine
 
         private void OnEventTriggered(EventStage eventStage)
         {
-            if (eventStage.Type == EventStage.EventType.Dialogue ||
+            if (eventStage.Type == EventStage.EventType.Default ||
                 eventStage.Type == EventStage.EventType.Cutscene ||
                 eventStage.Type == EventStage.EventType.Passthrough)
             {
@@ -308,7 +300,7 @@ namespace Peltetix.SRRW.Engine
             } else if (Game.HasEvent(enemySquad.SquadData.encounterEvent)) {
                 Game.EventDirector.TriggerEvent(Game.GenerateEvent(enemySquad.SquadData.encounterEvent, EventStage.EventPriority.SquadEncounter));
             } else if (enemySquad.CurrentMapSquadBehaviour.attackPlayer) {
-                Game.StartCombatAgainst(enemySquad);
+                Game.StartCombatAgainst(enemySquad, null, null);
             }
         }
 

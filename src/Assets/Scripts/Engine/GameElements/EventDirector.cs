@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Peltetix.SRRW.Clients.Server.ClientSave;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using SRRWGameSave;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine
@@ -697,7 +696,7 @@ namespace Peltetix.SRRW.Engine
             {
                 if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.MissionBlocker)
                 {
-                    if(Game.AdversaryHierarchy.PendingCascade == HierarchyCascadeType.None)
+                    if(Game.AdversaryHierarchy.PendingCascade == CascadeType.None)
                     {
                         EventStage eventStage = eventQueue.Dequeue();
                         ActiveEvent = eventStage;

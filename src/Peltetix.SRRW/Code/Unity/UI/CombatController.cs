@@ -1,9 +1,7 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Math;
-using Peltetix.SRRW.Engine.Power;
-using Peltetix.SRRW.Engine.UI;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Power;
 using Peltetix.SRRW.Graphics;
 using System;
 using System.Collections.Generic;
@@ -223,7 +221,7 @@ namespace Peltetix.SRRW.UI
                                 var destinationUnit = combatController.Combat.GetUnitAtPosition((Position)destPos);
 
                                 WorldPositionTargetingController.LineStyle line = (sourceUnit.IsPlayerUnit && destinationUnit.IsPlayerUnit) || (sourceUnit.IsEnemyUnit && destinationUnit.IsEnemyUnit) ?
-                                                                                  WorldPositionTargetingController.LineStyle.SupportEffect : WorldPositionTargetingController.LineStyle.HarmEffect;
+                                                                                  WorldPositionTargetingController.LineStyle.ContributingToAlly : WorldPositionTargetingController.LineStyle.ContributingAgainstEnemy;
                                 combatController.WorldController.TargetingController.DrawLines(line, sourceUnit.Position, new Position[] { destinationUnit.Position });
 
                                 // portraits

@@ -1,9 +1,7 @@
-using MeadowGames.MeadowPostProcessing;
 using Rewired;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using TigerForge;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,11 +10,8 @@ using SuperTiled2Unity;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.Goals;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Utility;
-using Peltetix.SRRW.UI.Controls;
-using Peltetix.SRRW.Engine.EventStage;
+using static Peltetix.SRRW.Engine.EventStage;
 using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using MapDoor = Peltetix.SRRW.Engine.Map.MapDoor;
 using MapTask = Peltetix.SRRW.Engine.Map.MapTask;
@@ -121,7 +116,7 @@ namespace Peltetix.SRRW.UI
             {
                 var mapArea = currentMapComposition.GetArea(merchant.CurrentArea.ID);
 
-                if (merchant.CurrentTask.MapTaskData.Type == MapTaskType.Core)
+                if (merchant.CurrentTask.MapTaskData.Type == MapTask.TaskType.Core)
                     merchantActors[merchant].Position = mapArea.corePoint.transform.position;
                 else
                 {
@@ -181,7 +176,7 @@ namespace Peltetix.SRRW.UI
         {
             var mapArea = GetMapAreaForActor(task);
 
-            if (task.MapTaskData.Type == MapTaskType.Core)
+            if (task.MapTaskData.Type == MapTask.TaskType.Core)
                 return mapArea.corePoint.transform.position;
             else
                 return mapArea.taskPointsByReferenceID[task.ReferenceID].transform.position;
@@ -562,7 +557,7 @@ namespace Peltetix.SRRW.UI
         {
             var camPoint = GetCameraFocalPoint() + terrainCamera.transform.localPosition.z * Mathf.Tan(terrainCamera.transform.localEulerAngles.x * Mathf.Deg2Rad) * Vector3.down;
 
-            var smoothTime = (state is FreeLookMapState || state is AdversaryHierarchyState || inputListener.CurrentInputScheme == InputScheme.MouseKeyboard) ? freeLookSmoothTime : cameraFollowSmoothTime;
+            var smoothTime = (state is FreeLookMapState || state is AdversaryHierarchyState || inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse) ? freeLookSmoothTime : cameraFollowSmoothTime;
 
             if (useSmoothing)
                 terrainCamera.Position = Vector3.SmoothDamp(terrainCamera.Position, camPoint, ref camCurrentVelocity, smoothTime: smoothTime, maxSpeed: float.MaxValue, deltaTime: Time.deltaTime);
