@@ -33,7 +33,7 @@ namespace Peltetix.SRRW.Data
         public string unitClass;
         public string faction;
         public string colorPalette;
-        public float voicePitch;
+        public int voicePitch;
         public bool isPlayerUnit;
         public bool startsUnlocked;
         public bool hiddenWhileLocked;

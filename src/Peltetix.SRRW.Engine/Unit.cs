@@ -885,7 +885,12 @@ namespace Peltetix.SRRW.Engine
 
         public bool HasRequiredSlotType(Equipment equipment)
         {
-            return equipment != null && equipmentSlots.Contains(equipment.RequiredEquipmentSlot);
+            return equipment != null && HasRequiredSlotType(equipment.RequiredEquipmentSlot);
+        }
+
+        public bool HasRequiredSlotType(EquipmentSlotData slotType)
+        {
+            return slotType != null && equipmentSlots.Contains(slotType);
         }
 
         public bool IsRequiredSlotType(Equipment equipment, int slot)

@@ -56,12 +56,24 @@ namespace Peltetix.SRRW
         /// Copy a prefab under a parent and return the copy's component T.
         /// With zeroOrigin the copy sits at the parent's origin with no rotation and unit scale.
         /// </summary>
-        public static T AddChild<T>(this GameObject parent, GameObject prefab, string name = null, bool zeroOrigin = true) where T : Component
+        public static T AddChild<T>(this GameObject parent, GameObject prefab, string name = null, bool zeroOrigin = true, bool keepPrefabName = false) where T : Component
+        {
+            return AddChild(parent, prefab, name, zeroOrigin, keepPrefabName).GetComponent<T>();
+        }
+
+        /// <summary>
+        /// Copy a prefab under a parent. The copy is named name, or keeps the prefab's name with keepPrefabName.
+        /// </summary>
+        public static GameObject AddChild(this GameObject parent, GameObject prefab, string name = null, bool zeroOrigin = true, bool keepPrefabName = false)
         {
             var child = Object.Instantiate(prefab, parent.transform, false);
             if (name != null)
             {
                 child.name = name;
+            }
+            else if (keepPrefabName)
+            {
+                child.name = prefab.name;
             }
             if (zeroOrigin)
             {
@@ -69,7 +81,7 @@ namespace Peltetix.SRRW
                 child.transform.localRotation = Quaternion.identity;
                 child.transform.localScale = Vector3.one;
             }
-            return child.GetComponent<T>();
+            return child;
         }
 
         public static T AddChild<T>(this GameObject parent, T prefab, string name = null, bool zeroOrigin = true) where T : Component
