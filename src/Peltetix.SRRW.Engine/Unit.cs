@@ -231,10 +231,6 @@ namespace Peltetix.SRRW.Engine
 
             if (adversary != null)
             {
-                foreach (var traitID in adversary.GetProgressionUnitTraits())
-                {
-                    AddAdversaryTrait(traitID);
-                }
                 SetUpCombatResourceRewards();
             }
 
@@ -315,11 +311,6 @@ namespace Peltetix.SRRW.Engine
                 {
                     equipmentSlots.Add(Game.GetEquipmentSlot(slotID));
                 }
-            }
-            if (adversary != null)
-            {
-                adversary.OnNewProgressionUnitTrait += AddAdversaryTrait;
-                adversary.OnRemovedProgressionUnitTrait += RemoveAdversaryTrait;
             }
         }
         #endregion
@@ -781,19 +772,6 @@ namespace Peltetix.SRRW.Engine
                 }
             }
             FinishChanges(false);
-        }
-
-        private void AddAdversaryTrait(string traitID)
-        {
-            if (Game.HasTrait(traitID))
-            {
-                AddTrait(Game.GetTrait(traitID), UnitTrait.TraitPriority.Adversary);
-            }
-        }
-
-        private void RemoveAdversaryTrait(string traitID)
-        {
-            RemoveTraits(t => t.Priority == UnitTrait.TraitPriority.Adversary && t.Trait.ID == traitID, null);
         }
         #endregion
 
@@ -1481,26 +1459,27 @@ namespace Peltetix.SRRW.Engine
                 }
             }
 
-            var oldPowers = powers;
-            powers = newPowers;
+            var removed = new List<UnitPower>();
+            var added = new List<UnitPower>();
             foreach (var unitPower in powers)
             {
-                unitPower.RecalculateValues();
+                if (!newPowers.Has(unitPower.Power.ID))
+                {
+                    removed.Add(unitPower);
+                }
             }
-            foreach (var unitPower in oldPowers)
+            foreach (var unitPower in newPowers)
             {
                 if (!powers.Has(unitPower.Power.ID))
                 {
-                    OnPowerRemoved?.Invoke(unitPower);
+                    added.Add(unitPower);
                 }
+                unitPower.RecalculateValues();
             }
-            foreach (var unitPower in powers)
-            {
-                if (!oldPowers.Has(unitPower.Power.ID))
-                {
-                    OnPowerAdded?.Invoke(unitPower);
-                }
-            }
+            powers.Clear();
+            powers.Add(newPowers);
+            removed.ForEach(p => OnPowerRemoved?.Invoke(p));
+            added.ForEach(p => OnPowerAdded?.Invoke(p));
 
             autoStartPowers = GetPowers(unitClassData.autoStartPowers);
             autoEndPowers = GetPowers(unitClassData.autoEndPowers);
