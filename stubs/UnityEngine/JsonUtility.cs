@@ -44,13 +44,13 @@ namespace UnityEngine
         sealed class UnityContractResolver : DefaultContractResolver
         {
             protected override System.Collections.Generic.List<MemberInfo> GetSerializableMembers(Type objectType)
-                => Serialization.Fields(objectType).Cast<MemberInfo>().ToList();
+                => SerializedFields.Fields(objectType).Cast<MemberInfo>().ToList();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var p = base.CreateProperty(member, memberSerialization);
                 p.Readable = p.Writable = true;
-                var element = Serialization.ElementType(p.PropertyType);
+                var element = SerializedFields.ElementType(p.PropertyType);
                 if (typeof(Object).IsAssignableFrom(p.PropertyType)) p.Converter = AssetReference;
                 else if (element != null && typeof(Object).IsAssignableFrom(element)) p.ItemConverter = AssetReference;
                 return p;
@@ -59,7 +59,9 @@ namespace UnityEngine
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 var contract = base.CreateObjectContract(objectType);
-                contract.OnDeserializedCallbacks.Add((o, _) => Serialization.FillDefaults(o, 0));
+                contract.OnDeserializedCallbacks.Add((o, _) => SerializedFields.FillDefaults(o, 0));
+                if (!objectType.IsAbstract && !objectType.IsValueType && objectType.GetConstructor(Type.EmptyTypes) == null)
+                    contract.DefaultCreator = () => SerializedFields.New(objectType);
                 if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
                 {
                     contract.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());
@@ -77,7 +79,11 @@ namespace UnityEngine
             public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-                => reader.TokenType == JsonToken.String ? Engine.LoadAsset((string)reader.Value, objectType) : null;
+            {
+                if (reader.TokenType == JsonToken.String) return Engine.LoadAsset((string)reader.Value, objectType);
+                reader.Skip();
+                return null;
+            }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {

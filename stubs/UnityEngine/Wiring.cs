@@ -20,7 +20,7 @@ namespace UnityEngine
             var rootList = roots.Where(r => r).ToList();
             var controllers = new Dictionary<Type, Component>();
             foreach (var c in rootList.SelectMany(r => r.components))
-                foreach (var f in Serialization.Fields(c.GetType()))
+                foreach (var f in SerializedFields.Fields(c.GetType()))
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
                         controllers[f.FieldType] = f.GetValue(c) as Component;
             var wired = new HashSet<Component>();
@@ -40,11 +40,12 @@ namespace UnityEngine
         static void WireComponent(Component c, int depth, Dictionary<Type, Component> controllers, HashSet<Component> wired)
         {
             if (!wired.Add(c)) return;
-            if (c.GetType().Assembly != typeof(Object).Assembly) Serialization.FillDefaults(c, 0);
-            foreach (var f in Serialization.Fields(c.GetType()))
+            if (c.GetType().Assembly != typeof(Object).Assembly) SerializedFields.FillDefaults(c, 0);
+            foreach (var f in SerializedFields.Fields(c.GetType()))
             {
                 var type = f.FieldType;
                 if (!typeof(Object).IsAssignableFrom(type) || f.GetValue(c) is Object set && set) continue;
+                if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                 Object value = null;
                 if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(TextAsset))
                     value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type);
@@ -56,7 +57,8 @@ namespace UnityEngine
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object or on an ancestor.
+        // A component this one most likely points at: another of that type on its own object, or a game behaviour of that
+        // type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
@@ -64,6 +66,7 @@ namespace UnityEngine
             {
                 var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
                 if (found) return found;
+                if (!IsController(type)) return null;
             }
             return null;
         }
