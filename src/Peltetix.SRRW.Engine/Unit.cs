@@ -331,7 +331,7 @@ namespace Peltetix.SRRW.Engine
         public string ColorPalette { get { return unitData.colorPalette; } }
         public bool InCombat { get { return inCombat; } set { inCombat = value; } }
         public string SquadDefaultCombatAction { get { return squadDefaultCombatAction; } set { squadDefaultCombatAction = value; } }
-        public IReadOnlyList<string> DefaultCombatActions { get { return unitClassData.defaultCombatAction; } }
+        public List<string> DefaultCombatActions { get { return new List<string>(unitClassData.defaultCombatAction ?? new string[0]); } }
 
         public string AlternativeMapAnimation
         {
@@ -878,8 +878,18 @@ namespace Peltetix.SRRW.Engine
 
         public bool CanEquip(Equipment equipment)
         {
-            return HasRequiredSlotType(equipment)
-                && EquipmentLevel >= equipment.EquipmentData.requiredLevel
+            return CanEquip(equipment, true, true);
+        }
+
+        /// <summary>
+        /// Whether the unit can wear the equipment: it has the tags the equipment requires and, when asked,
+        /// a slot of the equipment's type and the level the equipment requires.
+        /// </summary>
+        public bool CanEquip(Equipment equipment, bool checkSlotType, bool checkLevel)
+        {
+            return equipment != null
+                && (!checkSlotType || HasRequiredSlotType(equipment))
+                && (!checkLevel || EquipmentLevel >= equipment.EquipmentData.requiredLevel)
                 && (equipment.EquipmentData.requiredUnitTags == null || tags.IsSupersetOf(equipment.EquipmentData.requiredUnitTags));
         }
 
