@@ -1,0 +1,18 @@
+using UnityEngine;
+
+namespace Peltetix.SRRW.Data.Achievements
+{
+    /// <summary>
+    /// Sends the achievements the player earns to the Steam client.
+    /// </summary>
+    public class SteamStats : MonoBehaviour, IAchievementListener
+    {
+        // Stand-in for the Steam client: it is not present here, so the service answers "not available".
+        public bool IsAvailable => false;
+
+        public void UnlockAchievement(string achievementID)
+        {
+            // The client is not available: nothing is sent.
+        }
+    }
+}
