@@ -3,16 +3,16 @@ using UnityEngine;
 namespace Peltetix.SRRW.Data.Achievements
 {
     /// <summary>
-    /// Sends the achievements the player earns to the GOG Galaxy client.
+    /// The GOG Galaxy achievements and stats. The platform's service is not available here: nothing is reported.
     /// </summary>
     public class GOGStats : MonoBehaviour, IAchievementListener
     {
-        // Stand-in for the GOG Galaxy client: it is not present here, so the service answers "not available".
-        public bool IsAvailable => false;
-
-        public void UnlockAchievement(string achievementID)
+        public void UnlockAchievement(AchievementData achievement)
         {
-            // The client is not available: nothing is sent.
+        }
+
+        public void SetStat(string name, int value)
+        {
         }
     }
 }

@@ -1,12 +1,12 @@
 namespace Peltetix.SRRW.Data.Achievements
 {
     /// <summary>
-    /// A platform service told about the achievements the player earns (GameController's "IAchievementListeners").
+    /// A platform's achievement service, told by the <see cref="Engine.AchievementProfile"/> of each
+    /// achievement unlocked and each recorded stat.
     /// </summary>
     public interface IAchievementListener
     {
-        bool IsAvailable { get; }
-
-        void UnlockAchievement(string achievementID);
+        void UnlockAchievement(AchievementData achievement);
+        void SetStat(string name, int value);
     }
 }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Combat;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.UI;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine.Camaraderie
@@ -352,7 +350,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
         
-        private void CompleteManeuver(Combat.Combat combat, CamaraderieManeuver maneuver)
+        private void CompleteManeuver(Combat combat, CamaraderieManeuver maneuver)
         {
             if (!maneuver.ManeuverData.beginsRevealed)
             {
@@ -395,7 +393,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatConnected(Combat.Combat combat)
+        private void OnCombatConnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled += OnPowerExecutionScheduled;
             combat.OnPowerExecuting += OnPowerExecuted;
@@ -408,7 +406,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatDisconnected(Combat.Combat combat)
+        private void OnCombatDisconnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled -= OnPowerExecutionScheduled;
             combat.OnPowerExecuting -= OnPowerExecuted;
