@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace Peltetix.SRRW.UI
 {
-	public class UnitActorUI : AnimatingPanel
+	public partial class UnitActorUI : AnimatingPanel
 	{
 		[Header("Unit Actor UI")]
 		[SerializeField]
