@@ -11,7 +11,7 @@ namespace Peltetix.SRRW.UI
 	/// <summary>
 	/// Mediator for dealing with controller support
 	/// </summary>
-	public class ControllerSupport : GameMonoBehaviour
+	public partial class ControllerSupport : GameMonoBehaviour
 	{
 		#region Public Types
 

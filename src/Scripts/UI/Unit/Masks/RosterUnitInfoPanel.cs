@@ -245,7 +245,7 @@ namespace Peltetix.SRRW.UI
 
                 foreach (ICard card in levelUpgradeInfo.camaraderieCards)
                 {
-                    CamaraderieCard camaraderieCard = card as CamaraderieCard;
+                    Engine.Camaraderie.CamaraderieCard camaraderieCard = card as Engine.Camaraderie.CamaraderieCard;
                     if (!card.Hidden && !card.IsQuirk && !unitUpgradeCardIDs.Contains(camaraderieCard.CamaraderieCardData.id))
                     {
                         unitUpgradeCardIDs.Add(camaraderieCard.CamaraderieCardData.id);
@@ -311,7 +311,7 @@ namespace Peltetix.SRRW.UI
                 baseCardGroup.ClearAllCells<RosterUnitInfoCamaraderieCardCell>();
                 baseCardGroup.SetText(string.Empty);
 
-                foreach (CamaraderieCard card in Unit.CamaraderieCards)
+                foreach (Engine.Camaraderie.CamaraderieCard card in Unit.CamaraderieCards)
                 {
                     ICard iCard = card;
                     if (!iCard.Hidden && !iCard.IsQuirk && !unitUpgradeCardIDs.Contains(card.CamaraderieCardData.id))
