@@ -1,7 +1,6 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.UI;
 using UnityEngine;
-using static Peltetix.SRRW.Engine.Map;
 
 namespace Peltetix.SRRW.Graphics
 {
