@@ -101,14 +101,14 @@ namespace Peltetix.SRRW.Graphics
         {
             doorCollidersByReferenceID = new Dictionary<string, MapDoorCollider>();
 
-            for (int i = 0, iLen = Mathf.Min(doorColliderIDs.Count, doorColliders.Count); i < iLen; i++)
+            for (int i = 0, iLen = doorColliderIDs.Count; i < iLen; i++)
             {
                 doorCollidersByReferenceID[doorColliderIDs[i]] = doorColliders[i];
             }
 
             taskPointsByReferenceID = new Dictionary<string, MapTaskPoint>();
 
-            for (int i = 0, iLen = Mathf.Min(taskPointIDs.Count, taskPoints.Count); i < iLen; i++)
+            for (int i = 0, iLen = taskPointIDs.Count; i < iLen; i++)
             {
                 taskPointsByReferenceID[taskPointIDs[i]] = taskPoints[i];
             }
