@@ -1,3 +1,4 @@
+using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 
