@@ -2,7 +2,6 @@ namespace Peltetix.SRRW.UI {
  using Peltetix.SRRW.Engine;
  using Peltetix.SRRW.Engine.Camaraderie;
  using static Peltetix.SRRW.Engine.Combat;
- using Peltetix.SRRW.Engine.Events;
  using static Peltetix.SRRW.Engine.SRRWGame;
  using Peltetix.SRRW.Graphics;
  using System.Collections;
@@ -17,7 +16,7 @@ namespace Peltetix.SRRW.UI {
    private partial class EndingRetreatSubstate : CombatController.EndingState.EndingSubstate
    {
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme scheme) {
-     if (scheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (scheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.combatRetreatPanel.ButtonGroup.NavigateToDefaultButton();
      }
     }
@@ -122,7 +121,7 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-     if (inputScheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.cardRewardPanel.ButtonGroup.NavigateToDefaultButton();
      } else {
       combatController.cardRewardPanel.ButtonGroup.UnhighlightAllButtons(false);
@@ -220,8 +219,8 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-     combatController.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Keyboard);
-     combatController.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Keyboard);
+     combatController.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+     combatController.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
     }
 
     private void EquipmentRewardPanel_OnHideAnimationComplete() { this.GoToNextQueuedRewardState(this.rewardQueue); }
@@ -293,7 +292,7 @@ namespace Peltetix.SRRW.UI {
     }
 
     private void OnInputSchemeChanged(ControllerSupport.GameInputScheme scheme) {
-     if (scheme != ControllerSupport.GameInputScheme.Keyboard) {
+     if (scheme != ControllerSupport.GameInputScheme.KeyboardMouse) {
       combatController.combatVictoryPanel.ButtonGroup.NavigateToDefaultButton();
      }
     }

@@ -1,7 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Peltetix.Extensions;
-using Ext = Peltetix.Extensions.Extensions;
 using Peltetix.SRRW.Engine;
 using System.Dynamic;
 using static Peltetix.SRRW.UI.GameMenuController;
@@ -10,7 +8,6 @@ using Rewired;
 using DG.Tweening;
 using System.Linq;
 using UnityEngine.UI;
-using EnhancedUI.EnhancedScroller;
 
 namespace Peltetix.SRRW.UI
 {
@@ -402,7 +399,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.TutorialsPanel.TutorialList.ButtonGroup.DeselectAllButtons(false);
                 controller.view.TutorialsPanel.TutorialTakeoverPanel.SetInputIcons(controller.inputListener, "UICyclePrevious", "UICycleNext", "UIBack");
 
-                if (controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard)
+                if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     OnDirectionalInput(Vector2.left);
                 }
@@ -423,7 +420,7 @@ namespace Peltetix.SRRW.UI
                 controller.view.ButtonInfoBar.AddCell("UICyclePrevious", null, ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UICycleNext", controller.Game.GetUIString("bibTutorialTakeoverCyclePages"), ButtonInfoBar.AnchorPosition.Left);
                 controller.view.ButtonInfoBar.AddCell("UIBack", controller.Game.GetUIString("bibBack"), ButtonInfoBar.AnchorPosition.Right);
-                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard);
+                controller.view.ButtonInfoBar.SetVisible(controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             protected override void OnConfirm()
@@ -536,7 +533,7 @@ namespace Peltetix.SRRW.UI
                 controller.AudioController.Play(controller.AudioController.DefaultBackOrCancelClip);
                 var buttonHighlighted = controller.view.UnitDetailsPanel.ButtonCollection.GetHighlightedButton();
 
-                if (!(controller.inputListener.CurrentInputScheme == Strings.Input.InputScheme.Keyboard
+                if (!(controller.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse
                     && (controller.view.UnitDetailsPanel.EquipmentInfoPanel1.IsHoveredByMouse
                         || controller.view.UnitDetailsPanel.EquipmentInfoPanel2.IsHoveredByMouse
                         || (buttonHighlighted != null && buttonHighlighted is EquipmentCell && buttonHighlighted.IsHoveredByMouse))
@@ -708,7 +705,7 @@ namespace Peltetix.SRRW.UI
                     controller.view.UnitDetailsPanel.InventoryView.SetVisible(true);
                     controller.view.UnitDetailsPanel.EquipmentInfoPanel2.SetVisible(false);
 
-                    if (controller.inputListener.CurrentInputScheme != Strings.Input.InputScheme.Keyboard)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         var compatableEquipmentCell = controller.view.UnitDetailsPanel.InventoryView.GetFirstEquipmentCellCompatibleWithUnit(selectedCell.EquipmentSlot, Unit);
                         if (compatableEquipmentCell != null)

@@ -1,8 +1,6 @@
 namespace Peltetix.SRRW.Engine {
     using Peltetix.SRRW.Data;
-    using Peltetix.SRRW.Devkit;
     using Peltetix.SRRW.Engine.Adversary;
-    using Peltetix.SRRW.Engine.Core;
     using System;
     using System.Collections;
     using System.Collections.Generic;
@@ -311,7 +309,7 @@ namespace Peltetix.SRRW.Engine {
         }
         public bool CanEndMission() {
             // Failed missions don't require track conditions to be met.
-            return !IsOnMission() || ActiveMission.State != Mission.MissionState.InProgress;
+            return !IsOnMission() || ActiveMission.State != Mission.MissionState.Ongoing;
         }
         public void EndMission() {
             if (lastMission != null && lastMission.State == Mission.MissionState.GameSuccess) {
@@ -493,7 +491,7 @@ namespace Peltetix.SRRW.Engine {
 
         #region Mission end management
         private void CheckMissionEnd() {
-            if (ActiveMission != null && ActiveMission.State != Mission.MissionState.InProgress) {
+            if (ActiveMission != null && ActiveMission.State != Mission.MissionState.Ongoing) {
                 Mission.MissionState state = ActiveMission.State;
 
                 if (state == Mission.MissionState.MissionSuccess) {
@@ -764,7 +762,7 @@ namespace Peltetix.SRRW.Engine {
             IsLoading = true;
             ActiveCombat = null;
 
-            if (AdversaryHierarchy.PendingCascade == Adversary.AdversaryHierarchy.PendingCascadeType.None) {
+            if (AdversaryHierarchy.PendingCascade == Adversary.CascadeType.None) {
                 eventDirector.ProcessEventQueue();
             }
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
 using UnityEngine;
 
 namespace Peltetix.SRRW.UI
@@ -115,7 +115,7 @@ namespace Peltetix.SRRW.UI
 					continue;
 				}
 				MapTaskBlockingPanel pooledPanel = GetPooledPanel();
-				if (task.MapTaskData.Type == MapTaskDataType.ExitCorePoint) {
+				if (task.MapTaskData.Type == MapTask.TaskType.Core) {
 					pooledPanel.Configure(task, mapArea2.corePoint.CachedTransform.position);
 				} else {
 					pooledPanel.Configure(task, mapArea2.taskPointsByReferenceID[task.ReferenceID].CachedTransform.position);

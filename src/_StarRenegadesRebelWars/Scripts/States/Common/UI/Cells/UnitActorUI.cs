@@ -1,14 +1,13 @@
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Managers;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Peltetix.SRRW.UI
 {
-	public class UnitActorUI : AnimatingPanel
+	public partial class UnitActorUI : AnimatingPanel
 	{
 		[Header("Unit Actor UI")]
 		[SerializeField]
