@@ -30,7 +30,7 @@ namespace Peltetix.SRRW.UI
                     default:
                         break;
                     case TaskType.Core:
-                        MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
 
                         OnPlayerEnterMapTaskPoint(mapAreaWhereCoreTaskIs.corePoint.collider);
                         break;
@@ -58,7 +58,7 @@ namespace Peltetix.SRRW.UI
                     default:
                         break;
                     case TaskType.Core:
-                        MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
                         OnPlayerExitMapTaskPoint(mapAreaWhereCoreTaskIs.corePoint.collider);
                         break;
                     case TaskType.Area:

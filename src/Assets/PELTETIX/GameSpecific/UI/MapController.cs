@@ -82,7 +82,7 @@ namespace Peltetix.SRRW.UI {
                 MapTask.TaskType taskType = task.MapTaskData.Type;
                 switch(taskType) {
                     case MapTask.TaskType.Core:
-                        MapArea mapArea = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapArea = mapController.currentMapComposition.GetArea(task.MapArea.ID);
                         OnFreeLookEnterMapTaskPoint(mapArea.corePoint.collider);
                         break;
                     case MapTask.TaskType.Area:
@@ -105,7 +105,7 @@ namespace Peltetix.SRRW.UI {
                 MapTask.TaskType taskType = task.MapTaskData.Type;
                 switch (taskType) {
                     case MapTask.TaskType.Core:
-                        MapArea mapArea = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapArea = mapController.currentMapComposition.GetArea(task.MapArea.ID);
                         OnFreeLookExitMapTaskPoint(mapArea.corePoint.collider);
                         break;
                     case MapTask.TaskType.Area:
