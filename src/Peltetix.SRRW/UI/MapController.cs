@@ -221,7 +221,7 @@ namespace Peltetix.SRRW.UI
                 }
             }
 
-            private MapArea GetDoorDestinationMapArea(MapDoorCollider doorCollider)
+            private Map.MapArea GetDoorDestinationMapArea(MapDoorCollider doorCollider)
             {
                 string destinationAreaID = doorCollider.GetDestinationAreaID();
                 if (!mapController.currentMap.Areas.Has(destinationAreaID))
@@ -327,7 +327,7 @@ namespace Peltetix.SRRW.UI
                 yield break;
             }
 
-            public override IEnumerator AddPendingAreaTask(MapArea area, MapTaskData taskData)
+            public override IEnumerator AddPendingAreaTask(Map.MapArea area, MapTaskData taskData)
             {
                 mapController.LoadPendingAreaTask(area, taskData);
                 yield break;
@@ -340,7 +340,7 @@ namespace Peltetix.SRRW.UI
                 mapController.RemoveAreaTask(task);
             }
 
-            public override IEnumerator ClaimArea(MapArea area)
+            public override IEnumerator ClaimArea(Map.MapArea area)
             {
                 mapController.RevealAreaBlockingTasks(area);
                 yield break;
@@ -390,7 +390,7 @@ namespace Peltetix.SRRW.UI
                 }
             }
 
-            public override IEnumerator PlacePlayerInArea(MapArea area)
+            public override IEnumerator PlacePlayerInArea(Map.MapArea area)
             {
                 if (this.mapController.playerMapActor == null)
                 {
@@ -420,7 +420,7 @@ namespace Peltetix.SRRW.UI
                 this.mapController.SetCameraFocalPoint(this.mapController.playerMapActor.Position);
             }
 
-            public override IEnumerator FastTravelPlayer(MapArea from, MapArea to, MapDoor door, MapTask task)
+            public override IEnumerator FastTravelPlayer(Map.MapArea from, Map.MapArea to, MapDoor door, MapTask task)
             {
                 if (this.mapController.playerMapActor == null)
                 {
@@ -446,7 +446,7 @@ namespace Peltetix.SRRW.UI
                 this.mapController.SetCameraFocalPoint(this.mapController.playerMapActor.Position);
             }
 
-            public override IEnumerator MovePlayerToAreaThroughDoor(MapDoor door, MapArea area, MapDoor destinationDoor, Squad.DoorTravelType doorTravelType)
+            public override IEnumerator MovePlayerToAreaThroughDoor(MapDoor door, Map.MapArea area, MapDoor destinationDoor, Squad.DoorTravelType doorTravelType)
             {
                 if (this.mapController.playerMapActor == null)
                 {
@@ -470,7 +470,7 @@ namespace Peltetix.SRRW.UI
                 yield break;
             }
 
-            public override IEnumerator PlaceEnemySquadInArea(Squad squad, MapArea area)
+            public override IEnumerator PlaceEnemySquadInArea(Squad squad, Map.MapArea area)
             {
                 SquadMapActor squadActor = this.mapController.LoadEnemySquad(squad);
                 this.mapController.PlaceActorAtPosition(squadActor, area);
@@ -478,7 +478,7 @@ namespace Peltetix.SRRW.UI
                 yield break;
             }
 
-            public override IEnumerator MoveEnemySquadToAreaThroughDoor(Squad squad, MapDoor door, MapArea area, MapDoor destinationDoor)
+            public override IEnumerator MoveEnemySquadToAreaThroughDoor(Squad squad, MapDoor door, Map.MapArea area, MapDoor destinationDoor)
             {
                 MapDoor sourceDoor = mapController.currentMapComposition.GetArea(door.MapArea.ID).doorCollidersByReferenceID[door.ReferenceID].GetOtherDoorCollider().Door;
 

@@ -369,7 +369,7 @@ namespace Peltetix.SRRW.UI
             }
 
             private float lastHoverRaycastTime = 0;
-            private MapArea hoveredArea;
+            private Map.MapArea hoveredArea;
             private RaycastHit lastHoverRaycastHit;
             private void UpdateHoveredArea()
             {
@@ -663,7 +663,7 @@ namespace Peltetix.SRRW.UI
             private bool isMouseInPlayerArea = true;
             private bool hasOneFramePast = false;
 
-            private MapArea mouseHoveredArea;
+            private Map.MapArea mouseHoveredArea;
 
             private AsyncOperationHandle<UnitMapSubAsset> rebelBaseMapSubAssetHandle;
 

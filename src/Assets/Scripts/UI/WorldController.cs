@@ -467,17 +467,17 @@ namespace Peltetix.SRRW.UI
 			squad.OnUnitRewarded -= OnPlayerSquadUnitRewarded;
 		}
 
-		private void OnPlayerSquadArriveIntoArea(Squad squad, MapArea area)
+		private void OnPlayerSquadArriveIntoArea(Squad squad, Map.MapArea area)
 		{
 			RefreshLevel();
 		}
 
-		private void OnPlayerSquadFastTravel(Squad squad, MapArea from, MapArea to, MapDoor door, MapTask task)
+		private void OnPlayerSquadFastTravel(Squad squad, Map.MapArea from, Map.MapArea to, MapDoor door, MapTask task)
 		{
 			RefreshLevel();
 		}
 
-		private void OnPlayerSquadEnterAreaThroughDoor(Squad squad, MapDoor door, MapArea area, MapDoor destinationDoor, Squad.DoorTravelType doorTravelType)
+		private void OnPlayerSquadEnterAreaThroughDoor(Squad squad, MapDoor door, Map.MapArea area, MapDoor destinationDoor, Squad.DoorTravelType doorTravelType)
 		{
 			RefreshLevel();
 		}

@@ -233,7 +233,7 @@ namespace Peltetix.SRRW.UI
         {
             private EventStage eventStage;
 
-            private MapArea targetMapArea;
+            private Map.MapArea targetMapArea;
 
             private bool isConnectedToInputEvents = false;
 
@@ -531,7 +531,7 @@ namespace Peltetix.SRRW.UI
         {
             private EventStage eventStage;
 
-            private MapArea targetMapArea;
+            private Map.MapArea targetMapArea;
 
             private bool isTacticsMode;
 

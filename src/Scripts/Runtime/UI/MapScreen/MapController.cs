@@ -331,7 +331,7 @@ namespace Peltetix.SRRW.UI
 			}
 		}
 
-		public void ShowPlayerEntersAreaPreview(int timeCost, MapArea playerArea, MapDoor enteringFromDoor = null)
+		public void ShowPlayerEntersAreaPreview(int timeCost, Map.MapArea playerArea, MapDoor enteringFromDoor = null)
 		{
 			squadPreviewController.ShowPlayerEntersAreaPreview(playerArea, enteringFromDoor);
 		}
