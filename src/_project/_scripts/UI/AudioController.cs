@@ -131,7 +131,7 @@ namespace Peltetix.SRRW.UI
          this.SetAudioSourceMixerGroup( this.dialogueAudioSource, AudioController.MixerGroup.UI );
       }
 
-      public string Play( AudioClip audioClip, float volume, bool loop, AudioController.MixerGroup mixerGroup )
+      public string Play( AudioClip audioClip, float volume = 1.0f, bool loop = false, AudioController.MixerGroup mixerGroup = AudioController.MixerGroup.UI )
       {
          if (audioClip == null)
          {

@@ -386,7 +386,7 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
-        public virtual void Highlight(bool doHighlight)
+        public virtual void Highlight(bool doHighlight = true)
         {
             if (!isInitialized)
             {
@@ -473,6 +473,12 @@ namespace Peltetix.SRRW.UI
             }
 
             UpdateTextEffectors();
+        }
+
+        // Presses the button, or releases it when it is held selected (as the OnSelected handlers do).
+        public void Select()
+        {
+            Select(!IsSelected);
         }
 
         public virtual void AlternateSelect()

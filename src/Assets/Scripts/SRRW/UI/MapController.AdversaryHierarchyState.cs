@@ -407,7 +407,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (isSelected)
                 {
-                    button.Select(playSFX: false);
+                    button.Select(false);
                     OnBack();
                 }
             }
@@ -416,7 +416,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (isSelected && mapController.hierarchyRankInfoPanel.Rank.Adversary.Revealed)
                 {
-                    button?.Select(playSFX: false);
+                    button?.Select(false);
                     mapController.State = new AdversaryHierarchyUnitInfoState(mapController, mapController.hierarchyRankInfoPanel.Rank.Adversary, mapController.hierarchyRankInfoPanel.Transform.position, returnToRebelBase);
                 }
             }
