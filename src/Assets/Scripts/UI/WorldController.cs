@@ -712,7 +712,7 @@ namespace Peltetix.SRRW.UI
 			unitActor.SetParent(unitPositions[(int)position].transform, false);
 		}
 
-		public void SetAllUnitActorDisabledTints(bool doEnable, List<Combat.Position> nonTintedTargets)
+		public void SetAllUnitActorDisabledTints(bool doEnable, List<Combat.Position> nonTintedTargets = null)
 		{
 			if (Game.ActiveCombat == null)
 			{

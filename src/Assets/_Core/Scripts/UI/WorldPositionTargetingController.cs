@@ -237,7 +237,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void SetTargetedReticles(Engine.Unit activeUnit, ITargetGroup targetGroup, bool showLinesOnly)
+        public void SetTargetedReticles(Engine.Unit activeUnit, ITargetGroup targetGroup, bool showLinesOnly = false)
         {
             EnableAllTargetedReticles(false);
 
@@ -256,7 +256,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void SetTargetedReticle(Position position, bool isAllyTarget)
+        public void SetTargetedReticle(Position position, bool isAllyTarget = false)
         {
             WorldPositionTargetingCell cell = GetCell(position);
             if (cell != null)

@@ -193,7 +193,7 @@ namespace Peltetix.SRRW.UI
 					{
 						UnitActor unitActor = combatController.GetUnitActor(effect.Unit);
 						combatController.combatHUDController.RefreshUnitHUDControllersEffects(effect.Unit);
-						combatController.combatTextController.ShowEffect(unitActor, effect.Unit, effect.Effect.Effect);
+						combatController.combatTextController.ShowEffect(unitActor, effect.Unit, effect.Effect.Effect, false, true);
 					}
 				}
 
@@ -260,7 +260,7 @@ namespace Peltetix.SRRW.UI
 
 							if (effect.damagePerRound >= 1f)
 							{
-								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, colorCappedStats: true);
+								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, false);
 								combatController.combatHUDController.RefreshUnitHUDControllersHealth(unitEffect.Unit);
 								combatController.WorldController.PlayEffectAnimation(targetActor, unitEffect.Effect.Effect.EffectData.effectAnimation, unitEffect.Unit.Unit.UnitClassData.unitSize);
 							}

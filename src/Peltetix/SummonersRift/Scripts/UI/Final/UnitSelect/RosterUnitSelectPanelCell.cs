@@ -186,7 +186,7 @@ namespace Peltetix.SRRW.UI
             ghostPortraitImage.transform.localScale = new Vector3(yScale, 1, 1);
         }
 
-        public void UpdateView(Unit unit, Unit unitToReposition = null, EquipmentSlotData highlightedEquipmentSlot = null, EquipmentSlotData secondHighlightedEquipmentSlot = null)
+        public void UpdateView(Unit unit = null, Unit unitToReposition = null, EquipmentSlotData highlightedEquipmentSlot = null, EquipmentSlotData secondHighlightedEquipmentSlot = null)
         {
             if (!isInitialized)
                 Init();
