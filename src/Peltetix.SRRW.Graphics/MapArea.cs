@@ -11,6 +11,7 @@ namespace Peltetix.SRRW.Graphics
     {
         public string areaID;
         public string background;
+        public string particleOverlay;
         public float areaHeight;
         public List<Vector3> points = new List<Vector3>();
         public List<string> doorColliderIDs = new List<string>();
@@ -79,6 +80,37 @@ namespace Peltetix.SRRW.Graphics
             }
 
             return GetAveragePoint() * GraphicsScaler.multiplier;
+        }
+
+        /// <summary>
+        /// Orders the doors and task points by reference ID (keeping each ID list beside its objects).
+        /// </summary>
+        public void SortDoors()
+        {
+            doorColliders.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
+            doorColliderIDs = doorColliders.ConvertAll(d => d.referenceID);
+        }
+
+        public void SortTaskPoints()
+        {
+            taskPoints.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
+            taskPointIDs = taskPoints.ConvertAll(t => t.referenceID);
+        }
+
+        /// <summary>
+        /// Adds the mesh collider child that ConfigureAreaCollider shapes to the outline.
+        /// </summary>
+        public void GenerateAreaCollider()
+        {
+            if (groundCollider != null)
+            {
+                return;
+            }
+
+            var colliderObject = new GameObject("Area Ground Collider");
+            colliderObject.transform.SetParent(transform, false);
+            groundCollider = colliderObject.AddComponent<MapAreaGroundCollider>();
+            groundCollider.SetAreaCollider(colliderObject.AddComponent<MeshCollider>());
         }
 
         public void ConfigureAreaCollider()

@@ -49,26 +49,31 @@ namespace Peltetix.SRRW.Graphics
 
             UnitAssetLoader.Load(gameObject, unitClassDataSprite, unitAsset =>
             {
-                if (unitAsset == null)
+                if (unitAsset != null)
                 {
-                    return;
-                }
-
-                UnitAsset.AlternativeMapAnimationMapping alternative;
-                if (!string.IsNullOrEmpty(alternativeAnimation) && unitAsset.alternativeMapAnimationMapping != null
-                    && unitAsset.alternativeMapAnimationMapping.TryGetValue(alternativeAnimation, out alternative))
-                {
-                    SetAnimations(alternative.mapIdleSpriteAnimation, alternative.mapTravelSpriteAnimation);
-                }
-                else if (largeMode && unitAsset.largeMapTravelSpriteAnimation != null)
-                {
-                    SetAnimations(unitAsset.largeMapIdleSpriteAnimation, unitAsset.largeMapTravelSpriteAnimation);
-                }
-                else
-                {
-                    SetAnimations(unitAsset.mapIdleSpriteAnimation, unitAsset.mapTravelSpriteAnimation);
+                    Configure(unitAsset, colorPalette, largeMode, alternativeAnimation);
                 }
             }, UnitAssetLoader.SubAsset.Map);
+        }
+
+        public void Configure(UnitAsset unitAsset, Texture2D colorPalette, bool largeMode = false, string alternativeAnimation = null)
+        {
+            SetColorPalette(colorPalette);
+
+            UnitAsset.AlternativeMapAnimationMapping alternative;
+            if (!string.IsNullOrEmpty(alternativeAnimation) && unitAsset.alternativeMapAnimationMapping != null
+                && unitAsset.alternativeMapAnimationMapping.TryGetValue(alternativeAnimation, out alternative))
+            {
+                SetAnimations(alternative.mapIdleSpriteAnimation, alternative.mapTravelSpriteAnimation);
+            }
+            else if (largeMode && unitAsset.largeMapTravelSpriteAnimation != null)
+            {
+                SetAnimations(unitAsset.largeMapIdleSpriteAnimation, unitAsset.largeMapTravelSpriteAnimation);
+            }
+            else
+            {
+                SetAnimations(unitAsset.mapIdleSpriteAnimation, unitAsset.mapTravelSpriteAnimation);
+            }
         }
 
         public void Configure(SpriteAnimationAsset idleSpriteAnimation, SpriteAnimationAsset travelSpriteAnimation, Texture2D colorPalette)

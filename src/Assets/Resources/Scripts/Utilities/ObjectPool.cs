@@ -204,17 +204,19 @@ namespace Peltetix.SRRW
             }
         }
 
-        public IEnumerable<T> GetAllObtainedObjects<T>() where T : Component, IPooledObject
+        public List<T> GetAllObtainedObjects<T>() where T : Component, IPooledObject
         {
+            var obtained = new List<T>();
             if (!Initialize<T>())
             {
-                yield break;
+                return obtained;
             }
 
             foreach (var element in obtainedObjects)
             {
-                yield return element as T;
+                obtained.Add(element as T);
             }
+            return obtained;
         }
 
         public IEnumerable<T> GetAllPooledObjects<T>() where T : Component, IPooledObject

@@ -1282,7 +1282,7 @@ namespace Peltetix.SRRW.UI
 
         private class CamaraderieCardRewardPanelEventState : EventState
         {
-            CamaraderieCard card;
+            Engine.Camaraderie.CamaraderieCard card;
 
             Unit unit;
 
@@ -1290,7 +1290,7 @@ namespace Peltetix.SRRW.UI
 
             private Queue<EventState> rewardQueue;
 
-            public CamaraderieCardRewardPanelEventState(EventController controller, CamaraderieCard card, Unit unit, Queue<EventState> rewardQueue) : base(controller)
+            public CamaraderieCardRewardPanelEventState(EventController controller, Engine.Camaraderie.CamaraderieCard card, Unit unit, Queue<EventState> rewardQueue) : base(controller)
             {
                 this.card = card;
                 this.unit = unit;
