@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.AddressableAssets (Addressables, AssetReference, AssetReferenceT<T>): loads by key from the shipped resources through Engine.LoadAsset; a missing asset gives a failed handle.
+// Stand-in for Unity's UnityEngine.AddressableAssets (Addressables, AssetReference, AssetReferenceT<T>): loads by key from the shipped resources through StandIn.LoadAsset; a missing asset gives a failed handle.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
@@ -19,7 +19,7 @@ namespace UnityEngine.AddressableAssets
             return dot > slash ? path.Substring(0, dot) : path;
         }
 
-        static object Load(string path, Type type) => string.IsNullOrEmpty(path) ? null : Engine.LoadAsset(path, type);
+        static object Load(string path, Type type) => string.IsNullOrEmpty(path) ? null : StandIn.LoadAsset(path, type);
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {

@@ -25,7 +25,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public enum AsyncOperationStatus { None, Succeeded, Failed }
 
-    /// <summary>The shared state of an operation; its work runs on the next frame (Engine.FrameUpdate).</summary>
+    /// <summary>The shared state of an operation; its work runs on the next frame (StandIn.FrameUpdate).</summary>
     internal sealed class AsyncOp
     {
         static readonly List<AsyncOp> pending = new List<AsyncOp>();
@@ -44,7 +44,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             this.key = key;
             this.work = work;
             pending.Add(this);
-            if (!hooked) { hooked = true; Engine.FrameUpdate += CompletePending; }
+            if (!hooked) { hooked = true; StandIn.FrameUpdate += CompletePending; }
         }
 
         static void CompletePending()

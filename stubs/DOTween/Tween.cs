@@ -1,4 +1,4 @@
-// Stand-in for DOTween's Tween, Tweener, TweenerCore and Sequence: tweens that run in the frame loop (UnityEngine.Engine.FrameUpdate).
+// Stand-in for DOTween's Tween, Tweener, TweenerCore and Sequence: tweens that run in the frame loop (UnityEngine.StandIn.FrameUpdate).
 using System;
 using System.Collections.Generic;
 using DG.Tweening.Core;
@@ -235,7 +235,7 @@ namespace DG.Tweening
 
         internal static void Add(Tween t)
         {
-            if (!hooked) { hooked = true; Engine.FrameUpdate += Update; }
+            if (!hooked) { hooked = true; StandIn.FrameUpdate += Update; }
             tweens.Add(t);
         }
 

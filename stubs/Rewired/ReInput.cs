@@ -1,4 +1,4 @@
-// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.Engine; a keyboard is the active controller; no joysticks.
+// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.StandIn; a keyboard is the active controller; no joysticks.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -87,7 +87,7 @@ namespace Rewired
         }
     }
 
-    /// <summary>A Rewired player. Buttons: Engine.IsActionDown/IsActionHeld/IsActionUp of the action's name; an axis is 1 while the action of its name is held, -1 while "name-" is.</summary>
+    /// <summary>A Rewired player. Buttons: StandIn.IsActionDown/IsActionHeld/IsActionUp of the action's name; an axis is 1 while the action of its name is held, -1 while "name-" is.</summary>
     public class Player
     {
         public int id { get; }
@@ -104,9 +104,9 @@ namespace Rewired
 
         static bool Known(string action) => ReInput.mapping.GetAction(action) != null;
 
-        public bool GetButton(string actionName) => Active && Known(actionName) && Engine.IsActionHeld(actionName);
-        public bool GetButtonDown(string actionName) => Active && Known(actionName) && Engine.IsActionDown(actionName);
-        public bool GetButtonUp(string actionName) => Active && Known(actionName) && Engine.IsActionUp(actionName);
+        public bool GetButton(string actionName) => Active && Known(actionName) && StandIn.IsActionHeld(actionName);
+        public bool GetButtonDown(string actionName) => Active && Known(actionName) && StandIn.IsActionDown(actionName);
+        public bool GetButtonUp(string actionName) => Active && Known(actionName) && StandIn.IsActionUp(actionName);
         public bool GetButton(int actionId) => GetButton(Name(actionId));
         public bool GetButtonDown(int actionId) => GetButtonDown(Name(actionId));
         public bool GetButtonUp(int actionId) => GetButtonUp(Name(actionId));
@@ -114,14 +114,14 @@ namespace Rewired
         public bool GetAnyButtonDown()
         {
             if (!Active) return false;
-            foreach (var action in ReInput.mapping.Actions) if (Engine.IsActionDown(action.name)) return true;
+            foreach (var action in ReInput.mapping.Actions) if (StandIn.IsActionDown(action.name)) return true;
             return false;
         }
 
         public float GetAxis(string actionName)
         {
             if (!Active || !Known(actionName)) return 0f;
-            return Engine.IsActionHeld(actionName) ? 1f : Engine.IsActionHeld(actionName + "-") ? -1f : 0f;
+            return StandIn.IsActionHeld(actionName) ? 1f : StandIn.IsActionHeld(actionName + "-") ? -1f : 0f;
         }
         public float GetAxisRaw(string actionName) => GetAxis(actionName);
         public float GetAxis(int actionId) => GetAxis(Name(actionId));

@@ -94,7 +94,7 @@ namespace UnityEngine.Playables
         {
             if (on == ticking) return;
             ticking = on;
-            if (on) Engine.FrameUpdate += Tick; else Engine.FrameUpdate -= Tick;
+            if (on) StandIn.FrameUpdate += Tick; else StandIn.FrameUpdate -= Tick;
         }
 
         void Tick()

@@ -16,10 +16,10 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static string persistentDataPath => Engine.DataPath;
-        public static string consoleLogPath => Path.Combine(Engine.DataPath, "Player.log");
+        public static string persistentDataPath => StandIn.DataPath;
+        public static string consoleLogPath => Path.Combine(StandIn.DataPath, "Player.log");
 
-        public static void Quit() { Debug.Log("Application.Quit"); Engine.QuitRequested = true; }
+        public static void Quit() { Debug.Log("Application.Quit"); StandIn.QuitRequested = true; }
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
     }
 }

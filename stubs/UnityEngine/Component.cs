@@ -43,7 +43,7 @@ namespace UnityEngine
             {
                 if (isEnabled == value) return;
                 isEnabled = value;
-                if (this is MonoBehaviour mb) Engine.EnabledChanged(mb);
+                if (this is MonoBehaviour mb) StandIn.EnabledChanged(mb);
             }
         }
 
@@ -55,11 +55,11 @@ namespace UnityEngine
     {
         internal bool awoken, started, onEnableCalled;
 
-        public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, c => c.routine == routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutines(this, c => c == routine);
+        public Coroutine StartCoroutine(IEnumerator routine) => StandIn.StartCoroutine(this, routine);
+        public void StopCoroutine(IEnumerator routine) => StandIn.StopCoroutines(this, c => c.routine == routine);
+        public void StopCoroutine(Coroutine routine) => StandIn.StopCoroutines(this, c => c == routine);
         // Unity stops by name only coroutines started by name, which the game never does.
         public void StopCoroutine(string methodName) { }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this, c => true);
+        public void StopAllCoroutines() => StandIn.StopCoroutines(this, c => true);
     }
 }

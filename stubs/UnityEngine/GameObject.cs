@@ -18,11 +18,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            sceneName = Engine.ActiveSceneName;
+            sceneName = StandIn.ActiveSceneName;
             var t = new RectTransform();
             t.Attach(this);
             this.components.Add(t);
-            Engine.Register(this);
+            StandIn.Register(this);
             foreach (var type in components) AddComponent(type);
         }
 
@@ -42,11 +42,11 @@ namespace UnityEngine
             if (active == value) return;
             bool before = activeInHierarchy;
             active = value;
-            if (before != activeInHierarchy) Engine.ActiveChanged(this);
+            if (before != activeInHierarchy) StandIn.ActiveChanged(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type) => Engine.AddComponent(this, type);
+        public Component AddComponent(Type type) => StandIn.AddComponent(this, type);
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
@@ -88,12 +88,12 @@ namespace UnityEngine
         {
             bool received = false;
             foreach (var mb in GetComponents<MonoBehaviour>())
-                received |= Engine.Send(mb, methodName, value);
+                received |= StandIn.Send(mb, methodName, value);
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
 
-        public static GameObject Find(string name) => Engine.Find(name);
-        public static GameObject FindGameObjectWithTag(string tag) => Engine.AllObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
+        public static GameObject Find(string name) => StandIn.Find(name);
+        public static GameObject FindGameObjectWithTag(string tag) => StandIn.AllObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
     }
 }

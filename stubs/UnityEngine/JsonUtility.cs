@@ -80,7 +80,7 @@ namespace UnityEngine
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                if (reader.TokenType == JsonToken.String) return Engine.LoadAsset((string)reader.Value, objectType);
+                if (reader.TokenType == JsonToken.String) return StandIn.LoadAsset((string)reader.Value, objectType);
                 reader.Skip();
                 return null;
             }

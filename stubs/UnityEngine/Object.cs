@@ -25,25 +25,25 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Engine.Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Engine.Clone(original, parent, instantiateInWorldSpace, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, false, (position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Engine.Clone(original, parent, false, (position, rotation));
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Engine.Clone(original, parent, instantiateInWorldSpace, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, (position, rotation));
+        public static Object Instantiate(Object original) => StandIn.Clone(original, null, false, null);
+        public static Object Instantiate(Object original, Transform parent) => StandIn.Clone(original, parent, false, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => StandIn.Clone(original, parent, instantiateInWorldSpace, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => StandIn.Clone(original, null, false, (position, rotation));
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => StandIn.Clone(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)StandIn.Clone(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)StandIn.Clone(original, parent, instantiateInWorldSpace, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)StandIn.Clone(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, false, (position, rotation));
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) Engine.DestroyLater(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Engine.DestroyNow(obj); }
-        public static void DontDestroyOnLoad(Object target) => Engine.KeepOnLoad(target);
+        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) StandIn.DestroyLater(obj, t); }
+        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) StandIn.DestroyNow(obj); }
+        public static void DontDestroyOnLoad(Object target) => StandIn.KeepOnLoad(target);
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static Object FindObjectOfType(Type type) => Engine.FindObjects(type, false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindObjects(typeof(T), false).Cast<T>().ToArray();
+        public static Object FindObjectOfType(Type type) => StandIn.FindObjects(type, false).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => StandIn.FindObjects(typeof(T), false).Cast<T>().ToArray();
 
         internal void NewIdentity() { id = ++nextId; destroyed = false; }
     }

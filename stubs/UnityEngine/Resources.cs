@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Resources, and the engine's asset loading from the shipped resources folder
-// (Engine.LoadAsset, also used by the Addressables stand-in).
+// (StandIn.LoadAsset, also used by the Addressables stand-in).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,14 +9,14 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => (T)Engine.LoadAsset(path, typeof(T));
-        public static Object Load(string path) => Engine.LoadAsset(path, typeof(Object));
-        public static Object Load(string path, Type systemTypeInstance) => Engine.LoadAsset(path, systemTypeInstance);
-        public static void UnloadAsset(Object assetToUnload) => Engine.UnloadAsset(assetToUnload);
+        public static T Load<T>(string path) where T : Object => (T)StandIn.LoadAsset(path, typeof(T));
+        public static Object Load(string path) => StandIn.LoadAsset(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance) => StandIn.LoadAsset(path, systemTypeInstance);
+        public static void UnloadAsset(Object assetToUnload) => StandIn.UnloadAsset(assetToUnload);
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
     }
 
-    public static partial class Engine
+    public static partial class StandIn
     {
         static readonly Dictionary<(string, Type), Object> loadedAssets = new Dictionary<(string, Type), Object>();
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.SceneManagement: scenes by name, loaded through the host's scene table (Engine.SceneBuilder).
+// Stand-in for Unity's UnityEngine.SceneManagement: scenes by name, loaded through the host's scene table (StandIn.SceneBuilder).
 using System;
 using System.Linq;
 
@@ -15,7 +15,7 @@ namespace UnityEngine.SceneManagement
         public string name => sceneName;
         public string path => sceneName == null ? "" : $"Assets/Scenes/{sceneName}.unity";
         public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() { var n = sceneName; return n == null ? new GameObject[0] : Engine.AllRootObjects().Where(g => g.sceneName == n).ToArray(); }
+        public GameObject[] GetRootGameObjects() { var n = sceneName; return n == null ? new GameObject[0] : StandIn.AllRootObjects().Where(g => g.sceneName == n).ToArray(); }
         public override string ToString() => sceneName;
     }
 
@@ -23,12 +23,12 @@ namespace UnityEngine.SceneManagement
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
-        public static Scene GetActiveScene() => new Scene(Engine.ActiveSceneName);
+        public static Scene GetActiveScene() => new Scene(StandIn.ActiveSceneName);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.LoadScene(sceneName, mode);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => StandIn.LoadScene(sceneName, mode);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Engine.LoadSceneAsync(sceneName, mode);
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => Engine.UnloadSceneAsync(sceneName);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => StandIn.LoadSceneAsync(sceneName, mode);
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => StandIn.UnloadSceneAsync(sceneName);
 
         internal static void RaiseLoaded(string name, LoadSceneMode mode) => sceneLoaded?.Invoke(new Scene(name), mode);
     }

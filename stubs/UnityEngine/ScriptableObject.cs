@@ -9,7 +9,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Engine.AwakeAsset(so);
+            StandIn.AwakeAsset(so);
             return so;
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Time: frame time values, advanced by Engine.Frame.
+// Stand-in for Unity's UnityEngine.Time: frame time values, advanced by StandIn.Frame.
 namespace UnityEngine
 {
     public static class Time

@@ -87,17 +87,17 @@ namespace UnityEngine
             bool before = gameObject.activeInHierarchy;
             if (parentTransform != null) parentTransform.children.Remove(this);
             parentTransform = p;
-            if (p != null) { p.children.Add(this); Engine.SetScene(gameObject, p.gameObject.sceneName); }
-            Engine.RootsChanged(gameObject);
+            if (p != null) { p.children.Add(this); StandIn.SetScene(gameObject, p.gameObject.sceneName); }
+            StandIn.RootsChanged(gameObject);
             if (worldPositionStays)
             {
                 position = pos; rotation = rot;
                 localScl = p == null ? scale : Vector3.Scale(scale, Inverse(p.lossyScale));
             }
-            if (before != gameObject.activeInHierarchy) Engine.ActiveChanged(gameObject);
+            if (before != gameObject.activeInHierarchy) StandIn.ActiveChanged(gameObject);
         }
 
-        internal List<Transform> Siblings => parentTransform?.children ?? Engine.RootList(gameObject);
+        internal List<Transform> Siblings => parentTransform?.children ?? StandIn.RootList(gameObject);
         public int GetSiblingIndex() => Siblings.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
@@ -129,7 +129,7 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
-        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(-Engine.ScreenSize / 2f, Engine.ScreenSize);
+        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(-StandIn.ScreenSize / 2f, StandIn.ScreenSize);
         Vector2 AnchorReference
         {
             get

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static partial class Engine
+    public static partial class StandIn
     {
         const int WireDepth = 6;
 

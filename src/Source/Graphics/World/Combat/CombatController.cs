@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Combat;
+using Camaraderie = Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
 using Cinemachine;

@@ -7,12 +7,12 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public static partial class Engine
+    public static partial class StandIn
     {
         public static string ResourcesRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
         public static string DataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".srrw");
 
-        // The host's scene table: builds the named scene's root objects (wired with Engine.Wire) or returns null.
+        // The host's scene table: builds the named scene's root objects (wired with StandIn.Wire) or returns null.
         public static Func<string, IEnumerable<GameObject>> SceneBuilder;
         // Raised each frame after the MonoBehaviour Updates (tween stand-ins run here).
         public static event Action FrameUpdate;

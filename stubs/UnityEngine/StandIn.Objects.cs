@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public static partial class Engine
+    public static partial class StandIn
     {
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<GameObject> roots = new List<GameObject>();

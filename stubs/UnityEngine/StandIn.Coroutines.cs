@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static partial class Engine
+    public static partial class StandIn
     {
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
 
