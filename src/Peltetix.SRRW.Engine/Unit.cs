@@ -321,7 +321,6 @@ namespace Peltetix.SRRW.Engine
         public string UnitClassName { get { return unitClassData.GetLocalizedName(this); } }
         public Squad Squad { get { return squad; } set { squad = value; } }
         public Adversary.Adversary Adversary { get { return adversary; } }
-        public AdversaryTemplateData AdversaryTemplateData { get { return adversaryTemplateData; } }
         public string FirstName { get { return firstName; } set { firstName = value; } }
         public string LastName { get { return lastName; } set { lastName = value; } }
         public string FullName { get { return GetFullName(); } }
@@ -649,7 +648,6 @@ namespace Peltetix.SRRW.Engine
         public List<PowerModifier> LevelUpPowerModifiers { get { return levelUpPowerModifiers; } }
         public List<PowerModifier> EquipmentPowerModifiers { get { return equipmentPowerModifiers; } }
         public List<PowerModifier> OtherPowerModifiers { get { return otherPowerModifiers; } }
-        public GameElementCollection<Combo> UnlockedCombos { get { return unlockedCombos; } }
 
         public void UnlockCombo(Combo combo)
         {
@@ -662,8 +660,6 @@ namespace Peltetix.SRRW.Engine
         #endregion
 
         #region Hero perks
-        public List<HeroPerkData> HeroPerks { get { return heroPerks; } }
-
         /// <summary>
         /// Replace the unit's hero perk: its traits and modifiers come to the unit instead of the old perk's.
         /// </summary>
@@ -848,12 +844,6 @@ namespace Peltetix.SRRW.Engine
             effects.Remove(unitEffect);
             RecalculateValues();
             return unitEffect;
-        }
-
-        public void RemoveAllEffects()
-        {
-            effects.Clear();
-            RecalculateValues();
         }
         #endregion
 

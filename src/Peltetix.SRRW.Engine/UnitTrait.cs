@@ -47,15 +47,7 @@ namespace Peltetix.SRRW.Engine
         }
 
         // Properties
-        public Unit Unit => unit;
         public Trait Trait => trait;
-        public TraitPriority Priority => priority;
-        public bool ExpiresInHours => trait.TraitData.expiresInHours > 0;
-        public bool ExpiresInCombats => trait.TraitData.expiresInCombats > 0;
-        public bool ExpiresInMissions => trait.TraitData.expiresInMissions > 0;
-        public int HoursRemaining => trait.TraitData.expiresInHours - elapsedHours;
-        public int CombatsRemaining => trait.TraitData.expiresInCombats - elapsedCombats;
-        public int MissionsRemaining => trait.TraitData.expiresInMissions - elapsedMissions;
 
         // Duration
         public void ElapseHours(int hoursElapsed)
@@ -72,9 +64,9 @@ namespace Peltetix.SRRW.Engine
         }
         public bool HasExpired()
         {
-            return (ExpiresInHours && elapsedHours >= trait.TraitData.expiresInHours)
-                || (ExpiresInCombats && elapsedCombats >= trait.TraitData.expiresInCombats)
-                || (ExpiresInMissions && elapsedMissions >= trait.TraitData.expiresInMissions);
+            return (trait.TraitData.expiresInHours > 0 && elapsedHours >= trait.TraitData.expiresInHours)
+                || (trait.TraitData.expiresInCombats > 0 && elapsedCombats >= trait.TraitData.expiresInCombats)
+                || (trait.TraitData.expiresInMissions > 0 && elapsedMissions >= trait.TraitData.expiresInMissions);
         }
         public void Refresh()
         {
