@@ -600,15 +600,10 @@ namespace Peltetix.SRRW.Engine
                 return false;
             }
 
-            var before = stats.ToStatValues();
             BeginChanges();
             currentLevel++;
             GainLevelRewards(currentLevel);
             FinishChanges(false);
-            var gained = stats.ToStatValues() - before;
-            CurrentHealth += gained.maxHealth;
-            CurrentArmor += gained.maxArmor;
-            CurrentShield += gained.maxShields;
             return true;
         }
 
@@ -1128,6 +1123,7 @@ namespace Peltetix.SRRW.Engine
             tags = new HashSet<string>(unitClassData.tags ?? new string[0]);
             tags.UnionWith(unitData.Tags ?? new HashSet<string>());
 
+            var previousStats = stats;
             stats = BuildStats(GetEquippedList());
 
             // Power modifiers, by category.
@@ -1220,7 +1216,17 @@ namespace Peltetix.SRRW.Engine
             RecalculateEffectValues();
             RecalculatePowers(addedPowers);
 
-            // Keep the current values inside the new maximums.
+            // Out of combat, a higher maximum raises the current value by as much (a living unit stays as
+            // far from full as it was); the current values stay inside the new maximums.
+            if (previousStats != null && !inCombat)
+            {
+                if (currentHealth > 0f)
+                {
+                    currentHealth += Mathf.Max(stats.maximumHealth - previousStats.maximumHealth, 0f);
+                }
+                currentArmor += Mathf.Max(Mathf.Max(stats.armorMax, 0f) - Mathf.Max(previousStats.armorMax, 0f), 0f);
+                currentShield += Mathf.Max(stats.shieldCap - previousStats.shieldCap, 0f);
+            }
             currentHealth = Mathf.Clamp(currentHealth, 0f, MaximumHealth);
             currentArmor = Mathf.Clamp(currentArmor, 0f, ArmorMax);
             currentShield = Mathf.Clamp(currentShield, 0f, ShieldCap);
