@@ -385,7 +385,6 @@ namespace Peltetix.SRRW.Engine
                 if (MaximumHealth > 0f)
                 {
                     mostHealthPercentLost = Mathf.Max(mostHealthPercentLost, (1f - currentHealth / MaximumHealth) * 100f);
-                    UpdatePendingCombatResourceRewards();
                 }
                 if (previous != currentHealth)
                 {
@@ -1024,8 +1023,8 @@ namespace Peltetix.SRRW.Engine
 
         #region Combat rewards
         /// <summary>
-        /// The rewards the unit has dropped so far in this combat (each reward is reached when the unit has
-        /// lost its threshold percentage of health), with their thresholds.
+        /// The rewards the unit has dropped so far in this combat (each reward is reached once the unit's health
+        /// has been down to its threshold percentage; 0 means on death), with their thresholds.
         /// </summary>
         public void GetPendingResourceRewards(out IReadOnlyList<ResourceCollection.ReadOnlyCollection> amounts, out IReadOnlyList<int> thresholds)
         {
@@ -1033,7 +1032,7 @@ namespace Peltetix.SRRW.Engine
             var reachedThresholds = new List<int>();
             for (int i = 0; i < pendingCombatResourceRewardThresholds.Count && i < pendingCombatResourceRewardAmounts.Count; i++)
             {
-                if (mostHealthPercentLost >= pendingCombatResourceRewardThresholds[i])
+                if (100f - mostHealthPercentLost <= pendingCombatResourceRewardThresholds[i])
                 {
                     reachedAmounts.Add(pendingCombatResourceRewardAmounts[i]);
                     reachedThresholds.Add(pendingCombatResourceRewardThresholds[i]);
@@ -1050,7 +1049,7 @@ namespace Peltetix.SRRW.Engine
         {
             for (int i = pendingCombatResourceRewardThresholds.Count - 1; i >= 0; --i)
             {
-                if (i < pendingCombatResourceRewardAmounts.Count && mostHealthPercentLost >= pendingCombatResourceRewardThresholds[i])
+                if (i < pendingCombatResourceRewardAmounts.Count && 100f - mostHealthPercentLost <= pendingCombatResourceRewardThresholds[i])
                 {
                     pendingCombatResourceRewardThresholds.RemoveAt(i);
                     pendingCombatResourceRewardAmounts.RemoveAt(i);
@@ -1058,12 +1057,7 @@ namespace Peltetix.SRRW.Engine
             }
         }
 
-        private void UpdatePendingCombatResourceRewards()
-        {
-            // Rewards are read from mostHealthPercentLost when asked for; nothing else to track.
-        }
-
-        // An adversary's rank gives resources (combatResourceRewards) split over health-lost thresholds (combatResourceRewardsDist).
+        // An adversary's rank gives resources (combatResourceRewards) split over health thresholds (combatResourceRewardsDist).
         private void SetUpCombatResourceRewards()
         {
             var rank = adversary.Rank as Adversary.AdversaryHierarchyRank;
