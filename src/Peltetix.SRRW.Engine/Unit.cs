@@ -367,7 +367,7 @@ namespace Peltetix.SRRW.Engine
             var parts = (fullName ?? string.Empty).Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             firstName = parts.Length > 0 ? parts[0] : string.Empty;
             lastName = parts.Length > 1 ? parts[1] : string.Empty;
-            return parts.Length > 1 ? firstName + " " + lastName : firstName;
+            return GetFullName();
         }
 
         public ResourceCollection ResourceValue { get { return new ResourceCollection(Game.UnitResourceType, unitData.resourceValue); } }
