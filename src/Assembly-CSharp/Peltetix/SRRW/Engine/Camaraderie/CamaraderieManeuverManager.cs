@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 using UnityEngine;
 
@@ -192,7 +193,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
                     }
                     break;
                 case ManeuverTargetType.EnemyUnit:
-                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Friendly)
+                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Ally)
                         result = true;
                     break;
                 case ManeuverTargetType.EnemyTarget:
