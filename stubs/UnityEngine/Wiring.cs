@@ -9,19 +9,24 @@ namespace UnityEngine
     {
         const int WireDepth = 6;
 
-        // Called by the host's scene builder with the scene's root objects, before any Awake. The game MonoBehaviour fields
-        // of the roots' components are the scene's controllers: the host sets the ones the scene holds, a null one means the
-        // scene has none, and any other field asking for that type gets the same instance (or stays null). Every other null
-        // Component/GameObject field gets a new child object (a "template" one inactive, a "prefab" one a scene-less asset),
-        // itself wired, down to a depth bound; data assets come from the resources folder; lists stay empty.
+        // Called by the host's scene builder with the scene's root objects, before any Awake. The scene's controllers are the
+        // roots' game components and the game MonoBehaviours their fields ask for: one a scene, the one set in the field or
+        // else the one the host placed anywhere in the scene (none there: the scene has none, the fields stay null), and every
+        // field asking for that type gets it. Every other null Component/GameObject field gets a new child object (a
+        // "template" one inactive, a "prefab" one a scene-less asset), itself wired, down to a depth bound; data assets come
+        // from the resources folder; lists stay empty.
         public static void Wire(IEnumerable<GameObject> roots)
         {
             var rootList = roots.Where(r => r).ToList();
+            var placed = rootList.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).ToList();
             var controllers = new Dictionary<Type, Component>();
             foreach (var c in rootList.SelectMany(r => r.components))
+            {
+                if (IsController(c.GetType())) controllers[c.GetType()] = c;
                 foreach (var f in SerializedFields.Fields(c.GetType()))
-                    if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
-                        controllers[f.FieldType] = f.GetValue(c) as Component;
+                    if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || !known))
+                        controllers[f.FieldType] = f.GetValue(c) as Component is Component set && set ? set : placed.FirstOrDefault(f.FieldType.IsInstanceOfType);
+            }
             var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
             suspended++;
             try
