@@ -44,7 +44,7 @@ namespace UnityEngine
         sealed class UnityContractResolver : DefaultContractResolver
         {
             protected override System.Collections.Generic.List<MemberInfo> GetSerializableMembers(Type objectType)
-                => SerializedFields.Fields(objectType).Cast<MemberInfo>().ToList();
+                => SerializedFields.Fields(objectType).GroupBy(f => f.Name).Select(g => g.Last()).Cast<MemberInfo>().ToList();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
