@@ -20,7 +20,6 @@ namespace UnityEngine
         public static bool QuitRequested { get; internal set; }
         public static Vector3 MousePosition { get; set; }
 
-        internal static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
         internal const string DontDestroyScene = "DontDestroyOnLoad";
         internal static string ActiveSceneName { get; private set; } = "";
         static readonly List<(string name, LoadSceneMode mode, bool unload, AsyncOperation op)> sceneOps = new List<(string, LoadSceneMode, bool, AsyncOperation)>();

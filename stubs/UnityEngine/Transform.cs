@@ -129,7 +129,7 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
-        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(-Engine.ScreenSize / 2f, Engine.ScreenSize);
+        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(-Screen.width / 2f, -Screen.height / 2f, Screen.width, Screen.height);
         Vector2 AnchorReference
         {
             get
