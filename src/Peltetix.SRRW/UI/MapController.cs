@@ -1,13 +1,8 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Persistence;
-using Peltetix.SRRW.Engine.Unit;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Unit;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Sensors;
-using Peltetix.SRRW.Views;
-using Peltetix.Utilities;
-using MoonSharp.Interpreter;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,7 +81,7 @@ namespace Peltetix.SRRW.UI
                 areaTask.OnAssignedLayerTask += OnAssignedLayerTaskToCurrentAreaTask;
                 areaTask.OnResolvedLayerTask += OnResolvedLayerTaskOnCurrentAreaTask;
 
-                if (!areaTask.Hidden && mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (!areaTask.Hidden && mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.taskInfoPanel.Configure(areaTask, mapController.playerMapActor.Interactor.CurrentInteractable.ColliderPosition);
                     mapController.taskInfoPanel.Show();
@@ -94,7 +89,7 @@ namespace Peltetix.SRRW.UI
                 {
                     mapController.taskInfoPanel.Hide();
                 }
-                if (mapController.inputListener.CurrentInputScheme == InputScheme.Mouse && areaTask != null && lastClickedInteractable == lastPlayerEnteredInteractable && canPlayerPerformTaskAtLastClickedInteractable && !mapController.Game.IsInCombat())
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && areaTask != null && lastClickedInteractable == lastPlayerEnteredInteractable && canPlayerPerformTaskAtLastClickedInteractable && !mapController.Game.IsInCombat())
                 {
                     lastClickedInteractable = null; //resets the lastClickedInteractable to make sure a task doesnt get resolved twice(once by a mouse input, another through this)
                     if (areaTask.LayerTask != null)
@@ -127,7 +122,7 @@ namespace Peltetix.SRRW.UI
 
             private void RefreshCoreTask(IEnumerable<MapTask> coreTasks)
             {
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     foreach (MapTask coreTask in coreTasks)
                     {
@@ -200,7 +195,7 @@ namespace Peltetix.SRRW.UI
             private void OnPlayerEnterMerchant(MerchantActor merchantActor)
             {
                 currentMerchant = merchantActor?.Merchant;
-                if (mapController.inputListener.CurrentInputScheme == InputScheme.Mouse && lastClickedInteractable == merchantActor)
+                if (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && lastClickedInteractable == merchantActor)
                 {
                     mapController.GameMenuController.SetMerchant(currentMerchant);
                     OnShowMerchantScreen();
@@ -611,7 +606,7 @@ namespace Peltetix.SRRW.UI
                 mapController.simpleDialogPopup.ConfigureAndShow(mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupTitle"), mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupMessage"),
                     mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupConfirmButton"), mapController.GameController.GetUIString("rebelBaseActivateSquadPerkPopupCancelButton"));
                 mapController.simpleDialogPopup.ButtonGroup.UnhighlightAllButtons();
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.simpleDialogPopup.HighlightRightButton();
                 }
@@ -685,7 +680,7 @@ namespace Peltetix.SRRW.UI
 
                 mapController.metaPurchaseUnlockUnlockedPanel.SetMetaPurchasedUnlockData(furtherUnlocks);
                 mapController.metaPurchaseUnlockUnlockedPanel.UpdateView();
-                if (mapController.inputListener.CurrentInputScheme != InputScheme.Mouse)
+                if (mapController.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                 {
                     mapController.metaPurchaseUnlockUnlockedPanel.ButtonGroup.NavigateToDefaultButton();
                 }

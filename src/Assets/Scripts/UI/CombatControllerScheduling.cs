@@ -2,12 +2,11 @@ namespace Peltetix.SRRW.UI
 {
     using System.Collections.Generic;
     using System.Linq;
-    using ControllerSupport;
+    using static ControllerSupport;
     using Peltetix.SRRW.Data;
     using Peltetix.SRRW.Engine;
-    using Peltetix.SRRW.Engine.Combat;
-    using Peltetix.SRRW.Engine.Gameplay;
-    using Peltetix.SRRW.Engine.Power;
+    using static Peltetix.SRRW.Engine.Combat;
+    using static Peltetix.SRRW.Engine.Power;
     using Peltetix.SRRW.Graphics;
     using UnityEngine;
 
@@ -75,7 +74,7 @@ namespace Peltetix.SRRW.UI
                                 UnitActor targetActor = combatController.WorldController.GetUnitActor(target.Unit.ID, false);
                                 if (targetActor != null)
                                 {
-                                    targetActor.EnableOutline(true, (isFriendlyFire ? UnitActor.OutlineType.FriendlyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
+                                    targetActor.EnableOutline(true, (isFriendlyFire ? UnitActor.OutlineType.AllyTarget : UnitActor.OutlineType.EnemyTarget), UnitActor.OutlineType.EnemyTarget);
                                     targetActor.UI.SetIsHighSortingPriority(true);
                                 }
 
@@ -191,7 +190,7 @@ namespace Peltetix.SRRW.UI
                         }
 
                         targetUnit = combatController.Combat.GetUnitAtPosition(target);
-                        lineStyle = (source.IsPlayerUnit && targetUnit.IsPlayerUnit) || (source.IsEnemyUnit && targetUnit.IsEnemyUnit) ? WorldPositionTargetingController.LineStyle.FriendlyFire : WorldPositionTargetingController.LineStyle.Power;
+                        lineStyle = (source.IsPlayerUnit && targetUnit.IsPlayerUnit) || (source.IsEnemyUnit && targetUnit.IsEnemyUnit) ? WorldPositionTargetingController.LineStyle.ContributingToAlly : WorldPositionTargetingController.LineStyle.ContributingAgainstEnemy;
                         combatController.WorldController.TargetingController.DrawLines(lineStyle, source.Position, new Position[] { targetUnit.Position });
 
                         if (powerScenario.contributingPowerCriticalHits[contributingPowerExecution])
@@ -424,7 +423,7 @@ namespace Peltetix.SRRW.UI
                 override protected void ConfigureButtonInfoBar()
                 {
                     combatController.buttonInfoBar.RemoveAllCells();
-                    if (combatController.inputListener.CurrentInputScheme == GameInputScheme.Scheme.KeyboardAndMouse)
+                    if (combatController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse)
                     {
                         combatController.buttonInfoBar.AddMouseScrollWheelCell(null, ButtonInfoBar.AnchorPosition.Left);
                     }
@@ -584,7 +583,7 @@ namespace Peltetix.SRRW.UI
 
                 private void OnPlayerUnitSelected(Position position, bool isSelected)
                 {
-                    if (position >= Position.Back1 || position == this.CurrentCombatUnit.Position)
+                    if (position >= Position.Z1 || position == this.CurrentCombatUnit.Position)
                     {
                         return;
                     }

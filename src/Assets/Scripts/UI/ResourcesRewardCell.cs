@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using NaughtyAttributes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -40,7 +39,7 @@ namespace Peltetix.SRRW.UI
 			// Configure Shown Cells
 			foreach (ResourceType resourceType in allGameResourceTypes)
 			{
-				if (resourceType.GetUIType() == ResourceUIType.HiddenResource)
+				if (resourceType.GetUIType() == ResourceType.UIType.None)
 				{
 					continue;
 				}

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Peltetix.SRRW.Clients.Server.ClientSave;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using SRRWGameSave;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine
@@ -695,9 +694,9 @@ namespace Peltetix.SRRW.Engine
         {
             if (ActiveEvent == null && activeCinematic == null && eventQueue.Count > 0)
             {
-                if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.MissionBlocker)
+                if(currentCombat == null || eventQueue[0].Priority <= EventStage.EventPriority.EventOption)
                 {
-                    if(Game.AdversaryHierarchy.PendingCascade == HierarchyCascadeType.None)
+                    if(Game.AdversaryHierarchy.PendingCascade == CascadeType.None)
                     {
                         EventStage eventStage = eventQueue.Dequeue();
                         ActiveEvent = eventStage;

@@ -1,13 +1,8 @@
-using Peltetix.SRRW.CustomNPant;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Dialogue;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Menu;
-using Peltetix.SRRW.Utility;
-using NPant;
+using static Peltetix.SRRW.Engine.Map;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -587,7 +582,7 @@ namespace Peltetix.SRRW.Engine
             this.isPrologue = isPrologue;
         }
 
-        public void SaveActiveMaps(GameElementCollection<Map.Map> activeMaps)
+        public void SaveActiveMaps(GameElementCollection<Map> activeMaps)
         {
             this.activeMaps = maps.Save(activeMaps);
         }
@@ -725,7 +720,7 @@ namespace Peltetix.SRRW.Engine
             this.currentDialogueText = dialogueTexts.Save(currentDialogueText);
         }
 
-        public void SavePlayerMapOverride(Map.Map playerMapOverride)
+        public void SavePlayerMapOverride(Map playerMapOverride)
         {
             this.playerMapOverride = maps.Save(playerMapOverride);
         }

@@ -2,19 +2,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Com.LuisPedroFonseca.ProCamera2D;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.ActionResult;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Hierarchy;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Map.Editor;
-using Peltetix.SRRW.Engine.Pause;
-using Peltetix.SRRW.Engine.Pause.Menu;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Options;
 using Rewired;
 using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 
@@ -166,7 +159,7 @@ namespace Peltetix.SRRW.UI
 
             void OnInputSchemeChanged(GameInputScheme scheme)
             {
-                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.MouseKeyboard);
+                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.KeyboardMouse);
                 mapController.buttonInfoBar.RemoveAllCells();
                 mapController.buttonInfoBar.AddCell(
                     "UICyclePrevious",
