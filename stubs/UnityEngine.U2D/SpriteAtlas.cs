@@ -1,16 +1,13 @@
-// Stand-in for Unity's UnityEngine.U2D.SpriteAtlas: an atlas asset holding the sprites packed in it, found by name.
-using System.Collections.Generic;
-
+// Stand-in for Unity's UnityEngine.U2D.SpriteAtlas: the packed sprites are not shipped, so the atlas hands out a blank
+// placeholder sprite named after the one asked for, as the resources stand-in does for a sprite file.
 namespace UnityEngine.U2D
 {
     public class SpriteAtlas : Object
     {
-        internal readonly List<Sprite> sprites = new List<Sprite>();
-
         internal SpriteAtlas() { }
 
         public string tag => name;
 
-        public Sprite GetSprite(string name) => sprites.Find(s => s.name == name);
+        public Sprite GetSprite(string name) => new Sprite { name = name };
     }
 }
