@@ -30,8 +30,8 @@ namespace UnityEngine.UI
         [SerializeField] RectTransform m_Viewport;
         Vector2 m_NormalizedPosition = new Vector2(0f, 1f);
 
-        public RectTransform content { get => m_Content; set => m_Content = value; }
-        public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
+        public RectTransform content => m_Content;
+        public RectTransform viewport => m_Viewport;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();

@@ -17,7 +17,7 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual Material defaultMaterial => defaultGraphicMaterial ??= new Material { name = "Default UI Material" };
+        Material defaultMaterial => defaultGraphicMaterial ??= new Material { name = "Default UI Material" };
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
 
         public virtual Material materialForRendering

@@ -11,29 +11,25 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public sealed class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.position + center, size);
     }
 
     public sealed class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        public override Bounds bounds => new Bounds(transform.position + center, Vector3.one * (2f * radius));
     }
 
     public sealed class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public override Bounds bounds => new Bounds(transform.position + center, new Vector3(2f * radius, height, 2f * radius));
     }
 
     public sealed class MeshCollider : Collider
@@ -103,11 +99,6 @@ namespace UnityEngine
         {
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
         };
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         public static int NameToLayer(string layerName)
         {

@@ -47,19 +47,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => properties.Has(Shader.PropertyToID(name));
         public bool HasProperty(int id) => properties.Has(id);
         public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => properties.Set(id, value);
         public float GetFloat(string name) => properties.Get<float>(Shader.PropertyToID(name));
         public float GetFloat(int id) => properties.Get<float>(id);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int id, Color value) => properties.Set(id, value);
-        public Color GetColor(string name) => properties.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => properties.Get<Color>(id);
         public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => properties.Set(id, value);
         public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => properties.Set(id, value);
-        public Texture GetTexture(string name) => properties.Get<Texture>(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => properties.Get<Texture>(id);
     }
 
@@ -76,39 +69,31 @@ namespace UnityEngine
         public void Clear() => properties.values.Clear();
         public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => properties.Set(id, value);
-        public float GetFloat(string name) => properties.Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int id) => properties.Get<float>(id);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => properties.Set(id, value);
-        public Color GetColor(string name) => properties.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => properties.Get<Color>(id);
         public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => properties.Set(id, value);
         public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => properties.Set(id, value);
-        public Texture GetTexture(int id) => properties.Get<Texture>(id);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture : Object
     {
-        internal int w = 2, h = 2;
+        internal int w = 2;
 
         public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
     }
 
     public sealed class Texture2D : Texture
     {
         static Texture2D black, white;
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; h = height; this.format = format; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; }
 
         internal Texture2D() { }
 
-        public TextureFormat format { get; }
         public static Texture2D blackTexture => black ??= new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityBlack" };
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's display and platform settings (Screen, Resolution, FullScreenMode, Cursor, QualitySettings,
-// TouchScreenKeyboard, TextEditor): they keep the values set on them; the screen is a 1920x1080 window by default.
+// TouchScreenKeyboard): they keep the values set on them; the screen is a 1920x1080 window by default.
 namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
@@ -67,15 +67,5 @@ namespace UnityEngine
         public string text { get; set; }
         public bool active { get => open; set => open = value; }
         public Status status => open ? Status.Visible : Status.Canceled;
-    }
-
-    public class TextEditor
-    {
-        internal static string clipboard = "";
-
-        public string text { get; set; } = "";
-
-        public void SelectAll() { }
-        public void Copy() => clipboard = text;
     }
 }
