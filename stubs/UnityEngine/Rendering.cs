@@ -19,14 +19,32 @@ namespace UnityEngine
         }
     }
 
-    // Shader properties by id, shared by Material and MaterialPropertyBlock.
+    // Shader properties by id, shared by Material and MaterialPropertyBlock (a list, so that Instantiate copies it).
     internal sealed class ShaderProperties
     {
-        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        readonly List<KeyValuePair<int, object>> values = new List<KeyValuePair<int, object>>();
 
-        internal void Set(int id, object value) => values[id] = value;
-        internal T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
-        internal bool Has(int id) => values.ContainsKey(id);
+        internal void Set(int id, object value)
+        {
+            int i = values.FindIndex(p => p.Key == id);
+            if (i < 0) values.Add(new KeyValuePair<int, object>(id, value));
+            else values[i] = new KeyValuePair<int, object>(id, value);
+        }
+
+        internal T Get<T>(int id)
+        {
+            int i = values.FindIndex(p => p.Key == id);
+            return i >= 0 && values[i].Value is T t ? t : default;
+        }
+
+        internal bool Has(int id) => values.Exists(p => p.Key == id);
+        internal void Clear() => values.Clear();
+
+        internal void CopyTo(ShaderProperties other)
+        {
+            other.values.Clear();
+            other.values.AddRange(values);
+        }
     }
 
     public class Material : Object
@@ -37,7 +55,7 @@ namespace UnityEngine
         public Material(Material source)
         {
             name = source.name;
-            foreach (var kv in source.properties.values) properties.values[kv.Key] = kv.Value;
+            source.properties.CopyTo(properties);
         }
 
         internal Material() { }
@@ -60,13 +78,9 @@ namespace UnityEngine
     {
         readonly ShaderProperties properties = new ShaderProperties();
 
-        internal void CopyTo(MaterialPropertyBlock other)
-        {
-            other.properties.values.Clear();
-            foreach (var kv in properties.values) other.properties.values[kv.Key] = kv.Value;
-        }
+        internal void CopyTo(MaterialPropertyBlock other) => properties.CopyTo(other.properties);
 
-        public void Clear() => properties.values.Clear();
+        public void Clear() => properties.Clear();
         public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => properties.Set(id, value);
         public void SetInt(string name, int value) => SetFloat(name, value);
