@@ -23,8 +23,9 @@ namespace UnityEngine
     [Serializable]
     public class AnimationCurve
     {
-        [SerializeField] Keyframe[] m_Curve;
+        [SerializeField] Keyframe[] m_Curve = new Keyframe[0];
 
+        public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { m_Curve = keys ?? new Keyframe[0]; }
 
         public int length => m_Curve.Length;
