@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DG.Tweening.Core;
 using Peltetix.SRRW.Engine;
 using Rewired;
 using Rewired.Data.Mapping;
@@ -12,7 +11,7 @@ namespace Peltetix.SRRW.UI
 	/// <summary>
 	/// Mediator for dealing with controller support
 	/// </summary>
-	public class ControllerSupport : GameMonoBehaviour
+	public partial class ControllerSupport : GameMonoBehaviour
 	{
 		#region Public Types
 

@@ -1,22 +1,14 @@
 #define ASSERTIONS
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Cinemachine;
 using DG.Tweening;
-using Peltetix.Audio;
-using Peltetix.Data;
-using Peltetix.Engine;
-using Peltetix.SRRW.CampaignManagement;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.Map;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Squad;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Squad;
 using Peltetix.SRRW.Graphics;
-using Peltetix.SRRW.Scenery;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.UI.Tooltips;
-using Peltetix.UI;
 using Rewired;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,8 +22,6 @@ using UnityEngine.Rendering;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Rewired.UI.ControlMapper;
-using DG.Tweening.Plugins.Options;
 using UnityEngine.Assertions;
 
 namespace Peltetix.SRRW.UI
@@ -217,7 +207,7 @@ namespace Peltetix.SRRW.UI
                 UpdateHoveredArea();
 
                 //don't auto open squad details if using mouse, user must manually click on squad
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard && mapController.squadInfoPanel.IsVisible)
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse && mapController.squadInfoPanel.IsVisible)
                 {
                     if (Input.GetMouseButtonDown(0))
                     {
@@ -237,7 +227,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                mapController.freeLookDisplay.SetVisible(inputScheme != GameInputScheme.MouseKeyboard);
+                mapController.freeLookDisplay.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
             }
 
             protected override void InputListener_OnDirectionalInput(Vector2 direction)
@@ -383,7 +373,7 @@ namespace Peltetix.SRRW.UI
             private RaycastHit lastHoverRaycastHit;
             private void UpdateHoveredArea()
             {
-                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard || ((Time.time - lastHoverRaycastTime) < mapController.mouseRaycastFrequency))
+                if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse || ((Time.time - lastHoverRaycastTime) < mapController.mouseRaycastFrequency))
                 {
                     return;
                 }
@@ -549,7 +539,7 @@ namespace Peltetix.SRRW.UI
             private void OnInputSchemeChanged(GameInputScheme scheme)
             {
 
-                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.MouseKeyboard);
+                mapController.buttonInfoBar.SetVisible(scheme != GameInputScheme.KeyboardMouse);
                 mapController.buttonInfoBar.RemoveAllCells();
                 mapController.buttonInfoBar.AddCell("UICyclePrevious", null, ButtonInfoBar.AnchorPosition.Left);
                 mapController.buttonInfoBar.AddCell("UICycleNext", mapController.Game.GetUIString("bibCycleTabs"), ButtonInfoBar.AnchorPosition.Left);
@@ -718,7 +708,7 @@ namespace Peltetix.SRRW.UI
 
                     if (this.enableSquadMovement)
                     {
-                        if (mapController.inputListener.CurrentInputScheme == GameInputScheme.MouseKeyboard){
+                        if (mapController.inputListener.CurrentInputScheme == GameInputScheme.KeyboardMouse){
                             UpdateMouseMapActorMovement();
                         }
                         else

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using DG.Tweening;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
@@ -1398,7 +1398,7 @@ namespace Peltetix.SRRW.UI
 					string name = controller.GetSlotGameName(slotIndex);
 					string filename = GameController.GetSlotFilename(slotIndex);
 
-					controller.GoToState(new TitleScreenStartNewGameState(controller, controller.GameController.GameData, controller.mapMetaData, isTutorialToggleOn ? GameController.NewGameType.Tutorial : GameController.NewGameType.New, name, filename));
+					controller.GoToState(new TitleScreenStartNewGameState(controller, controller.GameController.GameData, controller.mapMetaData, isTutorialToggleOn ? GameController.NewGameType.Tutorial : GameController.NewGameType.NonTutorial, name, filename));
 				}
 			}
 

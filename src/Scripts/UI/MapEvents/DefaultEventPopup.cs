@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using System;
 
 namespace Peltetix.SRRW.UI
@@ -265,7 +265,7 @@ namespace Peltetix.SRRW.UI
 			{
 				singleTextlessOption.SetActive(true);
 
-				if (EventController.InputListener.CurrentInputScheme != GameInputScheme.Mouse)
+				if (EventController.InputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
 					singleTextlessInputIcon.sprite = EventController.InputListener.GetPlatformSpriteForInputAction("UIConfirm");
                 }

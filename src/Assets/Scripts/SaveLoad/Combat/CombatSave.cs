@@ -1,14 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Combat;
-using Combat.UI;
-using Combat.Manipulator;
-using ResourceCollection;
-using MailboxProcessor = Combat.UI.MailboxProcessor;
-using TargetInfo = Combat.UI.TargetInfo;
-using RewiredConsts;
-using DA;
-using DA.UI;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.ResourceCollection;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Camaraderie;
 
@@ -45,7 +38,7 @@ namespace Peltetix.SRRW.Engine
 					return dict;
 				}
 
-				public void SaveCombat(Combat.Combat combat)
+				public void SaveCombat(Combat combat)
 				{
 					this.combat = save.combats.Save(combat);
 				}
@@ -361,7 +354,7 @@ namespace Peltetix.SRRW.Engine
 					combatEvent.Save(this);
 				}
 
-				public Combat.Combat LoadCombat()
+				public Combat LoadCombat()
 				{
 					return save.combats.Load(combat);
 				}
@@ -529,7 +522,7 @@ namespace Peltetix.SRRW.Engine
 					return dict;
 				}
 
-				public void SaveCombat(Combat.Combat combat)
+				public void SaveCombat(Combat combat)
 				{
 					this.combat = save.combats.Save(combat);
 				}
@@ -729,7 +722,7 @@ namespace Peltetix.SRRW.Engine
 
 				private CombatSave Combat { get { return save.combats[combat]; } }
 
-				public Combat.Combat LoadCombat()
+				public Combat LoadCombat()
 				{
 					return save.combats.Load(combat);
 				}

@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-using Peltetix.Engine.Serialization;
-using Peltetix.Extensions;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.GameSave;
+using static Peltetix.SRRW.Engine.SRRWGameSave;
 
 namespace Peltetix.SRRW.Engine
 {
@@ -424,7 +422,7 @@ namespace Peltetix.SRRW.Engine
 
 							if (!TargetsDeadEnemies)
 							{
-								if (power.Hostility == Engine.Power.PowerHostility.Friendly || power.Hostility == Engine.Power.PowerHostility.Any)
+								if (power.Hostility == Engine.Power.PowerHostility.Ally || power.Hostility == Engine.Power.PowerHostility.Any)
 								{
 									for (int i = 0, iend = sourceUnit.Allies.Units.Count; i < iend; ++i)
 									{
@@ -472,7 +470,7 @@ namespace Peltetix.SRRW.Engine
 						{
 							if (!TargetsDeadEnemies)
 							{
-								if (power.Hostility == Engine.Power.PowerHostility.Friendly || power.Hostility == Engine.Power.PowerHostility.Any)
+								if (power.Hostility == Engine.Power.PowerHostility.Ally || power.Hostility == Engine.Power.PowerHostility.Any)
 								{
 									for (int i = 0, iend = sourceUnit.Allies.Units.Count; i < iend; ++i)
 									{

@@ -2,25 +2,14 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Graphics.Combat.Effects;
-using Peltetix.SRRW.Input;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Graphics;
-using Protoconch;
-using Protoconch.Debug;
-using Protoconch.UI;
 using Cinemachine;
-using Peltetix.SRRW.Extensions;
 using System;
 using DG.Tweening;
-using Peltetix.SRRW.Data.Core;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using TMPro;
-using Peltetix.SRRW.UI.Crafting;
-using Peltetix.SRRW.FileManagement;
-using Peltetix.SRRW.Graphics.Effects;
-using Peltetix.SRRW.UI.Collectibles;
 using UnityEngine.UI;
 using System.Linq;
 
@@ -116,7 +105,7 @@ namespace Peltetix.SRRW.UI
 					foreach (ScheduledAction scheduledAction in combatController.combat.GetScheduledActions())
 					{
 						ScheduledAction.Type type = scheduledAction.type;
-						if (type == ScheduledAction.Type.Power)
+						if (type == ScheduledAction.Type.PowerExecution)
 						{
 							CombatPowerExecution powerExecution = scheduledAction.powerExecution;
 							if (!powerExecution.power.Power.Power.PowerData.blockUITimelineEntry)
@@ -457,7 +446,7 @@ namespace Peltetix.SRRW.UI
 				private void OnDirectionalInput(Vector2 input) { combatController.combatDefeatPanel.ButtonGroup.NavigateTowards(input); }
 				private void OnInputSchemeChanged(GameInputScheme scheme)
 				{
-					if (scheme != GameInputScheme.Mouse)
+					if (scheme != GameInputScheme.KeyboardMouse)
 					{
 						combatController.combatDefeatPanel.ButtonGroup.NavigateToDefaultButton();
 					}

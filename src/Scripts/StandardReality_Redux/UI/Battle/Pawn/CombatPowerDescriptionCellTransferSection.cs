@@ -1,9 +1,7 @@
 using System;
 using DG.Tweening;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Combat.Board.Pawn;
-using Peltetix.SRRW.Engine.Combat.CombatState;
+using static Peltetix.SRRW.Engine.Combat;
 using Rewired.Integration.UnityUI;
 using TMPro;
 using UnityEngine;
@@ -63,7 +61,7 @@ namespace Peltetix.SRRW.UI
 			if ( transferTargetIcon != null )
 			{
 				transferTargetIcon.sprite = targetSprite;
-				transferTargetIcon.color  = ( ( hostility == Power.PowerHostility.Beneficial ) ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR );
+				transferTargetIcon.color  = ( ( hostility == Power.PowerHostility.Ally ) ? UIColours.ALLY_COLOUR : UIColours.ENEMY_COLOUR );
 			}
 
 			transferSelfTargetSection.SetActive( target == Power.PowerTarget.Self );
