@@ -6,8 +6,7 @@ using UnityEngine.Timeline;
 namespace UnityEngine.Playables
 {
     public enum DirectorWrapMode { Hold, Loop, None }
-    public enum PlayState { Paused, Playing, Delayed }
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum PlayState { Paused, Playing }
 
     public class PlayableDirector : Behaviour
     {
@@ -21,35 +20,28 @@ namespace UnityEngine.Playables
         bool built, ticking, stopRaised;
 
         public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.Hold;
-        public DirectorUpdateMode timeUpdateMode { get; set; } = DirectorUpdateMode.GameTime;
-        public bool playOnAwake { get; set; }
         public double time { get; set; }
-        public double initialTime { get; set; }
         public PlayState state { get; private set; } = PlayState.Paused;
         public double duration => asset != null ? asset.duration : 0d;
-        public PlayableGraph playableGraph => graph;
 
         public event Action<PlayableDirector> played;
-        public event Action<PlayableDirector> paused;
         public event Action<PlayableDirector> stopped;
 
         public PlayableAsset playableAsset
         {
             get => asset;
-            set { if (asset != value) { DestroyGraph(); asset = value; time = initialTime; } }
+            set { if (asset != value) { DestroyGraph(); asset = value; time = 0d; } }
         }
 
         public void SetGenericBinding(Object key, Object value) { if (key != null) bindings[key] = value; }
         public Object GetGenericBinding(Object key) => key != null && bindings.TryGetValue(key, out var value) ? value : null;
         public void ClearGenericBinding(Object key) { if (key != null) bindings.Remove(key); }
 
-        public void Play(PlayableAsset asset) { playableAsset = asset; Play(); }
-
         public void Play()
         {
             if (asset == null) return;
             // Played again from its end: a fresh graph, as Unity gives after the director was stopped or disabled.
-            if (time >= duration) { DestroyGraph(); time = initialTime; }
+            if (time >= duration) { DestroyGraph(); time = 0d; }
             if (!built) Build();
             state = PlayState.Playing;
             stopRaised = false;
@@ -62,7 +54,6 @@ namespace UnityEngine.Playables
             if (state != PlayState.Playing) return;
             state = PlayState.Paused;
             SetTicking(false);
-            paused?.Invoke(this);
         }
 
         public void Resume()
@@ -78,16 +69,8 @@ namespace UnityEngine.Playables
             state = PlayState.Paused;
             SetTicking(false);
             DestroyGraph();
-            time = initialTime;
+            time = 0d;
             if (wasBuilt && !stopRaised) stopped?.Invoke(this);
-        }
-
-        /// <summary>Evaluates the timeline at the current time without advancing it.</summary>
-        public void Evaluate()
-        {
-            if (asset == null) return;
-            if (!built) Build();
-            Process(time, 0f);
         }
 
         void SetTicking(bool on)
@@ -102,7 +85,7 @@ namespace UnityEngine.Playables
             // Disabling or destroying the director stops it, as in Unity.
             if (this == null || !isActiveAndEnabled) { Stop(); return; }
             if (state != PlayState.Playing || !built) return;
-            float dt = timeUpdateMode == DirectorUpdateMode.UnscaledGameTime ? Time.unscaledDeltaTime : Time.deltaTime;
+            float dt = Time.deltaTime;
             double previous = time;
             time += dt;
             bool ended = time >= duration;
@@ -152,11 +135,6 @@ namespace UnityEngine.Playables
                 }
             }
             root.SetDuration(duration);
-            foreach (var run in tracks)
-            {
-                run.mixer.Node.behaviour?.OnGraphStart(run.mixer);
-                for (int i = 0; i < run.clips.Count; i++) run.mixer.GetInput(i).Node.behaviour?.OnGraphStart(run.mixer.GetInput(i));
-            }
         }
 
         /// <summary>One evaluation: weight 1 for the clips under the play head (or jumped over since the last frame), local times, play/pause, then each track's ProcessFrame with its binding.</summary>
@@ -198,7 +176,6 @@ namespace UnityEngine.Playables
             foreach (var run in tracks)
                 for (int i = 0; i < run.clips.Count; i++)
                     if (run.playing[i]) run.mixer.GetInput(i).Node.behaviour?.OnBehaviourPause(run.mixer.GetInput(i), info);
-            foreach (var run in tracks) run.mixer.Node.behaviour?.OnGraphStop(run.mixer);
             tracks.Clear();
             graph.Destroy();
             graph = default;

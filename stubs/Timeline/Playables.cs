@@ -8,9 +8,6 @@ namespace UnityEngine.Playables
 
     public interface IPlayableBehaviour
     {
-        void OnGraphStart(Playable playable);
-        void OnGraphStop(Playable playable);
-        void OnPlayableCreate(Playable playable);
         void OnPlayableDestroy(Playable playable);
         void OnBehaviourPlay(Playable playable, FrameData info);
         void OnBehaviourPause(Playable playable, FrameData info);
@@ -26,15 +23,11 @@ namespace UnityEngine.Playables
         internal readonly List<Playable> inputs = new List<Playable>();
         internal readonly List<float> weights = new List<float>();
         internal double time, duration;
-        internal bool playing;
     }
 
     [Serializable]
     public abstract class PlayableBehaviour : IPlayableBehaviour
     {
-        public virtual void OnGraphStart(Playable playable) { }
-        public virtual void OnGraphStop(Playable playable) { }
-        public virtual void OnPlayableCreate(Playable playable) { }
         public virtual void OnPlayableDestroy(Playable playable) { }
         public virtual void OnBehaviourPlay(Playable playable, FrameData info) { }
         public virtual void OnBehaviourPause(Playable playable, FrameData info) { }
@@ -47,10 +40,9 @@ namespace UnityEngine.Playables
     {
         public float deltaTime { get; internal set; }
         public float weight { get; internal set; }
-        public float effectiveWeight => weight;
     }
 
-    public struct Playable : IPlayable, IEquatable<Playable>
+    public struct Playable : IPlayable
     {
         readonly PlayableNode node;
         internal Playable(PlayableNode node) { this.node = node; }
@@ -59,10 +51,6 @@ namespace UnityEngine.Playables
         public static Playable Null => default;
 
         public static Playable Create(PlayableGraph graph, int inputCount = 0) => graph.Add(null, inputCount);
-
-        public bool Equals(Playable other) => node == other.node;
-        public override bool Equals(object obj) => obj is Playable p && Equals(p);
-        public override int GetHashCode() => node?.GetHashCode() ?? 0;
     }
 
     public struct ScriptPlayable<T> : IPlayable where T : class, IPlayableBehaviour, new()
@@ -71,7 +59,6 @@ namespace UnityEngine.Playables
         internal ScriptPlayable(PlayableNode node) { this.node = node; }
         internal PlayableNode Node => node;
         PlayableNode IPlayable.Node => node;
-        public static ScriptPlayable<T> Null => default;
 
         public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0) => Create(graph, null, inputCount);
 
@@ -123,8 +110,6 @@ namespace UnityEngine.Playables
         PlayableGraph(Data data) { this.data = data; }
 
         public static PlayableGraph Create(string name = null) => new PlayableGraph(new Data { name = name });
-        public bool IsValid() => data != null;
-        public int GetRootPlayableCount() => data.roots.Count;
         public Playable GetRootPlayable(int index) => data.roots[index];
 
         internal void AddRoot(Playable playable) => data.roots.Add(playable);
@@ -134,9 +119,7 @@ namespace UnityEngine.Playables
             var node = new PlayableNode { graph = this, behaviour = behaviour };
             for (int i = 0; i < inputCount; i++) { node.inputs.Add(Playable.Null); node.weights.Add(0f); }
             data.nodes.Add(node);
-            var playable = new Playable(node);
-            behaviour?.OnPlayableCreate(playable);
-            return playable;
+            return new Playable(node);
         }
 
         /// <summary>Destroys the graph: every behaviour gets OnPlayableDestroy, as in Unity.</summary>
@@ -149,13 +132,10 @@ namespace UnityEngine.Playables
         }
     }
 
-    public enum DataStreamType { Animation, Audio, Texture, None }
-
     public struct PlayableBinding
     {
         public string streamName { get; set; }
         public Object sourceObject { get; set; }
-        public Type outputTargetType { get; set; }
     }
 
     public interface IPlayableAsset

@@ -74,7 +74,7 @@ namespace UnityEngine.Timeline
         /// <summary>One output, keyed by the track itself (the key of PlayableDirector.SetGenericBinding).</summary>
         public override IEnumerable<PlayableBinding> outputs
         {
-            get { yield return new PlayableBinding { streamName = name, sourceObject = this, outputTargetType = (Attribute.GetCustomAttribute(GetType(), typeof(TrackBindingTypeAttribute)) as TrackBindingTypeAttribute)?.type }; }
+            get { yield return new PlayableBinding { streamName = name, sourceObject = this }; }
         }
     }
 
@@ -99,8 +99,6 @@ namespace UnityEngine.Timeline
         }
 
         public override double duration { get { double d = 0; foreach (var t in m_Tracks) d = Math.Max(d, t.duration); return d; } }
-
-        public override IEnumerable<PlayableBinding> outputs { get { foreach (var t in m_Tracks) foreach (var o in t.outputs) yield return o; } }
 
         /// <summary>The timeline's own playable: the root of the director's graph; its time is the director's time.</summary>
         public override Playable CreatePlayable(PlayableGraph graph, GameObject owner)
