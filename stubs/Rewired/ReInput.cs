@@ -9,11 +9,9 @@ namespace Rewired
 
     public abstract class Controller
     {
-        public int id { get; internal set; }
         public string name { get; internal set; }
         public ControllerType type { get; internal set; }
         public bool enabled { get; set; } = true;
-        public bool isConnected => true;
     }
 
     public class Keyboard : Controller { internal Keyboard() { name = "Keyboard"; type = ControllerType.Keyboard; } }
@@ -31,7 +29,6 @@ namespace Rewired
     {
         public int id { get; internal set; }
         public string name { get; internal set; }
-        public string descriptiveName => name;
     }
 
     public class ActionElementMap
@@ -51,10 +48,8 @@ namespace Rewired
         {
             readonly List<Player> all = new List<Player> { new Player(0, "Player0") };
             public readonly Player SystemPlayer = new Player(9999999, "SYSTEM");
-            public int playerCount => all.Count;
             public IList<Player> Players => all;
             public Player GetPlayer(int playerId) => playerId == SystemPlayer.id ? SystemPlayer : playerId >= 0 && playerId < all.Count ? all[playerId] : null;
-            public Player GetPlayer(string name) => all.Find(p => p.name == name);
         }
 
         public sealed class ControllerHelper
@@ -72,7 +67,6 @@ namespace Rewired
             readonly Dictionary<string, InputAction> byName = new Dictionary<string, InputAction>();
             readonly List<InputAction> actions = new List<InputAction>();
             public IList<InputAction> Actions => actions;
-            public InputAction GetAction(int actionId) => actionId >= 0 && actionId < actions.Count ? actions[actionId] : null;
             public InputAction GetAction(string actionName)
             {
                 if (string.IsNullOrEmpty(actionName)) return null;
@@ -92,7 +86,6 @@ namespace Rewired
     {
         public int id { get; }
         public string name { get; }
-        public string descriptiveName => name;
         public bool isPlaying { get; set; } = true;
         public readonly ControllerHelper controllers;
 
@@ -100,16 +93,11 @@ namespace Rewired
 
         bool Active => isPlaying && controllers.maps.enabled;
 
-        static string Name(int actionId) => ReInput.mapping.GetAction(actionId)?.name;
-
         static bool Known(string action) => ReInput.mapping.GetAction(action) != null;
 
         public bool GetButton(string actionName) => Active && Known(actionName) && Engine.IsActionHeld(actionName);
         public bool GetButtonDown(string actionName) => Active && Known(actionName) && Engine.IsActionDown(actionName);
         public bool GetButtonUp(string actionName) => Active && Known(actionName) && Engine.IsActionUp(actionName);
-        public bool GetButton(int actionId) => GetButton(Name(actionId));
-        public bool GetButtonDown(int actionId) => GetButtonDown(Name(actionId));
-        public bool GetButtonUp(int actionId) => GetButtonUp(Name(actionId));
 
         public bool GetAnyButtonDown()
         {
@@ -124,19 +112,13 @@ namespace Rewired
             return Engine.IsActionHeld(actionName) ? 1f : Engine.IsActionHeld(actionName + "-") ? -1f : 0f;
         }
         public float GetAxisRaw(string actionName) => GetAxis(actionName);
-        public float GetAxis(int actionId) => GetAxis(Name(actionId));
         public Vector2 GetAxis2D(string xAxisActionName, string yAxisActionName) => new Vector2(GetAxis(xAxisActionName), GetAxis(yAxisActionName));
         public Vector2 GetAxis2DRaw(string xAxisActionName, string yAxisActionName) => GetAxis2D(xAxisActionName, yAxisActionName);
 
         public sealed class ControllerHelper
         {
             public readonly MapHelper maps = new MapHelper();
-            public bool hasKeyboard => true;
-            public bool hasMouse => true;
             public IList<Joystick> Joysticks => ReInput.controllers.Joysticks;
-            public int joystickCount => Joysticks.Count;
-            public Keyboard Keyboard => ReInput.controllers.Keyboard;
-            public Mouse Mouse => ReInput.controllers.Mouse;
 
             /// <summary>No controller maps are loaded: enabling/disabling them gates all input of the player.</summary>
             public sealed class MapHelper
