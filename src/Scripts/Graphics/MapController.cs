@@ -5,25 +5,12 @@ using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using DG.Tweening;
 using Peltetix.SRRW.UI;
-using Peltetix.SRRW.Input;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Merchants;
-using Peltetix.SRRW.Events;
-using ControllerSupport.Platform;
-using ControllerSupport.ControllerState;
-using ControllerSupport;
-using Peltetix.ThreeUI;
-using Peltetix.RandomTools.Collections;
-using Peltetix.Unity;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using TMPro;
-using Peltetix.SRRW.UI.BattleHistory;
-using Peltetix.SRRW.UI.MerchantShop.Belongings;
 using Peltetix.SRRW.Graphics;
-using MX.SRAAi.UI;
-using Peltetix.SRRW.Data.AdversaryUnitInfo;
-using Peltetix.SRRW.Paths;
 using Vectrosity;
 
 namespace Peltetix.SRRW.UI {
@@ -134,7 +121,7 @@ namespace Peltetix.SRRW.UI {
                             mapController.CursorController.SetState(CursorController.State.CanEnterDoor);
                         }
                         else {
-                            if (task.State == MapTask.TaskState.Active && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
+                            if (task.State == MapTask.TaskState.Activated && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
                                 mapController.CursorController.SetState(CursorController.State.CanInteract);
                             }
                             else {
@@ -152,7 +139,7 @@ namespace Peltetix.SRRW.UI {
                     if (mapController.Game.InRebelBase) {
                         var buildingType = taskPointCollider.taskPoint.BuildingType;
                         var isBuildingUnlocked = mapController.Game.IsRebelBuildingUnlocked(buildingType.ToString().ToLower());
-                        mapController.CursorController.SetState(buildingType == RebelBuildingData.UIBuildingType.DialogueComplete ? CursorController.State.CanTravel : buildingType == RebelBuildingData.UIBuildingType.Empty ? CursorController.State.CanTravel : !isBuildingUnlocked ? CursorController.State.CanTravel : CursorController.State.CanInteract);
+                        mapController.CursorController.SetState(buildingType == RebelBuildingData.UIBuildingType.DialogueComplete ? CursorController.State.CanTravel : buildingType == RebelBuildingData.UIBuildingType.None ? CursorController.State.CanTravel : !isBuildingUnlocked ? CursorController.State.CanTravel : CursorController.State.CanInteract);
                     }
                     else if (mapController.state is AdversaryHierarchyState) {
                         var rank = mapController.Game.AdversaryHierarchy.GetRank(taskPointCollider.taskPoint.taskPointID);
@@ -617,7 +604,7 @@ namespace Peltetix.SRRW.UI {
                     var task = doorCollider.Door.GetTaskToPerform();
 
                     if (task != null && mapController.Game.CanPlayerPerformTask(task)) {
-                        if (task.State == MapTask.TaskState.Active && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
+                        if (task.State == MapTask.TaskState.Activated && task.BlockingSource != null && task.BlockingSource.State == MapTask.TaskState.Deactivated) {
                             mapController.ShowPlayerEntersAreaPreview(0, destArea, doorCollider.Door);
                             mapController.AudioController.Play(mapController.enterInteractableAudio, 1, false, AudioController.MixerGroup.UI);
                         }

@@ -140,7 +140,7 @@ namespace Peltetix.SRRW.Engine
             adversaryCombatEndTriggered = combatSave.LoadAdversaryCombatEndTriggered();
             
             unitsByPosition = new List<string>();
-            for (var position = Position.A1; position<=Position.C4; position++) unitsByPosition.Add(null); // init list
+            for (var position = Position.A1; position<=Position.Y3; position++) unitsByPosition.Add(null); // init list
             for (int i=0,count=units.Count;i<count;++i) unitsByPosition[(int)units[i].Position] = units[i].ID; // set units
             
             OnTeamKilled += OnCombatTeamKilled;
@@ -224,7 +224,7 @@ namespace Peltetix.SRRW.Engine
             var squadFocus = 0;
             foreach (var execution in schedule.ScheduledActions)
             {
-                if (execution.type == ScheduledAction.Type.Power)
+                if (execution.type == ScheduledAction.Type.PowerExecution)
                 {
                     squadFocus += execution.powerExecution.power.Power.SquadFocusCost;
                 }

@@ -1,5 +1,5 @@
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Engine;
 using System.Collections.Generic;
 using UnityEngine;
@@ -85,7 +85,7 @@ namespace Peltetix.SRRW.UI
                     {
                         var panel = GetPooledPanel();
                         // Areas with only corePoint tasks won't have registered in the taskPointsByReferenceID Dictionary
-                        if(task.MapTaskData.Type == MapTaskType.corePoint)
+                        if(task.MapTaskData.Type == MapTask.TaskType.Core)
                             panel.Configure(EventOption, MapOperationEventPanel.LabelType.TaskStateChangeLabel, areaGraphicComponent.corePoint.CachedTransform.position +
                         taskPanelOffset, null, areaGraphicComponent.corePoint.AreaTask, EventOption.EventOptionData.operationTaskEffectState);
                         else

@@ -10,14 +10,10 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
-using Peltetix.SRRW.Engine.Equip;
-using Peltetix.SRRW.Engine.EventStage;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Rewards;
-using Peltetix.SRRW.Engine.Traits;
+using static Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.EventStage;
+using static Peltetix.SRRW.Engine.Map;
 using Peltetix.SRRW.Graphics;
-using RSG;
 using TMPro;
 
 namespace Peltetix.SRRW.UI {
@@ -32,7 +28,7 @@ namespace Peltetix.SRRW.UI {
                     if(!taskPointCollider.taskPoint.AreaTask.Hidden) {
                         bool isTaskPointAtSquadSide =
                             (mapController.State is FreeLookMapState) ||
-                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && taskPointCollider.taskPoint.AreaTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
+                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && taskPointCollider.taskPoint.AreaTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
                         // If blocking panel is hovered, skip the hovering process
                         if(isTaskPointAtSquadSide && mapController.taskBlockingPanelController.IsShowingPanelForMapTask(taskPointCollider.taskPoint.AreaTask)) {
                             return;
@@ -49,7 +45,7 @@ namespace Peltetix.SRRW.UI {
                         if(!coreTask.Hidden) {
                             bool isTaskPointAtSquadSide =
                                 (mapController.State is FreeLookMapState) ||
-                                (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && coreTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
+                                (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && coreTask.MapArea != mapController.Game.PlayerSquad.CurrentArea);
                             // If blocking panel is hovered, skip the hovering process
                             if(isTaskPointAtSquadSide && mapController.taskBlockingPanelController.IsShowingPanelForMapTask(coreTask)) {
                                 return;
@@ -136,7 +132,7 @@ namespace Peltetix.SRRW.UI {
                     // Default to true unless you are an enemy squad and are not obscured by a blockade
                     bool isSquadAtRebelSide =
                             (mapController.State is FreeLookMapState) ||
-                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && squadMapActor.Squad.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
+                            (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && squadMapActor.Squad.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
 
                     // Update info panel values and show the panel
                     mapController.squadInfoPanel.Configure(squadMapActor.Squad, squadMapActor.Position, isSquadAtRebelSide);
@@ -157,7 +153,7 @@ namespace Peltetix.SRRW.UI {
                 // Default to true unless you are an enemy merchant and are not obscured by a blockade
                 bool isMerchantAtRebelSide =
                         (mapController.State is FreeLookMapState) ||
-                        (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && merchantActor.Merchant.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
+                        (mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && merchantActor.Merchant.CurrentArea != mapController.Game.PlayerSquad.CurrentArea);
 
                 mapController.merchantInfoPanel.Configure(merchantActor.Merchant, merchantActor.Position, isMerchantAtRebelSide);
                 mapController.merchantInfoPanel.Show();
@@ -333,7 +329,7 @@ namespace Peltetix.SRRW.UI {
                 for(int i = taskPointCount - 1; i >= 0; i--) {
                     MapTaskPoint curTaskPoint = mapController.CurrentMapComposition.taskPoints[i];
                     // If whole tag subset then spawn on map
-                    if(curTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.Default &&
+                    if(curTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.None &&
                         baseDialogue.PlacementTags.IsSubsetOf(curTaskPoint.placementTags)) {
                         // Check if we're looking for a second task point
                         if(!string.IsNullOrEmpty(baseDialogue.secondUnitID)) {
@@ -345,7 +341,7 @@ namespace Peltetix.SRRW.UI {
                             for(int j = taskPointCount - 1; j >= 0; j--) {
                                 if(i != j) {
                                     MapTaskPoint curSecondTaskPoint = mapController.CurrentMapComposition.taskPoints[j];
-                                    if(curSecondTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.Default &&
+                                    if(curSecondTaskPoint.BuildingType == RebelBuildingData.UIBuildingType.None &&
                                         baseDialogue.SecondPlacementTags.IsSubsetOf(curSecondTaskPoint.placementTags)) {
                                         taskPoint = curTaskPoint;
                                         secondTaskPoint = curSecondTaskPoint;
@@ -511,7 +507,7 @@ namespace Peltetix.SRRW.UI {
             }
 
             void OnBack() {
-                if(!(mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.Mouse && mapController.merchantMultiChoicePanel.ButtonGroup.IsAButtonHoveredByMouse())) {
+                if(!(mapController.inputListener.CurrentInputScheme == ControllerSupport.GameInputScheme.KeyboardMouse && mapController.merchantMultiChoicePanel.ButtonGroup.IsAButtonHoveredByMouse())) {
                     CloseButton_OnSelected(null, true);
                 }
             }
@@ -593,8 +589,8 @@ namespace Peltetix.SRRW.UI {
             }
 
             void OnInputSchemeChanged(ControllerSupport.GameInputScheme inputScheme) {
-                mapController.merchantMultiChoicePanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Mouse);
-                mapController.merchantMultiChoicePanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.Mouse);
+                mapController.merchantMultiChoicePanel.CycleNextButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
+                mapController.merchantMultiChoicePanel.CyclePreviousButton.SetVisible(inputScheme != ControllerSupport.GameInputScheme.KeyboardMouse);
             }
 
             // The use case is that if the same sort of equipment item in the same slot is highlighted

@@ -1,6 +1,6 @@
 using DG.Tweening;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -206,7 +206,7 @@ namespace Peltetix.SRRW.UI
 
             CombatUnitPower.TargetGroup targetGroup = powerExecution.GetTargetGroup();
 
-            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Unknown ||
+            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Ally ||
                 powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Any;
 
             bool isEnemy = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Enemy ||
@@ -309,7 +309,7 @@ namespace Peltetix.SRRW.UI
 
             CombatUnitPower.TargetGroup targetGroup = powerExecution.GetTargetGroup();
 
-            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Unknown ||
+            bool isAlly = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Ally ||
                 powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Any;
 
             bool isEnemy = powerExecution.power.Power.Hostility == Engine.Power.PowerHostility.Enemy ||

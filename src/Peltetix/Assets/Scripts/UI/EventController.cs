@@ -4,11 +4,11 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.EventSystems;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Map;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Map;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Graphics;
 
@@ -315,7 +315,7 @@ namespace Peltetix.SRRW.UI
             {
                 controller.CurrentEventPopup.OnInputSchemeChanged(scheme);
 
-                if (scheme != GameInputScheme.Mouse)
+                if (scheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.CurrentEventPopup.HighlightDefaultButton();
                 }
@@ -396,7 +396,7 @@ namespace Peltetix.SRRW.UI
                     {
                         yield return panel.AnimateAllCurrentToPreview(0.7f, context);
                     }
-                    else if (healingOption == EventStage.HealingOption.Individual)
+                    else if (healingOption == EventStage.HealingOption.Unit)
                     {
                         yield return panel.AnimateCurrentToPreview(unit, 0.7f, context);
                     }
@@ -634,7 +634,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme scheme)
             {
-                if (scheme != GameInputScheme.Mouse)
+                if (scheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.blockadeEventPopup.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -820,7 +820,7 @@ namespace Peltetix.SRRW.UI
 
                 controller.MapController.Close();
                 controller.WorldController.ResetUnits();
-                for (Position position = Position.A1; position <= Position.A6; position++)
+                for (Position position = Position.A1; position <= Position.B3; position++)
                 {
                     controller.WorldController.RemoveUnit(position, false);
                     Unit unit = eventStage.LeftCutsceneUnits[(int)position];
@@ -828,7 +828,7 @@ namespace Peltetix.SRRW.UI
                     StartCoroutine(PlayTimelineAnimation(unit, eventStage.EventStageData.leftCutsceneTimeline));
                 }
 
-                for (Position position = Position.Z1; position <= Position.Z6; position++)
+                for (Position position = Position.Z1; position <= Position.Y3; position++)
                 {
                     controller.WorldController.RemoveUnit(position, false);
                     Unit unit = eventStage.RightCutsceneUnits[(int)position - 6];
@@ -926,7 +926,7 @@ namespace Peltetix.SRRW.UI
                 {
                     eventPopup.OnInputSchemeChanged(scheme);
 
-                    if (scheme != GameInputScheme.Mouse)
+                    if (scheme != GameInputScheme.KeyboardMouse)
                     {
                         eventPopup.HighlightDefaultButton();
                     }
@@ -1269,7 +1269,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme != GameInputScheme.Mouse)
+                if (inputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.rewardsPanelController.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1351,7 +1351,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                if (inputScheme != GameInputScheme.Mouse)
+                if (inputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.cardRewardPanel.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1451,7 +1451,7 @@ namespace Peltetix.SRRW.UI
 
                 controller.GameController.ToggleEventInputListener(true);
 
-                if (controller.inputListener.CurrentInputScheme != GameInputScheme.Mouse)
+                if (controller.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                 {
                     controller.equipmentRewardPanel.ButtonGroup.NavigateToDefaultButton();
                 }
@@ -1644,8 +1644,8 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                controller.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != GameInputScheme.Mouse);
-                controller.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != GameInputScheme.Mouse);
+                controller.equipmentRewardPanel.CycleNextButton.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
+                controller.equipmentRewardPanel.CyclePreviousButton.SetVisible(inputScheme != GameInputScheme.KeyboardMouse);
             }
 
             private void EquipmentRewardPanel_OnHideAnimationComplete()
@@ -1760,7 +1760,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnInputSchemeChanged(GameInputScheme inputScheme)
             {
-                controller.unitMetaUnlockRewardPanel.CloseButton.Highlight(inputScheme != GameInputScheme.Mouse);
+                controller.unitMetaUnlockRewardPanel.CloseButton.Highlight(inputScheme != GameInputScheme.KeyboardMouse);
             }
         }
 

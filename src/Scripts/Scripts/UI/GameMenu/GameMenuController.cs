@@ -1,4 +1,4 @@
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 using UnityEngine;
 using DG.Tweening;
 using System.Collections.Generic;
@@ -41,7 +41,7 @@ namespace Peltetix.SRRW.UI
 
                     controller.view.UnitDetailsPanel.EquipmentInfoPanel2.SetVisible(false);
 
-                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.MouseAndKeyboard)
+                    if (controller.inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
                     {
                         var cellWithCompatibleEquipment = controller.view.UnitDetailsPanel.InventoryView.GetFirstEquipmentCellCompatibleWithUnit(selectedCell.EquipmentSlot, this.Unit);
                         if (cellWithCompatibleEquipment != null)
@@ -213,7 +213,7 @@ namespace Peltetix.SRRW.UI
 
                     bool showPriceFlag = !cell.IsEmpty && isHighlighted;
                     cell.ShowHoldToSellButton(showPriceFlag);
-                    cell.ShowPriceFlag(showPriceFlag ? EquipmentCell.PriceFlag.Sell : EquipmentCell.PriceFlag.None);
+                    cell.ShowPriceFlag(showPriceFlag ? EquipmentCell.PriceFlag.ResalePrice : EquipmentCell.PriceFlag.None);
                 }
 
                 private void InventoryView_OnEquipmentCellSellButtonSelected(EquipmentCell cell, bool isSelected)
@@ -439,7 +439,7 @@ namespace Peltetix.SRRW.UI
 
                     controller.view.UnitDetailsPanel.EnableUnitNameEditing(masterState.isPC);
 
-                    if (controller.view.UnitDetailsPanel.UnitEquipmentSlotsButtonGroup.HighlightedButton == null && controller.inputListener.CurrentInputScheme != GameInputScheme.MouseAndKeyboard)
+                    if (controller.view.UnitDetailsPanel.UnitEquipmentSlotsButtonGroup.HighlightedButton == null && controller.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse)
                     {
                         if (targetHighlight != null)
                         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using Peltetix.SRRW.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Engine.UI;
 using UnityEngine;
 
 namespace Peltetix.SRRW.Engine.Camaraderie
@@ -194,7 +193,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
                     }
                     break;
                 case ManeuverTargetType.EnemyUnit:
-                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Friendly)
+                    if (power.Target != Power.PowerTarget.Self && power.Hostility != Power.PowerHostility.Ally)
                         result = true;
                     break;
                 case ManeuverTargetType.EnemyTarget:
@@ -352,7 +351,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
         
-        private void CompleteManeuver(Combat.Combat combat, CamaraderieManeuver maneuver)
+        private void CompleteManeuver(Combat combat, CamaraderieManeuver maneuver)
         {
             if (!maneuver.ManeuverData.beginsRevealed)
             {
@@ -395,7 +394,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatConnected(Combat.Combat combat)
+        private void OnCombatConnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled += OnPowerExecutionScheduled;
             combat.OnPowerExecuting += OnPowerExecuted;
@@ -408,7 +407,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
             }
         }
 
-        private void OnCombatDisconnected(Combat.Combat combat)
+        private void OnCombatDisconnected(Combat combat)
         {
             combat.OnPowerExecutionScheduled -= OnPowerExecutionScheduled;
             combat.OnPowerExecuting -= OnPowerExecuted;

@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using ControllerSupport;
+using static Peltetix.SRRW.UI.ControllerSupport;
 
 using Peltetix.SRRW.Engine;
-using Peltetix.SRRW.Engine.Combat;
+using static Peltetix.SRRW.Engine.Combat;
 using Cinemachine;
 
 namespace Peltetix.SRRW.UI
@@ -50,7 +50,7 @@ namespace Peltetix.SRRW.UI
 
 		protected override void OnUpdateInputScheme(GameInputScheme inputScheme)
 		{
-			joystickLabelsRoot.SetActive(inputScheme != GameInputScheme.Mouse);
+			joystickLabelsRoot.SetActive(inputScheme != GameInputScheme.KeyboardMouse);
 			cycleLeftJoystickImage.sprite = CombatController.InputListener.GetPlatformSpriteForInputAction("UICyclePrevious");
 			cycleRightJoystickImage.sprite = CombatController.InputListener.GetPlatformSpriteForInputAction("UICycleNext");
 		}

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
+using static Peltetix.SRRW.Engine.Combat;
 using UnityEngine;
-using Peltetix.SRRW.Combat;
 
 namespace Peltetix.SRRW.Engine
 {

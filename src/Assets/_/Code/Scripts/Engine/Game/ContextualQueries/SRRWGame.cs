@@ -1,22 +1,10 @@
-using MapMeta.Data.EventTriggers;
-using MapMeta.Data.Interactables;
-using MapMeta.Data.Tags;
 using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.Adversary;
-using Peltetix.SRRW.Data.Atlas;
-using Peltetix.SRRW.Data.Camaraderie;
-using Peltetix.SRRW.Data.Skills;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.Engine.Camaraderie;
-using Peltetix.SRRW.Generation;
-using Mission;
-using Mission.Triggers;
-using Mission.Data;
 using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using Peltetix.SRRW.Engine.Data.UI;
 
 namespace Peltetix.SRRW.Engine
 {
@@ -117,8 +105,8 @@ namespace Peltetix.SRRW.Engine
         private EquipmentInventory playerInventory;
         private PlanetSet currentPlanetSet;
         private PlanetSet rootPlanetSet;
-        private Mission.Mission activeMission;
-        private Mission.Mission lastMission;
+        private Mission activeMission;
+        private Mission lastMission;
         private int missionHoursElapsed;
         private List<MissionTrigger.CarryoverData> carryoverMissionTriggers;
         private Combat activeCombat;
@@ -191,8 +179,8 @@ namespace Peltetix.SRRW.Engine
         public event Action<Map.MapTask> OnPlayerPerformingTask = (a) => { };
         public event Action<Map.MapTask> OnPlayerPerformedTask = (a) => { };
         public event Action<DialogueText> OnDialogueTextTriggered = (a) => { };
-        public event Action<Mission.Mission> OnMissionConnected = (a) => { };
-        public event Action<Mission.Mission> OnMissionDisconnected = (a) => { };
+        public event Action<Mission> OnMissionConnected = (a) => { };
+        public event Action<Mission> OnMissionDisconnected = (a) => { };
         public event Action<Merchant> OnMerchantEncounter = (a) => { };
         public event Action<Merchant> OnLeaveMerchantEncounter = (a) => { };
         public event Action<Map> OnChangeMap = (a) => { };
