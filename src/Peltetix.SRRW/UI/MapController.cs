@@ -1,6 +1,7 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Map;
+using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using static Peltetix.SRRW.Engine.Unit;
 using Peltetix.SRRW.Graphics;
 using System;
@@ -30,7 +31,7 @@ namespace Peltetix.SRRW.UI
                     default:
                         break;
                     case TaskType.Core:
-                        MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
 
                         OnPlayerEnterMapTaskPoint(mapAreaWhereCoreTaskIs.corePoint.collider);
                         break;
@@ -58,7 +59,7 @@ namespace Peltetix.SRRW.UI
                     default:
                         break;
                     case TaskType.Core:
-                        MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
+                        Graphics.MapArea mapAreaWhereCoreTaskIs = mapController.currentMapComposition.GetArea(task.MapArea.ID);
                         OnPlayerExitMapTaskPoint(mapAreaWhereCoreTaskIs.corePoint.collider);
                         break;
                     case TaskType.Area:

@@ -5,6 +5,7 @@ using static Peltetix.SRRW.Engine.Combat;
 using System.Collections;
 using TMPro;
 using UnityEngine;
+using Random = UnityEngine.Random;
 using UnityEngine.UI;
 
 namespace Peltetix.SRRW.UI

@@ -14,6 +14,7 @@ using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using static Peltetix.SRRW.Engine.Map;
+using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using DG.Tweening;
 
 namespace Peltetix.SRRW.UI
