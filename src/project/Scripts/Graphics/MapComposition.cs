@@ -440,7 +440,7 @@ namespace Peltetix.SRRW.Graphics
         {
             // if the squad just completed a door and can use it again, return it
             if (previousMovement != null &&
-                previousMovement.Type == SquadMapMovement.Type_Door &&
+                previousMovement.Type == SquadMapMovement.MovementType.MoveToDoor &&
                 squad.CurrentDoor == previousMovement.Door &&
                 CanSquadUseDoor(squad, previousMovement.Door))
             {

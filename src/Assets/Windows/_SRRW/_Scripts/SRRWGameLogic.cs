@@ -394,7 +394,8 @@ namespace Peltetix.SRRW.Engine
             {
                 None,
                 Target,
-                Bestower
+                Bestower,
+                FlatDamage
             }
 
             private EffectData effectData;

@@ -250,7 +250,7 @@ namespace Peltetix.SRRW.Engine
 				if (power.PositionFrontOnly && !sourceUnit.IsInFrontPosition) { return false; }
 
 				Combat.Position position;
-				if (power.MoveSource != Engine.Power.MoveSource.None && !combat.GetMovePosition(sourceUnit, power.MoveSource, out position))
+				if (power.MoveSource != Engine.Power.MoveType.None && !combat.GetMovePosition(sourceUnit, power.MoveSource, out position))
 				{
 					return false;
 				}

@@ -493,7 +493,7 @@ namespace Peltetix.SRRW.Engine
                 if (power.DamageMax > 0)
                 {
                     float attackPower = powerExecution.power.Unit.Unit.Damage;
-                    if (powerExecution.isReturnFire && powerExecution.power.ReturnFireEffect.Effect.Effect.ReturnFireSource == Effect.EffectData.ReturnFireSourceType.FlatDamage)
+                    if (powerExecution.isReturnFire && powerExecution.power.ReturnFireEffect.Effect.Effect.ReturnFireSource == Effect.ReturnFireSourceType.FlatDamage)
                     {
                         attackPower = 100;
                     }
