@@ -565,7 +565,7 @@ namespace Peltetix.SRRW.Engine
 		{
 			if (!currentPlanetSet.PlanetSetData.skipPlanetSelection && !currentPlanetSet.PlanetSetData.skipCamaraderieGame)
 			{
-				StartCamaraderieGame();
+				StartCamaraderieGame(Rules.postCamaraderieGameEvent);
 			}
 
 			currentPlanetSet.SelectPlanet(planet, dontStartWithAutoMission, overrideAutoMission);

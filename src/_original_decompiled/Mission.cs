@@ -745,8 +745,8 @@ namespace Peltetix.SRRW.Engine
 
 		private void CompleteTrigger(MissionTrigger missionTrigger)
 		{
-			this.ProcessMissionLogic(missionTrigger.MissionTriggerData.triggerLogic, missionTrigger.Task ?? base.Game.PlayerSquad);
-			EventStage eventStage = base.Game.GenerateEvent(missionTrigger.MissionTriggerData.triggerEvent, EventStage.EventPriority.MissionTrigger, missionTrigger.Task, missionTrigger.Task ?? base.Game.PlayerSquad, null, null, null, null, null, null, null);
+			this.ProcessMissionLogic(missionTrigger.MissionTriggerData.triggerLogic, missionTrigger.Task ?? (ITargetingLogicSource)base.Game.PlayerSquad);
+			EventStage eventStage = base.Game.GenerateEvent(missionTrigger.MissionTriggerData.triggerEvent, EventStage.EventPriority.MissionTrigger, missionTrigger.Task, missionTrigger.Task ?? (ITargetingLogicSource)base.Game.PlayerSquad, null, null, null, null, null, null, null);
 			if (eventStage != null)
 			{
 				base.Game.EventDirector.TriggerEvent(eventStage);
@@ -768,12 +768,12 @@ namespace Peltetix.SRRW.Engine
 				if (missionTrigger.MissionTriggerData.id == currentStep.step.objectiveTrigger)
 				{
 					quest.FinishCurrentStep();
-					EventStage eventStage2 = base.Game.GenerateEvent(currentStep.step.completedEvent, EventStage.EventPriority.MissionTrigger, missionTrigger.Task, missionTrigger.Task ?? base.Game.PlayerSquad, null, null, null, null, null, null, null);
+					EventStage eventStage2 = base.Game.GenerateEvent(currentStep.step.completedEvent, EventStage.EventPriority.MissionTrigger, missionTrigger.Task, missionTrigger.Task ?? (ITargetingLogicSource)base.Game.PlayerSquad, null, null, null, null, null, null, null);
 					if (eventStage2 != null)
 					{
 						base.Game.EventDirector.TriggerEvent(eventStage2);
 					}
-					this.ProcessMissionLogic(currentStep.step.completedMissionLogic, missionTrigger.Task ?? base.Game.PlayerSquad);
+					this.ProcessMissionLogic(currentStep.step.completedMissionLogic, missionTrigger.Task ?? (ITargetingLogicSource)base.Game.PlayerSquad);
 					Equipment equipment;
 					CamaraderieCard card;
 					Unit unit;

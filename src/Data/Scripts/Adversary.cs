@@ -242,7 +242,7 @@ public class Adversary : GameElement, IAdversary
 			currentSquadDifficulty = null;
 			currentSquad = null;
 		}
-		public Squad GetSquadForTier(int tier, bool dontConnectToGame) {
+		public Squad GetSquadForTier(int tier, bool dontConnectToGame = false) {
 			DifficultyData difficulty = Game.GetCurrentDifficulty();
 			if (currentSquad == null || currentSquadDifficulty != difficulty.id || currentSquad.Tier != tier) {
 				SquadData tierSquadData = GetTierSquadData(tier);

@@ -1061,7 +1061,7 @@ namespace Peltetix.SRRW.Engine
                 
                 ActiveMission.ProcessMissionLogic(currentPerformingTask.MapLinkMissionLogic, PlayerSquad);
                 
-                var ev = GenerateEvent(currentPerformingTask.MapLinkEvent, EventStage.EventPriority.MapTask, targetSquad : PlayerSquad);
+                var ev = GenerateEvent(currentPerformingTask.MapLinkEvent, EventStage.EventPriority.MapTask, leftSquad : PlayerSquad);
 
                 if (ev != null) {
                     EventDirector.TriggerEvent(ev);

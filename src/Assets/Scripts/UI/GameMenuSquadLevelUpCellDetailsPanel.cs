@@ -113,7 +113,7 @@ namespace Peltetix.SRRW.UI
 			if (Unit == null || LevelUpgradeInfo == null)
 				return;
 
-			foreach (Camaraderie.ICard card in LevelUpgradeInfo.camaraderieCards)
+			foreach (Engine.Camaraderie.ICard card in LevelUpgradeInfo.camaraderieCards)
 			{
 				if (card.Hidden || card.IsQuirk)
 					continue;

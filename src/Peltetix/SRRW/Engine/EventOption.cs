@@ -225,7 +225,7 @@ namespace Peltetix.SRRW.Engine
             {
                 TargetingLogicData targetingLogic = Game.GetTargetingLogicData(targetingLogicID);
 
-                ITargetingLogicSource source = eventStage.MapTask ?? Game.PlayerSquad;
+                ITargetingLogicSource source = eventStage.MapTask ?? (ITargetingLogicSource)Game.PlayerSquad;
                 Map.MapArea sourceArea = source.GetArea();
                 List<Map.MapArea> viableAreas = Game.ActiveMission.FindAreasCallback(sourceArea, targetingLogic.minimumProximity, targetingLogic.maximumProximity);
 

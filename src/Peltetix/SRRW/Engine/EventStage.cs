@@ -332,7 +332,7 @@ namespace Peltetix.SRRW.Engine
             {
                 TargetingLogicData targetingLogic = Game.GetTargetingLogicData(option.EventOptionData.multiOptionTargetingLogic);
 
-                ITargetingLogicSource source = option.EventStage.MapTask ?? Game.PlayerSquad;
+                ITargetingLogicSource source = option.EventStage.MapTask ?? (ITargetingLogicSource)Game.PlayerSquad;
                 Map.MapArea sourceArea = source.GetArea();
                 List<Map.MapArea> viableAreas = Game.ActiveMission.FindAreasCallback(sourceArea, targetingLogic.minimumProximity, targetingLogic.maximumProximity);
 

@@ -62,7 +62,7 @@ namespace Peltetix.SRRW.Engine
 			public override void Load(GameElementSave save)
 			{
 				base.Load(save);
-				SRRW.GameSave.CombatSave.CombatUnitPowerSave combatUnitPowerSave = save as CombatSave.CombatUnitPowerSave;
+				CombatSave.CombatUnitPowerSave combatUnitPowerSave = save as CombatSave.CombatUnitPowerSave;
 				combat = combatUnitPowerSave.LoadCombat();
 				unit = combatUnitPowerSave.LoadUnit();
 				power = combatUnitPowerSave.LoadPower();

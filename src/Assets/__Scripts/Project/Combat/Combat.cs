@@ -408,7 +408,7 @@ namespace Peltetix.SRRW.Engine
 
         private void LoadData()
         {
-            retreatWarmupTime = new CombatTime(Game.Rules.retreatWarmup);
+            retreatWarmupTime = new CombatTime(0, Game.Rules.retreatWarmup);
         }
 
         private void InitializeCombat(Squad playerSquad, Squad enemySquad, Effect playerEffect, Effect enemyEffect)
@@ -421,7 +421,7 @@ namespace Peltetix.SRRW.Engine
                 unitsByPosition.Add(null);
             }
 
-            playerTeam = new CombatTeam(this, playerSquad);
+            playerTeam = new CombatTeam(this, playerSquad, false);
             enemyTeam = new CombatTeam(this, enemySquad, true);
 
             OnUnitSpawned.Invoke(playerTeam, playerSquad.FrontTopUnit, Position.A1);

@@ -106,7 +106,7 @@ namespace Peltetix.SRRW.Engine {
 
                 if (!hasPlayerSeenUnitRevival) {
                     hasPlayerSeenUnitRevival = true;
-                    var chatterEvent = GenerateEvent(Rules.firstReviveEvent);
+                    var chatterEvent = GenerateEvent(Rules.firstReviveEvent, EventStage.EventPriority.MissionTrigger);
                     if (chatterEvent != null) {
                         EventDirector.TriggerEvent(chatterEvent);
                     }
@@ -313,7 +313,7 @@ namespace Peltetix.SRRW.Engine {
         }
         public void EndMission() {
             if (lastMission != null && lastMission.State == Mission.MissionState.GameSuccess) {
-                var gameSuccessEvent = GenerateEvent(Rules.gameSuccessEvent);
+                var gameSuccessEvent = GenerateEvent(Rules.gameSuccessEvent, EventStage.EventPriority.MissionTrigger);
                 if (gameSuccessEvent != null) {
                     eventDirector.TriggerEvent(gameSuccessEvent);
                 }
@@ -506,7 +506,7 @@ namespace Peltetix.SRRW.Engine {
                         RewardPlayer(ActiveMission.MissionData.completionBonusRewards);
                     }
                     if (ActiveMission.EquipmentReward != null) {
-                        playerInventory.AddEquipment(ActiveMission.EquipmentReward);
+                        playerInventory.AddEquipment(ActiveMission.EquipmentReward, true);
                         OnEquipmentRewardedToPlayer(ActiveMission.EquipmentReward);
                     }
                     if (!ActiveMission.ResourceReward.IsZero) {

@@ -162,8 +162,8 @@ namespace Peltetix.SRRW.Engine.Adversary
             HierarchyDeltaContext context,
             Adversary adversary,
             AdversaryHierarchyRank rank,
-            AdversaryHierarchyRank other,
-            AdversaryChatter chatter,
+            AdversaryHierarchyRank other = null,
+            AdversaryChatter chatter = null,
             EventStage cutscene = null,
             bool important = false,
             AdversaryTraitData trait = null) : base(hierarchy)

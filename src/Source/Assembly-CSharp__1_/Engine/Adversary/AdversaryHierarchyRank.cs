@@ -246,7 +246,7 @@ namespace Peltetix.SRRW.Engine.Adversary
         public void QueueResurrection(Adversary adversary)
         {
             ReplaceWithAdversary(adversary);
-            adversary.AddBadges(null, Game.Rules.adversaryResurrectionBadges);
+            adversary.AddBadges(null, Game.Rules.adversaryResurrectionBadges, 1);
             adversary.Killed = false;
             pendingResurrection = true;
         }

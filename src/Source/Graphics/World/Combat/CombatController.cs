@@ -389,7 +389,7 @@ namespace Peltetix.SRRW.UI
 				this.Combat.Game.OnCombatDefeat -= OnCombatDefeat;
 			}
 
-			private void OnCombatVictory(Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, Camaraderie.CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<SRRWGame.UnlockType, List<string>> rewardedUnlocks)
+			private void OnCombatVictory(Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, Engine.Camaraderie.CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<SRRWGame.UnlockType, List<string>> rewardedUnlocks)
 			{
 				combatController.StartCoroutine(GoToSubstate(new EndingVictorySubstate(this, combat, enemySquad, rewardedResources, rewardedUnits, rewardedEquipment, rewardedCamaraderieCard, unitRewarded, rewardedUnlocks)));
 			}

@@ -259,7 +259,7 @@ namespace Peltetix.SRRW.Engine
 			}
 		}
 
-		private static void TransferPercent(float percent, CombatUnit source, CombatUnit target, CombatUnit guarded, Func<CombatUnit, float> getMaximum, Func<CombatUnit, float> getCurrent, Action<CombatUnit, float> setCurrent, Action<float> onSuccess)
+		private static void TransferPercent(float percent, CombatUnit source, CombatUnit target, CombatUnit guarded, Func<CombatUnit, float> getMaximum, Func<CombatUnit, float> getCurrent, Action<CombatUnit, float> setCurrent, Action<float> onSuccess = null)
 		{
 			float transfer = 0f;
 
@@ -283,7 +283,7 @@ namespace Peltetix.SRRW.Engine
 			FinishTransfer(transfer, source, target, getCurrent, setCurrent, getMaximum, onSuccess);
 		}
 
-		private static void TransferAbsolute(float absolute, CombatUnit source, CombatUnit target, CombatUnit guarded, Func<CombatUnit, float> getMaximum, Func<CombatUnit, float> getCurrent, Action<CombatUnit, float> setCurrent, Action<float> onSuccess)
+		private static void TransferAbsolute(float absolute, CombatUnit source, CombatUnit target, CombatUnit guarded, Func<CombatUnit, float> getMaximum, Func<CombatUnit, float> getCurrent, Action<CombatUnit, float> setCurrent, Action<float> onSuccess = null)
 		{
 			float transfer = 0f;
 

@@ -60,7 +60,7 @@ namespace Peltetix.SRRW.UI
         public void UpdateJoystickIcons()
         {
             // If we have an input listener and are on a joystick, update the button icons
-            if (inputListener != null && inputListener.CurrentInputScheme != Rewired.ControllerType.Keyboard)
+            if (inputListener != null && inputListener.CurrentInputScheme != ControllerSupport.GameInputScheme.KeyboardMouse)
             {
                 mapButton.UpdateInputImage(inputListener.GetPlatformSpriteForInputAction("UIBack"));
                 rosterButton.UpdateInputImage(inputListener.GetPlatformSpriteForInputAction("ShowRoster"));

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Combat;
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TMPro;
+using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using UnityEngine.UI;
 

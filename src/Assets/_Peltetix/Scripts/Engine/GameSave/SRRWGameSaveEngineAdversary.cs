@@ -208,7 +208,7 @@ namespace Peltetix.SRRW.Engine
                 foreach (string badgeDataID in this.badges)
                 {
                     Peltetix.SRRW.Data.AdversaryBadgeData badgeData = this.save.context.Game.GetAdversaryBadgeData(badgeDataID);
-                    Debug.Assert(badgeData != null, "Error loading badge data: Null AdversaryBadgeData for ID.", this.save.context);
+                    Debug.Assert(badgeData != null, "Error loading badge data: Null AdversaryBadgeData for ID.");
                     badges[badgeDataID] = badgeData;
                 }
                 return badges;

@@ -553,7 +553,7 @@ namespace Peltetix.SRRW.Engine
                             if (GetActualUnit(overwatchUnit).currentHealth > 0)
                             {
                                 var overwatch = new CombatUnitPower(combat, overwatchUnit, new UnitPower(overwatchUnit.Unit, overwatchPower), true, null, powerExecution.power.Unit.Effects[overwatchEffect.ID]);
-                                var overwatchExecution = new CombatPowerExecution(combat, overwatch, powerExecution.power.Unit, powerExecution.scheduleTime, false, true);
+                                var overwatchExecution = new CombatPowerExecution(combat, overwatch, powerExecution.power.Unit, powerExecution.scheduleTime, false, true, false);
                                 List<CombatPowerResult> overwatchResults = new List<CombatPowerResult>();
                                 if (CalculateResults(overwatchExecution, overwatchResults, triggeredEffects))
                                 {

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Peltetix.SRRW.Engine.Adversary
 {
-    public class AdversaryTextFormatter
+    public static class AdversaryTextFormatter
     {
         #region Helpers
 
@@ -60,7 +60,7 @@ namespace Peltetix.SRRW.Engine.Adversary
         /// <returns>
         /// The formatted text.
         /// </returns>
-        public static string Format(string text, Mission activeMission,
+        public static string Format(this string text, Mission activeMission,
             Adversary replyTarget, Adversary dialogueTarget)
         {
             while (true)

@@ -407,7 +407,7 @@ namespace Peltetix.SRRW.Engine
                 foreach (var autoPower in autoPowers)
                 {
                     var unitPower = new UnitPower(unit, autoPower);
-                    var combatUnitPower = new CombatUnitPower(combat, this, unitPower, true);
+                    var combatUnitPower = new CombatUnitPower(combat, this, unitPower, true, null, null);
                     autoPowerList.Add(combatUnitPower);
                 }
                 triggered = true;
