@@ -1,12 +1,61 @@
-// The start: does Unity's part (the frame loop, the scene table, input) and no more.
+// The start: does Unity's part and no more — the scene table, the frame loop (1/60 s a frame) and
+// the command reader (one command a line, from a script file or standard input).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
 namespace Host
 {
     public static class Program
     {
         public static int Main(string[] args)
         {
-            System.Console.WriteLine("SRRW host");
+            string scene = "Title", script = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+                else if (args[i] == "--data" && i + 1 < args.Length) StandIn.DataPath = args[++i];
+                else script = args[i];
+            }
+            StandIn.SceneBuilder = Scenes.Build;
+            var missing = Scenes.MissingRoots().ToList();
+            if (missing.Count > 0) Console.WriteLine("Scene roots not in the build yet: " + string.Join(", ", missing));
+            UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+            var input = script != null ? new StreamReader(script) : Console.In;
+            return Run(input, Console.Out);
+        }
+
+        /// <summary>Reads commands until `quit`, the end of the input or Application.Quit.</summary>
+        public static int Run(TextReader input, TextWriter output)
+        {
+            StandIn.Frame();
+            string line;
+            while (!StandIn.QuitRequested && (line = input.ReadLine()) != null)
+            {
+                var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0 || parts[0].StartsWith("#")) continue;
+                var arg = parts.Length > 1 ? parts[1].Trim() : "";
+                switch (parts[0])
+                {
+                    case "frames": Frames(int.Parse(arg)); break;
+                    case "wait": Frames((int)Math.Ceiling(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) * 60f)); break;
+                    case "key": StandIn.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); Frames(1); break;
+                    case "button": StandIn.PressAction(arg); Frames(1); break;
+                    case "click": if (!Commands.Click(arg)) output.WriteLine("no clickable object at " + arg); Frames(1); break;
+                    case "screen": Commands.Screen(output); break;
+                    case "quit": return 0;
+                    default: output.WriteLine("unknown command: " + parts[0]); break;
+                }
+            }
             return 0;
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n && !StandIn.QuitRequested; i++) StandIn.Frame();
         }
     }
 }
