@@ -1007,7 +1007,7 @@ namespace Peltetix.SRRW.Engine
 				bool flag = false;
 				GameElementCollection<AdversaryHierarchyDelta> gameElementCollection = new GameElementCollection<AdversaryHierarchyDelta>();
 				Squad squad = null;
-				using (List<Squad>.Enumerator enumerator = base.Game.ActiveEnemySquads.GetEnumerator())
+				using (IEnumerator<Squad> enumerator = base.Game.ActiveEnemySquads.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
@@ -1528,7 +1528,7 @@ namespace Peltetix.SRRW.Engine
 					List<Squad> list3 = new List<Squad>();
 					foreach (MapArea mapArea2 in list)
 					{
-						using (List<Squad>.Enumerator enumerator2 = base.Game.ActiveEnemySquads.GetEnumerator())
+						using (IEnumerator<Squad> enumerator2 = base.Game.ActiveEnemySquads.GetEnumerator())
 						{
 							while (enumerator2.MoveNext())
 							{
@@ -2174,7 +2174,7 @@ namespace Peltetix.SRRW.Engine
 						base.Game.PlayerSquad.TravelThroughDoor(value.door, value.destination, value.destinationDoor, value.doorTravelType);
 					}
 				}
-				using (List<Squad>.Enumerator enumerator = base.Game.ActiveEnemySquads.GetEnumerator())
+				using (IEnumerator<Squad> enumerator = base.Game.ActiveEnemySquads.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
