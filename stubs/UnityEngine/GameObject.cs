@@ -34,7 +34,8 @@ namespace UnityEngine
 
         public bool activeSelf => active;
         // A scene-less object (sceneName null) is an asset, like a prefab: it never receives messages.
-        public bool activeInHierarchy => active && sceneName != null && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => sceneName != null && ActiveChain;
+        bool ActiveChain => active && (transform.parent == null || transform.parent.gameObject.ActiveChain);
         internal void SetActiveRaw(bool value) => active = value;
 
         public void SetActive(bool value)
@@ -55,7 +56,7 @@ namespace UnityEngine
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !ActiveChain) yield break;
             yield return this;
             foreach (Transform child in transform.children.ToArray())
                 foreach (var go in child.gameObject.SelfAndDescendants(includeInactive)) yield return go;
@@ -73,7 +74,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (includeInactive || t.gameObject.ActiveChain)
                 {
                     var c = t.gameObject.GetComponent<T>();
                     if (c != null) return c;
