@@ -86,6 +86,12 @@ namespace UnityEngine
                 foreach (var item in (IList)value) list.Add(CopyValue(item, map, depth + 1));
                 return list;
             }
+            if (value is IDictionary dictionary && t.GetConstructor(Type.EmptyTypes) != null)   // a stand-in's own state
+            {
+                var copy = (IDictionary)Activator.CreateInstance(t);
+                foreach (DictionaryEntry e in dictionary) copy[e.Key] = CopyValue(e.Value, map, depth + 1);
+                return copy;
+            }
             if (!IsSerializable(t)) return value;
             var result = New(t);
             CopyFields(value, result, map, depth + 1);
