@@ -73,7 +73,7 @@ namespace UnityEngine
                 else if (controllers.TryGetValue(type, out var controller))
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-                    value = (anchor != null ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
+                    value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
                 if (value) f.SetValue(target, value);
             }
         }
@@ -92,16 +92,18 @@ namespace UnityEngine
             return null;
         }
 
+        static bool IsCopySource(string fieldName)
+            => fieldName.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+
         static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
             if (type.IsAbstract || type.IsInterface) return null;
             var go = new GameObject(fieldName);
-            string lower = fieldName.ToLowerInvariant();
-            if (owner == null || lower.Contains("prefab")) SetScene(go, null);
+            if (owner == null || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0) SetScene(go, null);
             else
             {
                 go.transform.SetParent(owner.transform, false);
-                if (lower.Contains("template")) go.SetActiveRaw(false);
+                if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
