@@ -19,14 +19,32 @@ namespace UnityEngine
         }
     }
 
-    // Shader properties by id, shared by Material and MaterialPropertyBlock.
+    // Shader properties by id, shared by Material and MaterialPropertyBlock (a list, so that Instantiate copies it).
     internal sealed class ShaderProperties
     {
-        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        readonly List<KeyValuePair<int, object>> values = new List<KeyValuePair<int, object>>();
 
-        internal void Set(int id, object value) => values[id] = value;
-        internal T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
-        internal bool Has(int id) => values.ContainsKey(id);
+        internal void Set(int id, object value)
+        {
+            int i = values.FindIndex(p => p.Key == id);
+            if (i < 0) values.Add(new KeyValuePair<int, object>(id, value));
+            else values[i] = new KeyValuePair<int, object>(id, value);
+        }
+
+        internal T Get<T>(int id)
+        {
+            int i = values.FindIndex(p => p.Key == id);
+            return i >= 0 && values[i].Value is T t ? t : default;
+        }
+
+        internal bool Has(int id) => values.Exists(p => p.Key == id);
+        internal void Clear() => values.Clear();
+
+        internal void CopyTo(ShaderProperties other)
+        {
+            other.values.Clear();
+            other.values.AddRange(values);
+        }
     }
 
     public class Material : Object
@@ -37,7 +55,7 @@ namespace UnityEngine
         public Material(Material source)
         {
             name = source.name;
-            foreach (var kv in source.properties.values) properties.values[kv.Key] = kv.Value;
+            source.properties.CopyTo(properties);
         }
 
         internal Material() { }
@@ -47,19 +65,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => properties.Has(Shader.PropertyToID(name));
         public bool HasProperty(int id) => properties.Has(id);
         public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => properties.Set(id, value);
         public float GetFloat(string name) => properties.Get<float>(Shader.PropertyToID(name));
         public float GetFloat(int id) => properties.Get<float>(id);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int id, Color value) => properties.Set(id, value);
-        public Color GetColor(string name) => properties.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => properties.Get<Color>(id);
         public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => properties.Set(id, value);
         public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => properties.Set(id, value);
-        public Texture GetTexture(string name) => properties.Get<Texture>(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => properties.Get<Texture>(id);
     }
 
@@ -67,48 +78,36 @@ namespace UnityEngine
     {
         readonly ShaderProperties properties = new ShaderProperties();
 
-        internal void CopyTo(MaterialPropertyBlock other)
-        {
-            other.properties.values.Clear();
-            foreach (var kv in properties.values) other.properties.values[kv.Key] = kv.Value;
-        }
+        internal void CopyTo(MaterialPropertyBlock other) => properties.CopyTo(other.properties);
 
-        public void Clear() => properties.values.Clear();
+        public void Clear() => properties.Clear();
         public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => properties.Set(id, value);
-        public float GetFloat(string name) => properties.Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int id) => properties.Get<float>(id);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => properties.Set(id, value);
-        public Color GetColor(string name) => properties.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => properties.Get<Color>(id);
         public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => properties.Set(id, value);
         public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => properties.Set(id, value);
-        public Texture GetTexture(int id) => properties.Get<Texture>(id);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture : Object
     {
-        internal int w = 2, h = 2;
+        internal int w = 2;
 
         public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
     }
 
     public sealed class Texture2D : Texture
     {
         static Texture2D black, white;
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; h = height; this.format = format; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; }
 
         internal Texture2D() { }
 
-        public TextureFormat format { get; }
         public static Texture2D blackTexture => black ??= new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityBlack" };
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
 
