@@ -16,6 +16,7 @@ namespace DG.Tweening
         internal int loops = 1;
         internal LoopType loopType;
         internal Ease ease = Ease.OutQuad;
+        internal AnimationCurve easeCurve;
         internal bool active = true, playing = true, started, complete, backwards, autoKill = true;
         internal bool isIndependentUpdate, isRelative, isSpeedBased;
         internal Sequence parent;
@@ -97,7 +98,9 @@ namespace DG.Tweening
             }
         }
 
-        internal static float Evaluate(Ease ease, float t)
+        internal float Eased(float t) => easeCurve != null ? easeCurve.Evaluate(t) : Evaluate(ease, t);
+
+        private static float Evaluate(Ease ease, float t)
         {
             int e = (int)ease;
             if (ease == Ease.Unset) e = (int)Ease.OutQuad;
@@ -163,7 +166,7 @@ namespace DG.Tweening.Core
             if (loopType == LoopType.Incremental && add != null)
                 for (int i = 0; i < loop; i++) { T d = sub(b, a); a = b; b = add(b, d); }
             if (loopType == LoopType.Yoyo && (loop & 1) == 1) position = 1f - position;
-            setter(lerp(a, b, Evaluate(ease, position)));
+            setter(lerp(a, b, Eased(position)));
         }
 
         internal override void Reset() { if (started) Apply(0, 0f, false); }

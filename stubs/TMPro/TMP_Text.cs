@@ -52,6 +52,9 @@ namespace TMPro
         }
 
         public void UpdateVertexData() { }
+
+        // Unity UI's UIBehaviour.IsActive.
+        public bool IsActive() => isActiveAndEnabled;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
