@@ -321,7 +321,6 @@ namespace Peltetix.SRRW.Engine
         public string UnitClassName { get { return unitClassData.GetLocalizedName(this); } }
         public Squad Squad { get { return squad; } set { squad = value; } }
         public Adversary.Adversary Adversary { get { return adversary; } }
-        public AdversaryTemplateData AdversaryTemplateData { get { return adversaryTemplateData; } }
         public string FirstName { get { return firstName; } set { firstName = value; } }
         public string LastName { get { return lastName; } set { lastName = value; } }
         public string FullName { get { return GetFullName(); } }
@@ -368,7 +367,7 @@ namespace Peltetix.SRRW.Engine
             var parts = (fullName ?? string.Empty).Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             firstName = parts.Length > 0 ? parts[0] : string.Empty;
             lastName = parts.Length > 1 ? parts[1] : string.Empty;
-            return parts.Length > 1 ? firstName + " " + lastName : firstName;
+            return GetFullName();
         }
 
         public ResourceCollection ResourceValue { get { return new ResourceCollection(Game.UnitResourceType, unitData.resourceValue); } }
@@ -386,7 +385,6 @@ namespace Peltetix.SRRW.Engine
                 if (MaximumHealth > 0f)
                 {
                     mostHealthPercentLost = Mathf.Max(mostHealthPercentLost, (1f - currentHealth / MaximumHealth) * 100f);
-                    UpdatePendingCombatResourceRewards();
                 }
                 if (previous != currentHealth)
                 {
@@ -601,15 +599,10 @@ namespace Peltetix.SRRW.Engine
                 return false;
             }
 
-            var before = stats.ToStatValues();
             BeginChanges();
             currentLevel++;
             GainLevelRewards(currentLevel);
             FinishChanges(false);
-            var gained = stats.ToStatValues() - before;
-            CurrentHealth += gained.maxHealth;
-            CurrentArmor += gained.maxArmor;
-            CurrentShield += gained.maxShields;
             return true;
         }
 
@@ -649,7 +642,6 @@ namespace Peltetix.SRRW.Engine
         public List<PowerModifier> LevelUpPowerModifiers { get { return levelUpPowerModifiers; } }
         public List<PowerModifier> EquipmentPowerModifiers { get { return equipmentPowerModifiers; } }
         public List<PowerModifier> OtherPowerModifiers { get { return otherPowerModifiers; } }
-        public GameElementCollection<Combo> UnlockedCombos { get { return unlockedCombos; } }
 
         public void UnlockCombo(Combo combo)
         {
@@ -662,8 +654,6 @@ namespace Peltetix.SRRW.Engine
         #endregion
 
         #region Hero perks
-        public List<HeroPerkData> HeroPerks { get { return heroPerks; } }
-
         /// <summary>
         /// Replace the unit's hero perk: its traits and modifiers come to the unit instead of the old perk's.
         /// </summary>
@@ -849,12 +839,6 @@ namespace Peltetix.SRRW.Engine
             RecalculateValues();
             return unitEffect;
         }
-
-        public void RemoveAllEffects()
-        {
-            effects.Clear();
-            RecalculateValues();
-        }
         #endregion
 
         #region Equipment
@@ -1039,8 +1023,8 @@ namespace Peltetix.SRRW.Engine
 
         #region Combat rewards
         /// <summary>
-        /// The rewards the unit has dropped so far in this combat (each reward is reached when the unit has
-        /// lost its threshold percentage of health), with their thresholds.
+        /// The rewards the unit has dropped so far in this combat (each reward is reached once the unit's health
+        /// has been down to its threshold percentage; 0 means on death), with their thresholds.
         /// </summary>
         public void GetPendingResourceRewards(out IReadOnlyList<ResourceCollection.ReadOnlyCollection> amounts, out IReadOnlyList<int> thresholds)
         {
@@ -1048,7 +1032,7 @@ namespace Peltetix.SRRW.Engine
             var reachedThresholds = new List<int>();
             for (int i = 0; i < pendingCombatResourceRewardThresholds.Count && i < pendingCombatResourceRewardAmounts.Count; i++)
             {
-                if (mostHealthPercentLost >= pendingCombatResourceRewardThresholds[i])
+                if (100f - mostHealthPercentLost <= pendingCombatResourceRewardThresholds[i])
                 {
                     reachedAmounts.Add(pendingCombatResourceRewardAmounts[i]);
                     reachedThresholds.Add(pendingCombatResourceRewardThresholds[i]);
@@ -1065,7 +1049,7 @@ namespace Peltetix.SRRW.Engine
         {
             for (int i = pendingCombatResourceRewardThresholds.Count - 1; i >= 0; --i)
             {
-                if (i < pendingCombatResourceRewardAmounts.Count && mostHealthPercentLost >= pendingCombatResourceRewardThresholds[i])
+                if (i < pendingCombatResourceRewardAmounts.Count && 100f - mostHealthPercentLost <= pendingCombatResourceRewardThresholds[i])
                 {
                     pendingCombatResourceRewardThresholds.RemoveAt(i);
                     pendingCombatResourceRewardAmounts.RemoveAt(i);
@@ -1073,12 +1057,7 @@ namespace Peltetix.SRRW.Engine
             }
         }
 
-        private void UpdatePendingCombatResourceRewards()
-        {
-            // Rewards are read from mostHealthPercentLost when asked for; nothing else to track.
-        }
-
-        // An adversary's rank gives resources (combatResourceRewards) split over health-lost thresholds (combatResourceRewardsDist).
+        // An adversary's rank gives resources (combatResourceRewards) split over health thresholds (combatResourceRewardsDist).
         private void SetUpCombatResourceRewards()
         {
             var rank = adversary.Rank as Adversary.AdversaryHierarchyRank;
@@ -1138,6 +1117,7 @@ namespace Peltetix.SRRW.Engine
             tags = new HashSet<string>(unitClassData.tags ?? new string[0]);
             tags.UnionWith(unitData.Tags ?? new HashSet<string>());
 
+            var previousStats = stats;
             stats = BuildStats(GetEquippedList());
 
             // Power modifiers, by category.
@@ -1230,7 +1210,17 @@ namespace Peltetix.SRRW.Engine
             RecalculateEffectValues();
             RecalculatePowers(addedPowers);
 
-            // Keep the current values inside the new maximums.
+            // Out of combat, a higher maximum raises the current value by as much (a living unit stays as
+            // far from full as it was); the current values stay inside the new maximums.
+            if (previousStats != null && !inCombat)
+            {
+                if (currentHealth > 0f)
+                {
+                    currentHealth += Mathf.Max(stats.maximumHealth - previousStats.maximumHealth, 0f);
+                }
+                currentArmor += Mathf.Max(Mathf.Max(stats.armorMax, 0f) - Mathf.Max(previousStats.armorMax, 0f), 0f);
+                currentShield += Mathf.Max(stats.shieldCap - previousStats.shieldCap, 0f);
+            }
             currentHealth = Mathf.Clamp(currentHealth, 0f, MaximumHealth);
             currentArmor = Mathf.Clamp(currentArmor, 0f, ArmorMax);
             currentShield = Mathf.Clamp(currentShield, 0f, ShieldCap);

@@ -44,7 +44,7 @@ namespace UnityEngine
         sealed class UnityContractResolver : DefaultContractResolver
         {
             protected override System.Collections.Generic.List<MemberInfo> GetSerializableMembers(Type objectType)
-                => SerializedFields.Fields(objectType).Cast<MemberInfo>().ToList();
+                => SerializedFields.Fields(objectType).GroupBy(f => f.Name).Select(g => g.Last()).Cast<MemberInfo>().ToList();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
@@ -80,7 +80,7 @@ namespace UnityEngine
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                if (reader.TokenType == JsonToken.String) return Engine.LoadAsset((string)reader.Value, objectType);
+                if (reader.TokenType == JsonToken.String) return StandIn.LoadAsset((string)reader.Value, objectType);
                 reader.Skip();
                 return null;
             }
