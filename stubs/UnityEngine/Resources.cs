@@ -60,7 +60,7 @@ namespace UnityEngine
                 var go = new GameObject(name);
                 SetScene(go, null);
                 asset = type == typeof(GameObject) ? go : (Object)go.AddComponent(type);
-                Wire(new[] { go });
+                WireAsset(go);
             }
             else
             {

@@ -39,11 +39,17 @@ namespace UnityEngine
             if (suspended == 0) foreach (var root in rootList) if (root.activeInHierarchy) Activate(root);
         }
 
-        // A data asset's references to prefabs are made the same way, as scene-less objects.
-        static void WireAsset(ScriptableObject asset)
+        // A data asset's references to prefabs are made the same way, as scene-less objects; a prefab has no controllers.
+        static void WireAsset(Object asset)
         {
+            var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            var none = new Dictionary<Type, Component>();
             suspended++;
-            try { WireFields(asset, null, 0, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance)); }
+            try
+            {
+                if (asset is GameObject prefab) foreach (var c in prefab.components.ToList()) WireFields(c, c, 0, none, wired);
+                else WireFields(asset, null, 0, none, wired);
+            }
             finally { suspended--; }
         }
 
