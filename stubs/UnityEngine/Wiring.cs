@@ -103,7 +103,7 @@ namespace UnityEngine
 
         static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
-            if (type.IsAbstract || type.IsInterface) return null;
+            if (type.IsAbstract || type.IsInterface || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
             var go = new GameObject(fieldName);
             if (owner == null || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0) SetScene(go, null);
             else
