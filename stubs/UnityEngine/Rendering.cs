@@ -169,6 +169,7 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
+        public bool flipY { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
     }
 
