@@ -1,5 +1,6 @@
-// Stand-in for Unity's UnityEngine.EventSystems: the EventSystem (current while enabled), event data and the pointer
-// handler interfaces. Nothing is ray-cast here: the host calls the handlers of the object it clicks.
+// Stand-in for Unity's UnityEngine.EventSystems: UIBehaviour (the UI components' base), the EventSystem (current while
+// enabled), event data and the pointer handler interfaces. Nothing is ray-cast here: the host calls the handlers of the
+// object it clicks.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,7 +33,12 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject { get; set; }
     }
 
-    public class EventSystem : MonoBehaviour
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> enabledSystems = new List<EventSystem>();
 

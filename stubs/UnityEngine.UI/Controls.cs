@@ -2,10 +2,11 @@
 // LayoutGroup, GridLayoutGroup, LayoutRebuilder): they keep their state; nothing is laid out or drawn.
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : MonoBehaviour
+    public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
     }
@@ -19,7 +20,7 @@ namespace UnityEngine.UI
         public virtual float value { get => m_Value; set => m_Value = Mathf.Clamp(value, m_MinValue, m_MaxValue); }
     }
 
-    public class ScrollRect : MonoBehaviour
+    public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
 
@@ -48,7 +49,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class CanvasScaler : MonoBehaviour
+    public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
@@ -59,14 +60,14 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
     }
 
-    public class LayoutElement : MonoBehaviour
+    public class LayoutElement : UIBehaviour
     {
         public virtual bool ignoreLayout { get; set; }
         public virtual float preferredWidth { get; set; } = -1f;
         public virtual float preferredHeight { get; set; } = -1f;
     }
 
-    public abstract class LayoutGroup : MonoBehaviour { }
+    public abstract class LayoutGroup : UIBehaviour { }
 
     public class GridLayoutGroup : LayoutGroup
     {

@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.UI graphics (Graphic, Image, RawImage, IMaterialModifier): they keep their colour,
 // sprite, texture, fill and material; the material for rendering goes through the object's material modifiers.
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
@@ -9,7 +10,7 @@ namespace UnityEngine.UI
         Material GetModifiedMaterial(Material baseMaterial);
     }
 
-    public abstract class Graphic : MonoBehaviour
+    public abstract class Graphic : UIBehaviour
     {
         static Material defaultGraphicMaterial;
         Material m_Material;
