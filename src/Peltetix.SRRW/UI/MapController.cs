@@ -1,7 +1,6 @@
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using static Peltetix.SRRW.Engine.Unit;
 using Peltetix.SRRW.Graphics;
 using System;

@@ -6,7 +6,6 @@ using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using static Peltetix.SRRW.Engine.Squad;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;

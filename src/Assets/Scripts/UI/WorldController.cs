@@ -14,7 +14,6 @@ using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using DG.Tweening;
 
 namespace Peltetix.SRRW.UI

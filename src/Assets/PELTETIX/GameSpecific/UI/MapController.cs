@@ -13,7 +13,6 @@ using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Combat;
 using static Peltetix.SRRW.Engine.EventStage;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Graphics.MapArea;
 using Peltetix.SRRW.Graphics;
 using TMPro;
 

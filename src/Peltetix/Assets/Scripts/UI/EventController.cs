@@ -8,7 +8,6 @@ using static Peltetix.SRRW.UI.ControllerSupport;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using static Peltetix.SRRW.Engine.Combat;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.Graphics;

@@ -4,7 +4,6 @@ using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using static Peltetix.SRRW.Engine.Map;
-using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using Peltetix.SRRW.Graphics;
 using System;
 using System.Collections;
