@@ -1,4 +1,4 @@
-// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.Engine; a keyboard is the active controller; no joysticks.
+// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.StandIn; a keyboard is the active controller; no joysticks.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,11 +9,9 @@ namespace Rewired
 
     public abstract class Controller
     {
-        public int id { get; internal set; }
         public string name { get; internal set; }
         public ControllerType type { get; internal set; }
         public bool enabled { get; set; } = true;
-        public bool isConnected => true;
     }
 
     public class Keyboard : Controller { internal Keyboard() { name = "Keyboard"; type = ControllerType.Keyboard; } }
@@ -31,7 +29,6 @@ namespace Rewired
     {
         public int id { get; internal set; }
         public string name { get; internal set; }
-        public string descriptiveName => name;
     }
 
     public class ActionElementMap
@@ -51,10 +48,8 @@ namespace Rewired
         {
             readonly List<Player> all = new List<Player> { new Player(0, "Player0") };
             public readonly Player SystemPlayer = new Player(9999999, "SYSTEM");
-            public int playerCount => all.Count;
             public IList<Player> Players => all;
             public Player GetPlayer(int playerId) => playerId == SystemPlayer.id ? SystemPlayer : playerId >= 0 && playerId < all.Count ? all[playerId] : null;
-            public Player GetPlayer(string name) => all.Find(p => p.name == name);
         }
 
         public sealed class ControllerHelper
@@ -72,7 +67,6 @@ namespace Rewired
             readonly Dictionary<string, InputAction> byName = new Dictionary<string, InputAction>();
             readonly List<InputAction> actions = new List<InputAction>();
             public IList<InputAction> Actions => actions;
-            public InputAction GetAction(int actionId) => actionId >= 0 && actionId < actions.Count ? actions[actionId] : null;
             public InputAction GetAction(string actionName)
             {
                 if (string.IsNullOrEmpty(actionName)) return null;
@@ -87,12 +81,11 @@ namespace Rewired
         }
     }
 
-    /// <summary>A Rewired player. Buttons: Engine.IsActionDown/IsActionHeld/IsActionUp of the action's name; an axis is 1 while the action of its name is held, -1 while "name-" is.</summary>
+    /// <summary>A Rewired player. Buttons: StandIn.IsActionDown/IsActionHeld/IsActionUp of the action's name; an axis is 1 while the action of its name is held, -1 while "name-" is.</summary>
     public class Player
     {
         public int id { get; }
         public string name { get; }
-        public string descriptiveName => name;
         public bool isPlaying { get; set; } = true;
         public readonly ControllerHelper controllers;
 
@@ -100,43 +93,32 @@ namespace Rewired
 
         bool Active => isPlaying && controllers.maps.enabled;
 
-        static string Name(int actionId) => ReInput.mapping.GetAction(actionId)?.name;
-
         static bool Known(string action) => ReInput.mapping.GetAction(action) != null;
 
-        public bool GetButton(string actionName) => Active && Known(actionName) && Engine.IsActionHeld(actionName);
-        public bool GetButtonDown(string actionName) => Active && Known(actionName) && Engine.IsActionDown(actionName);
-        public bool GetButtonUp(string actionName) => Active && Known(actionName) && Engine.IsActionUp(actionName);
-        public bool GetButton(int actionId) => GetButton(Name(actionId));
-        public bool GetButtonDown(int actionId) => GetButtonDown(Name(actionId));
-        public bool GetButtonUp(int actionId) => GetButtonUp(Name(actionId));
+        public bool GetButton(string actionName) => Active && Known(actionName) && StandIn.IsActionHeld(actionName);
+        public bool GetButtonDown(string actionName) => Active && Known(actionName) && StandIn.IsActionDown(actionName);
+        public bool GetButtonUp(string actionName) => Active && Known(actionName) && StandIn.IsActionUp(actionName);
 
         public bool GetAnyButtonDown()
         {
             if (!Active) return false;
-            foreach (var action in ReInput.mapping.Actions) if (Engine.IsActionDown(action.name)) return true;
+            foreach (var action in ReInput.mapping.Actions) if (StandIn.IsActionDown(action.name)) return true;
             return false;
         }
 
         public float GetAxis(string actionName)
         {
             if (!Active || !Known(actionName)) return 0f;
-            return Engine.IsActionHeld(actionName) ? 1f : Engine.IsActionHeld(actionName + "-") ? -1f : 0f;
+            return StandIn.IsActionHeld(actionName) ? 1f : StandIn.IsActionHeld(actionName + "-") ? -1f : 0f;
         }
         public float GetAxisRaw(string actionName) => GetAxis(actionName);
-        public float GetAxis(int actionId) => GetAxis(Name(actionId));
         public Vector2 GetAxis2D(string xAxisActionName, string yAxisActionName) => new Vector2(GetAxis(xAxisActionName), GetAxis(yAxisActionName));
         public Vector2 GetAxis2DRaw(string xAxisActionName, string yAxisActionName) => GetAxis2D(xAxisActionName, yAxisActionName);
 
         public sealed class ControllerHelper
         {
             public readonly MapHelper maps = new MapHelper();
-            public bool hasKeyboard => true;
-            public bool hasMouse => true;
             public IList<Joystick> Joysticks => ReInput.controllers.Joysticks;
-            public int joystickCount => Joysticks.Count;
-            public Keyboard Keyboard => ReInput.controllers.Keyboard;
-            public Mouse Mouse => ReInput.controllers.Mouse;
 
             /// <summary>No controller maps are loaded: enabling/disabling them gates all input of the player.</summary>
             public sealed class MapHelper

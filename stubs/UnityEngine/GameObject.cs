@@ -18,11 +18,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            sceneName = Engine.ActiveSceneName;
+            sceneName = StandIn.ActiveSceneName;
             var t = new RectTransform();
             t.Attach(this);
             this.components.Add(t);
-            Engine.Register(this);
+            StandIn.Register(this);
             foreach (var type in components) AddComponent(type);
         }
 
@@ -34,7 +34,8 @@ namespace UnityEngine
 
         public bool activeSelf => active;
         // A scene-less object (sceneName null) is an asset, like a prefab: it never receives messages.
-        public bool activeInHierarchy => active && sceneName != null && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => sceneName != null && ActiveChain;
+        bool ActiveChain => active && (transform.parent == null || transform.parent.gameObject.ActiveChain);
         internal void SetActiveRaw(bool value) => active = value;
 
         public void SetActive(bool value)
@@ -42,11 +43,11 @@ namespace UnityEngine
             if (active == value) return;
             bool before = activeInHierarchy;
             active = value;
-            if (before != activeInHierarchy) Engine.ActiveChanged(this);
+            if (before != activeInHierarchy) StandIn.ActiveChanged(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type) => Engine.AddComponent(this, type);
+        public Component AddComponent(Type type) => StandIn.AddComponent(this, type);
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
@@ -55,7 +56,7 @@ namespace UnityEngine
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !ActiveChain) yield break;
             yield return this;
             foreach (Transform child in transform.children.ToArray())
                 foreach (var go in child.gameObject.SelfAndDescendants(includeInactive)) yield return go;
@@ -73,7 +74,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (includeInactive || t.gameObject.ActiveChain)
                 {
                     var c = t.gameObject.GetComponent<T>();
                     if (c != null) return c;
@@ -88,12 +89,12 @@ namespace UnityEngine
         {
             bool received = false;
             foreach (var mb in GetComponents<MonoBehaviour>())
-                received |= Engine.Send(mb, methodName, value);
+                received |= StandIn.Send(mb, methodName, value);
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
 
-        public static GameObject Find(string name) => Engine.Find(name);
-        public static GameObject FindGameObjectWithTag(string tag) => Engine.AllObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
+        public static GameObject Find(string name) => StandIn.Find(name);
+        public static GameObject FindGameObjectWithTag(string tag) => StandIn.AllObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
     }
 }

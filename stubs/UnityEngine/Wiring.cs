@@ -5,23 +5,28 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static partial class Engine
+    public static partial class StandIn
     {
         const int WireDepth = 6;
 
-        // Called by the host's scene builder with the scene's root objects, before any Awake. The game MonoBehaviour fields
-        // of the roots' components are the scene's controllers: the host sets the ones the scene holds, a null one means the
-        // scene has none, and any other field asking for that type gets the same instance (or stays null). Every other null
-        // Component/GameObject field gets a new child object (a "template" one inactive, a "prefab" one a scene-less asset),
-        // itself wired, down to a depth bound; data assets come from the resources folder; lists stay empty.
+        // Called by the host's scene builder with the scene's root objects, before any Awake. The scene's controllers are the
+        // roots' game components and the game MonoBehaviours their fields ask for: one a scene, the one set in the field or
+        // else the one the host placed anywhere in the scene (none there: the scene has none, the fields stay null), and every
+        // field asking for that type gets it. Every other null Component/GameObject field gets a new child object (a
+        // "template" one inactive, a "prefab" one a scene-less asset), itself wired, down to a depth bound; data assets come
+        // from the resources folder; lists stay empty.
         public static void Wire(IEnumerable<GameObject> roots)
         {
             var rootList = roots.Where(r => r).ToList();
+            var placed = rootList.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).ToList();
             var controllers = new Dictionary<Type, Component>();
             foreach (var c in rootList.SelectMany(r => r.components))
+            {
+                if (IsController(c.GetType())) controllers[c.GetType()] = c;
                 foreach (var f in SerializedFields.Fields(c.GetType()))
-                    if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || known == null))
-                        controllers[f.FieldType] = f.GetValue(c) as Component;
+                    if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || !known))
+                        controllers[f.FieldType] = f.GetValue(c) as Component is Component set && set ? set : placed.FirstOrDefault(f.FieldType.IsInstanceOfType);
+            }
             var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
             suspended++;
             try
@@ -34,11 +39,17 @@ namespace UnityEngine
             if (suspended == 0) foreach (var root in rootList) if (root.activeInHierarchy) Activate(root);
         }
 
-        // A data asset's references to prefabs are made the same way, as scene-less objects.
-        static void WireAsset(ScriptableObject asset)
+        // A data asset's references to prefabs are made the same way, as scene-less objects; a prefab has no controllers.
+        static void WireAsset(Object asset)
         {
+            var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            var none = new Dictionary<Type, Component>();
             suspended++;
-            try { WireFields(asset, null, 0, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance)); }
+            try
+            {
+                if (asset is GameObject prefab) foreach (var c in prefab.components.ToList()) WireFields(c, c, 0, none, wired);
+                else WireFields(asset, null, 0, none, wired);
+            }
             finally { suspended--; }
         }
 
@@ -68,7 +79,7 @@ namespace UnityEngine
                 else if (controllers.TryGetValue(type, out var controller))
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-                    value = (anchor != null ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
+                    value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
                 if (value) f.SetValue(target, value);
             }
         }
@@ -87,16 +98,18 @@ namespace UnityEngine
             return null;
         }
 
+        static bool IsCopySource(string fieldName)
+            => fieldName.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+
         static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
-            if (type.IsAbstract || type.IsInterface) return null;
+            if (type.IsAbstract || type.IsInterface || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
             var go = new GameObject(fieldName);
-            string lower = fieldName.ToLowerInvariant();
-            if (owner == null || lower.Contains("prefab")) SetScene(go, null);
+            if (owner == null || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0) SetScene(go, null);
             else
             {
                 go.transform.SetParent(owner.transform, false);
-                if (lower.Contains("template")) go.SetActiveRaw(false);
+                if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
