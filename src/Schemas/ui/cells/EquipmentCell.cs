@@ -501,8 +501,8 @@ namespace Peltetix.SRRW.UI {
             priceText.text = Tools.GetPooledStringFromInt(CurrentPriceFlag == PriceFlag.NewSalePrice ? Equipment.EquipmentResourceValue : Equipment.EquipmentResaleValue);
 
             if (priceCurrencyIcon != null) {
-                priceCurrencyIcon.sprite = GameController.UIAtlasController.GetResourceSprite(EquipmentResourceType.Icon);
-                priceCurrencyIcon.color = EquipmentResourceType.Colour;
+                priceCurrencyIcon.sprite = GameController.UIAtlasController.GetResourceSprite(Game.EquipmentResourceType.Icon);
+                priceCurrencyIcon.color = Game.EquipmentResourceType.Colour;
                 priceCurrencyIcon.gameObject.SetActive(priceCurrencyIcon.sprite != null);
             }
         }

@@ -803,7 +803,7 @@ namespace Peltetix.SRRW.UI
                 units[n] = value;
             }
 
-            for (var i=0, imax=units.Count; i<imax; ++i)
+            for (int i=0, imax=units.Count; i<imax; ++i)
             {
                 RefreshUnitActorEffects(units[i]);
                 yield return Tools.GetPooledWaitForSeconds(timePerUnit);

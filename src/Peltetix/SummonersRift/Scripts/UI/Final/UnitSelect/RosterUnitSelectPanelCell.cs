@@ -200,7 +200,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (controller.CurrentMode == RosterUnitSelectPanel.Mode.RosterSelect ||
                     controller.CurrentMode == RosterUnitSelectPanel.Mode.EquipmentSelected ||
-                    controller.CurrentMode == RosterUnitSelectPanel.Mode.None)
+                    controller.CurrentMode == RosterUnitSelectPanel.Mode.Disabled)
                 {
                     gameObject.SetActive(false);
                     return;
