@@ -1054,7 +1054,7 @@ namespace Peltetix.SRRW.UI
 			interstitialOngoing = false;
 		}
 
-		public void SetUnitsInInterstitialCombatPositions(HashSet<string> unitIDs)
+		public void SetUnitsInInterstitialCombatPositions(HashSet<string> unitIDs = null)
 		{
 			interstitialOngoing = true;
 			
@@ -1445,7 +1445,7 @@ namespace Peltetix.SRRW.UI
 
 			for (int i = 0, count = unitActors.Length; i < count; ++i)
 			{
-				if (unitIDs.Contains(unitActors[i].UnitID))
+				if (unitIDs == null || unitIDs.Contains(unitActors[i].UnitID))
 				{
 					unitActors[i].SetParent(toTransform, true);
 					unitActors[i].PlayReturnAnimation(0.2f);
