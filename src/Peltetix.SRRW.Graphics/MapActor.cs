@@ -14,8 +14,7 @@ namespace Peltetix.SRRW.Graphics
         public static GraphicsScaler mapScaler;
         public static Transform cameraTransform;
 
-        [SerializeField]
-        protected Transform cachedTransform;
+        protected Transform cachedTransform => transform;
 
         [SerializeField]
         protected Transform cachedSpriteTransform;
