@@ -38,7 +38,7 @@ namespace Peltetix.SRRW.UI
         }
         #endregion
         #region Interface 
-        public void SetVisible ( bool doShow , float time ) {
+        public void SetVisible ( bool doShow , float time = 0.2f ) {
 
             if ( !isInitialized ) {
                 Init ();

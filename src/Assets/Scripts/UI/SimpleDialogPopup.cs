@@ -68,7 +68,7 @@ namespace Peltetix.SRRW.UI
         /// <param name="leftButton">The text displayed on 'yes' button.</param>
         /// <param name="rightButton">The text displayed on 'no' button. If an empty string is provided, the button gets hidden.</param>
         /// <param name="callback">Called when the player selects this dialog, Passing the string defined in <paramref name="leftButton"/> or <paramref name="rightButton"/>.</param>
-        public void ConfigureAndShow(string title, string message, string leftButton, string rightButton, Action<string> callback)
+        public void ConfigureAndShow(string title, string message, string leftButton, string rightButton, Action<string> callback = null)
         {
             this.callback = callback;
 

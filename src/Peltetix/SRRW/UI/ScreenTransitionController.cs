@@ -242,7 +242,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromMapToCutsceneIn(float time)
+        public IEnumerator TransitionFromMapToCutsceneIn(float time = 1f)
         {
             var check = CheckTransitionIn();
             yield return check;
@@ -266,7 +266,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromMapToCutsceneOut(float time)
+        public IEnumerator TransitionFromMapToCutsceneOut(float time = 0.5f)
         {
             var check = CheckTransitionOut();
             yield return check;
@@ -288,7 +288,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromCutsceneToMapIn(float time)
+        public IEnumerator TransitionFromCutsceneToMapIn(float time = 1f)
         {
             var check = CheckTransitionIn();
             yield return check;
@@ -305,7 +305,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromCutsceneToMapOut(float time)
+        public IEnumerator TransitionFromCutsceneToMapOut(float time = 0.5f)
         {
             var check = CheckTransitionOut();
             yield return check;
@@ -512,7 +512,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromMapToSquadSelectIn(float time)
+        public IEnumerator TransitionFromMapToSquadSelectIn(float time = 1f)
         {
             var check = CheckTransitionIn();
             yield return check;
@@ -536,7 +536,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromMapToSquadSelectOut(float time)
+        public IEnumerator TransitionFromMapToSquadSelectOut(float time = 0.5f)
         {
             var check = CheckTransitionOut();
             yield return check;
@@ -558,7 +558,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromSquadSelectToMapIn(float time)
+        public IEnumerator TransitionFromSquadSelectToMapIn(float time = 1f)
         {
             var check = CheckTransitionIn();
             yield return check;
@@ -575,7 +575,7 @@ namespace Peltetix.SRRW.UI
             yield return EndTransition();
         }
 
-        public IEnumerator TransitionFromSquadSelectToMapOut(float time)
+        public IEnumerator TransitionFromSquadSelectToMapOut(float time = 0.5f)
         {
             var check = CheckTransitionOut();
             yield return check;

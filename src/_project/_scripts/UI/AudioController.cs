@@ -131,7 +131,12 @@ namespace Peltetix.SRRW.UI
          this.SetAudioSourceMixerGroup( this.dialogueAudioSource, AudioController.MixerGroup.UI );
       }
 
-      public string Play( AudioClip audioClip, float volume, bool loop, AudioController.MixerGroup mixerGroup )
+      public string Play( AudioClip audioClip, AudioController.MixerGroup mixerType )
+      {
+         return this.Play( audioClip, 1.0f, false, mixerType );
+      }
+
+      public string Play( AudioClip audioClip, float volume = 1.0f, bool loop = false, AudioController.MixerGroup mixerGroup = AudioController.MixerGroup.UI )
       {
          if (audioClip == null)
          {

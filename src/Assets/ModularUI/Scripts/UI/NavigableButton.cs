@@ -386,7 +386,7 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
-        public virtual void Highlight(bool doHighlight)
+        public virtual void Highlight(bool doHighlight = true)
         {
             if (!isInitialized)
             {
@@ -421,7 +421,7 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
-        public virtual void Select(bool doSelect)
+        public virtual void Select(bool doSelect = true)
         {
             if (!isInitialized)
             {

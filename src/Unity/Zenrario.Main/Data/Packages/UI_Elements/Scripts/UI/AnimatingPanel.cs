@@ -163,7 +163,7 @@ namespace Peltetix.SRRW.UI
         /// <param name="position">The target position.</param>
         /// <param name="time">The tween duration for the position transition.</param>
         /// <param name="isLocalSpace">Optional: Is the transition in local space? Defaults to false for world space.</param>
-        public void SetPosition(Vector3 position, float time, bool isLocalSpace = false, Ease ease = Ease.OutQuad) {
+        public void SetPosition(Vector3 position, float time = 0f, bool isLocalSpace = false, Ease ease = Ease.OutQuad) {
             if (!isInitialized) { Init(); }
 
             if (Transform == null) { return; } // ignore if destroyed
