@@ -64,7 +64,7 @@ namespace Peltetix.SRRW.Engine
             public float timeDamagePowerUpgrade;
             public List<Power> powers = new List<Power>();
             public List<Trait> traits = new List<Trait>();
-            public List<Camaraderie.CamaraderieCard> camaraderieCards = new List<Camaraderie.CamaraderieCard>();
+            public List<Camaraderie.ICard> camaraderieCards = new List<Camaraderie.ICard>();
         }
 
         // The modifiable stats, rebuilt from data and modifiers.

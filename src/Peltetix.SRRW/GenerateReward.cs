@@ -31,7 +31,7 @@ namespace Peltetix.SRRW
 
             result = string.Format("Equipment: {0}\nCard: {1}\nUnit: {2}\nResources: {3}",
                 equipment != null ? equipment.Name : "-",
-                card != null ? card.Name : "-",
+                card != null ? ((Engine.Camaraderie.ICard)card).Name : "-",
                 unit != null ? unit.FullName : "-",
                 resources);
             return true;

@@ -173,7 +173,7 @@ namespace Peltetix.SRRW
                 {
                     if(changeUIState)
                     { 
-                        ec.SetState(EnableUI ? DebugEnableUIController.State.Start : DebugEnableUIController.State.Off);
+                        ec.SetState(EnableUI ? DebugEnableUIController.State.On : DebugEnableUIController.State.Off);
 
                         result += string.Format("UI enabled: {0}\n", EnableUI);
                     }

@@ -77,7 +77,7 @@ namespace Peltetix.SRRW.UI
 
         public void ShowAsActiveUnit(bool isActive)
         {
-            unitActorUI.PlayAnimation(isActive ? UnitActorUI.TargetAnimation.MapSelected : UnitActorUI.TargetAnimation.MapNormal);
+            unitActorUI.PlayAnimation(isActive ? UnitActorUI.TargetAnimation.MapTravel : UnitActorUI.TargetAnimation.MapIdle);
             activatedIndicator.SetVisible(isActive);
         }
 

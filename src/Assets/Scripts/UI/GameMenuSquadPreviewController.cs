@@ -32,7 +32,7 @@ namespace Peltetix.SRRW.UI
 		{
 			foreach (UnitDetailsBar cell in cells)
 			{
-				cell.SetUnit(null);
+				cell.SetUnit((Unit)null);
 				cell.RefreshView();
 			}
 			base.Init();

@@ -152,6 +152,7 @@ namespace Peltetix.SRRW.UI {
 
         public Equipment PreviewEquipment { get; private set; }
         public float SoldAnimationLength => soldAnimation.DefaultAnimateOutTime;
+        public ResourceType EquipmentResourceType => Game.EquipmentResourceType;
 
         public NavigableButton HoldToSellButton {
             get

@@ -75,7 +75,7 @@ namespace Peltetix.SRRW.UI {
                 for (int i = 0, iLen = unitPowers.Count; i < iLen; i++) {
                     EquipmentDetailsModifierCellPowerCell.SideImage sideImage = EquipmentDetailsModifierCellPowerCell.SideImage.None;
                     if (i == 0) {
-                        sideImage = isSubtracted ? EquipmentDetailsModifierCellPowerCell.SideImage.Minus : EquipmentDetailsModifierCellPowerCell.SideImage.Plus;
+                        sideImage = isSubtracted ? EquipmentDetailsModifierCellPowerCell.SideImage.MinusImage : EquipmentDetailsModifierCellPowerCell.SideImage.PlusImage;
                     }
                     powerIconCells[i].UpdateView(unitPowers[i].Power, sideImage);
                 }

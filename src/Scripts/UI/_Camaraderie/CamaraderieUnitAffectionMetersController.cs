@@ -90,7 +90,7 @@ namespace Peltetix.SRRW.UI
         /// Called while choosing which card to play; if visible, shows progress animation for all the meters
         /// to animate towards the potential values
         /// </summary>
-        public void ShowPreviewOfAffectionChange(bool doShow, ICardResults potentialResults, IReadOnlyList<ICardResults> potentialReactions)
+        public void ShowPreviewOfAffectionChange(bool doShow, ICardResults potentialResults = null, IReadOnlyList<ICardResults> potentialReactions = null)
         {
             // Hide all the previews first, so that the ones below that turned to "hidden" can be hidden.
             foreach (CamaraderieUnitAffectionMeter meter in affectionMetersByUnit.Values)

@@ -112,7 +112,7 @@ namespace Peltetix.SRRW.UI
 
         #region Cards
 
-        public void ShowCanBePlayedIndicators(IAwaitingActionState gameState, bool doShow)
+        public void ShowCanBePlayedIndicators(IAwaitingActionState gameState, bool doShow = true)
         {
             for(int i = 0, imax = CurrentCards.Count; i < imax; ++i)
             {

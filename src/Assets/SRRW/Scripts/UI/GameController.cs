@@ -646,7 +646,7 @@ namespace Peltetix.SRRW.UI
             }
         }        
 
-        public void TransitionToTitleScene(bool quit, bool force = false)
+        public void TransitionToTitleScene(bool quit = true, bool force = false)
         {
             if (quit)
             {                

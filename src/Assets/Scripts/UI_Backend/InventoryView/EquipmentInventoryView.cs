@@ -240,7 +240,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void EnableAllEmptySlots(bool doEnable)
+        public void EnableAllEmptySlots(bool doEnable = true)
         {
             if (!isInitialized)
             {
@@ -338,7 +338,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void EnableSlotsOfTypeAndCompatibleWithUnit(Data.EquipmentSlotData slotType, Engine.Unit unit, bool doEnable)
+        public void EnableSlotsOfTypeAndCompatibleWithUnit(Data.EquipmentSlotData slotType, Engine.Unit unit, bool doEnable = true)
         {
             if (!isInitialized)
             {

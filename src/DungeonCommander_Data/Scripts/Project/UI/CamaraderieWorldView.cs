@@ -149,7 +149,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void SetAllUnitActorDisabledTints(bool doEnable, List<Unit> nonTintedTargets)
+        public void SetAllUnitActorDisabledTints(bool doEnable, List<Unit> nonTintedTargets = null)
         {
             foreach(UnitActor unitActor in unitActorsByUnit.Values)
             {

@@ -1283,7 +1283,7 @@ namespace Peltetix.SRRW.UI
 
         private class CamaraderieCardRewardPanelEventState : EventState
         {
-            CamaraderieCard card;
+            Engine.Camaraderie.CamaraderieCard card;
 
             Unit unit;
 
@@ -1291,7 +1291,7 @@ namespace Peltetix.SRRW.UI
 
             private Queue<EventState> rewardQueue;
 
-            public CamaraderieCardRewardPanelEventState(EventController controller, CamaraderieCard card, Unit unit, Queue<EventState> rewardQueue) : base(controller)
+            public CamaraderieCardRewardPanelEventState(EventController controller, Engine.Camaraderie.CamaraderieCard card, Unit unit, Queue<EventState> rewardQueue) : base(controller)
             {
                 this.card = card;
                 this.unit = unit;

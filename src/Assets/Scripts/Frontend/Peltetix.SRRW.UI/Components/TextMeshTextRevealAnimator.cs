@@ -98,7 +98,7 @@ namespace Peltetix.SRRW.UI
         // Reveal 
         #region Reveal 
 
-        public void RevealText(bool ensureHiddenToStart)
+        public void RevealText(bool ensureHiddenToStart = true)
         {
             // do not animate without text
             if (this.text == null || !this.gameObject.activeInHierarchy) { return; }

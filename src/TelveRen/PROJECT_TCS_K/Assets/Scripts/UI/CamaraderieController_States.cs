@@ -187,7 +187,7 @@ namespace Peltetix.SRRW.UI
 
 				controller.StartCoroutine(controller.view.PointsPanel.RemovePoints(gameState.PointsConsumed));
 				controller.AudioController.Play(controller.cardUsedAudio);
-				yield return selectedCard.PlayCardUsedAnimation(GetTargetPositionInScreenSpace(), GetTargetPositionInWorldSpace(), GetLevelParticleSystemPrefab(), transitionDuration: 0.5f);
+				yield return selectedCard.PlayCardUsedAnimation(GetTargetPositionInScreenSpace(), GetTargetPositionInWorldSpace(), GetLevelParticleSystemPrefab(), 0.5f);
 				controller.AudioController.Play(controller.cardBurnsAudio);
 
 				yield return DoProcessResults(gameState.Results);

@@ -186,7 +186,7 @@ namespace Peltetix.SRRW.UI
             ghostPortraitImage.transform.localScale = new Vector3(yScale, 1, 1);
         }
 
-        public void UpdateView(Unit unit, Unit unitToReposition = null, EquipmentSlotData highlightedEquipmentSlot = null, EquipmentSlotData secondHighlightedEquipmentSlot = null)
+        public void UpdateView(Unit unit = null, Unit unitToReposition = null, EquipmentSlotData highlightedEquipmentSlot = null, EquipmentSlotData secondHighlightedEquipmentSlot = null)
         {
             if (!isInitialized)
                 Init();
@@ -200,7 +200,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (controller.CurrentMode == RosterUnitSelectPanel.Mode.RosterSelect ||
                     controller.CurrentMode == RosterUnitSelectPanel.Mode.EquipmentSelected ||
-                    controller.CurrentMode == RosterUnitSelectPanel.Mode.None)
+                    controller.CurrentMode == RosterUnitSelectPanel.Mode.Disabled)
                 {
                     gameObject.SetActive(false);
                     return;

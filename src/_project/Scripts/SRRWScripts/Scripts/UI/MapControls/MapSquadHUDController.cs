@@ -81,7 +81,7 @@ namespace Peltetix.SRRW.UI
             enemySquadHUD.SetVisible(false);
         }
 
-        public void ShowDamageEstimatesForPlayerHUD(bool doShow, Dictionary<string, CombatUnitPower.EstimatedResults> estimatedEnemySquadDamageByUnit)
+        public void ShowDamageEstimatesForPlayerHUD(bool doShow, Dictionary<string, CombatUnitPower.EstimatedResults> estimatedEnemySquadDamageByUnit = null)
         {
             if (!isInitialized)
             {
@@ -91,7 +91,7 @@ namespace Peltetix.SRRW.UI
             ShowDamageEstimatesForSquadHUD(doShow, estimatedEnemySquadDamageByUnit, playerSquadHUD);
         }
 
-        public void ShowDamageEstimatesForEnemyHUD(bool doShow, Dictionary<string, CombatUnitPower.EstimatedResults> estimatedEnemySquadDamageByUnit)
+        public void ShowDamageEstimatesForEnemyHUD(bool doShow, Dictionary<string, CombatUnitPower.EstimatedResults> estimatedEnemySquadDamageByUnit = null)
         {
             if (!isInitialized)
             {

@@ -192,7 +192,7 @@ namespace Peltetix.SRRW.UI
             if (Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.None &&
                 Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.Victory)
             {
-                yield return MapController.ShowHierarchyCascade(showPopup:true);
+                yield return MapController.ShowHierarchyCascade(true);
             }
             
             if (Game.CanEndMission())
@@ -369,7 +369,7 @@ namespace Peltetix.SRRW.UI
                     controller.Game.AdversaryHierarchy.PendingCascade != Engine.Adversary.CascadeType.Victory)
                 {
                     controller.Toggle(false);
-                    yield return controller.MapController.ShowHierarchyCascade(showPopup:true);
+                    yield return controller.MapController.ShowHierarchyCascade(true);
                 }
                 
                 if (controller.Game.CanEndMission())
