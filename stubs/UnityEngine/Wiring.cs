@@ -39,11 +39,17 @@ namespace UnityEngine
             if (suspended == 0) foreach (var root in rootList) if (root.activeInHierarchy) Activate(root);
         }
 
-        // A data asset's references to prefabs are made the same way, as scene-less objects.
-        static void WireAsset(ScriptableObject asset)
+        // A data asset's references to prefabs are made the same way, as scene-less objects; a prefab has no controllers.
+        static void WireAsset(Object asset)
         {
+            var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
+            var none = new Dictionary<Type, Component>();
             suspended++;
-            try { WireFields(asset, null, 0, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance)); }
+            try
+            {
+                if (asset is GameObject prefab) foreach (var c in prefab.components.ToList()) WireFields(c, c, 0, none, wired);
+                else WireFields(asset, null, 0, none, wired);
+            }
             finally { suspended--; }
         }
 
@@ -97,7 +103,7 @@ namespace UnityEngine
 
         static Object NewPart(Component owner, string fieldName, Type type, int depth, Dictionary<Type, Component> controllers, HashSet<object> wired)
         {
-            if (type.IsAbstract || type.IsInterface) return null;
+            if (type.IsAbstract || type.IsInterface || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
             var go = new GameObject(fieldName);
             if (owner == null || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0) SetScene(go, null);
             else

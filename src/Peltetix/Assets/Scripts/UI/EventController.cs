@@ -234,7 +234,7 @@ namespace Peltetix.SRRW.UI
         {
             private EventStage eventStage;
 
-            private MapArea targetMapArea;
+            private Map.MapArea targetMapArea;
 
             private bool isConnectedToInputEvents = false;
 
@@ -532,7 +532,7 @@ namespace Peltetix.SRRW.UI
         {
             private EventStage eventStage;
 
-            private MapArea targetMapArea;
+            private Map.MapArea targetMapArea;
 
             private bool isTacticsMode;
 
