@@ -421,7 +421,7 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
-        public virtual void Select(bool doSelect)
+        public virtual void Select(bool doSelect = true)
         {
             if (!isInitialized)
             {
