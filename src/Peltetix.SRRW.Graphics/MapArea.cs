@@ -11,6 +11,7 @@ namespace Peltetix.SRRW.Graphics
     {
         public string areaID;
         public string background;
+        public string particleOverlay;
         public float areaHeight;
         public List<Vector3> points = new List<Vector3>();
         public List<string> doorColliderIDs = new List<string>();
@@ -79,6 +80,35 @@ namespace Peltetix.SRRW.Graphics
             }
 
             return GetAveragePoint() * GraphicsScaler.multiplier;
+        }
+
+        /// <summary>
+        /// Orders the door colliders by reference ID, keeping their ID list alongside.
+        /// </summary>
+        public void SortDoors()
+        {
+            doorColliders.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
+            doorColliderIDs = doorColliders.ConvertAll(door => door.referenceID);
+        }
+
+        /// <summary>
+        /// Orders the task points by reference ID, keeping their ID list alongside.
+        /// </summary>
+        public void SortTaskPoints()
+        {
+            taskPoints.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
+            taskPointIDs = taskPoints.ConvertAll(taskPoint => taskPoint.referenceID);
+        }
+
+        /// <summary>
+        /// Adds the ground collider child whose mesh ConfigureAreaCollider fits to the outline.
+        /// </summary>
+        public void GenerateAreaCollider()
+        {
+            var colliderObject = new GameObject("AreaCollider");
+            colliderObject.transform.SetParent(transform, false);
+            groundCollider = colliderObject.AddComponent<MapAreaGroundCollider>();
+            groundCollider.SetAreaCollider(colliderObject.AddComponent<MeshCollider>());
         }
 
         public void ConfigureAreaCollider()

@@ -71,6 +71,14 @@ namespace Peltetix.SRRW.Graphics
             }, UnitAssetLoader.SubAsset.Map);
         }
 
+        /// <summary>
+        /// Configures from a unit asset reference: its map animations are loaded by the asset's name.
+        /// </summary>
+        public void Configure(UnitAsset unitAsset, Texture2D colorPalette, bool largeMode = false, string alternativeAnimation = null)
+        {
+            Configure(unitAsset.name, colorPalette, largeMode, alternativeAnimation);
+        }
+
         public void Configure(SpriteAnimationAsset idleSpriteAnimation, SpriteAnimationAsset travelSpriteAnimation, Texture2D colorPalette)
         {
             SetColorPalette(colorPalette);

@@ -16,6 +16,7 @@ namespace UnityEngine.SceneManagement
         public string path => sceneName == null ? "" : $"Assets/Scenes/{sceneName}.unity";
         public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { var n = sceneName; return n == null ? new GameObject[0] : StandIn.AllRootObjects().Where(g => g.sceneName == n).ToArray(); }
+        public void GetRootGameObjects(System.Collections.Generic.List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public override string ToString() => sceneName;
     }
 

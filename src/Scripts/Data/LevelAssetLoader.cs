@@ -18,7 +18,7 @@ namespace Peltetix.SRRW.Data
         Action<LevelAsset> loadCallback;
         bool delayedLoad = false;
 
-        public static void Load(GameObject gameObject, string name, Action<LevelAsset> callback)
+        public static void Load(GameObject gameObject, string name, Action<LevelAsset> callback = null)
         {
             LevelAssetLoader instance = AssetLoader<LevelAssetLoader, LevelAsset>.GetOrCreate(gameObject);
             instance.Load(name, callback);

@@ -138,7 +138,7 @@ namespace Peltetix.SRRW.Graphics
             }
         }
 
-        public void ChangeState(MapTask.TaskState newState, bool playAnimation)
+        public void ChangeState(MapTask.TaskState newState, bool playAnimation = true)
         {
             if (playAnimation && isActiveAndEnabled)
             {

@@ -401,7 +401,7 @@ namespace Peltetix.SRRW.UI
             bool taskPlaced = false;
 
             // Shuffle the areas in this map for randomness:
-            List<MapArea> shuffledAreas = map.Areas.Randomized;
+            List<MapArea> shuffledAreas = new List<MapArea>(map.Areas.Randomized);
 
             // Loop over each map area until the task is placed in one:
             foreach (MapArea area in shuffledAreas)

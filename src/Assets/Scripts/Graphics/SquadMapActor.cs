@@ -85,7 +85,7 @@ namespace Peltetix.SRRW.Graphics
       Configure(idleSpriteAnimation, travelSpriteAnimation, colorPalette);
     }
 
-    public void RevealAdversary(bool largeMode)
+    public void RevealAdversary(bool largeMode = false)
     {
       Data.UnitClassData unitClassData = Game.GetUnitClassData(adversary.AdversaryData.unitClass);
 

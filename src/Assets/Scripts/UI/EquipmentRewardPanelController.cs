@@ -157,6 +157,11 @@ namespace Peltetix.SRRW.UI
 			showInventoryButton.ConfigureInputIcon(inputListener, viewInventoryAction);
 		}
 
+		public void SetInputListener(GameInputListener inputListener, string[] actions)
+		{
+			SetInputListener(inputListener, actions[0], actions[1], actions[2], actions[3], actions[4]);
+		}
+
 		public void SetEquipment(List<Equipment> equipment)
 		{
 			if (!isInitialized)

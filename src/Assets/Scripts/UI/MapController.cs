@@ -556,7 +556,7 @@ namespace Peltetix.SRRW.UI
             private GameMenuController.PauseContext pauseContext;
             private PlayerMapActor playerMapActor;
 
-            public GameMenuOpenedMapState(MapController mapController, MapState returnState, GameMenuController.PauseContext pauseContext, PlayerMapActor playerMapActor, bool jumpToLevelUpScreen = false, bool showMerchant = false) : base(mapController)
+            public GameMenuOpenedMapState(MapController mapController, MapState returnState, GameMenuController.PauseContext pauseContext, PlayerMapActor playerMapActor = null, bool jumpToLevelUpScreen = false, bool showMerchant = false) : base(mapController)
             {
                 IsOpen = returnState.IsOpen;
                 IsIdle = returnState.IsIdle;

@@ -40,7 +40,7 @@ namespace Peltetix.SRRW.UI
         {
             get
             {
-                List<MapCinematicInstance> instances = cinematicInstances.GetAllObtainedObjects<MapCinematicInstance>();
+                List<MapCinematicInstance> instances = new List<MapCinematicInstance>(cinematicInstances.GetAllObtainedObjects<MapCinematicInstance>());
                 foreach (MapCinematicInstance instance in instances)
                 {
                     if (instance.IsPlaying)
@@ -56,7 +56,7 @@ namespace Peltetix.SRRW.UI
         {
             get
             {
-                List<MapCinematicInstance> instances = cinematicInstances.GetAllObtainedObjects<MapCinematicInstance>();
+                List<MapCinematicInstance> instances = new List<MapCinematicInstance>(cinematicInstances.GetAllObtainedObjects<MapCinematicInstance>());
                 foreach (MapCinematicInstance instance in instances)
                 {
                     if (instance.IsCinematicActive)

@@ -331,7 +331,7 @@ namespace Peltetix.SRRW.UI
 				if (playRandomAudio != null && playRandomAudio.Length > 0)
 				{
 					AudioClip audioClip = playRandomAudio.RandomElement();
-					AudioController.Play(audioClip, 1.0f, bypassUIMixer: false, AudioController.MixerGroup.UIDucking);
+					AudioController.Play(audioClip, 1.0f, loop: false, AudioController.MixerGroup.UIDucking);
 				}
 			}
 			portraitRoot.SetActive(unitPortrait.IsLevelUpPortraitSet);

@@ -144,7 +144,7 @@ namespace Peltetix.SRRW.UI {
             yield return Tools.GetPooledWaitForSeconds(unlockAnimationRoot.DefaultAnimateOutTime);
         }
 
-        public void SelectUnlockButton(bool doSelect) {
+        public void SelectUnlockButton(bool doSelect = true) {
             if (!isInitialized) { Init(); }
 
             unlockButton.Select(doSelect);

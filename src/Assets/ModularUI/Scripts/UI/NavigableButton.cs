@@ -475,6 +475,20 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
+        public void Select(bool playSFX, bool doSelect = true)
+        {
+            AudioClip audio = selectedAudio;
+            bool useDefaultAudio = useDefaultAudioIfNull;
+            if (!playSFX)
+            {
+                selectedAudio = null;
+                useDefaultAudioIfNull = false;
+            }
+            Select(doSelect);
+            selectedAudio = audio;
+            useDefaultAudioIfNull = useDefaultAudio;
+        }
+
         public virtual void AlternateSelect()
         {
             OnAlternateSelect();

@@ -224,7 +224,7 @@ namespace Peltetix.SRRW.UI
                 mapController.hierarchyActivityLogPanel.SetVisible(false);
                 mapController.hierarchyActivityLogPanel.HideAllCells();
                 mapController.RemoveAllAdversaryActors();
-                mapController.State = new RebelBaseMapState(mapController, playMusic: true, openBuilding: false);
+                mapController.State = new RebelBaseMapState(mapController, doScreenTransition: true, doIntroTimeline: false);
                 yield return mapController.GameController.ScreenTransitionController.TransitionFromHierarchyToMapOut(.5f);
             }
 

@@ -509,8 +509,8 @@ namespace Peltetix.SRRW.UI
 			{
 				if (isSelected && cell.MetaPurchasedUnlockData != null)
 				{
-					mapController.Game.TogglePromoteEquipmentMetaUnlock(cell.MetaPurchasedUnlockData, isSelected: false);
-					mapController.Game.ToggleDemoteEquipmentMetaUnlock(cell.MetaPurchasedUnlockData, isSelected: false);
+					mapController.Game.TogglePromoteEquipmentMetaUnlock(cell.MetaPurchasedUnlockData, toggle: false);
+					mapController.Game.ToggleDemoteEquipmentMetaUnlock(cell.MetaPurchasedUnlockData, toggle: false);
 
 					mapController.armoryPanel.UpdateShowingCells();
 					mapController.armoryPanel.UnlockInfoPanel.UpdateView();

@@ -202,7 +202,7 @@ namespace Peltetix.SRRW.UI
             return currentMapComposition.GetArea(task.MapArea.ID);
         }
 
-        private SquadMapActor SpawnAdversaryActor(IAdversary adversary, bool setVisibility, Vector3 position, bool isRevealed, bool largeMode)
+        private SquadMapActor SpawnAdversaryActor(IAdversary adversary, bool setVisibility, Vector3 position, bool isRevealed, bool largeMode = false)
         {
             var unitClassData = Game.GetUnitClassData(adversary.AdversaryData.unitClass);
             var squadActor = adversaryActorPool.Obtain<SquadMapActor>(adversary.ID, setVisibility);

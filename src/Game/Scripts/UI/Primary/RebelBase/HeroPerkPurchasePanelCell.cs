@@ -222,7 +222,7 @@ namespace Peltetix.SRRW.UI
 			yield return Tools.GetPooledWaitForSeconds(upgradeAnimationRoot.DefaultAnimateOutTime);
 		}
 
-		public void SelectUpgradeButton(bool doSelect)
+		public void SelectUpgradeButton(bool doSelect = true)
         {
 			if (!isInitialized)
 			{
