@@ -83,7 +83,7 @@ namespace Peltetix.SRRW.UI
 				mapSquadInfoPanel.HideAllButtons(true);
 				mapSquadInfoPanel.Configure(list[i], transform.position, false);
 			}
-			willBeAttackedIndicator.SetVisible(visible: true);
+			willBeAttackedIndicator.SetVisible(isVisible: true);
 			willBeAttacked = true;
 		}
 
@@ -117,7 +117,7 @@ namespace Peltetix.SRRW.UI
 				mapSquadPreviewIndicator.Configure(transformForSquad, enteringFromTransform, (list.Count > 1) ? (i + 1) : (-1), -1);
 				StartCoroutine(DoPathTween(new Transform[2] { transformForSquad, enteringFromTransform }));
 			}
-			willBeAttackedIndicator.SetVisible(visible: true);
+			willBeAttackedIndicator.SetVisible(isVisible: true);
 			willBeAttacked = true;
 		}
 
@@ -189,7 +189,7 @@ namespace Peltetix.SRRW.UI
 				indicatorPool.Clear<MapSquadPreviewIndicator>();
 				pulsePool.Clear<AnimatingPanel>();
 				Type = PreviewType.None;
-				willBeAttackedIndicator.SetVisible(visible: false);
+				willBeAttackedIndicator.SetVisible(isVisible: false);
 				willBeAttacked = false;
 				enteringFromDoor = null;
 			}

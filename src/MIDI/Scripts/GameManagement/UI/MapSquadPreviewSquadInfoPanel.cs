@@ -36,7 +36,7 @@ namespace Peltetix.SRRW.UI
 		public void Configure(Vector3 position, Squad squad)
 		{
 			Squad = squad;
-			SetPosition(position, 0f, instantly: false, Ease.OutQuad);
+			SetPosition(position, 0f, isLocalSpace: false, Ease.OutQuad);
 			Refresh();
 		}
 

@@ -39,7 +39,7 @@ namespace Peltetix.SRRW.UI
 		public void Configure(MapTask mapTask, Vector3 position)
 		{
 			MapTask = mapTask;
-			SetPosition(position, 0f, instantly: false, Ease.OutQuad);
+			SetPosition(position, 0f, isLocalSpace: false, Ease.OutQuad);
 			Refresh();
 		}
 

@@ -26,7 +26,7 @@ namespace Peltetix.SRRW.UI
 
 		protected override void Init()
 		{
-			panelTemplate.SetVisible(visible: false, 0f);
+			panelTemplate.SetVisible(isVisible: false, 0f);
 			base.Init();
 		}
 
@@ -67,7 +67,7 @@ namespace Peltetix.SRRW.UI
 			MapAreas = null;
 			MapArea = null;
 			foreach (MapTaskBlockingPanel panel in panels) {
-				panel.SetVisible(visible: false);
+				panel.SetVisible(isVisible: false);
 			}
 			IsShowingPanels = false;
 			mapTasksWithPanels.Clear();
@@ -80,7 +80,7 @@ namespace Peltetix.SRRW.UI
 			}
 			foreach (MapTask task in tasks) {
 				if (mapTasksWithPanels.ContainsKey(task)) {
-					mapTasksWithPanels[task].SetVisible(visible: false);
+					mapTasksWithPanels[task].SetVisible(isVisible: false);
 				}
 			}
 		}
@@ -120,7 +120,7 @@ namespace Peltetix.SRRW.UI
 				} else {
 					pooledPanel.Configure(task, mapArea2.taskPointsByReferenceID[task.ReferenceID].CachedTransform.position);
 				}
-				pooledPanel.SetVisible(visible: true);
+				pooledPanel.SetVisible(isVisible: true);
 				mapTasksWithPanels[task] = pooledPanel;
 				CalculateEstimatedSquadDamage(Game.PlayerSquad, task);
 			}
