@@ -83,31 +83,29 @@ namespace Peltetix.SRRW.Graphics
         }
 
         /// <summary>
-        /// Orders the doors and task points by reference ID (keeping each ID list beside its objects).
+        /// Orders the door colliders by reference ID, keeping their ID list alongside.
         /// </summary>
         public void SortDoors()
         {
             doorColliders.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
-            doorColliderIDs = doorColliders.ConvertAll(d => d.referenceID);
-        }
-
-        public void SortTaskPoints()
-        {
-            taskPoints.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
-            taskPointIDs = taskPoints.ConvertAll(t => t.referenceID);
+            doorColliderIDs = doorColliders.ConvertAll(door => door.referenceID);
         }
 
         /// <summary>
-        /// Adds the mesh collider child that ConfigureAreaCollider shapes to the outline.
+        /// Orders the task points by reference ID, keeping their ID list alongside.
+        /// </summary>
+        public void SortTaskPoints()
+        {
+            taskPoints.Sort((a, b) => string.CompareOrdinal(a.referenceID, b.referenceID));
+            taskPointIDs = taskPoints.ConvertAll(taskPoint => taskPoint.referenceID);
+        }
+
+        /// <summary>
+        /// Adds the ground collider child whose mesh ConfigureAreaCollider fits to the outline.
         /// </summary>
         public void GenerateAreaCollider()
         {
-            if (groundCollider != null)
-            {
-                return;
-            }
-
-            var colliderObject = new GameObject("Area Ground Collider");
+            var colliderObject = new GameObject("AreaCollider");
             colliderObject.transform.SetParent(transform, false);
             groundCollider = colliderObject.AddComponent<MapAreaGroundCollider>();
             groundCollider.SetAreaCollider(colliderObject.AddComponent<MeshCollider>());

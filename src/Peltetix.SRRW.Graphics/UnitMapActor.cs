@@ -49,31 +49,34 @@ namespace Peltetix.SRRW.Graphics
 
             UnitAssetLoader.Load(gameObject, unitClassDataSprite, unitAsset =>
             {
-                if (unitAsset != null)
+                if (unitAsset == null)
                 {
-                    Configure(unitAsset, colorPalette, largeMode, alternativeAnimation);
+                    return;
+                }
+
+                UnitAsset.AlternativeMapAnimationMapping alternative;
+                if (!string.IsNullOrEmpty(alternativeAnimation) && unitAsset.alternativeMapAnimationMapping != null
+                    && unitAsset.alternativeMapAnimationMapping.TryGetValue(alternativeAnimation, out alternative))
+                {
+                    SetAnimations(alternative.mapIdleSpriteAnimation, alternative.mapTravelSpriteAnimation);
+                }
+                else if (largeMode && unitAsset.largeMapTravelSpriteAnimation != null)
+                {
+                    SetAnimations(unitAsset.largeMapIdleSpriteAnimation, unitAsset.largeMapTravelSpriteAnimation);
+                }
+                else
+                {
+                    SetAnimations(unitAsset.mapIdleSpriteAnimation, unitAsset.mapTravelSpriteAnimation);
                 }
             }, UnitAssetLoader.SubAsset.Map);
         }
 
+        /// <summary>
+        /// Configures from a unit asset reference: its map animations are loaded by the asset's name.
+        /// </summary>
         public void Configure(UnitAsset unitAsset, Texture2D colorPalette, bool largeMode = false, string alternativeAnimation = null)
         {
-            SetColorPalette(colorPalette);
-
-            UnitAsset.AlternativeMapAnimationMapping alternative;
-            if (!string.IsNullOrEmpty(alternativeAnimation) && unitAsset.alternativeMapAnimationMapping != null
-                && unitAsset.alternativeMapAnimationMapping.TryGetValue(alternativeAnimation, out alternative))
-            {
-                SetAnimations(alternative.mapIdleSpriteAnimation, alternative.mapTravelSpriteAnimation);
-            }
-            else if (largeMode && unitAsset.largeMapTravelSpriteAnimation != null)
-            {
-                SetAnimations(unitAsset.largeMapIdleSpriteAnimation, unitAsset.largeMapTravelSpriteAnimation);
-            }
-            else
-            {
-                SetAnimations(unitAsset.mapIdleSpriteAnimation, unitAsset.mapTravelSpriteAnimation);
-            }
+            Configure(unitAsset.name, colorPalette, largeMode, alternativeAnimation);
         }
 
         public void Configure(SpriteAnimationAsset idleSpriteAnimation, SpriteAnimationAsset travelSpriteAnimation, Texture2D colorPalette)

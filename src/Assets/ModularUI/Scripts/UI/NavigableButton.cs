@@ -475,10 +475,18 @@ namespace Peltetix.SRRW.UI
             UpdateTextEffectors();
         }
 
-        // Presses the button, or releases it when it is held selected (as the OnSelected handlers do).
-        public void Select()
+        public void Select(bool playSFX, bool doSelect = true)
         {
-            Select(!IsSelected);
+            AudioClip audio = selectedAudio;
+            bool useDefaultAudio = useDefaultAudioIfNull;
+            if (!playSFX)
+            {
+                selectedAudio = null;
+                useDefaultAudioIfNull = false;
+            }
+            Select(doSelect);
+            selectedAudio = audio;
+            useDefaultAudioIfNull = useDefaultAudio;
         }
 
         public virtual void AlternateSelect()
