@@ -6,6 +6,7 @@ namespace UnityEngine
     {
         public Camera worldCamera { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
+        public int sortingOrder { get; set; }
     }
 
     public sealed class CanvasGroup : Behaviour

@@ -63,13 +63,13 @@ namespace Peltetix.SRRW.UI {
 
    private class EndingVictoryCardSubstate : CombatController.EndingState.EndingSubstate
    {
-    private CamaraderieCard card;
+    private Engine.Camaraderie.CamaraderieCard card;
     private Unit unit;
     private Unit unit2;
     private bool isOpen;
     private Queue<CombatController.EndingState.EndingSubstate> rewardQueue;
 
-    public EndingVictoryCardSubstate(CombatController.EndingState endingState, CamaraderieCard card, Unit unit, Unit unit2, Queue<CombatController.EndingState.EndingSubstate> rewardQueue) : base(endingState) {
+    public EndingVictoryCardSubstate(CombatController.EndingState endingState, Engine.Camaraderie.CamaraderieCard card, Unit unit, Unit unit2, Queue<CombatController.EndingState.EndingSubstate> rewardQueue) : base(endingState) {
      this.card = card;
      this.unit = unit;
      this.unit2 = unit2;
@@ -242,10 +242,10 @@ namespace Peltetix.SRRW.UI {
     private List<Equipment> rewardedEquipment;
     private Queue<CombatController.EndingState.EndingSubstate> rewardQueue = new Queue<CombatController.EndingState.EndingSubstate>();
 
-    public EndingVictorySubstate(CombatController.EndingState endingState, Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<UnlockType, List<string>> rewardedUnlocks) : base(endingState) {
+    public EndingVictorySubstate(CombatController.EndingState endingState, Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, Engine.Camaraderie.CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<UnlockType, List<string>> rewardedUnlocks) : base(endingState) {
      this.rewardedResources = rewardedResources;
      this.rewardedEquipment = rewardedEquipment;
-     List<Combat.SuccessfulManeuver> successfulManeuvers = combat.GetSuccessfulManeuvers();
+     IReadOnlyList<Combat.SuccessfulManeuver> successfulManeuvers = combat.GetSuccessfulManeuvers();
      for (int i = 0, in_max = successfulManeuvers.Count; i < in_max; i++) {
       if (successfulManeuvers[i].card1.CamaraderieCardData.hidden) { continue; }
       this.rewardQueue.Enqueue(new EndingVictoryCardSubstate(endingState, successfulManeuvers[i].card1, successfulManeuvers[i].maneuver.PlayerPower1.Unit, successfulManeuvers[i].maneuver.PlayerPower2.Unit, this.rewardQueue));

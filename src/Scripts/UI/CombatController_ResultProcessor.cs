@@ -43,24 +43,24 @@ namespace Peltetix.SRRW.UI
 				combatController.combatHUDController.RefreshUnitHUDControllersArmor(target);
 				combatController.combatHUDController.RefreshUnitHUDControllersShields(target);
 				combatController.combatHUDController.RefreshUnitHUDControllersInterruptDamage(target);
-				combatController.combatTextController.ShowShieldDamage(unitActor, shieldDamage, target.Unit.ShieldCap, colorCappedStats: true);
+				combatController.combatTextController.ShowShieldDamage(unitActor, shieldDamage, target.Unit.ShieldCap, doQueue: true);
 				combatController.combatDamageVignetteController.ShowShieldDamageVignette(shieldDamage, target.Unit.ShieldCap, target.IsPlayerUnit);
-				combatController.combatTextController.ShowArmorDamage(unitActor, armorDamage, target.Unit.ArmorMax, colorCappedStats: true);
+				combatController.combatTextController.ShowArmorDamage(unitActor, armorDamage, target.Unit.ArmorMax, doQueue: true);
 				combatController.combatDamageVignetteController.ShowArmorDamageVignette(armorDamage, target.Unit.ArmorMax, target.IsPlayerUnit);
 				float totalHealthDamage = damage;
 				bool massiveDamage = damage >= 9999f;
 				if (damageThroughShield - damageThroughArmor > 0f)
 				{
 					float bleedThroughDamage = damageThroughShield - damageThroughArmor;
-					combatController.combatTextController.ShowDamage(unitActor, 0f, 0f, bleedThroughDamage, criticalHit, colorCappedStats: true);
+					combatController.combatTextController.ShowDamage(unitActor, 0f, 0f, bleedThroughDamage, criticalHit, doQueue: true);
 				}
 				if (damage > 0f && !massiveDamage)
 				{
-					combatController.combatTextController.ShowDamage(unitActor, damage, target.Unit.MaximumHealth, 0f, criticalHit, colorCappedStats: true);
+					combatController.combatTextController.ShowDamage(unitActor, damage, target.Unit.MaximumHealth, 0f, criticalHit, doQueue: true);
 				}
 				if (energyGain + energyDamage != 0f)
 				{
-					combatController.combatTextController.ShowEnergyDamage(unitActor, energyGain + energyDamage, target.Unit.MaximumEnergy, target.Unit.EnergyType, colorCappedStats: true);
+					combatController.combatTextController.ShowEnergyDamage(unitActor, energyGain + energyDamage, target.Unit.MaximumEnergy, target.Unit.EnergyType, doQueue: true);
 				}
 				if (elementalDamage != null)
 				{
@@ -115,7 +115,7 @@ namespace Peltetix.SRRW.UI
 				}
 				if (killed && massiveDamage)
 				{
-					combatController.RemoveUnit(target, causedByCombatEvent: true);
+					combatController.RemoveUnit(target, immediate: true);
 				}
 				if (killed)
 				{

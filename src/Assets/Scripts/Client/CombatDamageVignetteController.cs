@@ -79,7 +79,7 @@ namespace Peltetix.SRRW.UI
             gameObject.SetActive(false);
         }
 
-        public void ShowHealthDamageVignette(float damageAmount, float unitMaxHealth, bool isAgainstPlayer, bool isInterstital)
+        public void ShowHealthDamageVignette(float damageAmount, float unitMaxHealth, bool isAgainstPlayer, bool isInterstital = false)
         {
             if (!isInitialized) { Init(); }
 
@@ -95,7 +95,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void ShowShieldDamageVignette(float damageAmount, float unitMaxShield, bool isAgainstPlayer, bool isInterstital)
+        public void ShowShieldDamageVignette(float damageAmount, float unitMaxShield, bool isAgainstPlayer, bool isInterstital = false)
         {
             if (!isInitialized) { Init(); }
 
@@ -111,7 +111,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void ShowArmorDamageVignette(float damageAmount, float unitMaxArmor, bool isAgainstPlayer, bool isInterstital)
+        public void ShowArmorDamageVignette(float damageAmount, float unitMaxArmor, bool isAgainstPlayer, bool isInterstital = false)
         {
             if (!isInitialized) { Init(); }
 

@@ -84,7 +84,7 @@ namespace Peltetix.SRRW.UI
 
             IsMinimized = isMinimized;
 
-            List<CombatEffectPanelCell>cells = cellPool.GetAllObtainedObjects<CombatEffectPanelCell>();
+            List<CombatEffectPanelCell>cells = new List<CombatEffectPanelCell>(cellPool.GetAllObtainedObjects<CombatEffectPanelCell>());
             for (int i = 0, n = cells.Count; i < n; i++) 
             {
                 CombatEffectPanelCell cell = cells[i];

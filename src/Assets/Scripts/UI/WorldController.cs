@@ -713,7 +713,7 @@ namespace Peltetix.SRRW.UI
 			unitActor.SetParent(unitPositions[(int)position].transform, false);
 		}
 
-		public void SetAllUnitActorDisabledTints(bool doEnable, List<Combat.Position> nonTintedTargets)
+		public void SetAllUnitActorDisabledTints(bool doEnable, List<Combat.Position> nonTintedTargets = null)
 		{
 			if (Game.ActiveCombat == null)
 			{
@@ -1054,6 +1054,8 @@ namespace Peltetix.SRRW.UI
 
 			interstitialOngoing = false;
 		}
+
+		public void SetUnitsInInterstitialCombatPositions() => SetUnitsInInterstitialCombatPositions(new HashSet<string>(unitActors.Keys));
 
 		public void SetUnitsInInterstitialCombatPositions(HashSet<string> unitIDs)
 		{

@@ -524,14 +524,14 @@ namespace Peltetix.SRRW.UI {
                 if (powerExecution.power.Power.IsComboPower) {
                     bool animationsAvailable = true;
                     CombatUnit primaryComboUnit = powerExecution.power.GetPrimaryComboUnit();
-                    UnitActor primaryUnitActor = combatController.GetUnitActor(primaryComboUnit, doPreload: false);
+                    UnitActor primaryUnitActor = combatController.GetUnitActor(primaryComboUnit);
                     string primaryPower = powerExecution.power.Power.Combo.ComboData.primaryPower;
                     if ((!primaryUnitActor.UnitAsset.powerAnimationMapping.ContainsKey(primaryPower)) || (primaryUnitActor.UnitAsset.powerAnimationMapping[primaryPower].powerTimeline == null)) {
                         animationsAvailable = false;
                     }
 
                     CombatUnit secondaryComboUnit = powerExecution.power.GetSecondaryComboUnit();
-                    UnitActor secondaryUnitActor = combatController.GetUnitActor(secondaryComboUnit, doPreload: false);
+                    UnitActor secondaryUnitActor = combatController.GetUnitActor(secondaryComboUnit);
                     string secondaryPower = powerExecution.power.Power.Combo.ComboData.secondaryPower;
                     if ((!secondaryUnitActor.UnitAsset.powerAnimationMapping.ContainsKey(secondaryPower)) || (secondaryUnitActor.UnitAsset.powerAnimationMapping[secondaryPower].powerTimeline == null)) {
                         animationsAvailable = false;

@@ -256,7 +256,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void SetTargetedReticle(Position position, bool isAllyTarget)
+        public void SetTargetedReticle(Position position, bool isAllyTarget = true)
         {
             WorldPositionTargetingCell cell = GetCell(position);
             if (cell != null)

@@ -866,9 +866,9 @@ namespace Peltetix.SRRW.UI
         /// <summary>Revealing/hiding numeric/textual values on the unit.</summary>
         public void ShowText(bool doShow)
         {
-            healthBar?.ShowText(doShow ? UnitStatsList.TextMode.ValueAndMax : UnitStatsList.TextMode.Percentage);
-            shieldBar?.ShowText(doShow ? UnitStatsList.TextMode.ValueAndMax : UnitStatsList.TextMode.Percentage);
-            energyDisplay?.ShowText(doShow ? UnitStatsList.TextMode.ValueAndMax : UnitStatsList.TextMode.Percentage);
+            healthBar?.ShowText(doShow ? UnitStatsList.TextMode.RemainingAndMax : UnitStatsList.TextMode.HideAll);
+            shieldBar?.ShowText(doShow ? UnitStatsList.TextMode.RemainingAndMax : UnitStatsList.TextMode.HideAll);
+            energyDisplay?.ShowText(doShow ? UnitStatsList.TextMode.RemainingAndMax : UnitStatsList.TextMode.HideAll);
         }
         /// <summary>Showing/hiding the effects on the unit.</summary>
         public void ShowEffects(bool doShow)

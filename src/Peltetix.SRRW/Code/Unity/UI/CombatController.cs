@@ -54,8 +54,8 @@ namespace Peltetix.SRRW.UI
 
                         if (isHighlighted)
                             combatController.CursorController.SetState(unit.IsEnemyUnit ? 
-                                CursorController.State.CombatEnemy : unit != CurrentCombatUnit && (unit.State == CombatUnit.UnitState.Ready || unit.State == CombatUnit.UnitState.Executing) ?
-                                CursorController.State.CombatPlayer : CursorController.State.CombatIndifferentAction);
+                                CursorController.State.CombatCanInspect : unit != CurrentCombatUnit && (unit.State == CombatUnit.UnitState.Ready || unit.State == CombatUnit.UnitState.Executing) ?
+                                CursorController.State.CombatCanInspect : CursorController.State.CombatCanInspect);
                     }
 
                     if (!isHighlighted || unitActor == null)

@@ -544,12 +544,12 @@ namespace Peltetix.SRRW.UI
             playerSquadHUDPanel.ShowSquadFocus(doShow);
         }
 
-        public void RefreshPlayerSquadFocus(int current, int max, int reserved)
+        public void RefreshPlayerSquadFocus(int current, int max, int reserved = 0)
         {
             playerSquadHUDPanel.SetSquadFocus(current, max, reserved);
         }
 
-        public void ShowPlayerSquadFocusPreview(bool doShow, int previewCurrent, int previewMax, int previewReserved)
+        public void ShowPlayerSquadFocusPreview(bool doShow, int previewCurrent = 0, int previewMax = 0, int previewReserved = 0)
         {
             playerSquadHUDPanel.EnableSquadFocusPreview(doShow, previewCurrent, previewMax, previewReserved);
         }

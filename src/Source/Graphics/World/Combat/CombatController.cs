@@ -261,7 +261,7 @@ namespace Peltetix.SRRW.UI
 
 							if (effect.damagePerRound >= 1f)
 							{
-								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, colorCappedStats: true);
+								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, doQueue: true);
 								combatController.combatHUDController.RefreshUnitHUDControllersHealth(unitEffect.Unit);
 								combatController.WorldController.PlayEffectAnimation(targetActor, unitEffect.Effect.Effect.EffectData.effectAnimation, unitEffect.Unit.Unit.UnitClassData.unitSize);
 							}

@@ -42,7 +42,7 @@ namespace Peltetix.SRRW.UI
 		[SerializeField] TextMeshProUGUI energyTextBlips = null;
 		
 		public bool IsPreviewing { get; private set; } = false;
-		public UnitStatsList.TextMode CurrentTextMode { get; private set; } = UnitStatsList.TextMode.None;
+		public UnitStatsList.TextMode CurrentTextMode { get; private set; } = UnitStatsList.TextMode.HideAll;
 		#endregion
 		
 		#region Functions
@@ -117,7 +117,7 @@ namespace Peltetix.SRRW.UI
 			
 			bool isBar = Unit.EnergyType.uiTypeValue == EnergyTypeData.UIType.Bar;
 			energyBarRoot.SetActive(isBar);
-			energyTextBar?.gameObject.SetActive(isBar && CurrentTextMode != UnitStatsList.TextMode.None);
+			energyTextBar?.gameObject.SetActive(isBar && CurrentTextMode != UnitStatsList.TextMode.HideAll);
 			
 			if(isBar)
 			{
@@ -134,7 +134,7 @@ namespace Peltetix.SRRW.UI
 			
 			bool isBlips = Unit.EnergyType.uiTypeValue == EnergyTypeData.UIType.Blips;
 			energyBlipsRoot.SetActive(isBlips);
-			energyTextBlips?.gameObject.SetActive(isBlips && CurrentTextMode != UnitStatsList.TextMode.None);
+			energyTextBlips?.gameObject.SetActive(isBlips && CurrentTextMode != UnitStatsList.TextMode.HideAll);
 			
 			if(isBlips)
 			{

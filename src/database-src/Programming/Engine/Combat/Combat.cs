@@ -476,8 +476,8 @@ namespace Peltetix.SRRW.Engine
             {
                 float reflectDamage = power.Unit.Unit.Damage * power.Power.DamageMin * 0.01f * target.Unit.ReflectDamage * 0.01f;
                 CombatUnit.EstimatedState reflectionEstimation = new CombatUnit.EstimatedState(power.Unit);
-                reflectionEstimation.EstimateDamage(new CombatUnit.EstimatedState(target), power, executionTime, reflectDamage, isStagger: false,
-                    canLateKill: true, forceInterrupt: false, isReaction: true);
+                reflectionEstimation.EstimateDamage(new CombatUnit.EstimatedState(target), power, executionTime, reflectDamage, criticalHit: false,
+                    isReflectDamage: true, allowStagger: false, lateKill: true);
 
                 CombatUnitPower.EstimatedResults resultsAgainstPowerUnit = new CombatUnitPower.EstimatedResults(reflectionEstimation);
 

@@ -1346,8 +1346,7 @@ namespace Peltetix.SRRW.UI
             CombatUnit player = CombatUnitPower.Unit;
             cancelPowerButton.SetVisible((player != null && 
                 player.State == CombatUnit.UnitState.Executing && 
-                player.IsPlayerUnit &&
-                CombatController.InputListener.CurrentInputScheme != Rewired.Onscreen.OnScreenInput.ControlScheme.EYETRACKING));
+                player.IsPlayerUnit));
         }
 
 

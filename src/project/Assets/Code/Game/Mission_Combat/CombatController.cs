@@ -217,7 +217,7 @@ namespace Peltetix.SRRW.UI
             yield return SequencePowerAnimation(new CombatPowerResultProcessor(this, primaryUnitActor, secondaryUnitActor, powerExecution, results));
         }
 
-        public IEnumerator PlayAuxiliaryAnimation(UnitActor unitActor, TimelineAsset timeline, bool returnToIdle)
+        public IEnumerator PlayAuxiliaryAnimation(UnitActor unitActor, TimelineAsset timeline, bool returnToIdle = true)
         {
             var powerAnimation = WorldController.PlayAuxiliaryAnimation(unitActor, timeline);
 
@@ -645,7 +645,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        private void RemoveUnit(CombatUnit unit, bool immediate, bool captured)
+        private void RemoveUnit(CombatUnit unit, bool immediate = false, bool captured = false)
         {
             if (unit.IsPlayerUnit && !captured)
             {
@@ -803,7 +803,7 @@ namespace Peltetix.SRRW.UI
                 units[n] = value;
             }
 
-            for (var i=0, imax=units.Count; i<imax; ++i)
+            for (int i=0, imax=units.Count; i<imax; ++i)
             {
                 RefreshUnitActorEffects(units[i]);
                 yield return Tools.GetPooledWaitForSeconds(timePerUnit);

@@ -179,7 +179,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void ShowDamage(UnitActor unitActor, float amount, float maxAmount, float deflectedAmount, bool isCrit, bool doQueue = false)
+        public void ShowDamage(UnitActor unitActor, float amount, float maxAmount, float deflectedAmount, bool isCrit = false, bool doQueue = false)
         {
             if (amount >= 1f || deflectedAmount >= 1f)
             {
@@ -436,7 +436,7 @@ namespace Peltetix.SRRW.UI
             queuedDamageEffectTexts.Add(newEntry);
         }
 
-        public void ShowEffect(UnitActor unitActor, CombatUnit unit, Effect effect, bool isApplied, bool isExpiring, bool doQueue = false)
+        public void ShowEffect(UnitActor unitActor, CombatUnit unit, Effect effect, bool isApplied = false, bool isExpiring = true, bool doQueue = false)
         {
             if (isApplied && effect.EffectData.hideUIAnnouncement) { return; }
             if (isExpiring && effect.EffectData.hideUIExpiry) { return; }
