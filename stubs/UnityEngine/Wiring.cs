@@ -14,7 +14,7 @@ namespace UnityEngine
         // else the one the host placed anywhere in the scene (none there: the scene has none, the fields stay null), and every
         // field asking for that type gets it. Every other null Component/GameObject field gets a new child object (a
         // "template" one inactive, a "prefab" one a scene-less asset), itself wired, down to a depth bound; data assets come
-        // from the resources folder; lists stay empty.
+        // from the resources folder; a rendering or audio asset (material, sprite, clip...) is a blank one; lists stay empty.
         public static void Wire(IEnumerable<GameObject> roots)
         {
             var rootList = roots.Where(r => r).ToList();
@@ -80,6 +80,9 @@ namespace UnityEngine
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                     value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
+                else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
+                    value = Create<Object>(type, null);
+                if (value && value.name == "") value.name = f.Name;
                 if (value) f.SetValue(target, value);
             }
         }
