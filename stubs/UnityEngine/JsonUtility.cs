@@ -39,6 +39,7 @@ namespace UnityEngine
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             MissingMemberHandling = MissingMemberHandling.Ignore,
+            DateParseHandling = DateParseHandling.None,
         };
 
         sealed class UnityContractResolver : DefaultContractResolver
