@@ -1,4 +1,4 @@
-// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds(Realtime), WaitUntil, WaitWhile, WaitForEndOfFrame, CustomYieldInstruction, AsyncOperation.
+// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, CustomYieldInstruction, AsyncOperation.
 using System;
 using System.Collections;
 
@@ -25,21 +25,12 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
     public sealed class WaitUntil : CustomYieldInstruction
