@@ -52,9 +52,7 @@ namespace UnityEngine
     {
         bool isDoneValue;
         public bool isDone => isDoneValue;
-        public float progress => isDoneValue ? 1f : 0f;
-        public event Action<AsyncOperation> completed;
 
-        internal void Complete() { isDoneValue = true; completed?.Invoke(this); }
+        internal void Complete() => isDoneValue = true;
     }
 }
