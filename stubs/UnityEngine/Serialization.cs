@@ -62,9 +62,12 @@ namespace UnityEngine
             return ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(t);
         }
 
+        // Unity copies through serialization: the callbacks run on both sides.
         public static void CopyFields(object source, object target, Dictionary<Object, Object> map, int depth = 0)
         {
+            (source as ISerializationCallbackReceiver)?.OnBeforeSerialize();
             foreach (var f in Fields(source.GetType())) f.SetValue(target, CopyValue(f.GetValue(source), map, depth));
+            (target as ISerializationCallbackReceiver)?.OnAfterDeserialize();
         }
 
         // A copy of a serialized value: assets and objects outside the copy stay shared, objects inside are remapped.
