@@ -141,7 +141,7 @@ namespace UnityEngine
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
             queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
-            ActiveSceneName = ""; QuitRequested = false; suspended = 0;
+            ActiveSceneName = ""; QuitRequested = false; suspended = 0; MousePosition = Vector3.zero;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f;
         }
