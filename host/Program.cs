@@ -25,7 +25,10 @@ namespace Host
             if (missing.Count > 0) Console.WriteLine("Scene roots not in the build yet: " + string.Join(", ", missing));
             UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
             var input = script != null ? new StreamReader(script) : Console.In;
-            return Run(input, Console.Out);
+            var code = Run(input, Console.Out);
+            Console.Out.Flush();
+            Environment.Exit(code); // the game's save thread is a foreground thread
+            return code;
         }
 
         /// <summary>Reads commands until `quit`, the end of the input or Application.Quit.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, CustomYieldInstruction, AsyncOperation.
+// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate (resumes next frame), CustomYieldInstruction, AsyncOperation.
 using System;
 using System.Collections;
 
@@ -24,6 +24,7 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {

@@ -237,7 +237,7 @@ namespace Peltetix.SRRW.UI
             }
         }
 
-        public void SetTargetedReticles(Engine.Unit activeUnit, ITargetGroup targetGroup, bool showLinesOnly)
+        public void SetTargetedReticles(Engine.Unit activeUnit, ITargetGroup targetGroup, bool showLinesOnly = false)
         {
             EnableAllTargetedReticles(false);
 
