@@ -1,4 +1,4 @@
-// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds(Realtime), WaitUntil, WaitWhile, WaitForEndOfFrame, CustomYieldInstruction, AsyncOperation.
+// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate (resumes next frame), CustomYieldInstruction, AsyncOperation.
 using System;
 using System.Collections;
 
@@ -24,7 +24,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -33,13 +32,6 @@ namespace UnityEngine
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
     public sealed class WaitUntil : CustomYieldInstruction
@@ -61,9 +53,7 @@ namespace UnityEngine
     {
         bool isDoneValue;
         public bool isDone => isDoneValue;
-        public float progress => isDoneValue ? 1f : 0f;
-        public event Action<AsyncOperation> completed;
 
-        internal void Complete() { isDoneValue = true; completed?.Invoke(this); }
+        internal void Complete() => isDoneValue = true;
     }
 }

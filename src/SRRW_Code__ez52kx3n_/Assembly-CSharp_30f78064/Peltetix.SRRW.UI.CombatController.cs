@@ -63,13 +63,13 @@ namespace Peltetix.SRRW.UI {
 
    private class EndingVictoryCardSubstate : CombatController.EndingState.EndingSubstate
    {
-    private Peltetix.SRRW.Engine.Camaraderie.CamaraderieCard card;
+    private Engine.Camaraderie.CamaraderieCard card;
     private Unit unit;
     private Unit unit2;
     private bool isOpen;
     private Queue<CombatController.EndingState.EndingSubstate> rewardQueue;
 
-    public EndingVictoryCardSubstate(CombatController.EndingState endingState, Peltetix.SRRW.Engine.Camaraderie.CamaraderieCard card, Unit unit, Unit unit2, Queue<CombatController.EndingState.EndingSubstate> rewardQueue) : base(endingState) {
+    public EndingVictoryCardSubstate(CombatController.EndingState endingState, Engine.Camaraderie.CamaraderieCard card, Unit unit, Unit unit2, Queue<CombatController.EndingState.EndingSubstate> rewardQueue) : base(endingState) {
      this.card = card;
      this.unit = unit;
      this.unit2 = unit2;
@@ -242,7 +242,7 @@ namespace Peltetix.SRRW.UI {
     private List<Equipment> rewardedEquipment;
     private Queue<CombatController.EndingState.EndingSubstate> rewardQueue = new Queue<CombatController.EndingState.EndingSubstate>();
 
-    public EndingVictorySubstate(CombatController.EndingState endingState, Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, Peltetix.SRRW.Engine.Camaraderie.CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<UnlockType, List<string>> rewardedUnlocks) : base(endingState) {
+    public EndingVictorySubstate(CombatController.EndingState endingState, Combat combat, Squad enemySquad, ResourceCollection rewardedResources, List<Unit> rewardedUnits, List<Equipment> rewardedEquipment, Engine.Camaraderie.CamaraderieCard rewardedCamaraderieCard, Unit unitRewarded, Dictionary<UnlockType, List<string>> rewardedUnlocks) : base(endingState) {
      this.rewardedResources = rewardedResources;
      this.rewardedEquipment = rewardedEquipment;
      IReadOnlyList<Combat.SuccessfulManeuver> successfulManeuvers = combat.GetSuccessfulManeuvers();

@@ -14,6 +14,7 @@ using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using static Peltetix.SRRW.Engine.Map;
+using MapArea = Peltetix.SRRW.Engine.Map.MapArea;
 using DG.Tweening;
 
 namespace Peltetix.SRRW.UI
@@ -1054,7 +1055,9 @@ namespace Peltetix.SRRW.UI
 			interstitialOngoing = false;
 		}
 
-		public void SetUnitsInInterstitialCombatPositions(HashSet<string> unitIDs = null)
+		public void SetUnitsInInterstitialCombatPositions() => SetUnitsInInterstitialCombatPositions(new HashSet<string>(unitActors.Keys));
+
+		public void SetUnitsInInterstitialCombatPositions(HashSet<string> unitIDs)
 		{
 			interstitialOngoing = true;
 			
@@ -1445,7 +1448,7 @@ namespace Peltetix.SRRW.UI
 
 			for (int i = 0, count = unitActors.Length; i < count; ++i)
 			{
-				if (unitIDs == null || unitIDs.Contains(unitActors[i].UnitID))
+				if (unitIDs.Contains(unitActors[i].UnitID))
 				{
 					unitActors[i].SetParent(toTransform, true);
 					unitActors[i].PlayReturnAnimation(0.2f);

@@ -224,7 +224,7 @@ namespace Peltetix.SRRW.UI
                 mapController.hierarchyActivityLogPanel.SetVisible(false);
                 mapController.hierarchyActivityLogPanel.HideAllCells();
                 mapController.RemoveAllAdversaryActors();
-                mapController.State = new RebelBaseMapState(mapController, true, false);
+                mapController.State = new RebelBaseMapState(mapController, doScreenTransition: true, doIntroTimeline: false);
                 yield return mapController.GameController.ScreenTransitionController.TransitionFromHierarchyToMapOut(.5f);
             }
 
@@ -407,7 +407,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (isSelected)
                 {
-                    button.Select(false);
+                    button.Select(playSFX: false);
                     OnBack();
                 }
             }
@@ -416,7 +416,7 @@ namespace Peltetix.SRRW.UI
             {
                 if (isSelected && mapController.hierarchyRankInfoPanel.Rank.Adversary.Revealed)
                 {
-                    button?.Select(false);
+                    button?.Select(playSFX: false);
                     mapController.State = new AdversaryHierarchyUnitInfoState(mapController, mapController.hierarchyRankInfoPanel.Rank.Adversary, mapController.hierarchyRankInfoPanel.Transform.position, returnToRebelBase);
                 }
             }

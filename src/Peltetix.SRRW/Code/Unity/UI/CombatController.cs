@@ -55,7 +55,7 @@ namespace Peltetix.SRRW.UI
                         if (isHighlighted)
                             combatController.CursorController.SetState(unit.IsEnemyUnit ? 
                                 CursorController.State.CombatCanInspect : unit != CurrentCombatUnit && (unit.State == CombatUnit.UnitState.Ready || unit.State == CombatUnit.UnitState.Executing) ?
-                                CursorController.State.CanInteract : CursorController.State.CombatCanInspect);
+                                CursorController.State.CombatCanInspect : CursorController.State.CombatCanInspect);
                     }
 
                     if (!isHighlighted || unitActor == null)

@@ -194,7 +194,7 @@ namespace Peltetix.SRRW.UI
 					{
 						UnitActor unitActor = combatController.GetUnitActor(effect.Unit);
 						combatController.combatHUDController.RefreshUnitHUDControllersEffects(effect.Unit);
-						combatController.combatTextController.ShowEffect(unitActor, effect.Unit, effect.Effect.Effect, false, true);
+						combatController.combatTextController.ShowEffect(unitActor, effect.Unit, effect.Effect.Effect);
 					}
 				}
 
@@ -261,7 +261,7 @@ namespace Peltetix.SRRW.UI
 
 							if (effect.damagePerRound >= 1f)
 							{
-								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, false);
+								combatController.combatTextController.ShowDamage(targetActor, effect.damagePerRound, unitEffect.Unit.Unit.MaximumHealth, 0, doQueue: true);
 								combatController.combatHUDController.RefreshUnitHUDControllersHealth(unitEffect.Unit);
 								combatController.WorldController.PlayEffectAnimation(targetActor, unitEffect.Effect.Effect.EffectData.effectAnimation, unitEffect.Unit.Unit.UnitClassData.unitSize);
 							}
