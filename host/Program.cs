@@ -20,6 +20,8 @@ namespace Host
                 else if (args[i] == "--data" && i + 1 < args.Length) StandIn.DataPath = args[++i];
                 else script = args[i];
             }
+            Directory.CreateDirectory(StandIn.DataPath);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", StandIn.DataPath); // the platform's Documents folder: where the game saves
             StandIn.SceneBuilder = Scenes.Build;
             var missing = Scenes.MissingRoots().ToList();
             if (missing.Count > 0) Console.WriteLine("Scene roots not in the build yet: " + string.Join(", ", missing));

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
 using Xunit;
 
 public class NewGameTests
@@ -8,8 +11,17 @@ public class NewGameTests
         var game = Play.NewGame();
         Assert.NotNull(game.ActiveMission);
         Assert.False(game.InRebelBase);
-        var units = new System.Collections.Generic.List<Peltetix.SRRW.Engine.Unit>();
+        var units = new List<Unit>();
         game.PlayerSquad.GetListOfUnits(ref units);
         Assert.True(units.Count >= 3);
+    }
+
+    [Fact]
+    public void NonTutorialGameStartsInTheRebelBase()
+    {
+        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
+        Assert.True(game.InRebelBase);
+        Assert.Null(game.ActiveMission);
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
     }
 }

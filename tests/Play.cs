@@ -13,6 +13,8 @@ public static class Play
     {
         StandIn.Reset();
         StandIn.DataPath = Directory.CreateTempSubdirectory("srrw").FullName;
+        System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", StandIn.DataPath); // the platform's Documents folder: where the game saves
+        PlatformFileSystem.Initialize(); // as GameController.Awake does first
         return GameData.Initialize();
     }
 
