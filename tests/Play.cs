@@ -1,5 +1,7 @@
 // Test helpers: the stand-in engine reset to a clean state, the shipped data, a new game built by the game's own code.
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
@@ -22,4 +24,59 @@ public static class Play
 
     public static SRRWGame NewGame(GameController.NewGameType type = GameController.NewGameType.Tutorial) =>
         GameController.PrepareNewGame(Data(), Maps(), type, "Test", "test.peltetix");
+
+    // A non-tutorial game on the mission of the given planet, reached as the rebel base and mission selection reach it.
+    public static SRRWGame NewMission(string planetID)
+    {
+        var game = NewGame(GameController.NewGameType.NonTutorial);
+        game.LeaveRebelBase();
+        game.SelectPlanet(game.CurrentPlanetSet.Planets.First(p => p.PlanetData.id == planetID), false, null);
+        game.CurrentCamaraderieGame.EndGame();
+        CloseEvents(game);
+        return game;
+    }
+
+    // The event controller's way through the events that need no choice: a passthrough picks its own option, the others
+    // take their first option (or are dismissed when they have none).
+    public static void CloseEvents(SRRWGame game)
+    {
+        for (var events = game.EventDirector; events.ActiveEvent is EventStage stage;)
+        {
+            if (stage.Type == EventStage.EventType.Passthrough) events.ProcessPassthroughEvent(stage);
+            else if (stage.EventOptionCount > 0) stage.EventOptions[0].Select();
+            else stage.DismissEvent();
+        }
+    }
+
+    // What MapController.LoadMapCoroutine does once the map's composition is loaded: door colliders get their doors,
+    // pending area tasks a free task point (or the core point) whose tags fit, then the map and mission initialize.
+    // The composition's areas, doors and points are those the MapMetaData asset records for it.
+    public static Map OpenMap(SRRWGame game)
+    {
+        var map = game.PlayerSquad.CurrentMap;
+        var meta = game.MapMetaData.maps[map.MapData.mapAsset];
+        var taken = new HashSet<string>();
+        bool Place(Map.MapArea area, MapTaskData task, Map from)
+        {
+            var data = meta.areas[area.ID];
+            var core = task.Type == Map.MapTask.TaskType.Core;
+            var point = core ? (data.hasCorePoint && task.PlacementTags.IsSubsetOf(data.corePointData.placementTags) ? data.corePointData : null)
+                : data.taskPoints.Values.FirstOrDefault(p => !taken.Contains(p.taskPointID) && task.PlacementTags.IsSubsetOf(p.placementTags));
+            if (point == null) return false;
+            if (!core) taken.Add(point.taskPointID);
+            area.AssignPendingAreaTask(task, core ? null : point.taskPointID, from);
+            return true;
+        }
+        foreach (var area in map.Areas)
+        {
+            var index = 0;
+            foreach (var referenceID in meta.areas[area.ID].doorColliders.Keys)
+                area.GenerateDoor(index++).ReferenceID = referenceID;
+            area.OnNewPendingAreaTask += (a, task) => { if (!Place(a, task, null)) a.FailedAssigningPendingAreaTask(task); };
+        }
+        map.OnNewPendingAreaTask += (m, task) => { if (!m.Areas.Any(a => Place(a, task, m))) m.FailedAssigningPendingAreaTask(task); };
+        map.Initialize();
+        game.ActiveMission.Initialize();
+        return map;
+    }
 }

@@ -1,0 +1,45 @@
+using Peltetix.SRRW.Engine;
+using Xunit;
+
+public class MapTests
+{
+    [Fact]
+    public void PerformingATaskTriggersItsEventAndADoorTakesTheSquadAcrossOnTheClock()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.PerformTask(map.FindTask("task_cache"));
+        Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.ID);
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
+
+        var door = game.PlayerSquad.CurrentArea.Doors[0];
+        var otherDoor = map.FindOtherDoor(door);
+        Assert.True(game.CanPlayerTravelThroughDoor(door, otherDoor.MapArea, otherDoor));
+        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
+        Assert.Same(otherDoor.MapArea, game.PlayerSquad.CurrentArea);
+        Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
+    }
+
+    [Fact]
+    public void TheMissionSucceedsOnlyOnceItsLogicAllowsIt()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.TriggerMissionSuccess();
+        Assert.Equal(Mission.MissionState.Ongoing, game.ActiveMission.State);
+
+        game.PerformTask(map.FindTask("task_beacon"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select(); // the assault: the captain's fight and ml_win
+        Assert.True(game.IsMissionSuccessAllowed());
+        game.TriggerMissionSuccess();
+        Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
+    }
+
+    [Fact]
+    public void TheOutpostPatrolIsPutOnTheOutpostMap()
+    {
+        var game = Play.NewMission("pl_outpost");
+        var map = Play.OpenMap(game);
+        Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
+    }
+}
