@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using Xunit;
+
+public class SaveLoadTests
+{
+    static string SaveToSlot(SRRWGame game, int slot)
+    {
+        // GameController.Save: the game's save written in the background to the slot's file
+        var path = GameController.GetSavePath(GameController.GetSlotFilename(slot), true);
+        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        return path;
+    }
+
+    // GameController.PrepareSaveForLoading and LoadGameSync
+    static SRRWGame Load(string path, bool abandonMission) =>
+        new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), abandonMission);
+
+    [Fact]
+    public void SavedGameLoadsBackWithItsState()
+    {
+        var game = Play.NewGame();
+        var path = SaveToSlot(game, 0);
+        var loaded = Load(path, false);
+
+        Assert.Equal("Test", loaded.Name);
+        Assert.Equal(game.ActiveMission.MissionData.id, loaded.ActiveMission.MissionData.id);
+        var units = new List<Unit>();
+        var loadedUnits = new List<Unit>();
+        game.PlayerSquad.GetListOfUnits(ref units);
+        loaded.PlayerSquad.GetListOfUnits(ref loadedUnits);
+        Assert.Equal(units.ConvertAll(u => u.FullName), loadedUnits.ConvertAll(u => u.FullName));
+        Assert.Equal(game.PlayerResources.ToString(), loaded.PlayerResources.ToString());
+
+        PlatformFileSystem.Delete(path); // the title's delete of a slot
+        Assert.False(PlatformFileSystem.Exists(path));
+    }
+
+    [Fact]
+    public void LoadingWithTheMissionAbandonedRestartsInTheRebelBase()
+    {
+        var loaded = Load(SaveToSlot(Play.NewGame(), 1), true);
+        Assert.True(loaded.InRebelBase);
+        Assert.Null(loaded.ActiveMission);
+        Assert.NotNull(loaded.PlayerSquad);
+    }
+}
