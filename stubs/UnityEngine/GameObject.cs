@@ -12,6 +12,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal string sceneName;
+        internal bool blankCopySource;   // a template/prefab object the scene wiring made for a GameObject/Transform field
         bool active = true;
 
         public GameObject() : this("New Game Object") { }
@@ -50,7 +51,8 @@ namespace UnityEngine
         public Component AddComponent(Type type) => StandIn.AddComponent(this, type);
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed)
+            ?? (blankCopySource ? StandIn.AddExpectedPart(this, type) : null);
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !c.destroyed).ToArray();
 

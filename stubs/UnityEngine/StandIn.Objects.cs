@@ -281,7 +281,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, blankCopySource = src.blankCopySource };
             go.SetActiveRaw(src.activeSelf);
             map[src] = go;
             var st = (RectTransform)src.transform;

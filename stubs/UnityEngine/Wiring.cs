@@ -27,6 +27,7 @@ namespace UnityEngine
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || !known))
                         controllers[f.FieldType] = f.GetValue(c) as Component is Component set && set ? set : placed.FirstOrDefault(f.FieldType.IsInstanceOfType);
             }
+            sceneControllers = controllers;
             var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
             suspended++;
             try
@@ -53,6 +54,25 @@ namespace UnityEngine
             finally { suspended--; }
         }
 
+        static Dictionary<Type, Component> sceneControllers = new Dictionary<Type, Component>();
+
+        // A template or prefab made for a plain GameObject/Transform field carries the game component its users ask it for
+        // (an object pool's cell, a prefab's view), as the scene's prefab would: added and wired on the first ask.
+        internal static Component AddExpectedPart(GameObject go, Type type)
+        {
+            if (!IsController(type) || type.IsAbstract) return null;
+            Component part;
+            suspended++;
+            try
+            {
+                part = go.AddComponent(type);
+                WireFields(part, part, 1, sceneControllers, new HashSet<object>(ReferenceEqualityComparer.Instance));
+            }
+            finally { suspended--; }
+            if (suspended == 0 && go.activeInHierarchy) Activate(go);
+            return part;
+        }
+
         static bool IsController(Type t) => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Assembly != typeof(Object).Assembly;
 
         // The serialized references of target (a component, an asset, or a serializable object inside one; anchor is the
@@ -75,7 +95,8 @@ namespace UnityEngine
                 if (current is Object set && set) continue;
                 Object value = null;
                 if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(TextAsset))
-                    value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type);
+                    value = LoadAsset(type.Name, type) ?? LoadAsset(f.Name, type)
+                        ?? (type.Assembly == typeof(Object).Assembly && type != typeof(TextAsset) && !type.IsAbstract ? Create<Object>(type, null) : null);   // a font asset...: a blank one
                 else if (controllers.TryGetValue(type, out var controller))
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
@@ -88,7 +109,7 @@ namespace UnityEngine
         }
 
         // A component this one most likely points at: another of that type on its own object, or a game behaviour of that
-        // type on an ancestor (a view pointing back at its owner).
+        // type on an ancestor (a view pointing back at its owner). A field of a base type (a panel, a button) asks for a part of its own.
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
@@ -96,9 +117,17 @@ namespace UnityEngine
             {
                 var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
                 if (found) return found;
-                if (!IsController(type)) return null;
+                if (!IsController(type) || IsBaseType(type)) return null;
             }
             return null;
+        }
+
+        static readonly Dictionary<Type, bool> baseTypes = new Dictionary<Type, bool>();
+        static bool IsBaseType(Type type)
+        {
+            if (!baseTypes.TryGetValue(type, out var isBase))
+                baseTypes[type] = isBase = type.Assembly.GetTypes().Any(t => t != type && type.IsAssignableFrom(t));
+            return isBase;
         }
 
         static bool IsCopySource(string fieldName)
@@ -108,13 +137,17 @@ namespace UnityEngine
         {
             if (type.IsAbstract || type.IsInterface || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
             var go = new GameObject(fieldName);
+            bool blank = (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) && IsCopySource(fieldName);
             if (owner == null || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0) SetScene(go, null);
             else
             {
-                go.transform.SetParent(owner.transform, false);
+                // a blank template sits in a container of its own, where its copies go (a pool clears its container's children)
+                go.transform.SetParent(blank ? new GameObject(fieldName + " container").transform : owner.transform, false);
+                if (blank) go.transform.parent.SetParent(owner.transform, false);
                 if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
+            go.blankCopySource = blank;
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
             return part;
         }
