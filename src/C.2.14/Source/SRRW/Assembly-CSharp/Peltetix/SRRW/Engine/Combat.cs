@@ -154,7 +154,7 @@ namespace Peltetix.SRRW.Engine
 
 			private void OnUnitPrepared(CombatUnit unit)
 			{
-				if (this == unit && State == UnitState.Waiting)
+				if (this == unit && State == UnitState.Preparing)
 				{
 					State = UnitState.Ready;
 				}
