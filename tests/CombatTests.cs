@@ -62,4 +62,31 @@ public class CombatTests
         Assert.Equal(1, combat.Time.Rounds);
         Assert.Equal(CombatUnit.UnitState.Ready, wolf.State);
     }
+
+    [Fact]
+    public void VictoryGivesTheSquadsCombatRewards()
+    {
+        var combat = Start(out var game);
+        foreach (var enemy in combat.EnemyTeam.Units)
+        {
+            enemy.Unit.CurrentShield = 0;
+            enemy.Unit.CurrentArmor = 0;
+            enemy.Unit.CurrentHealth = 5;
+        }
+        var targets = new[] { (Position.A1, "pw_slash", Position.Z1), (Position.A2, "pw_slash", Position.Z2), (Position.B1, "pw_shoot", Position.Y1) }
+            .ToDictionary(t => combat.GetUnitAtPosition(t.Item1), t => (PowerOf(combat.GetUnitAtPosition(t.Item1), t.Item2), combat.GetUnitAtPosition(t.Item3)));
+        var credits = game.GetResourceType("credits");
+        var tech = game.GetResourceType("tech");
+        int creditsBefore = game.PlayerResources[credits], techBefore = game.PlayerResources[tech];
+
+        RunUntil(combat, e => combat.Finished, u => targets[u]);
+        Assert.Equal(ResultType.Victory, combat.Result);
+        Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
+
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+        Assert.Equal(creditsBefore + 10, game.PlayerResources[credits]); // rw_combat: credits 10, tech 5
+        Assert.Equal(techBefore + 5, game.PlayerResources[tech]);
+        Assert.Null(game.ActiveCombat);
+    }
 }
