@@ -89,4 +89,26 @@ public class CombatTests
         Assert.Equal(techBefore + 5, game.PlayerResources[tech]);
         Assert.Null(game.ActiveCombat);
     }
+
+    [Fact]
+    public void RetreatCostsItsPriceAndEndsTheCombatAfterTheRetreatTurns()
+    {
+        var combat = Start(out var game);
+        var credits = game.GetResourceType("credits");
+        int before = game.PlayerResources[credits];
+        Assert.False(combat.CanPlayerRetreat()); // not before the retreat warmup (1 second)
+
+        RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam && combat.Time.Rounds == 1, u => null);
+        Assert.True(combat.CanPlayerRetreat());
+        combat.BeginPlayerRetreat();
+        Assert.Equal(before - 10, game.PlayerResources[credits]); // retreatCost: credits 10
+        Assert.All(combat.PlayerTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Retreating, u.State));
+
+        RunUntil(combat, e => combat.Finished, u => null);
+        Assert.Equal(ResultType.Retreat, combat.Result);
+        Assert.Equal(3, combat.Time.Rounds); // retreatTurns: 2
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+        Assert.Null(game.ActiveCombat);
+    }
 }
