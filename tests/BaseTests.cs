@@ -1,0 +1,128 @@
+// Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
+using System.Collections.Generic;
+using System.Linq;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using Xunit;
+
+public class BaseTests
+{
+    static SRRWGame Base() => Play.NewGame(GameController.NewGameType.NonTutorial);
+
+    static List<string> Lines(SRRWGame game)
+    {
+        var lines = new List<string>();
+        game.OnDialogueTextTriggered += t => lines.Add(t.DialogueTextData.id);
+        return lines;
+    }
+
+    static int Res(SRRWGame game, string id) => game.PlayerResources[game.GetResourceType(id)];
+
+    [Fact]
+    public void BaseDialoguePlaysItsLinesInOrder()
+    {
+        var game = Base();
+        var lines = Lines(game);
+        var dialogue = game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear");
+        Assert.Null(game.TriggerBaseDialogue(dialogue));
+        game.ProcessCurrentDialogueText();
+        game.ProcessCurrentDialogueText();
+        Assert.Equal(new[] { "dt_wolf_1", "dt_wolf_2" }, lines);
+    }
+
+    [Fact]
+    public void NonRepeatableBaseDialoguePlaysOnce()
+    {
+        var game = Base();
+        var lines = Lines(game);
+        var dialogue = game.CurrentBaseDialogues.Single(d => d.id == "bd_fox");
+        game.TriggerBaseDialogue(dialogue);
+        game.TriggerBaseDialogue(dialogue);
+        Assert.Equal(new[] { "dt_fox_1" }, lines);
+    }
+
+    [Fact]
+    public void LaunchingWithAChosenSquadLeavesTheBase()
+    {
+        var game = Base();
+        game.SetDifficulty(game.GetDifficulty("normal"));
+        game.SetPlayerSquad(game.GetPlayerUnitList().Take(2).ToList());
+        game.LeaveRebelBase();
+        Assert.False(game.InRebelBase);
+        Assert.Null(game.ActiveMission); // on to mission selection
+        Assert.Equal(new[] { "hero_wolf", "hero_bear" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
+        Assert.Equal(30 + 20 + 10, Res(game, "credits")); // rules + difficulty + the lab's supplies perk
+        Assert.Contains("eq_blade", game.GetPlayerEquipmentIDHash()); // the forge's perk
+    }
+
+    [Fact]
+    public void BuyingAHeroPerkSpendsInsightAndGrantsIt()
+    {
+        var game = Base();
+        var perk = game.GetHeroPerkData("hp_wolf_2");
+        game.ChangePlayerResources("insight", 4);
+        Assert.True(game.PurchaseHeroPerk(perk));
+        Assert.Equal(1, Res(game, "insight"));
+        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
+    }
+
+    [Fact]
+    public void HeroPerkIsRefusedWithoutEnoughInsightOrTwice()
+    {
+        var game = Base();
+        var perk = game.GetHeroPerkData("hp_wolf_2");
+        game.ChangePlayerResources("insight", 2);
+        Assert.False(game.PurchaseHeroPerk(perk));
+        game.ChangePlayerResources("insight", 4);
+        Assert.True(game.PurchaseHeroPerk(perk));
+        Assert.False(game.PurchaseHeroPerk(perk));
+        Assert.Equal(3, Res(game, "insight"));
+    }
+
+    [Fact]
+    public void SquadPerkBoughtInTheCaveAndActivatedJoinsTheSquad()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 5);
+        Assert.False(game.IsSquadPerkUnlocked("sp_focus"));
+        Assert.True(game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_focus")));
+        Assert.True(game.IsSquadPerkUnlocked("sp_focus"));
+        game.ActivateSquadPerk(game.GetSquadPerkData("sp_focus"));
+        Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave").id);
+        game.SetDifficulty(game.GetDifficulty("normal"));
+        game.SetPlayerSquad(game.GetPlayerUnitList());
+        Assert.True(game.PlayerSquad.HasSquadTraits(new[] { "st_alert", "st_rebels" }));
+    }
+
+    [Fact]
+    public void BuyingAMetaUnlockSpendsPrestigeAndRecruitsItsHero()
+    {
+        var game = Base();
+        var unlock = game.GetMetaUnlockData("mpu_recruit");
+        game.ChangePlayerResources("prestige", 3);
+        Assert.False(game.PurchaseMetaUnlock(unlock));
+        Assert.DoesNotContain("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
+        game.ChangePlayerResources("prestige", 1);
+        Assert.True(game.PurchaseMetaUnlock(unlock));
+        Assert.Equal(0, Res(game, "prestige"));
+        Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
+    }
+
+    [Fact]
+    public void EquipmentIsPromotedOrDemotedOnlyOnceEnoughIsBought()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 9);
+        var rifle = game.GetMetaUnlockData("mpu_rifle");
+        game.PurchaseMetaUnlock(rifle);
+        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle)); // one of three bought
+        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_blade"));
+        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_vest"));
+        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
+        Assert.True(game.IsMetaUnlockPromoted(rifle));
+        game.ToggleDemoteEquipmentMetaUnlock(rifle, true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle));
+        Assert.True(game.IsMetaUnlockDemoted(rifle));
+    }
+}
