@@ -4,7 +4,7 @@ using Xunit;
 public class MapTests
 {
     [Fact]
-    public void PerformingATaskTriggersItsEventAndADoorTakesTheSquadAcrossOnTheClock()
+    public void PerformingATaskTriggersItsEventAndThroughTheDoorTheSquadMeetsThePatrol()
     {
         var game = Play.NewGame();
         var map = Play.OpenMap(game);
@@ -17,6 +17,23 @@ public class MapTests
         Assert.True(game.CanPlayerTravelThroughDoor(door, otherDoor.MapArea, otherDoor));
         game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
         Assert.Same(otherDoor.MapArea, game.PlayerSquad.CurrentArea);
+        Assert.Equal("ev_encounter", game.EventDirector.ActiveEvent.ID);
+    }
+
+    [Fact]
+    public void SneakingPastThePatrolCostsCreditsAndTheClockRunsOnToTheEndOfTheDoorTravel()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        var credits = game.PlayerResources[game.GetResourceType("credits")];
+        var door = game.PlayerSquad.CurrentArea.Doors[0];
+        var otherDoor = map.FindOtherDoor(door);
+        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
+        Assert.Equal(0, game.ActiveMission.Clock.HoursElapsed);
+
+        game.EventDirector.ActiveEvent.EventOptions[1].Select();
+        Assert.Equal(credits - 5, game.PlayerResources[game.GetResourceType("credits")]);
+        Assert.False(game.EventDirector.HasActiveEvent);
         Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
     }
 
@@ -36,7 +53,7 @@ public class MapTests
     }
 
     [Fact]
-    public void TheOutpostPatrolIsPutOnTheOutpostMap()
+    public void TheOutpostGuardIsPutOnTheOutpostMap()
     {
         var game = Play.NewMission("pl_outpost");
         var map = Play.OpenMap(game);
