@@ -98,4 +98,16 @@ public class EventTests
         Assert.True(game.PlayerInventory.HasEquipment(choices[1]));
         Assert.False(game.PlayerInventory.HasEquipment(choices[0]));
     }
+
+    [Fact]
+    public void ACutsceneSetsThePlayerSquadAgainstTheAdversaryOfItsRank()
+    {
+        var game = Play.NewGame();
+        Play.OpenMap(game);
+        game.EventDirector.TriggerEvent(game.GenerateEvent("ev_cutscene", EventStage.EventPriority.MissionTrigger));
+        var cutscene = game.EventDirector.ActiveEvent;
+        Assert.Same(game.PlayerSquad, cutscene.LeftSquad);
+        Assert.Same(game.AdversaryHierarchy.GetRank("rank_captain").Adversary, cutscene.RightAdversary);
+        Assert.Contains(cutscene.RightCutsceneUnits, u => u != null && u.UnitData.id == "adv_captain");
+    }
 }
