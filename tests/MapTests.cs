@@ -59,4 +59,17 @@ public class MapTests
         var map = Play.OpenMap(game);
         Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
     }
+
+    [Fact]
+    public void TheBossArrivesWhenTheMissionClockReachesItsTrigger()
+    {
+        var game = Play.NewMission("pl_outpost");
+        Play.OpenMap(game);
+        var trigger = game.ActiveMission.ActiveTriggers[0];
+        game.ActiveMission.Clock.ProcessIncrementClock(trigger.TriggerHoursElapsed - 1);
+        Assert.DoesNotContain(game.ActiveEnemySquads, s => s.SquadData.id == "sq_boss");
+        game.ActiveMission.Clock.ProcessIncrementClock(1);
+        Assert.Contains(game.ActiveEnemySquads, s => s.SquadData.id == "sq_boss");
+        Assert.False(game.ActiveMission.ActiveTriggers.Has(trigger));
+    }
 }
