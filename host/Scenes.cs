@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Peltetix.SRRW.UI;
 using UnityEngine;
 
 namespace Host
@@ -52,6 +53,23 @@ namespace Host
             return Root("GameController", gc, held);
         }
 
+        // What the scene files hold beyond the wiring's parts: a button's content sits in its visibility panel and takes mouse
+        // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
+        static void Layout(GameObject root)
+        {
+            var shown = new HashSet<GameObject>();
+            foreach (var button in root.GetComponentsInChildren<NavigableButton>(true))
+            {
+                button.acceptStandardMouseEvents = true;
+                var panel = button.VisibilityControlPanel;
+                if (panel == null || panel.transform.parent != button.transform) continue;
+                shown.Add(panel.gameObject);
+                foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
+            }
+            foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
+                if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
+        }
+
         static IEnumerable<GameObject> Root(string name, Type type, string[] held)
         {
             if (type == null) { Debug.LogWarning(name + " is not in the build yet"); return Array.Empty<GameObject>(); }
@@ -66,6 +84,8 @@ namespace Host
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
                     new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
             var roots = new List<GameObject> { root };
+            // Every UI scene holds an EventSystem (the input listeners read EventSystem.current).
+            if (name == "GameController") roots.Add(new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)));
             var console = Find("SRConsole");
             if (name == "GameController" && console != null && UnityEngine.Object.FindObjectOfType(console) == null)
             {
@@ -75,6 +95,7 @@ namespace Host
                 roots.Add(c);
             }
             StandIn.Wire(roots);
+            Layout(root);
             foreach (var r in roots) r.SetActive(true);
             return roots;
         }

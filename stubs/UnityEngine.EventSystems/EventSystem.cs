@@ -42,7 +42,7 @@ namespace UnityEngine.EventSystems
     {
         static readonly List<EventSystem> enabledSystems = new List<EventSystem>();
 
-        public static EventSystem current => enabledSystems.Count > 0 ? enabledSystems[0] : null;
+        public static EventSystem current { get { enabledSystems.RemoveAll(e => !e); return enabledSystems.Count > 0 ? enabledSystems[0] : null; } }   // (a reset engine leaves destroyed ones)
 
         protected virtual void OnEnable() => enabledSystems.Add(this);
         protected virtual void OnDisable() => enabledSystems.Remove(this);

@@ -56,11 +56,11 @@ namespace UnityEngine
 
         static Dictionary<Type, Component> sceneControllers = new Dictionary<Type, Component>();
 
-        // A template or prefab made for a plain GameObject/Transform field carries the game component its users ask it for
-        // (an object pool's cell, a prefab's view), as the scene's prefab would: added and wired on the first ask.
+        // A template or prefab made for a plain GameObject/Transform field carries the component its users ask it for
+        // (an object pool's cell, a prefab's audio source), as the scene's prefab would: added and wired on the first ask.
         internal static Component AddExpectedPart(GameObject go, Type type)
         {
-            if (!IsController(type) || type.IsAbstract) return null;
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || typeof(Transform).IsAssignableFrom(type)) return null;
             Component part;
             suspended++;
             try
