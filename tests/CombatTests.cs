@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
 using static Peltetix.SRRW.Engine.Combat;
 
@@ -55,7 +57,7 @@ public class CombatTests
         combat.ProcessCombatEvent(ev);
 
         // pw_slash: 100% of the wolf's damage 10, +25% first strike, all taken by the shield; its melee 10 goes to health.
-        Assert.Equal(shield - 12.5f, grunt.Unit.CurrentShield, 0.5f);
+        Assert.Equal(Mathf.Round(shield - 12.5f), grunt.Unit.CurrentShield); // whole points
         Assert.Equal(health - 10, grunt.Unit.CurrentHealth);
         RunUntil(combat, e => e is NextRoundEvent, u => null);
         combat.ProcessCombatEvent(combat.GetNextCombatEvent());
@@ -110,5 +112,32 @@ public class CombatTests
         game.BeginEndingCombat();
         game.FinishEndingCombat();
         Assert.Null(game.ActiveCombat);
+    }
+
+    [Fact]
+    public void RewindLoadsTheCombatBackToTheStartOfTheRound()
+    {
+        var combat = Start(out var game);
+        var wolf = combat.GetUnitAtPosition(Position.A1);
+        var slash = PowerOf(wolf, "pw_slash");
+        RunUntil(combat, e => e is NextRoundEvent, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
+        // CombatController on the next round: GameController.RewindSave(round + 1) writes the game to rewindsave1
+        var path = GameController.GetSavePath(GameController.REWINDSAVE_ODD_FILENAME, true);
+        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        var grunt = combat.GetUnitAtPosition(Position.Z1).Unit;
+        float health = grunt.CurrentHealth, shield = grunt.CurrentShield;
+        RunUntil(combat, e => e is NextRoundEvent && combat.Time.Rounds == 2, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
+        Assert.True(grunt.CurrentHealth < health);
+
+        // GameController.RewindLoad(1): the save read back and a game made from it
+        var rewound = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
+        var again = rewound.ActiveCombat;
+        Assert.Equal(1, again.Time.Rounds);
+        Assert.Equal(health, again.GetUnitAtPosition(Position.Z1).Unit.CurrentHealth);
+        Assert.Equal(shield, again.GetUnitAtPosition(Position.Z1).Unit.CurrentShield);
+        Assert.IsType<NextRoundEvent>(again.GetNextCombatEvent());
+        RunUntil(again, e => e is ExecutePowerEvent, u => u.Position == Position.A1 ? (PowerOf(u, "pw_slash"), again.GetUnitAtPosition(Position.Z1)) : null);
+        Assert.Equal(1, again.Time.Rounds);
+        Assert.Equal(0, again.GetPlayerUnits().Count(u => u.State == CombatUnit.UnitState.Dead));
     }
 }

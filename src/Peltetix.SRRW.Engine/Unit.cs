@@ -375,13 +375,14 @@ namespace Peltetix.SRRW.Engine
         #endregion
 
         #region Stats
+        // Health, armor and shield are whole points, as the combat reckons them and the save keeps them.
         public float CurrentHealth
         {
             get { return currentHealth; }
             set
             {
                 var previous = currentHealth;
-                currentHealth = Mathf.Clamp(value, 0f, MaximumHealth);
+                currentHealth = Mathf.Round(Mathf.Clamp(value, 0f, MaximumHealth));
                 if (MaximumHealth > 0f)
                 {
                     mostHealthPercentLost = Mathf.Max(mostHealthPercentLost, (1f - currentHealth / MaximumHealth) * 100f);
@@ -396,13 +397,13 @@ namespace Peltetix.SRRW.Engine
         public float CurrentArmor
         {
             get { return currentArmor; }
-            set { currentArmor = Mathf.Clamp(value, 0f, ArmorMax); }
+            set { currentArmor = Mathf.Round(Mathf.Clamp(value, 0f, ArmorMax)); }
         }
 
         public float CurrentShield
         {
             get { return currentShield; }
-            set { currentShield = Mathf.Clamp(value, 0f, ShieldCap); }
+            set { currentShield = Mathf.Round(Mathf.Clamp(value, 0f, ShieldCap)); }
         }
 
         public float CurrentEnergy
