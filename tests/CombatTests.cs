@@ -140,4 +140,90 @@ public class CombatTests
         Assert.Equal(1, again.Time.Rounds);
         Assert.Equal(0, again.GetPlayerUnits().Count(u => u.State == CombatUnit.UnitState.Dead));
     }
+
+    [Fact]
+    public void APowerHitsTheTargetTheHeroChose()
+    {
+        var combat = Start(out _);
+        var fox = combat.GetUnitAtPosition(Position.B1);
+        var shoot = PowerOf(fox, "pw_shoot");
+        CombatUnit z1 = combat.GetUnitAtPosition(Position.Z1), y1 = combat.GetUnitAtPosition(Position.Y1);
+        float z1Shield = z1.Unit.CurrentShield, y1Shield = y1.Unit.CurrentShield;
+
+        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, shoot), u => u == fox ? (shoot, y1) : null));
+        Assert.True(y1.Unit.CurrentShield < y1Shield);
+        Assert.Equal(z1Shield, z1.Unit.CurrentShield); // Z1, the first target the power could take, is untouched
+    }
+
+    [Fact]
+    public void DamageGoesThroughShieldThenArmorThenHealth()
+    {
+        var combat = Start(out _);
+        var wolf = combat.GetUnitAtPosition(Position.A1);
+        var slash = PowerOf(wolf, "pw_slash");
+        var grunt = combat.GetUnitAtPosition(Position.Z1);
+        grunt.Unit.CurrentShield = 5;
+        grunt.Unit.CurrentArmor = 5;
+        float health = grunt.Unit.CurrentHealth;
+
+        CombatUnitPower.EstimatedResults estimate = default;
+        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, slash), u =>
+        {
+            if (u != wolf) return null;
+            estimate = slash.EstimateResultsAgainstTarget(grunt, combat.Time + 10); // the preview shown while targeting
+            return (slash, grunt);
+        }));
+
+        // 12.5 damage: 5 taken by the shield, 5 held by the armor (only armor damage wears armor), 2.5 to health, and the melee 10.
+        Assert.Equal(0, grunt.Unit.CurrentShield);
+        Assert.Equal(5, grunt.Unit.CurrentArmor);
+        Assert.Equal(Mathf.Round(health - 2.5f - 10), grunt.Unit.CurrentHealth);
+        Assert.Equal(health - grunt.Unit.CurrentHealth, estimate.healthDelta);
+        Assert.Equal(5, estimate.shieldDelta);
+    }
+
+    [Fact]
+    public void AHostileEffectLandsOnlyThroughShieldAndArmorThenTicksUntilItExpires()
+    {
+        var combat = Start(out _);
+        CombatUnit wolf = combat.GetUnitAtPosition(Position.A1), bear = combat.GetUnitAtPosition(Position.A2);
+        CombatUnit armored = combat.GetUnitAtPosition(Position.Z1), bare = combat.GetUnitAtPosition(Position.Z2);
+        armored.Unit.CurrentShield = 0;
+        bare.Unit.CurrentShield = 0;
+        bare.Unit.CurrentArmor = 0;
+        // Both slashes hit executing grunts: critical hits, which bleed (eff_bleed: 5 a round, 2 rounds).
+        RunUntil(combat, e => e is EffectTicksEvent, u => u == wolf ? (PowerOf(wolf, "pw_slash"), armored) : u == bear ? (PowerOf(bear, "pw_slash"), bare) : null);
+        Assert.Empty(armored.Unit.Effects);
+        Assert.Single(bare.Unit.Effects, e => e.Effect.ID == "eff_bleed");
+
+        float health = bare.Unit.CurrentHealth;
+        combat.ProcessCombatEvent(combat.GetNextCombatEvent());
+        Assert.Equal(health - 5, bare.Unit.CurrentHealth);
+        RunUntil(combat, e => e is EffectTicksEvent, u => null);
+        combat.ProcessCombatEvent(combat.GetNextCombatEvent());
+        Assert.Equal(health - 10, bare.Unit.CurrentHealth);
+        RunUntil(combat, e => e is NextRoundEvent, u => null);
+        Assert.Empty(bare.Unit.Effects);
+        Assert.Empty(bare.Effects);
+    }
+
+    [Fact]
+    public void AKilledUnitDiesAndItsPowerNeverExecutes()
+    {
+        var combat = Start(out _);
+        var wolf = combat.GetUnitAtPosition(Position.A1);
+        var slash = PowerOf(wolf, "pw_slash");
+        var grunt = combat.GetUnitAtPosition(Position.Z1);
+        grunt.Unit.CurrentHealth = 5;
+
+        var death = RunUntil(combat, e => e is UnitDeathEvent, u => u == wolf ? (slash, grunt) : null);
+        Assert.Equal(grunt, Assert.Single(((UnitDeathEvent)death).units));
+        combat.ProcessCombatEvent(death);
+        Assert.Equal(CombatUnit.UnitState.Dead, grunt.State);
+        Assert.False(combat.Finished);
+
+        var bite = PowerOf(grunt, "pw_bite");
+        Assert.IsType<NextRoundEvent>(RunUntil(combat, e => Executes(e, bite) || e is NextRoundEvent, u => null));
+        Assert.DoesNotContain(slash.GetValidTargets(), g => g.Contains(Position.Z1));
+    }
 }

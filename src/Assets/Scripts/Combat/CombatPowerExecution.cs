@@ -91,7 +91,7 @@ namespace Peltetix.SRRW.Engine {
             public CombatUnitPower.TargetGroup GetTargetGroup() {
                 var targetGroup = new CombatUnitPower.TargetGroup();
 
-                if(power.Power.Target == Power.PowerTarget.Self && target != null) {
+                if((power.Power.Target == Power.PowerTarget.Self || power.Power.Target == Power.PowerTarget.Single) && target != null) {
                     if(power.TargetsDeadEnemies ? target.State == CombatUnit.UnitState.Dead : target.State != CombatUnit.UnitState.Dead) {
                         targetGroup.Add(target.Position);
                     }
