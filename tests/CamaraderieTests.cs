@@ -52,4 +52,75 @@ public class CamaraderieTests
         Assert.False(wolf.Unit.CamaraderieCards.Has(((CamaraderieGame.Card)joke).BaseCard));
         Assert.True(game.IsOnMission());
     }
+
+    // Plays a card of the hand's unit on the target unit, through the states as CamaraderieController does.
+    static void PlayCard(ICamaraderieGame camp, string unitID, string cardID, Unit target)
+    {
+        var awaiting = (IAwaitingActionState)camp.CurrentState;
+        awaiting.ViewHand(Hand(camp, unitID));
+        awaiting = (IAwaitingActionState)camp.CurrentState;
+        awaiting.SelectCard(Card(awaiting.CurrentHand, cardID));
+        var selecting = (ISelectingTargetState)camp.CurrentState;
+        selecting.HighlightTarget(selecting.PotentialTargets.First(t => t.Units.Contains(target)));
+        ((ISelectingTargetState)camp.CurrentState).SelectTarget();
+        ((IExecutingCardState)camp.CurrentState).Finish();
+    }
+
+    [Fact]
+    public void OutOfPointsTheEndOfCampCardIsNotPlayed()
+    {
+        var game = AtCamp();
+        var camp = game.CurrentCamaraderieGame;
+        var fox = Hand(camp, "hero_fox").Unit;
+        PlayCard(camp, "hero_wolf", "card_bandage", fox);
+        PlayCard(camp, "hero_bear", "card_bandage", fox);
+        Assert.Equal(1, camp.PointsRemaining);
+        var awaiting = (IAwaitingActionState)camp.CurrentState;
+        Assert.Equal(CanSelectCardReason.NotEnoughResources, awaiting.CanSelectCard(Card(awaiting.CurrentHand, "card_rest")));
+        PlayCard(camp, "hero_fox", "card_bandage", fox);
+        Assert.Equal(0, camp.PointsRemaining);
+        Assert.Equal(0, camp.ZeroCostCardsCount);
+        Assert.Empty(camp.EndGame());
+    }
+
+    [Fact]
+    public void AffectionStopsAtTheHighestUnlockWhichIsGrantedOnce()
+    {
+        var game = AtCamp();
+        var camp = game.CurrentCamaraderieGame;
+        var wolf = Hand(camp, "hero_wolf").Unit;
+        var bear = Hand(camp, "hero_bear").Unit;
+        int unlocks = 0;
+        game.OnCamaraderieUnlock += u => unlocks++;
+        PlayCard(camp, "hero_wolf", "card_joke", bear);
+        PlayCard(camp, "hero_bear", "card_joke", wolf);
+        Assert.Equal(2, game.GetAffection(bear, wolf));
+        Assert.Equal(1, unlocks);
+    }
+
+    [Fact]
+    public void ADownedHeroSitsOutTheCamp()
+    {
+        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
+        game.LeaveRebelBase();
+        var units = new System.Collections.Generic.List<Unit>();
+        game.PlayerSquad.GetListOfUnits(ref units);
+        units.First(u => u.UnitData.id == "hero_fox").CurrentHealth = 0;
+        game.SelectPlanet(game.CurrentPlanetSet.Planets[0], false, null);
+        Assert.DoesNotContain(game.CurrentCamaraderieGame.Units, u => u.UnitData.id == "hero_fox");
+    }
+
+    [Fact]
+    public void CampOnTheMissionMapEndsWithThePostCampEvent()
+    {
+        var game = Play.NewGame();
+        Assert.False(game.CanStartCamaraderieGame());
+        game.AllowCamaraderieGame();
+        Assert.True(game.CanStartCamaraderieGame());
+        EventStage triggered = null;
+        game.EventDirector.OnEventTriggered += e => triggered = e;
+        game.StartCamaraderieGame(game.Rules.postCamaraderieGameEvent).EndGame();
+        Assert.Equal("ev_post_camp", triggered?.EventStageData.id);
+        Assert.False(game.CanStartCamaraderieGame());
+    }
 }
