@@ -1,0 +1,87 @@
+// Adversary hierarchy (jobs 22-23) through the game's calls: the Imperium a new game builds, and the cascades that
+// follow an adversary's death or the player's defeat, as the hierarchy view plays them (AdversaryHierarchy.Cascade).
+using System.Linq;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.Engine.Adversary;
+using Peltetix.SRRW.UI;
+using Xunit;
+
+public class HierarchyTests
+{
+    static AdversaryHierarchy Hierarchy(SRRWGame game) => (AdversaryHierarchy)game.AdversaryHierarchy;
+
+    static Adversary At(SRRWGame game, string rankID) => (Adversary)game.AdversaryHierarchy.GetRank(rankID).Adversary;
+
+    static string Describe(IAdversaryHierarchyDelta d) => $"{d.Type} {d.Rank.ID}{(d.Other != null ? ">" + d.Other.ID : "")}{(d.Chatter != null ? " " + d.Chatter.Phrase : "")}";
+
+    [Fact]
+    public void NewGameBuildsTheImperiumFromTheRankTable()
+    {
+        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
+        var top = game.AdversaryHierarchy.TopRank;
+        Assert.Equal("rank_overlord", top.ID);
+        Assert.Equal("Overlord", top.Name);
+        Assert.Equal(new[] { "rank_captain", "rank_captain_2" }, top.Subordinates.Select(r => r.ID));
+        Assert.Equal("rank_lieutenant", top.Subordinates[1].Subordinates.Single().ID);
+
+        var overlord = At(game, "rank_overlord");
+        Assert.Equal("adv_overlord", overlord.AdversaryData.id); // the rules' overlord sequence
+        Assert.True(overlord.Revealed);
+        Assert.Equal("sq_overlord", overlord.GetCurrentSquad().SquadData.id); // tier_boss at the rank's tier
+        var captain = At(game, "rank_captain");
+        Assert.False(captain.Revealed);
+        Assert.Contains(captain.FirstName, new[] { "Grax", "Voss" });
+        Assert.Contains(captain.LastName, new[] { "the Cruel", "Ironjaw" });
+        Assert.Equal("sq_captain", captain.GetCurrentSquad().SquadData.id);
+        Assert.Equal(new[] { "badge_brute", "badge_cunning" }, captain.Badges.Select(b => b.id).OrderBy(id => id)); // the template's and its generated one
+        Assert.Single(captain.GetProgressionUnitTraits().Concat(captain.GetProgressionSquadTraits())); // hierarchy stage 1: one trait
+        Assert.Empty(At(game, "rank_lieutenant").GetProgressionUnitTraits().Concat(At(game, "rank_lieutenant").GetProgressionSquadTraits()));
+    }
+
+    [Fact]
+    public void AdversaryKilledInCombatLeavesItsRankInADeathCascade()
+    {
+        var game = Play.NewGame();
+        var hierarchy = Hierarchy(game);
+        var captain = At(game, "rank_captain_2");
+        game.RemoveEnemySquad(captain.GetCurrentSquad()); // as the combat's victory does
+        Assert.True(captain.Killed);
+        Assert.Equal(CascadeType.Death, hierarchy.PendingCascade);
+
+        var deltas = hierarchy.Cascade(out _);
+        Assert.Equal(new[] { "Kill rank_captain_2 Avenge me..." }, deltas.Select(Describe));
+        Assert.Same(captain, deltas[0].Adversary);
+        Assert.Null(hierarchy.GetRank("rank_captain_2").Adversary);
+        Assert.Equal(CascadeType.None, hierarchy.PendingCascade);
+    }
+
+    [Fact]
+    public void DefeatCascadePromotesTheSubordinateIntoTheVacantRankAndRefillsItsOwn()
+    {
+        var game = Play.NewGame();
+        var hierarchy = Hierarchy(game);
+        game.RemoveEnemySquad(At(game, "rank_captain_2").GetCurrentSquad());
+        hierarchy.Cascade(out _);
+        var lieutenant = At(game, "rank_lieutenant");
+        Assert.Empty(lieutenant.GetProgressionUnitTraits().Concat(lieutenant.GetProgressionSquadTraits()));
+
+        game.AbandonCurrentMission(); // the mission fails
+        Assert.Equal(CascadeType.Defeat, hierarchy.PendingCascade);
+        var deltas = hierarchy.Cascade(out var main);
+        Assert.Equal(new[] { "Promote rank_lieutenant>rank_captain_2", "Chatter rank_captain_2 I rise!", "Spawn rank_lieutenant" }, deltas.Select(Describe));
+        Assert.Same(lieutenant, main);
+        Assert.Same(lieutenant, At(game, "rank_captain_2"));
+        Assert.Single(lieutenant.GetProgressionUnitTraits().Concat(lieutenant.GetProgressionSquadTraits())); // the captain's stage
+        Assert.NotSame(lieutenant, At(game, "rank_lieutenant"));
+    }
+
+    [Fact]
+    public void TheOverlordIsNotKilledWithHisSquad()
+    {
+        var game = Play.NewGame();
+        var overlord = At(game, "rank_overlord");
+        game.RemoveEnemySquad(overlord.GetCurrentSquad());
+        Assert.False(overlord.Killed);
+        Assert.Equal(CascadeType.None, game.AdversaryHierarchy.PendingCascade);
+    }
+}
