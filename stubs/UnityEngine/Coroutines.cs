@@ -1,4 +1,5 @@
-// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, CustomYieldInstruction, AsyncOperation.
+// Stand-in for Unity's yield instructions: Coroutine, WaitForSeconds, WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate,
+// CustomYieldInstruction, AsyncOperation.
 using System;
 using System.Collections;
 
@@ -24,6 +25,9 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    // Resumes with the next frame (the loop has one fixed step a frame).
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
