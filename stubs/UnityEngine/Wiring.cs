@@ -87,16 +87,17 @@ namespace UnityEngine
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object, or a game behaviour of that
-        // type on an ancestor (a view pointing back at its owner).
+        // A component this one most likely points at: another of that type on its own object, or a game behaviour of
+        // exactly that type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
-            for (var t = c.transform; t != null; t = t.parent)
+            var own = c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+            if (own || !IsController(type)) return own;
+            for (var t = c.transform.parent; t != null; t = t.parent)
             {
-                var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+                var found = t.gameObject.components.FirstOrDefault(x => x.GetType() == type);
                 if (found) return found;
-                if (!IsController(type)) return null;
             }
             return null;
         }
