@@ -50,7 +50,11 @@ namespace UnityEngine
         public Component AddComponent(Type type) => StandIn.AddComponent(this, type);
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
+        public Component GetComponent(Type type)
+            => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (suppliesComponents ? StandIn.Supply(this, type) : null);
+
+        // An untyped template or prefab made by the scene wiring: it has whatever component the game looks for on it.
+        internal bool suppliesComponents;
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !c.destroyed).ToArray();
 

@@ -14,7 +14,8 @@ namespace UnityEngine
         // else the one the host placed anywhere in the scene (none there: the scene has none, the fields stay null), and every
         // field asking for that type gets it. Every other null Component/GameObject field gets a new child object (a
         // "template" one inactive, a "prefab" one a scene-less asset), itself wired, down to a depth bound; data assets come
-        // from the resources folder; a rendering or audio asset (material, sprite, clip...) is a blank one; lists stay empty.
+        // from the resources folder; an engine or package asset (material, sprite, clip, font...) not there is a blank one;
+        // lists stay empty.
         public static void Wire(IEnumerable<GameObject> roots)
         {
             var rootList = roots.Where(r => r).ToList();
@@ -80,8 +81,9 @@ namespace UnityEngine
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                     value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
-                else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
-                    value = Create<Object>(type, null);
+                if (!value && type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset)
+                    && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))   // a material, sprite, clip, font...: a blank one
+                    value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : Create<Object>(type, null);
                 if (value && value.name == "") value.name = f.Name;
                 if (value) f.SetValue(target, value);
             }
@@ -102,6 +104,19 @@ namespace UnityEngine
             return null;
         }
 
+        internal static Component Supply(GameObject go, Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
+            suspended++;
+            try
+            {
+                var c = AddComponent(go, type);
+                WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
+                return c;
+            }
+            finally { suspended--; }
+        }
+
         static bool IsCopySource(string fieldName)
             => fieldName.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0 || fieldName.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 
@@ -116,6 +131,7 @@ namespace UnityEngine
                 if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
+            go.suppliesComponents = !(part is Component c0 && !(c0 is Transform)) && IsCopySource(fieldName);
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
             return part;
         }
