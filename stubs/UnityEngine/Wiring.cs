@@ -89,12 +89,13 @@ namespace UnityEngine
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object, or a game behaviour of
-        // exactly that type on an ancestor (a view pointing back at its owner).
+        // A component this one most likely points at: an engine component of that type on its own object (or a game one
+        // that its type requires), or a game behaviour of exactly that type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
-            var own = c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+            bool required = c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.types.Contains(type));
+            var own = !IsController(type) || required ? c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x)) : null;
             if (own || !IsController(type)) return own;
             for (var t = c.transform.parent; t != null; t = t.parent)
             {
