@@ -17,7 +17,8 @@ namespace Host
         public static readonly Dictionary<string, string[]> Controllers = new Dictionary<string, string[]>
         {
             ["Title"] = new[] { "TitleController", "GameMenuController" },
-            ["Game"] = new[] { "WorldController", "MapController", "CombatController", "EventController", "MissionController",
+            // the map wakes before the world view, whose default state opens the map
+            ["Game"] = new[] { "MapController", "WorldController", "CombatController", "EventController", "MissionController",
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
@@ -28,6 +29,13 @@ namespace Host
         {
             "DebugMelsatixTestScene", "LevelEditorController", "LevelEditor2DXController", "MapEditorController",
             "CombatAnimationEditorController", "PaletteSwapViewerController", "AnimatingPanelTester", "AtlasLoadingTest", "CombatComboAnnouncementTest",
+        };
+
+        /// <summary>Stage points a scene places under a controller, one object a Combat.Position (the code indexes these lists by position).</summary>
+        static readonly (string type, string field, int count)[] StagePoints =
+        {
+            ("WorldController", "unitPositions", 12), ("WorldController", "interstitialPositions", 12), ("WorldController", "campingPositions", 6),
+            ("CamaraderieMissionSelectController", "campingPositions", 6),
         };
 
         static readonly Assembly Game = Assembly.Load("SRRW");
@@ -61,7 +69,8 @@ namespace Host
             root.AddComponent(type);
             // The scene holds the root's controllers, bar the state controllers of other scenes (those fields stay null).
             var absent = Controllers.Values.SelectMany(v => v).Distinct().Except(held).ToHashSet();
-            foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            // (held controllers first, in the order the scene wakes them)
+            foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(f => Array.IndexOf(held, f.FieldType.Name) is var i && i < 0 ? held.Length : i))
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
                     new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
@@ -74,9 +83,34 @@ namespace Host
                 c.AddComponent(console);
                 roots.Add(c);
             }
+            PlaceStagePoints(root);
             StandIn.Wire(roots);
             foreach (var r in roots) r.SetActive(true);
             return roots;
+        }
+
+        static void PlaceStagePoints(GameObject root)
+        {
+            var names = Enum.GetNames(Game.GetType("Peltetix.SRRW.Engine.Combat+Position"));
+            foreach (var (typeName, field, count) in StagePoints)
+            {
+                var type = Find(typeName);
+                if (type == null) continue;
+                var f = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                foreach (var c in root.GetComponentsInChildren(type, true))
+                {
+                    var list = (System.Collections.IList)Activator.CreateInstance(f.FieldType);
+                    var holder = new GameObject(field).transform;
+                    holder.SetParent(c.transform, false);
+                    for (int i = 0; i < count; i++)
+                    {
+                        var point = new GameObject(names[i]);
+                        point.transform.SetParent(holder, false);
+                        list.Add(f.FieldType.GetGenericArguments()[0] == typeof(GameObject) ? point : point.transform);
+                    }
+                    f.SetValue(c, list);
+                }
+            }
         }
     }
 }

@@ -56,17 +56,17 @@ namespace UnityEngine
 
         static Dictionary<Type, Component> sceneControllers = new Dictionary<Type, Component>();
 
-        // A template or prefab made for a plain GameObject/Transform field carries the game component its users ask it for
+        // A template or prefab made for a plain GameObject/Transform field carries the component its users ask it for
         // (an object pool's cell, a prefab's view), as the scene's prefab would: added and wired on the first ask.
         internal static Component AddExpectedPart(GameObject go, Type type)
         {
-            if (!IsController(type) || type.IsAbstract) return null;
+            if (!typeof(Component).IsAssignableFrom(type) || typeof(Transform).IsAssignableFrom(type) || type.IsAbstract) return null;
             Component part;
             suspended++;
             try
             {
-                part = go.AddComponent(type);
-                WireFields(part, part, 1, sceneControllers, new HashSet<object>(ReferenceEqualityComparer.Instance));
+                part = go.AddComponent(type);   // a game component, or an engine one (a pooled audio source)
+                if (IsController(type)) WireFields(part, part, 1, sceneControllers, new HashSet<object>(ReferenceEqualityComparer.Instance));
             }
             finally { suspended--; }
             if (suspended == 0 && go.activeInHierarchy) Activate(go);
