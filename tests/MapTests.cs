@@ -1,0 +1,75 @@
+using Peltetix.SRRW.Engine;
+using Xunit;
+
+public class MapTests
+{
+    [Fact]
+    public void PerformingATaskTriggersItsEventAndThroughTheDoorTheSquadMeetsThePatrol()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.PerformTask(map.FindTask("task_cache"));
+        Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.ID);
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
+
+        var door = game.PlayerSquad.CurrentArea.Doors[0];
+        var otherDoor = map.FindOtherDoor(door);
+        Assert.True(game.CanPlayerTravelThroughDoor(door, otherDoor.MapArea, otherDoor));
+        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
+        Assert.Same(otherDoor.MapArea, game.PlayerSquad.CurrentArea);
+        Assert.Equal("ev_encounter", game.EventDirector.ActiveEvent.ID);
+    }
+
+    [Fact]
+    public void SneakingPastThePatrolCostsCreditsAndTheClockRunsOnToTheEndOfTheDoorTravel()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        var credits = game.PlayerResources[game.GetResourceType("credits")];
+        var door = game.PlayerSquad.CurrentArea.Doors[0];
+        var otherDoor = map.FindOtherDoor(door);
+        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
+        Assert.Equal(0, game.ActiveMission.Clock.HoursElapsed);
+
+        game.EventDirector.ActiveEvent.EventOptions[1].Select();
+        Assert.Equal(credits - 5, game.PlayerResources[game.GetResourceType("credits")]);
+        Assert.False(game.EventDirector.HasActiveEvent);
+        Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
+    }
+
+    [Fact]
+    public void TheMissionSucceedsOnlyOnceItsLogicAllowsIt()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.TriggerMissionSuccess();
+        Assert.Equal(Mission.MissionState.Ongoing, game.ActiveMission.State);
+
+        game.PerformTask(map.FindTask("task_beacon"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select(); // the assault: the captain's fight and ml_win
+        Assert.True(game.IsMissionSuccessAllowed());
+        game.TriggerMissionSuccess();
+        Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
+    }
+
+    [Fact]
+    public void TheOutpostGuardIsPutOnTheOutpostMap()
+    {
+        var game = Play.NewMission("pl_outpost");
+        var map = Play.OpenMap(game);
+        Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
+    }
+
+    [Fact]
+    public void TheBossArrivesWhenTheMissionClockReachesItsTrigger()
+    {
+        var game = Play.NewMission("pl_outpost");
+        Play.OpenMap(game);
+        var trigger = game.ActiveMission.ActiveTriggers[0];
+        game.ActiveMission.Clock.ProcessIncrementClock(trigger.TriggerHoursElapsed - 1);
+        Assert.DoesNotContain(game.ActiveEnemySquads, s => s.SquadData.id == "sq_boss");
+        game.ActiveMission.Clock.ProcessIncrementClock(1);
+        Assert.Contains(game.ActiveEnemySquads, s => s.SquadData.id == "sq_boss");
+        Assert.False(game.ActiveMission.ActiveTriggers.Has(trigger));
+    }
+}
