@@ -99,6 +99,7 @@ public class BaseTests
     {
         var game = Base();
         var unlock = game.GetMetaUnlockData("mpu_recruit");
+        Assert.True(game.IsMetaUnlockUnlocked(unlock.id)); // the Exchange offers it
         game.ChangePlayerResources("prestige", 3);
         Assert.False(game.PurchaseMetaUnlock(unlock));
         Assert.DoesNotContain("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));

@@ -40,7 +40,7 @@ namespace DG.Tweening
 
     public static class TweenExtensions
     {
-        public static void Kill(this Tween t, bool complete = false) => t.DoKill(complete);
+        public static void Kill(this Tween t, bool complete = false) => t?.DoKill(complete);   // a null tween: nothing to kill
         public static void Complete(this Tween t, bool withCallbacks = false) => t.DoComplete(withCallbacks);
         public static T Pause<T>(this T t) where T : Tween { t.playing = false; return t; }
         public static T Play<T>(this T t) where T : Tween { if (t.active) { t.playing = true; t.backwards = false; } return t; }
