@@ -39,6 +39,9 @@ namespace Host
             ("CamaraderieMissionSelectController", "campingPositions", 6),
         };
 
+        /// <summary>Parts a scene saves inactive until the game shows them (their Update assumes they were shown).</summary>
+        static readonly string[] InactiveParts = { "MapWaitActionController" };
+
         static readonly Assembly Game = Assembly.Load("SRRW");
 
         static Type Find(string name) =>
@@ -76,6 +79,8 @@ namespace Host
             }
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
                 if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
+            foreach (var part in InactiveParts.Select(Find).Where(t => t != null))
+                foreach (var c in root.GetComponentsInChildren(part, true)) c.gameObject.SetActive(false);
         }
 
         static IEnumerable<GameObject> Root(string name, Type type, string[] held)
