@@ -53,10 +53,35 @@ namespace Host
             return Root("GameController", gc, held);
         }
 
-        // What the scene files hold beyond the wiring's parts: a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' fixed labels (a LocalizeTextMeshProUGUI with its UI string key), by owner type and field.</summary>
+        public static readonly Dictionary<string, string> Labels = new Dictionary<string, string>
+        {
+            ["StartGamePromptPanel.startGamePanel"] = "titlePressStart",
+            ["TitleTopMenuButtons.playButton"] = "titleMenuPlay",
+            ["TitleTopMenuButtons.optionsButton"] = "titleMenuOptions",
+            ["TitleTopMenuButtons.discordButton"] = "titleMenuDiscord",
+            ["TitleTopMenuButtons.creditsButton"] = "titleMenuCredits",
+            ["TitleTopMenuButtons.exitToDesktopButton"] = "titleMenuExitToDesktop",
+            ["OptionsView.audioOptionsButton"] = "optionsTabAudio",
+            ["OptionsView.languageOptionsButton"] = "optionsTabLanguage",
+            ["OptionsView.graphicsOptionsButton"] = "optionsTabGraphics",
+            ["OptionsView.gameplayOptionsButton"] = "optionsTabGameplay",
+            ["OptionsView.userSettingsOptionsButton"] = "optionsTabUserSettings",
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root)
         {
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (var (field, part) in Serialized(owner))
+                    if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
+                    {
+                        var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+                        if (text.transform.parent == null) text.transform.SetParent(part.transform, false);
+                        var label = text.gameObject.AddComponent<LocalizeTextMeshProUGUI>();
+                        typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);
+                    }
             var shown = new HashSet<GameObject>();
             foreach (var button in root.GetComponentsInChildren<NavigableButton>(true))
             {
@@ -66,8 +91,23 @@ namespace Host
                 shown.Add(panel.gameObject);
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
+            // a button group holds its owner's buttons (it finds them among its children)
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                var parts = Serialized(owner).Select(p => p.part).Where(c => c.transform.parent == owner.transform).ToList();
+                var groups = parts.OfType<NavigableButtonGroup>().ToList();
+                if (groups.Count == 1)
+                    foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
+            }
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
                 if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
+        }
+
+        static IEnumerable<(FieldInfo field, Component part)> Serialized(Component c)
+        {
+            for (var t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && f.GetValue(c) is Component part && part) yield return (f, part);
         }
 
         static IEnumerable<GameObject> Root(string name, Type type, string[] held)
