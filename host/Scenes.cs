@@ -69,12 +69,24 @@ namespace Host
             ["OptionsView.userSettingsOptionsButton"] = "optionsTabUserSettings",
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels; a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' slider ranges (minValue, maxValue), by owner type and field: the volumes are in decibels.</summary>
+        public static readonly Dictionary<string, (int min, int max)> SliderRanges = new Dictionary<string, (int, int)>
+        {
+            ["AudioOptionsController.masterAudioSliderBar"] = (-80, 0),
+            ["AudioOptionsController.musicAudioSliderBar"] = (-80, 0),
+            ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels and slider ranges; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root)
         {
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
+                {
+                    if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
+                        foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
+                            typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
@@ -82,6 +94,7 @@ namespace Host
                         var label = text.gameObject.AddComponent<LocalizeTextMeshProUGUI>();
                         typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);
                     }
+                }
             var shown = new HashSet<GameObject>();
             foreach (var button in root.GetComponentsInChildren<NavigableButton>(true))
             {

@@ -32,6 +32,13 @@ public class TitleTests
     static void StartGame(bool introSeen)
     {
         Play.Data();
+        Launch(introSeen);
+    }
+
+    /// <summary>The program starts (again, with the same save folder): the profile is read anew.</summary>
+    static void Launch(bool introSeen)
+    {
+        StandIn.Reset();
         typeof(PlayerProfile).GetField("data", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         PlayerProfile.HasPlayedIntroVideo = introSeen;
         StandIn.SceneBuilder = Host.Scenes.Build;
@@ -39,9 +46,9 @@ public class TitleTests
         Frames(30);
     }
 
-    static void ToTopMenu()
+    static void ToTopMenu(bool fresh = true)
     {
-        StartGame(true);
+        if (fresh) StartGame(true); else Launch(true);
         StandIn.PressAction("UIConfirm");
         Frames(60);
         Assert.Equal("TitleScreenTopMenuState", State(Title));
@@ -83,5 +90,36 @@ public class TitleTests
         Frames(30);
         Click(Field<NavigableButton>(dialog, "leftButton"));
         Assert.True(StandIn.QuitRequested);
+    }
+
+    static OptionsView Options => Field<OptionsView>(Field<GameMenuView>(GameMenu, "view"), "optionsPanel");
+
+    static NavigableSliderBar OpenAudioOptions(bool fresh)
+    {
+        ToTopMenu(fresh);
+        Click(TopMenu.OptionsButton);
+        Frames(60);
+        Assert.Equal("TitleScreenOptionsState", State(Title));
+        Assert.Equal("GameMenuOptionsState", State(GameMenu));
+        Click(Field<NavigableButton>(Options, "audioOptionsButton"));
+        Frames(30);
+        return Field<NavigableSliderBar>(Field<AudioOptionsController>(Options, "audioOptionsController"), "masterAudioSliderBar");
+    }
+
+    [Fact]
+    public void OptionsFromTheTitleKeepTheVolumeForTheNextLaunch()
+    {
+        var master = OpenAudioOptions(true);
+        Assert.Contains("masterAudioSliderBar/visibilityControlPanel/fillValueText: 0\n", Screen());
+        for (int i = 0; i < 3; i++) Click(Field<NavigableButton>(master, "decrementButton"));
+        Assert.Contains("masterAudioSliderBar/visibilityControlPanel/fillValueText: -3\n", Screen());
+
+        StandIn.PressAction("UIBack");   // leaves the options: the game menu closes, the title menu is back
+        Frames(60);
+        Assert.Equal("GameMenuHiddenState", State(GameMenu));
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+
+        master = OpenAudioOptions(false);
+        Assert.Equal(-3, master.CurrentFill);
     }
 }
