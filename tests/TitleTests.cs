@@ -122,4 +122,25 @@ public class TitleTests
         master = OpenAudioOptions(false);
         Assert.Equal(-3, master.CurrentFill);
     }
+
+    [Fact]
+    public void TitleMusicPlaysAtThePromptAndStopsForTheAnimeVideo()
+    {
+        StartGame(true);
+        var music = Object.FindObjectOfType<MusicController>();
+        var title = Field<AudioSource>(music, "titleAudioSource");
+        Assert.Equal("TitleMusicState", State(music));
+        Assert.True(title.isPlaying);
+        Assert.Equal("silence", title.clip.name);   // TitlePlaylist's track
+
+        StandIn.PressAction("UIBack");   // back at the prompt replays the anime video
+        Frames(50);
+        Assert.Equal("TitleScreenAnimeCinematicState", State(Title));
+        Assert.Equal("StoppedMusicState", State(music));
+        Assert.False(title.isPlaying);
+
+        Frames(120);   // the video ends: back to the prompt and its music
+        Assert.Equal("TitleScreenStartPromptState", State(Title));
+        Assert.True(title.isPlaying);
+    }
 }
