@@ -143,4 +143,18 @@ public class TitleTests
         Assert.Equal("TitleScreenStartPromptState", State(Title));
         Assert.True(title.isPlaying);
     }
+
+    [Fact]
+    public void AnAchievementIsKeptOnceInTheProfileAcrossLaunches()
+    {
+        StartGame(true);
+        Assert.True(PlayerProfile.Achievements.IsInitialized());   // GameController.Awake, with the platform stats (not available)
+        PlayerProfile.Achievements.RecordAchievementID("ach_first_blood");
+        PlayerProfile.Achievements.RecordAchievementID("ach_first_blood");
+
+        Launch(true);
+        Assert.True(PlayerProfile.Achievements.IsInitialized());
+        PlayerProfile.GetSaveData(out var data, out var path);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(JsonUtility.ToJson(data), "ach_first_blood"));
+    }
 }
