@@ -149,6 +149,14 @@ namespace Host
             }
             StandIn.Wire(roots);
             Layout(root);
+            foreach (var srConsole in roots.Select(r => r.GetComponent<Peltetix.SRRW.SRConsole>()).Where(c => c))   // its parts in its hidden container; its input field's UI event
+            {
+                T Part<T>(string field) => (T)typeof(Peltetix.SRRW.SRConsole).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(srConsole);
+                var container = Part<GameObject>("container");
+                foreach (var part in new[] { "scrollRect", "outputText", "inputField" }) Part<Component>(part).transform.SetParent(container.transform, false);
+                container.SetActive(false);
+                Part<TMPro.TMP_InputField>("inputField").onSubmit.AddListener(_ => srConsole.OnInputSubmit());
+            }
             foreach (var r in roots) r.SetActive(true);
             return roots;
         }

@@ -157,4 +157,42 @@ public class TitleTests
         PlayerProfile.GetSaveData(out var data, out var path);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(JsonUtility.ToJson(data), "ach_first_blood"));
     }
+
+    [Fact]
+    public void TheConsoleOpensOnFiveBackquotesAndRunsCommandsOnTheTitle()
+    {
+        StartGame(true);
+        var console = Object.FindObjectOfType<SRConsole>();
+        var input = Field<TMPro.TMP_InputField>(console, "inputField");
+        void Enter(string command)
+        {
+            input.text = command;
+            StandIn.PressKey(KeyCode.Return);
+            Frames(1);
+        }
+        try
+        {
+            for (int i = 0; i < 4; i++) { StandIn.PressKey(KeyCode.BackQuote); Frames(1); }
+            Assert.False(Field<GameObject>(console, "container").activeSelf);
+            StandIn.PressKey(KeyCode.BackQuote);
+            Frames(1);
+            Assert.True(Field<GameObject>(console, "container").activeSelf);
+
+            Enter("titledebug on");
+            Assert.True(Field<GameObject>(Title, "debugButtonsRoot").activeSelf);
+            Enter("print");      // needs a game: none on the title
+            Enter("warp 9");
+            var output = Field<TMPro.TextMeshProUGUI>(console, "outputText").text;
+            Assert.Contains("Title screen debug buttons on.", output);
+            Assert.Contains("Requires active game.", output);
+            Assert.Contains("Unknown command.", output);
+            Assert.Contains("outputText: <b>titledebug on</b>", Screen());
+
+            StandIn.PressKey(KeyCode.Escape);
+            Frames(1);
+            Assert.False(Field<GameObject>(console, "container").activeSelf);
+            Assert.DoesNotContain("titledebug", Screen());
+        }
+        finally { Rewired.ReInput.players.GetPlayer(0).controllers.maps.SetAllMapsEnabled(true); }   // the console takes the player's input while open
+    }
 }
