@@ -226,4 +226,40 @@ public class CombatTests
         Assert.IsType<NextRoundEvent>(RunUntil(combat, e => Executes(e, bite) || e is NextRoundEvent, u => null));
         Assert.DoesNotContain(slash.GetValidTargets(), g => g.Contains(Position.Z1));
     }
+
+    [Fact]
+    public void TheAIAimsAtTheTargetItsActionPrefers()
+    {
+        var combat = Start(out _);
+        var bear = combat.GetUnitAtPosition(Position.A2);
+        bear.Unit.CurrentHealth = 30;
+        RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam, u => null);
+        // ca_grunt: pw_bite on the hero with the lowest health
+        foreach (var grunt in new[] { Position.Z1, Position.Z2 }.Select(combat.GetUnitAtPosition))
+        {
+            Assert.Equal("pw_bite", grunt.CurrentPowerExecution.power.Power.Power.ID);
+            Assert.Equal(bear, grunt.CurrentPowerExecution.target);
+            Assert.Equal(bear.Position, Assert.Single(grunt.CurrentPowerExecution.GetTargetGroup()));
+        }
+    }
+
+    [Fact]
+    public void WhenEveryHeroDiesTheCombatIsLost()
+    {
+        var combat = Start(out var game);
+        foreach (var hero in combat.PlayerTeam.Units)
+        {
+            hero.Unit.CurrentShield = 0;
+            hero.Unit.CurrentArmor = 0;
+            hero.Unit.CurrentHealth = 1;
+        }
+        Squad defeatedBy = null;
+        game.OnCombatDefeat += (c, squad) => defeatedBy = squad;
+
+        RunUntil(combat, e => combat.Finished, u => null);
+        Assert.Equal(ResultType.Defeat, combat.Result);
+        Assert.All(combat.GetPlayerUnits(), u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
+        game.BeginEndingCombat(); // the combat screen then shows its defeat panel
+        Assert.Equal(combat.EnemyTeam.Squad, defeatedBy);
+    }
 }
