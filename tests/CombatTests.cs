@@ -262,4 +262,19 @@ public class CombatTests
         game.BeginEndingCombat(); // the combat screen then shows its defeat panel
         Assert.Equal(combat.EnemyTeam.Squad, defeatedBy);
     }
+
+    [Fact]
+    public void ASquadThatCannotPayForTheRetreatStaysInTheCombat()
+    {
+        var combat = Start(out var game);
+        var credits = game.GetResourceType("credits");
+        game.ChangePlayerResources("credits", 5 - game.PlayerResources[credits]); // less than the retreat cost, 10
+        RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam && combat.Time.Rounds == 1, u => null);
+
+        Assert.False(combat.CanPlayerRetreat());
+        combat.BeginPlayerRetreat();
+        Assert.Equal(5, game.PlayerResources[credits]);
+        Assert.False(combat.IsPlayerRetreating());
+        Assert.All(combat.PlayerTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Ready, u.State));
+    }
 }
