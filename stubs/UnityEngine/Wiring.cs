@@ -56,11 +56,11 @@ namespace UnityEngine
 
         static Dictionary<Type, Component> sceneControllers = new Dictionary<Type, Component>();
 
-        // A template or prefab made for a plain GameObject/Transform field carries the game component its users ask it for
-        // (an object pool's cell, a prefab's view), as the scene's prefab would: added and wired on the first ask.
+        // A template or prefab made for a plain GameObject/Transform field carries the component its users ask it for
+        // (an object pool's cell, a prefab's audio source), as the scene's prefab would: added and wired on the first ask.
         internal static Component AddExpectedPart(GameObject go, Type type)
         {
-            if (!IsController(type) || type.IsAbstract) return null;
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || typeof(Transform).IsAssignableFrom(type)) return null;
             Component part;
             suspended++;
             try
@@ -108,26 +108,19 @@ namespace UnityEngine
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object, or a game behaviour of that
-        // type on an ancestor (a view pointing back at its owner). A field of a base type (a panel, a button) asks for a part of its own.
+        // A component this one most likely points at: another of that type on its own object, or a game behaviour of
+        // exactly that type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
-            for (var t = c.transform; t != null; t = t.parent)
+            var own = c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+            if (own || !IsController(type)) return own;
+            for (var t = c.transform.parent; t != null; t = t.parent)
             {
-                var found = t.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+                var found = t.gameObject.components.FirstOrDefault(x => x.GetType() == type);
                 if (found) return found;
-                if (!IsController(type) || IsBaseType(type)) return null;
             }
             return null;
-        }
-
-        static readonly Dictionary<Type, bool> baseTypes = new Dictionary<Type, bool>();
-        static bool IsBaseType(Type type)
-        {
-            if (!baseTypes.TryGetValue(type, out var isBase))
-                baseTypes[type] = isBase = type.Assembly.GetTypes().Any(t => t != type && type.IsAssignableFrom(t));
-            return isBase;
         }
 
         static bool IsCopySource(string fieldName)
