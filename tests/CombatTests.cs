@@ -1,8 +1,11 @@
 using System;
+using System.IO;
+using System.Threading;
 using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using static Peltetix.SRRW.Engine.Combat;
 
@@ -114,31 +117,60 @@ public class CombatTests
         Assert.Null(game.ActiveCombat);
     }
 
+    // The scene root's GameController playing the game: StartGame makes it the pending game, which the
+    // GameController of the next scene loaded takes up (the Title scene holds one).
+    static GameController ControllerOf(SRRWGame game)
+    {
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        return GameController.FindInScene();
+    }
+
+    // GameController.RewindSave; the save is written in the background (a save asked for while one is being
+    // written is skipped): wait for it, as the frames of a round do.
+    static void RewindSave(GameController controller, int round)
+    {
+        var path = GameController.GetSavePath(round % 2 == 0 ? GameController.REWINDSAVE_EVEN_FILENAME : GameController.REWINDSAVE_ODD_FILENAME);
+        var before = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+        controller.RewindSave(round);
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(path) && File.GetLastWriteTimeUtc(path) > before, 5000));
+        Thread.Sleep(50);
+    }
+
     [Fact]
-    public void RewindLoadsTheCombatBackToTheStartOfTheRound()
+    public void RewindLoadsTheCombatBackToTheStartOfThePreviousRound()
     {
         var combat = Start(out var game);
+        var controller = ControllerOf(game);
+        Assert.Equal(game, controller.Game);
         var wolf = combat.GetUnitAtPosition(Position.A1);
-        var slash = PowerOf(wolf, "pw_slash");
-        RunUntil(combat, e => e is NextRoundEvent, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
-        // CombatController on the next round: GameController.RewindSave(round + 1) writes the game to rewindsave1
-        var path = GameController.GetSavePath(GameController.REWINDSAVE_ODD_FILENAME, true);
-        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        Func<CombatUnit, (CombatUnitPower, CombatUnit)?> slashZ1 = u => u == wolf ? (PowerOf(wolf, "pw_slash"), combat.GetUnitAtPosition(Position.Z1)) : null;
         var grunt = combat.GetUnitAtPosition(Position.Z1).Unit;
+
+        // As the CombatController does: a rewind save when the combat is configured and at each next round.
+        RewindSave(controller, combat.Time.Rounds + 1);
+        var nextRound = RunUntil(combat, e => e is NextRoundEvent, slashZ1);
+        RewindSave(controller, combat.Time.Rounds + 1);
         float health = grunt.CurrentHealth, shield = grunt.CurrentShield;
-        RunUntil(combat, e => e is NextRoundEvent && combat.Time.Rounds == 2, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
+        combat.ProcessCombatEvent(nextRound);
+        nextRound = RunUntil(combat, e => e is NextRoundEvent, slashZ1);
+        RewindSave(controller, combat.Time.Rounds + 1);
+        combat.ProcessCombatEvent(nextRound);
         Assert.True(grunt.CurrentHealth < health);
 
-        // GameController.RewindLoad(1): the save read back and a game made from it
-        var rewound = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
-        var again = rewound.ActiveCombat;
-        Assert.Equal(1, again.Time.Rounds);
-        Assert.Equal(health, again.GetUnitAtPosition(Position.Z1).Unit.CurrentHealth);
-        Assert.Equal(shield, again.GetUnitAtPosition(Position.Z1).Unit.CurrentShield);
-        Assert.IsType<NextRoundEvent>(again.GetNextCombatEvent());
-        RunUntil(again, e => e is ExecutePowerEvent, u => u.Position == Position.A1 ? (PowerOf(u, "pw_slash"), again.GetUnitAtPosition(Position.Z1)) : null);
-        Assert.Equal(1, again.Time.Rounds);
-        Assert.Equal(0, again.GetPlayerUnits().Count(u => u.State == CombatUnit.UnitState.Dead));
+        controller.RewindLoad(combat.Time.Rounds); // CombatController.Rewind in round 2
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        var rewound = GameController.FindInScene().Game.ActiveCombat;
+        Assert.Equal(1, rewound.Time.Rounds);
+        Assert.Equal(health, rewound.GetUnitAtPosition(Position.Z1).Unit.CurrentHealth);
+        Assert.Equal(shield, rewound.GetUnitAtPosition(Position.Z1).Unit.CurrentShield);
+        Assert.IsType<NextRoundEvent>(rewound.GetNextCombatEvent());
+        RunUntil(rewound, e => e is ExecutePowerEvent, u => u.Position == Position.A1 ? (PowerOf(u, "pw_slash"), rewound.GetUnitAtPosition(Position.Z1)) : null);
     }
 
     [Fact]
