@@ -11,11 +11,13 @@ using static Peltetix.SRRW.Engine.Combat;
 
 public class CombatTests
 {
-    // A new game's squad against sq_grunts (two grunts in front, Z1 and Z2, and a gunner behind, Y1), started as the map does.
+    // A new game's squad engaging sq_grunts (two grunts in front, Z1 and Z2, and a gunner behind, Y1) as on the
+    // map: the enemy squad's encounter event comes up, and its first option fights.
     static Combat Start(out SRRWGame game)
     {
         game = Play.NewGame();
-        game.StartCombatAgainst(new Squad(game, game.GetEnemySquadData("sq_grunts"), "sq_grunts"), null, null);
+        game.PlayerSquad.EngageSquad(game.GetOrGenerateEnemySquad("sq_grunts"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
         return game.ActiveCombat;
     }
 
@@ -88,11 +90,14 @@ public class CombatTests
         Assert.Equal(ResultType.Victory, combat.Result);
         Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
 
+        var squad = combat.EnemyTeam.Squad;
         game.BeginEndingCombat();
         game.FinishEndingCombat();
         Assert.Equal(creditsBefore + 10, game.PlayerResources[credits]); // rw_combat: credits 10, tech 5
         Assert.Equal(techBefore + 5, game.PlayerResources[tech]);
         Assert.Null(game.ActiveCombat);
+        Assert.DoesNotContain(squad, game.ActiveEnemySquads);
+        Assert.Equal("ev_post_combat", game.EventDirector.ActiveEvent?.EventStageData.id); // the squad's post-combat event
     }
 
     [Fact]
