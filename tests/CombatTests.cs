@@ -314,4 +314,17 @@ public class CombatTests
         Assert.False(combat.IsPlayerRetreating());
         Assert.All(combat.PlayerTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Ready, u.State));
     }
+
+    [Fact]
+    public void AHealRestoresItsAmountOfHealthAndBuffsTheHealer()
+    {
+        var combat = Start(out _);
+        CombatUnit fox = combat.GetUnitAtPosition(Position.B1), wolf = combat.GetUnitAtPosition(Position.A1);
+        var heal = PowerOf(fox, "pw_heal");
+        wolf.Unit.CurrentHealth = wolf.Unit.MaximumHealth - 50;
+
+        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, heal), u => u == fox ? (heal, wolf) : null));
+        Assert.Equal(wolf.Unit.MaximumHealth - 20, wolf.Unit.CurrentHealth); // pw_heal: 30
+        Assert.Contains(fox.Unit.Effects, e => e.Effect.ID == "eff_focus"); // its source effect
+    }
 }
