@@ -64,6 +64,7 @@ namespace Host
                 var panel = button.VisibilityControlPanel;
                 if (panel == null || panel.transform.parent != button.transform) continue;
                 shown.Add(panel.gameObject);
+                button.gameObject.SetActive(true);   // a template button too: its visibility panel hides it
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
