@@ -1,8 +1,10 @@
 // Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
 
 public class BaseTests
@@ -125,5 +127,73 @@ public class BaseTests
         game.ToggleDemoteEquipmentMetaUnlock(rifle, true);
         Assert.False(game.IsMetaUnlockPromoted(rifle));
         Assert.True(game.IsMetaUnlockDemoted(rifle));
+    }
+
+    // The Game scene on a new non-tutorial game (the rebel base), entered through the GameController as the title does, then
+    // the building's state as RebelBaseMapState.EnterBuilding sets it (walking up to the door needs the base's map composition).
+    static MapController Building(SRRWGame game, System.Func<MapController, object> state)
+    {
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        Host.Program.Frames(300);
+        var map = Object.FindObjectOfType<MapController>();
+        typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(map, state(map));
+        Host.Program.Frames(60);
+        return map;
+    }
+
+    static T Cell<T>(MapController map, System.Func<T, bool> which) where T : NavigableButton
+    {
+        var cell = map.GetComponentsInChildren<T>(true).First(c => c.IsVisible && which(c));
+        cell.Highlight(true);
+        return cell;
+    }
+
+    [Fact]
+    public void BarracksUpgradeButtonBuysTheHighlightedPerk()
+    {
+        var game = Base();
+        game.ChangePlayerResources("insight", 4);
+        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").SelectUpgradeButton();
+        Host.Program.Frames(120);
+        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
+        Assert.Equal(1, Res(game, "insight"));
+    }
+
+    [Fact]
+    public void BarracksUpgradeButtonIsOffWhenThePerkIsUnaffordable()
+    {
+        var game = Base();
+        game.ChangePlayerResources("insight", 2);
+        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        Assert.False(Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").IsUpgradeButtonEnabled);
+    }
+
+    [Fact]
+    public void ExchangeUnlockButtonRecruitsTheHero()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 4);
+        var map = Building(game, m => new MapController.RebelBasePurchaseMetaUnlockState(m));
+        Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_recruit").SelectUnlockButton();
+        Host.Program.Frames(600);
+        Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
+        Assert.Equal(0, Res(game, "prestige"));
+    }
+
+    [Fact]
+    public void CaveUnlocksItsSquadPerkThenActivatesIt()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 5);
+        var map = Building(game, m => new MapController.RebelBaseActivateSquadPerkState(m, "cave"));
+        Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_focus").SelectUnlockButton();
+        Host.Program.Frames(300);
+        Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
+        Host.Program.Frames(300);
+        Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
     }
 }
