@@ -139,10 +139,13 @@ public class BaseTests
         GameController.FindInScene().StartGame(game);
         Host.Program.Frames(300);
         var map = Object.FindObjectOfType<MapController>();
-        typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(map, state(map));
+        StateProperty.SetValue(map, state(map));
         Host.Program.Frames(60);
         return map;
     }
+
+    static readonly PropertyInfo StateProperty = typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance);
+    static object State(MapController map) => StateProperty.GetValue(map);
 
     static T Cell<T>(MapController map, System.Func<T, bool> which) where T : NavigableButton
     {
@@ -195,5 +198,23 @@ public class BaseTests
         Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
         Host.Program.Frames(300);
         Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
+    }
+
+    [Fact]
+    public void BaseDialoguePopupShowsEachLineThenReturnsToTheBase()
+    {
+        var game = Base();
+        var map = Building(game, m => new MapController.RebelBaseMapState(m, false, false));
+        game.TriggerBaseDialogue(game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear")); // as EnterBuilding(Dialogue) does
+        var popup = map.GetComponentInChildren<DialoguePopup>(true);
+        var shown = new List<string>();
+        for (var i = 0; i < 3 && State(map) is MapController.RebelBaseDialogueState; i++)
+        {
+            Host.Program.Frames(60);
+            shown.Add(popup.GetComponentsInChildren<TMPro.TMP_Text>(true).Single(t => t.name == "dialogueText").text);
+            popup.SelectConfirm();
+        }
+        Assert.Equal(new[] { "Another planet, another fight.", "I will be right behind you." }, shown);
+        Assert.IsType<MapController.RebelBaseMapState>(State(map));
     }
 }
