@@ -113,6 +113,7 @@ namespace Host
                 var panel = button.VisibilityControlPanel;
                 if (panel == null || panel.transform.parent != button.transform) continue;
                 shown.Add(panel.gameObject);
+                button.gameObject.SetActive(true);   // a template button too: its visibility panel hides it
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
             // a button group holds its owner's buttons (it finds them among its children)
