@@ -96,6 +96,7 @@ namespace Host
             }
             StandIn.Wire(roots);
             Layout(root);
+            SceneContents.Fill(roots);
             foreach (var r in roots) r.SetActive(true);
             return roots;
         }

@@ -140,6 +140,7 @@ namespace UnityEngine
                 if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
+            if (typeof(UI.IMaterialModifier).IsAssignableFrom(type) && go.GetComponent<UI.Graphic>() == null) go.AddComponent<UI.Image>();   // a material modifier works on its object's graphic
             go.blankCopySource = blank;
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
             return part;

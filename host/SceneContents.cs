@@ -1,0 +1,78 @@
+// The lists a scene file lays out by hand (positions placed in the editor), which the scene wiring leaves empty:
+// the host's scene table gives them as the scenes hold them, before any Awake.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+
+namespace Host
+{
+    static class SceneContents
+    {
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        // component type name → (list field, how many places; the MissionSelection scene: the six camping places A1..B3
+        // of the camp, and one planet set's places on the planet map)
+        static readonly (string type, string field, int count)[] Positions =
+        {
+            ("CamaraderieMissionSelectController", "campingPositions", 6),
+            ("PlanetSelectionPlanetList", "planetSetPositions", 4),
+        };
+
+        // panels the scenes save shown, that no controller shows (the MissionSelection scene's planet map)
+        static readonly string[] Shown = { "PlanetSelectionPlanetList" };
+
+        public static void Fill(IEnumerable<GameObject> roots)
+        {
+            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => Shown.Contains(c.GetType().Name)))
+                c.gameObject.SetActive(true);
+            // a button's visibility panel is an AnimatingPanel on the button itself: showing the button activates it (a pool's
+            // copies of an inactive template, a hand's cards set inactive then shown through their panels)
+            foreach (var b in roots.SelectMany(r => r.GetComponentsInChildren<NavigableButton>(true)).Where(b => b.VisibilityControlPanel != null && b.VisibilityControlPanel.gameObject != b.gameObject))
+                typeof(NavigableButton).GetField("visibilityControlPanel", Fields).SetValue(b, b.GetComponent<AnimatingPanel>() ?? Panel(b.gameObject));
+            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
+                foreach (var (type, field, count) in Positions.Where(p => p.type == c.GetType().Name))
+                {
+                    var f = c.GetType().GetField(field, Fields);
+                    var list = (IList)f.GetValue(c) ?? (IList)Activator.CreateInstance(f.FieldType);
+                    if (list.Count == 0) Add(list, c, f.FieldType.GetGenericArguments()[0], field, count);
+                    f.SetValue(c, list);
+                }
+        }
+
+        // a new panel with its serializable settings objects, as a saved one has them
+        static AnimatingPanel Panel(GameObject go)
+        {
+            var panel = go.AddComponent<AnimatingPanel>();
+            for (var t = typeof(AnimatingPanel); t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (var f in t.GetFields(Fields | BindingFlags.DeclaredOnly))
+                    if (f.GetValue(panel) == null && f.FieldType.IsClass && f.FieldType.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) && f.FieldType.GetConstructor(Type.EmptyTypes) != null)
+                        f.SetValue(panel, Activator.CreateInstance(f.FieldType));
+            return panel;
+        }
+
+        // count places under the component, or one serializable holder of such a list (its one list field).
+        static void Add(IList list, Component owner, Type type, string name, int count)
+        {
+            if (!typeof(Transform).IsAssignableFrom(type))
+            {
+                var holder = Activator.CreateInstance(type);
+                var f = type.GetFields(Fields).First(x => typeof(IList).IsAssignableFrom(x.FieldType));
+                var places = (IList)Activator.CreateInstance(f.FieldType);
+                Add(places, owner, f.FieldType.GetGenericArguments()[0], name, count);
+                f.SetValue(holder, places);
+                list.Add(holder);
+                return;
+            }
+            for (int i = 0; i < count; i++)
+            {
+                var go = new GameObject(name + i);
+                go.transform.SetParent(owner.transform, false);
+                list.Add(go.transform);
+            }
+        }
+    }
+}
