@@ -1,0 +1,160 @@
+// Title screen jobs (1 title, 26/29 game menu options from the title, 31 console, 32 achievements, 33 music): the Title
+// scene from the host's scene table, run by the stand-in's frame loop and fed input as the host feeds it.
+using System.IO;
+using System.Reflection;
+using Peltetix.SRRW;
+using Peltetix.SRRW.Data;
+using Peltetix.SRRW.Data.Achievements;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class TitleTests
+{
+    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
+    static TitleController Title => Object.FindObjectOfType<TitleController>();
+    static GameMenuController GameMenu => Object.FindObjectOfType<GameMenuController>();
+    static TitleTopMenuButtons TopMenu => Field<TitleTopMenuButtons>(Title, "topMenuButtons");
+
+    static string Screen()
+    {
+        var w = new StringWriter();
+        Host.Commands.Screen(w);
+        return w.ToString();
+    }
+
+    static void Frames(int n) => Host.Program.Frames(n);
+    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
+
+    /// <summary>A fresh player (no profile yet) starts the game: the Title scene, as the host starts it.</summary>
+    static void StartGame(bool introSeen)
+    {
+        Play.Data();
+        Launch(introSeen);
+    }
+
+    /// <summary>The program starts (again, with the same save folder): the profile is read anew.</summary>
+    static void Launch(bool introSeen)
+    {
+        StandIn.Reset();
+        typeof(PlayerProfile).GetField("data", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        PlayerProfile.HasPlayedIntroVideo = introSeen;
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("Title");
+        Frames(30);
+    }
+
+    static void ToTopMenu(bool fresh = true)
+    {
+        if (fresh) StartGame(true); else Launch(true);
+        StandIn.PressAction("UIConfirm");
+        Frames(60);
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+    }
+
+    [Fact]
+    public void FirstRunPlaysTheAnimeVideoThenThePromptLeadsToTheTopMenu()
+    {
+        StartGame(false);
+        Assert.Equal("TitleScreenAnimeCinematicState", State(Title));
+        Frames(90);   // the trailer plays to its end
+        Assert.Equal("TitleScreenStartPromptState", State(Title));
+        Assert.Contains(": Press any button", Screen());
+        Assert.DoesNotContain(": Play", Screen());
+
+        StandIn.PressAction("UIConfirm");
+        Frames(60);
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+        var screen = Screen();
+        foreach (var label in new[] { "Play", "Options", "Credits", "Exit to desktop", "Version 1.0", "1.3.1.0" }) Assert.Contains(": " + label + "\n", screen);
+        Assert.DoesNotContain("Press any button", screen);
+    }
+
+    [Fact]
+    public void ExitToDesktopAsksFirstAndQuitsOnYes()
+    {
+        ToTopMenu();
+        Click(TopMenu.ExitToDesktopButton);
+        Frames(30);
+        Assert.Equal("TitleScreenConfirmExitToDesktopState", State(Title));
+        Assert.Contains("systemDialog/titleText: Title screen confirm exit to desktop popup title", Screen());
+        var dialog = Field<SimpleDialogPopup>(Title, "systemDialog");
+        Click(Field<NavigableButton>(dialog, "rightButton"));   // No: back to the menu
+        Frames(30);
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+        Assert.False(StandIn.QuitRequested);
+
+        Click(TopMenu.ExitToDesktopButton);
+        Frames(30);
+        Click(Field<NavigableButton>(dialog, "leftButton"));
+        Assert.True(StandIn.QuitRequested);
+    }
+
+    static OptionsView Options => Field<OptionsView>(Field<GameMenuView>(GameMenu, "view"), "optionsPanel");
+
+    static NavigableSliderBar OpenAudioOptions(bool fresh)
+    {
+        ToTopMenu(fresh);
+        Click(TopMenu.OptionsButton);
+        Frames(60);
+        Assert.Equal("TitleScreenOptionsState", State(Title));
+        Assert.Equal("GameMenuOptionsState", State(GameMenu));
+        Click(Field<NavigableButton>(Options, "audioOptionsButton"));
+        Frames(30);
+        return Field<NavigableSliderBar>(Field<AudioOptionsController>(Options, "audioOptionsController"), "masterAudioSliderBar");
+    }
+
+    [Fact]
+    public void OptionsFromTheTitleKeepTheVolumeForTheNextLaunch()
+    {
+        var master = OpenAudioOptions(true);
+        Assert.Contains("masterAudioSliderBar/visibilityControlPanel/fillValueText: 0\n", Screen());
+        for (int i = 0; i < 3; i++) Click(Field<NavigableButton>(master, "decrementButton"));
+        Assert.Contains("masterAudioSliderBar/visibilityControlPanel/fillValueText: -3\n", Screen());
+
+        StandIn.PressAction("UIBack");   // leaves the options: the game menu closes, the title menu is back
+        Frames(60);
+        Assert.Equal("GameMenuHiddenState", State(GameMenu));
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+
+        master = OpenAudioOptions(false);
+        Assert.Equal(-3, master.CurrentFill);
+    }
+
+    [Fact]
+    public void TitleMusicPlaysAtThePromptAndStopsForTheAnimeVideo()
+    {
+        StartGame(true);
+        var music = Object.FindObjectOfType<MusicController>();
+        var title = Field<AudioSource>(music, "titleAudioSource");
+        Assert.Equal("TitleMusicState", State(music));
+        Assert.True(title.isPlaying);
+        Assert.Equal("silence", title.clip.name);   // TitlePlaylist's track
+
+        StandIn.PressAction("UIBack");   // back at the prompt replays the anime video
+        Frames(50);
+        Assert.Equal("TitleScreenAnimeCinematicState", State(Title));
+        Assert.Equal("StoppedMusicState", State(music));
+        Assert.False(title.isPlaying);
+
+        Frames(120);   // the video ends: back to the prompt and its music
+        Assert.Equal("TitleScreenStartPromptState", State(Title));
+        Assert.True(title.isPlaying);
+    }
+
+    [Fact]
+    public void AnAchievementIsKeptOnceInTheProfileAcrossLaunches()
+    {
+        StartGame(true);
+        Assert.True(PlayerProfile.Achievements.IsInitialized());   // GameController.Awake, with the platform stats (not available)
+        PlayerProfile.Achievements.RecordAchievementID("ach_first_blood");
+        PlayerProfile.Achievements.RecordAchievementID("ach_first_blood");
+
+        Launch(true);
+        Assert.True(PlayerProfile.Achievements.IsInitialized());
+        PlayerProfile.GetSaveData(out var data, out var path);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(JsonUtility.ToJson(data), "ach_first_blood"));
+    }
+}
