@@ -173,6 +173,7 @@ namespace Host
                 container.SetActive(false);
                 Part<TMPro.TMP_InputField>("inputField").onSubmit.AddListener(_ => srConsole.OnInputSubmit());
             }
+            SceneContents.Fill(roots);
             foreach (var r in roots) r.SetActive(true);
             return roots;
         }
