@@ -45,6 +45,7 @@ namespace UnityEngine
                 asset = new TextAsset(File.ReadAllText(file)) { name = name };
             else if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
+                type = ScriptType(file, type);
                 if (type.IsAbstract) return null;
                 var so = Create<ScriptableObject>(type, null);
                 so.name = name;
@@ -69,6 +70,16 @@ namespace UnityEngine
                 asset.name = name;
             }
             return loadedAssets[key] = asset;
+        }
+
+        // As a Unity asset names its script, a JSON asset may name its concrete type ("m_Script": "Full.Type.Name"): a
+        // timeline's tracks and clips are referenced by their abstract types (TrackAsset, PlayableAsset).
+        static Type ScriptType(string file, Type type)
+        {
+            var name = (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["m_Script"];
+            if (name == null) return type;
+            var script = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+            return script != null && type.IsAssignableFrom(script) ? script : type;
         }
 
         internal static void UnloadAsset(Object asset)

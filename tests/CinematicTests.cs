@@ -1,0 +1,51 @@
+// Map cinematics (job 24): an event option's cinematic, played by the Game scene's map as the program does: the
+// MapController's CinematicMapState loads MapCinematics/<name>.playable and the director drives its tracks.
+using System;
+using System.Reflection;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using Xunit;
+
+public class CinematicTests
+{
+    static bool Until(Func<bool> done, int frames = 600)
+    {
+        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
+        return done();
+    }
+
+    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+    [Fact]
+    public void EventCinematicFlashesShowsItsTextAndEnds()
+    {
+        var game = Play.NewGame();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game); // on to the Game scene, at the tutorial's mission map
+        Assert.True(Until(() => GameController.FindInScene()?.Game == game && !GameController.FindInScene().MapController.IsBusy));
+        var map = GameController.FindInScene().MapController;
+        var cinematics = UnityEngine.Object.FindObjectOfType<MapCinematicsController>();
+        var flash = Field<SpriteRenderer>(cinematics, "screenFlash");
+        string played = null;
+        bool finished = false;
+        game.EventDirector.OnCinematicTriggered += c => played = c.EventOption.EventOptionData.triggerCinematic;
+        game.EventDirector.OnCinematicFinished += () => finished = true;
+
+        game.EventDirector.TriggerEvent(game.GenerateEvent("ev_signal", EventStage.EventPriority.MissionTrigger)); // a passthrough: its option plays mc_signal
+        Assert.True(Until(() => cinematics.IsPlaying));
+        Assert.Equal("mc_signal", played);
+        Assert.True(flash.enabled); // the flash track: white, 0-0.5 s
+        Assert.Equal(Color.white, flash.color);
+        Assert.True(Until(() => !flash.enabled, 60));
+        Assert.Equal("The Imperium is watching", Field<TMPro.TextMeshProUGUI>(map.MapScreenTextPanel, "primaryText").text); // the text track, 0.25-1.75 s
+        Assert.NotEqual(AnimatingPanel.PanelState.Invisible, map.MapScreenTextPanel.State);
+
+        Assert.True(Until(() => finished, 120));
+        Assert.False(cinematics.IsPlaying);
+        Assert.False(game.EventDirector.HasActiveCinematic);
+        Assert.True(Until(() => map.MapScreenTextPanel.State == AnimatingPanel.PanelState.Invisible, 60)); // faded out
+    }
+}
