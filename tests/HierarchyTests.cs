@@ -4,6 +4,7 @@ using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
 
 public class HierarchyTests
@@ -83,5 +84,29 @@ public class HierarchyTests
         game.RemoveEnemySquad(overlord.GetCurrentSquad());
         Assert.False(overlord.Killed);
         Assert.Equal(CascadeType.None, game.AdversaryHierarchy.PendingCascade);
+    }
+
+    [Fact]
+    public void RankRevealedByTheMissionIsShownInAHierarchyEventOnceTheGameHasLoaded()
+    {
+        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain; the map is still loading
+        Assert.True(game.IsLoading);
+        var path = GameController.GetSavePath(GameController.GetSlotFilename(0), true);
+        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
+
+        var stage = loaded.EventDirector.ActiveEvent;
+        Assert.Equal(EventStage.EventType.Hierarchy, stage.Type);
+        Assert.Equal(new[] { "Reveal rank_captain", "Chatter rank_captain You found me, rebels." }, stage.HierarchyEventData.Select(Describe));
+        var captain = At(loaded, "rank_captain");
+        Assert.Same(captain, stage.HierarchyEventData[0].Adversary);
+        Assert.False(captain.Revealed);
+
+        // EventController.HierarchyEventState
+        loaded.EventDirector.PrepareForHierarchyEvent();
+        loaded.EventDirector.ProcessHierarchyEvent(stage);
+        stage.FinishHierarchyEvent();
+        Assert.True(captain.Revealed);
+        Assert.False(loaded.EventDirector.HasActiveEvent);
     }
 }
