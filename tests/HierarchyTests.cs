@@ -6,6 +6,7 @@ using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using Xunit;
+using static Peltetix.SRRW.Engine.Combat;
 
 public class HierarchyTests
 {
@@ -108,5 +109,36 @@ public class HierarchyTests
         stage.FinishHierarchyEvent();
         Assert.True(captain.Revealed);
         Assert.False(loaded.EventDirector.HasActiveEvent);
+    }
+
+    [Fact]
+    public void AdversaryThatDefeatedThePlayerUpjumpsIntoAViableRankInTheDefeatCascade()
+    {
+        var game = Play.NewGame();
+        var captain = At(game, "rank_captain");
+        var other = At(game, "rank_captain_2");
+        game.StartCombatAgainst(captain.GetCurrentSquad(), null, null);
+        var combat = game.ActiveCombat;
+        foreach (var hero in combat.PlayerTeam.Units) { hero.Unit.CurrentShield = 0; hero.Unit.CurrentArmor = 0; hero.Unit.CurrentHealth = 1; }
+        while (!combat.Finished) // the heroes wait and fall
+        {
+            var ev = combat.GetNextCombatEvent();
+            if (ev is ScheduleUnitsEvent s && s.team == combat.PlayerTeam)
+                foreach (var unit in s.units.Where(u => u.State == CombatUnit.UnitState.Ready)) unit.Wait();
+            combat.ProcessCombatEvent(ev);
+        }
+        Assert.Equal(ResultType.Defeat, combat.Result);
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+        Assert.True(captain.PlayerKiller);
+
+        game.AbandonCurrentMission();
+        var deltas = Hierarchy(game).Cascade(out var main);
+        // rank_captain's viable upjump rank holds a concealed adversary: it is killed and the player killer takes its place
+        Assert.Equal(new[] { "Kill rank_captain_2", "Promote rank_captain>rank_captain_2", "Chatter rank_captain_2 I rise!", "Spawn rank_captain" }, deltas.Select(Describe));
+        Assert.Same(other, deltas[0].Adversary);
+        Assert.Same(captain, main);
+        Assert.Same(captain, At(game, "rank_captain_2"));
+        Assert.True(captain.Revealed);
     }
 }
