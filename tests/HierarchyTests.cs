@@ -141,4 +141,18 @@ public class HierarchyTests
         Assert.Same(captain, At(game, "rank_captain_2"));
         Assert.True(captain.Revealed);
     }
+
+    [Fact]
+    public void EventsWaitUntilThePendingCascadeHasBeenShown()
+    {
+        var game = Play.NewGame();
+        game.RemoveEnemySquad(At(game, "rank_captain").GetCurrentSquad());
+        game.EventDirector.TriggerEvent(game.GenerateEvent("ev_cache", EventStage.EventPriority.MissionTrigger));
+        Assert.False(game.EventDirector.HasActiveEvent);
+        Assert.True(game.EventDirector.HasPendingEvents);
+
+        Hierarchy(game).Cascade(out _); // the hierarchy view plays the cascade, then closes
+        game.FinishClosingHierarchy();
+        Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.EventStageData.id);
+    }
 }
