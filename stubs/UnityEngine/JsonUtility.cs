@@ -74,7 +74,7 @@ namespace UnityEngine
 
         static readonly AssetReferenceConverter AssetReference = new AssetReferenceConverter();
 
-        // A UnityEngine.Object field inside serialized data is a path into the resources folder.
+        // A UnityEngine.Object field inside serialized data is a path into the resources folder, or {"path": ...} inside a prefab file.
         sealed class AssetReferenceConverter : JsonConverter
         {
             public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
@@ -82,6 +82,7 @@ namespace UnityEngine
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
                 if (reader.TokenType == JsonToken.String) return StandIn.LoadAsset((string)reader.Value, objectType);
+                if (reader.TokenType == JsonToken.StartObject) return StandIn.PrefabReference((string)Newtonsoft.Json.Linq.JObject.Load(reader)["path"], objectType);
                 reader.Skip();
                 return null;
             }

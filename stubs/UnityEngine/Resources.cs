@@ -32,7 +32,7 @@ namespace UnityEngine
         }
 
         // A TextAsset from any text file; a ScriptableObject from a JSON file of its serialized fields; a prefab (GameObject
-        // or component) as a wired scene-less object; any other asset type as a blank placeholder. Null without a file.
+        // or component) from a prefab file (Prefabs.cs), else as a wired scene-less object; any other asset type as a blank placeholder. Null without a file.
         public static Object LoadAsset(string path, Type type)
         {
             var file = FindResourceFile(path);
@@ -57,6 +57,11 @@ namespace UnityEngine
             else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract || type.IsInterface) return null;
+                if (file.EndsWith(".json"))
+                {
+                    var prefab = LoadPrefab(File.ReadAllText(file), name);
+                    return loadedAssets[key] = type == typeof(GameObject) ? prefab : (Object)prefab.GetComponent(type);
+                }
                 var go = new GameObject(name);
                 SetScene(go, null);
                 asset = type == typeof(GameObject) ? go : (Object)go.AddComponent(type);
