@@ -1,0 +1,63 @@
+using System.Linq;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.Graphics;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class MapViewTests
+{
+    // A new tutorial game started from the title scene; frames until the Game scene's map controller has loaded its map.
+    static MapController OpenTutorialMap(out SRRWGame game)
+    {
+        var data = Play.Data();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        game = GameController.PrepareNewGame(data, Play.Maps(), GameController.NewGameType.Tutorial, "Test", "test.peltetix");
+        GameController.FindInScene().StartGame(game);
+        for (int i = 0; i < 600; i++)
+        {
+            StandIn.Frame();
+            var controller = SceneManager.GetActiveScene().name == "Game" ? GameController.FindInScene().MapController : null;
+            if (controller != null && controller.CurrentMapComposition != null && !game.Waiting) return controller;
+        }
+        throw new Xunit.Sdk.XunitException("the Game scene never loaded its map");
+    }
+
+    [Fact]
+    public void TheMapShowsItsTasksAtTheirPointsAndJoinsItsAreasByTheRecordedDoors()
+    {
+        var composition = OpenTutorialMap(out var game).CurrentMapComposition;
+        var map = game.PlayerSquad.CurrentMap;
+        var actors = Object.FindObjectsOfType<TaskMapActor>();
+        foreach (var task in new[] { map.FindTask("task_cache"), map.FindTask("task_beacon") })
+        {
+            var area = composition.GetArea(task.MapArea.ID);
+            var point = task.MapTaskData.Type == Map.MapTask.TaskType.Core ? area.corePoint : area.taskPointsByReferenceID[task.ReferenceID];
+            Assert.Equal(point.transform.position, actors.Single(a => a.Task == task).Position);
+        }
+        var doors = map.Areas.SelectMany(a => a.Doors).ToList();
+        Assert.Equal(new[] { "d1", "d2", "d3", "d4" }, doors.Select(d => d.ReferenceID).OrderBy(id => id));
+        Assert.All(doors, door => Assert.Same(game.MapMetaData.maps["forest_v1"].GetOtherDoor(door), composition.GetOtherDoor(door)));
+    }
+
+    [Fact]
+    public void SquadsFindTheirWayThroughTheMapsDoors()
+    {
+        var controller = OpenTutorialMap(out var game);
+        var patrol = game.ActiveEnemySquads.Single();
+        var start = game.PlayerSquad.CurrentArea;
+        var toPlayer = patrol.CalculateCurrentBehaviourSummary();
+        Assert.Equal(new[] { "d2" }, toPlayer.path.Select(m => m.Door.ReferenceID).Distinct());
+        game.ActiveMission.Clock.ProcessIncrementClock(toPlayer.hours);
+        Assert.Same(start, patrol.CurrentArea);
+
+        var beacon = game.PlayerSquad.CurrentMap.FindTask("task_beacon");
+        game.PlayerSquad.FastTravelToTask(beacon, false);
+        StandIn.Frame();
+        Assert.Same(beacon.MapArea, game.PlayerSquad.CurrentArea);
+        Assert.Equal(Object.FindObjectsOfType<TaskMapActor>().Single(a => a.Task == beacon).Position, controller.CurrentMapActor.Position);
+    }
+}
