@@ -17,16 +17,22 @@ public class CinematicTests
 
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
-    [Fact]
-    public void EventCinematicFlashesShowsItsTextAndEnds()
+    // The tutorial's new game, started from the title screen's GameController: on to the Game scene, at the mission's map.
+    static MapController Map(out SRRWGame game)
     {
-        var game = Play.NewGame();
+        var started = game = Play.NewGame();
         StandIn.SceneBuilder = Host.Scenes.Build;
         UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
         StandIn.Frame();
-        GameController.FindInScene().StartGame(game); // on to the Game scene, at the tutorial's mission map
-        Assert.True(Until(() => GameController.FindInScene()?.Game == game && !GameController.FindInScene().MapController.IsBusy));
-        var map = GameController.FindInScene().MapController;
+        GameController.FindInScene().StartGame(game);
+        Assert.True(Until(() => GameController.FindInScene()?.Game == started && !GameController.FindInScene().MapController.IsBusy));
+        return GameController.FindInScene().MapController;
+    }
+
+    [Fact]
+    public void EventCinematicFlashesShowsItsTextAndEnds()
+    {
+        var map = Map(out var game);
         var cinematics = UnityEngine.Object.FindObjectOfType<MapCinematicsController>();
         var flash = Field<SpriteRenderer>(cinematics, "screenFlash");
         string played = null;
@@ -47,5 +53,22 @@ public class CinematicTests
         Assert.False(cinematics.IsPlaying);
         Assert.False(game.EventDirector.HasActiveCinematic);
         Assert.True(Until(() => map.MapScreenTextPanel.State == AnimatingPanel.PanelState.Invisible, 60)); // faded out
+    }
+
+    [Fact]
+    public void EndTriggerHandsTheMapBackWhileTheTimelinePlaysOn()
+    {
+        var map = Map(out var game);
+        var cinematics = UnityEngine.Object.FindObjectOfType<MapCinematicsController>();
+        bool finished = false;
+        game.EventDirector.OnCinematicFinished += () => finished = true;
+
+        game.EventDirector.TriggerEvent(game.GenerateEvent("ev_brief", EventStage.EventPriority.MissionTrigger)); // mc_brief: text 0.25-1.75 s, end trigger at 0.5 s
+        Assert.True(Until(() => cinematics.IsPlaying));
+        Assert.True(Until(() => finished, 45));
+        Assert.False(game.EventDirector.HasActiveCinematic);
+        Assert.True(cinematics.IsCinematicActive); // the text is still up
+        Assert.NotEqual(AnimatingPanel.PanelState.Invisible, map.MapScreenTextPanel.State);
+        Assert.True(Until(() => !cinematics.IsCinematicActive, 90));
     }
 }
