@@ -1,18 +1,23 @@
 using System;
+using System.IO;
+using System.Threading;
 using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using static Peltetix.SRRW.Engine.Combat;
 
 public class CombatTests
 {
-    // A new game's squad against sq_grunts (two grunts in front, Z1 and Z2, and a gunner behind, Y1), started as the map does.
+    // A new game's squad engaging sq_grunts (two grunts in front, Z1 and Z2, and a gunner behind, Y1) as on the
+    // map: the enemy squad's encounter event comes up, and its first option fights.
     static Combat Start(out SRRWGame game)
     {
         game = Play.NewGame();
-        game.StartCombatAgainst(new Squad(game, game.GetEnemySquadData("sq_grunts"), "sq_grunts"), null, null);
+        game.PlayerSquad.EngageSquad(game.GetOrGenerateEnemySquad("sq_grunts"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
         return game.ActiveCombat;
     }
 
@@ -85,11 +90,14 @@ public class CombatTests
         Assert.Equal(ResultType.Victory, combat.Result);
         Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
 
+        var squad = combat.EnemyTeam.Squad;
         game.BeginEndingCombat();
         game.FinishEndingCombat();
         Assert.Equal(creditsBefore + 10, game.PlayerResources[credits]); // rw_combat: credits 10, tech 5
         Assert.Equal(techBefore + 5, game.PlayerResources[tech]);
         Assert.Null(game.ActiveCombat);
+        Assert.DoesNotContain(squad, game.ActiveEnemySquads);
+        Assert.Equal("ev_post_combat", game.EventDirector.ActiveEvent?.EventStageData.id); // the squad's post-combat event
     }
 
     [Fact]
@@ -114,31 +122,60 @@ public class CombatTests
         Assert.Null(game.ActiveCombat);
     }
 
+    // The scene root's GameController playing the game: StartGame makes it the pending game, which the
+    // GameController of the next scene loaded takes up (the Title scene holds one).
+    static GameController ControllerOf(SRRWGame game)
+    {
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        return GameController.FindInScene();
+    }
+
+    // GameController.RewindSave; the save is written in the background (a save asked for while one is being
+    // written is skipped): wait for it, as the frames of a round do.
+    static void RewindSave(GameController controller, int round)
+    {
+        var path = GameController.GetSavePath(round % 2 == 0 ? GameController.REWINDSAVE_EVEN_FILENAME : GameController.REWINDSAVE_ODD_FILENAME);
+        var before = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+        controller.RewindSave(round);
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(path) && File.GetLastWriteTimeUtc(path) > before, 5000));
+        Thread.Sleep(50);
+    }
+
     [Fact]
-    public void RewindLoadsTheCombatBackToTheStartOfTheRound()
+    public void RewindLoadsTheCombatBackToTheStartOfThePreviousRound()
     {
         var combat = Start(out var game);
+        var controller = ControllerOf(game);
+        Assert.Equal(game, controller.Game);
         var wolf = combat.GetUnitAtPosition(Position.A1);
-        var slash = PowerOf(wolf, "pw_slash");
-        RunUntil(combat, e => e is NextRoundEvent, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
-        // CombatController on the next round: GameController.RewindSave(round + 1) writes the game to rewindsave1
-        var path = GameController.GetSavePath(GameController.REWINDSAVE_ODD_FILENAME, true);
-        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        Func<CombatUnit, (CombatUnitPower, CombatUnit)?> slashZ1 = u => u == wolf ? (PowerOf(wolf, "pw_slash"), combat.GetUnitAtPosition(Position.Z1)) : null;
         var grunt = combat.GetUnitAtPosition(Position.Z1).Unit;
+
+        // As the CombatController does: a rewind save when the combat is configured and at each next round.
+        RewindSave(controller, combat.Time.Rounds + 1);
+        var nextRound = RunUntil(combat, e => e is NextRoundEvent, slashZ1);
+        RewindSave(controller, combat.Time.Rounds + 1);
         float health = grunt.CurrentHealth, shield = grunt.CurrentShield;
-        RunUntil(combat, e => e is NextRoundEvent && combat.Time.Rounds == 2, u => u == wolf ? (slash, combat.GetUnitAtPosition(Position.Z1)) : null);
+        combat.ProcessCombatEvent(nextRound);
+        nextRound = RunUntil(combat, e => e is NextRoundEvent, slashZ1);
+        RewindSave(controller, combat.Time.Rounds + 1);
+        combat.ProcessCombatEvent(nextRound);
         Assert.True(grunt.CurrentHealth < health);
 
-        // GameController.RewindLoad(1): the save read back and a game made from it
-        var rewound = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
-        var again = rewound.ActiveCombat;
-        Assert.Equal(1, again.Time.Rounds);
-        Assert.Equal(health, again.GetUnitAtPosition(Position.Z1).Unit.CurrentHealth);
-        Assert.Equal(shield, again.GetUnitAtPosition(Position.Z1).Unit.CurrentShield);
-        Assert.IsType<NextRoundEvent>(again.GetNextCombatEvent());
-        RunUntil(again, e => e is ExecutePowerEvent, u => u.Position == Position.A1 ? (PowerOf(u, "pw_slash"), again.GetUnitAtPosition(Position.Z1)) : null);
-        Assert.Equal(1, again.Time.Rounds);
-        Assert.Equal(0, again.GetPlayerUnits().Count(u => u.State == CombatUnit.UnitState.Dead));
+        controller.RewindLoad(combat.Time.Rounds); // CombatController.Rewind in round 2
+        SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        var rewound = GameController.FindInScene().Game.ActiveCombat;
+        Assert.Equal(1, rewound.Time.Rounds);
+        Assert.Equal(health, rewound.GetUnitAtPosition(Position.Z1).Unit.CurrentHealth);
+        Assert.Equal(shield, rewound.GetUnitAtPosition(Position.Z1).Unit.CurrentShield);
+        Assert.IsType<NextRoundEvent>(rewound.GetNextCombatEvent());
+        RunUntil(rewound, e => e is ExecutePowerEvent, u => u.Position == Position.A1 ? (PowerOf(u, "pw_slash"), rewound.GetUnitAtPosition(Position.Z1)) : null);
     }
 
     [Fact]
@@ -225,5 +262,69 @@ public class CombatTests
         var bite = PowerOf(grunt, "pw_bite");
         Assert.IsType<NextRoundEvent>(RunUntil(combat, e => Executes(e, bite) || e is NextRoundEvent, u => null));
         Assert.DoesNotContain(slash.GetValidTargets(), g => g.Contains(Position.Z1));
+    }
+
+    [Fact]
+    public void TheAIAimsAtTheTargetItsActionPrefers()
+    {
+        var combat = Start(out _);
+        var bear = combat.GetUnitAtPosition(Position.A2);
+        bear.Unit.CurrentHealth = 30;
+        RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam, u => null);
+        // ca_grunt: pw_bite on the hero with the lowest health
+        foreach (var grunt in new[] { Position.Z1, Position.Z2 }.Select(combat.GetUnitAtPosition))
+        {
+            Assert.Equal("pw_bite", grunt.CurrentPowerExecution.power.Power.Power.ID);
+            Assert.Equal(bear, grunt.CurrentPowerExecution.target);
+            Assert.Equal(bear.Position, Assert.Single(grunt.CurrentPowerExecution.GetTargetGroup()));
+        }
+    }
+
+    [Fact]
+    public void WhenEveryHeroDiesTheCombatIsLost()
+    {
+        var combat = Start(out var game);
+        foreach (var hero in combat.PlayerTeam.Units)
+        {
+            hero.Unit.CurrentShield = 0;
+            hero.Unit.CurrentArmor = 0;
+            hero.Unit.CurrentHealth = 1;
+        }
+        Squad defeatedBy = null;
+        game.OnCombatDefeat += (c, squad) => defeatedBy = squad;
+
+        RunUntil(combat, e => combat.Finished, u => null);
+        Assert.Equal(ResultType.Defeat, combat.Result);
+        Assert.All(combat.GetPlayerUnits(), u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
+        game.BeginEndingCombat(); // the combat screen then shows its defeat panel
+        Assert.Equal(combat.EnemyTeam.Squad, defeatedBy);
+    }
+
+    [Fact]
+    public void ASquadThatCannotPayForTheRetreatStaysInTheCombat()
+    {
+        var combat = Start(out var game);
+        var credits = game.GetResourceType("credits");
+        game.ChangePlayerResources("credits", 5 - game.PlayerResources[credits]); // less than the retreat cost, 10
+        RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam && combat.Time.Rounds == 1, u => null);
+
+        Assert.False(combat.CanPlayerRetreat());
+        combat.BeginPlayerRetreat();
+        Assert.Equal(5, game.PlayerResources[credits]);
+        Assert.False(combat.IsPlayerRetreating());
+        Assert.All(combat.PlayerTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Ready, u.State));
+    }
+
+    [Fact]
+    public void AHealRestoresItsAmountOfHealthAndBuffsTheHealer()
+    {
+        var combat = Start(out _);
+        CombatUnit fox = combat.GetUnitAtPosition(Position.B1), wolf = combat.GetUnitAtPosition(Position.A1);
+        var heal = PowerOf(fox, "pw_heal");
+        wolf.Unit.CurrentHealth = wolf.Unit.MaximumHealth - 50;
+
+        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, heal), u => u == fox ? (heal, wolf) : null));
+        Assert.Equal(wolf.Unit.MaximumHealth - 20, wolf.Unit.CurrentHealth); // pw_heal: 30
+        Assert.Contains(fox.Unit.Effects, e => e.Effect.ID == "eff_focus"); // its source effect
     }
 }
