@@ -25,6 +25,29 @@ public static class Play
     public static SRRWGame NewGame(GameController.NewGameType type = GameController.NewGameType.Tutorial) =>
         GameController.PrepareNewGame(Data(), Maps(), type, "Test", "test.peltetix");
 
+    // Through the host's scene table: the title's GameController starts a new game as the title does; frames run until done.
+    public static GameController StartFromTitle(GameController.NewGameType type, System.Func<GameController, bool> done, string filename = "test.peltetix")
+    {
+        var data = Data();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(GameController.PrepareNewGame(data, Maps(), type, "Test", filename));
+        return FramesUntil("Game", done);
+    }
+
+    // Frames (at most 10 s) until the named scene's GameController meets done; that controller, or null.
+    public static GameController FramesUntil(string scene, System.Func<GameController, bool> done)
+    {
+        for (int i = 0; i < 600; i++)
+        {
+            StandIn.Frame();
+            var controller = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == scene ? GameController.FindInScene() : null;
+            if (controller != null && done(controller)) return controller;
+        }
+        return null;
+    }
+
     // A non-tutorial game on the mission of the given planet, reached as the rebel base and mission selection reach it.
     public static SRRWGame NewMission(string planetID)
     {

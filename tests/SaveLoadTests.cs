@@ -46,4 +46,23 @@ public class SaveLoadTests
         Assert.Null(loaded.ActiveMission);
         Assert.NotNull(loaded.PlayerSquad);
     }
+
+    [Fact]
+    public void AGameAutoSavedInItsSlotContinuesFromTheTitle()
+    {
+        var slot = GameController.GetSlotFilename(0);
+        var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null, slot);
+        var saved = playing.Game;
+        playing.AutoSave();
+        playing.TransitionToTitleScene();
+        var title = Play.FramesUntil("Title", c => true);
+
+        // TitleScreenLoadGameState
+        title.StartCoroutine(title.LoadGameAsync(slot, title.GameData, Play.Maps()));
+        var loaded = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentMapComposition != null);
+        Assert.NotNull(loaded);
+        Assert.NotSame(saved, loaded.Game);
+        Assert.Equal(slot, loaded.Game.Filename);
+        Assert.Equal(saved.ActiveMission.MissionData.id, loaded.Game.ActiveMission.MissionData.id);
+    }
 }
