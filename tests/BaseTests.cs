@@ -1,8 +1,10 @@
 // Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
 
 public class BaseTests
@@ -125,5 +127,94 @@ public class BaseTests
         game.ToggleDemoteEquipmentMetaUnlock(rifle, true);
         Assert.False(game.IsMetaUnlockPromoted(rifle));
         Assert.True(game.IsMetaUnlockDemoted(rifle));
+    }
+
+    // The Game scene on a new non-tutorial game (the rebel base), entered through the GameController as the title does, then
+    // the building's state as RebelBaseMapState.EnterBuilding sets it (walking up to the door needs the base's map composition).
+    static MapController Building(SRRWGame game, System.Func<MapController, object> state)
+    {
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        Host.Program.Frames(300);
+        var map = Object.FindObjectOfType<MapController>();
+        StateProperty.SetValue(map, state(map));
+        Host.Program.Frames(60);
+        return map;
+    }
+
+    static readonly PropertyInfo StateProperty = typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance);
+    static object State(MapController map) => StateProperty.GetValue(map);
+
+    static T Cell<T>(MapController map, System.Func<T, bool> which) where T : NavigableButton
+    {
+        var cell = map.GetComponentsInChildren<T>(true).First(c => c.IsVisible && which(c));
+        cell.Highlight(true);
+        return cell;
+    }
+
+    [Fact]
+    public void BarracksUpgradeButtonBuysTheHighlightedPerk()
+    {
+        var game = Base();
+        game.ChangePlayerResources("insight", 4);
+        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").SelectUpgradeButton();
+        Host.Program.Frames(120);
+        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
+        Assert.Equal(1, Res(game, "insight"));
+    }
+
+    [Fact]
+    public void BarracksUpgradeButtonIsOffWhenThePerkIsUnaffordable()
+    {
+        var game = Base();
+        game.ChangePlayerResources("insight", 2);
+        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        Assert.False(Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").IsUpgradeButtonEnabled);
+    }
+
+    [Fact]
+    public void ExchangeUnlockButtonRecruitsTheHero()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 4);
+        var map = Building(game, m => new MapController.RebelBasePurchaseMetaUnlockState(m));
+        Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_recruit").SelectUnlockButton();
+        Host.Program.Frames(600);
+        Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
+        Assert.Equal(0, Res(game, "prestige"));
+    }
+
+    [Fact]
+    public void CaveUnlocksItsSquadPerkThenActivatesIt()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 5);
+        var map = Building(game, m => new MapController.RebelBaseActivateSquadPerkState(m, "cave"));
+        Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_focus").SelectUnlockButton();
+        Host.Program.Frames(300);
+        Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
+        Host.Program.Frames(300);
+        Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
+    }
+
+    [Fact]
+    public void BaseDialoguePopupShowsEachLineThenReturnsToTheBase()
+    {
+        var game = Base();
+        var map = Building(game, m => new MapController.RebelBaseMapState(m, false, false));
+        game.TriggerBaseDialogue(game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear")); // as EnterBuilding(Dialogue) does
+        var popup = map.GetComponentInChildren<DialoguePopup>(true);
+        var shown = new List<string>();
+        for (var i = 0; i < 3 && State(map) is MapController.RebelBaseDialogueState; i++)
+        {
+            Host.Program.Frames(60);
+            shown.Add(popup.GetComponentsInChildren<TMPro.TMP_Text>(true).Single(t => t.name == "dialogueText").text);
+            popup.SelectConfirm();
+        }
+        Assert.Equal(new[] { "Another planet, another fight.", "I will be right behind you." }, shown);
+        Assert.IsType<MapController.RebelBaseMapState>(State(map));
     }
 }

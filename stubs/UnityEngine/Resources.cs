@@ -32,7 +32,7 @@ namespace UnityEngine
         }
 
         // A TextAsset from any text file; a ScriptableObject from a JSON file of its serialized fields; a prefab (GameObject
-        // or component) as a wired scene-less object; any other asset type as a blank placeholder. Null without a file.
+        // or component) from a prefab file (Prefabs.cs), else as a wired scene-less object; any other asset type as a blank placeholder. Null without a file.
         public static Object LoadAsset(string path, Type type)
         {
             var file = FindResourceFile(path);
@@ -45,6 +45,7 @@ namespace UnityEngine
                 asset = new TextAsset(File.ReadAllText(file)) { name = name };
             else if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
+                type = ScriptType(file, type);
                 if (type.IsAbstract) return null;
                 var so = Create<ScriptableObject>(type, null);
                 so.name = name;
@@ -57,6 +58,11 @@ namespace UnityEngine
             else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract || type.IsInterface) return null;
+                if (file.EndsWith(".json"))
+                {
+                    var prefab = LoadPrefab(File.ReadAllText(file), name);
+                    return loadedAssets[key] = type == typeof(GameObject) ? prefab : (Object)prefab.GetComponent(type);
+                }
                 var go = new GameObject(name);
                 SetScene(go, null);
                 asset = type == typeof(GameObject) ? go : (Object)go.AddComponent(type);
@@ -69,6 +75,16 @@ namespace UnityEngine
                 asset.name = name;
             }
             return loadedAssets[key] = asset;
+        }
+
+        // As a Unity asset names its script, a JSON asset may name its concrete type ("m_Script": "Full.Type.Name"): a
+        // timeline's tracks and clips are referenced by their abstract types (TrackAsset, PlayableAsset).
+        static Type ScriptType(string file, Type type)
+        {
+            var name = (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["m_Script"];
+            if (name == null) return type;
+            var script = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+            return script != null && type.IsAssignableFrom(script) ? script : type;
         }
 
         internal static void UnloadAsset(Object asset)

@@ -14,7 +14,8 @@ namespace UnityEngine
         // else the one the host placed anywhere in the scene (none there: the scene has none, the fields stay null), and every
         // field asking for that type gets it. Every other null Component/GameObject field gets a new child object (a
         // "template" one inactive, a "prefab" one a scene-less asset), itself wired, down to a depth bound; data assets come
-        // from the resources folder; a rendering or audio asset (material, sprite, clip...) is a blank one; lists stay empty.
+        // from the resources folder; an engine or package asset (material, sprite, clip, font...) not there is a blank one;
+        // lists stay empty.
         public static void Wire(IEnumerable<GameObject> roots)
         {
             var rootList = roots.Where(r => r).ToList();
@@ -27,7 +28,6 @@ namespace UnityEngine
                     if (IsController(f.FieldType) && (!controllers.TryGetValue(f.FieldType, out var known) || !known))
                         controllers[f.FieldType] = f.GetValue(c) as Component is Component set && set ? set : placed.FirstOrDefault(f.FieldType.IsInstanceOfType);
             }
-            sceneControllers = controllers;
             var wired = new HashSet<object>(ReferenceEqualityComparer.Instance);
             suspended++;
             try
@@ -52,25 +52,6 @@ namespace UnityEngine
                 else WireFields(asset, null, 0, none, wired);
             }
             finally { suspended--; }
-        }
-
-        static Dictionary<Type, Component> sceneControllers = new Dictionary<Type, Component>();
-
-        // A template or prefab made for a plain GameObject/Transform field carries the component its users ask it for
-        // (an object pool's cell, a prefab's audio source), as the scene's prefab would: added and wired on the first ask.
-        internal static Component AddExpectedPart(GameObject go, Type type)
-        {
-            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || typeof(Transform).IsAssignableFrom(type)) return null;
-            Component part;
-            suspended++;
-            try
-            {
-                part = go.AddComponent(type);
-                WireFields(part, part, 1, sceneControllers, new HashSet<object>(ReferenceEqualityComparer.Instance));
-            }
-            finally { suspended--; }
-            if (suspended == 0 && go.activeInHierarchy) Activate(go);
-            return part;
         }
 
         static bool IsController(Type t) => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Assembly != typeof(Object).Assembly;
@@ -101,19 +82,21 @@ namespace UnityEngine
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                     value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
-                else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
-                    value = Create<Object>(type, null);
+                if (!value && type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset)
+                    && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))   // a material, sprite, clip, font...: a blank one
+                    value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : Create<Object>(type, null);
                 if (value && value.name == "") value.name = f.Name;
                 if (value) f.SetValue(target, value);
             }
         }
 
-        // A component this one most likely points at: another of that type on its own object, or a game behaviour of
-        // exactly that type on an ancestor (a view pointing back at its owner).
+        // A component this one most likely points at: an engine component of that type on its own object (or a game one
+        // that its type requires), or a game behaviour of exactly that type on an ancestor (a view pointing back at its owner).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
-            var own = c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x));
+            bool required = c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.types.Contains(type));
+            var own = !IsController(type) || required ? c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x)) : null;
             if (own || !IsController(type)) return own;
             for (var t = c.transform.parent; t != null; t = t.parent)
             {
@@ -121,6 +104,19 @@ namespace UnityEngine
                 if (found) return found;
             }
             return null;
+        }
+
+        internal static Component Supply(GameObject go, Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
+            suspended++;
+            try
+            {
+                var c = AddComponent(go, type);
+                WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
+                return c;
+            }
+            finally { suspended--; }
         }
 
         static bool IsCopySource(string fieldName)
@@ -140,7 +136,8 @@ namespace UnityEngine
                 if (IsCopySource(fieldName)) go.SetActiveRaw(false);
             }
             Object part = type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
-            go.blankCopySource = blank;
+            if (typeof(UI.IMaterialModifier).IsAssignableFrom(type) && go.GetComponent<UI.Graphic>() == null) go.AddComponent<UI.Image>();   // a material modifier works on its object's graphic
+            go.suppliesComponents = !(part is Component c0 && !(c0 is Transform)) && IsCopySource(fieldName);
             foreach (var c in go.components.ToList()) WireFields(c, c, depth + 1, controllers, wired);
             return part;
         }
