@@ -79,7 +79,7 @@ namespace Host
 
         // What the scene files hold beyond the wiring's parts: the labels and slider ranges; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
-        static void Layout(GameObject root)
+        static void Layout(GameObject root, HashSet<GameObject> shown)
         {
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
@@ -95,7 +95,6 @@ namespace Host
                         typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);
                     }
                 }
-            var shown = new HashSet<GameObject>();
             foreach (var button in root.GetComponentsInChildren<NavigableButton>(true))
             {
                 button.acceptStandardMouseEvents = true;
@@ -136,6 +135,17 @@ namespace Host
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
                     new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+            // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
+            var shown = new HashSet<GameObject>();
+            foreach (var title in root.GetComponentsInChildren<TitleController>(true))
+            {
+                var panel = new GameObject("saveSlotPanel").AddComponent<TitleSaveSlotPanel>();
+                panel.transform.SetParent(title.transform, false);
+                typeof(TitleController).GetField("saveSlotPanel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(title, panel);
+                var slots = Enumerable.Range(0, 3).Select(i => new GameObject("slot" + i).AddComponent<TitleSaveSlot>()).ToArray();
+                foreach (var slot in slots) { slot.transform.SetParent(panel.transform, false); shown.Add(slot.gameObject); }
+                typeof(TitleSaveSlotPanel).GetField("slots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(panel, slots);
+            }
             var roots = new List<GameObject> { root };
             // Every UI scene holds an EventSystem (the input listeners read EventSystem.current).
             if (name == "GameController") roots.Add(new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)));
@@ -148,7 +158,7 @@ namespace Host
                 roots.Add(c);
             }
             StandIn.Wire(roots);
-            Layout(root);
+            Layout(root, shown);
             foreach (var srConsole in roots.Select(r => r.GetComponent<Peltetix.SRRW.SRConsole>()).Where(c => c))   // its parts in its hidden container; its input field's UI event
             {
                 T Part<T>(string field) => (T)typeof(Peltetix.SRRW.SRConsole).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(srConsole);

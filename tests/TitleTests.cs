@@ -40,6 +40,8 @@ public class TitleTests
     {
         StandIn.Reset();
         typeof(PlayerProfile).GetField("data", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        foreach (var carried in new[] { "pendingGame", "existingGame" })   // no game carried over from another test's scenes
+            typeof(GameController).GetField(carried, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         PlayerProfile.HasPlayedIntroVideo = introSeen;
         StandIn.SceneBuilder = Host.Scenes.Build;
         SceneManager.LoadScene("Title");
@@ -194,5 +196,24 @@ public class TitleTests
             Assert.DoesNotContain("titledebug", Screen());
         }
         finally { Rewired.ReInput.players.GetPlayer(0).controllers.maps.SetAllMapsEnabled(true); }   // the console takes the player's input while open
+    }
+
+    [Fact]
+    public void PlayOnAnEmptySlotStartsANewGameInThatSlot()
+    {
+        ToTopMenu();
+        Click(TopMenu.PlayButton);
+        Frames(30);
+        Assert.Equal("TitleScreenSelectSaveSlotState", State(Title));
+        Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(Screen(), "slotButton/visibilityControlPanel/buttonText: New Game\n").Count);
+
+        var slots = Field<TitleSaveSlot[]>(Field<TitleSaveSlotPanel>(Title, "saveSlotPanel"), "slots");
+        Click(Field<NavigableButton>(slots[1], "slotButton"));
+        // the intro video plays while the game is built on a worker thread, then the scene changes
+        for (var until = System.DateTime.Now.AddSeconds(30); SceneManager.GetActiveScene().name == "Title" && System.DateTime.Now < until;) Frames(10);
+        Assert.Equal("Game", SceneManager.GetActiveScene().name);
+        var game = GameController.FindInScene().Game;
+        Assert.Equal("Saved Game 2", game.Name);
+        Assert.Equal(GameController.GetSlotFilename(1), game.Filename);
     }
 }
