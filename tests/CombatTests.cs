@@ -316,15 +316,18 @@ public class CombatTests
     }
 
     [Fact]
-    public void AHealRestoresItsAmountOfHealthAndBuffsTheHealer()
+    public void AGuardTakesTheHitsAimedAtTheUnitItGuards()
     {
         var combat = Start(out _);
-        CombatUnit fox = combat.GetUnitAtPosition(Position.B1), wolf = combat.GetUnitAtPosition(Position.A1);
-        var heal = PowerOf(fox, "pw_heal");
-        wolf.Unit.CurrentHealth = wolf.Unit.MaximumHealth - 50;
+        CombatUnit wolf = combat.GetUnitAtPosition(Position.A1), bear = combat.GetUnitAtPosition(Position.A2);
+        var guard = PowerOf(bear, "pw_guard");
+        wolf.Unit.CurrentHealth = 40; // the grunts go for the lowest health
+        float wolfShield = wolf.Unit.CurrentShield, bearShield = bear.Unit.CurrentShield;
 
-        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, heal), u => u == fox ? (heal, wolf) : null));
-        Assert.Equal(wolf.Unit.MaximumHealth - 20, wolf.Unit.CurrentHealth); // pw_heal: 30
-        Assert.Contains(fox.Unit.Effects, e => e.Effect.ID == "eff_focus"); // its source effect
+        var bite = RunUntil(combat, e => e is ExecutePowerEvent x && x.powerExecution.power.Power.Power.ID == "pw_bite", u => u == bear ? (guard, wolf) : null);
+        Assert.Equal(wolf, ((ExecutePowerEvent)bite).powerExecution.target);
+        combat.ProcessCombatEvent(bite);
+        Assert.Equal(wolfShield, wolf.Unit.CurrentShield);
+        Assert.True(bear.Unit.CurrentShield < bearShield);
     }
 }
