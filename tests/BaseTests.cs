@@ -58,6 +58,19 @@ public class BaseTests
     }
 
     [Fact]
+    public void LaunchingWithAMissionAlreadyChosenBeginsIt()
+    {
+        var game = Base();
+        game.SetPostRebelBaseMission(game.GetMissionData("m_forest"));
+        Assert.True(game.InRebelBase); // the squad is chosen first
+        Assert.True(game.SkipMissionSelection);
+        game.SetPlayerSquad(game.GetPlayerUnitList());
+        game.LeaveRebelBase();
+        Assert.Equal("m_forest", game.ActiveMission?.MissionData.id); // the squad select's outro loads its map
+        Assert.False(game.SkipMissionSelection);
+    }
+
+    [Fact]
     public void BuyingAHeroPerkSpendsInsightAndGrantsIt()
     {
         var game = Base();
