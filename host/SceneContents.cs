@@ -33,6 +33,12 @@ namespace Host
             // copies of an inactive template, a hand's cards set inactive then shown through their panels)
             foreach (var b in roots.SelectMany(r => r.GetComponentsInChildren<NavigableButton>(true)).Where(b => b.VisibilityControlPanel != null && b.VisibilityControlPanel.gameObject != b.gameObject))
                 typeof(NavigableButton).GetField("visibilityControlPanel", Fields).SetValue(b, b.GetComponent<AnimatingPanel>() ?? Panel(b.gameObject));
+            // a scene's canvas draws through a camera of its own (screen space - camera)
+            foreach (var canvas in roots.SelectMany(r => r.GetComponentsInChildren<Canvas>(true)).Where(c => c.worldCamera == null))
+            {
+                canvas.worldCamera = new GameObject("camera").AddComponent<Camera>();
+                canvas.worldCamera.transform.SetParent(canvas.transform, false);
+            }
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
                 foreach (var (type, field, count) in Positions.Where(p => p.type == c.GetType().Name))
                 {

@@ -1,7 +1,11 @@
 using System.Linq;
+using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Camaraderie;
 using Peltetix.SRRW.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class MissionSelectTests
@@ -37,5 +41,47 @@ public class MissionSelectTests
         Assert.Same(camp, game.CurrentCamaraderieGame);
         camp.EndGame();
         Assert.Contains(game.ActiveMission.MissionData, planets[0].Missions);
+    }
+
+    static string State(object controller) => controller.GetType().GetField("state", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller)?.GetType().Name;
+    // A click on this very object (a pool's copies share their path): its pointer-click handlers, as the host's click runs them.
+    static void Click(Component c)
+    {
+        Assert.True(c.gameObject.activeInHierarchy, "not shown: " + c.name);
+        foreach (var h in c.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current));
+    }
+
+    // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
+    // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission.
+    [Fact]
+    public void TheSceneLeadsFromThePlanetThroughTheCampToTheMission()
+    {
+        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
+        game.LeaveRebelBase();
+        typeof(GameController).GetField("pendingGame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, game);
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("MissionSelection");
+        Host.Program.Frames(300);
+        var selection = Object.FindObjectOfType<MissionSelectionController>();
+        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
+        Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
+        Host.Program.Frames(600);
+
+        var camp = Object.FindObjectOfType<CamaraderieController>();
+        Assert.Equal("CamaraderieUnitSelectedState", State(camp));
+        Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
+        Host.Program.Frames(60);
+        Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
+        Host.Program.Frames(300);
+        Assert.Equal(2, game.CurrentCamaraderieGame.PointsRemaining);
+        StandIn.PressAction("UIBack");
+        Host.Program.Frames(60);
+        Assert.Equal("CamaraderieExitEarlyState", State(camp));
+        Click((Component)typeof(SimpleDialogPopup).GetField("leftButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(camp.View.DialogPopup));
+        Host.Program.Frames(600);
+
+        Assert.Equal("Game", SceneManager.GetActiveScene().name);
+        Assert.Same(game, GameController.FindInScene().Game);
+        Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
     }
 }
