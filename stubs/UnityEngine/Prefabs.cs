@@ -38,7 +38,7 @@ namespace UnityEngine
             foreach (JObject c in data["components"] ?? new JArray())
             {
                 var type = FindType((string)c["type"]) ?? throw new ArgumentException("prefab " + name + ": no component type " + c["type"]);
-                var component = go.GetComponent(type) is Component existing && existing.GetType() == type ? existing : go.AddComponent(type);
+                var component = go.GetComponent(type) ?? go.AddComponent(type);   // (a transform, or one a RequireComponent added)
                 if (!(component is Transform)) parts.Add((component, c["fields"]));
             }
             foreach (JObject child in data["children"] ?? new JArray())
