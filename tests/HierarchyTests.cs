@@ -4,7 +4,9 @@ using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
+using static Peltetix.SRRW.Engine.Combat;
 
 public class HierarchyTests
 {
@@ -83,5 +85,74 @@ public class HierarchyTests
         game.RemoveEnemySquad(overlord.GetCurrentSquad());
         Assert.False(overlord.Killed);
         Assert.Equal(CascadeType.None, game.AdversaryHierarchy.PendingCascade);
+    }
+
+    [Fact]
+    public void RankRevealedByTheMissionIsShownInAHierarchyEventOnceTheGameHasLoaded()
+    {
+        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain; the map is still loading
+        Assert.True(game.IsLoading);
+        var path = GameController.GetSavePath(GameController.GetSlotFilename(0), true);
+        PlatformFileSystem.WriteTextAsync(path, game.Save());
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
+
+        var stage = loaded.EventDirector.ActiveEvent;
+        Assert.Equal(EventStage.EventType.Hierarchy, stage.Type);
+        Assert.Equal(new[] { "Reveal rank_captain", "Chatter rank_captain You found me, rebels." }, stage.HierarchyEventData.Select(Describe));
+        var captain = At(loaded, "rank_captain");
+        Assert.Same(captain, stage.HierarchyEventData[0].Adversary);
+        Assert.False(captain.Revealed);
+
+        // EventController.HierarchyEventState
+        loaded.EventDirector.PrepareForHierarchyEvent();
+        loaded.EventDirector.ProcessHierarchyEvent(stage);
+        stage.FinishHierarchyEvent();
+        Assert.True(captain.Revealed);
+        Assert.False(loaded.EventDirector.HasActiveEvent);
+    }
+
+    [Fact]
+    public void AdversaryThatDefeatedThePlayerUpjumpsIntoAViableRankInTheDefeatCascade()
+    {
+        var game = Play.NewGame();
+        var captain = At(game, "rank_captain");
+        var other = At(game, "rank_captain_2");
+        game.StartCombatAgainst(captain.GetCurrentSquad(), null, null);
+        var combat = game.ActiveCombat;
+        foreach (var hero in combat.PlayerTeam.Units) { hero.Unit.CurrentShield = 0; hero.Unit.CurrentArmor = 0; hero.Unit.CurrentHealth = 1; }
+        while (!combat.Finished) // the heroes wait and fall
+        {
+            var ev = combat.GetNextCombatEvent();
+            if (ev is ScheduleUnitsEvent s && s.team == combat.PlayerTeam)
+                foreach (var unit in s.units.Where(u => u.State == CombatUnit.UnitState.Ready)) unit.Wait();
+            combat.ProcessCombatEvent(ev);
+        }
+        Assert.Equal(ResultType.Defeat, combat.Result);
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+        Assert.True(captain.PlayerKiller);
+
+        game.AbandonCurrentMission();
+        var deltas = Hierarchy(game).Cascade(out var main);
+        // rank_captain's viable upjump rank holds a concealed adversary: it is killed and the player killer takes its place
+        Assert.Equal(new[] { "Kill rank_captain_2", "Promote rank_captain>rank_captain_2", "Chatter rank_captain_2 I rise!", "Spawn rank_captain" }, deltas.Select(Describe));
+        Assert.Same(other, deltas[0].Adversary);
+        Assert.Same(captain, main);
+        Assert.Same(captain, At(game, "rank_captain_2"));
+        Assert.True(captain.Revealed);
+    }
+
+    [Fact]
+    public void EventsWaitUntilThePendingCascadeHasBeenShown()
+    {
+        var game = Play.NewGame();
+        game.RemoveEnemySquad(At(game, "rank_captain").GetCurrentSquad());
+        game.EventDirector.TriggerEvent(game.GenerateEvent("ev_cache", EventStage.EventPriority.MissionTrigger));
+        Assert.False(game.EventDirector.HasActiveEvent);
+        Assert.True(game.EventDirector.HasPendingEvents);
+
+        Hierarchy(game).Cascade(out _); // the hierarchy view plays the cascade, then closes
+        game.FinishClosingHierarchy();
+        Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.EventStageData.id);
     }
 }
