@@ -281,7 +281,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, suppliesComponents = src.suppliesComponents };
             go.SetActiveRaw(src.activeSelf);
             map[src] = go;
             var st = (RectTransform)src.transform;
