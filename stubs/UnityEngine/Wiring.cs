@@ -109,14 +109,16 @@ namespace UnityEngine
         internal static Component Supply(GameObject go, Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
+            Component c;
             suspended++;
             try
             {
-                var c = AddComponent(go, type);
+                c = AddComponent(go, type);
                 WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
-                return c;
             }
             finally { suspended--; }
+            if (c is MonoBehaviour mb && suspended == 0 && go.activeInHierarchy) Awaken(mb);   // on an object in play it is awake, as the prefab's own would be
+            return c;
         }
 
         static bool IsCopySource(string fieldName)
