@@ -52,6 +52,7 @@ public class MapViewTests
         var toPlayer = patrol.CalculateCurrentBehaviourSummary();
         Assert.Equal(new[] { "d2" }, toPlayer.path.Select(m => m.Door.ReferenceID).Distinct());
         game.ActiveMission.Clock.ProcessIncrementClock(toPlayer.hours);
+        for (int i = 0; i < 600 && patrol.CurrentArea != start; i++) StandIn.Frame(); // the patrol's actor walks the path
         Assert.Same(start, patrol.CurrentArea);
 
         var beacon = game.PlayerSquad.CurrentMap.FindTask("task_beacon");

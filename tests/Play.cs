@@ -100,6 +100,7 @@ public static class Play
         map.OnNewPendingAreaTask += (m, task) => { if (!m.Areas.Any(a => Place(a, task, m))) m.FailedAssigningPendingAreaTask(task); };
         map.Initialize();
         game.ActiveMission.Initialize();
+        CloseEvents(game); // the mission's loaded event (a passthrough: the map has finished loading)
         return map;
     }
 }

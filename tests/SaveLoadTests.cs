@@ -51,7 +51,7 @@ public class SaveLoadTests
     public void AGameAutoSavedInItsSlotContinuesFromTheTitle()
     {
         var slot = GameController.GetSlotFilename(0);
-        var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null, slot);
+        var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState", slot);
         var saved = playing.Game;
         playing.AutoSave();
         playing.TransitionToTitleScene();
@@ -59,7 +59,7 @@ public class SaveLoadTests
 
         // TitleScreenLoadGameState
         title.StartCoroutine(title.LoadGameAsync(slot, title.GameData, Play.Maps()));
-        var loaded = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentMapComposition != null);
+        var loaded = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentStateName == "OpenedMapState");
         Assert.NotNull(loaded);
         Assert.NotSame(saved, loaded.Game);
         Assert.Equal(slot, loaded.Game.Filename);

@@ -1,20 +1,13 @@
 using Peltetix.SRRW.UI;
 using Xunit;
 
+// GameController.StartGame's routing (the tutorial's mission map: MapViewTests).
 public class SceneEntryTests
 {
     [Fact]
-    public void ANewTutorialGameLoadsItsMissionMapInTheGameScene()
+    public void ANewNonTutorialGameOpensTheRebelBaseCanteenInTheGameScene()
     {
-        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null);
-        Assert.NotNull(controller); // the map controller loaded the mission map's composition (OnGameConnected → LoadMap)
-        Assert.Equal(controller.Game.ActiveMission.Map, controller.MapController.CurrentMap);
-    }
-
-    [Fact]
-    public void ANewNonTutorialGameGoesToTheGameSceneForTheRebelBase()
-    {
-        var controller = Play.StartFromTitle(GameController.NewGameType.NonTutorial, c => c.Game != null);
+        var controller = Play.StartFromTitle(GameController.NewGameType.NonTutorial, c => c.MapController.CurrentStateName == "RebelBaseCanteenState");
         Assert.NotNull(controller);
         Assert.True(controller.Game.InRebelBase);
         Assert.Null(controller.Game.ActiveMission);
