@@ -88,10 +88,22 @@ namespace Host
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels and slider ranges; a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' asset references that the wiring cannot tell by type or field name, by owner type and field.</summary>
+        public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
+        {
+            ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges and assets; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    field.SetValue(owner, Resources.Load(path, field.FieldType));
+                }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using Xunit;
@@ -142,23 +143,39 @@ public class BaseTests
         Assert.True(game.IsMetaUnlockDemoted(rifle));
     }
 
-    // The Game scene on a new non-tutorial game (the rebel base), entered through the GameController as the title does, then
-    // the building's state as RebelBaseMapState.EnterBuilding sets it (walking up to the door needs the base's map composition).
-    static MapController Building(SRRWGame game, System.Func<MapController, object> state)
+    // The Game scene on a new non-tutorial game, entered through the GameController as the title does: the rebel base,
+    // opening in the canteen.
+    static MapController Canteen(SRRWGame game)
     {
         StandIn.SceneBuilder = Host.Scenes.Build;
         UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
         StandIn.Frame();
         GameController.FindInScene().StartGame(game);
-        Host.Program.Frames(300);
-        var map = Object.FindObjectOfType<MapController>();
-        StateProperty.SetValue(map, state(map));
-        Host.Program.Frames(60);
+        Host.Program.Frames(400);
+        return Object.FindObjectOfType<MapController>();
+    }
+
+    // The player clicks a task point and the squad leader walks into it: the state's handler for the leader's interactor
+    // entering the point's collider (the stand-in has no physics to raise it).
+    static void Enter(MapController map, string taskPointID, int frames = 400)
+    {
+        var collider = map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == taskPointID).GetComponent<MapTaskPointCollider>();
+        var state = State(map);
+        typeof(MapController.MapState).GetField("lastClickedInteractable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(state, collider);
+        state.GetType().GetMethod("OnEnterMapTaskPoint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(state, new object[] { collider });
+        Host.Program.Frames(frames);
+    }
+
+    // Out of the canteen into the rebel base, and into one of its buildings.
+    static MapController Building(SRRWGame game, string building)
+    {
+        var map = Canteen(game);
+        Enter(map, "exit");
+        Enter(map, building, 60);
         return map;
     }
 
-    static readonly PropertyInfo StateProperty = typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance);
-    static object State(MapController map) => StateProperty.GetValue(map);
+    static object State(MapController map) => typeof(MapController).GetProperty("State", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
 
     static T Cell<T>(MapController map, System.Func<T, bool> which) where T : NavigableButton
     {
@@ -172,7 +189,7 @@ public class BaseTests
     {
         var game = Base();
         game.ChangePlayerResources("insight", 4);
-        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        var map = Building(game, "barracks");
         Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").SelectUpgradeButton();
         Host.Program.Frames(120);
         Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
@@ -184,7 +201,7 @@ public class BaseTests
     {
         var game = Base();
         game.ChangePlayerResources("insight", 2);
-        var map = Building(game, m => new MapController.RebelBasePurchaseHeroPerkState(m));
+        var map = Building(game, "barracks");
         Assert.False(Cell<HeroPerkPurchasePanelCell>(map, c => c.HeroPerkData.id == "hp_wolf_2").IsUpgradeButtonEnabled);
     }
 
@@ -193,7 +210,7 @@ public class BaseTests
     {
         var game = Base();
         game.ChangePlayerResources("prestige", 4);
-        var map = Building(game, m => new MapController.RebelBasePurchaseMetaUnlockState(m));
+        var map = Building(game, "exchange");
         Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_recruit").SelectUnlockButton();
         Host.Program.Frames(600);
         Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
@@ -205,7 +222,7 @@ public class BaseTests
     {
         var game = Base();
         game.ChangePlayerResources("prestige", 5);
-        var map = Building(game, m => new MapController.RebelBaseActivateSquadPerkState(m, "cave"));
+        var map = Building(game, "cave");
         Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_focus").SelectUnlockButton();
         Host.Program.Frames(300);
         Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
@@ -214,11 +231,25 @@ public class BaseTests
     }
 
     [Fact]
-    public void BaseDialoguePopupShowsEachLineThenReturnsToTheBase()
+    public void TheBaseOpensInTheCanteenWhoseExitLeadsToTheBuildings()
+    {
+        var map = Canteen(Base());
+        Assert.IsType<MapController.RebelBaseCanteenState>(State(map));
+        Enter(map, "exit");
+        Assert.IsType<MapController.RebelBaseMapState>(State(map));
+        Assert.Equal("rebel_base_v1", map.CurrentMapComposition.name);
+        Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.Launch, map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == "launch").BuildingType);
+        Enter(map, "barracks", 60);
+        Assert.IsType<MapController.RebelBasePurchaseHeroPerkState>(State(map));
+    }
+
+    [Fact]
+    public void ACanteenDialoguePointShowsEachLineThenIsDone()
     {
         var game = Base();
-        var map = Building(game, m => new MapController.RebelBaseMapState(m, false, false));
-        game.TriggerBaseDialogue(game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear")); // as EnterBuilding(Dialogue) does
+        var map = Canteen(game);
+        var point = map.CurrentMapComposition.taskPoints.Single(t => t.BuildingType == Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.Dialogue);
+        Enter(map, point.taskPointID, 60);
         var popup = map.GetComponentInChildren<DialoguePopup>(true);
         var shown = new List<string>();
         for (var i = 0; i < 3 && State(map) is MapController.RebelBaseDialogueState; i++)
@@ -228,6 +259,7 @@ public class BaseTests
             popup.SelectConfirm();
         }
         Assert.Equal(new[] { "Another planet, another fight.", "I will be right behind you." }, shown);
-        Assert.IsType<MapController.RebelBaseMapState>(State(map));
+        Assert.IsType<MapController.RebelBaseCanteenState>(State(map));
+        Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.DialogueComplete, point.BuildingType);
     }
 }
