@@ -64,6 +64,10 @@ public class MissionSelectTests
         Host.Program.Frames(300);
         var selection = Object.FindObjectOfType<MissionSelectionController>();
         Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
+        var screen = new System.IO.StringWriter();
+        Host.Commands.Screen(screen);
+        Assert.Contains("/highlightedPlanetNameText: Verdis", screen.ToString());
+        Assert.Contains("/bossNameText: Warlord Khet", screen.ToString()); // the boss preview of the highlighted planet
         Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
         Host.Program.Frames(600);
 
