@@ -113,9 +113,9 @@ public class CamaraderieTests
     [Fact]
     public void CampOnTheMissionMapEndsWithThePostCampEvent()
     {
-        var game = Play.NewGame();
+        var game = Play.NewMission("pl_forest");
         Assert.False(game.CanStartCamaraderieGame());
-        game.AllowCamaraderieGame();
+        Play.OpenMap(game); // the mission's initial logic ml_camp allows the camp
         Assert.True(game.CanStartCamaraderieGame());
         EventStage triggered = null;
         game.EventDirector.OnEventTriggered += e => triggered = e;
