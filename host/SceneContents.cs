@@ -1,5 +1,5 @@
-// The lists a scene file lays out by hand (positions placed in the editor), which the scene wiring leaves empty:
-// the host's scene table gives them as the scenes hold them, before any Awake.
+// More of what the scene files hold, after the wiring and the layout and before any Awake: the planet map's places (a
+// list laid out by hand), panels saved shown, buttons' visibility panels on the buttons themselves, canvases' cameras.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,11 +14,9 @@ namespace Host
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        // component type name → (list field, how many places; the MissionSelection scene: the six camping places A1..B3
-        // of the camp, and one planet set's places on the planet map)
+        // component type name → (list field, how many places; the MissionSelection scene: one planet set's places on the planet map)
         static readonly (string type, string field, int count)[] Positions =
         {
-            ("CamaraderieMissionSelectController", "campingPositions", 6),
             ("PlanetSelectionPlanetList", "planetSetPositions", 4),
         };
 
