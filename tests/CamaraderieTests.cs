@@ -123,4 +123,25 @@ public class CamaraderieTests
         Assert.Equal("ev_post_camp", triggered?.EventStageData.id);
         Assert.False(game.CanStartCamaraderieGame());
     }
+
+    // The game is saved during the camp (GameController.Save on its game) and loaded back: the camp goes on where it was.
+    [Fact]
+    public void ACampSavedMidwayLoadsBackWhereItWas()
+    {
+        var game = AtCamp();
+        var camp = game.CurrentCamaraderieGame;
+        var bear = Hand(camp, "hero_bear").Unit;
+        PlayCard(camp, "hero_wolf", "card_joke", bear);
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), UnityEngine.JsonUtility.FromJson<SRRWGameSave>(UnityEngine.JsonUtility.ToJson(game.Save())), false);
+
+        var loadedCamp = loaded.CurrentCamaraderieGame;
+        Assert.Equal(2, loadedCamp.PointsRemaining);
+        var wolf = Hand(loadedCamp, "hero_wolf");
+        Assert.Equal(2, loaded.GetAffection(wolf.Unit, Hand(loadedCamp, "hero_bear").Unit));
+        Assert.Equal(new[] { "card_bandage", "card_rest" }, wolf.Cards.Select(c => ((CamaraderieGame.Card)c).BaseCard.CamaraderieCardData.id));
+        PlayCard(loadedCamp, "hero_fox", "card_bandage", wolf.Unit);
+        Assert.Equal(1, loadedCamp.PointsRemaining);
+        loadedCamp.EndGame();
+        Assert.True(loaded.IsOnMission());
+    }
 }
