@@ -76,9 +76,12 @@ namespace UnityEngine
         // --- life cycle
         static bool Live(MonoBehaviour mb) => !mb.destroyed && !mb.gameObject.destroyed;
 
+        static readonly List<MonoBehaviour> toStart = new List<MonoBehaviour>();
+
         static void Awaken(MonoBehaviour mb)
         {
             mb.awoken = true;
+            toStart.Add(mb);
             Call(mb, "Awake");
             if (Live(mb) && mb.enabled && mb.gameObject.activeInHierarchy && !mb.onEnableCalled) Enable(mb);
         }
@@ -133,9 +136,10 @@ namespace UnityEngine
         {
             for (int round = 0; round < 10; round++)
             {
-                var pending = behaviours.Where(mb => mb.awoken && !mb.started && Live(mb) && mb.isActiveAndEnabled).ToList();
-                if (pending.Count == 0) return;
-                foreach (var mb in pending)
+                toStart.RemoveAll(mb => mb.started || !Live(mb));
+                var ready = toStart.Where(mb => mb.isActiveAndEnabled).ToList();
+                if (ready.Count == 0) return;
+                foreach (var mb in ready)
                     if (!mb.started && Live(mb) && mb.isActiveAndEnabled) { mb.started = true; Call(mb, "Start"); }
             }
         }
@@ -143,7 +147,7 @@ namespace UnityEngine
         static void RunMessage(string name)
         {
             foreach (var mb in behaviours.ToArray())
-                if (mb.started && Live(mb) && mb.isActiveAndEnabled) Call(mb, name);
+                if (mb.started && FindMethod(mb.GetType(), name, false) != null && Live(mb) && mb.isActiveAndEnabled) Call(mb, name);
         }
 
         // --- components

@@ -137,7 +137,7 @@ namespace UnityEngine
         {
             foreach (var go in objects.ToArray()) go.destroyed = true;
             foreach (var c in behaviours) c.destroyed = true;
-            objects.Clear(); roots.Clear(); behaviours.Clear(); coroutines.Clear(); pendingDestroys.Clear();
+            objects.Clear(); roots.Clear(); behaviours.Clear(); toStart.Clear(); coroutines.Clear(); pendingDestroys.Clear();
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
             queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
