@@ -88,7 +88,14 @@ namespace Host
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels and slider ranges; a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
+        public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
+        {
+            ["TutorialTakeoverView.tutorialTakeoverPanel"] = ("showCloseButtonOnLastPage", true),
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges and settings; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -98,6 +105,8 @@ namespace Host
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
+                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var setting))
+                        part.GetType().GetField(setting.field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, setting.value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();

@@ -1,0 +1,47 @@
+// Tutorials (job 25): a tutorial triggered in the Game scene opens the takeover with its pages (TutorialTakeovers/<name>);
+// its close button finishes the tutorial, which the game menu's tutorials list then shows.
+using System.IO;
+using System.Reflection;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using Xunit;
+
+public class TutorialTests
+{
+    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
+    static void Frames(int n) => Host.Program.Frames(n);
+    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
+    static string Screen()
+    {
+        var w = new StringWriter();
+        Host.Commands.Screen(w);
+        return w.ToString();
+    }
+
+    [Fact]
+    public void ATriggeredTutorialOpensItsTakeoverAndClosingItFinishesIt()
+    {
+        var game = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting).Game;
+        var takeover = Object.FindObjectOfType<TutorialTakeoverController>();
+        var panel = takeover.View.TutorialTakeoverPanel;
+        game.TriggerTutorial(game.Rules.tutorialCanteen);
+        Frames(60);
+        Assert.Equal("TutorialTakeoverActiveState", State(takeover));
+        Assert.Equal("tt_canteen", panel.TutorialAddress);
+        Assert.Single(panel.Asset.pages);
+        Assert.True(panel.IsLastPage);
+        Assert.Contains("pageCounterText: 1/1\n", Screen());
+
+        Click(Field<NavigableButton>(panel, "closeButton"));
+        Frames(60);
+        Assert.Equal("TutorialTakeoverHiddenState", State(takeover));
+        Assert.False(game.HasPendingTutorial());
+        Assert.Equal(new[] { "tt_canteen" }, game.GetAllTutorialsSeen());
+        Assert.DoesNotContain("pageCounterText", Screen());
+
+        game.TriggerTutorial(game.Rules.tutorialCanteen);   // once seen, not again
+        Frames(10);
+        Assert.Equal("TutorialTakeoverHiddenState", State(takeover));
+    }
+}
