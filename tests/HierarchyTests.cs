@@ -4,7 +4,6 @@ using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Engine.Adversary;
 using Peltetix.SRRW.UI;
-using UnityEngine;
 using Xunit;
 using static Peltetix.SRRW.Engine.Combat;
 
@@ -88,27 +87,30 @@ public class HierarchyTests
     }
 
     [Fact]
-    public void RankRevealedByTheMissionIsShownInAHierarchyEventOnceTheGameHasLoaded()
+    public void RankRevealedByTheMissionIsShownInAHierarchyEventOnceTheMapHasLoaded()
     {
-        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain; the map is still loading
+        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain
+        var captain = At(game, "rank_captain");
+        EventStage stage = null;
+        bool revealedBefore = true;
+        game.EventDirector.OnEventTriggered += s =>
+        {
+            if (s.Type != EventStage.EventType.Hierarchy) return;
+            stage = s;
+            revealedBefore = captain.Revealed;
+            // EventController.HierarchyEventState
+            game.EventDirector.PrepareForHierarchyEvent();
+            game.EventDirector.ProcessHierarchyEvent(s);
+            s.FinishHierarchyEvent();
+        };
         Assert.True(game.IsLoading);
-        var path = GameController.GetSavePath(GameController.GetSlotFilename(0), true);
-        PlatformFileSystem.WriteTextAsync(path, game.Save());
-        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), false);
+        Play.OpenMap(game); // the mission's loaded event finishes loading the map
 
-        var stage = loaded.EventDirector.ActiveEvent;
-        Assert.Equal(EventStage.EventType.Hierarchy, stage.Type);
         Assert.Equal(new[] { "Reveal rank_captain", "Chatter rank_captain You found me, rebels." }, stage.HierarchyEventData.Select(Describe));
-        var captain = At(loaded, "rank_captain");
         Assert.Same(captain, stage.HierarchyEventData[0].Adversary);
-        Assert.False(captain.Revealed);
-
-        // EventController.HierarchyEventState
-        loaded.EventDirector.PrepareForHierarchyEvent();
-        loaded.EventDirector.ProcessHierarchyEvent(stage);
-        stage.FinishHierarchyEvent();
+        Assert.False(revealedBefore);
         Assert.True(captain.Revealed);
-        Assert.False(loaded.EventDirector.HasActiveEvent);
+        Assert.False(game.EventDirector.HasActiveEvent);
     }
 
     [Fact]
