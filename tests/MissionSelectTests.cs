@@ -51,6 +51,23 @@ public class MissionSelectTests
         foreach (var h in c.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current));
     }
 
+    // The MissionSelection scene for the game, as GameController.TransitionToMissionSelectionScene opens it.
+    static MissionSelectionController OpenScene(SRRWGame game)
+    {
+        typeof(GameController).GetField("pendingGame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, game);
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene("MissionSelection");
+        Host.Program.Frames(300);
+        return Object.FindObjectOfType<MissionSelectionController>();
+    }
+
+    static string Screen()
+    {
+        var screen = new System.IO.StringWriter();
+        Host.Commands.Screen(screen);
+        return screen.ToString();
+    }
+
     // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
     // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission.
     [Fact]
@@ -58,16 +75,11 @@ public class MissionSelectTests
     {
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);
         game.LeaveRebelBase();
-        typeof(GameController).GetField("pendingGame", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, game);
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        SceneManager.LoadScene("MissionSelection");
-        Host.Program.Frames(300);
-        var selection = Object.FindObjectOfType<MissionSelectionController>();
+        var selection = OpenScene(game);
         Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
-        var screen = new System.IO.StringWriter();
-        Host.Commands.Screen(screen);
-        Assert.Contains("/highlightedPlanetNameText: Verdis", screen.ToString());
-        Assert.Contains("/bossNameText: Warlord Khet", screen.ToString()); // the boss preview of the highlighted planet
+        var screen = Screen();
+        Assert.Contains("/highlightedPlanetNameText: Verdis", screen);
+        Assert.Contains("/bossNameText: Warlord Khet", screen); // the boss preview of the highlighted planet
         Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
         Host.Program.Frames(600);
 
@@ -87,5 +99,21 @@ public class MissionSelectTests
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
         Assert.Same(game, GameController.FindInScene().Game);
         Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
+    }
+
+    // After the tutorial planet is won, the map shows it liberated, joined by lines to the next set's planets, which
+    // alone can be picked: the first of them is highlighted.
+    [Fact]
+    public void AWonPlanetStaysOnTheMapButOnlyTheNextSetCanBePicked()
+    {
+        var game = Play.NewGame();
+        game.ActiveMission.TriggerPlanetSuccess();
+        game.EndMission();
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
+        var selection = OpenScene(game);
+        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
+        Assert.Contains("/planetStateText: Planet select planet state liberated", Screen());
+        Assert.Equal(2, Object.FindObjectsOfType<PlanetSelectionPlanetLine>().Length);
+        Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
     }
 }
