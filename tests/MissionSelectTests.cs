@@ -44,6 +44,7 @@ public class MissionSelectTests
     }
 
     static string State(object controller) => controller.GetType().GetField("state", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller)?.GetType().Name;
+
     // A click on this very object (a pool's copies share their path): its pointer-click handlers, as the host's click runs them.
     static void Click(Component c)
     {
