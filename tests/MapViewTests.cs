@@ -3,27 +3,16 @@ using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 public class MapViewTests
 {
-    // A new tutorial game started from the title scene; frames until the Game scene's map controller has loaded its map.
+    // A new tutorial game started from the title scene, until the Game scene's map controller has loaded its map.
     static MapController OpenTutorialMap(out SRRWGame game)
     {
-        var data = Play.Data();
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        game = GameController.PrepareNewGame(data, Play.Maps(), GameController.NewGameType.Tutorial, "Test", "test.peltetix");
-        GameController.FindInScene().StartGame(game);
-        for (int i = 0; i < 600; i++)
-        {
-            StandIn.Frame();
-            var controller = SceneManager.GetActiveScene().name == "Game" ? GameController.FindInScene().MapController : null;
-            if (controller != null && controller.CurrentMapComposition != null && !game.Waiting) return controller;
-        }
-        throw new Xunit.Sdk.XunitException("the Game scene never loaded its map");
+        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting);
+        game = controller.Game;
+        return controller.MapController;
     }
 
     [Fact]
