@@ -5,6 +5,7 @@
 // component on it, as a prefab file's fileID does. Fields not written keep their defaults, as in Unity; no wiring.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace UnityEngine
@@ -46,12 +47,7 @@ namespace UnityEngine
             return go;
         }
 
-        static Type FindType(string fullName)
-        {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-                if (assembly.GetType(fullName) is Type t) return t;
-            return null;
-        }
+        static Type FindType(string fullName) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null);
 
         // A {"path": ...} reference read while a prefab file is loading: the object at that path, or its component of the type.
         internal static Object PrefabReference(string path, Type type)
