@@ -72,7 +72,8 @@ public static class Play
     }
 
     // What MapController.LoadMapCoroutine does once the map's composition is loaded: door colliders get their doors,
-    // pending area tasks a free task point (or the core point) whose tags fit, then the map and mission initialize.
+    // pending area tasks a free task point (or the core point) whose tags fit, then the map and mission initialize and the
+    // event controller passes the mission's landing.
     // The composition's areas, doors and points are those the MapMetaData asset records for it.
     public static Map OpenMap(SRRWGame game)
     {
@@ -100,6 +101,8 @@ public static class Play
         map.OnNewPendingAreaTask += (m, task) => { if (!m.Areas.Any(a => Place(a, task, m))) m.FailedAssigningPendingAreaTask(task); };
         map.Initialize();
         game.ActiveMission.Initialize();
+        // the mission's landing (a passthrough that ends the loading), as the event controller passes it
+        if (game.EventDirector.ActiveEvent is EventStage { Type: EventStage.EventType.Passthrough } landing) game.EventDirector.ProcessPassthroughEvent(landing);
         return map;
     }
 }
