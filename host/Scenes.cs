@@ -88,6 +88,12 @@ namespace Host
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
         };
 
+        /// <summary>The scenes' asset references that the wiring cannot tell by type or field name, by owner type and field.</summary>
+        public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
+        {
+            ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+        };
+
         /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
         /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
         public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
@@ -95,10 +101,16 @@ namespace Host
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = ("showCloseButtonOnLastPage", true),
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges and settings; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets and settings; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    field.SetValue(owner, Resources.Load(path, field.FieldType));
+                }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
