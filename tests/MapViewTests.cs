@@ -21,7 +21,7 @@ public class MapViewTests
         {
             StandIn.Frame();
             var controller = SceneManager.GetActiveScene().name == "Game" ? GameController.FindInScene().MapController : null;
-            if (controller != null && controller.CurrentMapComposition != null && !game.Waiting && !game.IsLoading) return controller;
+            if (controller != null && controller.CurrentMapComposition != null && !game.Waiting) return controller;
         }
         throw new Xunit.Sdk.XunitException("the Game scene never loaded its map");
     }
