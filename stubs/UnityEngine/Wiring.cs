@@ -82,9 +82,8 @@ namespace UnityEngine
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                     value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
-                if (!value && type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset)
-                    && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))   // a material, sprite, clip, font...: a blank one
-                    value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : Create<Object>(type, null);
+                else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
+                    value = Create<Object>(type, null);
                 if (value && value.name == "") value.name = f.Name;
                 if (value) f.SetValue(target, value);
             }
