@@ -170,6 +170,7 @@ namespace Host
                 var c = new GameObject("SRConsole");
                 c.SetActive(false);
                 c.AddComponent(console);
+                new GameObject("CheatCodeController", typeof(CheatCodeController)).transform.SetParent(c.transform, false);   // the console's cheat codes
                 roots.Add(c);
             }
             PlaceStagePoints(root);

@@ -216,4 +216,23 @@ public class TitleTests
         Assert.Equal("Saved Game 2", game.Name);
         Assert.Equal(GameController.GetSlotFilename(1), game.Filename);
     }
+
+    [Fact]
+    public void TheQuickCodesCheatTogglesTheTitleDebugButtonsAndAWrongButtonStartsOver()
+    {
+        StartGame(true);
+        var debugButtons = Field<GameObject>(Title, "debugButtonsRoot");
+        void Enter(params string[] buttons) { foreach (var b in buttons) { StandIn.PressAction(b); Frames(2); } }
+        string[] code = { "Up", "Up", "Down", "Down", "Left", "Right", "Left", "Right", "B", "B", "A", "A" };
+
+        Enter(code[..6]);
+        Enter("A");   // wrong: the sequence starts over
+        Enter(code[6..]);
+        Assert.False(debugButtons.activeSelf);
+
+        Enter(code);
+        Assert.True(debugButtons.activeSelf);
+        Enter(code);
+        Assert.False(debugButtons.activeSelf);
+    }
 }

@@ -99,12 +99,7 @@ namespace Rewired
         public bool GetButtonDown(string actionName) => Active && Known(actionName) && StandIn.IsActionDown(actionName);
         public bool GetButtonUp(string actionName) => Active && Known(actionName) && StandIn.IsActionUp(actionName);
 
-        public bool GetAnyButtonDown()
-        {
-            if (!Active) return false;
-            foreach (var action in ReInput.mapping.Actions) if (StandIn.IsActionDown(action.name)) return true;
-            return false;
-        }
+        public bool GetAnyButtonDown() => Active && StandIn.AnyActionDown();   // every action the host feeds is one of the game's
 
         public float GetAxis(string actionName)
         {

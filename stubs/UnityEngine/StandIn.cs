@@ -107,6 +107,7 @@ namespace UnityEngine
         public static bool IsActionDown(string action) => actionsNow.Contains(action);
         public static bool IsActionHeld(string action) => actionsNow.Contains(action);
         public static bool IsActionUp(string action) => actionsBefore.Contains(action) && !actionsNow.Contains(action);
+        public static bool AnyActionDown() => actionsNow.Count > 0;
 
         internal static bool KeyHeld(KeyCode key) => keysNow.Contains(key);
         internal static bool KeyDown(KeyCode key) => keysDown.Contains(key);
