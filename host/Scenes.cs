@@ -52,6 +52,11 @@ namespace Host
 
         public static IEnumerable<GameObject> Build(string scene)
         {
+            StandIn.SuppliedLayout = part =>   // a pooled cell's prefab holds its group's buttons as the scenes do; a group already awake knows a new button
+            {
+                foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
+                if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
+            };
             if (DevRoots.Contains(scene))
                 return Root(scene, Find(scene), Array.Empty<string>());
             if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
@@ -94,22 +99,39 @@ namespace Host
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges and assets; a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
+        public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
+        {
+            ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
+        };
+
+        /// <summary>The scenes' other settings of a part (by owner type and field): its serialized fields and their values.</summary>
+        public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
+        {
+            ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },   // a squad of three
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, settings, assets and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                FieldInfo Field(string key) => owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
-                {
-                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    field.SetValue(owner, Resources.Load(path, field.FieldType));
-                }
+                    Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
+                foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                    Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+            }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
+                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var settings))
+                        foreach (var (name, value) in settings)
+                            part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
@@ -127,18 +149,30 @@ namespace Host
                 button.gameObject.SetActive(true);   // a template button too: its visibility panel hides it
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
-            // a button group holds its owner's buttons (it finds them among its children)
-            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
-            {
-                var parts = Serialized(owner).Select(p => p.part).Where(c => c.transform.parent == owner.transform).ToList();
-                var groups = parts.OfType<NavigableButtonGroup>().ToList();
-                if (groups.Count == 1)
-                    foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
-            }
+            // a button group holds its owner's buttons (it finds them among its children), and its object pools' containers
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true)) GroupButtons(owner);
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
                 if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
             foreach (var part in InactiveParts.Select(Find).Where(t => t != null))
                 foreach (var c in root.GetComponentsInChildren(part, true)) c.gameObject.SetActive(false);
+        }
+
+        static void GroupButtons(MonoBehaviour owner)
+        {
+            var parts = Serialized(owner).Select(p => p.part).Where(c => c.transform.parent == owner.transform).ToList();
+            var groups = parts.OfType<NavigableButtonGroup>().ToList();
+            if (groups.Count != 1) return;
+            foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
+            foreach (var container in Pools(owner).Select(pool => PoolTemplate.GetValue(pool) as Transform).Where(t => t && t.parent.parent == owner.transform))
+                container.parent.SetParent(groups[0].transform, false);
+        }
+
+        static readonly FieldInfo PoolTemplate = typeof(Peltetix.SRRW.ObjectPool).GetField("template", BindingFlags.Instance | BindingFlags.NonPublic);
+        static IEnumerable<Peltetix.SRRW.ObjectPool> Pools(Component c)
+        {
+            for (var t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.FieldType == typeof(Peltetix.SRRW.ObjectPool) && f.GetValue(c) is Peltetix.SRRW.ObjectPool pool) yield return pool;
         }
 
         static IEnumerable<(FieldInfo field, Component part)> Serialized(Component c)

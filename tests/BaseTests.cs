@@ -167,11 +167,11 @@ public class BaseTests
     }
 
     // Out of the canteen into the rebel base, and into one of its buildings.
-    static MapController Building(SRRWGame game, string building)
+    static MapController Building(SRRWGame game, string building, int frames = 60)
     {
         var map = Canteen(game);
         Enter(map, "exit");
-        Enter(map, building, 60);
+        Enter(map, building, frames);
         return map;
     }
 
@@ -261,5 +261,25 @@ public class BaseTests
         Assert.Equal(new[] { "Another planet, another fight.", "I will be right behind you." }, shown);
         Assert.IsType<MapController.RebelBaseCanteenState>(State(map));
         Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.DialogueComplete, point.BuildingType);
+    }
+
+    [Fact]
+    public void LaunchTakesTheChosenHeroesOnToMissionSelection()
+    {
+        var game = Base();
+        var map = Building(game, "launch", 400);
+        foreach (var cell in map.GetComponentsInChildren<SquadUnitSelectorCell>(true).Where(c => c.ActiveUnit != null).ToList())
+        {
+            cell.Highlight(true); // the hero steps into a slot
+            Host.Program.Frames(5);
+            cell.Select(true);
+            Host.Program.Frames(30);
+        }
+        map.GetComponentInChildren<HeroPerkSelectPanel>(true).ContinueButton.Select(true); // their starting perks, then launch
+        Host.Program.Frames(600);
+        Assert.Equal("MissionSelection", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.False(game.InRebelBase);
+        Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
+        Assert.Equal("normal", game.GetCurrentDifficulty().id);
     }
 }

@@ -106,6 +106,9 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Set by the host: lays out a supplied part as its scene's prefab holds it (as the scene builder does a scene).</summary>
+        public static Action<Component> SuppliedLayout;
+
         internal static Component Supply(GameObject go, Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
@@ -114,6 +117,7 @@ namespace UnityEngine
             {
                 var c = AddComponent(go, type);
                 WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
+                SuppliedLayout?.Invoke(c);
                 return c;
             }
             finally { suspended--; }
