@@ -105,13 +105,15 @@ namespace Host
             ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
-        /// <summary>The scenes' other settings of a part (by owner type and field): its serialized fields and their values.</summary>
+        /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
-            ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },   // a squad of three
+            ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
+            ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, settings, assets and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
