@@ -18,6 +18,9 @@ namespace Host
         static readonly (string type, string field, int count)[] Positions =
         {
             ("PlanetSelectionPlanetList", "planetSetPositions", 4),
+            // the Game scene's combat targeting: a cell container and a world-space cell a combat position
+            ("CombatPositionTargetingController", "positionContainers", 12),
+            ("CombatPositionTargetingController", "worldSpacePositionControllers", 12),
         };
 
         // panels the scenes save shown, that no controller shows (the MissionSelection scene's planet map)
@@ -25,6 +28,14 @@ namespace Host
 
         public static void Fill(IEnumerable<GameObject> roots)
         {
+            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
+                foreach (var (type, field, count) in Positions.Where(p => p.type == c.GetType().Name))
+                {
+                    var f = c.GetType().GetField(field, Fields);
+                    var list = (IList)f.GetValue(c) ?? (IList)Activator.CreateInstance(f.FieldType);
+                    if (list.Count == 0) Add(list, c, f.FieldType.GetGenericArguments()[0], field, count);
+                    f.SetValue(c, list);
+                }
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => Shown.Contains(c.GetType().Name)))
                 c.gameObject.SetActive(true);
             // a button's visibility panel is an AnimatingPanel on the button itself: showing the button activates it (a pool's
@@ -37,14 +48,6 @@ namespace Host
                 canvas.worldCamera = new GameObject("camera").AddComponent<Camera>();
                 canvas.worldCamera.transform.SetParent(canvas.transform, false);
             }
-            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
-                foreach (var (type, field, count) in Positions.Where(p => p.type == c.GetType().Name))
-                {
-                    var f = c.GetType().GetField(field, Fields);
-                    var list = (IList)f.GetValue(c) ?? (IList)Activator.CreateInstance(f.FieldType);
-                    if (list.Count == 0) Add(list, c, f.FieldType.GetGenericArguments()[0], field, count);
-                    f.SetValue(c, list);
-                }
         }
 
         // a new panel with its serializable settings objects, as a saved one has them
@@ -58,10 +61,11 @@ namespace Host
             return panel;
         }
 
-        // count places under the component, or one serializable holder of such a list (its one list field).
+        // count places under the component (a part's places wired, under a parent of their own), or one serializable holder of
+        // such a list (its one list field).
         static void Add(IList list, Component owner, Type type, string name, int count)
         {
-            if (!typeof(Transform).IsAssignableFrom(type))
+            if (!typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
                 var holder = Activator.CreateInstance(type);
                 var f = type.GetFields(Fields).First(x => typeof(IList).IsAssignableFrom(x.FieldType));
@@ -71,12 +75,17 @@ namespace Host
                 list.Add(holder);
                 return;
             }
+            var parent = typeof(Component).IsAssignableFrom(type) && !typeof(Transform).IsAssignableFrom(type) ? new GameObject(name) : owner.gameObject;
+            if (parent != owner.gameObject) parent.transform.SetParent(owner.transform, false);
             for (int i = 0; i < count; i++)
             {
                 var go = new GameObject(name + i);
-                go.transform.SetParent(owner.transform, false);
-                list.Add(go.transform);
+                go.transform.SetParent(parent.transform, false);
+                list.Add(type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type));
             }
+            if (parent == owner.gameObject) return;
+            StandIn.Wire(new[] { parent });   // a place carrying a part is wired as the scene's parts are; a button takes mouse clicks
+            foreach (var button in parent.GetComponentsInChildren<NavigableButton>(true)) button.acceptStandardMouseEvents = true;
         }
     }
 }
