@@ -88,16 +88,37 @@ namespace Host
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels and slider ranges; a button's content sits in its visibility panel and takes mouse
-        // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
-        static void Layout(GameObject root)
+        /// <summary>The scenes' asset references that the wiring cannot tell by type or field name, by owner type and field.</summary>
+        public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
+            ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+        };
+
+        /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
+        public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
+        {
+            ["TutorialTakeoverView.tutorialTakeoverPanel"] = ("showCloseButtonOnLastPage", true),
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets and settings; a button's content sits in its visibility panel and takes mouse
+        // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
+        static void Layout(GameObject root, HashSet<GameObject> shown)
+        {
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    field.SetValue(owner, Resources.Load(path, field.FieldType));
+                }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
+                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var setting))
+                        part.GetType().GetField(setting.field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, setting.value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
@@ -106,7 +127,6 @@ namespace Host
                         typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);
                     }
                 }
-            var shown = new HashSet<GameObject>();
             foreach (var button in root.GetComponentsInChildren<NavigableButton>(true))
             {
                 button.acceptStandardMouseEvents = true;
@@ -151,6 +171,17 @@ namespace Host
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
                     new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+            // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
+            var shown = new HashSet<GameObject>();
+            foreach (var title in root.GetComponentsInChildren<TitleController>(true))
+            {
+                var panel = new GameObject("saveSlotPanel").AddComponent<TitleSaveSlotPanel>();
+                panel.transform.SetParent(title.transform, false);
+                typeof(TitleController).GetField("saveSlotPanel", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(title, panel);
+                var slots = Enumerable.Range(0, 3).Select(i => new GameObject("slot" + i).AddComponent<TitleSaveSlot>()).ToArray();
+                foreach (var slot in slots) { slot.transform.SetParent(panel.transform, false); shown.Add(slot.gameObject); }
+                typeof(TitleSaveSlotPanel).GetField("slots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(panel, slots);
+            }
             var roots = new List<GameObject> { root };
             // Every UI scene holds an EventSystem (the input listeners read EventSystem.current).
             if (name == "GameController") roots.Add(new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)));
@@ -164,7 +195,7 @@ namespace Host
             }
             PlaceStagePoints(root);
             StandIn.Wire(roots);
-            Layout(root);
+            Layout(root, shown);
             foreach (var srConsole in roots.Select(r => r.GetComponent<Peltetix.SRRW.SRConsole>()).Where(c => c))   // its parts in its hidden container; its input field's UI event
             {
                 T Part<T>(string field) => (T)typeof(Peltetix.SRRW.SRConsole).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(srConsole);

@@ -113,14 +113,35 @@ public class CamaraderieTests
     [Fact]
     public void CampOnTheMissionMapEndsWithThePostCampEvent()
     {
-        var game = Play.NewGame();
+        var game = Play.NewMission("pl_forest");
         Assert.False(game.CanStartCamaraderieGame());
-        game.AllowCamaraderieGame();
+        Play.OpenMap(game); // the mission's initial logic ml_camp allows the camp
         Assert.True(game.CanStartCamaraderieGame());
         EventStage triggered = null;
         game.EventDirector.OnEventTriggered += e => triggered = e;
         game.StartCamaraderieGame(game.Rules.postCamaraderieGameEvent).EndGame();
         Assert.Equal("ev_post_camp", triggered?.EventStageData.id);
         Assert.False(game.CanStartCamaraderieGame());
+    }
+
+    // The game is saved during the camp (GameController.Save on its game) and loaded back: the camp goes on where it was.
+    [Fact]
+    public void ACampSavedMidwayLoadsBackWhereItWas()
+    {
+        var game = AtCamp();
+        var camp = game.CurrentCamaraderieGame;
+        var bear = Hand(camp, "hero_bear").Unit;
+        PlayCard(camp, "hero_wolf", "card_joke", bear);
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), UnityEngine.JsonUtility.FromJson<SRRWGameSave>(UnityEngine.JsonUtility.ToJson(game.Save())), false);
+
+        var loadedCamp = loaded.CurrentCamaraderieGame;
+        Assert.Equal(2, loadedCamp.PointsRemaining);
+        var wolf = Hand(loadedCamp, "hero_wolf");
+        Assert.Equal(2, loaded.GetAffection(wolf.Unit, Hand(loadedCamp, "hero_bear").Unit));
+        Assert.Equal(new[] { "card_bandage", "card_rest" }, wolf.Cards.Select(c => ((CamaraderieGame.Card)c).BaseCard.CamaraderieCardData.id));
+        PlayCard(loadedCamp, "hero_fox", "card_bandage", wolf.Unit);
+        Assert.Equal(1, loadedCamp.PointsRemaining);
+        loadedCamp.EndGame();
+        Assert.True(loaded.IsOnMission());
     }
 }

@@ -5,6 +5,7 @@
 // component on it, as a prefab file's fileID does. Fields not written keep their defaults, as in Unity; no wiring.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace UnityEngine
@@ -38,7 +39,7 @@ namespace UnityEngine
             foreach (JObject c in data["components"] ?? new JArray())
             {
                 var type = FindType((string)c["type"]) ?? throw new ArgumentException("prefab " + name + ": no component type " + c["type"]);
-                var component = go.GetComponent(type) is Component existing && existing.GetType() == type ? existing : go.AddComponent(type);
+                var component = go.GetComponent(type) ?? go.AddComponent(type);   // (a transform, or one a RequireComponent added)
                 if (!(component is Transform)) parts.Add((component, c["fields"]));
             }
             foreach (JObject child in data["children"] ?? new JArray())
@@ -46,12 +47,7 @@ namespace UnityEngine
             return go;
         }
 
-        static Type FindType(string fullName)
-        {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-                if (assembly.GetType(fullName) is Type t) return t;
-            return null;
-        }
+        static Type FindType(string fullName) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null);
 
         // A {"path": ...} reference read while a prefab file is loading: the object at that path, or its component of the type.
         internal static Object PrefabReference(string path, Type type)
