@@ -47,15 +47,24 @@ public class SaveLoadTests
         Assert.NotNull(loaded.PlayerSquad);
     }
 
+    // The game menu's exit: the menu opened from the map (UIMenu), then its exit confirm (AutoSave, TransitionToTitleScene).
+    static GameController ExitToTitle(GameController playing)
+    {
+        StandIn.PressAction("UIMenu");
+        Assert.NotNull(Play.FramesUntil("Game", c => c.MapController.CurrentStateName == "GameMenuOpenedMapState"));
+        for (int i = 0; i < 60; i++) StandIn.Frame(); // the menu opens
+        playing.AutoSave();
+        playing.TransitionToTitleScene(true);
+        return Play.FramesUntil("Title", c => true);
+    }
+
     [Fact]
     public void AGameAutoSavedInItsSlotContinuesFromTheTitle()
     {
         var slot = GameController.GetSlotFilename(0);
         var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState", slot);
         var saved = playing.Game;
-        playing.AutoSave();
-        playing.TransitionToTitleScene();
-        var title = Play.FramesUntil("Title", c => true);
+        var title = ExitToTitle(playing);
 
         // TitleScreenLoadGameState
         title.StartCoroutine(title.LoadGameAsync(slot, title.GameData, Play.Maps()));
@@ -64,5 +73,21 @@ public class SaveLoadTests
         Assert.NotSame(saved, loaded.Game);
         Assert.Equal(slot, loaded.Game.Filename);
         Assert.Equal(saved.ActiveMission.MissionData.id, loaded.Game.ActiveMission.MissionData.id);
+    }
+
+    [Fact]
+    public void ACorruptedSlotContinuesFromTheRewindSave()
+    {
+        var slot = GameController.GetSlotFilename(0);
+        var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState", slot);
+        playing.RewindSave(1); // as a combat round does
+        var rewind = PlatformFileSystem.ReadAllText(GameController.GetSavePath(GameController.REWINDSAVE_ODD_FILENAME)); // once written
+        var title = ExitToTitle(playing);
+        System.IO.File.WriteAllText(GameController.GetSavePath(slot, true), rewind.Substring(0, rewind.Length / 2)); // the slot's save cut short
+
+        title.StartCoroutine(title.LoadGameAsync(slot, title.GameData, Play.Maps()));
+        var loaded = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentStateName == "OpenedMapState");
+        Assert.NotNull(loaded);
+        Assert.Equal(slot, loaded.Game.Filename);
     }
 }
