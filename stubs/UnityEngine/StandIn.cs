@@ -35,6 +35,7 @@ namespace UnityEngine
 
             RunStarts();
             RunMessage("FixedUpdate");
+            Physics.Step(Time.deltaTime);
             RunMessage("Update");
             foreach (var handler in FrameUpdate?.GetInvocationList() ?? Array.Empty<Delegate>())
                 try { ((Action)handler)(); } catch (Exception e) { Debug.LogException(e); }
@@ -142,6 +143,7 @@ namespace UnityEngine
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
             queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
+            Physics.Reset();
             ActiveSceneName = ""; QuitRequested = false; suspended = 0; MousePosition = Vector3.zero;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f;
