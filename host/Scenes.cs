@@ -105,12 +105,23 @@ namespace Host
             ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
+        static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
+
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
         /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
+            // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag) and, like the mouse's
+            // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)
+            ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
+            ["MapController.playerMapActor"] = new (string, object)[] { ("movementInputForce", 3000f), ("runInputForce", 6000f),
+                ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) },
+            ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
+            ["PlayerMapActor.interactor"] = Interactor,
+            ["MapController.freeLookInteractor"] = Interactor,
+            ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
         };
 
         // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse

@@ -1,5 +1,5 @@
 // Stand-in for Unity's prefab files: a GameObject hierarchy read from a JSON file in the resources folder (StandIn.LoadAsset).
-// An object is {"name", "active", "position" (local), "components": [{"type": full type name, "fields": {serialized
+// An object is {"name", "active", "position" (local), "layer" (a layer name), "components": [{"type": full type name, "fields": {serialized
 // fields}}], "children": [objects]}. A reference field (or list item) is a string naming an asset in the resources folder,
 // or {"path": "child/grandchild"} naming an object inside the prefab ("" the root), the field's type picking the
 // component on it, as a prefab file's fileID does. Fields not written keep their defaults, as in Unity; no wiring.
@@ -36,6 +36,7 @@ namespace UnityEngine
             if (parent != null) go.transform.SetParent(parent, false);
             if (data["active"] != null && !(bool)data["active"]) go.SetActiveRaw(false);
             if (data["position"] != null) go.transform.localPosition = JsonUtility.FromJson<Vector3>(data["position"].ToString());
+            if (data["layer"] != null) go.layer = LayerMask.NameToLayer((string)data["layer"]);
             foreach (JObject c in data["components"] ?? new JArray())
             {
                 var type = FindType((string)c["type"]) ?? throw new ArgumentException("prefab " + name + ": no component type " + c["type"]);

@@ -81,7 +81,7 @@ namespace UnityEngine
                 else if (controllers.TryGetValue(type, out var controller))
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-                    value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
+                    value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) ?? OwnPhysics(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
                 else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
                     value = Create<Object>(type, null);
                 if (value && value.name == "") value.name = f.Name;
@@ -104,6 +104,11 @@ namespace UnityEngine
             }
             return null;
         }
+
+        // A behaviour's collider or rigidbody is on its own object: a body moves the object it is on, and a collider's
+        // trigger messages reach the scripts of its own object.
+        static Component OwnPhysics(Component c, Type type) =>
+            (typeof(Collider).IsAssignableFrom(type) || type == typeof(Rigidbody)) && c is MonoBehaviour ? c.gameObject.AddComponent(type) : null;
 
         /// <summary>Set by the host: lays out a supplied part as its scene's prefab holds it (as the scene builder does a scene).</summary>
         public static Action<Component> SuppliedLayout;

@@ -1,0 +1,50 @@
+using System.Linq;
+using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using Xunit;
+
+public class MapInputTests
+{
+    // The mouse over a place on the map (through the map's terrain camera), then the move-to-target button: as a player clicks.
+    static void ClickAt(Vector3 position)
+    {
+        var camera = Object.FindObjectsOfType<Camera>().First(c => StandIn.PathOf(c.gameObject) == "GameController/MapController/terrainCamera/targetCamera");
+        StandIn.MousePosition = camera.WorldToScreenPoint(position);
+        for (int i = 0; i < 15; i++) StandIn.Frame();   // the map's mouse raycast finds what is under the mouse
+        StandIn.PressAction(MapInputListener.MOUSE_MOVE_TO_TARGET_ACTION);
+        StandIn.Frame();
+    }
+
+    static bool Frames(System.Func<bool> done)
+    {
+        for (int i = 0; i < 600; i++) { StandIn.Frame(); if (done()) return true; }
+        return false;
+    }
+
+    [Fact]
+    public void ThePlayerClicksTheFirstTaskAndTheSquadWalksToItAndPerformsIt()
+    {
+        // the game's random numbers seeded: the tutorial's supply cache lands in the squad's starting area
+        var random = typeof(Peltetix.SRRW.Engine.Random).GetField("random", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        var unseeded = random.GetValue(null);
+        random.SetValue(null, new System.Random(1));
+        try { PlayToTheFirstTask(); }
+        finally { random.SetValue(null, unseeded); }
+    }
+
+    static void PlayToTheFirstTask()
+    {
+        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting);
+        var game = controller.Game;
+        var task = game.PlayerSquad.CurrentMap.FindTask("task_cache");
+        Assert.Same(game.PlayerSquad.CurrentArea, task.MapArea);
+        var point = controller.MapController.CurrentMapComposition.GetArea(task.MapArea.ID).taskPointsByReferenceID[task.ReferenceID].collider;
+        Assert.True(Frames(() => !controller.MapController.IsBusy && !controller.EventController.IsToggledOnAndInputEnabled));
+
+        ClickAt(point.ColliderPosition);
+        Assert.True(Frames(() => game.EventDirector.HasActiveEvent));
+        Assert.Equal(task.EventIDForCurrentState, game.EventDirector.ActiveEvent.EventStageData.id);
+        Assert.Same(point, ((Peltetix.SRRW.Graphics.PlayerMapActor)controller.MapController.CurrentMapActor).Interactor.CurrentInteractable);   // the squad reached it
+    }
+}
