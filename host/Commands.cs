@@ -33,6 +33,21 @@ namespace Host
             return handlers.Length > 0;
         }
 
+        /// <summary>Puts the mouse over an object in the world, as the scene's nearest camera (one under its closest ancestor that
+        /// holds one) shows it.</summary>
+        public static bool Point(string path)
+        {
+            var go = StandIn.AllRootObjects().Select(r => Find(r, path)).FirstOrDefault(g => g != null);
+            if (go == null) return false;
+            for (var t = go.transform; t != null; t = t.parent)
+                if (t.GetComponentInChildren<Camera>() is Camera camera)
+                {
+                    StandIn.MousePosition = camera.WorldToScreenPoint(go.transform.position);
+                    return true;
+                }
+            return false;
+        }
+
         static GameObject Find(GameObject root, string path) =>
             StandIn.PathOf(root) == path ? root : root.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => StandIn.PathOf(g) == path);
     }
