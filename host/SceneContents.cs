@@ -21,6 +21,8 @@ namespace Host
             // the Game scene's combat targeting: a cell container and a world-space cell a combat position
             ("CombatPositionTargetingController", "positionContainers", 12),
             ("CombatPositionTargetingController", "worldSpacePositionControllers", 12),
+            // the game menu's unit details: a cell a unit equipment slot (the squad's classes have two)
+            ("GameMenuUnitDetailsPanel", "equipmentSlots", 2),
         };
 
         // panels the scenes save shown, that no controller shows (the MissionSelection scene's planet map)

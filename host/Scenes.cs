@@ -94,6 +94,12 @@ namespace Host
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
         };
 
+        /// <summary>The scenes' parts of an abstract type (the wiring makes none), as the concrete type the scene holds, by owner type and field.</summary>
+        public static readonly Dictionary<string, Type> ConcreteParts = new Dictionary<string, Type>
+        {
+            ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
+        };
+
         /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
         /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
         public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
@@ -101,7 +107,7 @@ namespace Host
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = ("showCloseButtonOnLastPage", true),
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets and settings; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, concrete parts and settings; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -110,6 +116,15 @@ namespace Host
                 {
                     var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     field.SetValue(owner, Resources.Load(path, field.FieldType));
+                }
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (field.GetValue(owner) != null) continue;
+                    var part = new GameObject(field.Name);
+                    part.transform.SetParent(owner.transform, false);
+                    field.SetValue(owner, part.AddComponent(type));
                 }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))

@@ -1,5 +1,6 @@
 // The game menu in the Game scene (job 26 pause, 27 unit details, 28 level-up): the map's menu button opens it over the map.
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
@@ -14,12 +15,6 @@ public class GameMenuTests
     static string MapState(GameController c) => c.MapController.GetType().GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c.MapController)?.GetType().Name;
     static void Frames(int n) => Host.Program.Frames(n);
     static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
-    static string Screen()
-    {
-        var w = new StringWriter();
-        Host.Commands.Screen(w);
-        return w.ToString();
-    }
     static GameMenuController Menu => Object.FindObjectOfType<GameMenuController>();
     static GameMenuView View => Field<GameMenuView>(Menu, "view");
     static GameMenuTopMenuButtons TopMenu => View.TopMenuButtons;
@@ -77,5 +72,47 @@ public class GameMenuTests
         Frames(60);
         Assert.Equal(Mission.MissionState.MissionFail, mission.State);
         Assert.Equal("GameMenuHiddenState", State(Menu));
+    }
+
+    // A part among copies that share its path: clicked as the mouse does, on the part itself.
+    static void ClickOn(Component c)
+    {
+        Assert.True(c.gameObject.activeInHierarchy, c.name + " is not shown");
+        foreach (var h in c.GetComponents<UnityEngine.EventSystems.IPointerClickHandler>()) h.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+    }
+
+    [Fact]
+    public void TheSquadMenuLevelsAUnitUpAndItsDetailsEquipItFromTheInventory()
+    {
+        var game = OpenMenu().Game;
+        game.ChangePlayerResources("dna", 15);
+        Click(TopMenu.SquadButton);
+        Frames(60);
+        Assert.Equal("GameMenuSquadLevelUpState", State(Menu));
+        var cell = Object.FindObjectsOfType<GameMenuUnitLevelUpCell>().Single(c => c.gameObject.activeInHierarchy && c.Unit?.UnitData.id == "hero_wolf");
+        var wolf = cell.Unit;
+        Assert.True(cell.CanLevelUp);
+        ClickOn(Field<NavigableButton>(cell, "levelUpButton"));   // → Game.PurchaseUnitLevelUp
+        Frames(60);
+        Assert.Equal(2, wolf.ActualLevel);
+        Assert.Equal(5, game.PlayerResources[game.GetResourceType("dna")]);
+        Assert.False(cell.CanLevelUp);   // the next level costs 20
+
+        ClickOn(cell);
+        Frames(60);
+        Assert.Equal("GameMenuUnitDetailsState", State(Menu));
+        var details = View.UnitDetailsPanel;
+        Assert.Same(wolf, details.Unit);
+        var weaponSlot = Field<System.Collections.Generic.List<EquipmentCell>>(details, "equipmentSlots")[0];
+        ClickOn(weaponSlot);
+        Frames(30);
+        // the inventory view shows the squad perk sp_armory's blade
+        var item = Object.FindObjectsOfType<EquipmentCell>().First(c => c.gameObject.activeInHierarchy && c != weaponSlot && c.Equipment != null);
+        var equipment = (Equipment)item.Equipment;
+        ClickOn(item);   // → Game.EquipUnitFromInventory into the selected slot
+        Frames(30);
+        Assert.Same(equipment, wolf.Equipment.GetEquipmentInSlot(0));
+        Assert.False(game.PlayerInventory.HasEquipment(equipment));
+        Assert.Same(equipment, weaponSlot.Equipment);
     }
 }
