@@ -96,15 +96,20 @@ public class TitleTests
 
     static OptionsView Options => Field<OptionsView>(Field<GameMenuView>(GameMenu, "view"), "optionsPanel");
 
-    static NavigableSliderBar OpenAudioOptions(bool fresh)
+    static void OpenOptionsTab(bool fresh, string tabButton)
     {
         ToTopMenu(fresh);
         Click(TopMenu.OptionsButton);
         Frames(60);
         Assert.Equal("TitleScreenOptionsState", State(Title));
         Assert.Equal("GameMenuOptionsState", State(GameMenu));
-        Click(Field<NavigableButton>(Options, "audioOptionsButton"));
+        Click(Field<NavigableButton>(Options, tabButton));
         Frames(30);
+    }
+
+    static NavigableSliderBar OpenAudioOptions(bool fresh)
+    {
+        OpenOptionsTab(fresh, "audioOptionsButton");
         return Field<NavigableSliderBar>(Field<AudioOptionsController>(Options, "audioOptionsController"), "masterAudioSliderBar");
     }
 
@@ -234,5 +239,29 @@ public class TitleTests
         Assert.True(debugButtons.activeSelf);
         Enter(code);
         Assert.False(debugButtons.activeSelf);
+    }
+
+    [Fact]
+    public void ChoosingALanguageAsksThenReloadsTheTitleInThatLanguage()
+    {
+        try
+        {
+            OpenOptionsTab(true, "languageOptionsButton");
+            var language = Field<LanguageOptionsController>(Options, "languageOptionsController");
+            Click(Field<NavigableButton>(language, "frenchButton"));
+            Frames(30);
+            Assert.Contains("systemDialog/titleText: Language options warning title", Screen());
+            Click(Field<NavigableButton>(Field<GameMenuView>(GameMenu, "view").SystemDialog, "leftButton"));
+            var before = Title;
+            for (int i = 0; i < 600 && (Title == before || State(Title) != "TitleScreenStartPromptState"); i++) Frames(1);   // the scene fades out and loads anew
+            Assert.Equal("TitleScreenStartPromptState", State(Title));
+            Assert.Equal("fr", PlayerProfile.GetDisplayLanguage());
+
+            StandIn.PressAction("UIConfirm");
+            Frames(60);
+            Assert.Contains("playButton/visibilityControlPanel/buttonText: Jouer\n", Screen());
+            Assert.Contains("optionsButton/visibilityControlPanel/buttonText: Options\n", Screen());   // no French string: the English one
+        }
+        finally { PlayerProfile.SetDisplayLangauge("en"); }
     }
 }
