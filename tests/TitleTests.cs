@@ -3,8 +3,6 @@
 using System.IO;
 using System.Reflection;
 using Peltetix.SRRW;
-using Peltetix.SRRW.Data;
-using Peltetix.SRRW.Data.Achievements;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
