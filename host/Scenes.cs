@@ -68,6 +68,7 @@ namespace Host
         public static readonly Dictionary<string, string> Labels = new Dictionary<string, string>
         {
             ["StartGamePromptPanel.startGamePanel"] = "titlePressStart",
+            ["CreditsPanel.namesText"] = "titleCreditsNames",
             ["TitleTopMenuButtons.playButton"] = "titleMenuPlay",
             ["TitleTopMenuButtons.optionsButton"] = "titleMenuOptions",
             ["TitleTopMenuButtons.discordButton"] = "titleMenuDiscord",
@@ -121,7 +122,7 @@ namespace Host
                         part.GetType().GetField(setting.field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, setting.value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
-                        var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+                        var text = part as TMPro.TextMeshProUGUI ?? (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
                         if (text.transform.parent == null) text.transform.SetParent(part.transform, false);
                         var label = text.gameObject.AddComponent<LocalizeTextMeshProUGUI>();
                         typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);

@@ -73,6 +73,20 @@ public class TitleTests
     }
 
     [Fact]
+    public void CreditsShowTheNamesAndBackReturnsToTheMenu()
+    {
+        ToTopMenu();
+        Click(TopMenu.CreditsButton);
+        Frames(30);
+        Assert.Equal("TitleScreenCreditsState", State(Title));
+        Assert.Contains("creditsPanel/namesText: SRRW | A game by Peltetix\n", Screen());
+        StandIn.PressAction("UIBack");
+        Frames(30);
+        Assert.Equal("TitleScreenTopMenuState", State(Title));
+        Assert.DoesNotContain("namesText", Screen());
+    }
+
+    [Fact]
     public void ExitToDesktopAsksFirstAndQuitsOnYes()
     {
         ToTopMenu();
