@@ -1,0 +1,44 @@
+// The developer scenes (jobs 30 and 34), started through the host's scene table as their scene files hold them.
+using System;
+using System.Reflection;
+using Peltetix.SRRW.Graphics;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class DevSceneTests
+{
+    static bool Until(Func<bool> done, int frames = 600)
+    {
+        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
+        return done();
+    }
+
+    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+    static void Load(string scene)
+    {
+        Play.Data();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene(scene);
+        StandIn.Frame();
+    }
+
+    [Fact]
+    public void TheLevelTesterLoadsACombatLevelThenAMapAndReturnsToTheTitle()
+    {
+        Load("LevelTester");
+        var tester = GameController.FindInScene().LevelTesterController;
+        tester.ChangeLevel("lvl_forest", LevelTester.LevelType.Combat);
+        var levels = Field<GameObject>(tester, "levelContainer");
+        Assert.True(Until(() => levels.GetComponentInChildren<LevelComposition>() != null));
+        tester.ChangeLevel("forest_v1", LevelTester.LevelType.Map);
+        var maps = Field<GameObject>(tester, "mapContainer");
+        Assert.True(Until(() => maps.activeSelf && maps.GetComponentInChildren<MapComposition>() != null));
+        Assert.False(levels.activeSelf);
+        Assert.Equal("forest_v1", Field<TMPro.TextMeshProUGUI>(tester, "currentLevelName").text);
+        tester.ReturnToTitle();
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Title" && GameController.FindInScene()?.TitleController != null));
+    }
+}
