@@ -23,6 +23,8 @@ namespace Host
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
+            // a dev scene that starts a game holds a GameController beside its root
+            ["DebugMelsatixTestScene"] = Array.Empty<string>(),
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -52,10 +54,11 @@ namespace Host
 
         public static IEnumerable<GameObject> Build(string scene)
         {
-            if (DevRoots.Contains(scene))
-                return Root(scene, Find(scene), Array.Empty<string>());
-            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             var gc = Find("GameController");
+            if (DevRoots.Contains(scene))
+                return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
+                    .Concat(Root(scene, Find(scene), Array.Empty<string>())).ToList();
+            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
                 Debug.LogWarning("GameController is not in the build yet: scene " + scene + " is empty");
@@ -92,6 +95,8 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
+            ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
 
         /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's

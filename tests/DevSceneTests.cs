@@ -41,4 +41,13 @@ public class DevSceneTests
         tester.ReturnToTitle();
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Title" && GameController.FindInScene()?.TitleController != null));
     }
+
+    [Fact]
+    public void TheDebugTestSceneStartsATestingGameInTheGameScene()
+    {
+        Load("DebugMelsatixTestScene");
+        var controller = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentMapComposition != null);
+        Assert.NotNull(controller);
+        Assert.Equal("Testing", controller.Game.Name);
+    }
 }
