@@ -99,6 +99,9 @@ namespace Host
             ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
 
+        /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
+        static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
+
         /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
         /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
         public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
@@ -119,6 +122,11 @@ namespace Host
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
+                    if (Prefabs.Contains(owner.GetType().Name + "." + field.Name))
+                    {
+                        part.transform.SetParent(null, false);
+                        typeof(StandIn).GetMethod("SetScene", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { part.gameObject, null });   // an asset
+                    }
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);

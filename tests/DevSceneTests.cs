@@ -50,4 +50,17 @@ public class DevSceneTests
         Assert.NotNull(controller);
         Assert.Equal("Testing", controller.Game.Name);
     }
+
+    [Fact]
+    public void TheMapEditorLoadsAMapWithItsWalkerInAnArea()
+    {
+        Load("MapEditorController");
+        var editor = Peltetix.SRRW.Editor.MapEditorController.Instance;
+        editor.LoadMap(Resources.Load<Peltetix.SRRW.Data.MapAsset>("Maps/forest_v1"));
+        var walker = Field<Peltetix.SRRW.Editor.MapEditorUnitActor>(editor, "unitActor");
+        Assert.True(Until(() => walker.gameObject.activeSelf));
+        var composition = Field<GameObject>(editor, "mapAssetContainer").GetComponentInChildren<MapComposition>();
+        Assert.Equal("forest_v1", composition.name);
+        Assert.Contains(composition.areas, a => a.spawnPoint != null ? a.GetSpawnPosition() == walker.Position : a.GetAveragePoint() * 100f == walker.Position);
+    }
 }
