@@ -23,6 +23,8 @@ namespace Host
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
+            // a dev scene that starts a game holds a GameController beside its root
+            ["DebugMelsatixTestScene"] = Array.Empty<string>(),
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -57,10 +59,11 @@ namespace Host
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
-            if (DevRoots.Contains(scene))
-                return Root(scene, Find(scene), Array.Empty<string>());
-            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             var gc = Find("GameController");
+            if (DevRoots.Contains(scene))
+                return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
+                    .Concat(Root(scene, Find(scene), Array.Empty<string>())).ToList();
+            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
                 Debug.LogWarning("GameController is not in the build yet: scene " + scene + " is empty");
@@ -97,7 +100,12 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
+            ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
+
+        /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
+        static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
         /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
         public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
@@ -128,6 +136,11 @@ namespace Host
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
+                    if (Prefabs.Contains(owner.GetType().Name + "." + field.Name))
+                    {
+                        part.transform.SetParent(null, false);
+                        typeof(StandIn).GetMethod("SetScene", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { part.gameObject, null });   // an asset
+                    }
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
