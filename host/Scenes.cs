@@ -25,6 +25,7 @@ namespace Host
             ["LevelTester"] = new[] { "LevelTester" },
             // a dev scene that starts a game holds a GameController beside its root
             ["DebugMelsatixTestScene"] = Array.Empty<string>(),
+            ["CombatAnimationEditorController"] = new[] { "WorldController", "CombatController" },
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -57,7 +58,7 @@ namespace Host
             var gc = Find("GameController");
             if (DevRoots.Contains(scene))
                 return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
-                    .Concat(Root(scene, Find(scene), Array.Empty<string>())).ToList();
+                    .Concat(Root(scene, Find(scene), devHeld ?? Array.Empty<string>())).ToList();
             if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
@@ -183,7 +184,11 @@ namespace Host
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(f => Array.IndexOf(held, f.FieldType.Name) is var i && i < 0 ? held.Length : i))
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
-                    new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                {
+                    if (name != "GameController" && UnityEngine.Object.FindObjectOfType(f.FieldType) is var inScene && inScene)
+                        f.SetValue(root.GetComponent(type), inScene);   // a dev root points at the controllers its scene's GameController holds
+                    else new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                }
             // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
             var shown = new HashSet<GameObject>();
             foreach (var title in root.GetComponentsInChildren<TitleController>(true))

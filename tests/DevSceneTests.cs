@@ -63,4 +63,19 @@ public class DevSceneTests
         Assert.Equal("forest_v1", composition.name);
         Assert.Contains(composition.areas, a => a.spawnPoint != null ? a.GetSpawnPosition() == walker.Position : a.GetAveragePoint() * 100f == walker.Position);
     }
+
+    [Fact]
+    public void TheCombatAnimationEditorShowsTheWorldsUnitsAndSwitchesToTheInterstitialStage()
+    {
+        Load("CombatAnimationEditorController");
+        StandIn.Frame();
+        var editor = Peltetix.SRRW.Editor.CombatAnimationEditorController.Instance;
+        var world = GameController.FindInScene().WorldController;
+        Assert.Same(world, editor.WorldController);
+        Assert.True(Field<Transform>(world, "unitsRoot").gameObject.activeSelf);
+        editor.InterstitialMode = true;
+        Assert.True(Field<bool>(world, "interstitialOngoing"));
+        editor.InterstitialMode = false;
+        Assert.False(Field<bool>(world, "interstitialOngoing"));
+    }
 }
