@@ -23,6 +23,9 @@ namespace Host
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
+            // a dev scene that starts a game holds a GameController beside its root
+            ["DebugMelsatixTestScene"] = Array.Empty<string>(),
+            ["CombatAnimationEditorController"] = new[] { "WorldController", "CombatController" },
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -52,10 +55,16 @@ namespace Host
 
         public static IEnumerable<GameObject> Build(string scene)
         {
-            if (DevRoots.Contains(scene))
-                return Root(scene, Find(scene), Array.Empty<string>());
-            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
+            StandIn.SuppliedLayout = part =>   // a pooled cell's prefab holds its group's buttons as the scenes do; a group already awake knows a new button
+            {
+                foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
+                if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
+            };
             var gc = Find("GameController");
+            if (DevRoots.Contains(scene))
+                return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
+                    .Concat(Root(scene, Find(scene), devHeld ?? Array.Empty<string>())).ToList();
+            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
                 Debug.LogWarning("GameController is not in the build yet: scene " + scene + " is empty");
@@ -93,33 +102,53 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
+            ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
 
-        /// <summary>The scenes' settings on a part (its serialized field and value), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad).</summary>
-        public static readonly Dictionary<string, (string field, object value)> Settings = new Dictionary<string, (string, object)>
+        /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
+        static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
+
+        /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
+        public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
         {
-            ["TutorialTakeoverView.tutorialTakeoverPanel"] = ("showCloseButtonOnLastPage", true),
+            ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets and settings; a button's content sits in its visibility panel and takes mouse
+        /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
+        public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
+        {
+            ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
+            ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
+        };
+
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                FieldInfo Field(string key) => owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
-                {
-                    var field = owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    field.SetValue(owner, Resources.Load(path, field.FieldType));
-                }
+                    Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
+                foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                    Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+            }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
+                    if (Prefabs.Contains(owner.GetType().Name + "." + field.Name))
+                    {
+                        part.transform.SetParent(null, false);
+                        typeof(StandIn).GetMethod("SetScene", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { part.gameObject, null });   // an asset
+                    }
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
-                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var setting))
-                        part.GetType().GetField(setting.field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, setting.value);
+                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var settings))
+                        foreach (var (name, value) in settings)
+                            part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = part as TMPro.TextMeshProUGUI ?? (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
@@ -137,18 +166,30 @@ namespace Host
                 button.gameObject.SetActive(true);   // a template button too: its visibility panel hides it
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
-            // a button group holds its owner's buttons (it finds them among its children)
-            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
-            {
-                var parts = Serialized(owner).Select(p => p.part).Where(c => c.transform.parent == owner.transform).ToList();
-                var groups = parts.OfType<NavigableButtonGroup>().ToList();
-                if (groups.Count == 1)
-                    foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
-            }
+            // a button group holds its owner's buttons (it finds them among its children), and its object pools' containers
+            foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true)) GroupButtons(owner);
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
                 if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
             foreach (var part in InactiveParts.Select(Find).Where(t => t != null))
                 foreach (var c in root.GetComponentsInChildren(part, true)) c.gameObject.SetActive(false);
+        }
+
+        static void GroupButtons(MonoBehaviour owner)
+        {
+            var parts = Serialized(owner).Select(p => p.part).Where(c => c.transform.parent == owner.transform).ToList();
+            var groups = parts.OfType<NavigableButtonGroup>().ToList();
+            if (groups.Count != 1) return;
+            foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
+            foreach (var container in Pools(owner).Select(pool => PoolTemplate.GetValue(pool) as Transform).Where(t => t && t.parent.parent == owner.transform))
+                container.parent.SetParent(groups[0].transform, false);
+        }
+
+        static readonly FieldInfo PoolTemplate = typeof(Peltetix.SRRW.ObjectPool).GetField("template", BindingFlags.Instance | BindingFlags.NonPublic);
+        static IEnumerable<Peltetix.SRRW.ObjectPool> Pools(Component c)
+        {
+            for (var t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.FieldType == typeof(Peltetix.SRRW.ObjectPool) && f.GetValue(c) is Peltetix.SRRW.ObjectPool pool) yield return pool;
         }
 
         static IEnumerable<(FieldInfo field, Component part)> Serialized(Component c)
@@ -171,7 +212,11 @@ namespace Host
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(f => Array.IndexOf(held, f.FieldType.Name) is var i && i < 0 ? held.Length : i))
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
-                    new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                {
+                    if (name != "GameController" && UnityEngine.Object.FindObjectOfType(f.FieldType) is var inScene && inScene)
+                        f.SetValue(root.GetComponent(type), inScene);   // a dev root points at the controllers its scene's GameController holds
+                    else new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                }
             // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
             var shown = new HashSet<GameObject>();
             foreach (var title in root.GetComponentsInChildren<TitleController>(true))
