@@ -282,4 +282,29 @@ public class BaseTests
         Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
         Assert.Equal("normal", game.GetCurrentDifficulty().id);
     }
+
+    [Fact]
+    public void ArmoryPromotesEquipmentOnlyOnceThreeUnlocksAreBought()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 9);
+        var map = Building(game, "armory", 120);
+        var cells = map.GetComponentsInChildren<ArmoryUnlockCell>(true).Where(c => c.MetaPurchasedUnlockData != null).ToList();
+        var rifle = cells.Single(c => c.MetaPurchasedUnlockData.id == "mpu_rifle");
+        void Buy(ArmoryUnlockCell cell)
+        {
+            cell.Highlight(true);
+            ((NavigableButton)typeof(ArmoryUnlockCell).GetField("purchaseButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cell)).Select(true);
+            Host.Program.Frames(200);
+        }
+        Buy(rifle);
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData)); // refused: one of three bought
+        foreach (var cell in cells.Where(c => c != rifle)) Buy(cell);
+        Assert.Equal(0, Res(game, "prestige"));
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.True(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
+    }
 }
