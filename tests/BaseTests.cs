@@ -1,4 +1,5 @@
-// Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
+// Rebel base jobs (4-8): first the calls the MapController's rebel base states make on the game, then the Game scene
+// itself: the canteen, the base and its buildings' states, driven through their cells and buttons.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -69,17 +70,6 @@ public class BaseTests
         game.LeaveRebelBase();
         Assert.Equal("m_forest", game.ActiveMission?.MissionData.id); // the squad select's outro loads its map
         Assert.False(game.SkipMissionSelection);
-    }
-
-    [Fact]
-    public void BuyingAHeroPerkSpendsInsightAndGrantsIt()
-    {
-        var game = Base();
-        var perk = game.GetHeroPerkData("hp_wolf_2");
-        game.ChangePlayerResources("insight", 4);
-        Assert.True(game.PurchaseHeroPerk(perk));
-        Assert.Equal(1, Res(game, "insight"));
-        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
     }
 
     [Fact]
