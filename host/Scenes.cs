@@ -23,6 +23,9 @@ namespace Host
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
+            // a dev scene that starts a game holds a GameController beside its root
+            ["DebugMelsatixTestScene"] = Array.Empty<string>(),
+            ["CombatAnimationEditorController"] = new[] { "WorldController", "CombatController" },
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -57,10 +60,11 @@ namespace Host
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
-            if (DevRoots.Contains(scene))
-                return Root(scene, Find(scene), Array.Empty<string>());
-            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             var gc = Find("GameController");
+            if (DevRoots.Contains(scene))
+                return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
+                    .Concat(Root(scene, Find(scene), devHeld ?? Array.Empty<string>())).ToList();
+            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
                 Debug.LogWarning("GameController is not in the build yet: scene " + scene + " is empty");
@@ -97,7 +101,12 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
+            ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
+
+        /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
+        static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
         /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
         public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
@@ -128,6 +137,11 @@ namespace Host
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
+                    if (Prefabs.Contains(owner.GetType().Name + "." + field.Name))
+                    {
+                        part.transform.SetParent(null, false);
+                        typeof(StandIn).GetMethod("SetScene", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { part.gameObject, null });   // an asset
+                    }
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
@@ -197,7 +211,11 @@ namespace Host
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(f => Array.IndexOf(held, f.FieldType.Name) is var i && i < 0 ? held.Length : i))
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
-                    new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                {
+                    if (name != "GameController" && UnityEngine.Object.FindObjectOfType(f.FieldType) is var inScene && inScene)
+                        f.SetValue(root.GetComponent(type), inScene);   // a dev root points at the controllers its scene's GameController holds
+                    else new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                }
             // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
             var shown = new HashSet<GameObject>();
             foreach (var title in root.GetComponentsInChildren<TitleController>(true))
@@ -218,6 +236,7 @@ namespace Host
                 var c = new GameObject("SRConsole");
                 c.SetActive(false);
                 c.AddComponent(console);
+                new GameObject("CheatCodeController", typeof(CheatCodeController)).transform.SetParent(c.transform, false);   // the console's cheat codes
                 roots.Add(c);
             }
             PlaceStagePoints(root);

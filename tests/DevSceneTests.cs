@@ -1,0 +1,81 @@
+// The developer scenes (jobs 30 and 34), started through the host's scene table as their scene files hold them.
+using System;
+using System.Reflection;
+using Peltetix.SRRW.Graphics;
+using Peltetix.SRRW.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class DevSceneTests
+{
+    static bool Until(Func<bool> done, int frames = 600)
+    {
+        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
+        return done();
+    }
+
+    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+    static void Load(string scene)
+    {
+        Play.Data();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        SceneManager.LoadScene(scene);
+        StandIn.Frame();
+    }
+
+    [Fact]
+    public void TheLevelTesterLoadsACombatLevelThenAMapAndReturnsToTheTitle()
+    {
+        Load("LevelTester");
+        var tester = GameController.FindInScene().LevelTesterController;
+        tester.ChangeLevel("lvl_forest", LevelTester.LevelType.Combat);
+        var levels = Field<GameObject>(tester, "levelContainer");
+        Assert.True(Until(() => levels.GetComponentInChildren<LevelComposition>() != null));
+        tester.ChangeLevel("forest_v1", LevelTester.LevelType.Map);
+        var maps = Field<GameObject>(tester, "mapContainer");
+        Assert.True(Until(() => maps.activeSelf && maps.GetComponentInChildren<MapComposition>() != null));
+        Assert.False(levels.activeSelf);
+        Assert.Equal("forest_v1", Field<TMPro.TextMeshProUGUI>(tester, "currentLevelName").text);
+        tester.ReturnToTitle();
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Title" && GameController.FindInScene()?.TitleController != null));
+    }
+
+    [Fact]
+    public void TheDebugTestSceneStartsATestingGameInTheGameScene()
+    {
+        Load("DebugMelsatixTestScene");
+        var controller = Play.FramesUntil("Game", c => c.Game != null && c.MapController.CurrentMapComposition != null);
+        Assert.NotNull(controller);
+        Assert.Equal("Testing", controller.Game.Name);
+    }
+
+    [Fact]
+    public void TheMapEditorLoadsAMapWithItsWalkerInAnArea()
+    {
+        Load("MapEditorController");
+        var editor = Peltetix.SRRW.Editor.MapEditorController.Instance;
+        editor.LoadMap(Resources.Load<Peltetix.SRRW.Data.MapAsset>("Maps/forest_v1"));
+        var walker = Field<Peltetix.SRRW.Editor.MapEditorUnitActor>(editor, "unitActor");
+        Assert.True(Until(() => walker.gameObject.activeSelf));
+        var composition = Field<GameObject>(editor, "mapAssetContainer").GetComponentInChildren<MapComposition>();
+        Assert.Equal("forest_v1", composition.name);
+        Assert.Contains(composition.areas, a => a.spawnPoint != null ? a.GetSpawnPosition() == walker.Position : a.GetAveragePoint() * 100f == walker.Position);
+    }
+
+    [Fact]
+    public void TheCombatAnimationEditorShowsTheWorldsUnitsAndSwitchesToTheInterstitialStage()
+    {
+        Load("CombatAnimationEditorController");
+        StandIn.Frame();
+        var editor = Peltetix.SRRW.Editor.CombatAnimationEditorController.Instance;
+        var world = GameController.FindInScene().WorldController;
+        Assert.Same(world, editor.WorldController);
+        Assert.True(Field<Transform>(world, "unitsRoot").gameObject.activeSelf);
+        editor.InterstitialMode = true;
+        Assert.True(Field<bool>(world, "interstitialOngoing"));
+        editor.InterstitialMode = false;
+        Assert.False(Field<bool>(world, "interstitialOngoing"));
+    }
+}
