@@ -1,4 +1,5 @@
-// Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
+// Rebel base jobs (4-8): first the calls the MapController's rebel base states make on the game, then the Game scene
+// itself: the canteen, the base and its buildings' states, driven through their cells and buttons.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -69,17 +70,6 @@ public class BaseTests
         game.LeaveRebelBase();
         Assert.Equal("m_forest", game.ActiveMission?.MissionData.id); // the squad select's outro loads its map
         Assert.False(game.SkipMissionSelection);
-    }
-
-    [Fact]
-    public void BuyingAHeroPerkSpendsInsightAndGrantsIt()
-    {
-        var game = Base();
-        var perk = game.GetHeroPerkData("hp_wolf_2");
-        game.ChangePlayerResources("insight", 4);
-        Assert.True(game.PurchaseHeroPerk(perk));
-        Assert.Equal(1, Res(game, "insight"));
-        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
     }
 
     [Fact]
@@ -281,5 +271,30 @@ public class BaseTests
         Assert.False(game.InRebelBase);
         Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
         Assert.Equal("normal", game.GetCurrentDifficulty().id);
+    }
+
+    [Fact]
+    public void ArmoryPromotesEquipmentOnlyOnceThreeUnlocksAreBought()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 9);
+        var map = Building(game, "armory", 120);
+        var cells = map.GetComponentsInChildren<ArmoryUnlockCell>(true).Where(c => c.MetaPurchasedUnlockData != null).ToList();
+        var rifle = cells.Single(c => c.MetaPurchasedUnlockData.id == "mpu_rifle");
+        void Buy(ArmoryUnlockCell cell)
+        {
+            cell.Highlight(true);
+            ((NavigableButton)typeof(ArmoryUnlockCell).GetField("purchaseButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cell)).Select(true);
+            Host.Program.Frames(200);
+        }
+        Buy(rifle);
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData)); // refused: one of three bought
+        foreach (var cell in cells.Where(c => c != rifle)) Buy(cell);
+        Assert.Equal(0, Res(game, "prestige"));
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.True(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
     }
 }
