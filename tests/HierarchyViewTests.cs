@@ -1,5 +1,5 @@
 // The Imperium view (jobs 22-23) in the Game scene, as the map shows it: the hierarchy map with an actor at each rank,
-// and a cascade played in it (cinematic, chatter, activity log) before the view closes back to the mission map.
+// a cascade or a hierarchy event played in it (cinematic, chatter, activity log, unit info), then back to the mission map.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -16,25 +16,51 @@ public class HierarchyViewTests
 
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private).GetValue(owner);
 
+    // Frames until done. The view's first opening raises the hierarchy tutorial: it is closed as its takeover's close button does.
     static bool Until(Func<bool> done, int frames = 600)
     {
-        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
+        for (int i = 0; i < frames && !done(); i++)
+        {
+            StandIn.Frame();
+            var controller = GameController.FindInScene();
+            if (controller?.Game != null && controller.Game.HasPendingTutorial())
+            {
+                controller.Game.FinishPendingTutorial();
+                controller.TutorialTakeoverController.Toggle(false);
+            }
+        }
         return done();
     }
 
-    // The tutorial's mission map, loaded and open. The view's first opening raises the hierarchy tutorial: it is closed
-    // as its takeover's close button does.
-    static GameController MissionMap()
+    static bool MapReady(GameController c) =>
+        c?.Game != null && !c.Game.IsLoading && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress;
+
+    // The game started from the title screen (a new tutorial game when none is given), until its mission map is loaded and
+    // open (or only until the Game scene holds it).
+    static GameController MissionMap(SRRWGame game = null, bool waitForTheMap = true)
     {
-        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial,
-            c => !c.Game.IsLoading && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress);
-        controller.Game.OnTutorialPending += _ => { controller.Game.FinishPendingTutorial(); controller.TutorialTakeoverController.Toggle(false); };
-        return controller;
+        game ??= Play.NewGame();
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        Assert.True(Until(() => GameController.FindInScene()?.Game == game && (!waitForTheMap || MapReady(GameController.FindInScene()))));
+        return GameController.FindInScene();
     }
 
     static Component ActorOf(MapController map, IAdversary adversary) =>
         (bool)typeof(MapController).GetMethod("HasAdversaryActor", Private).Invoke(map, new object[] { adversary })
             ? (Component)typeof(MapController).GetMethod("GetAdversaryActor", Private).Invoke(map, new object[] { adversary }) : null;
+
+    // The chatter popup: its speaker and words, read on until it closes.
+    static (string name, string phrase) ReadChatter(MapController map)
+    {
+        var popup = Field<Component>(map, "hierarchyChatterPopup");
+        Assert.True(Until(() => popup.gameObject.activeSelf));
+        var said = (Field<TextMeshProUGUI>(popup, "nameText").text, Field<TextMeshProUGUI>(popup, "phraseText").text);
+        Assert.True(Until(() => { StandIn.PressAction("UIConfirm"); return !popup.gameObject.activeSelf; }, 60));
+        return said;
+    }
 
     [Fact]
     public void ImperiumShowsAnAdversaryAtEachRankAndClosesBackToTheMap()
@@ -53,7 +79,7 @@ public class HierarchyViewTests
         }
 
         StandIn.PressAction("UIBack");
-        Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && map.IsOpen && !map.IsBusy));
+        Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && MapReady(controller)));
         Assert.Equal("forest_v1", map.CurrentMapComposition.name);
     }
 
@@ -67,18 +93,33 @@ public class HierarchyViewTests
         game.RemoveEnemySquad(captain.GetCurrentSquad()); // the combat's victory over the captain's squad
         map.ShowAdversaryHierarchy(false, true); // as WorldController.ExitCombat does for a death cascade
 
-        var chatter = Field<Component>(map, "hierarchyChatterPopup");
-        Assert.True(Until(() => chatter.gameObject.activeSelf));
-        Assert.Equal(captain.FullName, Field<TextMeshProUGUI>(chatter, "nameText").text);
-        Assert.Equal("Avenge me...", Field<TextMeshProUGUI>(chatter, "phraseText").text);
-        Assert.True(Until(() => { StandIn.PressAction("UIConfirm"); return !chatter.gameObject.activeSelf; }, 60)); // the player reads on
-
-        var log = Field<Component>(map, "hierarchyActivityLogPanel");
-        Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && map.IsOpen && !map.IsBusy)); // the view closes itself
+        Assert.Equal((captain.FullName, "Avenge me..."), ReadChatter(map));
+        Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && MapReady(controller))); // the view closes itself
         // the activity log told the kill (its cells are hidden again as the view closes)
+        var log = Field<Component>(map, "hierarchyActivityLogPanel");
         Assert.Equal("Adversary hierarchy activity log killed: " + captain.FullName,
             Field<TextMeshProUGUI>(log.GetComponentsInChildren<AdversaryHierarchyActivityLogCell>(true).Single(), "textMesh").text);
         Assert.Null(game.AdversaryHierarchy.GetRank("rank_captain_2").Adversary);
         Assert.Equal("forest_v1", map.CurrentMapComposition.name);
+    }
+
+    [Fact]
+    public void RankTheMissionRevealsIsShownInTheImperiumWithTheAdversarysInfo()
+    {
+        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain once its map has loaded
+        var captain = game.AdversaryHierarchy.GetRank("rank_captain").Adversary;
+        var map = MissionMap(game, false).MapController; // the Hierarchy event opens the view once the map has loaded
+
+        Assert.Equal((captain.FullName, "You found me, rebels."), ReadChatter(map));
+        Assert.True(captain.Revealed);
+        var info = Field<Component>(map, "adversaryInfoPanel"); // then the adversary who spoke, in the unit info
+        Assert.True(Until(() => info.gameObject.activeInHierarchy && Field<TextMeshProUGUI>(info, "unitNameText").text == captain.FullName, 120));
+        Assert.Equal("Captain", Field<TextMeshProUGUI>(info, "unitRankText").text);
+
+        StandIn.PressAction("UIBack"); // to the Imperium
+        Assert.True(Until(() => map.IsShowingAdversaryHierarchy && !map.IsBusy, 120));
+        StandIn.PressAction("UIBack"); // to the map: the event is over
+        Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && MapReady(GameController.FindInScene())));
+        Assert.False(game.EventDirector.HasActiveEvent);
     }
 }
