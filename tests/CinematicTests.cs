@@ -17,7 +17,7 @@ public class CinematicTests
 
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
-    // The tutorial's new game, started from the title screen's GameController: on to the Game scene, at the mission's map.
+    // The tutorial's new game, started from the title screen's GameController: on to the Game scene, at the mission's map once loaded.
     static MapController Map(out SRRWGame game)
     {
         var started = game = Play.NewGame();
@@ -25,7 +25,8 @@ public class CinematicTests
         UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
         StandIn.Frame();
         GameController.FindInScene().StartGame(game);
-        Assert.True(Until(() => GameController.FindInScene()?.Game == started && !GameController.FindInScene().MapController.IsBusy));
+        Assert.True(Until(() => GameController.FindInScene() is GameController c && c.Game == started && !started.IsLoading
+            && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress));
         return GameController.FindInScene().MapController;
     }
 
