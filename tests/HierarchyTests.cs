@@ -157,4 +157,25 @@ public class HierarchyTests
         game.FinishClosingHierarchy();
         Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.EventStageData.id);
     }
+
+    [Fact]
+    public void WinningTheRunKillsTheOverlordAndRefillsTheImperium()
+    {
+        var game = Play.NewGame();
+        var hierarchy = Hierarchy(game);
+        var overlord = At(game, "rank_overlord");
+        game.RemoveEnemySquad(At(game, "rank_captain_2").GetCurrentSquad());
+        hierarchy.Cascade(out _); // rank_captain_2 left vacant
+
+        game.ActiveMission.TriggerGameSuccess(); // the console's "runwin"
+        Assert.Equal(CascadeType.Victory, hierarchy.PendingCascade);
+        var deltas = hierarchy.Cascade(out var main);
+        Assert.Equal(new[] { "Kill rank_overlord", "Spawn rank_overlord", "Spawn rank_captain_2" }, deltas.Select(Describe));
+        Assert.Equal("ev_game_success_base", deltas[0].Cutscene.EventStageData.id); // the rules' rebel base success event
+        Assert.Same(overlord, deltas[0].Adversary);
+        Assert.NotSame(overlord, main);
+        Assert.Same(main, At(game, "rank_overlord"));
+        Assert.True(main.Revealed);
+        Assert.NotNull(At(game, "rank_captain_2"));
+    }
 }
