@@ -82,9 +82,8 @@ namespace UnityEngine
                     value = controller;
                 else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                     value = (anchor != null && !IsCopySource(f.Name) ? Existing(anchor, type) : null) ?? (depth < WireDepth ? NewPart(anchor, f.Name, type, depth, controllers, wired) : null);
-                if (!value && type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object) && type != typeof(TextAsset)
-                    && type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type))   // a material, sprite, clip, font...: a blank one
-                    value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : Create<Object>(type, null);
+                else if (type.Assembly == typeof(Object).Assembly && !type.IsAbstract && type != typeof(Object))   // a material, sprite, clip...: a blank one
+                    value = Create<Object>(type, null);
                 if (value && value.name == "") value.name = f.Name;
                 if (value) f.SetValue(target, value);
             }
@@ -106,6 +105,9 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Set by the host: lays out a supplied part as its scene's prefab holds it (as the scene builder does a scene).</summary>
+        public static Action<Component> SuppliedLayout;
+
         internal static Component Supply(GameObject go, Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
@@ -115,6 +117,7 @@ namespace UnityEngine
             {
                 c = AddComponent(go, type);
                 WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
+                SuppliedLayout?.Invoke(c);
             }
             finally { suspended--; }
             if (c is MonoBehaviour mb && suspended == 0 && go.activeInHierarchy) Awaken(mb);   // on an object in play it is awake, as the prefab's own would be
