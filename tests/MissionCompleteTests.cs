@@ -1,4 +1,7 @@
+using System.Reflection;
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
+using UnityEngine;
 using Xunit;
 
 public class MissionCompleteTests
@@ -24,20 +27,30 @@ public class MissionCompleteTests
         Assert.False(game.InRebelBase);
     }
 
-    [Fact]
-    public void AFailedMissionRestartsTheRebellionInTheRebelBase()
+    // The player through the screens: the tutorial takeover's close button, Back out of the hierarchy, Confirm elsewhere.
+    static void Player(GameController controller)
     {
-        var game = Play.NewGame();
-        var rebellions = game.RebellionCount;
+        var takeover = Object.FindObjectOfType<TutorialTakeoverPanel>();
+        if (controller.ActiveInputListener is TutorialTakeoverInputListener && takeover != null)
+        {
+            var close = (NavigableButton)typeof(TutorialTakeoverPanel).GetField("closeButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(takeover);
+            Host.Commands.Click(StandIn.PathOf(close.gameObject));
+        }
+        else StandIn.PressAction(controller.ActiveInputListener is MapInputListener && controller.MapController.CurrentStateName == "AdversaryHierarchyState" ? "UIBack" : "UIConfirm");
+    }
 
+    [Fact]
+    public void AFailedMissionOnTheMapEndsThroughTheScoreCardAndTheRebellionRestartsInTheBase()
+    {
+        var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
+        var game = playing.Game;
         game.ActiveMission.TriggerMissionFail();
-        game.EndMission();
-        // GameController.RestartRebellion
-        game.ResetGame();
-        game.BeginGame();
 
+        int frame = 0;
+        var restarted = Play.FramesUntil("Game", c => { if (++frame % 30 == 0) Player(c); return c != playing && c.MapController.CurrentStateName == "RebelBaseCanteenState"; });
+        Assert.NotNull(restarted); // MissionCompleteController: score card, the defeat cascade, GameController.RestartRebellion, the Game scene again
+        Assert.Same(game, restarted.Game);
+        Assert.Equal(2, game.RebellionCount);
         Assert.True(game.InRebelBase);
-        Assert.Null(game.ActiveMission);
-        Assert.Equal(rebellions + 1, game.RebellionCount);
     }
 }

@@ -74,6 +74,12 @@ namespace UnityEngine
 
         internal static AsyncOperation UnloadSceneAsync(string name)
         {
+            if (!roots.Any(r => r.sceneName != null && r.sceneName != DontDestroyScene && r.sceneName != name))
+            {
+                // Unity keeps the last loaded scene and gives no operation
+                Debug.LogError($"Unloading the last loaded scene {name} is not supported. Please use SceneManager.LoadScene() to switch to another scene.");
+                return null;
+            }
             var op = new AsyncOperation();
             sceneOps.Add((name, LoadSceneMode.Single, true, op));
             return op;
