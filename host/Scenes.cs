@@ -96,6 +96,7 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["LevelEditor2DXController.squadLeaderUnitAsset"] = "Units/leader",   // the squad leader at the camp
             ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
             ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };

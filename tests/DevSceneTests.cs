@@ -78,4 +78,14 @@ public class DevSceneTests
         editor.InterstitialMode = false;
         Assert.False(Field<bool>(world, "interstitialOngoing"));
     }
+
+    [Fact]
+    public void TheLevelEditorPlacesTheSquadLeaderCampingAtTheCamp()
+    {
+        Load("LevelEditor2DXController");
+        var camp = Field<GameObject>(Peltetix.SRRW.Editor.LevelEditor2DXController.Instance, "squadLeaderCampingPosition");
+        var leader = camp.GetComponentInChildren<UnitActor>();
+        Assert.Equal("J5T1N", leader.name);
+        Assert.Equal(UnitActor.UnitActorState.Camping, leader.State);
+    }
 }
