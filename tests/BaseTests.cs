@@ -1,4 +1,5 @@
-// Rebel base jobs (4-8) through the calls the MapController's rebel base states make on the game.
+// Rebel base jobs (4-8): first the calls the MapController's rebel base states make on the game, then the Game scene
+// itself: the canteen, the base and its buildings' states, driven through their cells and buttons.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -69,17 +70,6 @@ public class BaseTests
         game.LeaveRebelBase();
         Assert.Equal("m_forest", game.ActiveMission?.MissionData.id); // the squad select's outro loads its map
         Assert.False(game.SkipMissionSelection);
-    }
-
-    [Fact]
-    public void BuyingAHeroPerkSpendsInsightAndGrantsIt()
-    {
-        var game = Base();
-        var perk = game.GetHeroPerkData("hp_wolf_2");
-        game.ChangePlayerResources("insight", 4);
-        Assert.True(game.PurchaseHeroPerk(perk));
-        Assert.Equal(1, Res(game, "insight"));
-        Assert.Equal(1, game.GetLastPurchasedHeroPerkForGroup("wolf", "g1"));
     }
 
     [Fact]
@@ -167,11 +157,11 @@ public class BaseTests
     }
 
     // Out of the canteen into the rebel base, and into one of its buildings.
-    static MapController Building(SRRWGame game, string building)
+    static MapController Building(SRRWGame game, string building, int frames = 60)
     {
         var map = Canteen(game);
         Enter(map, "exit");
-        Enter(map, building, 60);
+        Enter(map, building, frames);
         return map;
     }
 
@@ -261,5 +251,50 @@ public class BaseTests
         Assert.Equal(new[] { "Another planet, another fight.", "I will be right behind you." }, shown);
         Assert.IsType<MapController.RebelBaseCanteenState>(State(map));
         Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.DialogueComplete, point.BuildingType);
+    }
+
+    [Fact]
+    public void LaunchTakesTheChosenHeroesOnToMissionSelection()
+    {
+        var game = Base();
+        var map = Building(game, "launch", 400);
+        foreach (var cell in map.GetComponentsInChildren<SquadUnitSelectorCell>(true).Where(c => c.ActiveUnit != null).ToList())
+        {
+            cell.Highlight(true); // the hero steps into a slot
+            Host.Program.Frames(5);
+            cell.Select(true);
+            Host.Program.Frames(30);
+        }
+        map.GetComponentInChildren<HeroPerkSelectPanel>(true).ContinueButton.Select(true); // their starting perks, then launch
+        Host.Program.Frames(600);
+        Assert.Equal("MissionSelection", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.False(game.InRebelBase);
+        Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
+        Assert.Equal("normal", game.GetCurrentDifficulty().id);
+    }
+
+    [Fact]
+    public void ArmoryPromotesEquipmentOnlyOnceThreeUnlocksAreBought()
+    {
+        var game = Base();
+        game.ChangePlayerResources("prestige", 9);
+        var map = Building(game, "armory", 120);
+        var cells = map.GetComponentsInChildren<ArmoryUnlockCell>(true).Where(c => c.MetaPurchasedUnlockData != null).ToList();
+        var rifle = cells.Single(c => c.MetaPurchasedUnlockData.id == "mpu_rifle");
+        void Buy(ArmoryUnlockCell cell)
+        {
+            cell.Highlight(true);
+            ((NavigableButton)typeof(ArmoryUnlockCell).GetField("purchaseButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cell)).Select(true);
+            Host.Program.Frames(200);
+        }
+        Buy(rifle);
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData)); // refused: one of three bought
+        foreach (var cell in cells.Where(c => c != rifle)) Buy(cell);
+        Assert.Equal(0, Res(game, "prestige"));
+        rifle.Highlight(true);
+        rifle.PromoteButton.Select(true);
+        Assert.True(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
     }
 }

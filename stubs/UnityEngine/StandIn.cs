@@ -74,6 +74,12 @@ namespace UnityEngine
 
         internal static AsyncOperation UnloadSceneAsync(string name)
         {
+            if (!roots.Any(r => r.sceneName != null && r.sceneName != DontDestroyScene && r.sceneName != name))
+            {
+                // Unity keeps the last loaded scene and gives no operation
+                Debug.LogError($"Unloading the last loaded scene {name} is not supported. Please use SceneManager.LoadScene() to switch to another scene.");
+                return null;
+            }
             var op = new AsyncOperation();
             sceneOps.Add((name, LoadSceneMode.Single, true, op));
             return op;
@@ -107,6 +113,7 @@ namespace UnityEngine
         public static bool IsActionDown(string action) => actionsNow.Contains(action);
         public static bool IsActionHeld(string action) => actionsNow.Contains(action);
         public static bool IsActionUp(string action) => actionsBefore.Contains(action) && !actionsNow.Contains(action);
+        public static bool AnyActionDown() => actionsNow.Count > 0;
 
         internal static bool KeyHeld(KeyCode key) => keysNow.Contains(key);
         internal static bool KeyDown(KeyCode key) => keysDown.Contains(key);
