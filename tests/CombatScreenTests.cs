@@ -30,37 +30,65 @@ public class CombatScreenTests
         return done();
     }
 
-    [Fact]
-    public void EngagingThePatrolOpensTheCombatScreenWhereClickedPowersResolveInTheRound()
+    // The tutorial's mission map; the patrol reaches the squad, its encounter's Fight option starts the combat, whose first
+    // tutorial holds the CombatController until its takeover is closed; then the player schedules the first hero.
+    static CombatController Engage(out GameController controller)
     {
-        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => MapState(c) == "OpenedMapState");
+        controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => MapState(c) == "OpenedMapState");
         var game = controller.Game;
         var combat = controller.CombatController;
-        game.PlayerSquad.EngageSquad(game.ActiveEnemySquads.Single());   // the patrol reaches the squad on the map
+        game.PlayerSquad.EngageSquad(game.ActiveEnemySquads.Single());
         Frames(30);
         Assert.Equal("ev_encounter", game.EventDirector.ActiveEvent.EventStageData.id);
-        game.EventDirector.ActiveEvent.EventOptions[0].Select();   // Fight
-
-        // the combat's first tutorial holds the combat until its takeover is closed
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
         var takeover = Object.FindObjectOfType<TutorialTakeoverController>();
         Assert.True(FramesUntil(() => State(combat) == "ReadyState" && takeover.IsToggledOn));
         Assert.Equal("ClosedMapState", MapState(controller));
         Assert.True(Host.Commands.Click(StandIn.PathOf(Field<NavigableButton>(takeover.View.TutorialTakeoverPanel, "closeButton").gameObject)));
         Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
+        return combat;
+    }
 
-        var fight = game.ActiveCombat;
-        var grunt = fight.GetUnitAtPosition(Combat.Position.Z1);
-        var wolf = fight.GetUnitAtPosition(Combat.Position.A1);
-        var health = grunt.Unit.CurrentHealth;
+    // Each hero in turn: its Slash (the fox: Shoot) clicked in the power panel, then the target's world-space cell.
+    static void ScheduleAttacks(CombatController combat, System.Func<Combat.Position> target)
+    {
         var targets = Field<List<CombatPositionTargetingCellController>>(combat.CombatPositionTargetingController, "worldSpacePositionControllers");
-        foreach (var hero in fight.PlayerTeam.Units)   // each hero in turn: its Slash (the fox: Shoot) on the grunt in Z1
+        foreach (var hero in combat.Combat.PlayerTeam.Units)
         {
             Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
             Click(Object.FindObjectsOfType<CombatPowerCell>().Single(c => c.gameObject.activeInHierarchy && c.CombatUnitPower?.Power.Power.ID is "pw_slash" or "pw_shoot"));
             Assert.Equal("SelectTargetSubstate", Substate(combat));
-            Click(targets[(int)Combat.Position.Z1]);
+            Click(targets[(int)target()]);
         }
+    }
+
+    [Fact]
+    public void EngagingThePatrolOpensTheCombatScreenWhereClickedPowersResolveInTheRound()
+    {
+        var combat = Engage(out _);
+        var grunt = combat.Combat.GetUnitAtPosition(Combat.Position.Z1);
+        var wolf = combat.Combat.GetUnitAtPosition(Combat.Position.A1);
+        var health = grunt.Unit.CurrentHealth;
+        ScheduleAttacks(combat, () => Combat.Position.Z1);
         Assert.Equal(Combat.Position.Z1, wolf.CurrentPowerExecution.GetTargetGroup().Single());
         Assert.True(FramesUntil(() => grunt.Unit.CurrentHealth < health, 1200));   // the execution phase resolves them
+        Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
+        Assert.Equal(1, combat.Combat.Time.Rounds);
+    }
+
+    [Fact]
+    public void VictoryClosesTheCombatScreenAndTheMapGoesOnWithThePostCombatEvent()
+    {
+        var combat = Engage(out var controller);
+        var fight = combat.Combat;
+        foreach (var enemy in fight.EnemyTeam.Units) { enemy.Unit.CurrentShield = 0; enemy.Unit.CurrentArmor = 0; enemy.Unit.CurrentHealth = 1; }
+        ScheduleAttacks(combat, () => fight.EnemyTeam.Units.First(u => u.State != Combat.CombatUnit.UnitState.Dead && !fight.PlayerTeam.Units.Any(h => h.CurrentPowerExecution?.GetTargetGroup().Contains(u.Position) == true)).Position);
+        Assert.True(FramesUntil(() => Substate(combat) == "EndingVictorySubstate", 3000));
+        Frames(60);
+        Click(Field<CombatVictoryController>(combat, "combatVictoryPanel").CloseButton);
+        Assert.True(FramesUntil(() => State(combat) == "DisconnectedState"));
+        Assert.False(controller.Game.IsInCombat());
+        Assert.Equal("ProcessingMapState", MapState(controller));   // the map is back, its events first
+        Assert.Equal("ev_post_combat", controller.Game.EventDirector.ActiveEvent.EventStageData.id);
     }
 }

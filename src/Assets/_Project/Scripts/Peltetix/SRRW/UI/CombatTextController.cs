@@ -324,8 +324,7 @@ namespace Peltetix.SRRW.UI
                 // Play effect animation
                 if (!string.IsNullOrEmpty(unitActor.UnitID))
                 {
-                    UnitData unitData = Game.GetUnitData(unitActor.UnitID);
-                    UnitClassData unitClassData = Game.GetUnitClassData(unitData.unitClass);
+                    UnitClassData unitClassData = unitActor.UnitClassData;
                     WorldController?.PlayEffectAnimation(unitActor, elementalType.ElementalTypeData.effectAnimation, unitClassData.unitSize);
                 }
             }
