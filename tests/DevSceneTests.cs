@@ -26,9 +26,13 @@ public class DevSceneTests
     }
 
     [Fact]
-    public void TheLevelTesterLoadsACombatLevelThenAMapAndReturnsToTheTitle()
+    public void TheTitlesLevelTesterLoadsACombatLevelThenAMapAndReturnsToTheTitle()
     {
-        Load("LevelTester");
+        Load("Title");
+        var title = GameController.FindInScene().TitleController;
+        title.ShowDebugButtons(true);   // as the cheat code does
+        Field<NavigableButton>(title, "levelTesterButton").Select(true);
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "LevelTester" && GameController.FindInScene()?.LevelTesterController != null));
         var tester = GameController.FindInScene().LevelTesterController;
         tester.ChangeLevel("lvl_forest", LevelTester.LevelType.Combat);
         var levels = Field<GameObject>(tester, "levelContainer");
