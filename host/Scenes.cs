@@ -116,11 +116,15 @@ namespace Host
         };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes;
+        /// the level tester's level lists.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
+            // the level tester's lists: the shipped combat levels (Levels/<id>) and maps (Maps/<id>)
+            ["LevelTester.combatLevelSelector"] = new (string, object)[] { ("levelIDs", new List<string> { "lvl_base", "lvl_canteen", "lvl_forest", "lvl_outpost" }) },
+            ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
         // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse

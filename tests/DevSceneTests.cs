@@ -34,14 +34,17 @@ public class DevSceneTests
         Field<NavigableButton>(title, "levelTesterButton").Select(true);
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "LevelTester" && GameController.FindInScene()?.LevelTesterController != null));
         var tester = GameController.FindInScene().LevelTesterController;
-        tester.ChangeLevel("lvl_forest", LevelTester.LevelType.Combat);
+        // its level lists: cycling to a list and confirming loads the list's first level
+        void Choose(string cycle) { StandIn.PressAction(cycle); Until(() => false, 30); StandIn.PressAction("UIConfirm"); StandIn.Frame(); }
+        Choose("UICyclePrevious");
+        Assert.Equal(("lvl_base", LevelTester.LevelType.Combat), (tester.CurrentLevelID, tester.CurrentLevelType));
         var levels = Field<GameObject>(tester, "levelContainer");
         Assert.True(Until(() => levels.GetComponentInChildren<LevelComposition>() != null));
-        tester.ChangeLevel("forest_v1", LevelTester.LevelType.Map);
+        Choose("UICycleNext");
         var maps = Field<GameObject>(tester, "mapContainer");
-        Assert.True(Until(() => maps.activeSelf && maps.GetComponentInChildren<MapComposition>() != null));
+        Assert.True(Until(() => maps.activeSelf && maps.GetComponentInChildren<MapComposition>()?.name == "canteen_v1"));
         Assert.False(levels.activeSelf);
-        Assert.Equal("forest_v1", Field<TMPro.TextMeshProUGUI>(tester, "currentLevelName").text);
+        Assert.Equal("canteen_v1", Field<TMPro.TextMeshProUGUI>(tester, "currentLevelName").text);
         tester.ReturnToTitle();
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Title" && GameController.FindInScene()?.TitleController != null));
     }
