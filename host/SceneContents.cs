@@ -23,8 +23,9 @@ namespace Host
             ("CombatPositionTargetingController", "worldSpacePositionControllers", 12),
         };
 
-        // panels the scenes save shown, that no controller shows (the MissionSelection scene's planet map)
-        static readonly string[] Shown = { "PlanetSelectionPlanetList" };
+        // panels the scenes save shown, that no controller shows, by type or as a type's part (the MissionSelection scene's planet
+        // map; a unit's stat bars in its cells and panels, with their health bar: they show the shield and armor bars)
+        static readonly string[] Shown = { "PlanetSelectionPlanetList", "UnitStatBars", "UnitStatBars.healthBar" };
 
         public static void Fill(IEnumerable<GameObject> roots)
         {
@@ -36,8 +37,9 @@ namespace Host
                     if (list.Count == 0) Add(list, c, f.FieldType.GetGenericArguments()[0], field, count);
                     f.SetValue(c, list);
                 }
-            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => Shown.Contains(c.GetType().Name)))
-                c.gameObject.SetActive(true);
+            foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
+                foreach (var shown in Shown.Where(s => s == c.GetType().Name || s.StartsWith(c.GetType().Name + ".")))
+                    ((shown.Contains('.') ? c.GetType().GetField(shown.Split('.')[1], Fields).GetValue(c) : c) as Component)?.gameObject.SetActive(true);
             // a button's visibility panel is an AnimatingPanel on the button itself: showing the button activates it (a pool's
             // copies of an inactive template, a hand's cards set inactive then shown through their panels)
             foreach (var b in roots.SelectMany(r => r.GetComponentsInChildren<NavigableButton>(true)).Where(b => b.VisibilityControlPanel != null && b.VisibilityControlPanel.gameObject != b.gameObject))

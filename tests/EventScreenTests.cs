@@ -1,11 +1,13 @@
-// Map events through the Game scene (jobs 13, 14, 16, 17): a task's event opens its popup in the EventController, the
-// player's choice goes through the popup's own input, and the rewards panel follows before the map is back.
+// Map events through the Game scene (jobs 13, 14, 16): a task's event opens its popup in the EventController, the
+// player's choice goes through the popup's own input, and the rewards panels follow before the map is back.
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 public class EventScreenTests
@@ -62,6 +64,44 @@ public class EventScreenTests
         Assert.False(game.PlayerInventory.HasEquipment(option.MultipleChoiceEquipment.Last()));
         Assert.True(events.IsIdle);
         Assert.True(controller.MapController.IsOpen);
+        Assert.DoesNotContain("EventController/", Screen());
+    }
+
+    [Fact]
+    public void AHealingEventsPopupShowsTheSquadAndHealsTheUnitThePlayerPicks()
+    {
+        var controller = OpenTutorialMap();
+        var game = controller.Game;
+        var events = controller.EventController;
+        var units = new List<Unit>();
+        game.PlayerSquad.GetListOfUnits(ref units);
+        units[1].CurrentHealth = 1;
+        var map = game.PlayerSquad.CurrentMap;
+        map.AddPendingTask("task_medbay", game.PlayerSquad);   // placed at a free task point by the map controller
+        Frames(10);
+        game.PerformTask(map.FindTask("task_medbay"));
+        Frames(60);
+        var popup = Assert.IsType<HealingSelectionEventPopup>(events.CurrentEventPopup);
+        Assert.Equal("EventPopupState", State(events));
+        var screen = Screen();
+        Assert.Contains("healingSelectionEventPopup/eventNameText: Medbay\n", screen);
+        Assert.Contains("unitTemplate(Clone)/visibilityControlPanel/unitStats/healthBar/remainingHealthText: 1/100\n", screen);
+        var cells = popup.GetComponentsInChildren<HealingSelectionEventUnit>();
+        Assert.Equal(units, cells.Select(c => c.Unit));
+
+        var pointer = new PointerEventData(EventSystem.current);
+        foreach (var handler in cells[1].GetComponents<IPointerEnterHandler>()) handler.OnPointerEnter(pointer);   // the mouse over the second unit's cell
+        Frames(10);
+        Assert.Contains("unitTemplate(Clone)/visibilityControlPanel/unitStats/healthDelta: +50\n", Screen());
+        foreach (var handler in cells[1].GetComponents<IPointerClickHandler>()) handler.OnPointerClick(pointer);   // and its click
+        Frames(30);
+        Assert.Equal(1 + 50, units[1].CurrentHealth);
+        Assert.Equal(units[0].MaximumHealth, units[0].CurrentHealth);
+        Assert.False(game.EventDirector.HasActiveEvent);
+        Frames(40);
+        Assert.Contains("remainingHealthText: 51/100\n", Screen());   // the bar animates to the healed value
+        Frames(120);
+        Assert.True(events.IsIdle);
         Assert.DoesNotContain("EventController/", Screen());
     }
 }
