@@ -107,6 +107,12 @@ namespace Host
             ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
 
+        /// <summary>The scenes' parts of an abstract type (the wiring makes none), as the concrete type the scene holds, by owner type and field.</summary>
+        public static readonly Dictionary<string, Type> ConcreteParts = new Dictionary<string, Type>
+        {
+            ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
+        };
+
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
@@ -117,14 +123,18 @@ namespace Host
         };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes;
+        /// the level tester's level lists.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
+            // the level tester's lists: the shipped combat levels (Levels/<id>) and maps (Maps/<id>)
+            ["LevelTester.combatLevelSelector"] = new (string, object)[] { ("levelIDs", new List<string> { "lvl_base", "lvl_canteen", "lvl_forest", "lvl_outpost" }) },
+            ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -135,6 +145,12 @@ namespace Host
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
                 foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+                foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))
+                {
+                    var part = new GameObject(Field(key).Name);
+                    part.transform.SetParent(owner.transform, false);
+                    Field(key).SetValue(owner, part.AddComponent(type));
+                }
             }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
