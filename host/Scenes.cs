@@ -23,6 +23,9 @@ namespace Host
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
             ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
+            // a dev scene that starts a game holds a GameController beside its root
+            ["DebugMelsatixTestScene"] = Array.Empty<string>(),
+            ["CombatAnimationEditorController"] = new[] { "WorldController", "CombatController" },
         };
 
         /// <summary>Dev scenes: a root object carrying the named component, as their scenes hold.</summary>
@@ -57,10 +60,11 @@ namespace Host
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
-            if (DevRoots.Contains(scene))
-                return Root(scene, Find(scene), Array.Empty<string>());
-            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             var gc = Find("GameController");
+            if (DevRoots.Contains(scene))
+                return (Controllers.TryGetValue(scene, out var devHeld) ? Root("GameController", gc, devHeld) : Array.Empty<GameObject>())
+                    .Concat(Root(scene, Find(scene), devHeld ?? Array.Empty<string>())).ToList();
+            if (!Controllers.TryGetValue(scene, out var held)) throw new ArgumentException("no scene named " + scene);
             if (gc == null)
             {
                 Debug.LogWarning("GameController is not in the build yet: scene " + scene + " is empty");
@@ -73,6 +77,7 @@ namespace Host
         public static readonly Dictionary<string, string> Labels = new Dictionary<string, string>
         {
             ["StartGamePromptPanel.startGamePanel"] = "titlePressStart",
+            ["CreditsPanel.namesText"] = "titleCreditsNames",
             ["TitleTopMenuButtons.playButton"] = "titleMenuPlay",
             ["TitleTopMenuButtons.optionsButton"] = "titleMenuOptions",
             ["TitleTopMenuButtons.discordButton"] = "titleMenuDiscord",
@@ -97,7 +102,19 @@ namespace Host
         public static readonly Dictionary<string, string> Assets = new Dictionary<string, string>
         {
             ["MapController.rebelBaseUnitAsset"] = "Units/leader",   // the squad leader walks the rebel base
+            ["LevelEditor2DXController.squadLeaderUnitAsset"] = "Units/leader",   // the squad leader at the camp
+            ["DebugMelsatixTestScene.dataLoader"] = "DataLoader",
+            ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
+
+        /// <summary>The scenes' parts of an abstract type (the wiring makes none), as the concrete type the scene holds, by owner type and field.</summary>
+        public static readonly Dictionary<string, Type> ConcreteParts = new Dictionary<string, Type>
+        {
+            ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
+        };
+
+        /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
+        static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
         /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
         public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
@@ -108,7 +125,8 @@ namespace Host
         static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes.</summary>
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes;
+        /// the level tester's level lists.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
@@ -122,9 +140,12 @@ namespace Host
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
+            // the level tester's lists: the shipped combat levels (Levels/<id>) and maps (Maps/<id>)
+            ["LevelTester.combatLevelSelector"] = new (string, object)[] { ("levelIDs", new List<string> { "lvl_base", "lvl_canteen", "lvl_forest", "lvl_outpost" }) },
+            ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -135,10 +156,21 @@ namespace Host
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
                 foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+                foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))
+                {
+                    var part = new GameObject(Field(key).Name);
+                    part.transform.SetParent(owner.transform, false);
+                    Field(key).SetValue(owner, part.AddComponent(type));
+                }
             }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))
                 {
+                    if (Prefabs.Contains(owner.GetType().Name + "." + field.Name))
+                    {
+                        part.transform.SetParent(null, false);
+                        typeof(StandIn).GetMethod("SetScene", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { part.gameObject, null });   // an asset
+                    }
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
@@ -147,7 +179,7 @@ namespace Host
                             part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, value);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
-                        var text = (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+                        var text = part as TMPro.TextMeshProUGUI ?? (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
                         if (text.transform.parent == null) text.transform.SetParent(part.transform, false);
                         var label = text.gameObject.AddComponent<LocalizeTextMeshProUGUI>();
                         typeof(LocalizeTextMeshProUGUI).GetField("key", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(label, key);
@@ -208,7 +240,11 @@ namespace Host
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(f => Array.IndexOf(held, f.FieldType.Name) is var i && i < 0 ? held.Length : i))
                 if (typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && f.FieldType.Assembly == Game && !absent.Contains(f.FieldType.Name)
                     && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && root.GetComponentsInChildren(f.FieldType, true).Length == 0)
-                    new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                {
+                    if (name != "GameController" && UnityEngine.Object.FindObjectOfType(f.FieldType) is var inScene && inScene)
+                        f.SetValue(root.GetComponent(type), inScene);   // a dev root points at the controllers its scene's GameController holds
+                    else new GameObject(f.FieldType.Name).AddComponent(f.FieldType).transform.SetParent(root.transform, false);
+                }
             // The title's save slot panel holds its three slots (an array the wiring leaves empty), shown with it.
             var shown = new HashSet<GameObject>();
             foreach (var title in root.GetComponentsInChildren<TitleController>(true))
