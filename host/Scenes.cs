@@ -58,6 +58,7 @@ namespace Host
             StandIn.SuppliedLayout = part =>   // a pooled cell's prefab holds its group's buttons as the scenes do; a group already awake knows a new button
             {
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
+                SceneContents.Fill(new[] { part.gameObject });   // what the scene files hold, a button's visibility panel on itself
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
             var gc = Find("GameController");

@@ -1,10 +1,12 @@
-// Map events through the Game scene (jobs 13, 14, 16): a task's event opens its popup in the EventController, the
-// player's choice goes through the popup's own input, and the rewards panels follow before the map is back.
+// Map events through the Game scene (jobs 13, 14, 16, 17): a task's event opens its popup in the EventController, the
+// player's choice goes through the popup's own input, and the rewards panels follow before the map is back; a merchant met
+// through its event sells from its panel.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -103,5 +105,42 @@ public class EventScreenTests
         Frames(120);
         Assert.True(events.IsIdle);
         Assert.DoesNotContain("EventController/", Screen());
+    }
+
+    [Fact]
+    public void TheMerchantsPanelSellsTheActiveItemOnConfirm()
+    {
+        var controller = OpenTutorialMap();
+        var game = controller.Game;
+        var map = game.PlayerSquad.CurrentMap;
+        map.AddPendingTask("task_merchant", game.PlayerSquad);
+        Frames(10);
+        game.PerformTask(map.FindTask("task_merchant"));
+        Frames(60);
+        Click(Field<DefaultEventPopupOption>(controller.EventController.CurrentEventPopup, "optionTemplate"));   // meet the merchant
+        Frames(120);
+        var merchant = game.ActiveMerchants.Single();
+        Assert.Same(merchant, Object.FindObjectOfType<MerchantActor>().Merchant);
+        // the player reaching the merchant's actor opens its screen (the map interactor's part: its state is set here)
+        var mapController = controller.MapController;
+        var merchantState = typeof(MapController).GetNestedType("MapMerchantMultiChoiceState", BindingFlags.NonPublic);
+        typeof(MapController).GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mapController, System.Activator.CreateInstance(merchantState, mapController, merchant));
+        Frames(60);
+        var panel = Field<EquipmentRewardPanelController>(mapController, "merchantMultiChoicePanel");
+        Assert.True(panel.gameObject.activeInHierarchy);
+        Assert.Contains("merchantMultiChoicePanel/buttonGroup/template container/template(Clone)/equipmentNameText: ", Screen());   // its wares' cells
+        var blade = merchant.Inventory.GetEquipmentInSlot(0);
+        Assert.Equal("eq_blade", blade.EquipmentData.id);
+        Assert.Same(blade, panel.ActiveEquipment);
+        var credits = game.PlayerResources[game.GetResourceType("credits")];
+        StandIn.PressAction("UIConfirm");   // buys the active item through the map's input listener
+        Frames(120);
+        Assert.True(game.PlayerInventory.HasEquipment(blade));
+        Assert.False(merchant.Inventory.HasEquipment(blade));
+        Assert.Equal(credits - 20, game.PlayerResources[game.GetResourceType("credits")]);
+        StandIn.PressAction("UIBack");   // leaves the merchant for the map
+        Frames(60);
+        Assert.Equal("OpenedMapState", Field<object>(mapController, "state")?.GetType().Name);
+        Assert.DoesNotContain("merchantMultiChoicePanel/", Screen());
     }
 }

@@ -436,7 +436,7 @@ namespace Peltetix.SRRW.UI {
             }
 
             IEnumerator DoEnter() {
-                yield return null;
+                yield return Script();
             }
 
             void OnViewEquipmentEffectsButtonDown() {
