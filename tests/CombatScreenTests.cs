@@ -91,4 +91,22 @@ public class CombatScreenTests
         Assert.Equal("ProcessingMapState", MapState(controller));   // the map is back, its events first
         Assert.Equal("ev_post_combat", controller.Game.EventDirector.ActiveEvent.EventStageData.id);
     }
+
+    [Fact]
+    public void TheMenuButtonPausesTheCombatInTheCombatsMenuAndResumeGoesBackToTheScheduling()
+    {
+        var combat = Engage(out var controller);
+        var menu = controller.GameMenuController;
+        var top = Field<GameMenuView>(menu, "view").TopMenuButtons;
+        StandIn.PressAction("UIMenu");
+        Frames(60);
+        Assert.Equal("PauseState", State(combat));
+        Assert.Equal("GameMenuTopMenuState", State(menu));
+        Assert.True(top.AbandonMissionButton.IsVisible);
+        Assert.False(top.SquadButton.IsVisible || top.RewindRoundButton.IsVisible);   // the combat context: no squad; no rewind in the first round
+        Click(top.ResumeButton);
+        Frames(60);
+        Assert.Equal("GameMenuHiddenState", State(menu));
+        Assert.Equal("SelectActionSubstate", Substate(combat));
+    }
 }
