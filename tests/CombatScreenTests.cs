@@ -9,14 +9,12 @@ using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static Play;
 
 public class CombatScreenTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
     static string Substate(CombatController combat) => Field<object>(combat, "state") is object s && s.GetType().GetField("substate", BindingFlags.Instance | BindingFlags.NonPublic) is FieldInfo f ? f.GetValue(s)?.GetType().Name : null;
     static string MapState(GameController c) => c.MapController.GetType().GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c.MapController)?.GetType().Name;
-    static void Frames(int n) => Host.Program.Frames(n);
 
     static void Click(Component c)
     {

@@ -7,14 +7,11 @@ using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Play;
 
 public class GameMenuTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
     static string MapState(GameController c) => c.MapController.GetType().GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c.MapController)?.GetType().Name;
-    static void Frames(int n) => Host.Program.Frames(n);
-    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
     static GameMenuController Menu => Object.FindObjectOfType<GameMenuController>();
     static GameMenuView View => Field<GameMenuView>(Menu, "view");
     static GameMenuTopMenuButtons TopMenu => View.TopMenuButtons;

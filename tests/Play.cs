@@ -11,6 +11,18 @@ using UnityEngine;
 
 public static class Play
 {
+    // The scene tests' steps: a private field, a controller's state, frames, a click as the host's `click` makes it, the screen.
+    public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o);
+    public static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
+    public static void Frames(int n) => Host.Program.Frames(n);
+    public static void Click(Component c) => Xunit.Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
+    public static string Screen()
+    {
+        var w = new StringWriter();
+        Host.Commands.Screen(w);
+        return w.ToString();
+    }
+
     public static GameData Data()
     {
         StandIn.Reset();

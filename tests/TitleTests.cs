@@ -7,24 +7,15 @@ using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Play;
 
 public class TitleTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
     static TitleController Title => Object.FindObjectOfType<TitleController>();
     static GameMenuController GameMenu => Object.FindObjectOfType<GameMenuController>();
     static TitleTopMenuButtons TopMenu => Field<TitleTopMenuButtons>(Title, "topMenuButtons");
 
-    static string Screen()
-    {
-        var w = new StringWriter();
-        Host.Commands.Screen(w);
-        return w.ToString();
-    }
 
-    static void Frames(int n) => Host.Program.Frames(n);
-    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
 
     /// <summary>A fresh player (no profile yet) starts the game: the Title scene, as the host starts it.</summary>
     static void StartGame(bool introSeen)

@@ -5,19 +5,10 @@ using System.Reflection;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using Xunit;
+using static Play;
 
 public class TutorialTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
-    static void Frames(int n) => Host.Program.Frames(n);
-    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
-    static string Screen()
-    {
-        var w = new StringWriter();
-        Host.Commands.Screen(w);
-        return w.ToString();
-    }
 
     [Fact]
     public void ATriggeredTutorialOpensItsTakeoverAndClosingItFinishesIt()
