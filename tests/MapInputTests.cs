@@ -47,4 +47,30 @@ public class MapInputTests
         Assert.Equal(task.EventIDForCurrentState, game.EventDirector.ActiveEvent.EventStageData.id);
         Assert.Same(point, ((Peltetix.SRRW.Graphics.PlayerMapActor)controller.MapController.CurrentMapActor).Interactor.CurrentInteractable);   // the squad reached it
     }
+
+    // The mouse over a door of the forest composition, then the move-to-target button.
+    static void ClickDoor(string path)
+    {
+        Assert.True(Host.Commands.Point("GameController/MapController/mapAssetContainer/forest_v1/" + path));
+        for (int i = 0; i < 15; i++) StandIn.Frame();
+        StandIn.PressAction(MapInputListener.MOUSE_MOVE_TO_TARGET_ACTION);
+        StandIn.Frame();
+    }
+
+    [Fact]
+    public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheSquadWalksOn()
+    {
+        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting && c.EventController.IsIdle);
+        var game = controller.Game;
+        ClickDoor("path_d1_d2/d1");
+        Assert.True(Frames(() => game.EventDirector.ActiveEvent?.EventStageData.id == "ev_encounter"));
+        Host.Program.Frames(60);
+        Assert.True(Host.Commands.Click("GameController/EventController/defaultEventPopup/navigableButtonGroup/optionTemplate(Clone)"));   // Sneak past
+        Assert.True(Frames(() => controller.EventController.IsIdle && controller.MapController.IsOpen && !controller.MapController.IsBusy));
+        Assert.Equal("a2", game.PlayerSquad.CurrentArea.ID);
+        var squad = ((Component)controller.MapController.CurrentMapActor).transform;
+        var door = GameObject.Find("GameController/MapController/mapAssetContainer/forest_v1/path_d3_d4/d3").transform.position;
+        ClickDoor("path_d3_d4/d3");
+        Assert.True(Frames(() => (squad.position - door).magnitude < 50f));   // the map takes the click: the squad walks on to the next door
+    }
 }
