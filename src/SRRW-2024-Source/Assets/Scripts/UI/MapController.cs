@@ -33,12 +33,14 @@ namespace Peltetix.SRRW.UI
 				this.mapController.playerResourcePanel.SetVisible(true);
 				this.mapController.merchantMultiChoicePanel.EnableRewardOpeningAnimation(false);
 				this.mapController.merchantMultiChoicePanel.SetVisible(true);
-				this.mapController.merchantMultiChoicePanel.SetInputListener(this.mapController.inputListener,
+				this.mapController.merchantMultiChoicePanel.SetInputListener(this.mapController.inputListener, new string[]
+				{
 					"UIConfirm",
 					"MerchantQuickEquip",
 					"UIBack",
 					"UIMenu",
-					"ViewEquipmentEffects");
+					"ViewEquipmentEffects"
+				});
 				this.mapController.merchantMultiChoicePanel.SetSquad(this.mapController.Game.PlayerSquad);
 				this.mapController.merchantMultiChoicePanel.SetMerchant(this.merchant);
 				this.mapController.merchantMultiChoicePanel.SetActiveEquipment(this.activeEquipment);
