@@ -47,9 +47,8 @@ namespace Rewired
         public sealed class PlayerHelper
         {
             readonly List<Player> all = new List<Player> { new Player(0, "Player0") };
-            public readonly Player SystemPlayer = new Player(9999999, "SYSTEM");
             public IList<Player> Players => all;
-            public Player GetPlayer(int playerId) => playerId == SystemPlayer.id ? SystemPlayer : playerId >= 0 && playerId < all.Count ? all[playerId] : null;
+            public Player GetPlayer(int playerId) => playerId >= 0 && playerId < all.Count ? all[playerId] : null;
         }
 
         public sealed class ControllerHelper
@@ -106,7 +105,6 @@ namespace Rewired
             if (!Active || !Known(actionName)) return 0f;
             return StandIn.IsActionHeld(actionName) ? 1f : StandIn.IsActionHeld(actionName + "-") ? -1f : 0f;
         }
-        public float GetAxisRaw(string actionName) => GetAxis(actionName);
         public Vector2 GetAxis2D(string xAxisActionName, string yAxisActionName) => new Vector2(GetAxis(xAxisActionName), GetAxis(yAxisActionName));
         public Vector2 GetAxis2DRaw(string xAxisActionName, string yAxisActionName) => GetAxis2D(xAxisActionName, yAxisActionName);
 

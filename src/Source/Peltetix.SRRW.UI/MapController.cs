@@ -107,7 +107,7 @@ namespace Peltetix.SRRW.UI
                     );
                 }
 
-                mapController.mapBuildingPanel.SetInputListener(mapController.InputListener, "UIConfirm"); //This needs to be called after doMapPopulation
+                mapController.mapBuildingPanel.SetInputListener(mapController.InputListener, GameAction.UIConfirm); //This needs to be called after doMapPopulation
 
                 if (snapCameraToPlayer)
                 {
@@ -632,7 +632,7 @@ namespace Peltetix.SRRW.UI
                 }
 
                 mapController.rebelBaseMapActor.ToggleVisible(true);
-                mapController.mapBuildingPanel.SetInputListener(mapController.InputListener, "UIConfirm");
+                mapController.mapBuildingPanel.SetInputListener(mapController.InputListener, GameAction.UIConfirm);
 
                 MetaProgressionUnlockData target = mapController.Game.GetMetaProgressionTarget(mapController.Game.LastAcquiredMetaPoints);
                 mapController.rebelInfluencePanel.SetVisible(true);

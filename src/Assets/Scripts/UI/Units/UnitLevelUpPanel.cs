@@ -93,7 +93,7 @@ namespace Peltetix.SRRW.UI
 
             levelUpSequence = DOTween.Sequence();
 
-            levelUpSequence.AppendCallback(() => { AudioController.Play(screenAppearsAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            levelUpSequence.AppendCallback(() => { AudioController.Play(screenAppearsAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             levelUpSequence.Append(motionRoot.DOAnchorPos(Vector2.zero, 0.3f).SetEase(Ease.InQuad));
             levelUpSequence.Append(topFrame.DOAnchorPos(Vector2.zero, 0.2f).SetEase(Ease.InQuad).OnStart(() => { topFrame.gameObject.SetActive(true); }));
             levelUpSequence.Join(bottomFrame.DOAnchorPos(Vector2.zero, 0.2f).SetEase(Ease.InQuad).OnStart(() => { bottomFrame.gameObject.SetActive(true); }));
@@ -104,7 +104,7 @@ namespace Peltetix.SRRW.UI
             levelUpSequence.Join(levelText.transform.DOScale(Vector3.one, 0.3f).SetEase(Ease.InQuad).SetDelay(0.2f).OnStart(() => { levelText.gameObject.SetActive(true); }));
 
             levelUpSequence.AppendInterval(0.5f);
-            levelUpSequence.AppendCallback(() => { AudioController.Play(levelNumberChangesAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            levelUpSequence.AppendCallback(() => { AudioController.Play(levelNumberChangesAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             levelUpSequence.AppendInterval(0.2f);
             levelUpSequence.Append(levelText.transform.DOScale(new Vector3(0.05f, 7f), 0.1f).SetEase(Ease.InQuad).OnComplete(() =>
             {
@@ -193,7 +193,7 @@ namespace Peltetix.SRRW.UI
             }
 
             levelUpSequence.AppendInterval(1.8f);
-            levelUpSequence.AppendCallback(() => { AudioController.Play(screenDisappearsAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            levelUpSequence.AppendCallback(() => { AudioController.Play(screenDisappearsAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             levelUpSequence.AppendInterval(0.2f);
             levelUpSequence.Append(scaleRoot.DOScale(new Vector3(0f, 8f), 0.1f).SetEase(Ease.InQuad));
             levelUpSequence.AppendCallback(AnimationComplete);
@@ -244,7 +244,7 @@ namespace Peltetix.SRRW.UI
 
             recruitmentSequence = DOTween.Sequence();
 
-            recruitmentSequence.AppendCallback(() => { AudioController.Play(screenAppearsAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            recruitmentSequence.AppendCallback(() => { AudioController.Play(screenAppearsAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             recruitmentSequence.Append(motionRoot.DOAnchorPos(Vector2.zero, 0.3f).SetEase(Ease.InQuad));
             recruitmentSequence.Append(topFrame.DOAnchorPos(Vector2.zero, 0.2f).SetEase(Ease.InQuad).OnStart(() => { topFrame.gameObject.SetActive(true); }));
             recruitmentSequence.Join(bottomFrame.DOAnchorPos(Vector2.zero, 0.2f).SetEase(Ease.InQuad).OnStart(() => { bottomFrame.gameObject.SetActive(true); }));
@@ -255,12 +255,12 @@ namespace Peltetix.SRRW.UI
             recruitmentSequence.AppendInterval(recruitmentNameLevelClassRoot.DefaultAnimateInTime + 0.5f);
             recruitmentSequence.Append(recruitmentSubtext.DOScale(Vector3.one, 0.3f).SetEase(Ease.InQuad).OnStart(() => { recruitmentSubtext.gameObject.SetActive(true); }));
 
-            recruitmentSequence.AppendCallback(() => { AudioController.Play(recruitTextHitAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            recruitmentSequence.AppendCallback(() => { AudioController.Play(recruitTextHitAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             recruitmentSequence.AppendInterval(0.5f);
 
             if (UnitAsset != null)
             {
-                recruitmentSequence.AppendCallback(() => { AudioController.Play(UnitAsset.recruitedAnimationSequenceAudioClip, mixerGroup: AudioController.MixerGroup.UIDucking); });
+                recruitmentSequence.AppendCallback(() => { AudioController.Play(UnitAsset.recruitedAnimationSequenceAudioClip, mixerType: AudioController.MixerGroup.UIDucking); });
 
                 int count = UnitAsset.recruitedAnimationSequence.Count;
                 for (int i = 0; i < count; ++i)
@@ -280,7 +280,7 @@ namespace Peltetix.SRRW.UI
                 recruitmentSequence.AppendInterval(0.5f); // Wait a half second before the scene moves.
             }
 
-            recruitmentSequence.AppendCallback(() => { AudioController.Play(screenDisappearsAudio, mixerGroup: AudioController.MixerGroup.UIDucking); });
+            recruitmentSequence.AppendCallback(() => { AudioController.Play(screenDisappearsAudio, mixerType: AudioController.MixerGroup.UIDucking); });
             recruitmentSequence.AppendInterval(0.2f);
             recruitmentSequence.Append(scaleRoot.DOScale(new Vector3(0f, 8f), 0.1f).SetEase(Ease.InQuad));
             recruitmentSequence.AppendCallback(AnimationComplete);
