@@ -40,6 +40,9 @@ namespace Host
         {
             ("WorldController", "unitPositions", 12), ("WorldController", "interstitialPositions", 12), ("WorldController", "campingPositions", 6),
             ("CamaraderieMissionSelectController", "campingPositions", 6),
+            // the editors' places (arrays)
+            ("LevelEditorController", "normalPositions", 12), ("LevelEditorController", "interstitialPositions", 12), ("PaletteSwapViewerController", "normalPositions", 12),
+            ("LevelEditor2DXController", "normalPositions", 12), ("LevelEditor2DXController", "interstitialPositions", 12), ("LevelEditor2DXController", "campingPositions", 6),
         };
 
         /// <summary>Parts a scene saves inactive until the game shows them (their Update assumes they were shown).</summary>
@@ -141,6 +144,10 @@ namespace Host
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
+            // the map editor's scaler and its walker, as the map's
+            ["MapEditorController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
+            ["MapEditorController.unitActor"] = new (string, object)[] { ("movementInputForce", 3000f) },
+            ["MapEditorUnitActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             // the level tester's lists: the shipped combat levels (Levels/<id>) and maps (Maps/<id>)
             ["LevelTester.combatLevelSelector"] = new (string, object)[] { ("levelIDs", new List<string> { "lvl_base", "lvl_canteen", "lvl_forest", "lvl_outpost" }) },
             ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
@@ -293,18 +300,19 @@ namespace Host
                 var type = Find(typeName);
                 if (type == null) continue;
                 var f = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var element = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
                 foreach (var c in root.GetComponentsInChildren(type, true))
                 {
-                    var list = (System.Collections.IList)Activator.CreateInstance(f.FieldType);
+                    var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
                     var holder = new GameObject(field).transform;
                     holder.SetParent(c.transform, false);
                     for (int i = 0; i < count; i++)
                     {
                         var point = new GameObject(names[i]);
                         point.transform.SetParent(holder, false);
-                        list.Add(f.FieldType.GetGenericArguments()[0] == typeof(GameObject) ? point : point.transform);
+                        list.Add(element == typeof(GameObject) ? point : point.transform);
                     }
-                    f.SetValue(c, list);
+                    f.SetValue(c, f.FieldType.IsArray ? list.GetType().GetMethod("ToArray").Invoke(list, null) : list);
                 }
             }
         }
