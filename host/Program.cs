@@ -53,6 +53,8 @@ namespace Host
                     case "mouse": var xy = arg.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); StandIn.MousePosition = new Vector3(xy[0], xy[1], 0f); Frames(1); break;
                     case "point": if (!Commands.Point(arg)) output.WriteLine("nothing to point at at " + arg); Frames(1); break;
                     case "screen": Commands.Screen(output); break;
+                    case "set": EditorCommands.Set(arg, output); break;
+                    case "call": EditorCommands.Call(arg, output); break;
                     case "quit": return 0;
                     default: output.WriteLine("unknown command: " + parts[0]); break;
                 }

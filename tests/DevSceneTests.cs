@@ -94,5 +94,10 @@ public class DevSceneTests
         var leader = camp.GetComponentInChildren<UnitActor>();
         Assert.Equal("J5T1N", leader.name);
         Assert.Equal(UnitActor.UnitActorState.Camping, leader.State);
+        // the editor window opens a combat level and sets a unit at a position, through the host's commands
+        var output = new System.IO.StringWriter();
+        Host.Program.Run(new System.IO.StringReader("call LevelEditor2DXController.Open Levels/lvl_forest\ncall LevelEditor2DXController.SetUnit B1 Units/grunt\ncall LevelEditor2DXController.HasLoadedLevel\n"), output);
+        Assert.Equal("HasLoadedLevel: True", output.ToString().Trim());
+        Assert.Equal("grunt", Field<GameObject[]>(Peltetix.SRRW.Editor.LevelEditor2DXController.Instance, "normalPositions")[(int)Peltetix.SRRW.Engine.Combat.Position.B1].GetComponentInChildren<UnitActor>().name);
     }
 }
