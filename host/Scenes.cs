@@ -123,6 +123,8 @@ namespace Host
             ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
+        static readonly (string, object)[] Walker = { ("movementInputForce", 3000f), ("runInputForce", 6000f),
+            ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) };
         static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
@@ -132,11 +134,11 @@ namespace Host
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
-            // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag) and, like the mouse's
+            // the map: its scaler's base scale; the player's squad (and the base's squad leader) walks (forces, curves, its body's drag) and, like the mouse's
             // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)
             ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
-            ["MapController.playerMapActor"] = new (string, object)[] { ("movementInputForce", 3000f), ("runInputForce", 6000f),
-                ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) },
+            ["MapController.playerMapActor"] = Walker,
+            ["MapController.rebelBaseMapActor"] = Walker,
             ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
