@@ -221,16 +221,24 @@ public class BaseTests
     }
 
     [Fact]
-    public void TheBaseOpensInTheCanteenWhoseExitLeadsToTheBuildings()
+    public void TheLeaderWalksOutOfTheCanteenAndIntoTheHierarchyBuilding()
     {
-        var map = Canteen(Base());
-        Assert.IsType<MapController.RebelBaseCanteenState>(State(map));
-        Enter(map, "exit");
-        Assert.IsType<MapController.RebelBaseMapState>(State(map));
-        Assert.Equal("rebel_base_v1", map.CurrentMapComposition.name);
-        Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.Launch, map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == "launch").BuildingType);
-        Enter(map, "barracks", 60);
-        Assert.IsType<MapController.RebelBasePurchaseHeroPerkState>(State(map));
+        var game = Base();
+        var map = Canteen(game);
+        const string close = "GameController/TutorialTakeoverController/view/tutorialTakeoverPanel/closeButton";
+        void Close() { Host.Program.Frames(60); Assert.True(Host.Commands.Click(close)); }   // once it has come up
+        Close();   // the canteen's takeover; then a click on the exit: the leader walks out into the base
+        Assert.True(Play.Until(() => GameObject.Find(close) == null), "the takeover stays");
+        Play.ClickOnMap("GameController/MapController/mapAssetContainer/canteen_v1/rb/exit");
+        Assert.True(Play.Until(() => map.CurrentMapComposition?.name == "rebel_base_v1" && GameObject.Find(close) != null), "the leader does not walk out of the canteen");
+        Assert.Equal(Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.Hierarchy, map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == "hierarchy").BuildingType);
+        Close();   // the base's takeover, then its welcome
+        Assert.True(Play.Until(() => State(map) is MapController.RebelBaseDialogueState), "no welcome");
+        Host.Program.Frames(60);
+        map.GetComponentInChildren<DialoguePopup>(true).SelectConfirm();
+        Assert.True(Play.Until(() => State(map) is MapController.RebelBaseMapState), "the welcome stays");
+        Play.ClickOnMap("GameController/MapController/mapAssetContainer/rebel_base_v1/rb/hierarchy");
+        Assert.True(Play.Until(() => State(map) is MapController.AdversaryHierarchyState), "the leader does not walk into the hierarchy building");
     }
 
     [Fact]

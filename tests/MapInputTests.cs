@@ -49,13 +49,7 @@ public class MapInputTests
     }
 
     // The mouse over a door of the forest composition, then the move-to-target button.
-    static void ClickDoor(string path)
-    {
-        Assert.True(Host.Commands.Point("GameController/MapController/mapAssetContainer/forest_v1/" + path));
-        for (int i = 0; i < 15; i++) StandIn.Frame();
-        StandIn.PressAction(MapInputListener.MOUSE_MOVE_TO_TARGET_ACTION);
-        StandIn.Frame();
-    }
+    static void ClickDoor(string path) => Play.ClickOnMap("GameController/MapController/mapAssetContainer/forest_v1/" + path);
 
     [Fact]
     public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheSquadWalksOn()

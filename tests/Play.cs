@@ -15,7 +15,16 @@ public static class Play
     public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o);
     public static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
     public static void Frames(int n) => Host.Program.Frames(n);
+    public static bool Until(System.Func<bool> done) { for (int i = 0; i < 600 && !done(); i++) StandIn.Frame(); return done(); }   // at most 10 s
     public static void Click(Component c) => Xunit.Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
+    // The mouse over a world object (a map's door or task point), then the move-to-target button: the host's `point`, `button MoveToTarget`.
+    public static void ClickOnMap(string path)
+    {
+        Xunit.Assert.True(Host.Commands.Point(path), "nothing to point at: " + path);
+        Frames(15);   // the map's mouse raycast finds what is under the mouse
+        StandIn.PressAction(MapInputListener.MOUSE_MOVE_TO_TARGET_ACTION);
+        StandIn.Frame();
+    }
     public static string Screen()
     {
         var w = new StringWriter();
