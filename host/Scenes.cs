@@ -97,6 +97,10 @@ namespace Host
             ["AudioOptionsController.masterAudioSliderBar"] = (-80, 0),
             ["AudioOptionsController.musicAudioSliderBar"] = (-80, 0),
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
+            // the steps their controllers map: 30, 60, 120, 144, 165, 200 fps or none; vsync off, every second frame, every frame; 2x or 4x
+            ["GraphicsOptionsController.targetFramerateSlider"] = (0, 6),
+            ["GraphicsOptionsController.vsyncSlider"] = (0, 2),
+            ["GameplayOptionsController.fastForwardSpeedSlider"] = (0, 1),
         };
 
         /// <summary>The scenes' asset references that the wiring cannot tell by type or field name, by owner type and field.</summary>
@@ -123,14 +127,22 @@ namespace Host
             ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
+        static readonly (string, object)[] Toggle = { ("isToggle", true) };
         static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes;
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); the toggles; a squad is three heroes;
         /// the level tester's level lists.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
+            // the title slot's and the options' toggles: a click turns them on or off
+            ["TitleSaveSlot.tutorialButton"] = Toggle, ["TitleSaveSlot.abandonMissionButton"] = Toggle,
+            ["GraphicsOptionsController.toggleShadowsToggle"] = Toggle, ["GraphicsOptionsController.togglePostProcessingToggle"] = Toggle,
+            ["GraphicsOptionsController.toggleFastForwardEffectToggle"] = Toggle, ["GraphicsOptionsController.runInBackgroundToggle"] = Toggle,
+            ["GraphicsOptionsController.showLetterboxArtToggle"] = Toggle, ["GameplayOptionsController.alwaysFastForwardInCombatToggle"] = Toggle,
+            ["GameplayOptionsController.alwaysRunOnMapToggle"] = Toggle, ["GameplayOptionsController.instantCampingAnimationsToggle"] = Toggle,
+            ["GameplayOptionsController.suppressMapChatterToggle"] = Toggle, ["GameplayOptionsController.disableGamepadToggle"] = Toggle,
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
             // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag) and, like the mouse's
             // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)

@@ -134,6 +134,20 @@ public class TitleTests
     }
 
     [Fact]
+    public void AGraphicsToggleClickedTwiceIsOffAndUntouchedSlidersKeepTheirValues()
+    {
+        OpenOptionsTab(true, "graphicsOptionsButton");
+        var shadows = Field<NavigableButton>(Field<GraphicsOptionsController>(Options, "graphicsOptionsController"), "toggleShadowsToggle");
+        Assert.True(shadows.IsSelected);
+        Click(shadows);
+        Assert.False(shadows.IsSelected);
+        StandIn.PressAction("UIBack");
+        Frames(60);
+        Assert.False(PlayerProfile.GetToggleShadows());
+        Assert.Equal((60, 0), (PlayerProfile.GetTargetFramerate(), PlayerProfile.GetVsyncCount()));
+    }
+
+    [Fact]
     public void TitleMusicPlaysAtThePromptAndStopsForTheAnimeVideo()
     {
         StartGame(true);
