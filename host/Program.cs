@@ -28,8 +28,8 @@ namespace Host
             UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
             var input = script != null ? new StreamReader(script) : Console.In;
             var code = Run(input, Console.Out);
+            StandIn.Quit();   // as the player quits: the game's pending save is written and its save thread ends
             Console.Out.Flush();
-            Environment.Exit(code); // the game's save thread is a foreground thread
             return code;
         }
 

@@ -71,6 +71,19 @@ public class GameMenuTests
         Assert.Equal("GameMenuHiddenState", State(Menu));
     }
 
+    [Fact]
+    public void ExitToDesktopQuitsWithTheGameSaved()
+    {
+        OpenMenu();
+        Click(TopMenu.PCExitToDesktopButton);
+        Frames(30);
+        Click(Yes);
+        Assert.True(StandIn.QuitRequested);
+        var save = PlatformFileSystem.GetSavegamePath("test.peltetix");
+        StandIn.Quit();   // the player quits, as the host does then
+        Assert.True(File.Exists(save));
+    }
+
     // A part among copies that share its path: clicked as the mouse does, on the part itself.
     static void ClickOn(Component c)
     {

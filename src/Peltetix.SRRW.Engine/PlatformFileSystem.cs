@@ -25,7 +25,18 @@ namespace Peltetix.SRRW.Engine
             {
                 fileSystem = new StandaloneFileSystem();
                 fileSystem.Initialize();
+                UnityEngine.Application.quitting += Deinitialize;
             }
+        }
+
+        /// <summary>
+        /// On quitting: the pending background save is written, then the file system stops.
+        /// </summary>
+        public static void Deinitialize()
+        {
+            UnityEngine.Application.quitting -= Deinitialize;
+            fileSystem?.Deinitialize();
+            fileSystem = null;
         }
 
         public static void Update()

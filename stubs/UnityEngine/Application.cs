@@ -20,6 +20,8 @@ namespace UnityEngine
         public static string consoleLogPath => Path.Combine(StandIn.DataPath, "Player.log");
 
         public static void Quit() { Debug.Log("Application.Quit"); StandIn.QuitRequested = true; }
+        public static event Action quitting;   // raised by StandIn.Quit, after the OnApplicationQuit messages
+        internal static void RaiseQuitting() => quitting?.Invoke();
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
     }
 }

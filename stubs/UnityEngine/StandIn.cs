@@ -46,6 +46,14 @@ namespace UnityEngine
             RunSceneOps();
         }
 
+        // The player quits (after Application.Quit's frame, or its window closed): OnApplicationQuit to the behaviours, then Application.quitting.
+        public static void Quit()
+        {
+            QuitRequested = true;
+            RunMessage("OnApplicationQuit");
+            Application.RaiseQuitting();
+        }
+
         // --- scenes
         public static void LoadScene(string name) => DoLoadScene(name, LoadSceneMode.Single);
 
