@@ -59,6 +59,7 @@ namespace Host
             {
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 SceneContents.Fill(new[] { part.gameObject });   // what the scene files hold, a button's visibility panel on itself
+                if (part is NavigableButton button) button.acceptStandardMouseEvents = true;   // a PC build: a pooled button takes mouse clicks too
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
             var gc = Find("GameController");
@@ -118,6 +119,14 @@ namespace Host
             ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
         };
 
+        /// <summary>The scenes' parts that sit inside another of their owner's parts (by owner type and field: that part's field).</summary>
+        static readonly Dictionary<string, string> Inside = new Dictionary<string, string>
+        {
+            // the title's debug buttons, shown by the cheat code
+            ["TitleController.skipToRebelBaseButton"] = "debugButtonsRoot", ["TitleController.testModeButton"] = "debugButtonsRoot",
+            ["TitleController.levelTesterButton"] = "debugButtonsRoot", ["TitleController.missionSelectButton"] = "debugButtonsRoot",
+        };
+
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
@@ -158,7 +167,7 @@ namespace Host
             ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, parts inside parts, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -169,6 +178,8 @@ namespace Host
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
                 foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+                foreach (var (key, parent) in Inside.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                    ((Component)Field(key).GetValue(owner)).transform.SetParent(((GameObject)Field(parent).GetValue(owner)).transform, false);
                 foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))
                 {
                     var part = new GameObject(Field(key).Name);

@@ -45,6 +45,8 @@ public class DevSceneTests
         Assert.True(Until(() => maps.activeSelf && maps.GetComponentInChildren<MapComposition>()?.name == "canteen_v1"));
         Assert.False(levels.activeSelf);
         Assert.Equal("canteen_v1", Field<TMPro.TextMeshProUGUI>(tester, "currentLevelName").text);
+        Play.Click(Array.Find(Field<LevelTesterLevelSelector>(tester, "mapSelector").GetComponentsInChildren<NavigableButton>(), b => b.name == "forest_v1"));   // a mouse click on a listed map
+        Assert.True(Until(() => maps.GetComponentInChildren<MapComposition>()?.name == "forest_v1"));
         tester.ReturnToTitle();
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Title" && GameController.FindInScene()?.TitleController != null));
     }

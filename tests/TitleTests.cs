@@ -252,10 +252,12 @@ public class TitleTests
         Enter(code[6..]);
         Assert.False(debugButtons.activeSelf);
 
+        var levelTester = Field<NavigableButton>(Title, "levelTesterButton").gameObject;   // a debug button, inside the root
+        Assert.False(levelTester.activeInHierarchy);
         Enter(code);
-        Assert.True(debugButtons.activeSelf);
+        Assert.True(debugButtons.activeSelf && levelTester.activeInHierarchy);
         Enter(code);
-        Assert.False(debugButtons.activeSelf);
+        Assert.False(debugButtons.activeSelf || levelTester.activeInHierarchy);
     }
 
     [Fact]
