@@ -26,8 +26,9 @@ namespace Host
         };
 
         // panels the scenes save shown, that no controller shows, by type or as a type's part (the MissionSelection scene's planet
-        // map; a unit's stat bars in its cells and panels, with their health bar: they show the shield and armor bars)
-        static readonly string[] Shown = { "PlanetSelectionPlanetList", "UnitStatBars", "UnitStatBars.healthBar" };
+        // map; a unit's stat bars in its cells and panels, with their health bar: they show the shield and armor bars; the Game
+        // scene's squad select, its hero cards)
+        static readonly string[] Shown = { "PlanetSelectionPlanetList", "UnitStatBars", "UnitStatBars.healthBar", "SquadSelectView.unitSelector" };
 
         public static void Fill(IEnumerable<GameObject> roots)
         {

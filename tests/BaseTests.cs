@@ -262,6 +262,7 @@ public class BaseTests
         {
             cell.Highlight(true); // the hero steps into a slot
             Host.Program.Frames(5);
+            Assert.True(cell.gameObject.activeInHierarchy);   // its card shows, as the scene holds the selector
             cell.Select(true);
             Host.Program.Frames(30);
         }
