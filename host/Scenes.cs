@@ -127,6 +127,12 @@ namespace Host
             ["TitleController.levelTesterButton"] = "debugButtonsRoot", ["TitleController.missionSelectButton"] = "debugButtonsRoot",
         };
 
+        /// <summary>The scenes' raycast targets (a part that is a plane the mouse's ray meets), by owner type and field: its layer.</summary>
+        static readonly Dictionary<string, string> RaycastTargets = new Dictionary<string, string>
+        {
+            ["MapController.mouseHierarchyRaycastTarget"] = "MapUIBehindUnits",   // the adversary hierarchy's: the mouse points at its ranks
+        };
+
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
@@ -146,6 +152,7 @@ namespace Host
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             // the title slot's and the options' toggles: a click turns them on or off
+            ["FreeLookScreenSpaceUI.mouseBackButton"] = Toggle,   // its handlers select it again to turn it off
             ["TitleSaveSlot.tutorialButton"] = Toggle, ["TitleSaveSlot.abandonMissionButton"] = Toggle,
             ["GraphicsOptionsController.toggleShadowsToggle"] = Toggle, ["GraphicsOptionsController.togglePostProcessingToggle"] = Toggle,
             ["GraphicsOptionsController.toggleFastForwardEffectToggle"] = Toggle, ["GraphicsOptionsController.runInBackgroundToggle"] = Toggle,
@@ -154,20 +161,21 @@ namespace Host
             ["GameplayOptionsController.suppressMapChatterToggle"] = Toggle, ["GameplayOptionsController.disableGamepadToggle"] = Toggle,
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
             // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag) and, like the mouse's
-            // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)
+            // interactor, meets doors, task points and squads (the hierarchy's, its ranks' points); the mouse steers straight at its target (the maps here hold no terrain)
             ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
             ["MapController.playerMapActor"] = new (string, object)[] { ("movementInputForce", 3000f), ("runInputForce", 6000f),
                 ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) },
             ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
+            ["MapController.hierarchyInteractor"] = new (string, object)[] { ("includeTaskPointColliders", true) },   // the adversary hierarchy's ranks
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
             // the level tester's lists: the shipped combat levels (Levels/<id>) and maps (Maps/<id>)
             ["LevelTester.combatLevelSelector"] = new (string, object)[] { ("levelIDs", new List<string> { "lvl_base", "lvl_canteen", "lvl_forest", "lvl_outpost" }) },
             ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, parts inside parts, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, raycast targets, parts inside parts, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -178,6 +186,12 @@ namespace Host
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
                 foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+                foreach (var (key, layer) in RaycastTargets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var target = (GameObject)Field(key).GetValue(owner);
+                    target.layer = LayerMask.NameToLayer(layer);
+                    target.AddComponent<BoxCollider>().size = new Vector3(10000f, 10000f, 0f);
+                }
                 foreach (var (key, parent) in Inside.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     ((Component)Field(key).GetValue(owner)).transform.SetParent(((GameObject)Field(parent).GetValue(owner)).transform, false);
                 foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))

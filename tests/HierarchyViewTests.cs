@@ -78,7 +78,9 @@ public class HierarchyViewTests
             Assert.Equal(point.transform.position, ActorOf(map, rank.Adversary).transform.position);
         }
 
-        StandIn.PressAction("UIBack");
+        Host.Commands.Point(StandIn.PathOf(map.CurrentMapComposition.GetTaskPoint("rank_overlord").gameObject));   // the mouse over a rank shows it
+        Assert.True(Until(() => Play.Screen().Contains("hierarchyRankInfoPanel/rankNameText: Overlord\n"), 60));
+        Play.Click(Field<FreeLookScreenSpaceUI>(map, "freeLookUI").MouseBackButton);
         Assert.True(Until(() => !map.IsShowingAdversaryHierarchy && MapReady(controller)));
         Assert.Equal("forest_v1", map.CurrentMapComposition.name);
     }
