@@ -1,4 +1,4 @@
-// The host's `screen` and `click` commands: the stand-in renderer prints the texts shown, and a click
+// The host's `screen` and `click` commands: the stand-in renderer prints the texts shown (and the clips playing), and a click
 // invokes the object's pointer-click handlers (the game's buttons are such handlers).
 using System.IO;
 using System.Linq;
@@ -9,7 +9,7 @@ namespace Host
 {
     public static class Commands
     {
-        /// <summary>Every active text component in hierarchy order, with its object path.</summary>
+        /// <summary>Every active text component and playing audio source in hierarchy order, with its object path.</summary>
         public static void Screen(TextWriter output)
         {
             foreach (var root in StandIn.AllRootObjects().Where(r => r.activeInHierarchy).ToList())
@@ -18,6 +18,7 @@ namespace Host
                     string text = c switch
                     {
                         TMPro.TMP_Text t when t.enabled => t.text,
+                        AudioSource a when a.isPlaying => "playing " + a.clip.name,   // the stand-in's speakers: music and sounds by clip
                         _ => null
                     };
                     if (!string.IsNullOrWhiteSpace(text)) output.WriteLine(StandIn.PathOf(c.gameObject) + ": " + text.Replace("\n", " | "));

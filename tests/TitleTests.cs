@@ -154,14 +154,13 @@ public class TitleTests
         var music = Object.FindObjectOfType<MusicController>();
         var title = Field<AudioSource>(music, "titleAudioSource");
         Assert.Equal("TitleMusicState", State(music));
-        Assert.True(title.isPlaying);
-        Assert.Equal("silence", title.clip.name);   // TitlePlaylist's track
+        Assert.Contains("MusicController/titleAudioSource: playing silence\n", Screen());   // TitlePlaylist's track, as `screen` lists it
 
         StandIn.PressAction("UIBack");   // back at the prompt replays the anime video
         Frames(50);
         Assert.Equal("TitleScreenAnimeCinematicState", State(Title));
         Assert.Equal("StoppedMusicState", State(music));
-        Assert.False(title.isPlaying);
+        Assert.DoesNotContain("titleAudioSource", Screen());
 
         Frames(120);   // the video ends: back to the prompt and its music
         Assert.Equal("TitleScreenStartPromptState", State(Title));
