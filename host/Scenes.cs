@@ -62,6 +62,7 @@ namespace Host
             {
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 SceneContents.Fill(new[] { part.gameObject });   // what the scene files hold, a button's visibility panel on itself
+                if (part is NavigableButton button) button.acceptStandardMouseEvents = true;   // a PC build: a pooled button takes mouse clicks too
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
             var gc = Find("GameController");
@@ -100,6 +101,10 @@ namespace Host
             ["AudioOptionsController.masterAudioSliderBar"] = (-80, 0),
             ["AudioOptionsController.musicAudioSliderBar"] = (-80, 0),
             ["AudioOptionsController.sfxAudioSliderBar"] = (-80, 0),
+            // the steps their controllers map: 30, 60, 120, 144, 165, 200 fps or none; vsync off, every second frame, every frame; 2x or 4x
+            ["GraphicsOptionsController.targetFramerateSlider"] = (0, 6),
+            ["GraphicsOptionsController.vsyncSlider"] = (0, 2),
+            ["GameplayOptionsController.fastForwardSpeedSlider"] = (0, 1),
         };
 
         /// <summary>The scenes' asset references that the wiring cannot tell by type or field name, by owner type and field.</summary>
@@ -117,6 +122,20 @@ namespace Host
             ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
         };
 
+        /// <summary>The scenes' parts that sit inside another of their owner's parts (by owner type and field: that part's field).</summary>
+        static readonly Dictionary<string, string> Inside = new Dictionary<string, string>
+        {
+            // the title's debug buttons, shown by the cheat code
+            ["TitleController.skipToRebelBaseButton"] = "debugButtonsRoot", ["TitleController.testModeButton"] = "debugButtonsRoot",
+            ["TitleController.levelTesterButton"] = "debugButtonsRoot", ["TitleController.missionSelectButton"] = "debugButtonsRoot",
+        };
+
+        /// <summary>The scenes' raycast targets (a part that is a plane the mouse's ray meets), by owner type and field: its layer.</summary>
+        static readonly Dictionary<string, string> RaycastTargets = new Dictionary<string, string>
+        {
+            ["MapController.mouseHierarchyRaycastTarget"] = "MapUIBehindUnits",   // the adversary hierarchy's: the mouse points at its ranks
+        };
+
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
@@ -128,23 +147,33 @@ namespace Host
 
         static readonly (string, object)[] Walker = { ("movementInputForce", 3000f), ("runInputForce", 6000f),
             ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) };
+        static readonly (string, object)[] Toggle = { ("isToggle", true) };
         static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
 
         /// <summary>The scenes' settings on a part (its serialized fields and values), by owner type and field: the takeover's
-        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); a squad is three heroes;
+        /// panel shows its close button on the last page (a mouse closes it; Back closes it on a gamepad); the toggles; a squad is three heroes;
         /// the level tester's level lists.</summary>
         public static readonly Dictionary<string, (string field, object value)[]> Settings = new Dictionary<string, (string, object)[]>
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
+            // the title slot's and the options' toggles: a click turns them on or off
+            ["FreeLookScreenSpaceUI.mouseBackButton"] = Toggle,   // its handlers select it again to turn it off
+            ["TitleSaveSlot.tutorialButton"] = Toggle, ["TitleSaveSlot.abandonMissionButton"] = Toggle,
+            ["GraphicsOptionsController.toggleShadowsToggle"] = Toggle, ["GraphicsOptionsController.togglePostProcessingToggle"] = Toggle,
+            ["GraphicsOptionsController.toggleFastForwardEffectToggle"] = Toggle, ["GraphicsOptionsController.runInBackgroundToggle"] = Toggle,
+            ["GraphicsOptionsController.showLetterboxArtToggle"] = Toggle, ["GameplayOptionsController.alwaysFastForwardInCombatToggle"] = Toggle,
+            ["GameplayOptionsController.alwaysRunOnMapToggle"] = Toggle, ["GameplayOptionsController.instantCampingAnimationsToggle"] = Toggle,
+            ["GameplayOptionsController.suppressMapChatterToggle"] = Toggle, ["GameplayOptionsController.disableGamepadToggle"] = Toggle,
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
             // the map: its scaler's base scale; the player's squad (and the base's squad leader) walks (forces, curves, its body's drag) and, like the mouse's
-            // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)
+            // interactor, meets doors, task points and squads (the hierarchy's, its ranks' points); the mouse steers straight at its target (the maps here hold no terrain)
             ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
             ["MapController.playerMapActor"] = Walker,
             ["MapController.rebelBaseMapActor"] = Walker,
             ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
+            ["MapController.hierarchyInteractor"] = new (string, object)[] { ("includeTaskPointColliders", true) },   // the adversary hierarchy's ranks
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
             // the map editor's scaler and its walker, as the map's
             ["MapEditorController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
@@ -155,7 +184,7 @@ namespace Host
             ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, raycast targets, parts inside parts, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -166,6 +195,14 @@ namespace Host
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
                 foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
+                foreach (var (key, layer) in RaycastTargets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                {
+                    var target = (GameObject)Field(key).GetValue(owner);
+                    target.layer = LayerMask.NameToLayer(layer);
+                    target.AddComponent<BoxCollider>().size = new Vector3(10000f, 10000f, 0f);
+                }
+                foreach (var (key, parent) in Inside.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                    ((Component)Field(key).GetValue(owner)).transform.SetParent(((GameObject)Field(parent).GetValue(owner)).transform, false);
                 foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))
                 {
                     var part = new GameObject(Field(key).Name);

@@ -134,20 +134,33 @@ public class TitleTests
     }
 
     [Fact]
+    public void AGraphicsToggleClickedTwiceIsOffAndUntouchedSlidersKeepTheirValues()
+    {
+        OpenOptionsTab(true, "graphicsOptionsButton");
+        var shadows = Field<NavigableButton>(Field<GraphicsOptionsController>(Options, "graphicsOptionsController"), "toggleShadowsToggle");
+        Assert.True(shadows.IsSelected);
+        Click(shadows);
+        Assert.False(shadows.IsSelected);
+        StandIn.PressAction("UIBack");
+        Frames(60);
+        Assert.False(PlayerProfile.GetToggleShadows());
+        Assert.Equal((60, 0), (PlayerProfile.GetTargetFramerate(), PlayerProfile.GetVsyncCount()));
+    }
+
+    [Fact]
     public void TitleMusicPlaysAtThePromptAndStopsForTheAnimeVideo()
     {
         StartGame(true);
         var music = Object.FindObjectOfType<MusicController>();
         var title = Field<AudioSource>(music, "titleAudioSource");
         Assert.Equal("TitleMusicState", State(music));
-        Assert.True(title.isPlaying);
-        Assert.Equal("silence", title.clip.name);   // TitlePlaylist's track
+        Assert.Contains("MusicController/titleAudioSource: playing silence\n", Screen());   // TitlePlaylist's track, as `screen` lists it
 
         StandIn.PressAction("UIBack");   // back at the prompt replays the anime video
         Frames(50);
         Assert.Equal("TitleScreenAnimeCinematicState", State(Title));
         Assert.Equal("StoppedMusicState", State(music));
-        Assert.False(title.isPlaying);
+        Assert.DoesNotContain("titleAudioSource", Screen());
 
         Frames(120);   // the video ends: back to the prompt and its music
         Assert.Equal("TitleScreenStartPromptState", State(Title));
@@ -238,10 +251,12 @@ public class TitleTests
         Enter(code[6..]);
         Assert.False(debugButtons.activeSelf);
 
+        var levelTester = Field<NavigableButton>(Title, "levelTesterButton").gameObject;   // a debug button, inside the root
+        Assert.False(levelTester.activeInHierarchy);
         Enter(code);
-        Assert.True(debugButtons.activeSelf);
+        Assert.True(debugButtons.activeSelf && levelTester.activeInHierarchy);
         Enter(code);
-        Assert.False(debugButtons.activeSelf);
+        Assert.False(debugButtons.activeSelf || levelTester.activeInHierarchy);
     }
 
     [Fact]
