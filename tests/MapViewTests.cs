@@ -40,7 +40,10 @@ public class MapViewTests
         var start = game.PlayerSquad.CurrentArea;
         var toPlayer = patrol.CalculateCurrentBehaviourSummary();
         Assert.Equal(new[] { "d2" }, toPlayer.path.Select(m => m.Door.ReferenceID).Distinct());
+        for (int i = 0; i < 600 && !controller.IsShowingUI; i++) StandIn.Frame();
+        Assert.Contains("GameController/MissionController/missionHUDController/missionNameText: First Strike\n", Play.Screen());   // the map opened on a mission shows its HUD
         game.ActiveMission.Clock.ProcessIncrementClock(toPlayer.hours);
+        Assert.Contains($"missionHUDController/turnCountText: {toPlayer.hours + 1}\n", Play.Screen());   // its clock follows the mission's
         for (int i = 0; i < 600 && patrol.CurrentArea != start; i++) StandIn.Frame(); // the patrol's actor walks the path
         Assert.Same(start, patrol.CurrentArea);
 

@@ -304,6 +304,7 @@ namespace Peltetix.SRRW.UI
             rebelPowerPanel.SetVisible(rebelPowerPanel.MissionTrigger != null);
             notificationPanel.SetVisible(true);
             notificationPanel.UpdateNotificationVisibility();
+            MissionController.Toggle(true);
             squadHUDController.ShowSquadHUD(Game.PlayerSquad);
             squadHUDController.SetVisible(!Game.IsPrologue);
 
