@@ -234,6 +234,26 @@ public class BaseTests
     }
 
     [Fact]
+    public void TheHierarchyBuildingShowsTheHierarchyWhoseExitLeadsBackToTheBase()
+    {
+        var map = Canteen(Base());
+        var tutorial = Play.Field<NavigableButton>(Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel, "closeButton");
+        Play.Click(tutorial);   // the canteen's tutorial
+        Enter(map, "exit");
+        Play.Click(tutorial);   // the base's
+        map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == "lab").BuildingType = Peltetix.SRRW.Data.RebelBuildingData.UIBuildingType.Hierarchy;   // the base's Hierarchy building
+        Enter(map, "lab", 120);
+        Play.Click(tutorial);   // the hierarchy's tutorial
+        Host.Program.Frames(120);
+        Assert.IsType<MapController.AdversaryHierarchyState>(State(map));
+        Assert.False(map.IsBusy);
+        Assert.Contains("freeLookUI/mouseBackButton/visibilityControlPanel/buttonText: Bib exit\n", Play.Screen());
+        StandIn.PressAction("UIBack");
+        Host.Program.Frames(120);
+        Assert.Equal("rebel_base_v1", map.CurrentMapComposition.name);   // back in the base (its welcome dialogue)
+    }
+
+    [Fact]
     public void ACanteenDialoguePointShowsEachLineThenIsDone()
     {
         var game = Base();

@@ -65,7 +65,11 @@ namespace Peltetix.SRRW.UI
 
                 AdversaryHierarchyState adversaryHierarchyState = new AdversaryHierarchyState(mapController, true, true);
                 mapController.State = adversaryHierarchyState;
-                adversaryHierarchyState.Populate();
+                yield return adversaryHierarchyState.Populate();
+                if (mapController.State is AdversaryHierarchyState)
+                {
+                    adversaryHierarchyState.GoToIdle();
+                }
             }
             
             private void OnEnterMapTaskPoint(MapTaskPointCollider taskPointCollider)
