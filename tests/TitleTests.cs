@@ -226,7 +226,7 @@ public class TitleTests
     }
 
     [Fact]
-    public void TheQuickCodesCheatTogglesTheTitleDebugButtonsAndAWrongButtonStartsOver()
+    public void TheQuickCodesCheatTogglesTheTitleDebugButtonsAWrongButtonStartsOverAndTheQuickDebugMenuCodeOpensTheConsole()
     {
         StartGame(true);
         var debugButtons = Field<GameObject>(Title, "debugButtonsRoot");
@@ -240,8 +240,14 @@ public class TitleTests
 
         Enter(code);
         Assert.True(debugButtons.activeSelf);
-        Enter(code);
-        Assert.False(debugButtons.activeSelf);
+        Enter(code[..4]);   // with quick codes on, Up Up Down Down is the debug-menu code: the console on the device's keyboard, which takes the player's input until closed
+        var console = Object.FindObjectOfType<SRConsole>();
+        Assert.True(Field<bool>(console, "nativeKeyboardToggled"));
+        Enter(code[4..]);
+        Assert.True(debugButtons.activeSelf);
+        StandIn.PressKey(KeyCode.Escape);
+        Frames(1);
+        Assert.False(Field<bool>(console, "nativeKeyboardToggled"));
     }
 
     [Fact]

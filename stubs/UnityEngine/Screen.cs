@@ -55,7 +55,8 @@ namespace UnityEngine
         public static int asyncUploadBufferSize { get; set; } = 16;
     }
 
-    // There is no on-screen keyboard: an opened one stays visible, with no text, until it is closed.
+    // There is no on-screen keyboard: an opened one stays visible, with no text, until it is closed or the host's keyboard
+    // closes it as a player closes the device's (Return: done, Escape: canceled).
     public sealed class TouchScreenKeyboard
     {
         public enum Status { Visible = 0, Done = 1, Canceled = 2, LostFocus = 3 }
@@ -66,6 +67,6 @@ namespace UnityEngine
 
         public string text { get; set; }
         public bool active { get => open; set => open = value; }
-        public Status status => open ? Status.Visible : Status.Canceled;
+        public Status status => !open || Input.GetKeyDown(KeyCode.Escape) ? Status.Canceled : Input.GetKeyDown(KeyCode.Return) ? Status.Done : Status.Visible;
     }
 }

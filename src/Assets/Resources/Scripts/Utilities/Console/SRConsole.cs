@@ -111,6 +111,7 @@ namespace Peltetix.SRRW
             history = new List<string>();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
+            cheatCodeController.OnShowDebugMenu += CheatCodeController_OnShowDebugMenu;
         }
 
         private void CheatCodeController_OnShowDebugMenu()
