@@ -21,7 +21,7 @@ namespace Host
             // the map wakes before the world view, whose default state opens the map
             ["Game"] = new[] { "MapController", "WorldController", "CombatController", "EventController", "MissionController",
                 "MissionCompleteController", "CamaraderieController", "TutorialTakeoverController", "GameMenuController" },
-            ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "GameMenuController" },
+            ["MissionSelection"] = new[] { "MissionSelectionController", "CamaraderieController", "CamaraderieMissionSelectController", "TutorialTakeoverController", "GameMenuController" },
             ["LevelTester"] = new[] { "LevelTester" },
             // a dev scene that starts a game holds a GameController beside its root
             ["DebugMelsatixTestScene"] = Array.Empty<string>(),

@@ -70,7 +70,8 @@ public class MissionSelectTests
     }
 
     // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
-    // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission.
+    // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission with the
+    // post-camp event. Each tutorial the scenes raise shows in turn and is closed as its close button does.
     [Fact]
     public void TheSceneLeadsFromThePlanetThroughTheCampToTheMission()
     {
@@ -81,8 +82,18 @@ public class MissionSelectTests
         var screen = Screen();
         Assert.Contains("/highlightedPlanetNameText: Verdis", screen);
         Assert.Contains("/bossNameText: Warlord Khet", screen); // the boss preview of the highlighted planet
+        void CloseTutorial(string address)
+        {
+            var panel = Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel;
+            Assert.Equal(address, panel.TutorialAddress);
+            Click(Play.Field<NavigableButton>(panel, "closeButton"));
+            Host.Program.Frames(60);
+        }
+        CloseTutorial("tt_mission_select");
+        CloseTutorial("tt_planet_select");
         Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
         Host.Program.Frames(600);
+        CloseTutorial("tt_camaraderie");
 
         var camp = Object.FindObjectOfType<CamaraderieController>();
         Assert.Equal("CamaraderieUnitSelectedState", State(camp));
@@ -100,6 +111,7 @@ public class MissionSelectTests
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
         Assert.Same(game, GameController.FindInScene().Game);
         Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
+        Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Screen());
     }
 
     // After the tutorial planet is won, the map shows it liberated, joined by lines to the next set's planets, which

@@ -261,6 +261,10 @@ namespace Peltetix.SRRW.UI
                 yield return Tools.GetPooledWaitForSeconds(controller.view.DefaultAnimateOutTime);
 
                 controller.GoToState(new TutorialTakeoverHiddenState(controller));
+                if (controller.Game.HasPendingTutorial())
+                {
+                    controller.OnTutorialPending(controller.Game.GetPendingTutorial());
+                }
             }
 
             public override IEnumerator Exit()
