@@ -239,7 +239,7 @@ public class TitleTests
     }
 
     [Fact]
-    public void TheQuickCodesCheatTogglesTheTitleDebugButtonsAndAWrongButtonStartsOver()
+    public void TheQuickCodesCheatTogglesTheTitleDebugButtonsAWrongButtonStartsOverAndTheQuickDebugMenuCodeOpensTheConsole()
     {
         StartGame(true);
         var debugButtons = Field<GameObject>(Title, "debugButtonsRoot");
@@ -255,8 +255,14 @@ public class TitleTests
         Assert.False(levelTester.activeInHierarchy);
         Enter(code);
         Assert.True(debugButtons.activeSelf && levelTester.activeInHierarchy);
-        Enter(code);
-        Assert.False(debugButtons.activeSelf || levelTester.activeInHierarchy);
+        Enter(code[..4]);   // with quick codes on, Up Up Down Down is the debug-menu code: the console on the device's keyboard, which takes the player's input until closed
+        var console = Object.FindObjectOfType<SRConsole>();
+        Assert.True(Field<bool>(console, "nativeKeyboardToggled"));
+        Enter(code[4..]);
+        Assert.True(debugButtons.activeSelf);
+        StandIn.PressKey(KeyCode.Escape);
+        Frames(1);
+        Assert.False(Field<bool>(console, "nativeKeyboardToggled"));
     }
 
     [Fact]
