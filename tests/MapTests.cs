@@ -42,12 +42,14 @@ public class MapTests
     {
         var game = Play.NewGame();
         var map = Play.OpenMap(game);
+        Peltetix.SRRW.PlayerProfile.SetCompletedTutorial(false);
         game.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.Ongoing, game.ActiveMission.State);
 
         game.PerformTask(map.FindTask("task_beacon"));
         game.EventDirector.ActiveEvent.EventOptions[0].Select(); // the assault: the captain's fight and ml_win
         Assert.True(game.IsMissionSuccessAllowed());
+        Assert.True(Peltetix.SRRW.PlayerProfile.HasCompletedTutorial()); // ml_win: what offers a non-tutorial game on the title
         game.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
     }

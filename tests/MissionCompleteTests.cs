@@ -10,6 +10,9 @@ public class MissionCompleteTests
     public void AWonMissionRewardsThePlayerAndEndsForMissionSelection()
     {
         var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.PerformTask(map.FindTask("task_cache")); // the tutorial's secondary objective: the supply cache
+        Play.CloseEvents(game);
         var before = game.PlayerResources.ToString();
         var mission = game.ActiveMission;
 
@@ -19,6 +22,10 @@ public class MissionCompleteTests
         Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
         Assert.Null(game.ActiveMission);
         Assert.NotEqual(before, game.PlayerResources.ToString());
+        // the objectives' DNA (the cache's and the bonus for all objectives) pays a hero's first level-up (job 28)
+        var wolf = game.PlayerSquad.GetUnitByID("hero_wolf");
+        Assert.Equal(game.GetResourceCostForUnitLevelUp(wolf)[game.SkillResourceType], game.PlayerResources[game.SkillResourceType]);
+        Assert.True(game.PurchaseUnitLevelUp(wolf));
 
         // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection as no mission is active
         Assert.True(game.CanEndMission());
