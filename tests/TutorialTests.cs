@@ -16,22 +16,27 @@ public class TutorialTests
         var game = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting).Game;
         var takeover = Object.FindObjectOfType<TutorialTakeoverController>();
         var panel = takeover.View.TutorialTakeoverPanel;
-        game.TriggerTutorial(game.Rules.tutorialCanteen);
+        game.TriggerTutorial(game.Rules.tutorialFrontBackCombat);
         Frames(60);
         Assert.Equal("TutorialTakeoverActiveState", State(takeover));
-        Assert.Equal("tt_canteen", panel.TutorialAddress);
-        Assert.Single(panel.Asset.pages);
-        Assert.True(panel.IsLastPage);
-        Assert.Contains("pageCounterText: 1/1\n", Screen());
+        Assert.Equal("tt_front_back", panel.TutorialAddress);
+        Assert.Equal(2, panel.Asset.pages.Count);   // the front row's page, then the back row's
+        Assert.False(panel.IsLastPage);
+        Assert.Contains("pageCounterText: 1/2\n", Screen());
+        Assert.False(Field<NavigableButton>(panel, "closeButton").IsVisible);
 
+        Click(Field<NavigableButton>(panel, "nextButton"));
+        Frames(30);
+        Assert.True(panel.IsLastPage);
+        Assert.Contains("pageCounterText: 2/2\n", Screen());
         Click(Field<NavigableButton>(panel, "closeButton"));
         Frames(60);
         Assert.Equal("TutorialTakeoverHiddenState", State(takeover));
         Assert.False(game.HasPendingTutorial());
-        Assert.Equal(new[] { "tt_canteen" }, game.GetAllTutorialsSeen());
+        Assert.Equal(new[] { "tt_front_back" }, game.GetAllTutorialsSeen());
         Assert.DoesNotContain("pageCounterText", Screen());
 
-        game.TriggerTutorial(game.Rules.tutorialCanteen);   // once seen, not again
+        game.TriggerTutorial(game.Rules.tutorialFrontBackCombat);   // once seen, not again
         Frames(10);
         Assert.Equal("TutorialTakeoverHiddenState", State(takeover));
     }
