@@ -89,6 +89,18 @@ namespace Host
             ["OptionsView.graphicsOptionsButton"] = "optionsTabGraphics",
             ["OptionsView.gameplayOptionsButton"] = "optionsTabGameplay",
             ["OptionsView.userSettingsOptionsButton"] = "optionsTabUserSettings",
+            ["GameMenuTopMenuButtons.resumeButton"] = "gameMenuResume",
+            ["GameMenuTopMenuButtons.squadButton"] = "gameMenuSquad",
+            ["GameMenuTopMenuButtons.equipmentButton"] = "gameMenuEquipment",
+            ["GameMenuTopMenuButtons.formationButton"] = "gameMenuFormation",
+            ["GameMenuTopMenuButtons.imperiumButton"] = "gameMenuImperium",
+            ["GameMenuTopMenuButtons.tutorialsButton"] = "gameMenuTutorials",
+            ["GameMenuTopMenuButtons.scoreCardsButton"] = "gameMenuScoreCards",
+            ["GameMenuTopMenuButtons.optionsButton"] = "gameMenuOptions",
+            ["GameMenuTopMenuButtons.rewindRoundButton"] = "gameMenuRewindRound",
+            ["GameMenuTopMenuButtons.abandonMissionButton"] = "gameMenuAbandonMission",
+            ["GameMenuTopMenuButtons.exitGameButton"] = "gameMenuExitGame",
+            ["GameMenuTopMenuButtons.pcExitToDesktopButton"] = "gameMenuPCExitToDesktop",
         };
 
         /// <summary>The scenes' slider ranges (minValue, maxValue), by owner type and field: the volumes are in decibels.</summary>

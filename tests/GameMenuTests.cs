@@ -35,6 +35,7 @@ public class GameMenuTests
     {
         var controller = OpenMenu();
         Assert.True(TopMenu.AbandonMissionButton.IsVisible && !TopMenu.RewindRoundButton.IsVisible);   // the map context: abandon, no rewind
+        Assert.Contains("buttonGroup/abandonMissionButton/visibilityControlPanel/buttonText: Abandon mission\n", Screen());   // its labelled buttons
         Click(TopMenu.ResumeButton);
         Frames(60);
         Assert.Equal("GameMenuHiddenState", State(Menu));
