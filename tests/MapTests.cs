@@ -33,6 +33,11 @@ public class MapTests
 
         game.EventDirector.ActiveEvent.EventOptions[1].Select();
         Assert.Equal(credits - 5, game.PlayerResources[game.GetResourceType("credits")]);
+        // the patrol stands down and reports: its signal (a passthrough whose option plays the map cinematic mc_signal, job 24)
+        Assert.Equal("ev_signal", game.EventDirector.ActiveEvent.EventStageData.id);
+        Play.CloseEvents(game);
+        Assert.True(game.EventDirector.HasActiveCinematic);
+        game.EventDirector.FinishActiveCinematic();   // as the map does when the cinematic ends
         Assert.False(game.EventDirector.HasActiveEvent);
         Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
     }
