@@ -62,9 +62,11 @@ public class MapTests
     [Fact]
     public void TheOutpostGuardIsPutOnTheOutpostMap()
     {
-        var game = Play.NewMission("pl_outpost");
+        var game = Play.NewMission("pl_outpost");   // the non-tutorial planet set's second planet, as mission selection picks it
         var map = Play.OpenMap(game);
         Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
+        Assert.NotNull(map.FindTask("task_gate").MapDoor);   // the gate's blockade on a door (job 15) and the trader (job 17)
+        Assert.NotNull(map.FindTask("task_merchant").MapArea);
     }
 
     [Fact]
