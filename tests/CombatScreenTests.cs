@@ -29,7 +29,7 @@ public class CombatScreenTests
     }
 
     // The tutorial's mission map; the patrol reaches the squad, its encounter's Fight option starts the combat, whose first
-    // tutorial holds the CombatController until its takeover is closed; then the player schedules the first hero.
+    // tutorial holds the CombatController until its takeover is paged through and closed; then the player schedules the first hero.
     static CombatController Engage(out GameController controller)
     {
         controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => MapState(c) == "OpenedMapState");
@@ -42,7 +42,11 @@ public class CombatScreenTests
         var takeover = Object.FindObjectOfType<TutorialTakeoverController>();
         Assert.True(FramesUntil(() => State(combat) == "ReadyState" && takeover.IsToggledOn));
         Assert.Equal("ClosedMapState", MapState(controller));
-        Assert.True(Host.Commands.Click(StandIn.PathOf(Field<NavigableButton>(takeover.View.TutorialTakeoverPanel, "closeButton").gameObject)));
+        foreach (var button in new[] { "nextButton", "closeButton" })   // its two pages, then closed
+        {
+            Assert.True(Host.Commands.Click(StandIn.PathOf(Field<NavigableButton>(takeover.View.TutorialTakeoverPanel, button).gameObject)));
+            Frames(10);
+        }
         Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
         return combat;
     }
