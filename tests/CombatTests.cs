@@ -300,6 +300,27 @@ public class CombatTests
         Assert.Equal(combat.EnemyTeam.Squad, defeatedBy);
     }
 
+    // The beacon's fight against the tutorial's captain (an adversary, with the retreat power of his class): whole, he
+    // fights; wounded past the rules' retreat threshold (his missing health, in percent, above 50), he retreats (job 19).
+    [Fact]
+    public void AWoundedAdversaryRetreatsFromTheFight()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.PerformTask(map.FindTask("task_beacon"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
+        var combat = game.ActiveCombat;
+        var captain = combat.EnemyTeam.Units.First(u => u.Unit == u.Unit.Squad.AdversaryUnit);
+        var retreat = captain.Powers.First(p => p.Power.Retreat);
+
+        var ev = RunUntil(combat, e => e is ExecutePowerEvent x && x.powerExecution.power.Unit == captain, u => null);
+        Assert.NotSame(retreat, ((ExecutePowerEvent)ev).powerExecution.power);
+        captain.Unit.CurrentHealth = captain.Unit.MaximumHealth * 0.4f;
+        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, retreat), u => null));   // his next turn
+        Assert.True(combat.EnemyTeam.HasUnitRetreated);
+        Assert.DoesNotContain(captain, combat.EnemyTeam.Units);
+    }
+
     [Fact]
     public void ASquadThatCannotPayForTheRetreatStaysInTheCombat()
     {
