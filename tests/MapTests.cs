@@ -33,6 +33,11 @@ public class MapTests
 
         game.EventDirector.ActiveEvent.EventOptions[1].Select();
         Assert.Equal(credits - 5, game.PlayerResources[game.GetResourceType("credits")]);
+        // the patrol stands down and reports: its signal (a passthrough whose option plays the map cinematic mc_signal, job 24)
+        Assert.Equal("ev_signal", game.EventDirector.ActiveEvent.EventStageData.id);
+        Play.CloseEvents(game);
+        Assert.True(game.EventDirector.HasActiveCinematic);
+        game.EventDirector.FinishActiveCinematic();   // as the map does when the cinematic ends
         Assert.False(game.EventDirector.HasActiveEvent);
         Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
     }
@@ -42,12 +47,14 @@ public class MapTests
     {
         var game = Play.NewGame();
         var map = Play.OpenMap(game);
+        Peltetix.SRRW.PlayerProfile.SetCompletedTutorial(false);
         game.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.Ongoing, game.ActiveMission.State);
 
         game.PerformTask(map.FindTask("task_beacon"));
         game.EventDirector.ActiveEvent.EventOptions[0].Select(); // the assault: the captain's fight and ml_win
         Assert.True(game.IsMissionSuccessAllowed());
+        Assert.True(Peltetix.SRRW.PlayerProfile.HasCompletedTutorial()); // ml_win: what offers a non-tutorial game on the title
         game.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
     }
@@ -55,9 +62,11 @@ public class MapTests
     [Fact]
     public void TheOutpostGuardIsPutOnTheOutpostMap()
     {
-        var game = Play.NewMission("pl_outpost");
+        var game = Play.NewMission("pl_outpost");   // the non-tutorial planet set's second planet, as mission selection picks it
         var map = Play.OpenMap(game);
         Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
+        Assert.NotNull(map.FindTask("task_gate").MapDoor);   // the gate's blockade on a door (job 15) and the trader (job 17)
+        Assert.NotNull(map.FindTask("task_merchant").MapArea);
     }
 
     [Fact]
