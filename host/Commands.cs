@@ -1,5 +1,6 @@
 // The host's `screen` and `click` commands: the stand-in renderer prints the texts shown, and a click
 // invokes the object's pointer-click handlers (the game's buttons are such handlers).
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -26,7 +27,7 @@ namespace Host
 
         public static bool Click(string path)
         {
-            var go = StandIn.AllRootObjects().Select(r => Find(r, path)).FirstOrDefault(g => g != null);
+            var go = Find(path);
             if (go == null || !go.activeInHierarchy) return false;
             var handlers = go.GetComponents<IPointerClickHandler>();
             foreach (var h in handlers) h.OnPointerClick(new PointerEventData(EventSystem.current));
@@ -37,7 +38,7 @@ namespace Host
         /// holds one) shows it.</summary>
         public static bool Point(string path)
         {
-            var go = StandIn.AllRootObjects().Select(r => Find(r, path)).FirstOrDefault(g => g != null);
+            var go = Find(path);
             if (go == null) return false;
             for (var t = go.transform; t != null; t = t.parent)
                 if (t.GetComponentInChildren<Camera>() is Camera camera)
@@ -48,7 +49,21 @@ namespace Host
             return false;
         }
 
-        static GameObject Find(GameObject root, string path) =>
-            StandIn.PathOf(root) == path ? root : root.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => StandIn.PathOf(g) == path);
+        /// <summary>The object at a path of names joined by '/': `name#N` is the Nth active one (from 1) of same-named siblings;
+        /// of several objects at the path, an active one comes first.</summary>
+        static GameObject Find(string path)
+        {
+            IEnumerable<GameObject> found = StandIn.AllRootObjects();
+            bool root = true;
+            foreach (var part in path.Split('/'))
+            {
+                int hash = part.LastIndexOf('#'), n = 0;
+                var name = hash > 0 && int.TryParse(part.Substring(hash + 1), out n) ? part.Substring(0, hash) : part;
+                var named = (root ? found : found.SelectMany(g => g.transform.Cast<Transform>().Select(t => t.gameObject))).Where(g => g.name == name);
+                found = (name == part ? named : named.Where(g => g.activeSelf).Skip(n - 1).Take(1)).ToList();
+                root = false;
+            }
+            return found.OrderBy(g => !g.activeInHierarchy).FirstOrDefault();
+        }
     }
 }
