@@ -47,15 +47,21 @@ public class CombatScreenTests
         return combat;
     }
 
-    // Each hero in turn: its Slash (the fox: Shoot) clicked in the power panel, then the target's world-space cell.
+    // Each hero in turn: its Slash (the fox: Shoot), the power list's second cell, clicked by its path (the first hero: down to
+    // Guard and up again to it, confirmed, as a keyboard does), then the target's world-space cell.
     static void ScheduleAttacks(CombatController combat, System.Func<Combat.Position> target)
     {
         var targets = Field<List<CombatPositionTargetingCellController>>(combat.CombatPositionTargetingController, "worldSpacePositionControllers");
+        var list = Field<CombatPowerPanelController>(combat, "combatPowerPanelController").PowerList;
         foreach (var hero in combat.Combat.PlayerTeam.Units)
         {
             Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
-            Click(Object.FindObjectsOfType<CombatPowerCell>().Single(c => c.gameObject.activeInHierarchy && c.CombatUnitPower?.Power.Power.ID is "pw_slash" or "pw_shoot"));
+            Frames(1);
+            if (hero == combat.Combat.PlayerTeam.Units.First())
+                foreach (var action in new[] { "UIVertical-", "UIVertical", "UIConfirm" }) { StandIn.PressAction(action); Frames(20); }
+            else Assert.True(Host.Commands.Click(StandIn.PathOf(list.gameObject) + "/buttonGroup/powersLeftColumnRoot/powerCellTemplate(Clone)#2"));
             Assert.Equal("SelectTargetSubstate", Substate(combat));
+            Assert.Contains(list.HighlightedCell?.CombatUnitPower.Power.Power.ID, new[] { "pw_slash", "pw_shoot" });
             Click(targets[(int)target()]);
         }
     }

@@ -85,6 +85,7 @@ namespace UnityEngine
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             bool before = gameObject.activeInHierarchy;
+            var old = parentTransform;
             if (parentTransform != null) parentTransform.children.Remove(this);
             parentTransform = p;
             if (p != null) { p.children.Add(this); StandIn.SetScene(gameObject, p.gameObject.sceneName); }
@@ -95,6 +96,8 @@ namespace UnityEngine
                 localScl = p == null ? scale : Vector3.Scale(scale, Inverse(p.lossyScale));
             }
             if (before != gameObject.activeInHierarchy) StandIn.ActiveChanged(gameObject);
+            foreach (var t in new[] { old, p })   // the parents' scripts hear of it
+                if (t != null) foreach (var mb in t.GetComponents<MonoBehaviour>()) if (mb.isActiveAndEnabled) StandIn.Send(mb, "OnTransformChildrenChanged", null);
         }
 
         internal List<Transform> Siblings => parentTransform?.children ?? StandIn.RootList(gameObject);
