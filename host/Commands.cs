@@ -1,5 +1,5 @@
 // The host's `screen` and `click` commands: the stand-in renderer prints the texts shown, and a click
-// invokes the object's pointer-click handlers (the game's buttons are such handlers).
+// selects the object (EventSystem) and invokes its pointer-click handlers (the game's buttons are such handlers).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -19,6 +19,7 @@ namespace Host
                     string text = c switch
                     {
                         TMPro.TMP_Text t when t.enabled => t.text,
+                        TMPro.TMP_InputField f when f.enabled => f.text,   // the text it shows
                         _ => null
                     };
                     if (!string.IsNullOrWhiteSpace(text)) output.WriteLine(StandIn.PathOf(c.gameObject) + ": " + text.Replace("\n", " | "));
@@ -29,9 +30,12 @@ namespace Host
         {
             var go = Find(path);
             if (go == null || !go.activeInHierarchy) return false;
+            // the press selects what it presses if that is an interactable selectable (an input field), else nothing
+            var selected = EventSystem.current?.currentSelectedGameObject;
+            EventSystem.current?.SetSelectedGameObject(go.GetComponent<UnityEngine.UI.Selectable>() is { interactable: true } ? go : null);
             var handlers = go.GetComponents<IPointerClickHandler>();
             foreach (var h in handlers) h.OnPointerClick(new PointerEventData(EventSystem.current));
-            return handlers.Length > 0;
+            return handlers.Length > 0 || selected != EventSystem.current?.currentSelectedGameObject;
         }
 
         /// <summary>Puts the mouse over an object in the world, as the scene's nearest camera (one under its closest ancestor that

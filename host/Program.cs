@@ -22,6 +22,7 @@ namespace Host
             }
             Directory.CreateDirectory(StandIn.DataPath);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", StandIn.DataPath); // the platform's Documents folder: where the game saves
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", StandIn.DataPath); // and its Desktop folder: where a bug report (Ctrl+F12) goes
             StandIn.SceneBuilder = Scenes.Build;
             var missing = Scenes.MissingRoots().ToList();
             if (missing.Count > 0) Console.WriteLine("Scene roots not in the build yet: " + string.Join(", ", missing));
@@ -46,9 +47,10 @@ namespace Host
                 switch (parts[0])
                 {
                     case "frames": Frames(int.Parse(arg)); break;
-                    case "wait": Frames((int)Math.Ceiling(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) * 60f)); break;
-                    case "key": StandIn.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); Frames(1); break;
-                    case "button": StandIn.PressAction(arg); Frames(1); break;
+                    case "wait": Frames(Seconds(arg)); break;
+                    case "key": Press(arg, k => StandIn.PressKey(Key(k)), k => StandIn.HoldKey(Key(k)), k => StandIn.ReleaseKey(Key(k))); break;
+                    case "button": Press(arg, StandIn.PressAction, StandIn.HoldAction, StandIn.ReleaseAction); break;
+                    case "type": StandIn.TypeText(arg); Frames(1); break;
                     case "click": if (!Commands.Click(arg)) output.WriteLine("no clickable object at " + arg); Frames(1); break;
                     case "mouse": var xy = arg.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); StandIn.MousePosition = new Vector3(xy[0], xy[1], 0f); Frames(1); break;
                     case "point": if (!Commands.Point(arg)) output.WriteLine("nothing to point at at " + arg); Frames(1); break;
@@ -58,6 +60,21 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        static int Seconds(string s) => (int)Math.Ceiling(float.Parse(s, System.Globalization.CultureInfo.InvariantCulture) * 60f);
+        static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>`NAME[+NAME...] [SECONDS]`: the keys or actions pressed together for one frame, or held for that long and then let go.</summary>
+        static void Press(string arg, Action<string> press, Action<string> hold, Action<string> release)
+        {
+            var parts = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            var names = parts[0].Split('+');
+            if (parts.Length == 1) { foreach (var n in names) press(n); Frames(1); return; }
+            foreach (var n in names) hold(n);
+            Frames(Math.Max(1, Seconds(parts[1])));
+            foreach (var n in names) release(n);
+            Frames(1);
         }
 
         public static void Frames(int n)

@@ -69,13 +69,18 @@ public class CombatScreenTests
     [Fact]
     public void EngagingThePatrolOpensTheCombatScreenWhereClickedPowersResolveInTheRound()
     {
-        var combat = Engage(out _);
+        var combat = Engage(out var controller);
         var grunt = combat.Combat.GetUnitAtPosition(Combat.Position.Z1);
         var wolf = combat.Combat.GetUnitAtPosition(Combat.Position.A1);
         var health = grunt.Unit.CurrentHealth;
         ScheduleAttacks(combat, () => Combat.Position.Z1);
         Assert.Equal(Combat.Position.Z1, wolf.CurrentPowerExecution.GetTargetGroup().Single());
+        StandIn.HoldAction("FastForward");   // held: the execution runs fast until it is let go
         Assert.True(FramesUntil(() => grunt.Unit.CurrentHealth < health, 1200));   // the execution phase resolves them
+        Assert.True(controller.WorldController.FastForwardingTimeScale > 1f);
+        StandIn.ReleaseAction("FastForward");
+        Frames(1);
+        Assert.Equal(1f, controller.WorldController.FastForwardingTimeScale);
         Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
         Assert.Equal(1, combat.Combat.Time.Rounds);
     }

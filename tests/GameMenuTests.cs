@@ -100,6 +100,13 @@ public class GameMenuTests
         Assert.Equal("GameMenuUnitDetailsState", State(Menu));
         var details = View.UnitDetailsPanel;
         Assert.Same(wolf, details.Unit);
+        Play.Click(details.UnitNameInputField);   // the name field selected: editing; typed; another click deselects it: the unit's name
+        StandIn.TypeText("Kira Nova");
+        Frames(30);
+        Assert.Equal("Kira Nova", details.UnitNameInputField.text);
+        Assert.True(Host.Commands.Click(StandIn.PathOf(details.gameObject)));
+        Frames(2);
+        Assert.Equal("Kira Nova", wolf.FullName);
         var weaponSlot = Field<System.Collections.Generic.List<EquipmentCell>>(details, "equipmentSlots")[0];
         ClickOn(weaponSlot);
         Frames(30);

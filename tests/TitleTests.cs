@@ -174,9 +174,10 @@ public class TitleTests
         StartGame(true);
         var console = Object.FindObjectOfType<SRConsole>();
         var input = Field<TMPro.TMP_InputField>(console, "inputField");
-        void Enter(string command)
+        void Enter(string command)   // typed into the focused input field, then Return
         {
-            input.text = command;
+            StandIn.TypeText(command);
+            Frames(1);
             StandIn.PressKey(KeyCode.Return);
             Frames(1);
         }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.EventSystems: UIBehaviour (the UI components' base), the EventSystem (current while
-// enabled), event data and the pointer handler interfaces. Nothing is ray-cast here: the host calls the handlers of the
+// enabled, with its selected object), event data and the pointer and selection handler interfaces. Nothing is ray-cast here: the host calls the handlers of the
 // object it clicks.
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,6 +12,8 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
     public class BaseEventData
     {
@@ -46,6 +48,17 @@ namespace UnityEngine.EventSystems
 
         protected virtual void OnEnable() => enabledSystems.Add(this);
         protected virtual void OnDisable() => enabledSystems.Remove(this);
+
+        // The selected object (an input field takes the typing): the old one hears OnDeselect, the new one OnSelect.
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            if (selected == currentSelectedGameObject) return;
+            var old = currentSelectedGameObject;
+            currentSelectedGameObject = selected;
+            if (old) foreach (var h in old.GetComponents<IDeselectHandler>()) h.OnDeselect(new BaseEventData(this));
+            if (selected) foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(new BaseEventData(this));
+        }
 
         // No pointer is over anything and ray casts find nothing: nothing is drawn to hit.
         public bool IsPointerOverGameObject() => false;

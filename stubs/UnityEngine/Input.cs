@@ -9,5 +9,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => StandIn.KeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => StandIn.MousePosition;
+        public static string inputString => StandIn.InputString;
     }
 }

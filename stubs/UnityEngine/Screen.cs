@@ -1,5 +1,5 @@
 // Stand-in for Unity's display and platform settings (Screen, Resolution, FullScreenMode, Cursor, QualitySettings,
-// TouchScreenKeyboard): they keep the values set on them; the screen is a 1920x1080 window by default.
+// TouchScreenKeyboard): they keep the values set on them (an open keyboard takes what is typed); the screen is a 1920x1080 window by default.
 namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
@@ -55,17 +55,30 @@ namespace UnityEngine
         public static int asyncUploadBufferSize { get; set; } = 16;
     }
 
-    // There is no on-screen keyboard: an opened one stays visible, with no text, until it is closed.
+    // There is no on-screen keyboard: an opened one stays visible until it is closed, taking the characters the host types;
+    // Return is its Done key.
     public sealed class TouchScreenKeyboard
     {
         public enum Status { Visible = 0, Done = 1, Canceled = 2, LostFocus = 3 }
 
-        bool open = true;
+        static readonly System.Collections.Generic.List<TouchScreenKeyboard> shown = new System.Collections.Generic.List<TouchScreenKeyboard>();
+        bool open = true, done;
 
-        public static TouchScreenKeyboard Open(string text) => new TouchScreenKeyboard { text = text };
+        public static TouchScreenKeyboard Open(string text)
+        {
+            var keyboard = new TouchScreenKeyboard { text = text };
+            shown.Add(keyboard);
+            return keyboard;
+        }
+
+        internal static void Type(string typed, bool returnDown)
+        {
+            shown.RemoveAll(k => !k.open);
+            foreach (var k in shown) { k.text += typed; if (returnDown) { k.done = true; k.open = false; } }
+        }
 
         public string text { get; set; }
         public bool active { get => open; set => open = value; }
-        public Status status => open ? Status.Visible : Status.Canceled;
+        public Status status => done ? Status.Done : open ? Status.Visible : Status.Canceled;
     }
 }

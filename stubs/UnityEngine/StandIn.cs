@@ -104,17 +104,24 @@ namespace UnityEngine
         // --- input fed by the host
         static readonly HashSet<KeyCode> queuedKeys = new HashSet<KeyCode>(), heldKeys = new HashSet<KeyCode>();
         static HashSet<KeyCode> keysNow = new HashSet<KeyCode>(), keysBefore = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>();
-        static readonly HashSet<string> queuedActions = new HashSet<string>();
-        static HashSet<string> actionsNow = new HashSet<string>(), actionsBefore = new HashSet<string>();
+        static readonly HashSet<string> queuedActions = new HashSet<string>(), heldActions = new HashSet<string>();
+        static HashSet<string> actionsNow = new HashSet<string>(), actionsBefore = new HashSet<string>(), actionsDown = new HashSet<string>();
 
+        static string queuedText = "";
+        internal static string InputString { get; private set; } = "";
+
+        /// <summary>Characters typed on the next frame (Input.inputString; an open on-screen keyboard takes them too).</summary>
+        public static void TypeText(string text) => queuedText += text;
         public static void PressKey(KeyCode key) => queuedKeys.Add(key);
         public static void HoldKey(KeyCode key) => heldKeys.Add(key);
         public static void ReleaseKey(KeyCode key) => heldKeys.Remove(key);
         public static void PressAction(string action) => queuedActions.Add(action);
-        public static bool IsActionDown(string action) => actionsNow.Contains(action);
+        public static void HoldAction(string action) => heldActions.Add(action);
+        public static void ReleaseAction(string action) => heldActions.Remove(action);
+        public static bool IsActionDown(string action) => actionsDown.Contains(action);
         public static bool IsActionHeld(string action) => actionsNow.Contains(action);
         public static bool IsActionUp(string action) => actionsBefore.Contains(action) && !actionsNow.Contains(action);
-        public static bool AnyActionDown() => actionsNow.Count > 0;
+        public static bool AnyActionDown() => actionsDown.Count > 0;
 
         internal static bool KeyHeld(KeyCode key) => keysNow.Contains(key);
         internal static bool KeyDown(KeyCode key) => keysDown.Contains(key);
@@ -126,8 +133,12 @@ namespace UnityEngine
             keysNow = new HashSet<KeyCode>(queuedKeys.Concat(heldKeys));
             keysDown = new HashSet<KeyCode>(queuedKeys.Concat(heldKeys.Where(k => !keysBefore.Contains(k))));
             queuedKeys.Clear();
+            InputString = queuedText;
+            queuedText = "";
+            TouchScreenKeyboard.Type(InputString, keysDown.Contains(KeyCode.Return));
             actionsBefore = actionsNow;
-            actionsNow = new HashSet<string>(queuedActions);
+            actionsNow = new HashSet<string>(queuedActions.Concat(heldActions));
+            actionsDown = new HashSet<string>(queuedActions.Concat(heldActions.Where(a => !actionsBefore.Contains(a))));
             queuedActions.Clear();
         }
 
@@ -147,8 +158,9 @@ namespace UnityEngine
             foreach (var c in behaviours) c.destroyed = true;
             objects.Clear(); roots.Clear(); behaviours.Clear(); toStart.Clear(); coroutines.Clear(); pendingDestroys.Clear();
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
+            queuedText = InputString = ""; TouchScreenKeyboard.Type("", false);
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
-            queuedActions.Clear(); actionsNow.Clear(); actionsBefore.Clear();
+            queuedActions.Clear(); heldActions.Clear(); actionsNow.Clear(); actionsBefore.Clear(); actionsDown.Clear();
             Physics.Reset();
             ActiveSceneName = ""; QuitRequested = false; suspended = 0; MousePosition = Vector3.zero;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
