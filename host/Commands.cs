@@ -38,12 +38,18 @@ namespace Host
             return handlers.Length > 0 || selected != EventSystem.current?.currentSelectedGameObject;
         }
 
+        static GameObject pointed;
+
         /// <summary>Puts the mouse over an object in the world, as the scene's nearest camera (one under its closest ancestor that
-        /// holds one) shows it.</summary>
+        /// holds one) shows it; a UI object under the mouse hears it enter (the one it leaves, that it exits).</summary>
         public static bool Point(string path)
         {
             var go = Find(path);
             if (go == null) return false;
+            var data = new PointerEventData(EventSystem.current);
+            if (pointed && pointed != go) foreach (var h in pointed.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+            if (pointed != go) foreach (var h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+            pointed = go;
             for (var t = go.transform; t != null; t = t.parent)
                 if (t.GetComponentInChildren<Camera>() is Camera camera)
                 {

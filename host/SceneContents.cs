@@ -42,13 +42,11 @@ namespace Host
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
                 foreach (var shown in Shown.Where(s => s == c.GetType().Name || s.StartsWith(c.GetType().Name + ".")))
                     ((shown.Contains('.') ? c.GetType().GetField(shown.Split('.')[1], Fields).GetValue(c) : c) as Component)?.gameObject.SetActive(true);
-            // the combat power list: its columns sit in its button group (the group finds the power cells made in them), and its
-            // layout group is on the left column, laying out its cells from the bottom up (the last cell is the top one); its mouse
-            // button back to the list is saved hidden (the target selection shows it to a mouse)
+            // the combat power list: its layout group is on the left column, laying out its cells from the bottom up (the last cell
+            // is the top one); its mouse button back to the list is saved hidden (the target selection shows it to a mouse)
             foreach (var list in roots.SelectMany(r => r.GetComponentsInChildren<CombatPowerListPanel>(true)))
             {
                 T Part<T>(string field) => (T)typeof(CombatPowerListPanel).GetField(field, Fields).GetValue(list);
-                foreach (var column in new[] { "powersLeftColumnRoot", "powersRightColumnRoot" }) Part<Transform>(column).SetParent(Part<NavigableButtonGroup>("buttonGroup").transform, false);
                 UnityEngine.Object.DestroyImmediate(Part<SimpleLayoutGroup>("layoutGroup").gameObject);
                 var layout = Part<Transform>("powersLeftColumnRoot").gameObject.AddComponent<SimpleLayoutGroup>();
                 typeof(SimpleLayoutGroup).GetField("orientation", Fields).SetValue(layout, SimpleLayoutGroup.Orientation.Vertical);

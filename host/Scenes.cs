@@ -195,7 +195,7 @@ namespace Host
                 button.gameObject.SetActive(true);   // a template button too: its visibility panel hides it
                 foreach (var child in button.transform.Cast<Transform>().Where(t => t != panel.transform).ToList()) child.SetParent(panel.transform, false);
             }
-            // a button group holds its owner's buttons (it finds them among its children), and its object pools' containers
+            // a button group holds its owner's buttons (it finds them among its children), its object pools' containers and its templates' containers
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true)) GroupButtons(owner);
             foreach (var panel in root.GetComponentsInChildren<AnimatingPanel>(true))
                 if (panel.transform.parent != root.transform && !shown.Contains(panel.gameObject)) panel.gameObject.SetActive(false);
@@ -209,6 +209,9 @@ namespace Host
             var groups = parts.OfType<NavigableButtonGroup>().ToList();
             if (groups.Count != 1) return;
             foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
+            if (Serialized(owner).Any(p => p.part is NavigableButton && p.field.Name.EndsWith("Template")))   // and the containers its button template's copies go in
+                foreach (var (_, container) in Serialized(owner).Where(p => p.field.FieldType == typeof(Transform) && !p.field.DeclaringType.IsAssignableFrom(typeof(AnimatingPanel)) && p.part.transform.parent == owner.transform))
+                    container.transform.SetParent(groups[0].transform, false);
             foreach (var container in Pools(owner).Select(pool => PoolTemplate.GetValue(pool) as Transform).Where(t => t && t.parent.parent == owner.transform))
                 container.parent.SetParent(groups[0].transform, false);
         }
