@@ -110,7 +110,8 @@ namespace UnityEngine
         static string queuedText = "";
         internal static string InputString { get; private set; } = "";
 
-        /// <summary>Characters typed on the next frame (Input.inputString; an open on-screen keyboard takes them too).</summary>
+        /// <summary>Characters typed on the next frame (Input.inputString, with those of the letter, digit, space and backspace keys
+        /// pressed; an open on-screen keyboard takes them too).</summary>
         public static void TypeText(string text) => queuedText += text;
         public static void PressKey(KeyCode key) => queuedKeys.Add(key);
         public static void HoldKey(KeyCode key) => heldKeys.Add(key);
@@ -132,8 +133,9 @@ namespace UnityEngine
             keysBefore = keysNow;
             keysNow = new HashSet<KeyCode>(queuedKeys.Concat(heldKeys));
             keysDown = new HashSet<KeyCode>(queuedKeys.Concat(heldKeys.Where(k => !keysBefore.Contains(k))));
+            InputString = queuedText + string.Concat(queuedKeys.Where(k => k == KeyCode.Space || k == KeyCode.Backspace   // a pressed key's character
+                || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k >= KeyCode.A && k <= KeyCode.Z).Select(k => (char)k));
             queuedKeys.Clear();
-            InputString = queuedText;
             queuedText = "";
             TouchScreenKeyboard.Type(InputString, keysDown.Contains(KeyCode.Return));
             actionsBefore = actionsNow;
