@@ -1,5 +1,6 @@
 // The host's `screen` and `click` commands: the stand-in renderer prints the texts shown (and the clips playing), and a click
-// invokes the object's pointer-click handlers (the game's buttons are such handlers).
+// selects the object (EventSystem) and invokes its pointer-click handlers (the game's buttons are such handlers).
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -19,6 +20,7 @@ namespace Host
                     {
                         TMPro.TMP_Text t when t.enabled => t.text,
                         AudioSource a when a.isPlaying => "playing " + a.clip.name,   // the stand-in's speakers: music and sounds by clip
+                        TMPro.TMP_InputField f when f.enabled => f.text,   // the text it shows
                         _ => null
                     };
                     if (!string.IsNullOrWhiteSpace(text)) output.WriteLine(StandIn.PathOf(c.gameObject) + ": " + text.Replace("\n", " | "));
@@ -27,19 +29,28 @@ namespace Host
 
         public static bool Click(string path)
         {
-            var go = StandIn.AllRootObjects().Select(r => Find(r, path)).FirstOrDefault(g => g != null);
+            var go = Find(path);
             if (go == null || !go.activeInHierarchy) return false;
+            // the press selects what it presses if that is an interactable selectable (an input field), else nothing
+            var selected = EventSystem.current?.currentSelectedGameObject;
+            EventSystem.current?.SetSelectedGameObject(go.GetComponent<UnityEngine.UI.Selectable>() is { interactable: true } ? go : null);
             var handlers = go.GetComponents<IPointerClickHandler>();
             foreach (var h in handlers) h.OnPointerClick(new PointerEventData(EventSystem.current));
-            return handlers.Length > 0;
+            return handlers.Length > 0 || selected != EventSystem.current?.currentSelectedGameObject;
         }
 
+        static GameObject pointed;
+
         /// <summary>Puts the mouse over an object in the world, as the scene's nearest camera (one under its closest ancestor that
-        /// holds one) shows it.</summary>
+        /// holds one) shows it; a UI object under the mouse hears it enter (the one it leaves, that it exits).</summary>
         public static bool Point(string path)
         {
-            var go = StandIn.AllRootObjects().Select(r => Find(r, path)).FirstOrDefault(g => g != null);
+            var go = Find(path);
             if (go == null) return false;
+            var data = new PointerEventData(EventSystem.current);
+            if (pointed && pointed != go) foreach (var h in pointed.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+            if (pointed != go) foreach (var h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+            pointed = go;
             for (var t = go.transform; t != null; t = t.parent)
                 if (t.GetComponentInChildren<Camera>() is Camera camera)
                 {
@@ -49,7 +60,21 @@ namespace Host
             return false;
         }
 
-        static GameObject Find(GameObject root, string path) =>
-            StandIn.PathOf(root) == path ? root : root.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => StandIn.PathOf(g) == path);
+        /// <summary>The object at a path of names joined by '/': `name#N` is the Nth active one (from 1) of same-named siblings;
+        /// of several objects at the path, an active one comes first.</summary>
+        static GameObject Find(string path)
+        {
+            IEnumerable<GameObject> found = StandIn.AllRootObjects();
+            bool root = true;
+            foreach (var part in path.Split('/'))
+            {
+                int hash = part.LastIndexOf('#'), n = 0;
+                var name = hash > 0 && int.TryParse(part.Substring(hash + 1), out n) ? part.Substring(0, hash) : part;
+                var named = (root ? found : found.SelectMany(g => g.transform.Cast<Transform>().Select(t => t.gameObject))).Where(g => g.name == name);
+                found = (name == part ? named : named.Where(g => g.activeSelf).Skip(n - 1).Take(1)).ToList();
+                root = false;
+            }
+            return found.OrderBy(g => !g.activeInHierarchy).FirstOrDefault();
+        }
     }
 }
