@@ -50,6 +50,7 @@ namespace Host
                     case "wait": Frames(Seconds(arg)); break;
                     case "key": Press(arg, k => StandIn.PressKey(Key(k)), k => StandIn.HoldKey(Key(k)), k => StandIn.ReleaseKey(Key(k))); break;
                     case "button": Press(arg, StandIn.PressAction, StandIn.HoldAction, StandIn.ReleaseAction); break;
+                    case "gamepad": StandIn.ConnectGamepad(); Frames(1); break;
                     case "type": StandIn.TypeText(arg); Frames(1); break;
                     case "click": if (!Commands.Click(arg)) output.WriteLine("no clickable object at " + arg); Frames(1); break;
                     case "mouse": var xy = arg.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); StandIn.MousePosition = new Vector3(xy[0], xy[1], 0f); Frames(1); break;

@@ -61,7 +61,7 @@ public class DevSceneTests
     }
 
     [Fact]
-    public void TheMapEditorLoadsAMapWithItsWalkerInAnArea()
+    public void TheMapEditorLoadsAMapWithItsWalkerInAnAreaThatAGamepadWalks()
     {
         Load("MapEditorController");
         var editor = Peltetix.SRRW.Editor.MapEditorController.Instance;
@@ -71,6 +71,11 @@ public class DevSceneTests
         var composition = Field<GameObject>(editor, "mapAssetContainer").GetComponentInChildren<MapComposition>();
         Assert.Equal("forest_v1", composition.name);
         Assert.Contains(composition.areas, a => a.spawnPoint != null ? a.GetSpawnPosition() == walker.Position : a.GetAveragePoint() * 100f == walker.Position);
+        var start = walker.Position;   // on a gamepad, directional input walks it
+        StandIn.ConnectGamepad();
+        StandIn.HoldAction("UIHorizontal");
+        Play.Frames(30);
+        Assert.True(walker.Position.x > start.x);
     }
 
     [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.StandIn; a keyboard is the active controller; no joysticks.
+// Stand-in for Rewired's ReInput, Player and controllers: one player whose buttons and axes are the actions the host feeds to UnityEngine.StandIn; a keyboard is the active controller until the host connects a gamepad (a joystick, then the active controller while enabled).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -57,7 +57,7 @@ namespace Rewired
             public readonly Mouse Mouse = new Mouse();
             public IList<Joystick> Joysticks { get; } = new List<Joystick>();
             public int joystickCount => Joysticks.Count;
-            public Controller GetLastActiveController() => Keyboard;
+            public Controller GetLastActiveController() => Joysticks.Count > 0 && Joysticks[0].enabled ? Joysticks[0] : Keyboard;
         }
 
         /// <summary>The actions, known by name: an action gets its id the first time it is asked for.</summary>

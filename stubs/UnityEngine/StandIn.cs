@@ -125,6 +125,8 @@ namespace UnityEngine
         public static void HoldKey(KeyCode key) => heldKeys.Add(key);
         public static void ReleaseKey(KeyCode key) => heldKeys.Remove(key);
         public static void PressAction(string action) => queuedActions.Add(action);
+        /// <summary>A gamepad plugged in: the active controller from now on (the game's gamepad scheme).</summary>
+        public static void ConnectGamepad() => Rewired.ReInput.controllers.Joysticks.Add(new Rewired.Joystick());
         public static void HoldAction(string action) => heldActions.Add(action);
         public static void ReleaseAction(string action) => heldActions.Remove(action);
         public static bool IsActionDown(string action) => actionsDown.Contains(action);
@@ -170,7 +172,7 @@ namespace UnityEngine
             assets.Clear(); loadedAssets.Clear(); sceneOps.Clear();
             queuedText = InputString = ""; TouchScreenKeyboard.Type("", false);
             queuedKeys.Clear(); heldKeys.Clear(); keysNow.Clear(); keysBefore.Clear(); keysDown.Clear();
-            queuedActions.Clear(); heldActions.Clear(); actionsNow.Clear(); actionsBefore.Clear(); actionsDown.Clear();
+            queuedActions.Clear(); heldActions.Clear(); actionsNow.Clear(); actionsBefore.Clear(); actionsDown.Clear(); Rewired.ReInput.controllers.Joysticks.Clear();
             Physics.Reset();
             ActiveSceneName = ""; QuitRequested = false; suspended = 0; MousePosition = Vector3.zero;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
