@@ -55,6 +55,7 @@ public class GameMenuTests
         Click(Yes);
         Assert.NotNull(Play.FramesUntil("Title", c => true));
         Assert.True(File.Exists(PlatformFileSystem.GetSavegamePath("test.peltetix")));   // AutoSave wrote the game before leaving
+        Assert.Null(MapState(controller));   // the map's OnDestroy left its menu state without an exception
     }
 
     [Fact]

@@ -579,7 +579,8 @@ namespace Peltetix.SRRW.UI
 
             public override void OnExit()
             {
-                mapController.Game.OnPlayerResourcesChanged -= Game_OnPlayerResourcesChanged;
+                if (mapController.Game != null)
+                    mapController.Game.OnPlayerResourcesChanged -= Game_OnPlayerResourcesChanged;
                 mapController.GameMenuController.View.BackgroundPanel.OnHideAnimationComplete -= OnGameMenuHideComplete;
             }
 
