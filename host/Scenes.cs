@@ -132,10 +132,11 @@ namespace Host
         {
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
-            // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag) and, like the mouse's
+            // the map: its scaler's base scale; the player's squad walks (forces, curves, its body's drag; a door's path at the pace
+            // those give, 3000 / 5 world units a second) and, like the mouse's
             // interactor, meets doors, task points and squads; the mouse steers straight at its target (the maps here hold no terrain)
             ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
-            ["MapController.playerMapActor"] = new (string, object)[] { ("movementInputForce", 3000f), ("runInputForce", 6000f),
+            ["MapController.playerMapActor"] = new (string, object)[] { ("movementInputForce", 3000f), ("runInputForce", 6000f), ("movementSpeed", 600f),
                 ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) },
             ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             ["PlayerMapActor.interactor"] = Interactor,

@@ -58,7 +58,7 @@ public class MapInputTests
     }
 
     [Fact]
-    public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheSquadWalksOn()
+    public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheNextDoorTravels()
     {
         var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting && c.EventController.IsIdle);
         var game = controller.Game;
@@ -68,9 +68,7 @@ public class MapInputTests
         Assert.True(Host.Commands.Click("GameController/EventController/defaultEventPopup/navigableButtonGroup/optionTemplate(Clone)"));   // Sneak past
         Assert.True(Frames(() => controller.EventController.IsIdle && controller.MapController.IsOpen && !controller.MapController.IsBusy));
         Assert.Equal("a2", game.PlayerSquad.CurrentArea.ID);
-        var squad = ((Component)controller.MapController.CurrentMapActor).transform;
-        var door = GameObject.Find("GameController/MapController/mapAssetContainer/forest_v1/path_d3_d4/d3").transform.position;
         ClickDoor("path_d3_d4/d3");
-        Assert.True(Frames(() => (squad.position - door).magnitude < 50f));   // the map takes the click: the squad walks on to the next door
+        Assert.True(Frames(() => game.PlayerSquad.CurrentArea.ID == "a3"));   // the squad stayed on the door it came through: the first click on the next door travels
     }
 }

@@ -28,11 +28,11 @@ namespace Peltetix.SRRW.Graphics
         public Dictionary<string, MapTaskPoint> taskPointsByReferenceID = new Dictionary<string, MapTaskPoint>();
 
         /// <summary>
-        /// Whether a world position lies inside the area's outline (seen from above).
+        /// Whether a position in map units (a world position over the map's world scale) lies inside the area's outline (seen from above).
         /// </summary>
-        public bool Contains(Vector3 worldPosition)
+        public bool Contains(Vector3 position)
         {
-            Vector2 p = worldPosition / GraphicsScaler.multiplier;
+            Vector2 p = position;
             bool inside = false;
 
             for (int i = 0, j = points.Count - 1; i < points.Count; j = i++)
