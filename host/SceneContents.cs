@@ -14,7 +14,7 @@ namespace Host
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        // component type name → (list field, how many places; the MissionSelection scene: one planet set's places on the planet map)
+        // component type name → (list field, how many places; the MissionSelection scene: the planet sets' places on the planet map)
         static readonly (string type, string field, int count)[] Positions =
         {
             ("PlanetSelectionPlanetList", "planetSetPositions", 4),
@@ -65,18 +65,22 @@ namespace Host
             return panel;
         }
 
-        // count places under the component (a part's places wired, under a parent of their own), or one serializable holder of
-        // such a list (its one list field).
+        // count places under the component (a part's places wired, under a parent of their own), or count serializable holders of
+        // such a list (its one list field): a row of places a holder, the rows one above another (the planet map's sets).
         static void Add(IList list, Component owner, Type type, string name, int count)
         {
             if (!typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
-                var holder = Activator.CreateInstance(type);
-                var f = type.GetFields(Fields).First(x => typeof(IList).IsAssignableFrom(x.FieldType));
-                var places = (IList)Activator.CreateInstance(f.FieldType);
-                Add(places, owner, f.FieldType.GetGenericArguments()[0], name, count);
-                f.SetValue(holder, places);
-                list.Add(holder);
+                for (int i = 0; i < count; i++)
+                {
+                    var holder = Activator.CreateInstance(type);
+                    var f = type.GetFields(Fields).First(x => typeof(IList).IsAssignableFrom(x.FieldType));
+                    var places = (IList)Activator.CreateInstance(f.FieldType);
+                    Add(places, owner, f.FieldType.GetGenericArguments()[0], name, count);
+                    for (int k = 0; k < places.Count; k++) ((Transform)places[k]).localPosition = new Vector3(k * 100f, i * 100f, 0f);
+                    f.SetValue(holder, places);
+                    list.Add(holder);
+                }
                 return;
             }
             var parent = typeof(Component).IsAssignableFrom(type) && !typeof(Transform).IsAssignableFrom(type) ? new GameObject(name) : owner.gameObject;

@@ -117,6 +117,9 @@ namespace Host
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
+        /// <summary>The templates whose copies an owner puts its buttons in (the planet map's planet sets): in its button group, by owner type and field.</summary>
+        static readonly string[] ButtonContainers = { "PlanetSelectionPlanetList.planetSetRootTemplate" };
+
         /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
         public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
         {
@@ -210,6 +213,8 @@ namespace Host
             var groups = parts.OfType<NavigableButtonGroup>().ToList();
             if (groups.Count != 1) return;
             foreach (var button in parts.OfType<NavigableButton>()) button.transform.SetParent(groups[0].transform, false);
+            foreach (var (field, part) in Serialized(owner).Where(p => ButtonContainers.Contains(owner.GetType().Name + "." + p.field.Name)))
+                part.transform.SetParent(groups[0].transform, false);
             foreach (var container in Pools(owner).Select(pool => PoolTemplate.GetValue(pool) as Transform).Where(t => t && t.parent.parent == owner.transform))
                 container.parent.SetParent(groups[0].transform, false);
         }

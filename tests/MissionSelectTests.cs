@@ -116,5 +116,11 @@ public class MissionSelectTests
         Assert.Contains("/planetStateText: Planet select planet state liberated", Screen());
         Assert.Equal(2, Object.FindObjectsOfType<PlanetSelectionPlanetLine>().Length);
         Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
+        StandIn.PressAction("UIHorizontal");   // the highlight moves to the set's other planet, and back
+        Host.Program.Frames(30);
+        Assert.Equal("pl_outpost", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
+        StandIn.PressAction("UIHorizontal-");
+        Host.Program.Frames(30);
+        Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
     }
 }
