@@ -151,13 +151,16 @@ namespace Host
         /// <summary>The scenes' references to prefab assets (copied by the code, no part of the scene), by owner type and field.</summary>
         static readonly string[] Prefabs = { "MapEditorController.defaultMapLighting" };
 
+        /// <summary>The templates whose copies an owner puts its buttons in (the planet map's planet sets): in its button group, by owner type and field.</summary>
+        static readonly string[] ButtonContainers = { "PlanetSelectionPlanetList.planetSetRootTemplate" };
+
         /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
         public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
         {
             ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
         };
 
-        static readonly (string, object)[] Walker = { ("movementInputForce", 3000f), ("runInputForce", 6000f),
+        static readonly (string, object)[] Walker = { ("movementInputForce", 3000f), ("runInputForce", 6000f), ("movementSpeed", 600f),
             ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) };
         static readonly (string, object)[] Toggle = { ("isToggle", true) };
         static readonly (string, object)[] Interactor = { ("includeDoorColliders", true), ("includeTaskPointColliders", true), ("includeSquadMapActors", true) };
@@ -177,7 +180,8 @@ namespace Host
             ["GameplayOptionsController.alwaysRunOnMapToggle"] = Toggle, ["GameplayOptionsController.instantCampingAnimationsToggle"] = Toggle,
             ["GameplayOptionsController.suppressMapChatterToggle"] = Toggle, ["GameplayOptionsController.disableGamepadToggle"] = Toggle,
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
-            // the map: its scaler's base scale; the player's squad (and the base's squad leader) walks (forces, curves, its body's drag) and, like the mouse's
+            // the map: its scaler's base scale; the player's squad (and the base's squad leader) walks (forces, curves, its body's drag; a door's path at the pace
+            // those give, 3000 / 5 world units a second) and, like the mouse's
             // interactor, meets doors, task points and squads (the hierarchy's, its ranks' points); the mouse steers straight at its target (the maps here hold no terrain)
             ["MapController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
             ["MapController.playerMapActor"] = Walker,
@@ -270,6 +274,8 @@ namespace Host
             if (Serialized(owner).Any(p => p.part is NavigableButton && p.field.Name.EndsWith("Template")))   // and the containers its button template's copies go in
                 foreach (var (_, container) in Serialized(owner).Where(p => p.field.FieldType == typeof(Transform) && !p.field.DeclaringType.IsAssignableFrom(typeof(AnimatingPanel)) && p.part.transform.parent == owner.transform))
                     container.transform.SetParent(groups[0].transform, false);
+            foreach (var (field, part) in Serialized(owner).Where(p => ButtonContainers.Contains(owner.GetType().Name + "." + p.field.Name)))
+                part.transform.SetParent(groups[0].transform, false);
             foreach (var container in Pools(owner).Select(pool => PoolTemplate.GetValue(pool) as Transform).Where(t => t && t.parent.parent == owner.transform))
                 container.parent.SetParent(groups[0].transform, false);
         }

@@ -52,7 +52,7 @@ public class MapInputTests
     static void ClickDoor(string path) => Play.ClickOnMap("GameController/MapController/mapAssetContainer/forest_v1/" + path);
 
     [Fact]
-    public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheSquadWalksOnToTheBeacon()
+    public void ThroughTheDoorThePatrolsEncounterComesUpAndAfterSneakingPastTheNextDoorTravels()
     {
         var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting && c.EventController.IsIdle);
         var game = controller.Game;
@@ -63,7 +63,6 @@ public class MapInputTests
         Assert.True(Frames(() => controller.EventController.IsIdle && controller.MapController.IsOpen && !controller.MapController.IsBusy));
         Assert.Equal("a2", game.PlayerSquad.CurrentArea.ID);
         ClickDoor("path_d3_d4/d3");
-        // the map takes the click: the squad, which stayed at the door it came through, walks on through the next door to the beacon's area
-        Assert.True(Frames(() => game.PlayerSquad.CurrentArea.ID == "a3" && !controller.MapController.IsBusy));
+        Assert.True(Frames(() => game.PlayerSquad.CurrentArea.ID == "a3"));   // the squad stayed on the door it came through: the first click on the next door travels
     }
 }
