@@ -69,6 +69,15 @@ public class MissionSelectTests
         return screen.ToString();
     }
 
+    // The tutorial the scene shows closed, as its close button does.
+    static void CloseTutorial(string address)
+    {
+        var panel = Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel;
+        Assert.Equal(address, panel.TutorialAddress);
+        Click(Play.Field<NavigableButton>(panel, "closeButton"));
+        Host.Program.Frames(60);
+    }
+
     // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
     // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission with the
     // post-camp event. Each tutorial the scenes raise shows in turn and is closed as its close button does.
@@ -82,13 +91,6 @@ public class MissionSelectTests
         var screen = Screen();
         Assert.Contains("/highlightedPlanetNameText: Verdis", screen);
         Assert.Contains("/bossNameText: Warlord Khet", screen); // the boss preview of the highlighted planet
-        void CloseTutorial(string address)
-        {
-            var panel = Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel;
-            Assert.Equal(address, panel.TutorialAddress);
-            Click(Play.Field<NavigableButton>(panel, "closeButton"));
-            Host.Program.Frames(60);
-        }
         CloseTutorial("tt_mission_select");
         CloseTutorial("tt_planet_select");
         Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
@@ -128,6 +130,8 @@ public class MissionSelectTests
         Assert.Contains("/planetStateText: Planet select planet state liberated", Screen());
         Assert.Equal(2, Object.FindObjectsOfType<PlanetSelectionPlanetLine>().Length);
         Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
+        CloseTutorial("tt_mission_select");
+        CloseTutorial("tt_planet_select");
         StandIn.PressAction("UIHorizontal");   // the highlight moves to the set's other planet, and back
         Host.Program.Frames(30);
         Assert.Equal("pl_outpost", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
