@@ -80,9 +80,10 @@ public class MissionSelectTests
 
     // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
     // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission with the
-    // post-camp event. Each tutorial the scenes raise shows in turn and is closed as its close button does.
+    // post-camp event, then the map, where the campsite is walked to. Each tutorial the scenes raise shows in
+    // turn and is closed as its close button does.
     [Fact]
-    public void TheSceneLeadsFromThePlanetThroughTheCampToTheMission()
+    public void TheSceneLeadsFromThePlanetThroughTheCampToTheMissionsMap()
     {
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);
         game.LeaveRebelBase();
@@ -114,6 +115,32 @@ public class MissionSelectTests
         Assert.Same(game, GameController.FindInScene().Game);
         Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
         Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Screen());
+
+        // Onward: the squad moves on (a transition, confirmed) and the mission reveals its captain in the hierarchy (its
+        // tutorial, his words, his card, the hierarchy's exit); then the map is open to play.
+        var map = GameController.FindInScene().MapController;
+        var events = GameController.FindInScene().EventController;
+        bool Idle() => map.IsOpen && !map.IsBusy && events.IsIdle;
+        const string popup = "GameController/EventController/defaultEventPopup/navigableButtonGroup/";
+        Assert.True(Host.Commands.Click(popup + "optionTemplate"));
+        Host.Program.Frames(120);
+        StandIn.PressAction("UIConfirm");
+        Host.Program.Frames(120);
+        CloseTutorial("tt_hierarchy");
+        Assert.True(Play.Until(() => Play.Field<AdversaryHierarchyChatterPopup>(map, "hierarchyChatterPopup").gameObject.activeSelf));
+        Host.Program.Frames(120);
+        foreach (var action in new[] { "UIConfirm", "UIBack", "UIBack" }) { StandIn.PressAction(action); Host.Program.Frames(60); }
+        Assert.True(Play.Until(Idle));
+        Assert.Contains("squadHUDController/playerSquadHUD/squadFocusText: ", Screen());
+
+        // The campsite's Move on brings the briefing: a map cinematic, its text on screen (job 24).
+        Play.ClickOnMap("GameController/MapController/mapAssetContainer/forest_v1/a1/p2");
+        Assert.True(Play.Until(() => game.EventDirector.HasActiveEvent));
+        Host.Program.Frames(60);
+        Assert.True(Host.Commands.Click(popup + "optionTemplate(Clone)"));
+        Host.Program.Frames(60);
+        Assert.Contains("mapScreenTextPanel/primaryText: The Imperium is watching\n", Screen());
+        Assert.True(Play.Until(Idle));
     }
 
     // After the tutorial planet is won, the map shows it liberated, joined by lines to the next set's planets, which
