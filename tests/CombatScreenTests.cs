@@ -72,6 +72,9 @@ public class CombatScreenTests
         Assert.True(FramesUntil(() => grunt.Unit.CurrentHealth < health, 1200));   // the execution phase resolves them
         Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
         Assert.Equal(1, combat.Combat.Time.Rounds);
+        StandIn.PressAction(CombatInputListener.SIGNAL_PLAYER_RETREAT);   // past the warmup the squad pays and retreats
+        Frames(1);
+        Assert.True(combat.Combat.IsPlayerRetreating());
     }
 
     [Fact]

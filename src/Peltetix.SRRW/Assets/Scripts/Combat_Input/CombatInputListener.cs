@@ -29,6 +29,7 @@ namespace Peltetix.SRRW.UI
         public const string ENGAGE_EFFECT_INSPECTION_MODE = "EngageEffectInspectionMode";
         public const string QUICK_EQUIP_REWARD = "EquipReward";
         public const string CANCEL_ALL_POWERS = "CancelAllPowers";
+        public const string SIGNAL_PLAYER_RETREAT = "SignalPlayerRetreat";
 
         public bool IsFastForwardButtonDown { get { return player == null ? false : player.GetButton(FAST_FORWARD); } }
         public bool IsInspectEffectsButtonDown { get { return player == null ? false : player.GetButton(ENGAGE_EFFECT_INSPECTION_MODE); } }
@@ -77,6 +78,9 @@ namespace Peltetix.SRRW.UI
 
             if (player.GetButtonUp(CANCEL_ALL_POWERS))
                 OnCancelAllPowersUp.Invoke();
+
+            if (player.GetButtonDown(SIGNAL_PLAYER_RETREAT))
+                OnSignalPlayerRetreat.Invoke();
         }
     }
 }
