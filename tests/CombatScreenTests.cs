@@ -87,6 +87,9 @@ public class CombatScreenTests
         Assert.Equal(1f, controller.WorldController.FastForwardingTimeScale);
         Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
         Assert.Equal(1, combat.Combat.Time.Rounds);
+        StandIn.PressAction(CombatInputListener.SIGNAL_PLAYER_RETREAT);   // past the warmup the squad pays and retreats
+        Frames(1);
+        Assert.True(combat.Combat.IsPlayerRetreating());
     }
 
     [Fact]
