@@ -50,7 +50,8 @@ namespace UnityEngine
             select center + Vector3.Scale(size, new Vector3(x, y, z)));
     }
 
-    public sealed class SphereCollider : Collider
+    // a sphere's and a capsule's part: the bounds of its radius round its center
+    public abstract class RoundCollider : Collider
     {
         [SerializeField] Vector3 m_Center;
         [SerializeField] float m_Radius = 0.5f;
@@ -60,15 +61,9 @@ namespace UnityEngine
         internal override Bounds WorldBounds() => Sphere(center, radius);
     }
 
-    public sealed class CapsuleCollider : Collider
-    {
-        [SerializeField] Vector3 m_Center;
-        [SerializeField] float m_Radius = 0.5f;
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public float radius { get => m_Radius; set => m_Radius = value; }
+    public sealed class SphereCollider : RoundCollider { }
 
-        internal override Bounds WorldBounds() => Sphere(center, radius);
-    }
+    public sealed class CapsuleCollider : RoundCollider { }
 
     public sealed class MeshCollider : Collider
     {
