@@ -1,5 +1,5 @@
-// More of what the scene files hold, after the wiring and the layout and before any Awake: the planet map's places (a
-// list laid out by hand), panels saved shown, buttons' visibility panels on the buttons themselves, canvases' cameras.
+// More of what the scene files hold, after the wiring and the layout and before any Awake: places (lists the code
+// indexes), panels saved shown, buttons' visibility panels on the buttons themselves, canvases' cameras.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,16 +14,24 @@ namespace Host
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        // component type name → (list field, how many places; the MissionSelection scene: the planet sets' places on the planet map)
-        static readonly (string type, string field, int count)[] Positions =
+        // the scenes' places: a list or array field (by owner type and field) that the scene fills with that many objects; a stage
+        // point (the code indexes these by Combat.Position) is named after its position
+        static readonly (string place, int count, bool stage)[] Places =
         {
-            ("PlanetSelectionPlanetList", "planetSetPositions", 4),
+            // the Game scene's stage, the camp's at mission selection, the editors' (arrays)
+            ("WorldController.unitPositions", 12, true), ("WorldController.interstitialPositions", 12, true), ("WorldController.campingPositions", 6, true),
+            ("CamaraderieMissionSelectController.campingPositions", 6, true),
+            ("LevelEditorController.normalPositions", 12, true), ("LevelEditorController.interstitialPositions", 12, true), ("PaletteSwapViewerController.normalPositions", 12, true),
+            ("LevelEditor2DXController.normalPositions", 12, true), ("LevelEditor2DXController.interstitialPositions", 12, true), ("LevelEditor2DXController.campingPositions", 6, true),
+            // the MissionSelection scene: the planet sets' places on the planet map
+            ("PlanetSelectionPlanetList.planetSetPositions", 4, false),
             // the Game scene's combat targeting: a cell container and a world-space cell a combat position
-            ("CombatPositionTargetingController", "positionContainers", 12),
-            ("CombatPositionTargetingController", "worldSpacePositionControllers", 12),
-            // the game menu's unit details: a cell a unit equipment slot (the squad's classes have two)
-            ("GameMenuUnitDetailsPanel", "equipmentSlots", 2),
+            ("CombatPositionTargetingController.positionContainers", 12, false),
+            ("CombatPositionTargetingController.worldSpacePositionControllers", 12, false),
+            // the game menu's unit details: a cell a unit equipment slot (the squad's classes have two); the squad select's three hero slots
+            ("GameMenuUnitDetailsPanel.equipmentSlots", 2, false), ("SquadUnitSelectedArea.slotPositions", 3, false),
         };
+        static readonly string[] Stage = Enum.GetNames(typeof(Peltetix.SRRW.Engine.Combat.Position));
 
         // panels the scenes save shown, that no controller shows, by type or as a type's part (the MissionSelection scene's planet
         // map; a unit's stat bars in its cells and panels, with their health bar: they show the shield and armor bars; the Game
@@ -33,12 +41,18 @@ namespace Host
         public static void Fill(IEnumerable<GameObject> roots)
         {
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
-                foreach (var (type, field, count) in Positions.Where(p => p.type == c.GetType().Name))
+                foreach (var (place, count, stage) in Places.Where(p => p.place.StartsWith(c.GetType().Name + ".")))
                 {
-                    var f = c.GetType().GetField(field, Fields);
-                    var list = (IList)f.GetValue(c) ?? (IList)Activator.CreateInstance(f.FieldType);
-                    if (list.Count == 0) Add(list, c, f.FieldType.GetGenericArguments()[0], field, count);
-                    f.SetValue(c, list);
+                    var f = c.GetType().GetField(place.Split('.')[1], Fields);
+                    if (f.GetValue(c) is IList { Count: > 0 }) continue;
+                    var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
+                    var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type));
+                    var holder = new GameObject(f.Name).transform;
+                    holder.SetParent(c.transform, false);
+                    Add(list, holder, type, count, stage);
+                    StandIn.Wire(new[] { holder.gameObject });   // a place carrying a part is wired as the scene's parts are; a button takes mouse clicks
+                    foreach (var button in holder.GetComponentsInChildren<NavigableButton>(true)) button.acceptStandardMouseEvents = true;
+                    f.SetValue(c, f.FieldType.IsArray ? list.GetType().GetMethod("ToArray").Invoke(list, null) : list);
                 }
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))
                 foreach (var shown in Shown.Where(s => s == c.GetType().Name || s.StartsWith(c.GetType().Name + ".")))
@@ -80,35 +94,30 @@ namespace Host
             return panel;
         }
 
-        // count places under the component (a part's places wired, under a parent of their own), or count serializable holders of
-        // such a list (its one list field): a row of places a holder, the rows one above another (the planet map's sets).
-        static void Add(IList list, Component owner, Type type, string name, int count)
+        // count places in the holder, or count serializable holders of such a list (its one list field): a row of places a
+        // holder, the rows one above another (the planet map's sets).
+        static void Add(IList list, Transform holder, Type type, int count, bool stage)
         {
             if (!typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
                 for (int i = 0; i < count; i++)
                 {
-                    var holder = Activator.CreateInstance(type);
+                    var row = Activator.CreateInstance(type);
                     var f = type.GetFields(Fields).First(x => typeof(IList).IsAssignableFrom(x.FieldType));
                     var places = (IList)Activator.CreateInstance(f.FieldType);
-                    Add(places, owner, f.FieldType.GetGenericArguments()[0], name, count);
+                    Add(places, holder, f.FieldType.GetGenericArguments()[0], count, stage);
                     for (int k = 0; k < places.Count; k++) ((Transform)places[k]).localPosition = new Vector3(k * 100f, i * 100f, 0f);
-                    f.SetValue(holder, places);
-                    list.Add(holder);
+                    f.SetValue(row, places);
+                    list.Add(row);
                 }
                 return;
             }
-            var parent = typeof(Component).IsAssignableFrom(type) && !typeof(Transform).IsAssignableFrom(type) ? new GameObject(name) : owner.gameObject;
-            if (parent != owner.gameObject) parent.transform.SetParent(owner.transform, false);
             for (int i = 0; i < count; i++)
             {
-                var go = new GameObject(name + i);
-                go.transform.SetParent(parent.transform, false);
+                var go = new GameObject(stage ? Stage[i] : holder.name + i);
+                go.transform.SetParent(holder, false);
                 list.Add(type == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type));
             }
-            if (parent == owner.gameObject) return;
-            StandIn.Wire(new[] { parent });   // a place carrying a part is wired as the scene's parts are; a button takes mouse clicks
-            foreach (var button in parent.GetComponentsInChildren<NavigableButton>(true)) button.acceptStandardMouseEvents = true;
         }
     }
 }

@@ -35,16 +35,6 @@ namespace Host
             "CombatAnimationEditorController", "PaletteSwapViewerController", "AnimatingPanelTester", "AtlasLoadingTest", "CombatComboAnnouncementTest",
         };
 
-        /// <summary>Stage points a scene places under a controller, one object a Combat.Position (the code indexes these lists by position).</summary>
-        static readonly (string type, string field, int count)[] StagePoints =
-        {
-            ("WorldController", "unitPositions", 12), ("WorldController", "interstitialPositions", 12), ("WorldController", "campingPositions", 6),
-            ("CamaraderieMissionSelectController", "campingPositions", 6),
-            // the editors' places (arrays)
-            ("LevelEditorController", "normalPositions", 12), ("LevelEditorController", "interstitialPositions", 12), ("PaletteSwapViewerController", "normalPositions", 12),
-            ("LevelEditor2DXController", "normalPositions", 12), ("LevelEditor2DXController", "interstitialPositions", 12), ("LevelEditor2DXController", "campingPositions", 6),
-        };
-
         /// <summary>Parts a scene saves inactive until the game shows them (their Update assumes they were shown).</summary>
         static readonly string[] InactiveParts = { "MapWaitActionController" };
 
@@ -154,12 +144,6 @@ namespace Host
         /// <summary>The templates whose copies an owner puts its buttons in (the planet map's planet sets): in its button group, by owner type and field.</summary>
         static readonly string[] ButtonContainers = { "PlanetSelectionPlanetList.planetSetRootTemplate" };
 
-        /// <summary>The scenes' arrays of places (Transform[] fields, by owner type and field): how many the scene holds.</summary>
-        public static readonly Dictionary<string, int> Places = new Dictionary<string, int>
-        {
-            ["SquadUnitSelectedArea.slotPositions"] = 3,   // the squad select's three hero slots
-        };
-
         static readonly (string, object)[] Walker = { ("movementInputForce", 3000f), ("runInputForce", 6000f), ("movementSpeed", 600f),
             ("accelerationCurve", AnimationCurve.Linear(0f, 1f, 1f, 1f)), ("decelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 0f)) };
         static readonly (string, object)[] Toggle = { ("isToggle", true) };
@@ -200,7 +184,7 @@ namespace Host
             ["LevelTester.mapSelector"] = new (string, object)[] { ("type", LevelTester.LevelType.Map), ("levelIDs", new List<string> { "canteen_v1", "forest_v1", "outpost_v1", "rebel_base_v1" }) },
         };
 
-        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, raycast targets, parts inside parts, concrete parts, settings and places; a button's content sits in its visibility panel and takes mouse
+        // What the scene files hold beyond the wiring's parts: the labels, slider ranges, assets, raycast targets, parts inside parts, concrete parts and settings; a button's content sits in its visibility panel and takes mouse
         // clicks (a PC build); every other panel is saved hidden, shown by its controller's SetVisible(true).
         static void Layout(GameObject root, HashSet<GameObject> shown)
         {
@@ -209,8 +193,6 @@ namespace Host
                 FieldInfo Field(string key) => owner.GetType().GetField(key.Substring(key.IndexOf('.') + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 foreach (var (key, path) in Assets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     Field(key).SetValue(owner, Resources.Load(path, Field(key).FieldType));
-                foreach (var (key, count) in Places.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
-                    Field(key).SetValue(owner, Enumerable.Range(1, count).Select(i => { var t = new GameObject(Field(key).Name + i).transform; t.SetParent(owner.transform, false); return t; }).ToArray());
                 foreach (var (key, layer) in RaycastTargets.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                 {
                     var target = (GameObject)Field(key).GetValue(owner);
@@ -336,7 +318,6 @@ namespace Host
                 new GameObject("CheatCodeController", typeof(CheatCodeController)).transform.SetParent(c.transform, false);   // the console's cheat codes
                 roots.Add(c);
             }
-            PlaceStagePoints(root);
             StandIn.Wire(roots);
             Layout(root, shown);
             foreach (var srConsole in roots.Select(r => r.GetComponent<Peltetix.SRRW.SRConsole>()).Where(c => c))   // its parts in its hidden container; its input field's UI event
@@ -350,31 +331,6 @@ namespace Host
             SceneContents.Fill(roots);
             foreach (var r in roots) r.SetActive(true);
             return roots;
-        }
-
-        static void PlaceStagePoints(GameObject root)
-        {
-            var names = Enum.GetNames(Game.GetType("Peltetix.SRRW.Engine.Combat+Position"));
-            foreach (var (typeName, field, count) in StagePoints)
-            {
-                var type = Find(typeName);
-                if (type == null) continue;
-                var f = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                var element = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
-                foreach (var c in root.GetComponentsInChildren(type, true))
-                {
-                    var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
-                    var holder = new GameObject(field).transform;
-                    holder.SetParent(c.transform, false);
-                    for (int i = 0; i < count; i++)
-                    {
-                        var point = new GameObject(names[i]);
-                        point.transform.SetParent(holder, false);
-                        list.Add(element == typeof(GameObject) ? point : point.transform);
-                    }
-                    f.SetValue(c, f.FieldType.IsArray ? list.GetType().GetMethod("ToArray").Invoke(list, null) : list);
-                }
-            }
         }
     }
 }
