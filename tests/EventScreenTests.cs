@@ -2,28 +2,17 @@
 // player's choice goes through the popup's own input, and the rewards panels follow before the map is back; a merchant met
 // through its event sells from its panel.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static Play;
 
 public class EventScreenTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    static string State(EventController events) => Field<object>(events, "state")?.GetType().Name;
-    static void Frames(int n) => Host.Program.Frames(n);
-    static void Click(Component c) => Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
-    static string Screen()
-    {
-        var w = new StringWriter();
-        Host.Commands.Screen(w);
-        return w.ToString();
-    }
 
     static GameController OpenTutorialMap() =>
         Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting && c.EventController.IsIdle);
@@ -48,6 +37,7 @@ public class EventScreenTests
         Click(Field<DefaultEventPopupOption>(popup, "optionTemplate"));   // the player clicks the option
         Frames(60);
         Assert.False(game.EventDirector.HasActiveEvent);
+        Assert.Null(game.PlayerSquad.CurrentMap.FindTask("task_cache"));   // done
         Assert.Equal(credits + 15, game.PlayerResources[game.GetResourceType("credits")]);
         Assert.Contains("resourcesRewardCellTemplate/cellTemplate(Clone)/nameText: Credits\n", Screen());
         Assert.Contains("cellTemplate(Clone)/valueText: 15\n", Screen());
@@ -123,8 +113,8 @@ public class EventScreenTests
         Assert.Same(merchant, Object.FindObjectOfType<MerchantActor>().Merchant);
         // the player reaching the merchant's actor opens its screen (the map interactor's part: its state is set here)
         var mapController = controller.MapController;
-        var merchantState = typeof(MapController).GetNestedType("MapMerchantMultiChoiceState", BindingFlags.NonPublic);
-        typeof(MapController).GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mapController, System.Activator.CreateInstance(merchantState, mapController, merchant));
+        var merchantState = typeof(MapController).GetNestedType("MapMerchantMultiChoiceState", System.Reflection.BindingFlags.NonPublic);
+        typeof(MapController).GetProperty("State", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(mapController, System.Activator.CreateInstance(merchantState, mapController, merchant));
         Frames(60);
         var panel = Field<EquipmentRewardPanelController>(mapController, "merchantMultiChoicePanel");
         Assert.True(panel.gameObject.activeInHierarchy);
@@ -140,7 +130,7 @@ public class EventScreenTests
         Assert.Equal(credits - 20, game.PlayerResources[game.GetResourceType("credits")]);
         StandIn.PressAction("UIBack");   // leaves the merchant for the map
         Frames(60);
-        Assert.Equal("OpenedMapState", Field<object>(mapController, "state")?.GetType().Name);
+        Assert.Equal("OpenedMapState", State(mapController));
         Assert.DoesNotContain("merchantMultiChoicePanel/", Screen());
     }
 }

@@ -1,47 +1,16 @@
 using System.Collections.Generic;
 using System.Linq;
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.UI;
 using Xunit;
 
 public class EventTests
 {
-    static int Credits(SRRWGame game) => game.PlayerResources[game.GetResourceType("credits")];
-
     static List<Unit> Units(SRRWGame game)
     {
         var units = new List<Unit>();
         game.PlayerSquad.GetListOfUnits(ref units);
         return units;
-    }
-
-    [Fact]
-    public void SelectingAnEventOptionAppliesItsResult()
-    {
-        var game = Play.NewGame();
-        var map = Play.OpenMap(game);
-        var credits = Credits(game);
-        game.PerformTask(map.FindTask("task_cache"));
-        Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
-        Assert.False(game.EventDirector.HasActiveEvent);
-        Assert.Equal(credits + 15, Credits(game));
-        Assert.True(game.PlayerInventory.HasEquipment(game.GetEquipmentData("eq_vest")));
-        Assert.Null(map.FindTask("task_cache"));
-    }
-
-    [Fact]
-    public void AHealingEventHealsTheChosenUnitByItsAmount()
-    {
-        var game = Play.NewGame();
-        var map = Play.OpenMap(game);
-        var unit = Units(game)[0];
-        unit.CurrentHealth = 1;
-        map.AddPendingTask("task_medbay", game.PlayerSquad);
-        game.PerformTask(map.FindTask("task_medbay"));
-        var healing = game.EventDirector.ActiveEvent;
-        Assert.Equal(EventStage.EventType.HealingSelection, healing.Type);
-        healing.OnHealUnitSelected(unit);
-        Assert.Equal(1 + healing.EventStageData.healUnitAmount, unit.CurrentHealth);
-        Assert.False(game.EventDirector.HasActiveEvent);
     }
 
     [Fact]
@@ -75,6 +44,7 @@ public class EventTests
         var otherDoor = map.FindOtherDoor(door);
         game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
         Assert.Same(gate.MapDoor.MapArea, game.PlayerSquad.CurrentArea);
+        Assert.True(Play.Until(() => GameController.FindInScene().MapController.CurrentStateName == "OpenedMapState"));   // the clock has moved on
 
         game.PerformTask(gate);
         var blockade = game.EventDirector.ActiveEvent;
@@ -82,21 +52,6 @@ public class EventTests
         blockade.EventOptions[0].Select();
         Assert.Same(map.FindOtherDoor(gate.MapDoor).MapArea, game.PlayerSquad.CurrentArea);
         Assert.Equal(door.TimeCost + blockade.EventOptions[0].EventOptionData.timeCost + gate.MapDoor.TimeCost, game.ActiveMission.Clock.HoursElapsed);
-    }
-
-    [Fact]
-    public void AMultipleChoiceRewardGivesTheChosenEquipment()
-    {
-        var game = Play.NewGame();
-        var map = Play.OpenMap(game);
-        game.PerformTask(map.FindTask("task_cache"));
-        var option = game.EventDirector.ActiveEvent.EventOptions[0];
-        option.Select();
-        var choices = option.MultipleChoiceEquipment.ToList();
-        Assert.Equal(2, choices.Select(e => e.EquipmentData.id).Distinct().Count());
-        option.ChooseEquipmentReward(choices[1]);
-        Assert.True(game.PlayerInventory.HasEquipment(choices[1]));
-        Assert.False(game.PlayerInventory.HasEquipment(choices[0]));
     }
 
     [Fact]

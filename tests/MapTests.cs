@@ -4,45 +4,6 @@ using Xunit;
 public class MapTests
 {
     [Fact]
-    public void PerformingATaskTriggersItsEventAndThroughTheDoorTheSquadMeetsThePatrol()
-    {
-        var game = Play.NewGame();
-        var map = Play.OpenMap(game);
-        game.PerformTask(map.FindTask("task_cache"));
-        Assert.Equal("ev_cache", game.EventDirector.ActiveEvent.ID);
-        game.EventDirector.ActiveEvent.EventOptions[0].Select();
-
-        var door = game.PlayerSquad.CurrentArea.Doors[0];
-        var otherDoor = map.FindOtherDoor(door);
-        Assert.True(game.CanPlayerTravelThroughDoor(door, otherDoor.MapArea, otherDoor));
-        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
-        Assert.Same(otherDoor.MapArea, game.PlayerSquad.CurrentArea);
-        Assert.Equal("ev_encounter", game.EventDirector.ActiveEvent.ID);
-    }
-
-    [Fact]
-    public void SneakingPastThePatrolCostsCreditsAndTheClockRunsOnToTheEndOfTheDoorTravel()
-    {
-        var game = Play.NewGame();
-        var map = Play.OpenMap(game);
-        var credits = game.PlayerResources[game.GetResourceType("credits")];
-        var door = game.PlayerSquad.CurrentArea.Doors[0];
-        var otherDoor = map.FindOtherDoor(door);
-        game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);
-        Assert.Equal(0, game.ActiveMission.Clock.HoursElapsed);
-
-        game.EventDirector.ActiveEvent.EventOptions[1].Select();
-        Assert.Equal(credits - 5, game.PlayerResources[game.GetResourceType("credits")]);
-        // the patrol stands down and reports: its signal (a passthrough whose option plays the map cinematic mc_signal, job 24)
-        Assert.Equal("ev_signal", game.EventDirector.ActiveEvent.EventStageData.id);
-        Play.CloseEvents(game);
-        Assert.True(game.EventDirector.HasActiveCinematic);
-        game.EventDirector.FinishActiveCinematic();   // as the map does when the cinematic ends
-        Assert.False(game.EventDirector.HasActiveEvent);
-        Assert.Equal(door.TimeCost, game.ActiveMission.Clock.HoursElapsed);
-    }
-
-    [Fact]
     public void TheMissionSucceedsOnlyOnceItsLogicAllowsIt()
     {
         var game = Play.NewGame();

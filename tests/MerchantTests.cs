@@ -14,23 +14,20 @@ public class MerchantTests
         return game.ActiveMerchants.Single();
     }
 
+    // (buying: EventScreenTests, through the merchant's panel)
     [Fact]
-    public void BuyingFromTheMerchantTakesCreditsAndSellingBackGivesTheResaleValue()
+    public void SellingBackToTheMerchantGivesTheResaleValue()
     {
         var game = Play.NewMission("pl_outpost");
         var merchant = MeetMerchant(game);
-        Assert.Same(game.PlayerSquad.CurrentArea, merchant.CurrentArea);
         var equipment = merchant.Inventory.GetEquipment(game.GetEquipmentData("eq_blade"));
+        Assert.True(game.PurchaseEquipmentFromMerchant(merchant, equipment, game.PlayerInventory.GetFirstEmptySlotIndex()));
         var credits = Credits(game);
 
-        Assert.True(game.PurchaseEquipmentFromMerchant(merchant, equipment, game.PlayerInventory.GetFirstEmptySlotIndex()));
-        Assert.Equal(credits - 20, Credits(game));
-        Assert.True(game.PlayerInventory.HasEquipment(equipment));
-        Assert.False(merchant.Inventory.HasEquipment(equipment));
-
         Assert.True(game.SellEquipmentToMerchant(merchant, equipment, merchant.Inventory.GetFirstEmptySlotIndex()));
-        Assert.Equal(credits - 20 + 10, Credits(game));
+        Assert.Equal(credits + 10, Credits(game));
         Assert.True(merchant.Inventory.HasEquipment(equipment));
+        Assert.False(game.PlayerInventory.HasEquipment(equipment));
     }
 
     [Fact]

@@ -47,14 +47,26 @@ public static class Play
         GameController.PrepareNewGame(Data(), Maps(), type, "Test", "test.peltetix");
 
     // Through the host's scene table: the title's GameController starts a new game as the title does; frames run until done.
-    public static GameController StartFromTitle(GameController.NewGameType type, System.Func<GameController, bool> done, string filename = "test.peltetix")
+    public static GameController StartFromTitle(GameController.NewGameType type, System.Func<GameController, bool> done, string filename = "test.peltetix") =>
+        Start(GameController.PrepareNewGame(Data(), Maps(), type, "Test", filename), done);
+
+    // The title's GameController starts the game (the Game scene, or MissionSelection as the game routes it); frames run until
+    // that scene's controller is done.
+    public static GameController Start(SRRWGame game, System.Func<GameController, bool> done, string scene = "Game")
     {
-        var data = Data();
         StandIn.SceneBuilder = Host.Scenes.Build;
         UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
         StandIn.Frame();
-        GameController.FindInScene().StartGame(GameController.PrepareNewGame(data, Maps(), type, "Test", filename));
-        return FramesUntil("Game", done);
+        GameController.FindInScene().StartGame(game);
+        return FramesUntil(scene, done);
+    }
+
+    // A pending tutorial closed as its takeover's close button does.
+    public static void CloseTutorial(GameController controller)
+    {
+        if (controller?.Game == null || !controller.Game.HasPendingTutorial()) return;
+        controller.Game.FinishPendingTutorial();
+        controller.TutorialTakeoverController.Toggle(false);
     }
 
     // Frames (at most 10 s) until the named scene's GameController meets done; that controller, or null.
@@ -92,36 +104,18 @@ public static class Play
         }
     }
 
-    // What MapController.LoadMapCoroutine does once the map's composition is loaded: door colliders get their doors,
-    // pending area tasks a free task point (or the core point) whose tags fit, then the map and mission initialize.
-    // The composition's areas, doors and points are those the MapMetaData asset records for it.
+    // The game's mission map, opened by the Game scene's MapController (LoadMap: its tasks at the composition's points) once its
+    // events are done; a hierarchy event is read on and its view left as the player does (tutorials closed, chatter confirmed,
+    // back to the map).
     public static Map OpenMap(SRRWGame game)
     {
-        var map = game.PlayerSquad.CurrentMap;
-        var meta = game.MapMetaData.maps[map.MapData.mapAsset];
-        var taken = new HashSet<string>();
-        bool Place(Map.MapArea area, MapTaskData task, Map from)
+        Xunit.Assert.NotNull(Start(game, c =>
         {
-            var data = meta.areas[area.ID];
-            var core = task.Type == Map.MapTask.TaskType.Core;
-            var point = core ? (data.hasCorePoint && task.PlacementTags.IsSubsetOf(data.corePointData.placementTags) ? data.corePointData : null)
-                : data.taskPoints.Values.FirstOrDefault(p => !taken.Contains(p.taskPointID) && task.PlacementTags.IsSubsetOf(p.placementTags));
-            if (point == null) return false;
-            if (!core) taken.Add(point.taskPointID);
-            area.AssignPendingAreaTask(task, core ? null : point.taskPointID, from);
-            return true;
-        }
-        foreach (var area in map.Areas)
-        {
-            var index = 0;
-            foreach (var referenceID in meta.areas[area.ID].doorColliders.Keys)
-                area.GenerateDoor(index++).ReferenceID = referenceID;
-            area.OnNewPendingAreaTask += (a, task) => { if (!Place(a, task, null)) a.FailedAssigningPendingAreaTask(task); };
-        }
-        map.OnNewPendingAreaTask += (m, task) => { if (!m.Areas.Any(a => Place(a, task, m))) m.FailedAssigningPendingAreaTask(task); };
-        map.Initialize();
-        game.ActiveMission.Initialize();
-        CloseEvents(game); // the mission's loaded event (a passthrough: the map has finished loading)
-        return map;
+            CloseTutorial(c);
+            if (Field<Component>(c.MapController, "hierarchyChatterPopup").gameObject.activeSelf) StandIn.PressAction("UIConfirm");
+            else if (c.MapController.IsShowingAdversaryHierarchy && !c.MapController.IsBusy) StandIn.PressAction("UIBack");
+            return c.MapController.CurrentMapComposition != null && !game.Waiting && c.EventController.IsIdle;
+        }));
+        return game.PlayerSquad.CurrentMap;
     }
 }
