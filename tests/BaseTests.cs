@@ -23,18 +23,6 @@ public class BaseTests
     static int Res(SRRWGame game, string id) => game.PlayerResources[game.GetResourceType(id)];
 
     [Fact]
-    public void BaseDialoguePlaysItsLinesInOrder()
-    {
-        var game = Base();
-        var lines = Lines(game);
-        var dialogue = game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear");
-        Assert.Null(game.TriggerBaseDialogue(dialogue));
-        game.ProcessCurrentDialogueText();
-        game.ProcessCurrentDialogueText();
-        Assert.Equal(new[] { "dt_wolf_1", "dt_wolf_2" }, lines);
-    }
-
-    [Fact]
     public void NonRepeatableBaseDialoguePlaysOnce()
     {
         var game = Base();
@@ -43,20 +31,6 @@ public class BaseTests
         game.TriggerBaseDialogue(dialogue);
         game.TriggerBaseDialogue(dialogue);
         Assert.Equal(new[] { "dt_fox_1" }, lines);
-    }
-
-    [Fact]
-    public void LaunchingWithAChosenSquadLeavesTheBase()
-    {
-        var game = Base();
-        game.SetDifficulty(game.GetDifficulty("normal"));
-        game.SetPlayerSquad(game.GetPlayerUnitList().Take(2).ToList());
-        game.LeaveRebelBase();
-        Assert.False(game.InRebelBase);
-        Assert.Null(game.ActiveMission); // on to mission selection
-        Assert.Equal(new[] { "hero_wolf", "hero_bear" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
-        Assert.Equal(30 + 20 + 10, Res(game, "credits")); // rules + difficulty + the lab's supplies perk
-        Assert.Contains("eq_blade", game.GetPlayerEquipmentIDHash()); // the forge's perk
     }
 
     [Fact]
@@ -70,67 +44,6 @@ public class BaseTests
         game.LeaveRebelBase();
         Assert.Equal("m_forest", game.ActiveMission?.MissionData.id); // the squad select's outro loads its map
         Assert.False(game.SkipMissionSelection);
-    }
-
-    [Fact]
-    public void HeroPerkIsRefusedWithoutEnoughInsightOrTwice()
-    {
-        var game = Base();
-        var perk = game.GetHeroPerkData("hp_wolf_2");
-        game.ChangePlayerResources("insight", 2);
-        Assert.False(game.PurchaseHeroPerk(perk));
-        game.ChangePlayerResources("insight", 4);
-        Assert.True(game.PurchaseHeroPerk(perk));
-        Assert.False(game.PurchaseHeroPerk(perk));
-        Assert.Equal(3, Res(game, "insight"));
-    }
-
-    [Fact]
-    public void SquadPerkBoughtInTheCaveAndActivatedJoinsTheSquad()
-    {
-        var game = Base();
-        game.ChangePlayerResources("prestige", 5);
-        Assert.False(game.IsSquadPerkUnlocked("sp_focus"));
-        Assert.True(game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_focus")));
-        Assert.True(game.IsSquadPerkUnlocked("sp_focus"));
-        game.ActivateSquadPerk(game.GetSquadPerkData("sp_focus"));
-        Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave").id);
-        game.SetDifficulty(game.GetDifficulty("normal"));
-        game.SetPlayerSquad(game.GetPlayerUnitList());
-        Assert.True(game.PlayerSquad.HasSquadTraits(new[] { "st_alert", "st_rebels" }));
-    }
-
-    [Fact]
-    public void BuyingAMetaUnlockSpendsPrestigeAndRecruitsItsHero()
-    {
-        var game = Base();
-        var unlock = game.GetMetaUnlockData("mpu_recruit");
-        Assert.True(game.IsMetaUnlockUnlocked(unlock.id)); // the Exchange offers it
-        game.ChangePlayerResources("prestige", 3);
-        Assert.False(game.PurchaseMetaUnlock(unlock));
-        Assert.DoesNotContain("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
-        game.ChangePlayerResources("prestige", 1);
-        Assert.True(game.PurchaseMetaUnlock(unlock));
-        Assert.Equal(0, Res(game, "prestige"));
-        Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
-    }
-
-    [Fact]
-    public void EquipmentIsPromotedOrDemotedOnlyOnceEnoughIsBought()
-    {
-        var game = Base();
-        game.ChangePlayerResources("prestige", 9);
-        var rifle = game.GetMetaUnlockData("mpu_rifle");
-        game.PurchaseMetaUnlock(rifle);
-        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
-        Assert.False(game.IsMetaUnlockPromoted(rifle)); // one of three bought
-        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_blade"));
-        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_vest"));
-        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
-        Assert.True(game.IsMetaUnlockPromoted(rifle));
-        game.ToggleDemoteEquipmentMetaUnlock(rifle, true);
-        Assert.False(game.IsMetaUnlockPromoted(rifle));
-        Assert.True(game.IsMetaUnlockDemoted(rifle));
     }
 
     // The Game scene on a new non-tutorial game, entered through the GameController as the title does: the rebel base,
@@ -218,6 +131,9 @@ public class BaseTests
         Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
         Host.Program.Frames(300);
         Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
+        game.SetDifficulty(game.GetDifficulty("normal"));
+        game.SetPlayerSquad(game.GetPlayerUnitList());   // as the launch does: the perk's trait joins the squad
+        Assert.True(game.PlayerSquad.HasSquadTraits(new[] { "st_alert", "st_rebels" }));
     }
 
     [Fact]
@@ -300,6 +216,8 @@ public class BaseTests
         Assert.False(game.InRebelBase);
         Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
         Assert.Equal("normal", game.GetCurrentDifficulty().id);
+        Assert.Equal(30 + 20 + 10, Res(game, "credits")); // rules + difficulty + the lab's supplies perk
+        Assert.Contains("eq_blade", game.GetPlayerEquipmentIDHash()); // the forge's perk
     }
 
     [Fact]
@@ -325,5 +243,9 @@ public class BaseTests
         rifle.Highlight(true);
         rifle.PromoteButton.Select(true);
         Assert.True(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
+        rifle.Highlight(true);
+        rifle.DemoteButton.Select(true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
+        Assert.True(game.IsMetaUnlockDemoted(rifle.MetaPurchasedUnlockData));
     }
 }

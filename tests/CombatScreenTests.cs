@@ -98,6 +98,8 @@ public class CombatScreenTests
         var combat = Engage(out var controller);
         var fight = combat.Combat;
         foreach (var enemy in fight.EnemyTeam.Units) { enemy.Unit.CurrentShield = 0; enemy.Unit.CurrentArmor = 0; enemy.Unit.CurrentHealth = 1; }
+        var game = controller.Game;
+        int credits = game.PlayerResources[game.GetResourceType("credits")], tech = game.PlayerResources[game.GetResourceType("tech")];
         ScheduleAttacks(combat, () => fight.EnemyTeam.Units.First(u => u.State != Combat.CombatUnit.UnitState.Dead && !fight.PlayerTeam.Units.Any(h => h.CurrentPowerExecution?.GetTargetGroup().Contains(u.Position) == true)).Position);
         Assert.True(FramesUntil(() => Substate(combat) == "EndingVictorySubstate", 3000));
         Frames(60);
@@ -106,6 +108,9 @@ public class CombatScreenTests
         Assert.False(controller.Game.IsInCombat());
         Assert.Equal("ProcessingMapState", MapState(controller));   // the map is back, its events first
         Assert.Equal("ev_post_combat", controller.Game.EventDirector.ActiveEvent.EventStageData.id);
+        Assert.Equal(credits + 10, game.PlayerResources[game.GetResourceType("credits")]);   // rw_combat: credits 10, tech 5
+        Assert.Equal(tech + 5, game.PlayerResources[game.GetResourceType("tech")]);
+        Assert.DoesNotContain(fight.EnemyTeam.Squad, game.ActiveEnemySquads);
     }
 
     [Fact]

@@ -49,58 +49,6 @@ public class CombatTests
     static bool Executes(CombatEvent ev, CombatUnitPower power) => ev is ExecutePowerEvent x && x.powerExecution.power == power;
 
     [Fact]
-    public void ARoundResolvesThePowerScheduledAgainstItsTarget()
-    {
-        var combat = Start(out _);
-        var wolf = combat.GetUnitAtPosition(Position.A1);
-        var grunt = combat.GetUnitAtPosition(Position.Z1);
-        var slash = PowerOf(wolf, "pw_slash");
-        float health = grunt.Unit.CurrentHealth, shield = grunt.Unit.CurrentShield;
-
-        var ev = RunUntil(combat, e => Executes(e, slash), u => u == wolf ? (slash, grunt) : null);
-        Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Executing, u.State)); // the AI has scheduled its units
-        combat.ProcessCombatEvent(ev);
-
-        // pw_slash: 100% of the wolf's damage 10, +25% first strike, all taken by the shield; its melee 10 goes to health.
-        Assert.Equal(Mathf.Round(shield - 12.5f), grunt.Unit.CurrentShield); // whole points
-        Assert.Equal(health - 10, grunt.Unit.CurrentHealth);
-        RunUntil(combat, e => e is NextRoundEvent, u => null);
-        combat.ProcessCombatEvent(combat.GetNextCombatEvent());
-        Assert.Equal(1, combat.Time.Rounds);
-        Assert.Equal(CombatUnit.UnitState.Ready, wolf.State);
-    }
-
-    [Fact]
-    public void VictoryGivesTheSquadsCombatRewards()
-    {
-        var combat = Start(out var game);
-        foreach (var enemy in combat.EnemyTeam.Units)
-        {
-            enemy.Unit.CurrentShield = 0;
-            enemy.Unit.CurrentArmor = 0;
-            enemy.Unit.CurrentHealth = 5;
-        }
-        var targets = new[] { (Position.A1, "pw_slash", Position.Z1), (Position.A2, "pw_slash", Position.Z2), (Position.B1, "pw_shoot", Position.Y1) }
-            .ToDictionary(t => combat.GetUnitAtPosition(t.Item1), t => (PowerOf(combat.GetUnitAtPosition(t.Item1), t.Item2), combat.GetUnitAtPosition(t.Item3)));
-        var credits = game.GetResourceType("credits");
-        var tech = game.GetResourceType("tech");
-        int creditsBefore = game.PlayerResources[credits], techBefore = game.PlayerResources[tech];
-
-        RunUntil(combat, e => combat.Finished, u => targets[u]);
-        Assert.Equal(ResultType.Victory, combat.Result);
-        Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Dead, u.State));
-
-        var squad = combat.EnemyTeam.Squad;
-        game.BeginEndingCombat();
-        game.FinishEndingCombat();
-        Assert.Equal(creditsBefore + 10, game.PlayerResources[credits]); // rw_combat: credits 10, tech 5
-        Assert.Equal(techBefore + 5, game.PlayerResources[tech]);
-        Assert.Null(game.ActiveCombat);
-        Assert.DoesNotContain(squad, game.ActiveEnemySquads);
-        Assert.Equal("ev_post_combat", game.EventDirector.ActiveEvent?.EventStageData.id); // the squad's post-combat event
-    }
-
-    [Fact]
     public void RetreatCostsItsPriceAndEndsTheCombatAfterTheRetreatTurns()
     {
         var combat = Start(out var game);
@@ -204,12 +152,14 @@ public class CombatTests
         float health = grunt.Unit.CurrentHealth;
 
         CombatUnitPower.EstimatedResults estimate = default;
-        combat.ProcessCombatEvent(RunUntil(combat, e => Executes(e, slash), u =>
+        var ev = RunUntil(combat, e => Executes(e, slash), u =>
         {
             if (u != wolf) return null;
             estimate = slash.EstimateResultsAgainstTarget(grunt, combat.Time + 10); // the preview shown while targeting
             return (slash, grunt);
-        }));
+        });
+        Assert.All(combat.EnemyTeam.Units, u => Assert.Equal(CombatUnit.UnitState.Executing, u.State)); // the AI has scheduled its units
+        combat.ProcessCombatEvent(ev);
 
         // 12.5 damage: 5 taken by the shield, 5 held by the armor (only armor damage wears armor), 2.5 to health, and the melee 10.
         Assert.Equal(0, grunt.Unit.CurrentShield);

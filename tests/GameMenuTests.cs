@@ -103,10 +103,12 @@ public class GameMenuTests
         Assert.Equal("GameMenuSquadLevelUpState", State(Menu));
         var cell = Object.FindObjectsOfType<GameMenuUnitLevelUpCell>().Single(c => c.gameObject.activeInHierarchy && c.Unit?.UnitData.id == "hero_wolf");
         var wolf = cell.Unit;
+        var health = wolf.MaximumHealth;
         Assert.True(cell.CanLevelUp);
         ClickOn(Field<NavigableButton>(cell, "levelUpButton"));   // → Game.PurchaseUnitLevelUp
         Frames(60);
         Assert.Equal(2, wolf.ActualLevel);
+        Assert.Equal(health + 10, wolf.MaximumHealth);
         Assert.Equal(5, game.PlayerResources[game.GetResourceType("dna")]);
         Assert.False(cell.CanLevelUp);   // the next level costs 20
 

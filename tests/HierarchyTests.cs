@@ -40,23 +40,6 @@ public class HierarchyTests
     }
 
     [Fact]
-    public void AdversaryKilledInCombatLeavesItsRankInADeathCascade()
-    {
-        var game = Play.NewGame();
-        var hierarchy = Hierarchy(game);
-        var captain = At(game, "rank_captain_2");
-        game.RemoveEnemySquad(captain.GetCurrentSquad()); // as the combat's victory does
-        Assert.True(captain.Killed);
-        Assert.Equal(CascadeType.Death, hierarchy.PendingCascade);
-
-        var deltas = hierarchy.Cascade(out _);
-        Assert.Equal(new[] { "Kill rank_captain_2 Avenge me..." }, deltas.Select(Describe));
-        Assert.Same(captain, deltas[0].Adversary);
-        Assert.Null(hierarchy.GetRank("rank_captain_2").Adversary);
-        Assert.Equal(CascadeType.None, hierarchy.PendingCascade);
-    }
-
-    [Fact]
     public void DefeatCascadePromotesTheSubordinateIntoTheVacantRankAndRefillsItsOwn()
     {
         var game = Play.NewGame();
@@ -84,33 +67,6 @@ public class HierarchyTests
         game.RemoveEnemySquad(overlord.GetCurrentSquad());
         Assert.False(overlord.Killed);
         Assert.Equal(CascadeType.None, game.AdversaryHierarchy.PendingCascade);
-    }
-
-    [Fact]
-    public void RankRevealedByTheMissionIsShownInAHierarchyEventOnceTheMapHasLoaded()
-    {
-        var game = Play.NewMission("pl_forest"); // m_forest reveals rank_captain
-        var captain = At(game, "rank_captain");
-        EventStage stage = null;
-        bool revealedBefore = true;
-        game.EventDirector.OnEventTriggered += s =>
-        {
-            if (s.Type != EventStage.EventType.Hierarchy) return;
-            stage = s;
-            revealedBefore = captain.Revealed;
-            // EventController.HierarchyEventState
-            game.EventDirector.PrepareForHierarchyEvent();
-            game.EventDirector.ProcessHierarchyEvent(s);
-            s.FinishHierarchyEvent();
-        };
-        Assert.True(game.IsLoading);
-        Play.OpenMap(game); // the mission's loaded event finishes loading the map
-
-        Assert.Equal(new[] { "Reveal rank_captain", "Chatter rank_captain You found me, rebels." }, stage.HierarchyEventData.Select(Describe));
-        Assert.Same(captain, stage.HierarchyEventData[0].Adversary);
-        Assert.False(revealedBefore);
-        Assert.True(captain.Revealed);
-        Assert.False(game.EventDirector.HasActiveEvent);
     }
 
     [Fact]

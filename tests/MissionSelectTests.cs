@@ -11,23 +11,6 @@ using Xunit;
 public class MissionSelectTests
 {
     [Fact]
-    public void SelectingAPlanetThenAMissionBeginsThatMission()
-    {
-        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
-        game.LeaveRebelBase();
-        Assert.Null(game.ActiveMission);
-        var planet = game.CurrentPlanetSet.Planets[0];
-        Assert.Equal("overlord", game.GetUnitClassDataForUnit(planet.BossSquad.leaderID).id);
-        game.SelectPlanet(planet, false, null);
-        Assert.Same(planet, game.CurrentPlanetSet.SelectedPlanet);
-        Assert.True(game.CanStartCamaraderieGame());
-        game.CurrentCamaraderieGame.EndGame();
-        Assert.Null(game.CurrentCamaraderieGame);
-        Assert.True(game.IsOnMission());
-        Assert.Contains(game.ActiveMission.MissionData, planet.Missions);
-    }
-
-    [Fact]
     public void APlanetOnceChosenStaysChosen()
     {
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);

@@ -19,21 +19,9 @@ public class SaveLoadTests
         new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(PlatformFileSystem.ReadAllText(path)), abandonMission);
 
     [Fact]
-    public void SavedGameLoadsBackWithItsState()
+    public void ADeletedSlotIsGone()
     {
-        var game = Play.NewGame();
-        var path = SaveToSlot(game, 0);
-        var loaded = Load(path, false);
-
-        Assert.Equal("Test", loaded.Name);
-        Assert.Equal(game.ActiveMission.MissionData.id, loaded.ActiveMission.MissionData.id);
-        var units = new List<Unit>();
-        var loadedUnits = new List<Unit>();
-        game.PlayerSquad.GetListOfUnits(ref units);
-        loaded.PlayerSquad.GetListOfUnits(ref loadedUnits);
-        Assert.Equal(units.ConvertAll(u => u.FullName), loadedUnits.ConvertAll(u => u.FullName));
-        Assert.Equal(game.PlayerResources.ToString(), loaded.PlayerResources.ToString());
-
+        var path = SaveToSlot(Play.NewGame(), 0);
         PlatformFileSystem.Delete(path); // the title's delete of a slot
         Assert.False(PlatformFileSystem.Exists(path));
     }
@@ -73,6 +61,12 @@ public class SaveLoadTests
         Assert.NotSame(saved, loaded.Game);
         Assert.Equal(slot, loaded.Game.Filename);
         Assert.Equal(saved.ActiveMission.MissionData.id, loaded.Game.ActiveMission.MissionData.id);
+        var units = new List<Unit>();
+        var loadedUnits = new List<Unit>();
+        saved.PlayerSquad.GetListOfUnits(ref units);
+        loaded.Game.PlayerSquad.GetListOfUnits(ref loadedUnits);
+        Assert.Equal(units.ConvertAll(u => u.FullName), loadedUnits.ConvertAll(u => u.FullName));
+        Assert.Equal(saved.PlayerResources.ToString(), loaded.Game.PlayerResources.ToString());
     }
 
     [Fact]
