@@ -50,12 +50,9 @@ public class BaseTests
     // opening in the canteen.
     static MapController Canteen(SRRWGame game)
     {
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        GameController.FindInScene().StartGame(game);
+        var map = Play.Start(game, c => true).MapController;
         Host.Program.Frames(400);
-        return Object.FindObjectOfType<MapController>();
+        return map;
     }
 
     // The player clicks a task point and the squad leader walks into it: the state's handler for the leader's interactor

@@ -1,33 +1,21 @@
 // Map cinematics (job 24): an event option's cinematic, played by the Game scene's map as the program does: the
 // MapController's CinematicMapState loads MapCinematics/<name>.playable and the director drives its tracks.
 using System;
-using System.Reflection;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using Xunit;
+using static Play;
 
 public class CinematicTests
 {
-    static bool Until(Func<bool> done, int frames = 600)
-    {
-        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
-        return done();
-    }
-
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-
     // The tutorial's new game, started from the title screen's GameController: on to the Game scene, at the mission's map once loaded.
     static MapController Map(out SRRWGame game)
     {
         var started = game = Play.NewGame();
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        GameController.FindInScene().StartGame(game);
-        Assert.True(Until(() => GameController.FindInScene() is GameController c && c.Game == started && !started.IsLoading
-            && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress));
-        return GameController.FindInScene().MapController;
+        var controller = Start(game, c => c.Game == started && MapReady(c));
+        Assert.NotNull(controller);
+        return controller.MapController;
     }
 
     [Fact]

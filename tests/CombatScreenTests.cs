@@ -14,25 +14,12 @@ using static Play;
 public class CombatScreenTests
 {
     static string Substate(CombatController combat) => Field<object>(combat, "state") is object s && s.GetType().GetField("substate", BindingFlags.Instance | BindingFlags.NonPublic) is FieldInfo f ? f.GetValue(s)?.GetType().Name : null;
-    static string MapState(GameController c) => c.MapController.GetType().GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c.MapController)?.GetType().Name;
-
-    static void Click(Component c)
-    {
-        Assert.True(c.gameObject.activeInHierarchy, c.name + " is not shown");
-        foreach (var h in c.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current));
-    }
-
-    static bool FramesUntil(System.Func<bool> done, int frames = 600)
-    {
-        for (int i = 0; i < frames && !done(); i++) Frames(1);
-        return done();
-    }
 
     // The tutorial's mission map; the patrol reaches the squad, its encounter's Fight option starts the combat, whose first
     // tutorial holds the CombatController until its takeover is paged through and closed; then the player schedules the first hero.
     static CombatController Engage(out GameController controller)
     {
-        controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => MapState(c) == "OpenedMapState");
+        controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
         var game = controller.Game;
         var combat = controller.CombatController;
         game.PlayerSquad.EngageSquad(game.ActiveEnemySquads.Single());
@@ -40,14 +27,14 @@ public class CombatScreenTests
         Assert.Equal("ev_encounter", game.EventDirector.ActiveEvent.EventStageData.id);
         game.EventDirector.ActiveEvent.EventOptions[0].Select();
         var takeover = Object.FindObjectOfType<TutorialTakeoverController>();
-        Assert.True(FramesUntil(() => State(combat) == "ReadyState" && takeover.IsToggledOn));
-        Assert.Equal("ClosedMapState", MapState(controller));
+        Assert.True(Until(() => State(combat) == "ReadyState" && takeover.IsToggledOn));
+        Assert.Equal("ClosedMapState", controller.MapController.CurrentStateName);
         foreach (var button in new[] { "nextButton", "closeButton" })   // its two pages, then closed
         {
             Assert.True(Host.Commands.Click(StandIn.PathOf(Field<NavigableButton>(takeover.View.TutorialTakeoverPanel, button).gameObject)));
             Frames(10);
         }
-        Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
+        Assert.True(Until(() => Substate(combat) == "SelectActionSubstate"));
         return combat;
     }
 
@@ -59,7 +46,7 @@ public class CombatScreenTests
         var list = Field<CombatPowerPanelController>(combat, "combatPowerPanelController").PowerList;
         foreach (var hero in combat.Combat.PlayerTeam.Units)
         {
-            Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate"));
+            Assert.True(Until(() => Substate(combat) == "SelectActionSubstate"));
             Frames(1);
             if (hero == combat.Combat.PlayerTeam.Units.First())
                 foreach (var action in new[] { "UIVertical-", "UIVertical", "UIConfirm" }) { StandIn.PressAction(action); Frames(20); }
@@ -80,12 +67,12 @@ public class CombatScreenTests
         ScheduleAttacks(combat, () => Combat.Position.Z1);
         Assert.Equal(Combat.Position.Z1, wolf.CurrentPowerExecution.GetTargetGroup().Single());
         StandIn.HoldAction("FastForward");   // held: the execution runs fast until it is let go
-        Assert.True(FramesUntil(() => grunt.Unit.CurrentHealth < health, 1200));   // the execution phase resolves them
+        Assert.True(Until(() => grunt.Unit.CurrentHealth < health, 1200));   // the execution phase resolves them
         Assert.True(controller.WorldController.FastForwardingTimeScale > 1f);
         StandIn.ReleaseAction("FastForward");
         Frames(1);
         Assert.Equal(1f, controller.WorldController.FastForwardingTimeScale);
-        Assert.True(FramesUntil(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
+        Assert.True(Until(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
         Assert.Equal(1, combat.Combat.Time.Rounds);
         StandIn.PressAction(CombatInputListener.SIGNAL_PLAYER_RETREAT);   // past the warmup the squad pays and retreats
         Frames(1);
@@ -101,12 +88,12 @@ public class CombatScreenTests
         var game = controller.Game;
         int credits = game.PlayerResources[game.GetResourceType("credits")], tech = game.PlayerResources[game.GetResourceType("tech")];
         ScheduleAttacks(combat, () => fight.EnemyTeam.Units.First(u => u.State != Combat.CombatUnit.UnitState.Dead && !fight.PlayerTeam.Units.Any(h => h.CurrentPowerExecution?.GetTargetGroup().Contains(u.Position) == true)).Position);
-        Assert.True(FramesUntil(() => Substate(combat) == "EndingVictorySubstate", 3000));
+        Assert.True(Until(() => Substate(combat) == "EndingVictorySubstate", 3000));
         Frames(60);
         Click(Field<CombatVictoryController>(combat, "combatVictoryPanel").CloseButton);
-        Assert.True(FramesUntil(() => State(combat) == "DisconnectedState"));
+        Assert.True(Until(() => State(combat) == "DisconnectedState"));
         Assert.False(controller.Game.IsInCombat());
-        Assert.Equal("ProcessingMapState", MapState(controller));   // the map is back, its events first
+        Assert.Equal("ProcessingMapState", controller.MapController.CurrentStateName);   // the map is back, its events first
         Assert.Equal("ev_post_combat", controller.Game.EventDirector.ActiveEvent.EventStageData.id);
         Assert.Equal(credits + 10, game.PlayerResources[game.GetResourceType("credits")]);   // rw_combat: credits 10, tech 5
         Assert.Equal(tech + 5, game.PlayerResources[game.GetResourceType("tech")]);

@@ -74,10 +74,7 @@ public class CombatTests
     // GameController of the next scene loaded takes up (the Title scene holds one).
     static GameController ControllerOf(SRRWGame game)
     {
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        GameController.FindInScene().StartGame(game);
+        Play.Start(game, c => true, "Title");
         SceneManager.LoadScene("Title");
         StandIn.Frame();
         return GameController.FindInScene();

@@ -1,22 +1,14 @@
 // The developer scenes (jobs 30 and 34), started through the host's scene table as their scene files hold them.
 using System;
-using System.Reflection;
 using Peltetix.SRRW.Graphics;
 using Peltetix.SRRW.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Play;
 
 public class DevSceneTests
 {
-    static bool Until(Func<bool> done, int frames = 600)
-    {
-        for (int i = 0; i < frames && !done(); i++) StandIn.Frame();
-        return done();
-    }
-
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-
     static void Load(string scene)
     {
         Play.Data();

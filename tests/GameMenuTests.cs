@@ -11,7 +11,6 @@ using static Play;
 
 public class GameMenuTests
 {
-    static string MapState(GameController c) => c.MapController.GetType().GetProperty("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c.MapController)?.GetType().Name;
     static GameMenuController Menu => Object.FindObjectOfType<GameMenuController>();
     static GameMenuView View => Field<GameMenuView>(Menu, "view");
     static GameMenuTopMenuButtons TopMenu => View.TopMenuButtons;
@@ -21,12 +20,12 @@ public class GameMenuTests
     // The tutorial's mission map, ready for input; the menu button opens the game menu.
     static GameController OpenMenu()
     {
-        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => MapState(c) == "OpenedMapState");
+        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
         Assert.NotNull(controller);
         StandIn.PressAction("UIMenu");
         Frames(60);
         Assert.Equal("GameMenuTopMenuState", State(Menu));
-        Assert.Equal("GameMenuOpenedMapState", MapState(controller));
+        Assert.Equal("GameMenuOpenedMapState", controller.MapController.CurrentStateName);
         return controller;
     }
 
@@ -39,7 +38,7 @@ public class GameMenuTests
         Click(TopMenu.ResumeButton);
         Frames(60);
         Assert.Equal("GameMenuHiddenState", State(Menu));
-        Assert.Equal("OpenedMapState", MapState(controller));
+        Assert.Equal("OpenedMapState", controller.MapController.CurrentStateName);
 
         StandIn.PressAction("UIMenu");
         Frames(60);
@@ -56,7 +55,7 @@ public class GameMenuTests
         Click(Yes);
         Assert.NotNull(Play.FramesUntil("Title", c => true));
         Assert.True(File.Exists(PlatformFileSystem.GetSavegamePath("test.peltetix")));   // AutoSave wrote the game before leaving
-        Assert.Null(MapState(controller));   // the map's OnDestroy left its menu state without an exception
+        Assert.Null(State(controller.MapController));   // the map's OnDestroy left its menu state without an exception
     }
 
     [Fact]
@@ -86,13 +85,6 @@ public class GameMenuTests
         Assert.True(File.Exists(save));
     }
 
-    // A part among copies that share its path: clicked as the mouse does, on the part itself.
-    static void ClickOn(Component c)
-    {
-        Assert.True(c.gameObject.activeInHierarchy, c.name + " is not shown");
-        foreach (var h in c.GetComponents<UnityEngine.EventSystems.IPointerClickHandler>()) h.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
-    }
-
     [Fact]
     public void TheSquadMenuLevelsAUnitUpAndItsDetailsEquipItFromTheInventory()
     {
@@ -105,14 +97,14 @@ public class GameMenuTests
         var wolf = cell.Unit;
         var health = wolf.MaximumHealth;
         Assert.True(cell.CanLevelUp);
-        ClickOn(Field<NavigableButton>(cell, "levelUpButton"));   // → Game.PurchaseUnitLevelUp
+        Click(Field<NavigableButton>(cell, "levelUpButton"));   // → Game.PurchaseUnitLevelUp
         Frames(60);
         Assert.Equal(2, wolf.ActualLevel);
         Assert.Equal(health + 10, wolf.MaximumHealth);
         Assert.Equal(5, game.PlayerResources[game.GetResourceType("dna")]);
         Assert.False(cell.CanLevelUp);   // the next level costs 20
 
-        ClickOn(cell);
+        Click(cell);
         Frames(60);
         Assert.Equal("GameMenuUnitDetailsState", State(Menu));
         var details = View.UnitDetailsPanel;
@@ -125,12 +117,12 @@ public class GameMenuTests
         Frames(2);
         Assert.Equal("Kira Nova", wolf.FullName);
         var weaponSlot = Field<System.Collections.Generic.List<EquipmentCell>>(details, "equipmentSlots")[0];
-        ClickOn(weaponSlot);
+        Click(weaponSlot);
         Frames(30);
         // the inventory view shows the squad perk sp_armory's blade
         var item = Object.FindObjectsOfType<EquipmentCell>().First(c => c.gameObject.activeInHierarchy && c != weaponSlot && c.Equipment != null);
         var equipment = (Equipment)item.Equipment;
-        ClickOn(item);   // → Game.EquipUnitFromInventory into the selected slot
+        Click(item);   // → Game.EquipUnitFromInventory into the selected slot
         Frames(30);
         Assert.Same(equipment, wolf.Equipment.GetEquipmentInSlot(0));
         Assert.False(game.PlayerInventory.HasEquipment(equipment));

@@ -9,43 +9,23 @@ using Peltetix.SRRW.UI;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Play;
 
 public class HierarchyViewTests
 {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private).GetValue(owner);
-
     // Frames until done. The view's first opening raises the hierarchy tutorial: it is closed as its takeover's close button does.
-    static bool Until(Func<bool> done, int frames = 600)
-    {
-        for (int i = 0; i < frames && !done(); i++)
-        {
-            StandIn.Frame();
-            var controller = GameController.FindInScene();
-            if (controller?.Game != null && controller.Game.HasPendingTutorial())
-            {
-                controller.Game.FinishPendingTutorial();
-                controller.TutorialTakeoverController.Toggle(false);
-            }
-        }
-        return done();
-    }
-
-    static bool MapReady(GameController c) =>
-        c?.Game != null && !c.Game.IsLoading && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress;
+    static bool Until(Func<bool> done, int frames = 600) => Play.Until(() => { CloseTutorial(GameController.FindInScene()); return done(); }, frames);
 
     // The game started from the title screen (a new tutorial game when none is given), until its mission map is loaded and
     // open (or only until the Game scene holds it).
     static GameController MissionMap(SRRWGame game = null, bool waitForTheMap = true)
     {
         game ??= Play.NewGame();
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        GameController.FindInScene().StartGame(game);
-        Assert.True(Until(() => GameController.FindInScene()?.Game == game && (!waitForTheMap || MapReady(GameController.FindInScene()))));
-        return GameController.FindInScene();
+        var controller = Start(game, c => { CloseTutorial(c); return c.Game == game && (!waitForTheMap || MapReady(c)); });
+        Assert.NotNull(controller);
+        return controller;
     }
 
     static Component ActorOf(MapController map, IAdversary adversary) =>

@@ -16,12 +16,6 @@ public class MapInputTests
         StandIn.Frame();
     }
 
-    static bool Frames(System.Func<bool> done)
-    {
-        for (int i = 0; i < 600; i++) { StandIn.Frame(); if (done()) return true; }
-        return false;
-    }
-
     [Fact]
     public void ThePlayerClicksTheFirstTaskAndTheSquadWalksToItAndPerformsIt()
     {
@@ -40,10 +34,10 @@ public class MapInputTests
         var task = game.PlayerSquad.CurrentMap.FindTask("task_cache");
         Assert.Same(game.PlayerSquad.CurrentArea, task.MapArea);
         var point = controller.MapController.CurrentMapComposition.GetArea(task.MapArea.ID).taskPointsByReferenceID[task.ReferenceID].collider;
-        Assert.True(Frames(() => !controller.MapController.IsBusy && !controller.EventController.IsToggledOnAndInputEnabled));
+        Assert.True(Play.Until(() => !controller.MapController.IsBusy && !controller.EventController.IsToggledOnAndInputEnabled));
 
         ClickAt(point.ColliderPosition);
-        Assert.True(Frames(() => game.EventDirector.HasActiveEvent));
+        Assert.True(Play.Until(() => game.EventDirector.HasActiveEvent));
         Assert.Equal(task.EventIDForCurrentState, game.EventDirector.ActiveEvent.EventStageData.id);
         Assert.Same(point, ((Peltetix.SRRW.Graphics.PlayerMapActor)controller.MapController.CurrentMapActor).Interactor.CurrentInteractable);   // the squad reached it
     }
@@ -57,12 +51,12 @@ public class MapInputTests
         var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentMapComposition != null && !c.Game.Waiting && c.EventController.IsIdle);
         var game = controller.Game;
         ClickDoor("path_d1_d2/d1");
-        Assert.True(Frames(() => game.EventDirector.ActiveEvent?.EventStageData.id == "ev_encounter"));
+        Assert.True(Play.Until(() => game.EventDirector.ActiveEvent?.EventStageData.id == "ev_encounter"));
         Host.Program.Frames(60);
         Assert.True(Host.Commands.Click("GameController/EventController/defaultEventPopup/navigableButtonGroup/optionTemplate(Clone)"));   // Sneak past
-        Assert.True(Frames(() => controller.EventController.IsIdle && controller.MapController.IsOpen && !controller.MapController.IsBusy));
+        Assert.True(Play.Until(() => controller.EventController.IsIdle && controller.MapController.IsOpen && !controller.MapController.IsBusy));
         Assert.Equal("a2", game.PlayerSquad.CurrentArea.ID);
         ClickDoor("path_d3_d4/d3");
-        Assert.True(Frames(() => game.PlayerSquad.CurrentArea.ID == "a3"));   // the squad stayed on the door it came through: the first click on the next door travels
+        Assert.True(Play.Until(() => game.PlayerSquad.CurrentArea.ID == "a3"));   // the squad stayed on the door it came through: the first click on the next door travels
     }
 }

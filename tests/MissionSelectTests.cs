@@ -26,15 +26,6 @@ public class MissionSelectTests
         Assert.Contains(game.ActiveMission.MissionData, planets[0].Missions);
     }
 
-    static string State(object controller) => controller.GetType().GetField("state", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller)?.GetType().Name;
-
-    // A click on this very object (a pool's copies share their path): its pointer-click handlers, as the host's click runs them.
-    static void Click(Component c)
-    {
-        Assert.True(c.gameObject.activeInHierarchy, "not shown: " + c.name);
-        foreach (var h in c.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current));
-    }
-
     // The MissionSelection scene for the game, as GameController.TransitionToMissionSelectionScene opens it.
     static MissionSelectionController OpenScene(SRRWGame game)
     {
@@ -45,19 +36,12 @@ public class MissionSelectTests
         return Object.FindObjectOfType<MissionSelectionController>();
     }
 
-    static string Screen()
-    {
-        var screen = new System.IO.StringWriter();
-        Host.Commands.Screen(screen);
-        return screen.ToString();
-    }
-
     // The tutorial the scene shows closed, as its close button does.
     static void CloseTutorial(string address)
     {
         var panel = Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel;
         Assert.Equal(address, panel.TutorialAddress);
-        Click(Play.Field<NavigableButton>(panel, "closeButton"));
+        Play.Click(Play.Field<NavigableButton>(panel, "closeButton"));
         Host.Program.Frames(60);
     }
 
@@ -70,33 +54,33 @@ public class MissionSelectTests
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);
         game.LeaveRebelBase();
         var selection = OpenScene(game);
-        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
-        var screen = Screen();
+        Assert.Equal("MissionSelectionPlanetSelectState", Play.State(selection));
+        var screen = Play.Screen();
         Assert.Contains("/highlightedPlanetNameText: Verdis", screen);
         Assert.Contains("/bossNameText: Warlord Khet", screen); // the boss preview of the highlighted planet
         CloseTutorial("tt_mission_select");
         CloseTutorial("tt_planet_select");
-        Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
+        Play.Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
         Host.Program.Frames(600);
         CloseTutorial("tt_camaraderie");
 
         var camp = Object.FindObjectOfType<CamaraderieController>();
-        Assert.Equal("CamaraderieUnitSelectedState", State(camp));
-        Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
+        Assert.Equal("CamaraderieUnitSelectedState", Play.State(camp));
+        Play.Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
         Host.Program.Frames(60);
-        Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
+        Play.Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
         Host.Program.Frames(300);
         Assert.Equal(2, game.CurrentCamaraderieGame.PointsRemaining);
         StandIn.PressAction("UIBack");
         Host.Program.Frames(60);
-        Assert.Equal("CamaraderieExitEarlyState", State(camp));
-        Click((Component)typeof(SimpleDialogPopup).GetField("leftButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(camp.View.DialogPopup));
+        Assert.Equal("CamaraderieExitEarlyState", Play.State(camp));
+        Play.Click((Component)typeof(SimpleDialogPopup).GetField("leftButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(camp.View.DialogPopup));
         Host.Program.Frames(600);
 
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
         Assert.Same(game, GameController.FindInScene().Game);
         Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
-        Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Screen());
+        Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Play.Screen());
     }
 
     // After the tutorial planet is won, the map shows it liberated, joined by lines to the next set's planets, which
@@ -109,8 +93,8 @@ public class MissionSelectTests
         game.EndMission();
         Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
         var selection = OpenScene(game);
-        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
-        Assert.Contains("/planetStateText: Planet select planet state liberated", Screen());
+        Assert.Equal("MissionSelectionPlanetSelectState", Play.State(selection));
+        Assert.Contains("/planetStateText: Planet select planet state liberated", Play.Screen());
         Assert.Equal(2, Object.FindObjectsOfType<PlanetSelectionPlanetLine>().Length);
         Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
         CloseTutorial("tt_mission_select");

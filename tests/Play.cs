@@ -15,8 +15,18 @@ public static class Play
     public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o);
     public static string State(object controller) => Field<object>(controller, "state")?.GetType().Name;
     public static void Frames(int n) => Host.Program.Frames(n);
-    public static bool Until(System.Func<bool> done) { for (int i = 0; i < 600 && !done(); i++) StandIn.Frame(); return done(); }   // at most 10 s
-    public static void Click(Component c) => Xunit.Assert.True(Host.Commands.Click(StandIn.PathOf(c.gameObject)), "not clickable: " + c.name);
+    public static bool Until(System.Func<bool> done, int frames = 600) { for (int i = 0; i < frames && !done(); i++) StandIn.Frame(); return done(); }   // at most 10 s
+    // (on this very object: of shown siblings that share its name, the Nth one as `NAME#N`)
+    public static void Click(Component c)
+    {
+        var path = new List<string>();
+        for (var t = c.transform; t != null; t = t.parent)
+        {
+            var same = t.parent?.Cast<Transform>().Where(s => s.name == t.name && s.gameObject.activeSelf).ToList();
+            path.Insert(0, same?.Count > 1 && same.Contains(t) ? t.name + "#" + (same.IndexOf(t) + 1) : t.name);
+        }
+        Xunit.Assert.True(Host.Commands.Click(string.Join("/", path)), "not clickable: " + c.name);
+    }
     // The mouse over a world object (a map's door or task point), then the move-to-target button: the host's `point`, `button MoveToTarget`.
     public static void ClickOnMap(string path)
     {
@@ -60,6 +70,10 @@ public static class Play
         GameController.FindInScene().StartGame(game);
         return FramesUntil(scene, done);
     }
+
+    // The map open for input: the game loaded, no transition under way.
+    public static bool MapReady(GameController c) =>
+        c?.Game != null && !c.Game.IsLoading && c.MapController.IsOpen && !c.MapController.IsBusy && !c.ScreenTransitionController.TransitionInProgress;
 
     // A pending tutorial closed as its takeover's close button does.
     public static void CloseTutorial(GameController controller)
