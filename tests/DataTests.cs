@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Linq;
 using Peltetix.SRRW.Data;
 using Xunit;
@@ -11,7 +10,10 @@ public class DataTests
         var data = Play.Data();
         var empty = typeof(GameData).GetProperties().Where(p => p.Name != "Instance" && p.GetValue(data) == null).Select(p => p.Name);
         Assert.Empty(empty);
-        Assert.Contains("playerSquadA", data.PlayerSquadList.Select(s => s.id));
-        Assert.NotEmpty((ICollection)data.UnitData);
+        var squad = data.PlayerSquadList.Single();   // playerSquad.json
+        Assert.Equal(("playerSquadA", "hero_wolf", "hero_bear", "hero_fox", "hero_wolf"), (squad.id, squad.A1, squad.A2, squad.B1, squad.leaderID));
+        Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox", "hero_recruit", "squad_leader", "enemy_grunt", "enemy_gunner", "boss_warlord", "jst1n" },
+            data.UnitData.Keys);   // unit.json's rows, in order
+        Assert.Equal(new[] { "rw_mission" }, data.MissionData["m_tutorial"].rewards);   // mission.json
     }
 }

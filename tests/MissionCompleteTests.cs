@@ -13,7 +13,6 @@ public class MissionCompleteTests
         var map = Play.OpenMap(game);
         game.PerformTask(map.FindTask("task_cache")); // the tutorial's secondary objective: the supply cache
         Play.CloseEvents(game);
-        var before = game.PlayerResources.ToString();
         var mission = game.ActiveMission;
 
         mission.TriggerMissionSuccess();
@@ -21,8 +20,9 @@ public class MissionCompleteTests
         // the mission's success event first: its popup's option picked, as EventController's DefaultEventPopupOption does
         Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
         Assert.Null(game.ActiveMission);
-        Assert.NotEqual(before, game.PlayerResources.ToString());
-        // the objectives' DNA (the cache's and the bonus for all objectives) pays a hero's first level-up (job 28)
+        // the cache's 15 credits; the mission's rw_mission (tech 10, progress 10, insight 2); rw_objective's 5 DNA for the cache
+        // objective and again as the bonus for all objectives: a hero's first level-up (job 28)
+        Assert.Equal("credits=75, tech=10, progress=10, insight=2, dna=10", game.PlayerResources.ToString());
         var wolf = game.PlayerSquad.GetUnitByID("hero_wolf");
         Assert.Equal(game.GetResourceCostForUnitLevelUp(wolf)[game.SkillResourceType], game.PlayerResources[game.SkillResourceType]);
         Assert.True(game.PurchaseUnitLevelUp(wolf));
@@ -30,7 +30,7 @@ public class MissionCompleteTests
         // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection as no mission is active
         Assert.True(game.CanEndMission());
         game.EndMission();
-        Assert.Null(game.ActiveMission);
+        Assert.Null(game.PlayerSquad.CurrentMap);
         Assert.False(game.InRebelBase);
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.UI;
 using Xunit;
@@ -9,11 +10,12 @@ public class NewGameTests
     public void TutorialGameReachesItsFirstMission()
     {
         var game = Play.NewGame();
-        Assert.NotNull(game.ActiveMission);
+        Assert.Equal("m_tutorial", game.ActiveMission.MissionData.id);   // the tutorial planet's mission
         Assert.False(game.InRebelBase);
         var units = new List<Unit>();
         game.PlayerSquad.GetListOfUnits(ref units);
-        Assert.True(units.Count >= 3);
+        Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, units.Select(u => u.UnitData.id));   // playerSquadA's A1, A2, B1
+        Assert.All(units, u => Assert.Equal(1, u.ActualLevel));
     }
 
     [Fact]
