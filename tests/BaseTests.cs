@@ -55,14 +55,21 @@ public class BaseTests
         return map;
     }
 
-    // The player clicks a task point and the squad leader walks into it: the state's handler for the leader's interactor
-    // entering the point's collider (the stand-in has no physics to raise it).
+    // The player clicks a task point and the squad leader walks into it (once the tutorials are closed and the base's welcome
+    // read, as their buttons do).
+    const string Close = "GameController/TutorialTakeoverController/view/tutorialTakeoverPanel/closeButton";
     static void Enter(MapController map, string taskPointID, int frames = 400)
     {
-        var collider = map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == taskPointID).GetComponent<MapTaskPointCollider>();
-        var state = State(map);
-        typeof(MapController.MapState).GetField("lastClickedInteractable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(state, collider);
-        state.GetType().GetMethod("OnEnterMapTaskPoint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(state, new object[] { collider });
+        int frame = 0;
+        Assert.True(Play.Until(() =>
+        {
+            if (++frame % 60 == 0 && GameObject.Find(Close) != null) Host.Commands.Click(Close);   // once what shows has come up
+            else if (frame % 60 == 0 && State(map) is MapController.RebelBaseDialogueState) map.GetComponentInChildren<DialoguePopup>(true).SelectConfirm();
+            return GameObject.Find(Close) == null && (State(map) is MapController.RebelBaseCanteenState || State(map) is MapController.RebelBaseMapState);
+        }), "the map waits");
+        var (state, composition) = (State(map), map.CurrentMapComposition);
+        Play.ClickOnMap(StandIn.PathOf(composition.taskPoints.Single(t => t.taskPointID == taskPointID).gameObject));
+        Assert.True(Play.Until(() => State(map) != state || map.CurrentMapComposition != composition), "the leader does not walk into " + taskPointID);
         Host.Program.Frames(frames);
     }
 
