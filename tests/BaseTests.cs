@@ -23,18 +23,6 @@ public class BaseTests
     static int Res(SRRWGame game, string id) => game.PlayerResources[game.GetResourceType(id)];
 
     [Fact]
-    public void BaseDialoguePlaysItsLinesInOrder()
-    {
-        var game = Base();
-        var lines = Lines(game);
-        var dialogue = game.CurrentBaseDialogues.Single(d => d.id == "bd_wolf_bear");
-        Assert.Null(game.TriggerBaseDialogue(dialogue));
-        game.ProcessCurrentDialogueText();
-        game.ProcessCurrentDialogueText();
-        Assert.Equal(new[] { "dt_wolf_1", "dt_wolf_2" }, lines);
-    }
-
-    [Fact]
     public void NonRepeatableBaseDialoguePlaysOnce()
     {
         var game = Base();
@@ -43,20 +31,6 @@ public class BaseTests
         game.TriggerBaseDialogue(dialogue);
         game.TriggerBaseDialogue(dialogue);
         Assert.Equal(new[] { "dt_fox_1" }, lines);
-    }
-
-    [Fact]
-    public void LaunchingWithAChosenSquadLeavesTheBase()
-    {
-        var game = Base();
-        game.SetDifficulty(game.GetDifficulty("normal"));
-        game.SetPlayerSquad(game.GetPlayerUnitList().Take(2).ToList());
-        game.LeaveRebelBase();
-        Assert.False(game.InRebelBase);
-        Assert.Null(game.ActiveMission); // on to mission selection
-        Assert.Equal(new[] { "hero_wolf", "hero_bear" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
-        Assert.Equal(30 + 20 + 10, Res(game, "credits")); // rules + difficulty + the lab's supplies perk
-        Assert.Contains("eq_blade", game.GetPlayerEquipmentIDHash()); // the forge's perk
     }
 
     [Fact]
@@ -72,87 +46,30 @@ public class BaseTests
         Assert.False(game.SkipMissionSelection);
     }
 
-    [Fact]
-    public void HeroPerkIsRefusedWithoutEnoughInsightOrTwice()
-    {
-        var game = Base();
-        var perk = game.GetHeroPerkData("hp_wolf_2");
-        game.ChangePlayerResources("insight", 2);
-        Assert.False(game.PurchaseHeroPerk(perk));
-        game.ChangePlayerResources("insight", 4);
-        Assert.True(game.PurchaseHeroPerk(perk));
-        Assert.False(game.PurchaseHeroPerk(perk));
-        Assert.Equal(3, Res(game, "insight"));
-    }
-
-    [Fact]
-    public void SquadPerkBoughtInTheCaveAndActivatedJoinsTheSquad()
-    {
-        var game = Base();
-        game.ChangePlayerResources("prestige", 5);
-        Assert.False(game.IsSquadPerkUnlocked("sp_focus"));
-        Assert.True(game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_focus")));
-        Assert.True(game.IsSquadPerkUnlocked("sp_focus"));
-        game.ActivateSquadPerk(game.GetSquadPerkData("sp_focus"));
-        Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave").id);
-        game.SetDifficulty(game.GetDifficulty("normal"));
-        game.SetPlayerSquad(game.GetPlayerUnitList());
-        Assert.True(game.PlayerSquad.HasSquadTraits(new[] { "st_alert", "st_rebels" }));
-    }
-
-    [Fact]
-    public void BuyingAMetaUnlockSpendsPrestigeAndRecruitsItsHero()
-    {
-        var game = Base();
-        var unlock = game.GetMetaUnlockData("mpu_recruit");
-        Assert.True(game.IsMetaUnlockUnlocked(unlock.id)); // the Exchange offers it
-        game.ChangePlayerResources("prestige", 3);
-        Assert.False(game.PurchaseMetaUnlock(unlock));
-        Assert.DoesNotContain("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
-        game.ChangePlayerResources("prestige", 1);
-        Assert.True(game.PurchaseMetaUnlock(unlock));
-        Assert.Equal(0, Res(game, "prestige"));
-        Assert.Contains("hero_recruit", game.GetPlayerUnitList().Select(u => u.id));
-    }
-
-    [Fact]
-    public void EquipmentIsPromotedOrDemotedOnlyOnceEnoughIsBought()
-    {
-        var game = Base();
-        game.ChangePlayerResources("prestige", 9);
-        var rifle = game.GetMetaUnlockData("mpu_rifle");
-        game.PurchaseMetaUnlock(rifle);
-        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
-        Assert.False(game.IsMetaUnlockPromoted(rifle)); // one of three bought
-        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_blade"));
-        game.PurchaseMetaUnlock(game.GetMetaUnlockData("mpu_vest"));
-        game.TogglePromoteEquipmentMetaUnlock(rifle, true);
-        Assert.True(game.IsMetaUnlockPromoted(rifle));
-        game.ToggleDemoteEquipmentMetaUnlock(rifle, true);
-        Assert.False(game.IsMetaUnlockPromoted(rifle));
-        Assert.True(game.IsMetaUnlockDemoted(rifle));
-    }
-
     // The Game scene on a new non-tutorial game, entered through the GameController as the title does: the rebel base,
     // opening in the canteen.
     static MapController Canteen(SRRWGame game)
     {
-        StandIn.SceneBuilder = Host.Scenes.Build;
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
-        StandIn.Frame();
-        GameController.FindInScene().StartGame(game);
+        var map = Play.Start(game, c => true).MapController;
         Host.Program.Frames(400);
-        return Object.FindObjectOfType<MapController>();
+        return map;
     }
 
-    // The player clicks a task point and the squad leader walks into it: the state's handler for the leader's interactor
-    // entering the point's collider (the stand-in has no physics to raise it).
+    // The player clicks a task point and the squad leader walks into it (once the tutorials are closed and the base's welcome
+    // read, as their buttons do).
+    const string Close = "GameController/TutorialTakeoverController/view/tutorialTakeoverPanel/closeButton";
     static void Enter(MapController map, string taskPointID, int frames = 400)
     {
-        var collider = map.CurrentMapComposition.taskPoints.Single(t => t.taskPointID == taskPointID).GetComponent<MapTaskPointCollider>();
-        var state = State(map);
-        typeof(MapController.MapState).GetField("lastClickedInteractable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(state, collider);
-        state.GetType().GetMethod("OnEnterMapTaskPoint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(state, new object[] { collider });
+        int frame = 0;
+        Assert.True(Play.Until(() =>
+        {
+            if (++frame % 60 == 0 && GameObject.Find(Close) != null) Host.Commands.Click(Close);   // once what shows has come up
+            else if (frame % 60 == 0 && State(map) is MapController.RebelBaseDialogueState) map.GetComponentInChildren<DialoguePopup>(true).SelectConfirm();
+            return GameObject.Find(Close) == null && (State(map) is MapController.RebelBaseCanteenState || State(map) is MapController.RebelBaseMapState);
+        }), "the map waits");
+        var (state, composition) = (State(map), map.CurrentMapComposition);
+        Play.ClickOnMap(StandIn.PathOf(composition.taskPoints.Single(t => t.taskPointID == taskPointID).gameObject));
+        Assert.True(Play.Until(() => State(map) != state || map.CurrentMapComposition != composition), "the leader does not walk into " + taskPointID);
         Host.Program.Frames(frames);
     }
 
@@ -218,6 +135,9 @@ public class BaseTests
         Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
         Host.Program.Frames(300);
         Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
+        game.SetDifficulty(game.GetDifficulty("normal"));
+        game.SetPlayerSquad(game.GetPlayerUnitList());   // as the launch does: the perk's trait joins the squad
+        Assert.True(game.PlayerSquad.HasSquadTraits(new[] { "st_alert", "st_rebels" }));
     }
 
     [Fact]
@@ -300,6 +220,8 @@ public class BaseTests
         Assert.False(game.InRebelBase);
         Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
         Assert.Equal("normal", game.GetCurrentDifficulty().id);
+        Assert.Equal(30 + 20 + 10, Res(game, "credits")); // rules + difficulty + the lab's supplies perk
+        Assert.Contains("eq_blade", game.GetPlayerEquipmentIDHash()); // the forge's perk
     }
 
     [Fact]
@@ -325,5 +247,9 @@ public class BaseTests
         rifle.Highlight(true);
         rifle.PromoteButton.Select(true);
         Assert.True(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
+        rifle.Highlight(true);
+        rifle.DemoteButton.Select(true);
+        Assert.False(game.IsMetaUnlockPromoted(rifle.MetaPurchasedUnlockData));
+        Assert.True(game.IsMetaUnlockDemoted(rifle.MetaPurchasedUnlockData));
     }
 }

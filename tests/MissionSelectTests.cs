@@ -11,23 +11,6 @@ using Xunit;
 public class MissionSelectTests
 {
     [Fact]
-    public void SelectingAPlanetThenAMissionBeginsThatMission()
-    {
-        var game = Play.NewGame(GameController.NewGameType.NonTutorial);
-        game.LeaveRebelBase();
-        Assert.Null(game.ActiveMission);
-        var planet = game.CurrentPlanetSet.Planets[0];
-        Assert.Equal("overlord", game.GetUnitClassDataForUnit(planet.BossSquad.leaderID).id);
-        game.SelectPlanet(planet, false, null);
-        Assert.Same(planet, game.CurrentPlanetSet.SelectedPlanet);
-        Assert.True(game.CanStartCamaraderieGame());
-        game.CurrentCamaraderieGame.EndGame();
-        Assert.Null(game.CurrentCamaraderieGame);
-        Assert.True(game.IsOnMission());
-        Assert.Contains(game.ActiveMission.MissionData, planet.Missions);
-    }
-
-    [Fact]
     public void APlanetOnceChosenStaysChosen()
     {
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);
@@ -43,15 +26,6 @@ public class MissionSelectTests
         Assert.Contains(game.ActiveMission.MissionData, planets[0].Missions);
     }
 
-    static string State(object controller) => controller.GetType().GetField("state", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller)?.GetType().Name;
-
-    // A click on this very object (a pool's copies share their path): its pointer-click handlers, as the host's click runs them.
-    static void Click(Component c)
-    {
-        Assert.True(c.gameObject.activeInHierarchy, "not shown: " + c.name);
-        foreach (var h in c.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current));
-    }
-
     // The MissionSelection scene for the game, as GameController.TransitionToMissionSelectionScene opens it.
     static MissionSelectionController OpenScene(SRRWGame game)
     {
@@ -62,19 +36,12 @@ public class MissionSelectTests
         return Object.FindObjectOfType<MissionSelectionController>();
     }
 
-    static string Screen()
-    {
-        var screen = new System.IO.StringWriter();
-        Host.Commands.Screen(screen);
-        return screen.ToString();
-    }
-
     // The tutorial the scene shows closed, as its close button does.
     static void CloseTutorial(string address)
     {
         var panel = Object.FindObjectOfType<TutorialTakeoverController>().View.TutorialTakeoverPanel;
         Assert.Equal(address, panel.TutorialAddress);
-        Click(Play.Field<NavigableButton>(panel, "closeButton"));
+        Play.Click(Play.Field<NavigableButton>(panel, "closeButton"));
         Host.Program.Frames(60);
     }
 
@@ -88,33 +55,33 @@ public class MissionSelectTests
         var game = Play.NewGame(GameController.NewGameType.NonTutorial);
         game.LeaveRebelBase();
         var selection = OpenScene(game);
-        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
-        var screen = Screen();
+        Assert.Equal("MissionSelectionPlanetSelectState", Play.State(selection));
+        var screen = Play.Screen();
         Assert.Contains("/highlightedPlanetNameText: Verdis", screen);
         Assert.Contains("/bossNameText: Warlord Khet", screen); // the boss preview of the highlighted planet
         CloseTutorial("tt_mission_select");
         CloseTutorial("tt_planet_select");
-        Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
+        Play.Click(selection.View.PlanetSelectionPanel.SelectPlanetButton);
         Host.Program.Frames(600);
         CloseTutorial("tt_camaraderie");
 
         var camp = Object.FindObjectOfType<CamaraderieController>();
-        Assert.Equal("CamaraderieUnitSelectedState", State(camp));
-        Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
+        Assert.Equal("CamaraderieUnitSelectedState", Play.State(camp));
+        Play.Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
         Host.Program.Frames(60);
-        Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
+        Play.Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
         Host.Program.Frames(300);
         Assert.Equal(2, game.CurrentCamaraderieGame.PointsRemaining);
         StandIn.PressAction("UIBack");
         Host.Program.Frames(60);
-        Assert.Equal("CamaraderieExitEarlyState", State(camp));
-        Click((Component)typeof(SimpleDialogPopup).GetField("leftButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(camp.View.DialogPopup));
+        Assert.Equal("CamaraderieExitEarlyState", Play.State(camp));
+        Play.Click((Component)typeof(SimpleDialogPopup).GetField("leftButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(camp.View.DialogPopup));
         Host.Program.Frames(600);
 
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
         Assert.Same(game, GameController.FindInScene().Game);
         Assert.Equal("m_forest", game.ActiveMission.MissionData.id);
-        Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Screen());
+        Assert.Contains("defaultEventPopup/eventText: The squad breaks camp.\n", Play.Screen());
 
         // Onward: the squad moves on (a transition, confirmed) and the mission reveals its captain in the hierarchy (its
         // tutorial, his words, his card, the hierarchy's exit); then the map is open to play.
@@ -131,7 +98,7 @@ public class MissionSelectTests
         Host.Program.Frames(120);
         foreach (var action in new[] { "UIConfirm", "UIBack", "UIBack" }) { StandIn.PressAction(action); Host.Program.Frames(60); }
         Assert.True(Play.Until(Idle));
-        Assert.Contains("squadHUDController/playerSquadHUD/squadFocusText: ", Screen());
+        Assert.Contains("squadHUDController/playerSquadHUD/squadFocusText: ", Play.Screen());
 
         // The campsite's Move on brings the briefing: a map cinematic, its text on screen (job 24).
         Play.ClickOnMap("GameController/MapController/mapAssetContainer/forest_v1/a1/p2");
@@ -139,7 +106,7 @@ public class MissionSelectTests
         Host.Program.Frames(60);
         Assert.True(Host.Commands.Click(popup + "optionTemplate(Clone)"));
         Host.Program.Frames(60);
-        Assert.Contains("mapScreenTextPanel/primaryText: The Imperium is watching\n", Screen());
+        Assert.Contains("mapScreenTextPanel/primaryText: The Imperium is watching\n", Play.Screen());
         Assert.True(Play.Until(Idle));
     }
 
@@ -153,8 +120,8 @@ public class MissionSelectTests
         game.EndMission();
         Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
         var selection = OpenScene(game);
-        Assert.Equal("MissionSelectionPlanetSelectState", State(selection));
-        Assert.Contains("/planetStateText: Planet select planet state liberated", Screen());
+        Assert.Equal("MissionSelectionPlanetSelectState", Play.State(selection));
+        Assert.Contains("/planetStateText: Planet select planet state liberated", Play.Screen());
         Assert.Equal(2, Object.FindObjectsOfType<PlanetSelectionPlanetLine>().Length);
         Assert.Equal("pl_forest", selection.View.PlanetSelectionPanel.HighlightedPlanet.ID);
         CloseTutorial("tt_mission_select");
