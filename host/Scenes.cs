@@ -134,6 +134,14 @@ namespace Host
             ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
         };
 
+        /// <summary>The scenes' prefabs that hold a part of a concrete type the code asks for by its abstract base, by owner type and field.</summary>
+        static readonly Dictionary<string, Type> PrefabParts = new Dictionary<string, Type>
+        {
+            // the mission HUD's trigger details (a mission's timed boss arrival, countdowns, collections)
+            ["MissionHUDController.timedEventPrefab"] = typeof(MissionTimedEventDetailController), ["MissionHUDController.countdownPrefab"] = typeof(MissionCountdownDetailController),
+            ["MissionHUDController.collectPrefab"] = typeof(MissionCollectDetailController), ["MissionHUDController.genericPrefab"] = typeof(MissionGenericDetailController),
+        };
+
         /// <summary>The scenes' parts that sit inside another of their owner's parts (by owner type and field: that part's field).</summary>
         static readonly Dictionary<string, string> Inside = new Dictionary<string, string>
         {
@@ -225,6 +233,8 @@ namespace Host
                     part.transform.SetParent(owner.transform, false);
                     Field(key).SetValue(owner, part.AddComponent(type));
                 }
+                foreach (var (key, type) in PrefabParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
+                    ((GameObject)Field(key).GetValue(owner)).GetComponent(type);   // supplied on the prefab, wired as its file holds it
             }
             foreach (var owner in root.GetComponentsInChildren<MonoBehaviour>(true))
                 foreach (var (field, part) in Serialized(owner))

@@ -53,4 +53,16 @@ public class MapViewTests
         Assert.Same(beacon.MapArea, game.PlayerSquad.CurrentArea);
         Assert.Equal(Object.FindObjectsOfType<TaskMapActor>().Single(a => a.Task == beacon).Position, controller.CurrentMapActor.Position);
     }
+
+    [Fact]
+    public void AMissionsHUDShowsItsTimedBossArrival()
+    {
+        var game = Play.NewMission("pl_outpost");
+        StandIn.SceneBuilder = Host.Scenes.Build;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        StandIn.Frame();
+        GameController.FindInScene().StartGame(game);
+        Assert.NotNull(Play.FramesUntil("Game", c => c.MapController.IsShowingUI));
+        Assert.Contains("mainMissionTriggerContainer/trig_boss/labelText: Boss arrival\n", Play.Screen());   // the trigger's detail, as its prefab holds it
+    }
 }
