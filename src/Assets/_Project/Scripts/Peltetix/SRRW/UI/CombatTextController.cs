@@ -58,6 +58,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnTextInstanceHidden()
             {
+                textInstance.OnTextAnimationComplete -= OnTextInstanceHidden;   // raised again by the instance's OnDisable when its Destroy takes effect
                 if (dict != null)
                 {
                     dict.Remove(unitActor);
