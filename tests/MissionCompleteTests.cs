@@ -32,6 +32,8 @@ public class MissionCompleteTests
         game.EndMission();
         Assert.Null(game.ActiveMission);
         Assert.False(game.InRebelBase);
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);   // the tutorial planet's last mission won: the planet too, the next set's planets to pick
+        Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
     }
 
     // The player through the screens: the tutorial takeover's close button, Back out of the hierarchy, Confirm elsewhere.
