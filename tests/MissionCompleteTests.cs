@@ -36,6 +36,17 @@ public class MissionCompleteTests
         Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
     }
 
+    [Fact]
+    public void TheMapsMissionCompleteButtonEndsTheMissionOnceItsLogicAllowsIt()
+    {
+        var game = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState").Game;
+        game.AllowMissionSuccess();   // as the beacon's ml_win does
+        Play.Frames(60);
+        Assert.True(Host.Commands.Click("GameController/MapController/notificationPanel/missionCompleteButton"));
+        Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
+        Assert.Equal("ev_mission_success", game.EventDirector.ActiveEvent.EventStageData.id);
+    }
+
     // The player through the screens: the tutorial takeover's close button, Back out of the hierarchy, Confirm elsewhere.
     static void Player(GameController controller)
     {
