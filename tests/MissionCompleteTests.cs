@@ -32,6 +32,19 @@ public class MissionCompleteTests
         game.EndMission();
         Assert.Null(game.PlayerSquad.CurrentMap);
         Assert.False(game.InRebelBase);
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);   // the tutorial planet's last mission won: the planet too, the next set's planets to pick
+        Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
+    }
+
+    [Fact]
+    public void TheMapsMissionCompleteButtonEndsTheMissionOnceItsLogicAllowsIt()
+    {
+        var game = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState").Game;
+        game.AllowMissionSuccess();   // as the beacon's ml_win does
+        Play.Frames(60);
+        Assert.True(Host.Commands.Click("GameController/MapController/notificationPanel/missionCompleteButton"));
+        Assert.Equal(Mission.MissionState.MissionSuccess, game.ActiveMission.State);
+        Assert.Equal("ev_mission_success", game.EventDirector.ActiveEvent.EventStageData.id);
     }
 
     // The player through the screens: the tutorial takeover's close button, Back out of the hierarchy, Confirm elsewhere.
