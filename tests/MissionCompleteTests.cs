@@ -32,8 +32,6 @@ public class MissionCompleteTests
         game.EndMission();
         Assert.Null(game.PlayerSquad.CurrentMap);
         Assert.False(game.InRebelBase);
-        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);   // the tutorial planet's last mission won: the planet too, the next set's planets to pick
-        Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
     }
 
     [Fact]

@@ -547,7 +547,6 @@ namespace Peltetix.SRRW.Engine {
 
                 switch (state) {
                     case Mission.MissionState.MissionSuccess:
-                        if (currentPlanetSet.SelectedPlanet?.Missions.Count == 0) goto case Mission.MissionState.PlanetSuccess;   // its planet's last mission: the planet is won
                         break;
                     case Mission.MissionState.MissionFail:
                         if (legacyGameResultsUpdate) {
