@@ -285,21 +285,32 @@ public class BaseTests
     public void LaunchTakesTheChosenHeroesOnToMissionSelection()
     {
         var game = Base();
-        var map = Building(game, "launch", 400);
-        foreach (var cell in map.GetComponentsInChildren<SquadUnitSelectorCell>(true).Where(c => c.ActiveUnit != null).ToList())
+        game.TriggerUnlocks(SRRWGame.UnlockType.Difficulty, new[] { "hard" }, null);   // a game won on normal: the difficulty is then picked
+        var view = Building(game, "launch", 400).GetComponentInChildren<SquadSelectView>(true);
+        void Click(Component c) { Play.Click(c); Host.Program.Frames(30); }
+        for (int n = 1; n <= 3; n++)   // the mouse over a hero's card (he steps into a slot), a click picks him
         {
-            cell.Highlight(true); // the hero steps into a slot
+            var card = StandIn.PathOf(view.UnitSelector.ButtonGroup.gameObject) + "/cellTemplate(Clone)#" + n;
+            Assert.True(Host.Commands.Point(card));
             Host.Program.Frames(5);
-            Assert.True(cell.gameObject.activeInHierarchy);   // its card shows, as the scene holds the selector
-            cell.Select(true);
+            Assert.True(Host.Commands.Click(card));
             Host.Program.Frames(30);
+            if (n > 1) continue;
+            Click(view.UnitInfoPanel.ToggleShowPowersButton);   // the first one's powers shown, his name can be typed
+            Click(view.UnitInfoPanel.UnitNameInputField);
+            StandIn.TypeText("Ada Storm");
+            Host.Program.Frames(1);
+            Click(view.UnitInfoPanel.ToggleShowPowersButton);
         }
-        map.GetComponentInChildren<HeroPerkSelectPanel>(true).ContinueButton.Select(true); // their starting perks, then launch
+        Click(view.HeroPerkSelectPanel.ContinueButton);   // their starting perks, then the difficulty
+        Click(view.DifficultySelectPanel.GetComponentsInChildren<NavigableButton>().Single(b => b.buttonText.text == "Hard"));
+        Click(view.DifficultySelectPanel.ConfirmButton);
         Host.Program.Frames(600);
         Assert.Equal("MissionSelection", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.False(game.InRebelBase);
         Assert.Equal(new[] { "hero_wolf", "hero_bear", "hero_fox" }, game.PlayerSquad.GetAvailableUnits().Select(u => u.UnitData.id));
-        Assert.Equal("normal", game.GetCurrentDifficulty().id);
+        Assert.Equal("Ada Storm", game.PlayerSquad.GetAvailableUnits().First().FullName);
+        Assert.Equal("hard", game.GetCurrentDifficulty().id);
     }
 
     [Fact]
