@@ -128,10 +128,14 @@ namespace Host
             ["DebugMelsatixTestScene.mapMetaData"] = "MapMetaData",
         };
 
-        /// <summary>The scenes' parts of an abstract type (the wiring makes none), as the concrete type the scene holds, by owner type and field.</summary>
+        /// <summary>The scenes' parts of an abstract type (the wiring makes none), as the concrete type the scene holds, by owner type and field
+        /// (a prefab object's field: the part its prefab holds).</summary>
         public static readonly Dictionary<string, Type> ConcreteParts = new Dictionary<string, Type>
         {
             ["GameMenuSquadLevelUpPanel.listLayout"] = typeof(UnityEngine.UI.GridLayoutGroup),   // the squad's level-up cells
+            // the mission HUD's trigger details (a MissionTriggerDetailController each)
+            ["MissionHUDController.timedEventPrefab"] = typeof(MissionTimedEventDetailController), ["MissionHUDController.countdownPrefab"] = typeof(MissionCountdownDetailController),
+            ["MissionHUDController.collectPrefab"] = typeof(MissionCollectDetailController), ["MissionHUDController.genericPrefab"] = typeof(MissionGenericDetailController),
         };
 
         /// <summary>The scenes' parts that sit inside another of their owner's parts (by owner type and field: that part's field).</summary>
@@ -219,8 +223,10 @@ namespace Host
                 }
                 foreach (var (key, parent) in Inside.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                     ((Component)Field(key).GetValue(owner)).transform.SetParent(((GameObject)Field(parent).GetValue(owner)).transform, false);
-                foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".") && Field(a.Key).GetValue(owner) == null))
+                foreach (var (key, type) in ConcreteParts.Where(a => a.Key.StartsWith(owner.GetType().Name + ".")))
                 {
+                    if (Field(key).GetValue(owner) is GameObject prefab) { prefab.GetComponent(type); continue; }   // supplied on the prefab, wired
+                    if (Field(key).GetValue(owner) != null) continue;
                     var part = new GameObject(Field(key).Name);
                     part.transform.SetParent(owner.transform, false);
                     Field(key).SetValue(owner, part.AddComponent(type));

@@ -44,6 +44,8 @@ public class MapViewTests
         Assert.Contains("GameController/MissionController/missionHUDController/missionNameText: First Strike\n", Play.Screen());   // the map opened on a mission shows its HUD
         game.ActiveMission.Clock.ProcessIncrementClock(toPlayer.hours);
         Assert.Contains($"missionHUDController/turnCountText: {toPlayer.hours + 1}\n", Play.Screen());   // its clock follows the mission's
+        game.ActiveMission.AddMissionTrigger("trig_boss", game.PlayerSquad.CurrentMap, null);   // a shown trigger (the outpost's) gets its detail
+        Assert.Contains("missionHUDController/mainMissionTriggerContainer/trig_boss/labelText: Boss arrival\n", Play.Screen());
         for (int i = 0; i < 600 && patrol.CurrentArea != start; i++) StandIn.Frame(); // the patrol's actor walks the path
         Assert.Same(start, patrol.CurrentArea);
 
