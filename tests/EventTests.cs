@@ -70,7 +70,7 @@ public class EventTests
     {
         var game = Play.NewMission("pl_outpost");
         var map = Play.OpenMap(game);
-        var gate = map.FindTask("task_gate");
+        var gate = map.Areas.SelectMany(a => a.Doors).SelectMany(d => d.BlockingTasks).Single(t => t.MapTaskData.id == "task_gate");   // the guard post's block on the gate
         var door = game.PlayerSquad.CurrentArea.Doors[0];
         var otherDoor = map.FindOtherDoor(door);
         game.TravelThroughDoor(door, otherDoor.MapArea, otherDoor);

@@ -1,3 +1,4 @@
+using System.Linq;
 using Peltetix.SRRW.Engine;
 using Xunit;
 
@@ -65,7 +66,7 @@ public class MapTests
         var game = Play.NewMission("pl_outpost");   // the non-tutorial planet set's second planet, as mission selection picks it
         var map = Play.OpenMap(game);
         Assert.Same(map, game.ActiveEnemySquads[0].CurrentMap);
-        Assert.NotNull(map.FindTask("task_gate").MapDoor);   // the gate's blockade on a door (job 15) and the trader (job 17)
+        Assert.Contains(map.Areas.SelectMany(a => a.Doors), d => d.MapDoorData.id == "door_gate" && d.BlockingTasks.Single().BlockingSource.MapTaskData.id == "task_gate_post");   // the gate's blockade on a door (job 15) and the trader (job 17)
         Assert.NotNull(map.FindTask("task_merchant").MapArea);
     }
 
