@@ -51,6 +51,7 @@ namespace Host
             StandIn.SuppliedLayout = part =>   // a pooled cell's prefab holds its group's buttons as the scenes do; a group already awake knows a new button
             {
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
+                foreach (var (field, p) in Serialized(part)) Set(part, field, p);   // a supplied prefab's settings (the merchant actor's trigger)
                 SceneContents.Fill(new[] { part.gameObject });   // what the scene files hold, a button's visibility panel on itself
                 if (part is NavigableButton button) button.acceptStandardMouseEvents = true;   // a PC build: a pooled button takes mouse clicks too
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
@@ -177,6 +178,7 @@ namespace Host
             ["PlayerMapActor.cachedRigidbody"] = new (string, object)[] { ("m_Drag", 5f) },
             ["PlayerMapActor.interactor"] = Interactor,
             ["MapController.freeLookInteractor"] = Interactor,
+            ["MerchantActor.capsuleCollider"] = new (string, object)[] { ("isTrigger", true) },   // the mouse's and the squad's interactors meet the merchant (its OnTriggerEnter)
             ["MapController.hierarchyInteractor"] = new (string, object)[] { ("includeTaskPointColliders", true) },   // the adversary hierarchy's ranks
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
             // the map editor's scaler and its walker, as the map's
@@ -225,9 +227,7 @@ namespace Host
                     if (SliderRanges.TryGetValue(owner.GetType().Name + "." + field.Name, out var range))
                         foreach (var (name, value) in new[] { ("minValue", range.min), ("maxValue", range.max) })
                             typeof(NavigableSliderBar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, value);
-                    if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var settings))
-                        foreach (var (name, value) in settings)
-                            part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(part, value);
+                    Set(owner, field, part);
                     if (Labels.TryGetValue(owner.GetType().Name + "." + field.Name, out var key))
                     {
                         var text = part as TMPro.TextMeshProUGUI ?? (part as NavigableButton)?.buttonText ?? new GameObject("label", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
@@ -274,6 +274,15 @@ namespace Host
             for (var t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (f.FieldType == typeof(Peltetix.SRRW.ObjectPool) && f.GetValue(c) is Peltetix.SRRW.ObjectPool pool) yield return pool;
+        }
+
+        // The settings of an owner's part (an engine part's property too: a collider's isTrigger).
+        static void Set(Component owner, FieldInfo field, Component part)
+        {
+            if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var settings))
+                foreach (var (name, value) in settings)
+                    if (part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) is FieldInfo f) f.SetValue(part, value);
+                    else part.GetType().GetProperty(name).SetValue(part, value);
         }
 
         static IEnumerable<(FieldInfo field, Component part)> Serialized(Component c)
