@@ -1,6 +1,6 @@
 // Map events through the Game scene (jobs 13, 14, 16, 17): a task's event opens its popup in the EventController, the
 // player's choice goes through the popup's own input, and the rewards panels follow before the map is back; a merchant met
-// through its event sells from its panel.
+// through its event, by the squad on the map, sells from its panel.
 using System.Collections.Generic;
 using System.Linq;
 using Peltetix.SRRW.Engine;
@@ -103,18 +103,18 @@ public class EventScreenTests
         var controller = OpenTutorialMap();
         var game = controller.Game;
         var map = game.PlayerSquad.CurrentMap;
-        map.AddPendingTask("task_merchant", game.PlayerSquad);
+        map.Areas["a1"].AddPendingAreaTask(game.GetMapTaskData("task_merchant"), null);   // at a free point of the squad's area
         Frames(10);
-        game.PerformTask(map.FindTask("task_merchant"));
+        var mapController = controller.MapController;
+        ClickOnMap("GameController/MapController/mapAssetContainer/" + mapController.CurrentMapComposition.name + "/a1/" + map.FindTask("task_merchant").ReferenceID);
+        Assert.True(Until(() => game.EventDirector.HasActiveEvent));   // the squad reached the task: its event
         Frames(60);
         Click(Field<DefaultEventPopupOption>(controller.EventController.CurrentEventPopup, "optionTemplate"));   // meet the merchant
         Frames(120);
         var merchant = game.ActiveMerchants.Single();
         Assert.Same(merchant, Object.FindObjectOfType<MerchantActor>().Merchant);
-        // the player reaching the merchant's actor opens its screen (the map interactor's part: its state is set here)
-        var mapController = controller.MapController;
-        var merchantState = typeof(MapController).GetNestedType("MapMerchantMultiChoiceState", System.Reflection.BindingFlags.NonPublic);
-        typeof(MapController).GetProperty("State", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(mapController, System.Activator.CreateInstance(merchantState, mapController, merchant));
+        Assert.Contains("merchantInfoPanel/merchantLabelText: Trader Vex\n", Screen());   // it stands by the squad (its actor met)
+        StandIn.PressAction("UIConfirm");   // opens its screen
         Frames(60);
         var panel = Field<EquipmentRewardPanelController>(mapController, "merchantMultiChoicePanel");
         Assert.True(panel.gameObject.activeInHierarchy);
