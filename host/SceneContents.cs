@@ -72,9 +72,6 @@ namespace Host
             // copies of an inactive template, a hand's cards set inactive then shown through their panels)
             foreach (var b in roots.SelectMany(r => r.GetComponentsInChildren<NavigableButton>(true)).Where(b => b.VisibilityControlPanel != null && b.VisibilityControlPanel.gameObject != b.gameObject))
                 typeof(NavigableButton).GetField("visibilityControlPanel", Fields).SetValue(b, b.GetComponent<AnimatingPanel>() ?? Panel(b.gameObject));
-            // the map's notification buttons are toggles: their handlers' Select() turns them off again once acted on
-            foreach (var p in roots.SelectMany(r => r.GetComponentsInChildren<MapUINotificationPanel>(true)))
-                foreach (var b in new[] { p.CampButton, p.MissionCompleteButton, p.ResetPlayerPositionButton }) b.isToggle = true;
             // the atlas tester's atlas list and the sprite name last entered (its image is a wired part)
             foreach (var test in roots.SelectMany(r => r.GetComponentsInChildren<AtlasLoadingTest>(true)).Where(t => t.atlases == null || t.atlases.Count == 0))
                 (test.atlases, test.spriteName) = (new List<UnityEngine.U2D.SpriteAtlas> { Resources.Load<UnityEngine.U2D.SpriteAtlas>("SpriteAtlases/general") }, "health");

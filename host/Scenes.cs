@@ -162,6 +162,7 @@ namespace Host
             ["TutorialTakeoverView.tutorialTakeoverPanel"] = new (string, object)[] { ("showCloseButtonOnLastPage", true) },
             // the title slot's and the options' toggles: a click turns them on or off
             ["FreeLookScreenSpaceUI.mouseBackButton"] = Toggle,   // its handlers select it again to turn it off
+            ["MapUINotificationPanel.campButton"] = Toggle, ["MapUINotificationPanel.missionCompleteButton"] = Toggle, ["MapUINotificationPanel.resetPlayerPositionButton"] = Toggle,   // the same
             ["TitleSaveSlot.tutorialButton"] = Toggle, ["TitleSaveSlot.abandonMissionButton"] = Toggle,
             ["GraphicsOptionsController.toggleShadowsToggle"] = Toggle, ["GraphicsOptionsController.togglePostProcessingToggle"] = Toggle,
             ["GraphicsOptionsController.toggleFastForwardEffectToggle"] = Toggle, ["GraphicsOptionsController.runInBackgroundToggle"] = Toggle,
