@@ -181,6 +181,7 @@ namespace Host
             ["MapController.freeLookInteractor"] = Interactor,
             ["MerchantActor.capsuleCollider"] = new (string, object)[] { ("isTrigger", true) },   // the mouse's and the squad's interactors meet the merchant (its OnTriggerEnter)
             ["MapController.hierarchyInteractor"] = new (string, object)[] { ("includeTaskPointColliders", true) },   // the adversary hierarchy's ranks
+            ["AdversaryHierarchyChatterPopup.textRevealAnimator"] = new (string, object)[] { ("text", new OwnersPart("phraseText")) },   // the chatter popup reveals its phrase
             ["GameController.mapController"] = new (string, object)[] { ("collisionAvoidanceDisableSqrDistance", float.MaxValue) },
             // the map editor's scaler and its walker, as the map's
             ["MapEditorController.mapScaler"] = new (string, object)[] { ("baseScale", 1f) },
@@ -277,14 +278,20 @@ namespace Host
                     if (f.FieldType == typeof(Peltetix.SRRW.ObjectPool) && f.GetValue(c) is Peltetix.SRRW.ObjectPool pool) yield return pool;
         }
 
-        // The settings of an owner's part (an engine part's property too: a collider's isTrigger).
+        // The settings of an owner's part (an engine part's property too: a collider's isTrigger; another of the owner's parts).
         static void Set(Component owner, FieldInfo field, Component part)
         {
             if (Settings.TryGetValue(owner.GetType().Name + "." + field.Name, out var settings))
-                foreach (var (name, value) in settings)
+                foreach (var (name, setting) in settings)
+                {
+                    var value = setting is OwnersPart p ? owner.GetType().GetField(p.Field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner) : setting;
                     if (part.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) is FieldInfo f) f.SetValue(part, value);
                     else part.GetType().GetProperty(name).SetValue(part, value);
+                }
         }
+
+        /// <summary>A setting that is a reference to another of the owner's parts (its field).</summary>
+        record OwnersPart(string Field);
 
         static IEnumerable<(FieldInfo field, Component part)> Serialized(Component c)
         {

@@ -32,12 +32,15 @@ public class HierarchyViewTests
         (bool)typeof(MapController).GetMethod("HasAdversaryActor", Private).Invoke(map, new object[] { adversary })
             ? (Component)typeof(MapController).GetMethod("GetAdversaryActor", Private).Invoke(map, new object[] { adversary }) : null;
 
-    // The chatter popup: its speaker and words, read on until it closes.
+    // The chatter popup: its speaker and words, read on until it closes (the first confirm completes its words).
     static (string name, string phrase) ReadChatter(MapController map)
     {
         var popup = Field<Component>(map, "hierarchyChatterPopup");
         Assert.True(Until(() => popup.gameObject.activeSelf));
         var said = (Field<TextMeshProUGUI>(popup, "nameText").text, Field<TextMeshProUGUI>(popup, "phraseText").text);
+        Frames(18);   // 0.3 s in: its words are still being revealed (0.05 s a character), a confirm completes them
+        StandIn.PressAction("UIConfirm");
+        Assert.False(Play.Until(() => !popup.gameObject.activeSelf, 60));   // and the popup stays
         Assert.True(Until(() => { StandIn.PressAction("UIConfirm"); return !popup.gameObject.activeSelf; }, 60));
         return said;
     }
