@@ -35,8 +35,16 @@ namespace Host
             var selected = EventSystem.current?.currentSelectedGameObject;
             EventSystem.current?.SetSelectedGameObject(go.GetComponent<UnityEngine.UI.Selectable>() is { interactable: true } ? go : null);
             var handlers = go.GetComponents<IPointerClickHandler>();
-            foreach (var h in handlers) h.OnPointerClick(new PointerEventData(EventSystem.current));
+            Execute(handlers, h => h.OnPointerClick(new PointerEventData(EventSystem.current)));
             return handlers.Length > 0 || selected != EventSystem.current?.currentSelectedGameObject;
+        }
+
+        // as Unity's event system (ExecuteEvents) calls a handler: an exception it throws is logged and the game goes on
+        static void Execute<T>(IEnumerable<T> handlers, System.Action<T> call)
+        {
+            foreach (var h in handlers)
+                try { call(h); }
+                catch (System.Exception e) { Debug.LogException(e); }
         }
 
         static GameObject pointed;
@@ -48,8 +56,8 @@ namespace Host
             var go = Find(path);
             if (go == null) return false;
             var data = new PointerEventData(EventSystem.current);
-            if (pointed && pointed != go) foreach (var h in pointed.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
-            if (pointed != go) foreach (var h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+            if (pointed && pointed != go) Execute(pointed.GetComponents<IPointerExitHandler>(), h => h.OnPointerExit(data));
+            if (pointed != go) Execute(go.GetComponents<IPointerEnterHandler>(), h => h.OnPointerEnter(data));
             pointed = go;
             for (var t = go.transform; t != null; t = t.parent)
                 if (t.GetComponentInChildren<Camera>() is Camera camera)

@@ -32,6 +32,12 @@ namespace Host
             ("GameMenuUnitDetailsPanel.equipmentSlots", 2, false), ("SquadUnitSelectedArea.slotPositions", 3, false),
         };
         static readonly string[] Stage = Enum.GetNames(typeof(Peltetix.SRRW.Engine.Combat.Position));
+        // places whose holder is one of their owner's parts (by place: that part's field): the combat targeting's world-space cells sit
+        // in its world-space button group, which finds them among its children (the cell the mouse points at is its highlighted one)
+        static readonly Dictionary<string, string> Holders = new Dictionary<string, string>
+        {
+            ["CombatPositionTargetingController.worldSpacePositionControllers"] = "worldSpaceButtonGroup",
+        };
 
         // panels the scenes save shown, that no controller shows, by type or as a type's part (the MissionSelection scene's planet
         // map; a unit's stat bars in its cells and panels, with their health bar: they show the shield and armor bars; the Game
@@ -47,11 +53,14 @@ namespace Host
                     if (f.GetValue(c) is IList { Count: > 0 }) continue;
                     var type = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.GetGenericArguments()[0];
                     var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type));
-                    var holder = new GameObject(f.Name).transform;
+                    var holder = Holders.TryGetValue(place, out var part) ? ((Component)c.GetType().GetField(part, Fields).GetValue(c)).transform : new GameObject().transform;
+                    holder.name = f.Name;
                     holder.SetParent(c.transform, false);
                     Add(list, holder, type, count, stage);
                     StandIn.Wire(new[] { holder.gameObject });   // a place carrying a part is wired as the scene's parts are; a button takes mouse clicks
                     foreach (var button in holder.GetComponentsInChildren<NavigableButton>(true)) button.acceptStandardMouseEvents = true;
+                    if (part != null)   // a group holding the places: a place's own buttons (a cell's cancel button) are none of its positions
+                        foreach (var button in holder.GetComponentsInChildren<NavigableButton>(true).Where(b => !list.Contains(b))) button.excludeFromGroups = true;
                     f.SetValue(c, f.FieldType.IsArray ? list.GetType().GetMethod("ToArray").Invoke(list, null) : list);
                 }
             foreach (var c in roots.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)))

@@ -79,6 +79,25 @@ public class CombatScreenTests
         Assert.True(combat.Combat.IsPlayerRetreating());
     }
 
+    // Issue 20: the mouse over an enemy's target cell while a hero picks its target, then the inspection button held: that enemy's info.
+    [Fact]
+    public void PointingAtAnEnemyThenHoldingInspectShowsThatEnemy()
+    {
+        var combat = Engage(out _);
+        var list = Field<CombatPowerPanelController>(combat, "combatPowerPanelController").PowerList;
+        Assert.True(Host.Commands.Click(StandIn.PathOf(list.gameObject) + "/buttonGroup/powersLeftColumnRoot/powerCellTemplate(Clone)#2"));
+        var targets = Field<List<CombatPositionTargetingCellController>>(combat.CombatPositionTargetingController, "worldSpacePositionControllers");
+        Assert.True(Host.Commands.Point(StandIn.PathOf(targets[(int)Combat.Position.Z2].gameObject)));
+        StandIn.HoldAction(CombatInputListener.ENGAGE_UNIT_INSPECTION_MODE);
+        Frames(30);
+        Assert.Equal("UnitInfoSubstate", Substate(combat));
+        Assert.Same(combat.Combat.GetUnitAtPosition(Combat.Position.Z2), Field<object>(combat, "lastInspectedUnit"));
+        Assert.Contains("combatPowerPanelControllerFlipped/unitDescriptionPanel/unitNameText: Grunt Imperial", Screen());
+        StandIn.ReleaseAction(CombatInputListener.ENGAGE_UNIT_INSPECTION_MODE);
+        Frames(2);
+        Assert.Equal("SelectTargetSubstate", Substate(combat));
+    }
+
     [Fact]
     public void VictoryClosesTheCombatScreenAndTheMapGoesOnWithThePostCombatEvent()
     {
