@@ -98,6 +98,25 @@ public class CombatScreenTests
         Assert.Equal("SelectTargetSubstate", Substate(combat));
     }
 
+    // The beacon's fight against the captain: his chatter ("Crush them!") opens the round over the combat; a click on its popup's
+    // button closes it, as a mouse does, and the first hero is asked for a power (issue 20).
+    [Fact]
+    public void TheCaptainsChatterOpeningTheRoundTakesAClick()
+    {
+        var controller = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
+        var game = controller.Game;
+        game.PerformTask(game.PlayerSquad.CurrentMap.FindTask("task_beacon"));
+        Frames(30);
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();   // Attack
+        var popup = Field<AdversaryChatterEventPopup>(controller.EventController, "adversaryChatterEventPopup");
+        Assert.True(Until(() => { Play.CloseTutorial(controller); return popup.gameObject.activeSelf; }, 1200));
+        Assert.Contains("adversaryChatterEventPopup/phraseText: Crush them!", Screen());
+        Frames(60);
+        Click(Field<NavigableButton>(popup, "mouseInputButton"));
+        Assert.True(Until(() => !popup.gameObject.activeSelf));
+        Assert.True(Until(() => Substate(controller.CombatController) == "SelectActionSubstate"));
+    }
+
     [Fact]
     public void VictoryClosesTheCombatScreenAndTheMapGoesOnWithThePostCombatEvent()
     {
@@ -135,5 +154,17 @@ public class CombatScreenTests
         Frames(60);
         Assert.Equal("GameMenuHiddenState", State(menu));
         Assert.Equal("SelectActionSubstate", Substate(combat));
+        // abandoned in combat (a loss), then on the map: the game's exception in the Yes button's handler (GameResults: the patrol
+        // has no adversary) is logged, as Unity's event system does, and the game goes on (issue 20)
+        var yes = Field<NavigableButton>(Field<GameMenuView>(menu, "view").SystemDialog, "leftButton");
+        foreach (var context in new[] { "combat", "map" })
+        {
+            StandIn.PressAction("UIMenu");
+            Frames(60);
+            Click(top.AbandonMissionButton);
+            Frames(30);
+            Click(yes);
+            Assert.True(Until(() => !controller.Game.IsInCombat() && controller.MapController.CurrentStateName.EndsWith("OpenedMapState"), 1200), context);
+        }
     }
 }
