@@ -53,7 +53,7 @@ namespace Host
                 foreach (var owner in part.GetComponents<MonoBehaviour>()) GroupButtons(owner);
                 foreach (var (field, p) in Serialized(part)) Set(part, field, p);   // a supplied prefab's settings (the merchant actor's trigger)
                 SceneContents.Fill(new[] { part.gameObject });   // what the scene files hold, a button's visibility panel on itself
-                if (part is NavigableButton button) button.acceptStandardMouseEvents = true;   // a PC build: a pooled button takes mouse clicks too
+                foreach (var button in part.GetComponentsInChildren<NavigableButton>(true)) button.acceptStandardMouseEvents = true;   // a PC build: a pooled button (and the buttons it holds) takes mouse clicks too
                 if (part is NavigableButton && part.transform.parent?.GetComponentInParent<NavigableButtonGroup>() is NavigableButtonGroup group && group.isActiveAndEnabled) group.RefreshButtonList();
             };
             var gc = Find("GameController");

@@ -130,9 +130,9 @@ public class BaseTests
         var game = Base();
         game.ChangePlayerResources("prestige", 5);
         var map = Building(game, "cave");
-        Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_focus").SelectUnlockButton();
+        Play.Click(Play.Field<NavigableButton>(Cell<MetaPurchaseUnlockPanelCell>(map, c => c.MetaPurchasedUnlockData?.id == "mpu_focus"), "unlockButton"));   // the mouse on a pooled cell's button
         Host.Program.Frames(300);
-        Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus").SelectActivateButton(true);
+        Play.Click(Play.Field<NavigableButton>(Cell<SquadPerkActivatePanelCell>(map, c => c.SquadPerkData?.id == "sp_focus"), "activateButton"));
         Host.Program.Frames(300);
         Assert.Equal("sp_focus", game.GetActiveSquadPerk("cave")?.id);
         game.SetDifficulty(game.GetDifficulty("normal"));
@@ -243,10 +243,10 @@ public class BaseTests
         var map = Building(game, "armory", 120);
         var cells = map.GetComponentsInChildren<ArmoryUnlockCell>(true).Where(c => c.MetaPurchasedUnlockData != null).ToList();
         var rifle = cells.Single(c => c.MetaPurchasedUnlockData.id == "mpu_rifle");
-        void Buy(ArmoryUnlockCell cell)
+        void Buy(ArmoryUnlockCell cell)   // each cell shown: the mouse clicks its Purchase button
         {
             cell.Highlight(true);
-            ((NavigableButton)typeof(ArmoryUnlockCell).GetField("purchaseButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cell)).Select(true);
+            Play.Click(Play.Field<NavigableButton>(cell, "purchaseButton"));
             Host.Program.Frames(200);
         }
         Buy(rifle);

@@ -90,15 +90,17 @@ namespace UnityEngine
         }
 
         // A component this one most likely points at: an engine component of that type on its own object (or a game one
-        // that its type requires), or a game behaviour of exactly that type on an ancestor (a view pointing back at its owner).
+        // that its type requires), or a game behaviour of exactly that type on an ancestor (a view pointing back at its owner;
+        // in a supplied prefab, one inside that prefab: a prefab's references cannot leave it).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
             bool required = c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.types.Contains(type));
             var own = !IsController(type) || required ? c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x)) : null;
             if (own || !IsController(type)) return own;
-            for (var t = c.transform.parent; t != null; t = t.parent)
+            for (var t = c.transform; t != suppliedRoot && t.parent != null;)
             {
+                t = t.parent;
                 var found = t.gameObject.components.FirstOrDefault(x => x.GetType() == type);
                 if (found) return found;
             }
@@ -113,18 +115,22 @@ namespace UnityEngine
         /// <summary>Set by the host: lays out a supplied part as its scene's prefab holds it (as the scene builder does a scene).</summary>
         public static Action<Component> SuppliedLayout;
 
+        [ThreadStatic] static Transform suppliedRoot;   // the supplied prefab being wired: its references stay inside it, as a prefab file's do
+
         internal static Component Supply(GameObject go, Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) return null;
             Component c;
+            var outer = suppliedRoot;
             suspended++;
             try
             {
+                suppliedRoot = go.transform;
                 c = AddComponent(go, type);
                 WireFields(c, c, 1, new Dictionary<Type, Component>(), new HashSet<object>(ReferenceEqualityComparer.Instance));
                 SuppliedLayout?.Invoke(c);
             }
-            finally { suspended--; }
+            finally { suppliedRoot = outer; suspended--; }
             if (c is MonoBehaviour mb && suspended == 0 && go.activeInHierarchy) Awaken(mb);   // on an object in play it is awake, as the prefab's own would be
             return c;
         }
