@@ -91,21 +91,27 @@ namespace UnityEngine
 
         // A component this one most likely points at: an engine component of that type on its own object (or a game one
         // that its type requires), or a game behaviour of exactly that type on an ancestor (a view pointing back at its owner;
-        // in a supplied prefab, one inside that prefab: a prefab's references cannot leave it).
+        // beyond a supplied part's root, only one that holds that root: a pool's owner, its template).
         static Component Existing(Component c, Type type)
         {
             if (type == typeof(GameObject) || typeof(Transform).IsAssignableFrom(type)) return null;
             bool required = c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.types.Contains(type));
             var own = !IsController(type) || required ? c.gameObject.components.FirstOrDefault(x => x != c && type.IsInstanceOfType(x)) : null;
             if (own || !IsController(type)) return own;
-            for (var t = c.transform; t != suppliedRoot && t.parent != null;)
+            bool beyond = false;
+            for (var t = c.transform; t.parent != null; t = t.parent)
             {
-                t = t.parent;
-                var found = t.gameObject.components.FirstOrDefault(x => x.GetType() == type);
-                if (found) return found;
+                beyond |= t == suppliedRoot;
+                var found = t.parent.gameObject.components.FirstOrDefault(x => x.GetType() == type);
+                if (found && (!beyond || Holds(found, suppliedRoot, 0))) return found;
             }
             return null;
         }
+
+        // Whether a serialized field of owner (or of a serializable object in one: a pool) references that object or a part on it.
+        static bool Holds(object owner, Transform root, int depth) => SerializedFields.Fields(owner.GetType()).Any(f => f.GetValue(owner) is object v
+            && (v is Object o ? o == root || o == root.gameObject || o is Component k && k && k.transform == root
+                : depth == 0 && !(v is string) && !v.GetType().IsValueType && SerializedFields.ElementType(v.GetType()) == null && Holds(v, root, 1)));
 
         // A behaviour's collider or rigidbody is on its own object: a body moves the object it is on, and a collider's
         // trigger messages reach the scripts of its own object.
@@ -115,7 +121,7 @@ namespace UnityEngine
         /// <summary>Set by the host: lays out a supplied part as its scene's prefab holds it (as the scene builder does a scene).</summary>
         public static Action<Component> SuppliedLayout;
 
-        [ThreadStatic] static Transform suppliedRoot;   // the supplied prefab being wired: its references stay inside it, as a prefab file's do
+        [ThreadStatic] static Transform suppliedRoot;   // the supplied part being wired (Existing: what it may point back at)
 
         internal static Component Supply(GameObject go, Type type)
         {
