@@ -169,7 +169,10 @@ namespace Host
             ["GraphicsOptionsController.showLetterboxArtToggle"] = Toggle, ["GameplayOptionsController.alwaysFastForwardInCombatToggle"] = Toggle,
             ["GameplayOptionsController.alwaysRunOnMapToggle"] = Toggle, ["GameplayOptionsController.instantCampingAnimationsToggle"] = Toggle,
             ["GameplayOptionsController.suppressMapChatterToggle"] = Toggle, ["GameplayOptionsController.disableGamepadToggle"] = Toggle,
+            ["GameplayOptionsController.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 6) },   // its five toggles on together, and a slider's button as it is pressed
             ["SquadUnitSelector.buttonGroup"] = new (string, object)[] { ("maxSimultaneousSelections", 3), ("maxSelectionsBehaviour", NavigableButtonGroup.MultipleSelectionMode.NoNewSelectionsAtMax) },
+            // the camp's heroes: a click is an action (target the card's hero, or view his hand); the camp reads no selection back, so a click on the hero just targeted counts
+            ["CamaraderieUnitTargetingController.buttonGroup"] = new (string, object)[] { ("autoDeselectButtons", true) },
             // the map: its scaler's base scale; the player's squad (and the base's squad leader) walks (forces, curves, its body's drag; a door's path at the pace
             // those give, 3000 / 5 world units a second) and, like the mouse's
             // interactor, meets doors, task points and squads (the hierarchy's, its ranks' points); the mouse steers straight at its target (the maps here hold no terrain)

@@ -46,9 +46,9 @@ public class MissionSelectTests
     }
 
     // The MissionSelection scene as the rebel base leaves for it (GameController.TransitionToMissionSelectionScene): pick a
-    // planet, play a card at the camp, leave the camp early, and the Game scene opens on the planet's mission with the
-    // post-camp event, then the map, where the campsite is walked to. Each tutorial the scenes raise shows in
-    // turn and is closed as its close button does.
+    // planet, play a card at the camp on another hero, click him (his hand), leave the camp early, and the Game scene
+    // opens on the planet's mission with the post-camp event, then the map, where the campsite is walked to. Each
+    // tutorial the scenes raise shows in turn and is closed as its close button does.
     [Fact]
     public void TheSceneLeadsFromThePlanetThroughTheCampToTheMissionsMap()
     {
@@ -69,9 +69,13 @@ public class MissionSelectTests
         Assert.Equal("CamaraderieUnitSelectedState", Play.State(camp));
         Play.Click(camp.View.UnitHandPanel.CurrentCards.First(c => c.Card.Name == "Bandage"));
         Host.Program.Frames(60);
-        Play.Click(Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit == camp.CurrentHand.Unit));
+        var other = Object.FindObjectsOfType<CamaraderieUnitTargetingCell>().First(c => c.gameObject.activeInHierarchy && c.Unit != camp.CurrentHand.Unit);
+        Play.Click(other);
         Host.Program.Frames(300);
         Assert.Equal(2, game.CurrentCamaraderieGame.PointsRemaining);
+        Play.Click(other);   // the hero just bandaged: a click shows his hand
+        Host.Program.Frames(60);
+        Assert.Same(other.Unit, camp.CurrentHand.Unit);
         StandIn.PressAction("UIBack");
         Host.Program.Frames(60);
         Assert.Equal("CamaraderieExitEarlyState", Play.State(camp));

@@ -134,16 +134,20 @@ public class TitleTests
     }
 
     [Fact]
-    public void AGraphicsToggleClickedTwiceIsOffAndUntouchedSlidersKeepTheirValues()
+    public void AGraphicsToggleClickedTwiceIsOffGameplayTogglesKeepTheirOwnStateAndUntouchedSlidersKeepTheirValues()
     {
         OpenOptionsTab(true, "graphicsOptionsButton");
         var shadows = Field<NavigableButton>(Field<GraphicsOptionsController>(Options, "graphicsOptionsController"), "toggleShadowsToggle");
         Assert.True(shadows.IsSelected);
         Click(shadows);
         Assert.False(shadows.IsSelected);
+        Click(Field<NavigableButton>(Options, "gameplayOptionsButton"));
+        Frames(30);
+        foreach (var toggle in new[] { "alwaysRunOnMapToggle", "suppressMapChatterToggle" }) Click(Field<NavigableButton>(Options.GameplayOptionsController, toggle));
         StandIn.PressAction("UIBack");
         Frames(60);
         Assert.False(PlayerProfile.GetToggleShadows());
+        Assert.True(PlayerProfile.GetAlwaysRunOnMap() && PlayerProfile.GetSuppressMapChatter());   // both on: one does not turn the other off
         Assert.Equal((60, 0), (PlayerProfile.GetTargetFramerate(), PlayerProfile.GetVsyncCount()));
     }
 
