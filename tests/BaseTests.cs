@@ -157,6 +157,9 @@ public class BaseTests
         Host.Program.Frames(60);
         map.GetComponentInChildren<DialoguePopup>(true).SelectConfirm();
         Assert.True(Play.Until(() => State(map) is MapController.RebelBaseMapState), "the welcome stays");
+        Assert.True(Host.Commands.Point("GameController/MapController/mapAssetContainer/rebel_base_v1/rb/hierarchy"));   // the mouse on it: its name
+        Host.Program.Frames(15);
+        Assert.Contains("mapBuildingPanel/buildingName: Hierarchy\n", Play.Screen());
         Play.ClickOnMap("GameController/MapController/mapAssetContainer/rebel_base_v1/rb/hierarchy");
         Assert.True(Play.Until(() => State(map) is MapController.AdversaryHierarchyState), "the leader does not walk into the hierarchy building");
     }
@@ -222,7 +225,8 @@ public class BaseTests
             Host.Program.Frames(1);
             Click(view.UnitInfoPanel.ToggleShowPowersButton);
         }
-        Click(view.HeroPerkSelectPanel.ContinueButton);   // their starting perks, then the difficulty
+        Assert.Contains("template/nameText: Combat Training\n", Play.Screen());   // their starting perks (a perk's group), then the difficulty
+        Click(view.HeroPerkSelectPanel.ContinueButton);
         Click(view.DifficultySelectPanel.GetComponentsInChildren<NavigableButton>().Single(b => b.buttonText.text == "Hard"));
         Click(view.DifficultySelectPanel.ConfirmButton);
         Host.Program.Frames(600);
