@@ -96,6 +96,7 @@ namespace Host
             ["GameMenuTopMenuButtons.abandonMissionButton"] = "gameMenuAbandonMission",
             ["GameMenuTopMenuButtons.exitGameButton"] = "gameMenuExitGame",
             ["GameMenuTopMenuButtons.pcExitToDesktopButton"] = "gameMenuPCExitToDesktop",
+            ["CombatController.combatRetreatPanel"] = "combatRetreatPanelTitle",
         };
 
         /// <summary>The scenes' slider ranges (minValue, maxValue), by owner type and field: the volumes are in decibels.</summary>

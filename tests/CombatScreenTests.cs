@@ -58,7 +58,7 @@ public class CombatScreenTests
     }
 
     [Fact]
-    public void EngagingThePatrolOpensTheCombatScreenWhereClickedPowersResolveInTheRound()
+    public void EngagingThePatrolOpensTheCombatScreenWhereClickedPowersResolveInTheRoundAndTheRetreatLeavesIt()
     {
         var combat = Engage(out var controller);
         var grunt = combat.Combat.GetUnitAtPosition(Combat.Position.Z1);
@@ -74,9 +74,19 @@ public class CombatScreenTests
         Assert.Equal(1f, controller.WorldController.FastForwardingTimeScale);
         Assert.True(Until(() => Substate(combat) == "SelectActionSubstate", 4200));   // the next round asks again
         Assert.Equal(1, combat.Combat.Time.Rounds);
+        var credits = controller.Game.GetResourceType("credits");
+        int before = controller.Game.PlayerResources[credits];
         StandIn.PressAction(CombatInputListener.SIGNAL_PLAYER_RETREAT);   // past the warmup the squad pays and retreats
         Frames(1);
         Assert.True(combat.Combat.IsPlayerRetreating());
+        Assert.Equal(before - 10, controller.Game.PlayerResources[credits]);   // retreatCost: credits 10
+        StandIn.HoldAction("FastForward");
+        Assert.True(Until(() => Substate(combat) == "EndingRetreatSubstate", 6000));   // retreatTurns (2) rounds on: the retreat panel
+        StandIn.ReleaseAction("FastForward");
+        Assert.Equal(3, combat.Combat.Time.Rounds);
+        Click(Field<CombatRetreatController>(combat, "combatRetreatPanel").CloseButton);
+        Assert.True(Until(() => State(combat) == "DisconnectedState"));   // its close goes back to the map
+        Assert.False(controller.Game.IsInCombat());
     }
 
     [Fact]
