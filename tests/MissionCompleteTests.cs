@@ -7,7 +7,7 @@ using Xunit;
 public class MissionCompleteTests
 {
     [Fact]
-    public void AWonMissionRewardsThePlayerAndEndsForMissionSelection()
+    public void AWonTutorialRewardsThePlayerAndItsPlanetIsWonForTheNextPlanetSet()
     {
         var game = Play.NewGame();
         var map = Play.OpenMap(game);
@@ -17,21 +17,27 @@ public class MissionCompleteTests
 
         mission.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.MissionSuccess, mission.State);
-        // the mission's success event first: its popup's option picked, as EventController's DefaultEventPopupOption does
+        // the mission's success event first: its popup's option picked, as EventController's DefaultEventPopupOption does; it
+        // pays the won tutorial's rewards and wins its planet (a won mission with no next mission could only end in an error)
         Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
+        Assert.Equal(Mission.MissionState.PlanetSuccess, mission.State);
         Assert.Null(game.ActiveMission);
         // the cache's 15 credits; the mission's rw_mission (tech 10, progress 10, insight 2); rw_objective's 5 DNA for the cache
-        // objective and again as the bonus for all objectives: a hero's first level-up (job 28)
-        Assert.Equal("credits=75, tech=10, progress=10, insight=2, dna=10", game.PlayerResources.ToString());
+        // objective and again as the bonus for all objectives: a hero's first level-up (job 28), then none left for another's;
+        // the planet's success gives back the squad's spent focus
+        Assert.Equal("credits=75, tech=10, progress=10, insight=2, dna=10, focus=1", game.PlayerResources.ToString());
         var wolf = game.PlayerSquad.GetUnitByID("hero_wolf");
         Assert.Equal(game.GetResourceCostForUnitLevelUp(wolf)[game.SkillResourceType], game.PlayerResources[game.SkillResourceType]);
         Assert.True(game.PurchaseUnitLevelUp(wolf));
+        Assert.False(game.PurchaseUnitLevelUp(game.PlayerSquad.GetUnitByID("hero_bear")));
 
-        // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection as no mission is active
+        // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection's planet selection: the next planet set
         Assert.True(game.CanEndMission());
         game.EndMission();
         Assert.Null(game.PlayerSquad.CurrentMap);
         Assert.False(game.InRebelBase);
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
+        Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
     }
 
     [Fact]

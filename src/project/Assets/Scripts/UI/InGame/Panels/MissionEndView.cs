@@ -128,7 +128,7 @@ namespace Peltetix.SRRW.UI
             intelText.text = Tools.GetPooledStringFromInt(GameResults.TotalIntel);
             techText.text = Tools.GetPooledStringFromInt(GameResults.TotalTech);
             creditsText.text = Tools.GetPooledStringFromInt(GameResults.TotalCredits);
-            enemiesKilledText.text = Tools.GetPooledStringFromInt(GameResults.TotalAdversariesKilled);
+            enemiesKilledText.text = Tools.GetPooledStringFromInt(GameResults.TotalEnemiesKilled);
             adversariesKilledText.text = Tools.GetPooledStringFromInt(GameResults.TotalAdversariesKilled);
             behemothsKilledText.text = Tools.GetPooledStringFromInt(GameResults.TotalBehemothsKilled);
         }
