@@ -41,6 +41,18 @@ public class MissionCompleteTests
     }
 
     [Fact]
+    public void AWonMissionOnTheLastPlanetSetWinsTheGame()
+    {
+        var game = Play.NewMission("pl_outpost");   // ps_main: no next planet set
+        var mission = game.ActiveMission;
+        mission.TriggerMissionSuccess();
+        Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());   // its success event, ev_final_success
+        Assert.Equal(Mission.MissionState.GameSuccess, mission.State);   // MissionCompleteController: score card, then RestartRebellion
+        Assert.Null(game.ActiveMission);
+        Assert.True(game.IsGameOver());
+    }
+
+    [Fact]
     public void TheMapsMissionCompleteButtonEndsTheMissionOnceItsLogicAllowsIt()
     {
         var game = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState").Game;
@@ -68,11 +80,14 @@ public class MissionCompleteTests
     {
         var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
         var game = playing.Game;
+        game.EnemiesKilledDuringRun = 2;   // as a combat counts its kills; no adversary among them
         game.ActiveMission.TriggerMissionFail();
 
         int frame = 0;
-        var restarted = Play.FramesUntil("Game", c => { if (++frame % 30 == 0) Player(c); return c != playing && c.MapController.CurrentStateName == "RebelBaseCanteenState"; });
+        string killed = null;   // the score card's enemies-killed line
+        var restarted = Play.FramesUntil("Game", c => { if (string.IsNullOrEmpty(killed)) killed = Play.Field<TMPro.TMP_Text>(Play.Field<object>(c.MissionCompleteController, "view"), "enemiesKilledText").text; if (++frame % 30 == 0) Player(c); return c != playing && c.MapController.CurrentStateName == "RebelBaseCanteenState"; });
         Assert.NotNull(restarted); // MissionCompleteController: score card, the defeat cascade, GameController.RestartRebellion, the Game scene again
+        Assert.Equal("2", killed);
         Assert.Same(game, restarted.Game);
         Assert.Equal(2, game.RebellionCount);
         Assert.True(game.InRebelBase);
