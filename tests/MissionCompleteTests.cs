@@ -46,7 +46,7 @@ public class MissionCompleteTests
         var game = Play.NewMission("pl_outpost");   // ps_main: no next planet set
         var mission = game.ActiveMission;
         mission.TriggerMissionSuccess();
-        Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());   // its success event, ev_final_success
+        Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());   // its success event, ev_game_success
         Assert.Equal(Mission.MissionState.GameSuccess, mission.State);   // MissionCompleteController: score card, then RestartRebellion
         Assert.Null(game.ActiveMission);
         Assert.True(game.IsGameOver());
