@@ -22,10 +22,10 @@ public class MissionCompleteTests
         Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
         Assert.Equal(Mission.MissionState.PlanetSuccess, mission.State);
         Assert.Null(game.ActiveMission);
-        // the cache's 15 credits; the mission's rw_mission (tech 10, progress 10, insight 2); rw_objective's 5 DNA for the cache
-        // objective and again as the bonus for all objectives: a hero's first level-up (job 28), then none left for another's;
+        // the cache's 15 credits and its objective's 5 DNA (taken with it); the success option's rw_mission (tech 10, progress 10,
+        // insight 2) and the beacon objective's 5 DNA: a hero's first level-up (job 28), then none left for another's;
         // the planet's success gives back the squad's spent focus
-        Assert.Equal("credits=75, tech=10, progress=10, insight=2, dna=10, focus=1", game.PlayerResources.ToString());
+        Assert.Equal("credits=75, dna=10, tech=10, progress=10, insight=2, focus=1", game.PlayerResources.ToString());
         var wolf = game.PlayerSquad.GetUnitByID("hero_wolf");
         Assert.Equal(game.GetResourceCostForUnitLevelUp(wolf)[game.SkillResourceType], game.PlayerResources[game.SkillResourceType]);
         Assert.True(game.PurchaseUnitLevelUp(wolf));
