@@ -7,7 +7,7 @@ using Xunit;
 public class MissionCompleteTests
 {
     [Fact]
-    public void AWonMissionRewardsThePlayerAndEndsForMissionSelection()
+    public void AWonTutorialRewardsThePlayerAndItsPlanetIsWonForTheNextPlanetSet()
     {
         var game = Play.NewGame();
         var map = Play.OpenMap(game);
@@ -17,21 +17,39 @@ public class MissionCompleteTests
 
         mission.TriggerMissionSuccess();
         Assert.Equal(Mission.MissionState.MissionSuccess, mission.State);
-        // the mission's success event first: its popup's option picked, as EventController's DefaultEventPopupOption does
+        // the mission's success event first: its popup's option picked, as EventController's DefaultEventPopupOption does; it
+        // pays the won tutorial's rewards and wins its planet (a won mission with no next mission could only end in an error)
         Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());
+        Assert.Equal(Mission.MissionState.PlanetSuccess, mission.State);
         Assert.Null(game.ActiveMission);
-        // the cache's 15 credits; the mission's rw_mission (tech 10, progress 10, insight 2); rw_objective's 5 DNA for the cache
-        // objective and again as the bonus for all objectives: a hero's first level-up (job 28)
-        Assert.Equal("credits=75, tech=10, progress=10, insight=2, dna=10", game.PlayerResources.ToString());
+        // the cache's 15 credits and its objective's 5 DNA (taken with it); the success option's rw_mission (tech 10, progress 10,
+        // insight 2) and the beacon objective's 5 DNA: a hero's first level-up (job 28), then none left for another's;
+        // the planet's success gives back the squad's spent focus
+        Assert.Equal("credits=75, dna=10, tech=10, progress=10, insight=2, focus=1", game.PlayerResources.ToString());
         var wolf = game.PlayerSquad.GetUnitByID("hero_wolf");
         Assert.Equal(game.GetResourceCostForUnitLevelUp(wolf)[game.SkillResourceType], game.PlayerResources[game.SkillResourceType]);
         Assert.True(game.PurchaseUnitLevelUp(wolf));
+        Assert.False(game.PurchaseUnitLevelUp(game.PlayerSquad.GetUnitByID("hero_bear")));
 
-        // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection as no mission is active
+        // MissionCompleteController's ExitPlanet: end the mission, then MissionSelection's planet selection: the next planet set
         Assert.True(game.CanEndMission());
         game.EndMission();
         Assert.Null(game.PlayerSquad.CurrentMap);
         Assert.False(game.InRebelBase);
+        Assert.Equal("ps_main", game.CurrentPlanetSet.ID);
+        Assert.Null(game.CurrentPlanetSet.SelectedPlanet);
+    }
+
+    [Fact]
+    public void AWonMissionOnTheLastPlanetSetWinsTheGame()
+    {
+        var game = Play.NewMission("pl_outpost");   // ps_main: no next planet set
+        var mission = game.ActiveMission;
+        mission.TriggerMissionSuccess();
+        Assert.True(game.EventDirector.ActiveEvent.EventOptions[0].Select());   // its success event, ev_game_success
+        Assert.Equal(Mission.MissionState.GameSuccess, mission.State);   // MissionCompleteController: score card, then RestartRebellion
+        Assert.Null(game.ActiveMission);
+        Assert.True(game.IsGameOver());
     }
 
     [Fact]
@@ -62,11 +80,14 @@ public class MissionCompleteTests
     {
         var playing = Play.StartFromTitle(GameController.NewGameType.Tutorial, c => c.MapController.CurrentStateName == "OpenedMapState");
         var game = playing.Game;
+        game.EnemiesKilledDuringRun = 2;   // as a combat counts its kills; no adversary among them
         game.ActiveMission.TriggerMissionFail();
 
         int frame = 0;
-        var restarted = Play.FramesUntil("Game", c => { if (++frame % 30 == 0) Player(c); return c != playing && c.MapController.CurrentStateName == "RebelBaseCanteenState"; });
+        string killed = null;   // the score card's enemies-killed line
+        var restarted = Play.FramesUntil("Game", c => { if (string.IsNullOrEmpty(killed)) killed = Play.Field<TMPro.TMP_Text>(Play.Field<object>(c.MissionCompleteController, "view"), "enemiesKilledText").text; if (++frame % 30 == 0) Player(c); return c != playing && c.MapController.CurrentStateName == "RebelBaseCanteenState"; });
         Assert.NotNull(restarted); // MissionCompleteController: score card, the defeat cascade, GameController.RestartRebellion, the Game scene again
+        Assert.Equal("2", killed);
         Assert.Same(game, restarted.Game);
         Assert.Equal(2, game.RebellionCount);
         Assert.True(game.InRebelBase);
