@@ -164,17 +164,28 @@ public class CombatScreenTests
         Frames(60);
         Assert.Equal("GameMenuHiddenState", State(menu));
         Assert.Equal("SelectActionSubstate", Substate(combat));
-        // abandoned in combat (a loss), then on the map: the game's exception in the Yes button's handler (GameResults: the patrol
-        // has no adversary) is logged, as Unity's event system does, and the game goes on (issue 20)
-        var yes = Field<NavigableButton>(Field<GameMenuView>(menu, "view").SystemDialog, "leftButton");
+    }
+
+    [Fact]
+    public void AFightAbandonedToThePatrolThenTheMissionAbandonedOnTheMapShowsTheFailScoreCard()
+    {
+        Engage(out var controller);
+        var view = Field<GameMenuView>(controller.GameMenuController, "view");
+        var yes = Field<NavigableButton>(view.SystemDialog, "leftButton");
+        // abandoned in combat: a loss, the patrol (no adversary) the player's killer squad, the map back; then on the map: the
+        // mission fails, its score card with no adversary on it (issue 25)
         foreach (var context in new[] { "combat", "map" })
         {
             StandIn.PressAction("UIMenu");
             Frames(60);
-            Click(top.AbandonMissionButton);
+            Click(view.TopMenuButtons.AbandonMissionButton);
             Frames(30);
             Click(yes);
             Assert.True(Until(() => !controller.Game.IsInCombat() && controller.MapController.CurrentStateName.EndsWith("OpenedMapState"), 1200), context);
         }
+        Assert.True(Until(() => State(controller.MissionCompleteController) == "MissionCompleteScreenScoreCardState"));
+        var card = Field<MissionEndView>(controller.MissionCompleteController, "view");
+        Assert.Null(card.GameResults.FailedAdversary);
+        Assert.False(Field<GameObject>(card, "adversaryRoot").activeSelf);
     }
 }

@@ -74,7 +74,7 @@ namespace Peltetix.SRRW.Engine {
 
             if(!victory && enemySquad != null && enemySquad.CurrentMap == game.PlayerSquad.CurrentMap) {
                 this.failedPlanet = game.CurrentPlanetSet.SelectedPlanet.PlanetData;
-                this.failedAdversary = new AdversaryInfo(enemySquad.Adversary as Adversary.Adversary, enemySquad.AdversaryUnit);
+                if(enemySquad.Adversary != null) this.failedAdversary = new AdversaryInfo(enemySquad.Adversary as Adversary.Adversary, enemySquad.AdversaryUnit);
             }
             
         }
