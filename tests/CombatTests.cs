@@ -167,6 +167,23 @@ public class CombatTests
     }
 
     [Fact]
+    public void AnEnemyHitThatPassesAHerosShieldsTakesHealth()
+    {
+        var combat = Start(out _);
+        var wolf = combat.GetUnitAtPosition(Position.A1);
+        wolf.Unit.CurrentShield = 0;
+        wolf.Unit.CurrentHealth = 90; // the grunts go for the lowest health
+
+        var bite = RunUntil(combat, e => e is ExecutePowerEvent x && x.powerExecution.power.Power.Power.ID == "pw_bite", u => null);
+        Assert.Equal(wolf, ((ExecutePowerEvent)bite).powerExecution.target);
+        combat.ProcessCombatEvent(bite);
+
+        // pw_bite: 170-190% of the grunt's damage 10, the round's first hit on him +25% (first strike): 21.25-23.75, 20 held by the armor.
+        Assert.Equal(20, wolf.Unit.CurrentArmor);
+        Assert.InRange(wolf.Unit.CurrentHealth, 86, 89);
+    }
+
+    [Fact]
     public void AHostileEffectLandsOnlyThroughShieldAndArmorThenTicksUntilItExpires()
     {
         var combat = Start(out _);
