@@ -100,6 +100,59 @@ public class HierarchyTests
         Assert.True(captain.Revealed);
     }
 
+    // The heroes' attacks (slash, shoot) on the first enemy in reach, the adversary last, until the combat ends.
+    static void Fight(Combat combat)
+    {
+        while (!combat.Finished)
+        {
+            var ev = combat.GetNextCombatEvent();
+            if (ev is ScheduleUnitsEvent s && s.team == combat.PlayerTeam)
+                foreach (var unit in s.units.Where(u => u.State == CombatUnit.UnitState.Ready))
+                {
+                    var target = (from p in unit.Powers where p.Power.Power.ID is "pw_slash" or "pw_shoot"
+                                  from e in combat.EnemyTeam.Units.OrderBy(e => e.Unit == e.Unit.Squad?.AdversaryUnit)
+                                  from g in p.GetValidTargets() where e.State != CombatUnit.UnitState.Dead && g.Contains(e.Position)
+                                  select (p, g)).First();
+                    target.p.Schedule(target.g);
+                }
+            combat.ProcessCombatEvent(ev);
+        }
+    }
+
+    [Fact]
+    public void AdversaryWhoRetreatedFromTheTutorialFightsHisNextFightToTheDeathAndTheHierarchyShowsIt()
+    {
+        var game = Play.NewGame();
+        var map = Play.OpenMap(game);
+        game.PerformTask(map.FindTask("task_beacon"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
+        var combat = game.ActiveCombat;
+        var captain = At(game, "rank_captain");
+        foreach (var enemy in combat.EnemyTeam.Units) { enemy.Unit.CurrentShield = 0; enemy.Unit.CurrentArmor = 0; enemy.Unit.CurrentHealth = 1; }
+        captain.GetCurrentSquad(true).AdversaryUnit.CurrentHealth = 60; // wounded past the retreat threshold: he retreats (job 19)
+        Fight(combat);
+        Assert.True(combat.EnemyTeam.HasUnitRetreated);
+        Assert.True(captain.HasBadge("badge_unyielding")); // m_tutorial's adversaryRetreatBadges: his retreat threshold +100
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+
+        game.StartCombatAgainst(captain.GetCurrentSquad(), null, null); // met again (the forest's beacon), wounded as before
+        combat = game.ActiveCombat;
+        foreach (var enemy in combat.EnemyTeam.Units) { enemy.Unit.CurrentShield = 0; enemy.Unit.CurrentArmor = 0; }
+        captain.GetCurrentSquad(true).AdversaryUnit.CurrentHealth = 60;
+        Fight(combat);
+        Assert.Equal(ResultType.Victory, combat.Result);
+        Assert.False(combat.EnemyTeam.HasUnitRetreated);
+        game.BeginEndingCombat();
+        game.FinishEndingCombat();
+        Assert.True(captain.Killed);
+        Assert.Equal(1, game.AdversariesKilledDuringRun); // the score card's adversaries killed
+        Assert.Equal(CascadeType.Death, game.AdversaryHierarchy.PendingCascade); // WorldController.ExitCombat shows the hierarchy
+        var deltas = Hierarchy(game).Cascade(out _);
+        Assert.Equal(new[] { "Kill rank_captain Avenge me..." }, deltas.Select(Describe)); // his rank's death chatter
+        Assert.Null(game.AdversaryHierarchy.GetRank("rank_captain").Adversary);
+    }
+
     [Fact]
     public void EventsWaitUntilThePendingCascadeHasBeenShown()
     {
