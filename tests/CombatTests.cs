@@ -25,7 +25,7 @@ public class CombatTests
 
     // Processes the combat's events as the combat screen does until `stop` is next: when the player is asked
     // to schedule, each ready hero uses the power `choose` gives it on the target's position, or waits.
-    static CombatEvent RunUntil(Combat combat, Func<CombatEvent, bool> stop, Func<CombatUnit, (CombatUnitPower power, CombatUnit target)?> choose)
+    internal static CombatEvent RunUntil(Combat combat, Func<CombatEvent, bool> stop, Func<CombatUnit, (CombatUnitPower power, CombatUnit target)?> choose)
     {
         for (int i = 0; i < 500; i++)
         {

@@ -101,23 +101,11 @@ public class HierarchyTests
     }
 
     // The heroes' attacks (slash, shoot) on the first enemy in reach, the adversary last, until the combat ends.
-    static void Fight(Combat combat)
-    {
-        while (!combat.Finished)
-        {
-            var ev = combat.GetNextCombatEvent();
-            if (ev is ScheduleUnitsEvent s && s.team == combat.PlayerTeam)
-                foreach (var unit in s.units.Where(u => u.State == CombatUnit.UnitState.Ready))
-                {
-                    var target = (from p in unit.Powers where p.Power.Power.ID is "pw_slash" or "pw_shoot"
-                                  from e in combat.EnemyTeam.Units.OrderBy(e => e.Unit == e.Unit.Squad?.AdversaryUnit)
-                                  from g in p.GetValidTargets() where e.State != CombatUnit.UnitState.Dead && g.Contains(e.Position)
-                                  select (p, g)).First();
-                    target.p.Schedule(target.g);
-                }
-            combat.ProcessCombatEvent(ev);
-        }
-    }
+    static void Fight(Combat combat) => CombatTests.RunUntil(combat, e => combat.Finished, unit =>
+        (from p in unit.Powers where p.Power.Power.ID is "pw_slash" or "pw_shoot"
+         from e in combat.EnemyTeam.Units.OrderBy(e => e.Unit == e.Unit.Squad?.AdversaryUnit)
+         where e.State != CombatUnit.UnitState.Dead && p.GetValidTargets().Any(g => g.Contains(e.Position))
+         select (p, e)).First());
 
     [Fact]
     public void AdversaryWhoRetreatedFromTheTutorialFightsHisNextFightToTheDeathAndTheHierarchyShowsIt()
