@@ -259,7 +259,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
                         CheckTrackerComplete(tracker);
                     }
                     else if (maneuver.PlayerPower2 == powerExecution.power.Power && 
-                             (!maneuver.ManeuverData.playerPowersInSequence || maneuver.PlayerPower1 != null) &&
+                             (!maneuver.ManeuverData.playerPowersInSequence || tracker.PlayerPower1Execution != null) &&
                              tracker.PlayerPower2Execution == null)
                     {
                         tracker.RegisterPlayerPower2(powerExecution, results);
