@@ -10,6 +10,7 @@ namespace Peltetix.SRRW.Data
         private string loadName;
         private Action<SpriteAnimationAsset> loadCallback;
         private bool delayedLoad; // Indicates that a load was requested while inactive
+        private Coroutine loadRoutine;
 
         public static void Load(GameObject gameObject, string name, Action<SpriteAnimationAsset> callback)
         {
@@ -47,14 +48,18 @@ namespace Peltetix.SRRW.Data
             if (loaded && loadName == name && loadCallback == callback && currentAssetHandle.Status == AsyncOperationStatus.Succeeded)
             {
                 loadCallback?.Invoke(currentAssetHandle.Result);
+                return;
             }
             loadName = name;
             loadCallback = callback;
             if (active)
             {
                 delayedLoad = false;
-                StopCoroutine("LoadCoroutine");
-                StartCoroutine(LoadCoroutine(callback));
+                if (loadRoutine != null)
+                {
+                    StopCoroutine(loadRoutine);
+                }
+                loadRoutine = StartCoroutine(LoadCoroutine(callback));
             }
         }
 
