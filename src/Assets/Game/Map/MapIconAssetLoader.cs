@@ -19,6 +19,7 @@ namespace Peltetix.SRRW.Data
 		string loadName;
 		System.Action<MapIconAsset> loadCallback;
 		bool delayedLoad;
+		Coroutine loadCoroutine;
 
 		public void Load(string name, System.Action<MapIconAsset> callback) {
 			if (destroyed) return;
@@ -26,14 +27,15 @@ namespace Peltetix.SRRW.Data
 
 			if (loaded && loadName == name && loadCallback == callback && currentAssetHandle.Status == AsyncOperationStatus.Succeeded) {
 				loadCallback(currentAssetHandle.Result);
+				return;
 			}
 
 			loadName = name;
 			loadCallback = callback;
 			if (active) {
 				delayedLoad = false;
-				StopCoroutine("LoadCoroutine");
-				StartCoroutine(LoadCoroutine(callback));
+				if (loadCoroutine != null) StopCoroutine(loadCoroutine);
+				loadCoroutine = StartCoroutine(LoadCoroutine(callback));
 			}
 		}
 
