@@ -21,6 +21,7 @@ namespace Peltetix.SRRW.Data
 		Engine.Map.MapArea loadMapArea;
 		System.Action<Engine.Map.MapArea, ParticleSystem> loadCallback;
 		bool delayedLoad;
+		Coroutine loadRoutine;
 
 		public void Load(string name, Engine.Map.MapArea mapArea, System.Action<Engine.Map.MapArea, ParticleSystem> callback) {
 			if (destroyed) return;
@@ -42,8 +43,8 @@ namespace Peltetix.SRRW.Data
 
 			if (active) {
 				delayedLoad = false;
-				StopCoroutine("LoadCoroutine");
-				StartCoroutine(LoadCoroutine(mapArea, callback));
+				if (loadRoutine != null) StopCoroutine(loadRoutine);
+				loadRoutine = StartCoroutine(LoadCoroutine(mapArea, callback));
 			}
 		}
 
