@@ -165,6 +165,7 @@ namespace Peltetix.SRRW.UI
             {
                 isReinforcements = true;
                 reinforcementsMissionTrigger = areaTask.GetMissionTriggerWithUITag(UITags.REINFORCEMENTS);
+                activeTask = areaTask.LayerTask != null ? areaTask.LayerTask : areaTask;
             }
             else
             {
@@ -322,6 +323,7 @@ namespace Peltetix.SRRW.UI
 
             if (areaTask.LayerTask != null)
             {
+                blockedTaskRoot.SetActive(true);
                 blockedTaskNameText.text = string.Format(Game.GetUIString("mapTaskInfoPanelBlockedTaskName"), areaTask.Label);
             }
 
