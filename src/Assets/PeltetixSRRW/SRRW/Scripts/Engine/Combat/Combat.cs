@@ -74,7 +74,7 @@ namespace Peltetix.SRRW.Engine
                 /// defense
                 totalDamage *= 1f - target.Unit.Defense * 0.01f;
                 /// critical damage
-                criticalDamage = (criticalDamage * (totalDamage / sourceDamage));
+                float criticalShare = criticalDamage / sourceDamage;
                 float energyDamage = 0;
                 if (target.Unit.EnergyType != null)
                 {
@@ -225,7 +225,7 @@ namespace Peltetix.SRRW.Engine
                 }
                 /// health
                 float targetHealthDamage = totalDamage * (1f + healthDamageModifierPercent * 0.01f) * (1f - target.Unit.HealthDefense * 0.01f);
-                criticalDamage = (targetHealthDamage + targetTotalArmorDamage + targetShieldDamage) * criticalDamage / sourceDamage;
+                criticalDamage = (targetHealthDamage + targetTotalArmorDamage + targetShieldDamage) * criticalShare;
                 return targetHealthDamage;// combined health damage
             }
             /// <summary>
