@@ -532,11 +532,22 @@ namespace Peltetix.SRRW.UI
             yield return ScreenTransitionController.FadeToLoadingScreenIn(0.5f);
             
             PrepareSaveForLoading(filename);
-            LoadGameAsync(gameData, mapMetaData, abandonCurrentMission);
+            var loadTask = Task.Run(() => LoadGameSync(gameData, mapMetaData, abandonCurrentMission));
 
-            while (pendingGame == null)
+            while (!loadTask.IsCompleted)
             {
                 yield return null;
+            }
+
+            if (loadTask.IsFaulted || pendingGame == null)
+            {
+                if (loadTask.Exception != null)
+                {
+                    Debug.LogException(loadTask.Exception);
+                }
+
+                TransitionToTitleScene(false, true);
+                yield break;
             }
 
             TransitionToAppropriateScene();
