@@ -205,7 +205,7 @@ namespace Peltetix.SRRW.UI
                     combatController.inputListener.DisableMouseCycleActions = false;
 
                     CombatUnit anotherUnitInCombo = null;
-                    if (unit.CurrentPowerExecution != null)
+                    if (unit != null && unit.CurrentPowerExecution != null)
                     {
                         anotherUnitInCombo = unit.CurrentPowerExecution.GetOtherUnitInCombo(unit);
                     }
@@ -214,7 +214,10 @@ namespace Peltetix.SRRW.UI
                     
                     combatController.combatHUDController.ShowAllFieldHUDs(false);
                     combatController.combatHUDController.HighlightAllCornerHUDs(false);
-                    combatController.combatHUDController.HighlightCornerHUD(true, unit);
+                    if (unit != null)
+                    {
+                        combatController.combatHUDController.HighlightCornerHUD(true, unit);
+                    }
                     
                     requiredTargetingTypeOutline = UnitActor.OutlineType.None;
                     
