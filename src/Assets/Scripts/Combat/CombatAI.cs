@@ -55,7 +55,7 @@ namespace Peltetix.SRRW.Engine {
             private bool SelectAction(string[] actions, out string action) {
                 selectableActions.Clear();
                 selectableActions.AddRange(actions);
-                selectableActions.RemoveAll((id) => { return !Game.HasUnitCombatAction(id); });
+                selectableActions.RemoveAll((id) => { int weight; return !int.TryParse(id, out weight) && !Game.HasUnitCombatAction(id); });
 
                 if(selectableActions.Count == 0) {
                     action = null;
