@@ -7,7 +7,9 @@ namespace Peltetix.SRRW.Engine {
         public class CombatPowerExecution : GameElement {
             public Combat combat { get; private set; }
             public CombatUnitPower power { get; private set; }
-            public CombatUnitPower comboLink { get; private set; }
+            public CombatUnitPower comboLink { get { if(comboLinkNotLoaded) { comboLinkNotLoaded = false; loadedComboLink = power.FindComboLink(); } return loadedComboLink; } private set { loadedComboLink = value; } }
+            private CombatUnitPower loadedComboLink;
+            private bool comboLinkNotLoaded;
 
             public CombatUnit target { get; private set; }
             public CombatTime scheduleTime { get; private set; }
@@ -58,6 +60,7 @@ namespace Peltetix.SRRW.Engine {
                 this.isVulnerabilityFollowUp = combatPowerExecutionSave.LoadIsVulnerabilityFollowUp();
                 this.tetheredEffects = combatPowerExecutionSave.LoadTetheredEffects();
                 this.preExecutionEventTriggered = combatPowerExecutionSave.LoadPreExecutionEventTriggered();
+                this.comboLinkNotLoaded = this.power != null && this.power.Power.IsComboPower; // found once the combat is loaded
             }
 
             public override void Save(SRRWGameSave.GameElementSave save) {
