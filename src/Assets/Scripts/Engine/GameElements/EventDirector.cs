@@ -532,7 +532,7 @@ namespace Peltetix.SRRW.Engine
                         rightAdversary: eventStage.RightAdversary,
                         leftCutsceneUnits: eventStage.LeftCutsceneUnits,
                         rightCutsceneUnits: eventStage.RightCutsceneUnits);
-                    TriggerEvent(followupEvent);
+                    eventQueue.Enqueue(followupEvent, (int)followupEvent.Priority);
                 }
 
                 if (eventOption.EventOptionData.timeCost > 0)
@@ -604,10 +604,10 @@ namespace Peltetix.SRRW.Engine
                                 Game.PlayerSquad.HealAbsolute(eventStage.EventStageData.healGroupAmount);
                                 break;
                             case EventStage.HealingContext.Armor:
-                                Game.PlayerSquad.HealAbsolute(eventStage.EventStageData.healGroupAmount);
+                                Game.PlayerSquad.RepairArmor(eventStage.EventStageData.healGroupAmount);
                                 break;
                             case EventStage.HealingContext.Shields:
-                                Game.PlayerSquad.HealAbsolute(eventStage.EventStageData.healGroupAmount);
+                                Game.PlayerSquad.GainShields(eventStage.EventStageData.healGroupAmount);
                                 break;
                         }
 
