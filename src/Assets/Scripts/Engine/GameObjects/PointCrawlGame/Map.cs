@@ -1233,7 +1233,7 @@ namespace Peltetix.SRRW.Engine
 					case MapTask.TaskType.Door:
 						return this.MapDoor.MapArea;
 					case MapTask.TaskType.Layer:
-						return this.MapParentTask.MapArea;
+						return this.MapParentTask.GetArea();
 				}
 				return null;
 			}
