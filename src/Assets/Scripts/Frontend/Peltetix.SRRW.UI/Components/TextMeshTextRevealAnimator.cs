@@ -69,7 +69,9 @@ namespace Peltetix.SRRW.UI
             // stop coroutines
             this.StopAllCoroutines();
             // hide text at 0
-            this.text.maxVisibleCharacters = 0;
+            if (this.mode == RevealMode.CharacterReveal) { this.text.maxVisibleCharacters = 0; }
+            else if (this.mode == RevealMode.WordReveal) { this.text.maxVisibleWords = 0; }
+            else if (this.mode == RevealMode.LineReveal) { this.text.maxVisibleLines = 0; }
             // flag data
             this.IsAnimating = false;
         }
