@@ -38,6 +38,8 @@ namespace Peltetix.SRRW.UI
 
 			if ( unit == null || referenceUnit == null )
 			{
+				ShowCellOccupiedObjects(false);
+				emptyCellRoot.SetActive(true);
 				return;
 			}
 
