@@ -280,11 +280,11 @@ namespace Peltetix.SRRW.UI
             if (armorDelta == null)
                 return;
 
-            if (doShow && amount != 0)
+            if (armorBar != null && doShow && amount != 0)
             {
                 armorBar.SetVisible(true);
             }
-            else
+            else if (armorBar != null)
             {
                 armorBar.SetVisible(armorBar.CurrentHealth > 0);
             }
