@@ -442,6 +442,7 @@ namespace Peltetix.SRRW.UI
             CurrentDisplayedRound = roundToShow;
             roundText.text = Tools.GetPooledStringFromInt(CurrentDisplayedRound + 1);
             DisableAllExecutingPortraits();
+            executingPortraits.Clear();
 
             bool previousRoundExists = roundToShow > CurrentRound;
             bool nextRoundExists = false;
