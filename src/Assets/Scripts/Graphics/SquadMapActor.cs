@@ -231,6 +231,9 @@ namespace Peltetix.SRRW.Graphics
 
         previousMagnitude = totalMagnitude;
       }
+
+      if(factor >= 1f && lerpPath.Count > 0)
+        Position = lerpPath[lerpPath.Count - 1];
     }
 
     public void EnableCollider(bool doEnable)
