@@ -684,7 +684,10 @@ namespace Peltetix.SRRW.UI
                     {
                         if (doorTask != null)
                         {
-                            mapController.Game.PerformTask(doorTask);
+                            if (mapController.Game.CanPlayerPerformTask(doorTask))
+                            {
+                                mapController.Game.PerformTask(doorTask);
+                            }
                         }
                         else
                         {
