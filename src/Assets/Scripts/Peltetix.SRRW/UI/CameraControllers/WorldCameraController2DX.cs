@@ -113,6 +113,12 @@ namespace Peltetix.SRRW.UI
         {
             Init();
             
+            if (dof != null)
+            {
+                dof.focusDistance.value = startingDOFDistance;
+                dof = null;
+            }
+            
             postProcessingComponent.m_Profile = profile;
             CacheDepthOfFieldComponent();
         }
