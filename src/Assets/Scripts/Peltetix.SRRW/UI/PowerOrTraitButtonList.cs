@@ -46,7 +46,7 @@ namespace Peltetix.SRRW.UI
             if(!isInitialized) Init();
 
             this.powers = powers;
-            traits.Clear();
+            traits = new Engine.GameElementCollection<Engine.UnitTrait>(null);
 
             EnableAllCells(false);
             foreach(Peltetix.SRRW.Engine.UnitPower power in powers)
@@ -63,7 +63,7 @@ namespace Peltetix.SRRW.UI
         {
             if(!isInitialized) Init();
             
-            powers.Clear();
+            powers = new List<Peltetix.SRRW.Engine.UnitPower>();
             this.traits = traits;
 
             EnableAllCells(false);
