@@ -423,7 +423,7 @@ namespace Peltetix.SRRW.UI
                     if (combatController.inputListener.CurrentInputScheme != GameInputScheme.KeyboardMouse
                         && !combatController.inputListener.IsInspectUnitsButtonDown)
                     {
-                        OnBack();
+                        OnDismissDetails();
                         return;
                     }
 
