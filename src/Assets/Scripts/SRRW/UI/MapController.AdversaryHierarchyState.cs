@@ -414,7 +414,7 @@ namespace Peltetix.SRRW.UI
 
             private void OnViewAdversaryButtonSelected(NavigableButton button, bool isSelected)
             {
-                if (isSelected && mapController.hierarchyRankInfoPanel.Rank.Adversary.Revealed)
+                if (isSelected && mapController.hierarchyRankInfoPanel.Rank.Adversary != null && mapController.hierarchyRankInfoPanel.Rank.Adversary.Revealed)
                 {
                     button?.Select(playSFX: false);
                     mapController.State = new AdversaryHierarchyUnitInfoState(mapController, mapController.hierarchyRankInfoPanel.Rank.Adversary, mapController.hierarchyRankInfoPanel.Transform.position, returnToRebelBase);
