@@ -1163,6 +1163,7 @@ namespace Peltetix.SRRW.UI
 
             public override void GoToOtherUnitDetailsState(CombatInteractionController controller, CombatUnit unit)
             {
+                controller.gameObject.SetActive(true);
                 PlayAnimation(AnimateToOtherUnitDetailsState(controller, unit));
             }
 
@@ -1440,6 +1441,7 @@ namespace Peltetix.SRRW.UI
                     controller.powerSelectionButtonPool.Get<CombatInteractionPowerSelectionButton>(controller.powers[i].ID).VisibilityControlPanel.SetVisible(false, 0f);
                 }
 
+                controller.ConfigurePowerPanel(power);
                 controller.TogglePowerNavigation(false);
 
                 IEnumerator animation = controller.AnimateInPowerTargeting(power);
@@ -1616,6 +1618,8 @@ namespace Peltetix.SRRW.UI
                 {
                     yield return animation.Current;
                 }
+
+                SetState(new ActiveUnitPowerTargetingState(controller, power, target));
             }
 
             public override void GoToOtherUnitPowerExecutionState(CombatInteractionController controller, CombatPowerExecution powerExecution)
