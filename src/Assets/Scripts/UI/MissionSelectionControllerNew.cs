@@ -5,6 +5,7 @@ using Peltetix.SRRW.Engine;
 using Peltetix.SRRW.Graphics;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -170,9 +171,9 @@ namespace Peltetix.SRRW.UI
 			Vector3 position = Vector3.zero;
 			if (spaceCoordinates != null && spaceCoordinates.Length >= 3)
 			{
-				float.TryParse(spaceCoordinates[0], out position.x);
-				float.TryParse(spaceCoordinates[1], out position.y);
-				float.TryParse(spaceCoordinates[2], out position.z);
+				float.TryParse(spaceCoordinates[0], NumberStyles.Float, CultureInfo.InvariantCulture, out position.x);
+				float.TryParse(spaceCoordinates[1], NumberStyles.Float, CultureInfo.InvariantCulture, out position.y);
+				float.TryParse(spaceCoordinates[2], NumberStyles.Float, CultureInfo.InvariantCulture, out position.z);
 			}
 			return position;
 		}
@@ -218,7 +219,6 @@ namespace Peltetix.SRRW.UI
 
 		private void BeginMission()
 		{
-			Game.BeginMission(Game.CurrentPlanetSet.SelectedPlanet.Missions[selectedMissionIndex]);
 			StartCoroutine(AnimateOutro());
 		}
 
