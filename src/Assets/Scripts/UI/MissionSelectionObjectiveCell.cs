@@ -72,6 +72,7 @@ namespace Peltetix.SRRW.UI
 						else
 						{
 							rewardImage.gameObject.SetActive(false);
+							rewardAmountText.gameObject.SetActive(false);
 							unitPortrait.gameObject.SetActive(false);
 						}
 					}
