@@ -213,6 +213,8 @@ namespace Peltetix.SRRW.UI
         {
             if (!this.isInitialized) this.Init();
 
+            if (this.FocalIndex < 0) return null;
+
             return this.items[this.FocalIndex];
         }
 
