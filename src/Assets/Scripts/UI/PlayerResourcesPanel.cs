@@ -161,7 +161,17 @@ namespace Peltetix.SRRW.UI
 
         private void UpdateRebellionResourceContainerState()
         {
-            rebellionResourcesContainer.SetActive(false);
+            bool anyRebellionVisible = false;
+            foreach (HudViewPlayerResourceCell cell in resourceCells.Values)
+            {
+                if (cell.ResourceType.GetUIType() != ResourceType.UIType.Core && cell.gameObject.activeSelf)
+                {
+                    anyRebellionVisible = true;
+                    break;
+                }
+            }
+
+            rebellionResourcesContainer.SetActive(anyRebellionVisible);
         }
 
         private void Game_OnPlayerResourcesChanged(ResourceCollection.ReadOnlyCollection delta, ResourceCollection.ReadOnlyCollection currentTotal)
