@@ -45,6 +45,10 @@ namespace Peltetix.SRRW.UI
                 if (this.isFadingOut)
                 {
                     this.volume.weight = this.fadeOutAnimationCurve.Evaluate(this.currentTime / this.fadeOutAnimationTime);
+                    if (this.currentTime >= this.fadeOutAnimationTime)
+                    {
+                        this.Stop();
+                    }
                 }
                 else
                 {
@@ -74,6 +78,7 @@ namespace Peltetix.SRRW.UI
         public void FadeOutAndStop()
         {
             this.isFadingOut = true;
+            this.IsStopped = false;
 
             this.currentTime = 0f;
         }
