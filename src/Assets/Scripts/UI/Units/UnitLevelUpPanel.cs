@@ -207,6 +207,7 @@ namespace Peltetix.SRRW.UI
             if (!isInitialized)
                 Init();
 
+            levelUpSequence.Kill();
             AnimationComplete();
         }
 
@@ -240,7 +241,7 @@ namespace Peltetix.SRRW.UI
             UnitClassData unitClass = Game.GetUnitClassDataForUnit(unit.id);
             recruitedUnitName.text = string.Format("{0} {1}", unit.GetLocalizedFirstName(Game), unit.GetLocalizedLastName(Game));
             recruitedUnitLevelText.text = Tools.GetPooledStringFromInt(unit.initialLevel);
-            recruitedUnitClassText.text = unitClass.GetLocalizedName(Game);
+            recruitedUnitClassText.text = unitClass != null ? unitClass.GetLocalizedName(Game) : string.Empty;
 
             recruitmentSequence = DOTween.Sequence();
 
