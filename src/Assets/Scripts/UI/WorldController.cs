@@ -814,7 +814,21 @@ namespace Peltetix.SRRW.UI
 
 			PlayEffectAnimation(unitActor, effectAnimationAsset);
 
+			yield return Tools.GetPooledWaitForSeconds(GetEffectAnimationDuration(effectAnimationAsset));
+
 			Addressables.Release(effectAnimationAsset);
+		}
+
+		private float GetEffectAnimationDuration(EffectAnimationAsset effectAnimationAsset)
+		{
+			float duration = 0f;
+			if (effectAnimationAsset.frontSpriteAnimation != null)
+				duration = Mathf.Max(duration, effectAnimationAsset.frontSpriteAnimation.frames.Count / effectAnimationAsset.frontSpriteAnimation.fps);
+			if (effectAnimationAsset.backSpriteAnimation != null)
+				duration = Mathf.Max(duration, effectAnimationAsset.backSpriteAnimation.frames.Count / effectAnimationAsset.backSpriteAnimation.fps);
+			if (effectAnimationAsset.timelineAnimation != null)
+				duration = Mathf.Max(duration, (float)effectAnimationAsset.timelineAnimation.duration);
+			return duration;
 		}
 
 		public void PlayEffectAnimation(UnitActor unitActor, EffectAnimationAsset effectAnimationAsset)
@@ -914,7 +928,7 @@ namespace Peltetix.SRRW.UI
 			StopPowerAnimation();
 			base.StopAllCoroutines(); // stop effects whose context is no longer valid
 
-			if (Game.PlayerSquad.IsSquadAlive
+			if (Game.IsPlayerSquadSet() && Game.PlayerSquad.IsSquadAlive
 			    && Game.ActiveMission != null
 			    && Game.ActiveMission.State == Mission.MissionState.Ongoing
 			    && !Game.IsMapTravelBlocked)
@@ -985,7 +999,7 @@ namespace Peltetix.SRRW.UI
 
 		public void SetUnitsInNormalCombatPositions()
 		{
-			for (int i = (int)Combat.Position.A1; i <= (int)Combat.Position.Z3; ++i)
+			for (int i = (int)Combat.Position.A1; i <= (int)Combat.Position.Y3; ++i)
 			{
 				Transform toIndex = unitPositions[i].transform;
 				// Move all units back to their fixed positions container
@@ -1071,7 +1085,7 @@ namespace Peltetix.SRRW.UI
 			}
 
 			int backRowMoved = 0;
-			for (Combat.Position i = Combat.Position.Z1; i <= Combat.Position.Z3; ++i)
+			for (Combat.Position i = Combat.Position.Z1; i <= Combat.Position.Y3; ++i)
 			{
 				if (MoveUnitActorToInterstitialPosition(unitIDs, i))
 				{
