@@ -337,7 +337,8 @@ namespace Peltetix.SRRW.Engine
 				{
 					if (power.Silenced) return false;
 					if (state != PowerState.Active) return false;
-					if (GetComboPartner().State != CombatUnit.UnitState.Ready) return false;
+					var comboPartner = GetComboPartner();
+					if (comboPartner == null || comboPartner.State != CombatUnit.UnitState.Ready) return false;
 					return (IsValidPosition() && HasValidTargets() && HasSufficientEnergy() && HasSufficientSquadFocus());
 				}
 				else
