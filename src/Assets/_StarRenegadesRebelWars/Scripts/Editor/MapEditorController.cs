@@ -164,10 +164,23 @@ namespace Peltetix.SRRW.Editor
                 yield return this.currentMapComposition.Load();
 
                 // load the customized lighting atmosphere
+                this.currentMapLighting = null;
+                this.customLightConfiguration = null;
                 if (this.CurrentMapAsset.mapLighting == null && this.CurrentMapAsset.lightConfiguration == null)
                 {
                     // use default lighting
                     this.currentMapLighting = Tools.AddChild<MapLighting>(this.mapAssetContainer, this.defaultMapLighting.gameObject, keepPrefabName: true);
+                }
+                else
+                {
+                    if (this.CurrentMapAsset.mapLighting != null)
+                    {
+                        this.currentMapLighting = Tools.AddChild<MapLighting>(this.mapAssetContainer, this.CurrentMapAsset.mapLighting.gameObject, keepPrefabName: true);
+                    }
+                    else if (this.CurrentMapAsset.lightConfiguration != null)
+                    {
+                        this.customLightConfiguration = Instantiate(this.CurrentMapAsset.lightConfiguration.gameObject, this.mapAssetContainer.transform);
+                    }
                 }
 
                 if (this.currentMapLighting != null)
