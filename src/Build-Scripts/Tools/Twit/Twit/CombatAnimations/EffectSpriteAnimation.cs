@@ -295,7 +295,7 @@ namespace Peltetix.SRRW.CombatAnimations
 				index = (int)(Math.Min(time / length * endIndex, endIndex - 1)) + startIndex - 1;
 			// the frame should play through once
 			else
-				index = (int)(Math.Floor(time / duration * endIndex)) + startIndex - 1;
+				index = (int)(Math.Min(Math.Floor(time / duration * endIndex), endIndex - 1)) + startIndex - 1;
 
 			// calculate the starting and ending positions
 			if (behaviour.move)
