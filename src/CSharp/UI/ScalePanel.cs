@@ -62,7 +62,7 @@ namespace Peltetix.SRRW.UI
             Vector3 endScale                     = visible ? Vector3.one : transitionOutToScale ;
             scaleRoot.localScale            = visible ? transitionInFromScale : Vector3.one;
 
-            scaleRoot.DOScale ( endScale , time );
+            scaleRoot.DOScale ( endScale , time ).OnComplete ( () => OnShowHideTweenComplete ( visible ) );
         }
         #endregion
         #region Overrides 
