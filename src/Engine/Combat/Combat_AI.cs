@@ -121,7 +121,7 @@ namespace Peltetix.SRRW.Engine
                             lastAction = action;
                             action = Game.GetUnitCombatAction(s);
                             AppendActionLog(actionLog, action);
-                            checkedActions.Add(action.id);
+                            if (action != null) checkedActions.Add(action.id);
                         }
                     }
 
@@ -156,7 +156,7 @@ namespace Peltetix.SRRW.Engine
                             lastAction = action;
                             action = Game.GetUnitCombatAction(s);
                             AppendActionLog(actionLog, action);
-                            checkedActions.Add(action.id);
+                            if (action != null) checkedActions.Add(action.id);
                         }
 
                         SetLastUnitAction(unit, action);
@@ -181,7 +181,7 @@ namespace Peltetix.SRRW.Engine
                             lastAction = action;
                             action = Game.GetUnitCombatAction(s);
                             AppendActionLog(actionLog, action);
-                            checkedActions.Add(action.id);
+                            if (action != null) checkedActions.Add(action.id);
                         }
 
 
@@ -207,7 +207,7 @@ namespace Peltetix.SRRW.Engine
                             lastAction = action;
                             action = Game.GetUnitCombatAction(action.ifCaptureHeroAction);
                             AppendActionLog(actionLog, action);
-                            checkedActions.Add(action.id);
+                            if (action != null) checkedActions.Add(action.id);
                         }
 
                         SetLastUnitAction(unit, action);
@@ -259,7 +259,7 @@ namespace Peltetix.SRRW.Engine
                                 lastAction = action;
                                 action = Game.GetUnitCombatAction(id);
                                 AppendActionLog(actionLog, action);
-                                usedActions.Add(action.id);
+                                if (action != null) usedActions.Add(action.id);
                             }
                             else
                                 break;
@@ -354,7 +354,7 @@ namespace Peltetix.SRRW.Engine
                     previousAction = action;
                     action = Game.GetUnitCombatAction(s);
                     AppendActionLog(log, action);
-                    checkedActions.Add(action.id);
+                    if (action != null) checkedActions.Add(action.id);
                 }
 
                 SetLastUnitAction(unit, action);
