@@ -105,7 +105,7 @@ namespace Peltetix.SRRW.Engine
         {
             // has to be at least 1 because in battle captureHero fires before we unlock the adversary
             int totalHeroes = capturedHeroIDs.Count + GetPlayerUnitList().Count;
-            if (totalHeroes >= Rules.maxCapturedHeroesAbsolute)
+            if (capturedHeroIDs.Count >= Rules.maxCapturedHeroesAbsolute)
             {
                 return false;
             }
