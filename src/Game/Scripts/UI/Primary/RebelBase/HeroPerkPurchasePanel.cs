@@ -213,7 +213,7 @@ namespace Peltetix.SRRW.UI {
 					var cellPerk = isMaxedOut ? perkList[highestPerkLevel] : perkList[nextHighestPerkLevel];
 
 					// only show the ones meta progression haven't purchased for us
-					if (showableHeroPerksByUnitClass[unitClassID].Contains(cellPerk))
+					if (showableHeroPerksByUnitClass.ContainsKey(unitClassID) && showableHeroPerksByUnitClass[unitClassID].Contains(cellPerk))
                     {
 						var cell = GetPooledCell();
 						cell.SetHeroPerkData(cellPerk);
