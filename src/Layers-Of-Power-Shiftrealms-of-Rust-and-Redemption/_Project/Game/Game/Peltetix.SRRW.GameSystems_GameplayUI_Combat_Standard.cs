@@ -589,7 +589,7 @@ namespace Peltetix.SRRW.UI
                 needsRefresh = true;
             }
 
-            if (needsRefresh)
+            if (needsRefresh && effectButtonGroup != null)
             {
                 effectButtonGroup.RefreshButtonList();
             }
@@ -1096,7 +1096,7 @@ namespace Peltetix.SRRW.UI
 
         private void UpdateMouseCancelPowerButtonState()
         {
-            mouseCancelPowerButton.SetVisible(allowShowingMouseCancelPowerButton && showMouseCancelPowerButtonOnHighlight && mouseButton.IsHighlighted);
+            mouseCancelPowerButton?.SetVisible(allowShowingMouseCancelPowerButton && showMouseCancelPowerButtonOnHighlight && mouseButton.IsHighlighted);
         }
 
         /// <summary>If this Portrait is right-clicked by a mouse, we direct commands 
