@@ -65,6 +65,9 @@ namespace Peltetix.SRRW.Graphics
 
                     base_t = required_t;
                 }
+
+                if (movementPoints.Count > 0)
+                    CachedTransform.localPosition = movementPoints[movementPoints.Count - 1];
             }
         }
     }
