@@ -312,7 +312,7 @@ namespace Peltetix.SRRW.UI
         {
           controller.GameController.TransitionToGameScene(1f);
         }
-        else
+        else if (isComingFromCamaraderieGame)
         {
           Debug.LogError("Something went wrong!");
           controller.GameController.RecoverFromError();
