@@ -268,7 +268,7 @@ namespace Peltetix.SRRW.Engine
 							}
 							break;
 						case BaseDialogueData.Condition.PreviousGameDefeatedByAdversary:
-							if (previousGameDefeatedByAdversary != null && !b.conditionContextIDs.Contains(previousGameDefeatedByAdversary.AdversaryData.unitClass))
+							if (previousGameDefeatedByAdversary == null || !b.conditionContextIDs.Contains(previousGameDefeatedByAdversary.AdversaryData.unitClass))
 							{
 								conditionsMet = false;
 							}
@@ -531,13 +531,13 @@ namespace Peltetix.SRRW.Engine
 
 		private void ApplySquadPerks()
 		{
+			foreach (var st in GetCurrentDifficulty().playerSquadTraits)
+			{
+				PlayerSquad.AddSquadTrait(st);
+			}
+
 			foreach (var sp in activeSquadPerks)
 			{
-				foreach (var st in GetCurrentDifficulty().playerSquadTraits)
-				{
-					PlayerSquad.AddSquadTrait(st);
-				}
-
 				foreach (var st in sp.Value.squadTraits)
 				{
 					PlayerSquad.AddSquadTrait(st);
