@@ -672,7 +672,7 @@ namespace Peltetix.SRRW.Engine
                 heroPerks.Add(heroPerkData);
                 AddHeroPerkTraits(heroPerkData);
             }
-            FinishChanges(true);
+            FinishChanges(false);
         }
 
         private void AddHeroPerkTraits(HeroPerkData heroPerkData)
