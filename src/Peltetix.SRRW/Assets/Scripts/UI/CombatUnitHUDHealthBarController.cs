@@ -117,7 +117,7 @@ namespace Peltetix.SRRW.UI
 
             if (slider != null)
             {
-                yield return slider.DOValue(previewCurrentHealth, time).WaitForCompletion();
+                yield return slider.DOValue(previewCurrentHealth / previewMaxHealth, time).WaitForCompletion();
             }
             else if (fillBar != null)
             {
