@@ -128,7 +128,13 @@ namespace Peltetix.SRRW.Engine {
         /// and restore them to the specified initial values.
         /// </summary>
         public void ResetResourcesForAbandonedMission(IGameContext context, ResourceCollection initialResources) {
-            foreach (var id in new List<string>(amounts.Keys)) {
+            var ids = new List<string>(amounts.Keys);
+            foreach (var initialId in initialResources.amounts.Keys) {
+                if (!amounts.ContainsKey(initialId)) {
+                    ids.Add(initialId);
+                }
+            }
+            foreach (var id in ids) {
                 var resourceType = context.Game.GetResourceType(id);
                 if (resourceType.ResourceTypeData.resetOnAbandonMission) {
                     this[id] = initialResources[id];
@@ -332,7 +338,8 @@ namespace Peltetix.SRRW.Engine {
 
             /// <inheritdoc/>
             public override bool Equals(object obj) {
-                return resourceCollection.Equals(obj);
+                var otherView = obj as ReadOnlyCollection;
+                return resourceCollection.Equals((object)otherView != null ? otherView.resourceCollection : obj);
             }
 
             /// <inheritdoc/>
