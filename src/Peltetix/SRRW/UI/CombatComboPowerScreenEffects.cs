@@ -42,7 +42,7 @@ namespace Peltetix.SRRW.UI
 			
 			foreach (ParticleSystem ps in particleSystems)
 			{
-				if (ps.IsAlive(true))
+				while (ps.IsAlive(true))
 					yield return null;
 			}
 
