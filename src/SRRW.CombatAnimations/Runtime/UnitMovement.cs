@@ -229,7 +229,7 @@ namespace Peltetix.SRRW.CombatAnimations
 
                         foreach (Graphics.UnitActor unitActor in behaviour.targetUnitActors)
                         {
-                            Vector3 targetLocalPosition = unitActor.CachedTransform.InverseTransformPoint(targetPosition);
+                            Vector3 targetLocalPosition = unitActor.CachedTransform.parent != null ? unitActor.CachedTransform.parent.InverseTransformPoint(targetPosition) : targetPosition;
 
                             targetLocalPosition += behaviour.vector;
                             targetLocalPosition += new Vector3(0, 0, -0.001f);
