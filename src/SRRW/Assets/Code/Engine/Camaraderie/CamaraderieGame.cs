@@ -33,6 +33,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie {
             hands = s.LoadHands();
             state = s.LoadState();
             postEventID = s.LoadPostEventID();
+            Load();
         }
 
         public override void Save(SRRWGameSave.GameElementSave save) {
