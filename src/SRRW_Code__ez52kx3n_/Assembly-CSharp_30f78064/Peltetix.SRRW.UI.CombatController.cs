@@ -398,7 +398,11 @@ namespace Peltetix.SRRW.UI {
     requiresInterstitial = executePowerEvent.RequiresInterstitial;
     isInstantAttack = executePowerEvent.powerExecution.power.Power.ExecutionTime == 0;
     bool blockUIAnnoucements = executePowerEvent.powerExecution.power.Power.Power.PowerData.blockUIExecutionAnnoucement;
-    combatController.StartCoroutine(ProcessCoroutine());
+    if (blockUIAnnoucements) {
+     combatController.StartCoroutine(ProcessCoroutine());
+    } else {
+     combatController.StartCoroutine(PrePowerExecuteCoroutine());
+    }
    }
 
    public override void Exit() {
