@@ -289,7 +289,10 @@ namespace Peltetix.SRRW.Graphics
             foreach (var light in daytimeLights)
             {
                 if (light == null)
+                {
+                    daytimeIntensities.Add(0f);
                     continue;
+                }
 
                 daytimeIntensities.Add(light.intensity);
             }
@@ -302,7 +305,10 @@ namespace Peltetix.SRRW.Graphics
             foreach (var light in nighttimeLights)
             {
                 if (light == null)
+                {
+                    nighttimeIntensities.Add(0f);
                     continue;
+                }
 
                 nighttimeIntensities.Add(light.intensity);
             }
