@@ -225,6 +225,7 @@ namespace Peltetix.SRRW.UI {
 
 
             Equipment = equipment;
+            EquipmentData = Equipment?.EquipmentData;
             IsNew = isNew;
             IsSlotTypeHighlighted = isSlotTypeHighlighted;
             UseAltSlotHighlight = useAltSlotHighlight;
