@@ -645,6 +645,11 @@ namespace Peltetix.SRRW.Graphics
                     SetEmissionMap(this.emissionMap);
                 }
             }
+
+            if (spriteRenderer.sharedMaterial.HasProperty(propertyBlockEmissionID) && materialPropertyEmissionColour != Color.black)
+            {
+                SetEmission(materialPropertyEmissionColour);
+            }
         }
 
         public enum DelayBehaviour
