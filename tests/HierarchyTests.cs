@@ -167,7 +167,7 @@ public class HierarchyTests
         game.ActiveMission.TriggerGameSuccess(); // the console's "runwin"
         Assert.Equal(CascadeType.Victory, hierarchy.PendingCascade);
         var deltas = hierarchy.Cascade(out var main);
-        Assert.Equal(new[] { "Kill rank_overlord", "Spawn rank_overlord", "Spawn rank_captain_2" }, deltas.Select(Describe));
+        Assert.Equal(new[] { "Kill rank_overlord", "Spawn rank_overlord", "Spawn rank_captain_2", "Chatter rank_captain_2 I rise!" }, deltas.Select(Describe));
         Assert.Equal("ev_game_success_base", deltas[0].Cutscene.EventStageData.id); // the rules' rebel base success event
         Assert.Same(overlord, deltas[0].Adversary);
         Assert.NotSame(overlord, main);

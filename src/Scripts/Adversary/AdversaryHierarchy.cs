@@ -55,14 +55,14 @@ namespace Peltetix.SRRW.Engine.Adversary {
         }
 
         public IEnumerable<Adversary> GetAllAdversariesWithRecentMissionBadges(string[] ids) {
-            foreach (AdversaryHierarchyRank rank in this.SearchForRanks((AdversaryHierarchyRank r) => {
+            foreach (AdversaryHierarchyRank rank in this.SearchForRanksFixed((AdversaryHierarchyRank r) => {
                 return r.Adversary != null && (r.Adversary as Adversary).HasRecentMissionBadges(ids);
             }, this.topRank)) {
                 yield return rank.Adversary as Adversary;
             }
         }
         public void ClearAllRecentMissionBadges() {
-            foreach (AdversaryHierarchyRank rank in this.SearchForRanks((AdversaryHierarchyRank r) => {
+            foreach (AdversaryHierarchyRank rank in this.SearchForRanksFixed((AdversaryHierarchyRank r) => {
                 return r.Adversary != null;
             }, this.topRank)) {
                 (rank.Adversary as Adversary).ClearRecentMissionBadges();
@@ -70,14 +70,14 @@ namespace Peltetix.SRRW.Engine.Adversary {
         }
 
         public IEnumerable<Adversary> GetAllAdversariesWithRecentPlanetBadges(string[] ids) {
-            foreach (AdversaryHierarchyRank rank in this.SearchForRanks((AdversaryHierarchyRank r) => {
+            foreach (AdversaryHierarchyRank rank in this.SearchForRanksFixed((AdversaryHierarchyRank r) => {
                 return r.Adversary != null && (r.Adversary as Adversary).HasRecentPlanetBadges(ids);
             }, this.topRank)) {
                 yield return rank.Adversary as Adversary;
             }
         }
         public void ClearAllRecentPlanetBadges() {
-            foreach (AdversaryHierarchyRank rank in this.SearchForRanks((AdversaryHierarchyRank r) => {
+            foreach (AdversaryHierarchyRank rank in this.SearchForRanksFixed((AdversaryHierarchyRank r) => {
                 return r.Adversary != null;
             }, this.topRank)) {
                 (rank.Adversary as Adversary).ClearRecentPlanetBadges();
@@ -202,7 +202,7 @@ namespace Peltetix.SRRW.Engine.Adversary {
 
         public void TriggerHeroAdversaryGeneration(Adversary adversary, int hierarchyValue) {
             List<AdversaryHierarchyRank> onscreenRanks = new List<AdversaryHierarchyRank>(
-            this.SearchForRanks((AdversaryHierarchyRank r) => r.Adversary != null && !r.Adversary.Revealed && !r.Offscreen, this.topRank));
+            this.SearchForRanksFixed((AdversaryHierarchyRank r) => r.Adversary != null && !r.Adversary.Revealed && !r.Offscreen, this.topRank));
             if (this.SpawnHeroAdversaryIntoRank(adversary, hierarchyValue, onscreenRanks)) return;
 
             List<AdversaryHierarchyRank> vacantRanks = new List<AdversaryHierarchyRank>(
@@ -249,7 +249,7 @@ namespace Peltetix.SRRW.Engine.Adversary {
 
             if (!legacyResetAllAdversarySquads) {
                 // Clear all adversary squads so that leveling effects can be applied to all adversaries
-                foreach (AdversaryHierarchyRank rank in this.SearchForRanks((r) => {
+                foreach (AdversaryHierarchyRank rank in this.SearchForRanksFixed((r) => {
                     return r.Adversary != null;
                 }, this.topRank)) {
                     (rank.Adversary as Adversary).ClearCurrentSquad();
@@ -507,7 +507,7 @@ namespace Peltetix.SRRW.Engine.Adversary {
             foreach (var subrank in rank.Subordinates) {
                 this.FillAllRanks(subrank as AdversaryHierarchyRank, deltas, out AdversaryHierarchyDelta subrankPromotion, context);
                 if (subrankPromotion != null) {
-                    if (highestPromotion == null || subrankPromotion.Other.HierarchyValue > highestPromotion.Other.HierarchyValue) subrankPromotion = highestPromotion;
+                    if (highestPromotion == null || subrankPromotion.Rank.HierarchyValue > highestPromotion.Rank.HierarchyValue) highestPromotion = subrankPromotion;
                 }
             }
 
