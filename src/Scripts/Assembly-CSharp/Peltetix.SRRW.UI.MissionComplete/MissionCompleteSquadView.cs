@@ -19,6 +19,8 @@ namespace Peltetix.SRRW.UI
         private Squad squad;
 
         private int currentUnitIndex;
+
+        private int configuredCount;
         
         protected override void Init()
         {
@@ -76,6 +78,8 @@ namespace Peltetix.SRRW.UI
 
             currentUnitIndex = 0;
 
+            configuredCount = count;
+
             DisableAllCells();
         }
 
@@ -92,7 +96,7 @@ namespace Peltetix.SRRW.UI
                 return false;
             }
 
-            if (currentUnitIndex >= cells.Count)
+            if (currentUnitIndex >= configuredCount)
             {
                 return false;
             }
@@ -111,7 +115,7 @@ namespace Peltetix.SRRW.UI
 
                 currentUnitIndex++;
 
-                if (currentUnitIndex >= cells.Count)
+                if (currentUnitIndex >= configuredCount)
                 {
                     return false;
                 }
