@@ -234,8 +234,8 @@ namespace Peltetix.SRRW.UI
                     float maxAttackDamage = Power.Unit.Damage * Power.DamageMax * 0.01f;
 
                     // The base damage needs to strip off the base damage to work properly
-                    float baseDamageBonus = minAttackDamage * Power.CriticalDamageBonusPercent - minAttackDamage;
-                    float maxAttackDamageBonus = maxAttackDamage * Power.CriticalDamageBonusPercent - maxAttackDamage;
+                    float baseDamageBonus = minAttackDamage * Power.CriticalDamageBonusPercent * 0.01f;
+                    float maxAttackDamageBonus = maxAttackDamage * Power.CriticalDamageBonusPercent * 0.01f;
 
                     // > 1 attack
                     if (Power.NumAttacks > 1)
@@ -644,7 +644,7 @@ namespace Peltetix.SRRW.UI
 
             Color energyColour = Color.white;
             if (Power.EnergyTargetType != null)
-                ColorUtility.TryParseHtmlString(Power.EnergyTargetType.colour, out energyColour);
+                if (!ColorUtility.TryParseHtmlString(Power.EnergyTargetType.colour, out energyColour)) energyColour = Color.white;
 
             // Gains
             if (energyGainSection != null)
