@@ -65,6 +65,12 @@ namespace Peltetix.SRRW.Data
 			}
 
 			Addressables.Release(locationHandle);
+			if (currentAssetHandle.IsValid())
+			{
+				yield return currentAssetHandle;
+				yield break;
+			}
+
 			var assetHandle = Addressables.LoadAssetAsync<TAsset>(address);
 			currentAssetHandle = assetHandle;
 			yield return assetHandle;
