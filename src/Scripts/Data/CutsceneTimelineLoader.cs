@@ -53,7 +53,7 @@ namespace Peltetix.SRRW.Data
 				var handle = LoadAddress(name, address);
 				yield return handle;
 
-				if (!handle.Current.IsValid())
+				if (!handle.Current.IsValid() || !(handle.Current.Result is TimelineAsset))
 					yield break;
 
 				loaded = true;
