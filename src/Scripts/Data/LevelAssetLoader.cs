@@ -17,6 +17,7 @@ namespace Peltetix.SRRW.Data
         string loadName;
         Action<LevelAsset> loadCallback;
         bool delayedLoad = false;
+        Coroutine loadRoutine;
 
         public static void Load(GameObject gameObject, string name, Action<LevelAsset> callback = null)
         {
@@ -67,8 +68,11 @@ namespace Peltetix.SRRW.Data
             if (active)
             {
                 delayedLoad = false;
-                StopCoroutine("LoadCoroutine");
-                StartCoroutine(LoadCoroutine(callback));
+                if (loadRoutine != null)
+                {
+                    StopCoroutine(loadRoutine);
+                }
+                loadRoutine = StartCoroutine(LoadCoroutine(callback));
             }
         }
 
