@@ -129,6 +129,11 @@ namespace Peltetix.SRRW.Engine
                     }
                 }
                 
+                if (selectedQuest == null)
+                {
+                    break;
+                }
+
                 if (this.CanQuestGenerate(selectedQuest))
                 {
                     if (selectedQuest.limit > 0)
@@ -331,6 +336,7 @@ namespace Peltetix.SRRW.Engine
                     "Map Asset \"{0}\" in Map Assembly \"{1}\" not found in MapMetaData!\n(Planet: \"{2}\", Mission: \"{3}\", Quest: \"{4}\", Step: \"{5}\")",
                     mapData.mapAsset, mapAssembly.id, planet.PlanetData.id, mission.id, step.questID, step.step
                 );
+                return false;
             }
             var metaData = this.Game.MapMetaData.maps[mapData.mapAsset];
             foreach (string taskID in step.mapTasks)
