@@ -460,6 +460,7 @@ namespace Peltetix.SRRW.Engine
                         if (target.Effects[i].Effect.Effect.EffectData.cancelledOnInterrupt)
                         {
                             AddCancelEffectResult(results, powerExecution, target, target.Effects[i].Effect.Effect);
+                            i--;
                         }
                     }
                 }
