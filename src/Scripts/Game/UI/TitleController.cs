@@ -1723,6 +1723,7 @@ namespace Peltetix.SRRW.UI
 				controller.inputListener.OnBack += ResetIdleVideoTimer;
 
 				ResetIdleVideoTimer();
+				idleVideoCoroutine = controller.StartCoroutine(DoCheckIdleTimer());
 			}
 
 			protected void DisconnectFromIdleVideoTimer()
@@ -1736,6 +1737,7 @@ namespace Peltetix.SRRW.UI
 				controller.inputListener.OnDirectionalInput -= IdleVideoTimerOnDirectionalInput;
 				controller.inputListener.OnConfirm -= ResetIdleVideoTimer;
 				controller.inputListener.OnBack -= ResetIdleVideoTimer;
+				controller.StopCoroutine(idleVideoCoroutine);
 			}
 
 			private void IdleVideoTimerOnDirectionalInput(Vector2 input)
