@@ -89,7 +89,7 @@ namespace Peltetix.SRRW.Graphics
         {
             set
             {
-                spriteRenderer.sortingOrder = value;
+                spriteRenderer.sortingOrder = value + sortingOffset;
             }
         }
     }
