@@ -73,6 +73,8 @@ namespace Peltetix.SRRW.UI
         private string activePlaylistAddress;
         private Squad playerSquad;
         private bool disableMusicTransitions;
+        private Coroutine loadPlaylistCoroutine;
+        private Coroutine delayedStopCoroutine;
 
         #endregion PRIVATE FIELDS
 
@@ -298,12 +300,18 @@ namespace Peltetix.SRRW.UI
                 playlistAddress = "DefaultMapPlaylist";
             }
             
+            if (loadPlaylistCoroutine != null)
+            {
+                StopCoroutine(loadPlaylistCoroutine);
+                loadPlaylistCoroutine = null;
+            }
+
             if (!string.IsNullOrEmpty(activePlaylistAddress) && activePlaylistAddress.Equals(playlistAddress))
             {
                 return;
             }
 
-            StartCoroutine(LoadPlaylist(playlistAddress, source, snapshot, time));
+            loadPlaylistCoroutine = StartCoroutine(LoadPlaylist(playlistAddress, source, snapshot, time));
         }
 
         private IEnumerator LoadPlaylist(string playlistAddress, AudioSource source, AudioMixerSnapshot snapshot, float time)
@@ -340,13 +348,16 @@ namespace Peltetix.SRRW.UI
             var clip = playlist.GetRandomTrack(true);
             if (clip != null)
             {
-                StopAllCoroutines();
+                if (delayedStopCoroutine != null)
+                {
+                    StopCoroutine(delayedStopCoroutine);
+                }
                 source.clip = clip.clip;
                 source.loop = clip.isLooping;
                 source.Play();
                 snapshot.TransitionTo(time);
                 activePlaylist = playlist;
-                StartCoroutine(DelayedStopAllExcept(source, time));
+                delayedStopCoroutine = StartCoroutine(DelayedStopAllExcept(source, time));
             }
         }
 
