@@ -89,6 +89,9 @@ namespace Peltetix.SRRW.Data {
             }
             Addressables.Release(locationHandle);
 
+            if(currentUnitAssetHandle.IsValid()) {
+                Addressables.Release(currentUnitAssetHandle);
+            }
             currentUnitAssetHandle = Addressables.LoadAssetAsync<UnitAsset>(assetAddress);
             yield return currentUnitAssetHandle;
 
@@ -101,6 +104,13 @@ namespace Peltetix.SRRW.Data {
             }
 
             var unitAsset = currentUnitAssetHandle.Result;
+
+            for(int i = 0; i < SUB_ASSET_COUNT; i++) {
+                if(currentSubAssetHandles[i].IsValid()) {
+                    Addressables.Release(currentSubAssetHandles[i]);
+                    currentSubAssetHandles[i] = new AsyncOperationHandle();
+                }
+            }
 
             foreach(var subAsset in subAssets) {
                 switch(subAsset)
