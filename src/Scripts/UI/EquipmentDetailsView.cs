@@ -90,8 +90,6 @@ namespace Peltetix.SRRW.UI
 
         private void UpdateSideImage()
         {
-            sideImage = SideImage.None;
-
             plusImage.SetActive(sideImage == SideImage.PlusImage);
             minusImage.SetActive(sideImage == SideImage.MinusImage);
         }
