@@ -442,6 +442,7 @@ namespace Peltetix.SRRW.UI
 				UpdateMainText();
 				UpdateNextPageIndicator();
 				UpdateOptions();
+				skippedTextAnimation = false;
 
 				SetVisible(true);
 				return;
