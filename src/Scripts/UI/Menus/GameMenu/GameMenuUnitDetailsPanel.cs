@@ -310,6 +310,7 @@ namespace Peltetix.SRRW.UI {
                         Game.PlayerInventory.GetCountOfEquipmentCompatibleWithUnit(Unit.EquipmentSlots[i], Unit));
                     cell.SetVisible(true);
                 }
+                else equipmentSlots[i].SetVisible(false);
             }
         }
 
