@@ -325,7 +325,7 @@ namespace Peltetix.SRRW.UI {
 		private void OnChildGroupHighlighted(NavigableButtonGroup buttonGroup, NavigableButton oldHighlight, NavigableButton newHighlight) {
 			if(buttonGroup != null && groups.Contains(buttonGroup)) {
 				if(newHighlight != null) {
-					if(activeGroup != null) {
+					if(activeGroup != null && activeGroup != buttonGroup) {
 						activeGroup.UnhighlightAllButtons();
 					}
 					activeGroup = buttonGroup;
