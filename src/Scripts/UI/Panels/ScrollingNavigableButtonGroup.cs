@@ -138,6 +138,7 @@ namespace Peltetix.SRRW.UI
         public void ResetScrollPosition()
         {
             this.scrollRect.normalizedPosition = resetPosition;
+            isTargetPositionInitialized = false;
             UpdateButtonLimits();
             UpdateScrollIndicators();
         }
