@@ -229,6 +229,8 @@ namespace Peltetix.SRRW.UI
             unitUpgradePowerIDs.Clear();
             unitUpgradeCardIDs.Clear();
 
+            if (Unit == null) { return; }
+
             // NOTE: This does NOT include the initial level 1 powers and cards!
             for (int i = 2, len = Unit.MaximumLevel; i <= len; i++)
             {
