@@ -97,7 +97,7 @@ namespace Peltetix.SRRW.UI
                 Init();
             }
 
-            if(this.Hand != hand || (CurrentCards.Count != GetCardsToDisplayWithHand(hand)))
+            if(this.Hand != hand || (hand != null && CurrentCards.Count != GetCardsToDisplayWithHand(hand)))
             {
                 this.Hand = hand;
 
