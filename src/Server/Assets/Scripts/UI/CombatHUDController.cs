@@ -83,6 +83,7 @@ namespace Peltetix.SRRW.UI
             if (unitControllersOnFieldByUnitID.ContainsKey(unitID))
             {
                 unitControllersOnFieldByUnitID[unitID].SetVisible(false);
+                unitControllersOnField.Remove(unitControllersOnFieldByUnitID[unitID]);
                 unitControllersOnFieldByUnitID.Remove(unitID);
             }
 
