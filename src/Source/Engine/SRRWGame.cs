@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Peltetix.SRRW.Data;
 using Peltetix.SRRW.Engine.Adversary;
 using UnityEngine;
@@ -61,6 +62,10 @@ namespace Peltetix.SRRW.Engine
                     if (hierarchyStage < progression[i].hierarchyStage) {
                         return i > 0 ? progression[i - 1] : null;
                     }
+                }
+
+                if (progression.Count > 0) {
+                    return progression[progression.Count - 1];
                 }
             }
 
@@ -825,7 +830,7 @@ namespace Peltetix.SRRW.Engine
             for (var i = 1; i < data.Length; i += 2) {
                 var key = data[i - 1];
 				
-                if (float.TryParse(data[i], out var f)) {
+                if (float.TryParse(data[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) {
                     callback(key, f);
                 } else {
                     callback(key, 0);
