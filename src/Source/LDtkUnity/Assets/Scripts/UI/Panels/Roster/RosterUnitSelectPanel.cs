@@ -262,7 +262,7 @@ namespace Peltetix.SRRW.UI
             RosterUnitSelectPanelCell cell = GetRosterCellForUnit(unit);
             if (cell != null)
             {
-                cell.Select(true);
+                cell.Select(doSelect);
             }
         }
 
