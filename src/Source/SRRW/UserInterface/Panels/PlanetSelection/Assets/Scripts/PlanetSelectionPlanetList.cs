@@ -118,6 +118,7 @@ namespace Peltetix.SRRW.UI
                     if (rootCell == null)
                     {
                         rootCell = GetPooledPlanetSetCell();
+                        rootCell.SetVisible(true);
                     }
 
                     cell.Transform.SetParent(rootCell.Transform, false);
@@ -259,6 +260,11 @@ namespace Peltetix.SRRW.UI
 
             foreach (Planet planet in currentPlanetSet.Planets)
             {
+                if (cellsByPlanet.ContainsKey(planet) == false)
+                {
+                    continue;
+                }
+
                 DrawLine(cellsByPlanet[planet], prevCell).SetColour(normalLineColour);
             }
 
