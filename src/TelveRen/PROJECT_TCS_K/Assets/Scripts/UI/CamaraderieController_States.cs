@@ -264,7 +264,7 @@ namespace Peltetix.SRRW.UI
 					int addends = 0;
 					foreach (Unit unit in mainUnits) // should most likely only apply to the Self targeting rule, but whatever
 					{
-						Vector3 unitPosition = controller.WorldContextController.GetWorldPosition(PositionContext.Camping, unit);
+						Vector3 unitPosition = controller.WorldContextController?.GetWorldPosition(PositionContext.Camping, unit) ?? Vector3.zero;
 						if (unitPosition != Vector3.zero)
 						{
 							worldPosition += unitPosition;
