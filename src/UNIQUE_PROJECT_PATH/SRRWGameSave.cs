@@ -813,7 +813,7 @@ namespace Peltetix.SRRW.Engine
 
             public ITargetingLogicSource LoadSource()
             {
-                if (sourceTask != null)
+                if (!string.IsNullOrEmpty(sourceTask))
                 {
                     return MapSave.MapTaskSave.Load(save, sourceMap, sourceTask);
                 }
