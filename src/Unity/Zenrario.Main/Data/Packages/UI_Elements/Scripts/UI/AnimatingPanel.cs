@@ -29,13 +29,13 @@ namespace Peltetix.SRRW.UI
         public bool IsAnimatingInOrOut { get { return State != PanelState.Invisible && State != PanelState.Visible; } }
         public bool IsVisible {
             get {
-                if (isDestroyed || gameObject.activeInHierarchy == false) {
+                if (!isDestroyed && gameObject.activeInHierarchy) {
                     if (State == PanelState.AnimatingIn || State == PanelState.Visible || State == PanelState.InterruptingAnimateOut) { 
                         return true; 
                     }
                     return false;
                 }
-                return true;
+                return false;
             }
         }
 
