@@ -126,7 +126,7 @@ namespace Peltetix.SRRW.UI
                 boss.Configure(unitClassData.sprite);
             }
 
-            this.SetRotation(0.0f);
+            this.SetRotation(-this.selectedPlanetIndex * TWO_PI / Game.CurrentPlanetSet.Planets.Count);
         }
 
         public void SelectLeft()
