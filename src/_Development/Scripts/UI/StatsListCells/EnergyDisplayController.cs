@@ -104,8 +104,8 @@ namespace Peltetix.SRRW.UI
 		{
 			if(Unit == null || Unit.EnergyType == null) return;
 			
-			Color energyColour = Color.white;
-			ColorUtility.TryParseHtmlString(Unit.EnergyType.colour, out energyColour);
+			Color energyColour;
+			if(!ColorUtility.TryParseHtmlString(Unit.EnergyType.colour, out energyColour)) energyColour = Color.white;
 			
 			if(energyIcon != null)
 			{
