@@ -488,7 +488,7 @@ namespace Peltetix.SRRW.Engine
                     OnMapSquadBehaviourChanged(this, currentMapSquadBehaviour);
                     if (Game.PlayerSquad != null)
                     {
-                        while (CheckForBehaviourChange(Game.PlayerSquad.CurrentArea))
+                        if (CheckForBehaviourChange(Game.PlayerSquad.CurrentArea))
                         {
                             GoToNextBehaviour();
                         }
@@ -812,7 +812,8 @@ namespace Peltetix.SRRW.Engine
                     }
                 case SquadMapMovement.MovementType.TravelThroughDoor:
                     {
-                        if (movement.Hours > hours)
+                        int remainingHours = movement.Hours - currentElapsedTime;
+                        if (remainingHours > hours)
                         {
                             currentElapsedTime += hours;
                             moved = false;
@@ -825,7 +826,7 @@ namespace Peltetix.SRRW.Engine
                             // Reset the elapsed time for movements
                             currentElapsedTime = 0;
                             moved = true;
-                            return movement.Hours;
+                            return remainingHours;
                         }
                     }
                 case SquadMapMovement.MovementType.MoveToTask:
