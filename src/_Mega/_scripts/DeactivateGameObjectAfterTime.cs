@@ -166,6 +166,12 @@ namespace Peltetix.SRRW.UI
         {
             startFadeOutDelay = Mathf.Clamp(startFadeOutDelay, 0.0f, 60.0f);
 
+            if (this.audioIsFadingOut && this.cachedAudioSource != null)
+            {
+                this.cachedAudioSource.volume = this.audioStartingVolume;
+            }
+            this.audioIsFadingOut = false;
+
             this.cachedAudioSource = audioSource;
             this.cachedAudioFadeOutCurve = fadeOutCurve;
 
