@@ -204,7 +204,7 @@ namespace Peltetix.SRRW.Editor
          {
             Rect spriteRect = this.cachedSpriteRenderer.sprite.rect;
             Vector3 position = this.Position;
-            this.anchor = this.cachedTransform.parent.TransformPoint( new Vector3(
+            this.anchor = this.cachedTransform.parent.TransformVector( new Vector3(
                spriteRect.width * this.currentAnimation.anchor.x * 0.5f,
                spriteRect.height * this.currentAnimation.anchor.y * 0.5f, 0.0f ) );
 
