@@ -99,7 +99,7 @@ namespace Peltetix.SRRW.UI
             int lastSprite = this.sprites.Length - 1;
             float targetSprite = 0.0f;
 
-            while (currentSprite < lastSprite)
+            while (targetSprite < this.sprites.Length)
             {
                targetSprite += this.framerate * Time.deltaTime;
                currentSprite = (int) targetSprite;
