@@ -610,10 +610,16 @@ namespace Peltetix.SRRW.Engine
                             {
                                 var otherUnit = powerExecution.GetOtherUnitInCombo(this);
                                 otherUnit.State = UnitState.Ready;
-                                otherUnit.numPowersUsed -= 1;
+                                if(!powerExecution.power.Power.FreePower)
+                                {
+                                    otherUnit.numPowersUsed -= 1;
+                                }
                             }
                             State = UnitState.Ready;
-                            numPowersUsed -= 1;
+                            if(!powerExecution.power.Power.FreePower)
+                            {
+                                numPowersUsed -= 1;
+                            }
                             combat.schedule.UnschedulePowerExecution(powerExecution);
                             combat.pendingPowerCosts.Remove(powerExecution.power);
                         }
