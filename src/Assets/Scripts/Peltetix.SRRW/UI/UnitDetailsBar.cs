@@ -269,6 +269,7 @@ namespace Peltetix.SRRW.UI
                     cell.ShowEquipment(Unit.Equipment.GetEquipmentInSlot(i));
                     cell.SetVisible(true);
                 }
+                else equipmentSlots[i].SetVisible(false);
             }
         }
         #endregion
