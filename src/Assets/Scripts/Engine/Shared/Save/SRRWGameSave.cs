@@ -93,7 +93,7 @@ namespace Peltetix.SRRW.Engine {
                 {
                     if (mapParentTask != null)
                     {
-                        this.map = save.maps.Save(mapParentTask.MapArea.Map);
+                        this.map = save.maps.Save(mapParentTask.GetArea().Map);
                         this.mapParentTask = save.maps[this.map].mapTasks.Save(mapParentTask);
                     }
                     else
@@ -120,7 +120,7 @@ namespace Peltetix.SRRW.Engine {
                             case Map.MapTask.TaskType.Core: mapSave = save.maps.Save(task.MapArea.Map); break;
                             case Map.MapTask.TaskType.Area: mapSave = save.maps.Save(task.MapArea.Map); break;
                             case Map.MapTask.TaskType.Door: mapSave = save.maps.Save(task.MapDoor.MapArea.Map); break;
-                            case Map.MapTask.TaskType.Layer: mapSave = save.maps.Save(task.MapParentTask.MapArea.Map); break;
+                            case Map.MapTask.TaskType.Layer: mapSave = save.maps.Save(task.MapParentTask.GetArea().Map); break;
                             default: mapSave = null; break;
                         }
                         taskSave = save.maps[mapSave].SaveTask(task);
