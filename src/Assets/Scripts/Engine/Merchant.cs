@@ -173,7 +173,7 @@ namespace Peltetix.SRRW.Engine {
                     currentArea = task.MapDoor.MapArea;
                     break;
                 case MapTask.TaskType.Layer:
-                    currentArea = task.MapParentTask.MapArea;
+                    currentArea = task.MapParentTask.GetArea();
                     break;
             }
             this.currentTask = task;
