@@ -30,7 +30,7 @@ namespace Peltetix.SRRW.Data
 			if (loadName != name) yield break;
 			var handle = LoadAddress(name, "MapCinematics/" + name + ".playable");
 			yield return handle;
-			if (!handle.Current.IsValid()) yield break;
+			if (!handle.Current.IsValid() || !(handle.Current.Result is TimelineAsset)) yield break;
 
 			loaded = true;
 			yield return handle.Current.Result;
