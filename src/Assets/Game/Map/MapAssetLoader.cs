@@ -29,7 +29,7 @@ namespace Peltetix.SRRW.Data
 			if (loadName != name) yield break;
 			var handle = LoadAddress(name, "Maps/" + name + ".asset");
 			yield return handle;
-			if (!handle.Current.IsValid()) yield break;
+			if (!handle.Current.IsValid() || !(handle.Current.Result is MapAsset)) yield break;
 
 			loaded = true;
 			yield return handle.Current.Result;
