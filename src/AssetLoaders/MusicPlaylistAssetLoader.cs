@@ -41,7 +41,7 @@ namespace Peltetix.SRRW.Data
             }
             var handle = LoadAddress(name, "MusicPlaylists/" + name + ".asset");
             yield return handle;
-            if (!handle.Current.IsValid())
+            if (!handle.Current.IsValid() || !(handle.Current.Result is AudioClipPlaylistAsset))
             {
                 yield break;
             }
