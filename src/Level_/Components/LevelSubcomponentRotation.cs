@@ -62,6 +62,9 @@ namespace Peltetix.SRRW.Graphics
 
                     base_t = required_t;
                 }
+
+                if (movementPoints.Count > 0)
+                    CachedTransform.localRotation = Quaternion.Euler(movementPoints[movementPoints.Count - 1]);
             }
         }
     }
