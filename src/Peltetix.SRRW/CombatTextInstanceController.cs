@@ -336,7 +336,7 @@ namespace Peltetix.SRRW.UI
 
 			icon.sprite = GameController.UIAtlasController.GetEnergySprite(energyData.icon);
 			Color colour = Color.white;
-			ColorUtility.TryParseHtmlString(energyData.colour, out colour);
+			if (!ColorUtility.TryParseHtmlString(energyData.colour, out colour)) colour = Color.white;
 			icon.color = colour;
 			VertexGradient textColour = new VertexGradient(colour, colour, Color.white, Color.white);
 			labelText.colorGradient = textColour;
@@ -492,7 +492,7 @@ namespace Peltetix.SRRW.UI
 			SetTextPosition();
 
 			Color colour = Color.white;
-			if (energyTypeData != null) ColorUtility.TryParseHtmlString(energyTypeData.colour, out colour);
+			if (energyTypeData != null && !ColorUtility.TryParseHtmlString(energyTypeData.colour, out colour)) colour = Color.white;
 
 			icon.sprite = GameController.UIAtlasController.GetGeneralAtlasSprite(UIResourcePaths.ICON_ENERGY);
 			icon.color = colour;
