@@ -933,7 +933,7 @@ namespace Peltetix.SRRW.UI
             Color energyColour = Color.white;
             if (Power.EnergyTargetType != null)
             {
-                ColorUtility.TryParseHtmlString(Power.EnergyTargetType.colour, out energyColour);
+                if (!ColorUtility.TryParseHtmlString(Power.EnergyTargetType.colour, out energyColour)) energyColour = Color.white;
             }
 
             if (energyGainSection != null)
@@ -1293,7 +1293,7 @@ namespace Peltetix.SRRW.UI
             if (active)
             {
                 Color energyUseColor = Color.white;
-                ColorUtility.TryParseHtmlString(Power.EnergyType.colour, out energyUseColor);
+                if (!ColorUtility.TryParseHtmlString(Power.EnergyType.colour, out energyUseColor)) energyUseColor = Color.white;
                 string sign = (Power.EnergyUse > 0f ? "+" : string.Empty);
                 energyUseText.text = string.Format("{0}{1}", sign, (int)Power.EnergyUse);
                 energyUseText.color = CombatUnitPower.HasSufficientEnergy() ? energyUseColor : Color.red;
