@@ -138,7 +138,7 @@ namespace Peltetix.SRRW.UI
             if (showEnergy)
             {
                 Color colour = Color.white;
-                ColorUtility.TryParseHtmlString(CombatUnitPower.Power.EnergyType.colour, out colour);
+                if (!ColorUtility.TryParseHtmlString(CombatUnitPower.Power.EnergyType.colour, out colour)) colour = Color.white;
                 string sign = CombatUnitPower.Power.EnergyUse > 0f ? "+" : string.Empty;
                 energyValue.text = string.Format("{0}{1}", sign, (int)CombatUnitPower.Power.EnergyUse);
                 energyValue.color = CombatUnitPower.HasSufficientEnergy() ? colour : Color.red;
