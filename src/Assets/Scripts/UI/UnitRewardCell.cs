@@ -32,7 +32,7 @@ namespace Peltetix.SRRW.UI
 
 			if (classText != null)
 			{
-				classText.text = unitClass.GetLocalizedName(Game);
+				classText.text = unitClass != null ? unitClass.GetLocalizedName(Game) : string.Empty;
 			}
 
 			if (unitNameText != null)
