@@ -64,6 +64,15 @@ public class TitleTests
     }
 
     [Fact]
+    public void LeftAtThePromptWithNoInputTheTitlePlaysItsIdleVideo()
+    {
+        StartGame(true);
+        Assert.Equal("TitleScreenStartPromptState", State(Title));
+        Frames(660);   // 11 s without input
+        Assert.Equal("TitleScreenIdleCinematicState", State(Title));
+    }
+
+    [Fact]
     public void CreditsShowTheNamesAndBackReturnsToTheMenu()
     {
         ToTopMenu();
