@@ -65,4 +65,18 @@ public class MapViewTests
         Assert.NotNull(Play.FramesUntil("Game", c => c.MapController.IsShowingUI));
         Assert.Contains("mainMissionTriggerContainer/trig_boss/labelText: Boss arrival\n", Play.Screen());   // the trigger's detail, as its prefab holds it
     }
+
+    [Fact]
+    public void PointingAtATaskUnderALayerTaskShowsTheLayerTaskAndTheTaskItBlocks()
+    {
+        var game = Play.NewMission("pl_outpost");
+        var cache = Play.OpenMap(game).FindTask("task_cache");   // under the guard post's layer task
+        var mapController = GameController.FindInScene().MapController;
+        Assert.True(Host.Commands.Point("GameController/MapController/mapAssetContainer/" + mapController.CurrentMapComposition.name + "/" + cache.MapArea.ID + "/" + cache.ReferenceID));
+        Play.Frames(15);   // the map's mouse raycast finds the task point
+        var screen = Play.Screen();
+        Assert.Contains("taskInfoPanel/taskNameText: Guard Post\n", screen);
+        Assert.True(Play.Field<GameObject>(Play.Field<MapTaskInfoPanel>(mapController, "taskInfoPanel"), "blockedTaskRoot").activeSelf);   // the line that holds the blocked task's name
+        Assert.Contains("taskInfoPanel/blockedTaskNameText: Map task info panel blocked task name: Supply Cache\n", screen);
+    }
 }
