@@ -89,6 +89,23 @@ public class CombatScreenTests
         Assert.False(controller.Game.IsInCombat());
     }
 
+    // The close-up of a hero's strike on the front row: the patrol's gunner in the back row (Y1), not in it, is hidden there,
+    // and afterwards shown again in his place.
+    [Fact]
+    public void APowersCloseUpHidesTheBackRowAndThenPutsItBack()
+    {
+        var combat = Engage(out var controller);
+        var world = controller.WorldController;
+        var gunner = world.GetUnitActor(combat.Combat.GetUnitAtPosition(Combat.Position.Y1).Unit.ID);
+        var place = Field<List<GameObject>>(world, "unitPositions")[(int)Combat.Position.Y1].transform;
+        ScheduleAttacks(combat, () => Combat.Position.Z1);
+        Assert.True(Until(() => State(world) == "CombatInterstitialState", 1200));
+        Assert.False(gunner.Visible);
+        Assert.True(Until(() => State(world) != "CombatInterstitialState", 1200));
+        Assert.Same(place, gunner.transform.parent);
+        Assert.True(gunner.Visible);
+    }
+
     // Issue 20: the mouse over an enemy's target cell while a hero picks its target, then the inspection button held: that enemy's info.
     [Fact]
     public void PointingAtAnEnemyThenHoldingInspectShowsThatEnemy()
