@@ -315,4 +315,34 @@ public class CombatTests
         Assert.Equal(wolfShield, wolf.Unit.CurrentShield);
         Assert.True(bear.Unit.CurrentShield < bearShield);
     }
+
+    // The wolf and the bear's combo (combo_wolf_bear, as the camp's unlock gives it) scheduled on Z1; the game is saved
+    // (GameController.Save on its game) and loaded back, and the wolf's combo is then cancelled: both heroes are free again.
+    [Fact]
+    public void AComboScheduledBeforeASaveIsCancelledForBothHeroesAfterTheLoad()
+    {
+        var game = Play.NewGame();
+        var heroes = new System.Collections.Generic.List<Unit>();
+        game.PlayerSquad.GetListOfUnits(ref heroes);
+        Unit wolfUnit = heroes.First(u => u.UnitData.id == "hero_wolf"), bearUnit = heroes.First(u => u.UnitData.id == "hero_bear");
+        var combo = new Combo(game.GetComboData("combo_wolf_bear"), wolfUnit, bearUnit);
+        wolfUnit.UnlockCombo(combo);
+        bearUnit.UnlockCombo(combo);
+        game.ChangePlayerResources("focus", 2); // pw_combo's cost: 2 squad focus
+        game.PlayerSquad.EngageSquad(game.GetOrGenerateEnemySquad("sq_grunts"));
+        game.EventDirector.ActiveEvent.EventOptions[0].Select();
+        var combat = game.ActiveCombat;
+        var wolf = combat.GetUnitAtPosition(Position.A1);
+        var strike = wolf.Powers.First(p => p.Power.IsComboPower);
+        var ev = RunUntil(combat, e => e is ScheduleUnitsEvent s && s.team == combat.PlayerTeam, u => null);
+        strike.Schedule(strike.GetValidTargets().First(g => g.Contains(Position.Z1)));
+        combat.ProcessCombatEvent(ev);
+        RunUntil(combat, e => wolf.State == CombatUnit.UnitState.Executing, u => null);
+
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(JsonUtility.ToJson(game.Save())), false).ActiveCombat;
+        var bear = loaded.GetUnitAtPosition(Position.A2);
+        Assert.Equal(CombatUnit.UnitState.Executing, bear.State);
+        Assert.True(loaded.GetUnitAtPosition(Position.A1).UnschedulePowerExecution());
+        Assert.Equal(CombatUnit.UnitState.Ready, bear.State);
+    }
 }
