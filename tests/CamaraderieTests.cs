@@ -135,6 +135,7 @@ public class CamaraderieTests
         var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), UnityEngine.JsonUtility.FromJson<SRRWGameSave>(UnityEngine.JsonUtility.ToJson(game.Save())), false);
 
         var loadedCamp = loaded.CurrentCamaraderieGame;
+        Assert.Equal(camp.Units.Select(u => u.UnitData.id), loadedCamp.Units.Select(u => u.UnitData.id));
         Assert.Equal(2, loadedCamp.PointsRemaining);
         var wolf = Hand(loadedCamp, "hero_wolf");
         Assert.Equal(2, loaded.GetAffection(wolf.Unit, Hand(loadedCamp, "hero_bear").Unit));
