@@ -106,7 +106,7 @@ public class CombatScreenTests
         Assert.True(gunner.Visible);
     }
 
-    // Issue 20: the mouse over an enemy's target cell while a hero picks its target, then the inspection button held: that enemy's info.
+    // The mouse over an enemy's target cell while a hero picks its target, then the inspection button held: that enemy's info.
     [Fact]
     public void PointingAtAnEnemyThenHoldingInspectShowsThatEnemy()
     {
@@ -126,7 +126,7 @@ public class CombatScreenTests
     }
 
     // The beacon's fight against the captain: his chatter ("Crush them!") opens the round over the combat; a click on its popup's
-    // button closes it, as a mouse does, and the first hero is asked for a power (issue 20).
+    // button closes it, as a mouse does, and the first hero is asked for a power.
     [Fact]
     public void TheCaptainsChatterOpeningTheRoundTakesAClick()
     {
@@ -190,7 +190,7 @@ public class CombatScreenTests
         var view = Field<GameMenuView>(controller.GameMenuController, "view");
         var yes = Field<NavigableButton>(view.SystemDialog, "leftButton");
         // abandoned in combat: a loss, the patrol (no adversary) the player's killer squad, the map back; then on the map: the
-        // mission fails, its score card with no adversary on it (issue 25)
+        // mission fails, its score card with no adversary on it
         foreach (var context in new[] { "combat", "map" })
         {
             StandIn.PressAction("UIMenu");
