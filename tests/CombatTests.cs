@@ -170,16 +170,17 @@ public class CombatTests
     public void AnEnemyHitThatPassesAHerosShieldsTakesHealth()
     {
         // the game's random numbers seeded: the grunts' first hit on the wolf in the round is a bite
-        var random = typeof(Peltetix.SRRW.Engine.Random).GetField("random", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-        var unseeded = random.GetValue(null);
-        random.SetValue(null, new System.Random(1));
-        var combat = Start(out _);
-        var wolf = combat.GetUnitAtPosition(Position.A1);
-        wolf.Unit.CurrentShield = 0;
-        wolf.Unit.CurrentHealth = 90; // the grunts go for the lowest health
-
-        var bite = RunUntil(combat, e => e is ExecutePowerEvent x && x.powerExecution.power.Power.Power.ID == "pw_bite", u => null);
-        random.SetValue(null, unseeded);
+        Combat combat = null;
+        CombatUnit wolf = null;
+        CombatEvent bite = null;
+        Play.Seeded(() =>
+        {
+            combat = Start(out _);
+            wolf = combat.GetUnitAtPosition(Position.A1);
+            wolf.Unit.CurrentShield = 0;
+            wolf.Unit.CurrentHealth = 90; // the grunts go for the lowest health
+            bite = RunUntil(combat, e => e is ExecutePowerEvent x && x.powerExecution.power.Power.Power.ID == "pw_bite", u => null);
+        });
         Assert.Equal(wolf, ((ExecutePowerEvent)bite).powerExecution.target);
         combat.ProcessCombatEvent(bite);
 

@@ -20,11 +20,7 @@ public class MapInputTests
     public void ThePlayerClicksTheFirstTaskAndTheSquadWalksToItAndPerformsIt()
     {
         // the game's random numbers seeded: the tutorial's supply cache lands in the squad's starting area
-        var random = typeof(Peltetix.SRRW.Engine.Random).GetField("random", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-        var unseeded = random.GetValue(null);
-        random.SetValue(null, new System.Random(1));
-        try { PlayToTheFirstTask(); }
-        finally { random.SetValue(null, unseeded); }
+        Play.Seeded(PlayToTheFirstTask);
     }
 
     static void PlayToTheFirstTask()

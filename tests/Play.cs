@@ -27,6 +27,15 @@ public static class Play
         }
         Xunit.Assert.True(Host.Commands.Click(string.Join("/", path)), "not clickable: " + c.name);
     }
+    // A step run on the game's random numbers seeded, its own put back after.
+    public static void Seeded(System.Action step)
+    {
+        var random = typeof(Peltetix.SRRW.Engine.Random).GetField("random", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        var unseeded = random.GetValue(null);
+        random.SetValue(null, new System.Random(1));
+        try { step(); }
+        finally { random.SetValue(null, unseeded); }
+    }
     // The mouse over a world object (a map's door or task point), then the move-to-target button: the host's `point`, `button MoveToTarget`.
     public static void ClickOnMap(string path)
     {
