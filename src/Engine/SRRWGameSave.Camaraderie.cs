@@ -458,6 +458,8 @@ namespace Peltetix.SRRW.Engine
             private List<CombatSave.CombatPowerResultSave> playerPower2Results;
             [SerializeField]
             private float initialHealthPercent;
+            [SerializeField]
+            private float initialShieldPercent;
 
             public CamaraderieManeuverTrackerSave(SRRWGameSave save) : base(save)
             {

@@ -103,6 +103,7 @@ namespace Peltetix.SRRW.Engine
             public Combat.CombatPowerExecution LoadPlayerPower1Execution() => string.IsNullOrEmpty(this.playerPower1Execution) ? null : this.save.combats[this.combat].CombatPowerExecutions.Load(this.playerPower1Execution);
             public Combat.CombatPowerExecution LoadPlayerPower2Execution() => string.IsNullOrEmpty(this.playerPower2Execution) ? null : this.save.combats[this.combat].CombatPowerExecutions.Load(this.playerPower2Execution);
             public float LoadInitialHealthPercent() => this.initialHealthPercent;
+            public float LoadInitialShieldPercent() => this.initialShieldPercent;
             
             public IList<Combat.CombatPowerResult> LoadEnemyPowerResults()
             {
@@ -162,6 +163,7 @@ namespace Peltetix.SRRW.Engine
             public void SavePlayerPower1Execution(Combat.CombatPowerExecution playerPower1Execution) => this.playerPower1Execution = playerPower1Execution == null ? null : this.save.combats[this.combat].CombatPowerExecutions.Save(playerPower1Execution);
             public void SavePlayerPower2Execution(Combat.CombatPowerExecution playerPower2Execution) => this.playerPower2Execution = playerPower2Execution == null ? null : this.save.combats[this.combat].CombatPowerExecutions.Save(playerPower2Execution);
             public void SaveInitialHealthPercent(float initialHealthPercent) => this.initialHealthPercent = initialHealthPercent;
+            public void SaveInitialShieldPercent(float initialShieldPercent) => this.initialShieldPercent = initialShieldPercent;
             
             public void SaveEnemyPowerResults(IList<Combat.CombatPowerResult> enemyPowerResults)
             {

@@ -124,6 +124,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
 			playerPower2Execution = maneuverTrackerSave.LoadPlayerPower2Execution();
 			playerPower2Results = maneuverTrackerSave.LoadPlayerPower2Results();
 			initialHealthPercent = maneuverTrackerSave.LoadInitialHealthPercent();
+			initialShieldPercent = maneuverTrackerSave.LoadInitialShieldPercent();
 		}
 
 		/// <summary>
@@ -146,6 +147,7 @@ namespace Peltetix.SRRW.Engine.Camaraderie
 			(save as SRRWGameSave.CamaraderieManeuverTrackerSave).SavePlayerPower2Execution(playerPower2Execution);
 			(save as SRRWGameSave.CamaraderieManeuverTrackerSave).SavePlayerPower2Results(playerPower2Results);
 			(save as SRRWGameSave.CamaraderieManeuverTrackerSave).SaveInitialHealthPercent(initialHealthPercent);
+			(save as SRRWGameSave.CamaraderieManeuverTrackerSave).SaveInitialShieldPercent(initialShieldPercent);
 		}
 
 		/// <summary>
