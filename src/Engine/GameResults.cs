@@ -102,6 +102,7 @@ namespace Peltetix.SRRW.Engine {
 
             this.totalDna = s.LoadTotalDna();
             this.totalIntel = s.LoadTotalIntel();
+            this.totalTech = s.LoadTotalTech();
             this.totalCredits = s.LoadTotalCredits();
 
             this.totalEnemiesKilled = s.LoadTotalEnemiesKilled();
@@ -129,6 +130,7 @@ namespace Peltetix.SRRW.Engine {
             ((SRRWGameSave.GameResultsSave)save).SaveDifficulty(this.difficulty);
             ((SRRWGameSave.GameResultsSave)save).SaveTotalDna(this.totalDna);
             ((SRRWGameSave.GameResultsSave)save).SaveTotalIntel(this.totalIntel);
+            ((SRRWGameSave.GameResultsSave)save).SaveTotalTech(this.totalTech);
             ((SRRWGameSave.GameResultsSave)save).SaveTotalCredits(this.totalCredits);
             ((SRRWGameSave.GameResultsSave)save).SaveTotalEnemiesKilled(this.totalEnemiesKilled);
             ((SRRWGameSave.GameResultsSave)save).SaveTotalAdversariesKilled(this.totalAdversariesKilled);
