@@ -137,6 +137,7 @@ namespace Peltetix.SRRW.Engine
             doEffectTicks = combatSave.LoadDoEffectTicks();
             nextRound = combatSave.LoadNextRound();
             finished = combatSave.LoadFinished();
+            result = combatSave.LoadResult();
             adversaryCombatEndTriggered = combatSave.LoadAdversaryCombatEndTriggered();
             
             unitsByPosition = new List<string>();
@@ -170,6 +171,7 @@ namespace Peltetix.SRRW.Engine
             (save as SRRWGameSave.CombatSave).SaveDoEffectTicks(doEffectTicks);
             (save as SRRWGameSave.CombatSave).SaveNextRound(nextRound);
             (save as SRRWGameSave.CombatSave).SaveFinished(finished);
+            (save as SRRWGameSave.CombatSave).SaveResult(result);
             (save as SRRWGameSave.CombatSave).SaveAdversaryCombatEndTriggered(adversaryCombatEndTriggered);
         }
 

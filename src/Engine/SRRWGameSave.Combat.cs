@@ -40,6 +40,7 @@ namespace Peltetix.SRRW.Engine
             [SerializeField] private bool doEffectTicks;
             [SerializeField] private bool nextRound;
             [SerializeField] private bool finished;
+            [SerializeField] private Combat.ResultType result;
             [SerializeField] private bool adversaryCombatEndTriggered;
 
             public CombatSave(SRRWGameSave save) : base(save)
@@ -99,6 +100,7 @@ namespace Peltetix.SRRW.Engine
             public bool LoadDoEffectTicks() => this.doEffectTicks;
             public bool LoadNextRound() => this.nextRound;
             public bool LoadFinished() => this.finished;
+            public Combat.ResultType LoadResult() => this.result;
             public bool LoadAdversaryCombatEndTriggered() => this.adversaryCombatEndTriggered;
 
             public List<Combat.PowerScheduling> LoadPowerSchedulings()
@@ -173,6 +175,7 @@ namespace Peltetix.SRRW.Engine
             public void SaveDoEffectTicks(bool doEffectTicks) => this.doEffectTicks = doEffectTicks;
             public void SaveNextRound(bool nextRound) => this.nextRound = nextRound;
             public void SaveFinished(bool finished) => this.finished = finished;
+            public void SaveResult(Combat.ResultType result) => this.result = result;
             public void SaveAdversaryCombatEndTriggered(bool adversaryCombatEndTriggered) => this.adversaryCombatEndTriggered = adversaryCombatEndTriggered;
 
             public void SavePowerSchedulings(List<Combat.PowerScheduling> powerSchedulings)
