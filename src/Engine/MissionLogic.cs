@@ -77,6 +77,7 @@ namespace Peltetix.SRRW.Engine
             this.source = missionLogicSave.LoadSource();
             this.targetTask = missionLogicSave.LoadTargetTask();
             this.targetSquad = missionLogicSave.LoadTargetSquad();
+            this.suppressAdversaryChatter = missionLogicSave.LoadSuppressAdversaryChatter();
             this.eventPriority = missionLogicSave.LoadEventPriority();
             LoadData();
         }
@@ -88,6 +89,7 @@ namespace Peltetix.SRRW.Engine
             (save as SRRWGameSave.MissionLogicSave).SaveSource(this.source);
             (save as SRRWGameSave.MissionLogicSave).SaveTargetTask(this.targetTask);
             (save as SRRWGameSave.MissionLogicSave).SaveTargetSquad(this.targetSquad);
+            (save as SRRWGameSave.MissionLogicSave).SaveSuppressAdversaryChatter(this.suppressAdversaryChatter);
             (save as SRRWGameSave.MissionLogicSave).SaveEventPriority(this.eventPriority);
         }
 

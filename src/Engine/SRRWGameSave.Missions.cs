@@ -774,6 +774,9 @@ namespace Peltetix.SRRW.Engine {
             private string targetSquad;
 
             [SerializeField]
+            private bool suppressAdversaryChatter;
+
+            [SerializeField]
             private EventStage.EventPriority eventPriority;
 
             public MissionLogicSave(SRRWGameSave save) : base(save)
@@ -795,6 +798,11 @@ namespace Peltetix.SRRW.Engine {
             public Squad LoadTargetSquad()
             {
                 return save.squads.Load(targetSquad);
+            }
+
+            public bool LoadSuppressAdversaryChatter()
+            {
+                return suppressAdversaryChatter;
             }
 
             public EventStage.EventPriority LoadEventPriority()
@@ -832,6 +840,11 @@ namespace Peltetix.SRRW.Engine {
             public void SaveTargetSquad(Squad targetSquad)
             {
                 this.targetSquad = save.squads.Save(targetSquad);
+            }
+
+            public void SaveSuppressAdversaryChatter(bool suppressAdversaryChatter)
+            {
+                this.suppressAdversaryChatter = suppressAdversaryChatter;
             }
 
             public void SaveEventPriority(EventStage.EventPriority eventPriority)
