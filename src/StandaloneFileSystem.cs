@@ -133,8 +133,8 @@ namespace Peltetix.SRRW
             {
                 if (saveState == PlatformFileSystem.SaveState.Saving)
                 {
-                    saveTask.Write();
                     saveState = PlatformFileSystem.SaveState.Saved;
+                    saveTask.Write();
                 }
                 else
                 {
