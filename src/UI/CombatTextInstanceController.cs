@@ -556,7 +556,7 @@ namespace Peltetix.SRRW.UI
 			SetTextPosition();
 
 			icon.enabled = false;
-			labelText.text = Game.GetUIString("combatTextDelayed");
+			labelText.text = Game.GetUIString("combatTextBreak");
 			labelText.colorGradient = breakColour;
 			labelText.fontSize = LARGE_FONT_SIZE;
 			labelText.fontStyle = FontStyles.Italic | FontStyles.Bold;
