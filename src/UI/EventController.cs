@@ -1037,6 +1037,7 @@ namespace Peltetix.SRRW.UI
                     yield return null;
                 }
 
+                autoDismissTimerCoroutine = null;
                 if (eventStage.EventOptions.Count > 0)
                 {
                     eventStage.EventOptions[0].Select();
@@ -1046,7 +1047,6 @@ namespace Peltetix.SRRW.UI
                     eventStage.DismissEvent();
                 }
                 EndCutscene();
-                autoDismissTimerCoroutine = null;
             }
 
             private void SkipAutoDismissTimer()
