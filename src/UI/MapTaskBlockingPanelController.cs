@@ -138,7 +138,7 @@ namespace Peltetix.SRRW.UI
 						Trait trait = Game.GetTrait(traitID);
 						if (trait != null) {
 							CombatUnitPower.EstimatedResults value = trait.CalculateEstimatedResultsAgainstUnit(availableUnit);
-							EstimatedPlayerSquadDamageByUnit[availableUnit.ID] = value;
+							EstimatedPlayerSquadDamageByUnit[availableUnit.ID] = EstimatedPlayerSquadDamageByUnit.TryGetValue(availableUnit.ID, out CombatUnitPower.EstimatedResults estimate) ? estimate + value : value;
 						}
 					}
 				}
