@@ -5,6 +5,7 @@ using TMPro;
 using static Peltetix.SRRW.UI.ControllerSupport;
 
 using Peltetix.SRRW.Engine;
+using Peltetix.SRRW.Data;
 using static Peltetix.SRRW.Engine.Combat;
 using Cinemachine;
 
@@ -103,6 +104,14 @@ namespace Peltetix.SRRW.UI
 				CombatActionSelectorListCell cell = GetPooledActionCell();
 				
 				List<CombatUnitPower> actionCombos = new List<CombatUnitPower>();
+				for (int j = 0, jcnt = combos.Count; j < jcnt; j++)
+				{
+					ComboData comboData = combos[j].Power.Combo.ComboData;
+					if ((combos[j].Power.IsPrimaryComboUnit() ? comboData.primaryPower : comboData.secondaryPower) == actions[i].Power.Power.ID)
+					{
+						actionCombos.Add(combos[j]);
+					}
+				}
 
 				cell.UpdateView(actions[i], actionCombos);
 			}
