@@ -352,6 +352,8 @@ namespace Peltetix.SRRW.UI
                 controller.inputListener.OnBack += OnBackButtonPressed;
                 controller.inputListener.OnConfirm += OnConfirmButtonPressed;
                 controller.inputListener.OnDirectionalInput += OnDirectionalInput;
+                controller.view.AudioOptionsButton.OnSelected += OnAudioOptionsButtonSelected;
+                controller.view.LanguageOptionsButton.OnSelected += OnLanguageOptionsButtonSelected;
             }
 
             public override void Exit()
@@ -360,6 +362,8 @@ namespace Peltetix.SRRW.UI
                 controller.inputListener.OnBack -= OnBackButtonPressed;
                 controller.inputListener.OnConfirm -= OnConfirmButtonPressed;
                 controller.inputListener.OnDirectionalInput -= OnDirectionalInput;
+                controller.view.AudioOptionsButton.OnSelected -= OnAudioOptionsButtonSelected;
+                controller.view.LanguageOptionsButton.OnSelected -= OnLanguageOptionsButtonSelected;
             }
 
             private void OnBackButtonPressed()
@@ -393,7 +397,7 @@ namespace Peltetix.SRRW.UI
             {
             }
 
-            private void OnAudioOptionsButtonSelected(bool isSelected)
+            private void OnAudioOptionsButtonSelected(NavigableButton button, bool isSelected)
             {
                 if (isSelected == true)
                 {
@@ -401,7 +405,7 @@ namespace Peltetix.SRRW.UI
                 }
             }
 
-            private void OnLanguageOptionsButtonSelected(bool isSelected)
+            private void OnLanguageOptionsButtonSelected(NavigableButton button, bool isSelected)
             {
                 if (isSelected == true)
                 {
