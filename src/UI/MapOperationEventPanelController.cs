@@ -127,7 +127,7 @@ namespace Peltetix.SRRW.UI
                     if(string.IsNullOrEmpty(traitGuid)) continue;
                     var trait = Game.GetTrait(traitGuid);
                     var results = trait.CalculateEstimatedResultsAgainstUnit(unit);
-                    EstimatedEnemySquadDamageByUnit[unit.ID] = results;
+                    EstimatedEnemySquadDamageByUnit[unit.ID] = EstimatedEnemySquadDamageByUnit.TryGetValue(unit.ID, out CombatUnitPower.EstimatedResults estimate) ? estimate + results : results;
                 }
             }
         }
