@@ -35,6 +35,22 @@ public class SaveLoadTests
         Assert.NotNull(loaded.PlayerSquad);
     }
 
+    [Fact]
+    public void ALostRunsScoreCardKeepsItsTechAndScoreInTheLoadedSave()
+    {
+        var game = Play.NewGame();
+        game.ChangePlayerResources("tech", 10);   // as a reward pays it
+        game.ActiveMission.TriggerMissionFail();   // the run lost: its results kept
+        var lost = game.MostRecentGameResults;
+        Assert.Equal(10, lost.TotalTech);
+
+        var loaded = Load(SaveToSlot(game, 0), false);
+        var card = Assert.Single(loaded.GameResults);   // the game menu's score cards
+        Assert.Equal(10, card.TotalTech);
+        Assert.Equal(lost.Score, card.Score);
+        Assert.Equal(10, loaded.MostRecentGameResults.TotalTech);   // the mission complete screen's score card
+    }
+
     // The game menu's exit: the menu opened from the map (UIMenu), then its exit confirm (AutoSave, TransitionToTitleScene).
     static GameController ExitToTitle(GameController playing)
     {
