@@ -351,4 +351,22 @@ public class CombatTests
         Assert.True(loaded.GetUnitAtPosition(Position.A1).UnschedulePowerExecution());
         Assert.Equal(CombatUnit.UnitState.Ready, bear.State);
     }
+
+    // The patrol beaten by each hero's attack on the first enemy it can reach, then the game saved (GameController.Save on its
+    // game) and loaded back before the combat's end is taken: the loaded combat is still won, and its end pays the rewards.
+    [Fact]
+    public void ACombatWonBeforeASaveIsStillWonAfterTheLoadAndPaysItsRewards()
+    {
+        var combat = Start(out var game);
+        RunUntil(combat, e => combat.Finished, u => u.Powers.FirstOrDefault(p => p.Power.Power.ID is "pw_slash" or "pw_shoot" && p.IsUsable()) is { } attack
+            ? (attack, combat.GetUnitAtPosition(attack.GetValidTargets().First().First())) : null);
+        Assert.Equal(ResultType.Victory, combat.Result);
+
+        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(JsonUtility.ToJson(game.Save())), false);
+        Assert.Equal(ResultType.Victory, loaded.ActiveCombat.Result);
+        var credits = loaded.GetResourceType("credits");
+        int before = loaded.PlayerResources[credits];
+        loaded.BeginEndingCombat();
+        Assert.Equal(before + 10, loaded.PlayerResources[credits]); // rw_combat: credits 10
+    }
 }
