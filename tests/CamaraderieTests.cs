@@ -132,7 +132,7 @@ public class CamaraderieTests
         var camp = game.CurrentCamaraderieGame;
         var bear = Hand(camp, "hero_bear").Unit;
         PlayCard(camp, "hero_wolf", "card_joke", bear);
-        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), UnityEngine.JsonUtility.FromJson<SRRWGameSave>(UnityEngine.JsonUtility.ToJson(game.Save())), false);
+        var loaded = Play.Reloaded(game);
 
         var loadedCamp = loaded.CurrentCamaraderieGame;
         Assert.Equal(camp.Units.Select(u => u.UnitData.id), loadedCamp.Units.Select(u => u.UnitData.id));

@@ -345,7 +345,7 @@ public class CombatTests
         combat.ProcessCombatEvent(ev);
         RunUntil(combat, e => wolf.State == CombatUnit.UnitState.Executing, u => null);
 
-        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(JsonUtility.ToJson(game.Save())), false).ActiveCombat;
+        var loaded = Play.Reloaded(game).ActiveCombat;
         var bear = loaded.GetUnitAtPosition(Position.A2);
         Assert.Equal(CombatUnit.UnitState.Executing, bear.State);
         Assert.True(loaded.GetUnitAtPosition(Position.A1).UnschedulePowerExecution());
@@ -362,7 +362,7 @@ public class CombatTests
             ? (attack, combat.GetUnitAtPosition(attack.GetValidTargets().First().First())) : null);
         Assert.Equal(ResultType.Victory, combat.Result);
 
-        var loaded = new SRRWGame(Peltetix.SRRW.Data.GameData.Instance, Play.Maps(), JsonUtility.FromJson<SRRWGameSave>(JsonUtility.ToJson(game.Save())), false);
+        var loaded = Play.Reloaded(game);
         Assert.Equal(ResultType.Victory, loaded.ActiveCombat.Result);
         var credits = loaded.GetResourceType("credits");
         int before = loaded.PlayerResources[credits];

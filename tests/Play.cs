@@ -62,6 +62,9 @@ public static class Play
 
     public static MapMetaData Maps() => Resources.Load<MapMetaData>("MapMetaData");
 
+    // The game saved and loaded back (GameController.Save, then LoadGameSync on the save).
+    public static SRRWGame Reloaded(SRRWGame game) => new SRRWGame(GameData.Instance, Maps(), JsonUtility.FromJson<SRRWGameSave>(JsonUtility.ToJson(game.Save())), false);
+
     public static SRRWGame NewGame(GameController.NewGameType type = GameController.NewGameType.Tutorial) =>
         GameController.PrepareNewGame(Data(), Maps(), type, "Test", "test.peltetix");
 
